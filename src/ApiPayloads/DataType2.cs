@@ -1,0 +1,30 @@
+/*
+ * Copies a reference data type's key, code, kind and components when constructed; later reads use
+ * these copies, not the source definition.
+ */
+using App.Diagnostics;
+
+namespace ApiPayloads;
+
+internal sealed class DataType2(WelviRo.RefDataType t)
+{
+    private readonly string key = t.Key;
+    private readonly string code = t.Code;
+    private readonly char kind = t.Kind;
+    private readonly Component2[] components = t.Components.Select(component => new Component2(component.Index, component.TypeCode, component.TypeKey)).ToArray();
+
+    internal string Key => key;
+    internal string Code => code;
+    internal char Kind => kind;
+    internal Component2[] Components => components;
+
+    /// <summary>
+    /// The component count to browse: 1 for a primitive, otherwise the number of
+    /// defined components.
+    /// </summary>
+    internal int ComponentCount => Kind switch
+    {
+        'P' => 1,
+        _ => Components.Length
+    };
+}

@@ -1,0 +1,6 @@
+namespace WelviRo;
+
+/// <summary>
+/// One value with its count.
+/// </summary>
+public sealed record CountedValue(string Value, long Count);

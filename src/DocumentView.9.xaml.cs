@@ -1,0 +1,291 @@
+/*
+ * Handles user actions in the message view and passes the real work to the view model. Clipboard
+ * text is imported into a new session or appended to the current one. Pressing Enter or picking a
+ * recent search either searches the current message or adds a new query. Filter chips are removed
+ * by matching their type against string-table entries. Field menu commands turn a row's field path
+ * into segment, field and component numbers, ask for a value in a modal dialog, then apply a
+ * filter. Handlers that need the view model return early when ViewModel is null.
+ */
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+
+namespace WelviRo;
+
+public partial class DocumentView : UserControl
+{
+  /// <summary>
+  /// Committing when focus is lost applies a typed page number even when the user clicks away
+  /// instead of pressing a key.
+  /// </summary>
+  private async void OnPageBoxLostFocus(object sender, RoutedEventArgs e)
+  {
+    await CommitPageBoxAsync();
+  }
+
+  private async void OnAddMessageClick(object sender, RoutedEventArgs e)
+  {
+    if (ViewModel is null) return;
+    // Empty or whitespace-only clipboard text ends the action with an information box, so the
+    // import never runs on nothing.
+    var text = ClipboardHelper.TryGetText();
+    if (string.IsNullOrWhiteSpace(text))
+    {
+      MessageBox.Show(Window.GetWindow(this), Resources2.StringTable.BMP(), Resources2.StringTable.BMp(),
+          MessageBoxButton.OK, MessageBoxImage.Information);
+      return;
+    }
+
+    // Text without a recognised message start is still imported if the user answers Yes; because
+    // of short-circuiting, the question is asked only when that check fails.
+    if (!Hl7Parser.ContainsMessageStart(text) &&
+        MessageBox.Show(Window.GetWindow(this),
+          Resources2.StringTable.BMQ(),
+          Resources2.StringTable.BMo(),
+            MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+      return;
+
+    // newSession: true is the only difference in the import call from the add-more handler, which
+    // appends with newSession: false.
+    await ViewModel.ImportFromTextAsync(text, newSession: true);
+
+    // The selected row is read after the import has finished. Background priority lets the grid
+    // build its rows first. A visible row is selected and scrolled to; otherwise only the
+    // selection is set.
+    var row = ViewModel.SelectedRow;
+    if (row != null)
+      await Dispatcher.InvokeAsync(() =>
+      {
+        if (GridControl.IsRowVisible(row))
+          _ = GridControl.SelectItemAndScrollAsync(row);
+        else
+          GridControl.SelectedItem = row;
+      }, DispatcherPriority.Background);
+  }
+
+  /// <summary>
+  /// Same clipboard checks as the new-session import, but this appends to the current session and
+  /// does not reselect a row afterwards.
+  /// </summary>
+  private async void OnAddMoreMessagesClick(object sender, RoutedEventArgs e)
+  {
+    if (ViewModel is null) return;
+    var text = ClipboardHelper.TryGetText();
+    if (string.IsNullOrWhiteSpace(text))
+    {
+      MessageBox.Show(Window.GetWindow(this), Resources2.StringTable.BMP(), Resources2.StringTable.BMp(),
+          MessageBoxButton.OK, MessageBoxImage.Information);
+      return;
+    }
+
+    if (!Hl7Parser.ContainsMessageStart(text) &&
+        MessageBox.Show(Window.GetWindow(this),
+          Resources2.StringTable.BMQ(),
+          Resources2.StringTable.BMo(),
+            MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+      return;
+
+    await ViewModel.ImportFromTextAsync(text, newSession: false);
+  }
+
+  private async void OnGoToPreviousPageClick(object sender, RoutedEventArgs e)
+  {
+    if (ViewModel is null) return;
+    await ViewModel.GoToPreviousPageAsync();
+  }
+
+  private async void OnRecentSearchSelected(object sender, RoutedEventArgs e)
+  {
+    // The pattern match rejects a null or non-string selection and binds query in the same step.
+    if (RecentSearchesList.SelectedItem is not string query || ViewModel is null) return;
+
+    ViewModel.QueryText = query;
+    RecentSearchesPopup.IsOpen = false;
+    SearchTextBox.Focus();
+    // Puts the caret after the last character; when Text is null, the null coalesce gives 0.
+    SearchTextBox.CaretIndex = SearchTextBox.Text?.Length ?? 0;
+    // The picked query goes through AddRecentSearch the same way a typed query does on Enter.
+    ViewModel.AddRecentSearch(query);
+
+    // Check if we should search in current message only
+    if (ViewModel.SearchThisMessageOnly)
+    {
+      SearchInCurrentMessage();
+      return;
+    }
+
+    // The query is stored as a search query and the box is cleared before NewSearchAsync runs, so
+    // the box is empty for the next entry.
+    ViewModel.AddSearchQuery(query);
+    ViewModel.QueryText = "";
+    await ViewModel.NewSearchAsync();
+  }
+
+  private async void OnRemoveFilterClick(object sender, RoutedEventArgs e)
+  {
+    if (ViewModel is null) return;
+    // The chip passes its ActiveFilter through Tag, and any other sender is ignored. Match state
+    // is cleared before any branch runs, so it is cleared even when the filter type matches no
+    // branch.
+    if (sender is FrameworkElement fe && fe.Tag is ActiveFilter f)
+    {
+      ClearMatchState();
+      var filterType = f.FilterType;
+      // FilterType is compared with string-table entries in order, and a type that matches none
+      // does nothing more. Only the first two branches call NewSearchAsync themselves.
+      if (filterType == Resources2.StringTable.amY())
+      {
+        // single search box — clear it and re-search
+        ViewModel.RemoveSearchQuery(f.Index);
+        await ViewModel.NewSearchAsync();
+      }
+      else if (filterType == Resources2.StringTable.aNa())
+      {
+        // message type filter
+        ViewModel.ClearMessageTypeFilter();
+        await ViewModel.NewSearchAsync();
+      }
+      else if (filterType == Resources2.StringTable.aFR())
+      {
+        // field search
+        await ViewModel.RemoveSingleFieldFilterAsync(f.Index);
+      }
+      else if (filterType == Resources2.StringTable.aND() || filterType == Resources2.StringTable.aNb())
+      {
+        // exclude-field filter
+        await ViewModel.RemoveExcludeFieldFiltersAsync(f.Index);
+      }
+      else if (filterType == Resources2.StringTable.aNG())
+      {
+        // advanced search
+        if (f.Index >= 0)
+          await ViewModel.RemoveAdvancedSearchGroupAsync(f.Index);
+        else
+          await ViewModel.ClearAdvancedSearchAsync();
+      }
+    }
+  }
+
+  private async Task ScrollToFieldAfterEditAsync(string fieldPath, int fieldIndex, int repeatIndex, int componentIndex, int subComponentIndex)
+  {
+    // Let pending layout work finish before scrolling to the edited field
+    await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
+    ScrollToFieldDirect(fieldPath, fieldIndex, repeatIndex, componentIndex, subComponentIndex);
+  }
+
+  private async void OnSearchBoxKeyDown(object sender, KeyEventArgs e)
+  {
+    // Enter with a blank query is neither acted on nor marked Handled, so it continues on to other
+    // handlers.
+    if (e.Key == Key.Return && ViewModel != null && !string.IsNullOrWhiteSpace(ViewModel.QueryText))
+    {
+      // Enter is pressed - start or add search
+      ViewModel.AddRecentSearch(ViewModel.QueryText);
+      RecentSearchesPopup.IsOpen = false;
+
+      // Check if we should search in current message only
+      if (ViewModel.SearchThisMessageOnly)
+      {
+        SearchInCurrentMessage();
+      }
+      else
+      {
+        ViewModel.AddSearchQuery(ViewModel.QueryText ?? "");
+        // and reset the main box.
+        ViewModel.QueryText = "";
+        await ViewModel.NewSearchAsync();
+      }
+      e.Handled = true;
+    }
+    else if (e.Key == Key.Escape)
+    {
+      // Escape key - close popup
+      RecentSearchesPopup.IsOpen = false;
+      e.Handled = true;
+    }
+  }
+
+  private async void OnSearchFieldClick(object sender, RoutedEventArgs e)
+  {
+    if (sender is MenuItem menuItem && menuItem.Tag is Hl7TableRow row && ViewModel != null)
+    {
+      // Parse Field to get segment name, segment index, and field index
+      var (segmentName, segmentIndex, fieldIndex, componentIndex) = ParseFieldPath(row.Field);
+
+      if (segmentIndex <= 0 || string.IsNullOrWhiteSpace(segmentName))
+      {
+        MessageBox.Show(Window.GetWindow(this),
+          Resources2.StringTable.BMq(),
+          Resources2.StringTable.aTc(),
+            MessageBoxButton.OK, MessageBoxImage.Information);
+        return;
+      }
+
+      // Show field-level search dialog
+      var path = componentIndex > 0
+        ? $"{segmentName}{Resources2.StringTable.GQ()}{segmentIndex}{Resources2.StringTable.ay()}{fieldIndex}{Resources2.StringTable.ay()}{componentIndex}"
+        : fieldIndex > 0
+          ? $"{segmentName}{Resources2.StringTable.GQ()}{segmentIndex}{Resources2.StringTable.ay()}{fieldIndex}"
+          : $"{segmentName}{Resources2.StringTable.GQ()}{segmentIndex}";
+      var dialog = new SearchFieldWindow(path)
+      {
+        Owner = Window.GetWindow(this)
+      };
+
+      var dialogResult = dialog.ShowDialog();
+      // A cancelled dialog or an empty value changes nothing. The wait cursor and status text are
+      // set before the filter call and reset only after it completes.
+      if (dialogResult == true && !string.IsNullOrEmpty(dialog.SearchValue))
+      {
+        Mouse.OverrideCursor = Cursors.Wait;
+        ViewModel.StatusText = Resources2.StringTable.BHT() + path + Resources2.StringTable.aMe() + dialog.SearchValue + Resources2.StringTable.BHV();
+        await ViewModel.ApplyFieldFilterAsync(segmentName, segmentIndex, fieldIndex, dialog.SearchValue, componentIndex);
+        ViewModel.ShowReady();
+        Mouse.OverrideCursor = null;
+      }
+    }
+  }
+
+  private async void OnSearchFieldExactClick(object sender, RoutedEventArgs e)
+  {
+    if (sender is MenuItem menuItem && menuItem.Tag is Hl7TableRow row && ViewModel != null)
+    {
+      // Parse Field to get segment name, segment index, and field index
+      var (segmentName, segmentIdx, fieldIdx, componentIndex) = ParseFieldPath(row.Field);
+
+      if (segmentIdx <= 0 || string.IsNullOrWhiteSpace(segmentName))
+      {
+        MessageBox.Show(Window.GetWindow(this),
+          Resources2.StringTable.BMq(),
+          Resources2.StringTable.aTc(),
+            MessageBoxButton.OK, MessageBoxImage.Information);
+        return;
+      }
+
+      // Show field-level search dialog: segment[segmentIndex]-field[fieldIndex]
+      var path = componentIndex > 0
+        ? $"{segmentName}[{segmentIdx}]-field[{fieldIdx}].{componentIndex}"
+        : fieldIdx > 0
+          ? $"{segmentName}[{segmentIdx}]-field[{fieldIdx}]"
+          : $"{segmentName}[{segmentIdx}]";
+      var dialog = new SearchFieldWindow(path)
+      {
+        Owner = Window.GetWindow(this)
+      };
+
+      var dialogResult = dialog.ShowDialog();
+      if (dialogResult == true && !string.IsNullOrEmpty(dialog.SearchValue))
+      {
+        Mouse.OverrideCursor = Cursors.Wait;
+        ViewModel.StatusText = $"Searching {path} for exact match '{dialog.SearchValue}'...";
+        // This is the same filter call as the plain field search, but with exactMatch: true.
+        await ViewModel.ApplyFieldFilterAsync(segmentName, segmentIdx, fieldIdx, dialog.SearchValue, componentIndex, exactMatch: true);
+        ViewModel.ShowReady();
+        Mouse.OverrideCursor = null;
+      }
+    }
+  }
+}

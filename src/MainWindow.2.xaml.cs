@@ -1,0 +1,1373 @@
+/*
+ * Runs the main window's ribbon and document-tab commands. It keeps the collapsible ribbon's
+ * layout, its saved collapse state and keyboard focus movement in step, and sends each ribbon
+ * action to the active DocumentViewModel held in _vm. Import handlers collect one shared
+ * date-shift answer through a per-file callback and convert it to seconds. They pass NUL-joined
+ * paths to a command run on _vm.RemoteDatabase, then reload the document and save settings.
+ * Closing a tab goes through a confirmation that may start a save and put off the close through
+ * _pendingCloseAfterSave. Structure commands reuse a per-document cached structure state, fall
+ * back to stored metadata or a compare tab, and let a compare tab hand control back to its source
+ * document.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;using System.Windows.Controls;
+using System.Windows.Automation;
+using System.Windows.Data;
+using System.Windows.Input;using System.Windows.Media;
+using System.Windows.Threading;using WelviRo.Properties;using WelviRo.Conversion;
+using WelviRo.ColumnDisplay;
+using Microsoft.Win32;
+using App.Diagnostics;
+
+namespace WelviRo
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// True while only the strip shows. ApplyRibbonLayout reads it to hide the body and to swap
+        /// the chevron, border and tooltip, and SetRibbonCollapsed saves it to settings.
+        /// </summary>
+        private bool _ribbonCollapsed;
+        /// <summary>
+        /// Holds the collapse state captured at the first press of a click, before RibbonTab_Click
+        /// can expand the ribbon. The double-click handler reads it to tell whether that first
+        /// click already revealed the body.
+        /// </summary>
+        private bool _ribbonHiddenAtFirstPress;
+        /// <summary>
+        /// The tab whose panel is shown. While it is null, no tab matches in ApplyRibbonLayout, so
+        /// every panel stays collapsed.
+        /// </summary>
+        private RadioButton? _ribbonTab;
+
+        /// <summary>
+        /// The home command buttons currently on screen, in visual (left-to-right, top-to-bottom)
+        /// order.
+        /// </summary>
+        private List<Button> ShownRibbonCommands()
+        {
+            // Picks the first ribbon panel whose Visibility is Visible; ApplyRibbonLayout leaves
+            // at most one such panel, the one for _ribbonTab. While the ribbon is collapsed that
+            // panel keeps Visibility.Visible, but its buttons report IsVisible false, so the list
+            // comes back empty.
+            var active = new FrameworkElement?[]
+            {
+                RibbonHomePanel, RibbonAnalyzePanel, RibbonToolsPanel, RibbonHelpPanel,
+            }.FirstOrDefault(p => p is { Visibility: Visibility.Visible });
+            if (active is null) return [];
+
+            // Sorting by X then Y walks the panel column by column. Buttons at (0,0), (0,30) and
+            // (80,0) come out in that order, so buttons stacked in one column come before the next
+            // column. Buttons whose IsVisible is false are dropped before their positions are
+            // measured.
+            return RibbonCommandButtons(active)
+                .Where(b => b.IsVisible)
+                .Select(b => (Button: b, Origin: b.TransformToAncestor(active).Transform(new Point(0, 0))))
+                .OrderBy(c => c.Origin.X)
+                .ThenBy(c => c.Origin.Y)
+                .Select(c => c.Button)
+                .ToList();
+        }
+
+        /// <summary>
+        /// Moves keyboard focus to the next or previous command in the active ribbon
+        /// group, wrapping at either end. Unlike arrow-key traversal, this never lands on
+        /// the ribbon tab, which is a <see cref="RadioButton"/> rather than a command.
+        /// </summary>
+        private void MoveAmongRibbonCommands(DependencyObject focused, int step)
+        {
+            var commands = ShownRibbonCommands();
+            if (commands.Count == 0) return;
+
+            // A focused element that is not one of the listed buttons gets index -1, which lands
+            // on the first command.
+            var index = focused is Button current ? commands.IndexOf(current) : -1;
+            // Adding the count before the modulo keeps a backward step from going negative. With 5
+            // commands, index 0 and step -1 give (0 - 1 + 5) % 5 = 4, the last command; index 4
+            // and step +1 give (4 + 1 + 5) % 5 = 0.
+            var target = commands[index < 0 ? 0 : (index + step + commands.Count) % commands.Count];
+            FocusRibbonElement(target);
+        }
+
+        /// <summary>
+        /// Up/Down move focus to the nearest visible command straight above or below the
+        /// focused one within the active ribbon group.
+        /// </summary>
+        private bool MoveUpOrDownAmongRibbonCommands(DependencyObject focused, int step)
+        {
+            // Returning false reports that focus did not move; this happens when the focused
+            // element is not a visible button.
+            if (focused is not Button current || !current.IsVisible) return false;
+
+            // Uses the same panel choice as ShownRibbonCommands. Bounds are measured relative to
+            // this panel, so every button shares one coordinate space.
+            var active = new FrameworkElement?[]
+            {
+                RibbonHomePanel, RibbonAnalyzePanel, RibbonToolsPanel, RibbonHelpPanel,
+            }.FirstOrDefault(p => p is { Visibility: Visibility.Visible });
+            if (active is null) return false;
+
+            Rect BoundsOf(FrameworkElement element) =>
+                element.TransformToAncestor(active).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
+
+            var currentBounds = BoundsOf(current);
+            // A candidate must overlap the current button horizontally. It must also lie wholly
+            // above it for a negative step, or wholly below it otherwise. The smallest vertical
+            // gap wins: if the current button spans y 40 to 70, candidates at y 0 to 30 and 10 to
+            // 38 give gaps 10 and 2 for Up, so the second one is chosen.
+            var target = ShownRibbonCommands()
+                .Where(b => b != current)
+                .Select(b => (Button: b, Bounds: BoundsOf(b)))
+                .Where(c => c.Bounds.Left < currentBounds.Right && c.Bounds.Right > currentBounds.Left)
+                .Where(c => step < 0 ? c.Bounds.Bottom <= currentBounds.Top : c.Bounds.Top >= currentBounds.Bottom)
+                .OrderBy(c => step < 0 ? currentBounds.Top - c.Bounds.Bottom : c.Bounds.Top - currentBounds.Bottom)
+                .Select(c => c.Button)
+                .FirstOrDefault();
+            // When no button lies above or below in the same column, focus stays where it is and
+            // the method returns false.
+            if (target is null) return false;
+
+            FocusRibbonElement(target);
+            return true;
+        }
+
+        private void RibbonDocument_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // Recorded batches queue one dispatcher pass instead of running 
+            // identical ribbon commands once per document property notification.
+            QueueRibbonStateUpdate();
+        }
+        #region Ribbon
+
+        private void UpdateRegisterButton()
+        {
+            try
+            {
+                // A registered license hides the Register button, and any other license type shows
+                // it. A failure while reading the license is logged and leaves the button's
+                // visibility unchanged.
+                var license = App.LicenseService.GetLicense();
+                bool isRegistered = license.Type == LicenseType.Registered;
+                RegisterButton.Visibility = isRegistered ? Visibility.Collapsed : Visibility.Visible;
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("Could not update the registration state: " + AppLogger.Describe(ex));
+            }
+        }
+        
+        private void ApplyRibbonLayout()
+        {
+            bool collapsed = _ribbonCollapsed;
+            bool showBody = !collapsed;
+            // While collapsed the strip is the ribbon itself: it keeps the rounded
+            // corners with a shadow beneath, and an edge on every side but the
+            // bottom. Expanded, the strip joins the body flush over the tabs.
+            RibbonBody.Visibility = showBody ? Visibility.Visible : Visibility.Collapsed;
+            bool shadowed = collapsed;
+            RibbonStrip.BorderThickness = new Thickness(1, 1, 1, shadowed ? 1 : 0);
+            RibbonStrip.CornerRadius = shadowed ? new CornerRadius(8) : new CornerRadius(8, 8, 0, 0);
+            ShadowBorder.SetShadowBottom(RibbonStrip, shadowed);
+            // Open: up chevron to collapse; collapsed: down chevron to show the ribbon.
+            RibbonCollapseButton.Content = collapsed ? ShellGlyphs.ChevronDown : ShellGlyphs.ChevronUp;
+            // The same text serves as the tooltip and the automation name, so assistive tools name
+            // the action the button will perform next.
+            var ribbonToggle = collapsed ? Strings.ShowTheRibbon : Strings.HideTheRibbon;
+            RibbonCollapseButton.ToolTip = ribbonToggle;
+            AutomationProperties.SetName(RibbonCollapseButton, ribbonToggle);
+            // Pairs each tab with its panel. The current tab's panel is made visible even while
+            // collapsed, but the tab is shown checked only while the body is showing, so a
+            // collapsed ribbon displays no selected tab.
+            foreach (var (tab, panel) in new[]
+            {
+                (RibbonHomeTab, (FrameworkElement)RibbonHomePanel),
+                (RibbonAnalyzeTab, RibbonAnalyzePanel),
+                (RibbonToolsTab, RibbonToolsPanel),
+                (RibbonHelpTab, RibbonHelpPanel),
+            })
+            {
+                bool current = tab == _ribbonTab;
+                tab.IsChecked = current && showBody;
+                panel.Visibility = current ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        private void SetRibbonCollapsed(bool collapsed)
+        {
+            // The field and the layout change before the save is attempted. A settings failure
+            // therefore still leaves the ribbon in the requested state and only loses the saved
+            // value.
+            _ribbonCollapsed = collapsed;
+            ApplyRibbonLayout();
+            try
+            {
+                var s = App.SettingsService.Load();
+                // Writes settings only when the stored value differs, so repeated calls with the
+                // same state do not save again.
+                if (s.RibbonCollapsed != collapsed)
+                {
+                    s.RibbonCollapsed = collapsed;
+                    App.SettingsService.Save(s);
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("Could not save the ribbon state: " + AppLogger.Describe(ex));
+            }
+        }
+        
+        private bool IsInRibbon(DependencyObject? element)
+        {
+            // Walks up from the element until it reaches the ribbon strip, the ribbon body or the
+            // root. Visuals and 3D visuals use the visual tree; other objects, such as content
+            // elements inside text, have no visual parent and use the logical tree instead.
+            while (element != null)
+            {
+                if (ReferenceEquals(element, RibbonStrip) || ReferenceEquals(element, RibbonBody)) return true;
+                element = element is Visual || element is System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(element)
+                    : LogicalTreeHelper.GetParent(element);
+            }
+            return false;
+        }
+        
+        private void Ribbon_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            // Only the first press of a click records the state. The second press of a
+            // double-click has ClickCount 2, so the value captured before the first click expanded
+            // the ribbon is kept.
+            if (e.ChangedButton == MouseButton.Left && e.ClickCount == 1)
+                _ribbonHiddenAtFirstPress = _ribbonCollapsed;
+            CloseActiveDocumentRecentSearches();
+        }
+
+        private void RibbonTab_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not RadioButton button) return;
+            // The clicked tab becomes current before the layout runs, so its panel is the one
+            // shown.
+            _ribbonTab = button;
+            // Opening the Help tab refreshes the Register button each time, which picks up any
+            // license change made since the last visit.
+            if (button == RibbonHelpTab) UpdateRegisterButton();
+            // Selecting a tab while collapsed expands the ribbon again.
+            if (_ribbonCollapsed) SetRibbonCollapsed(false);
+            else ApplyRibbonLayout();
+        }
+
+        private void RibbonTab_DoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ChangedButton != MouseButton.Left) return;
+            if (sender is RadioButton button) _ribbonTab = button;
+            // Trace with a collapsed ribbon: the first press records true and RibbonTab_Click
+            // expands the ribbon. This handler then only reapplies the layout, so the ribbon stays
+            // open. With the ribbon already open the flag is false, and the double-click toggles
+            // it to collapsed.
+            if (_ribbonHiddenAtFirstPress)
+            {
+                // The first click of the pair already revealed the body.
+                ApplyRibbonLayout();
+            }
+            else
+                SetRibbonCollapsed(!_ribbonCollapsed);
+            // Marking the event handled stops the double-click from reaching further handlers of
+            // this routed event.
+            e.Handled = true;
+        }
+
+        private void RibbonCollapse_Click(object sender, RoutedEventArgs e) => SetRibbonCollapsed(!_ribbonCollapsed);
+
+        private void RibbonDropDown_Click(object sender, RoutedEventArgs e)
+        {
+            // Only a button that carries a context menu opens anything. The menu is anchored below
+            // that button rather than at the mouse pointer.
+            if (sender is not Button { ContextMenu: { } menu } button) return;
+            menu.PlacementTarget = button;
+            menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+            menu.IsOpen = true;
+        }
+
+        #endregion
+
+        #region Actions
+
+        private async void Send_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            // Nothing opens unless there is an active document that allows sending.
+            if (doc == null || !doc.CanSend) return;
+
+            var selected = doc.SelectedRow;
+            // Refresh directly before the dialog displays its first preview.
+            var dialog = new SendWindow(ConnectionStore.Load(), doc, selected) { Owner = this };
+            // ShowDialog starts a nested dispatcher loop, so this call, queued beforehand, runs
+            // inside that loop. Send is the highest dispatcher priority, which puts the refresh
+            // ahead of other queued work.
+            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
+                DispatcherPriority.Send);
+            dialog.ShowDialog();
+        }
+
+        private async void Bidirectional_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            if (doc == null || !doc.CanBidirectional) return;
+
+            var selected = doc.SelectedRow;
+            // Follows the same pattern as Send_Click: the dialog's RefreshAsync is queued at Send
+            // priority and runs inside the modal loop.
+            var dialog = new BidirectionalWindow(doc, selected) { Owner = this };
+            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
+                DispatcherPriority.Send);
+            // Execution resumes only after the dialog closes. The tab is refreshed only when the
+            // dialog reports Selected and a row was selected before it opened, and that row's id
+            // is kept for the refresh.
+            dialog.ShowDialog();
+            // "Select" brought the response messages into the opened document
+            if (dialog.Selected && selected != null)
+                await RefreshRemoteTabAsync(doc, selected.Id);
+        }
+
+        /// <summary>
+        /// Runs the matching click handler on the UI dispatcher. ShowDialog blocks inside the
+        /// handler, so the returned task completes only after the dialog has closed; for
+        /// Bidirectional it completes at the handler's first await after closing. Any other mode
+        /// completes at once and opens nothing.
+        /// </summary>
+        private Task OpenTransmissionWindowAsync(TransmissionMode mode) => mode switch
+        {
+            TransmissionMode.SendMessage => Dispatcher.InvokeAsync(() => Send_Click(this, new RoutedEventArgs())).Task,
+            TransmissionMode.Bidirectional => Dispatcher.InvokeAsync(() => Bidirectional_Click(this, new RoutedEventArgs())).Task,
+            _ => Task.CompletedTask
+        };
+        
+        private IReadOnlyList<long> SelectedMessageIdsOf(DocumentViewModel doc)
+        {
+            // Asks the first DocumentView found under the tabs for its multi-selection. Without
+            // such a view the list is empty.
+            var ids = FindVisualChild<DocumentView>(DocumentTabs)?.SelectedMessageIds(doc)
+                      ?? Array.Empty<long>();
+            // With no multi-selection, the single selected row is used instead, so a selected row
+            // always yields at least one id. With neither, the list is empty.
+            if (ids.Count == 0 && doc.SelectedRow is { } selected)
+                ids = [selected.Id];
+            return ids;
+        }
+
+        private void Receive_Click(object sender, RoutedEventArgs e)
+        {
+            // Declared as null first so that the OnCompleted lambda can capture the variable and
+            // refer to the window assigned to it.
+            ReceiveWindow? dialog = null;
+            dialog = new ReceiveWindow
+            {
+                Owner = this,
+                // The task result closes the window from the UI thread, which is
+                // safe even when its last server belongs to another window.
+                OnCompleted = imported => _ = Dispatcher.InvokeAsync(() =>
+                {
+                    dialog!.DialogResult = imported;
+                    dialog.Close();
+                }),
+            };
+            // Show keeps the window modeless, so the main window stays usable while messages are
+            // received.
+            dialog.Show();
+        }
+        
+        private bool CanPasteHl7Message()
+        {
+            var doc = _vm.ActiveDocument;
+            // Paste is offered only when the active document accepts pastes and the clipboard text
+            // contains the start of an HL7 message.
+            return doc is { CanPaste: true } &&
+                   Conversion.Hl7Parser.ContainsMessageStart(ClipboardHelper.TryGetText());
+        }
+
+        private void NewDocument_Click(object sender, RoutedEventArgs e)
+        {
+            CreateNewEmptyDocument(switchToMainView: true);
+        }
+
+        private void NewTab_Click(object sender, RoutedEventArgs e)
+        {
+            CreateNewEmptyDocument(switchToMainView: false);
+        }
+
+        private async void CreateNewEmptyDocument(bool switchToMainView = false,
+                                                   string title = "New Document")
+        {
+            // Each new document gets its own database file under the app data root. The GUID in N
+            // format (32 hex digits without hyphens) keeps file names from colliding between
+            // documents.
+            var tempPath = Path.Combine(AppDataPaths.Root, "WelviRo_" + Guid.NewGuid().ToString("N") + ".hl7db");
+
+            // Switch view first if requested
+            if (switchToMainView)
+            {
+                _vm.IsMainViewActive = true;
+            }
+
+            // The title and the saved view settings are applied after opening, and only if an
+            // active document exists by then.
+            await _vm.OpenDatabaseAsync(tempPath);
+            if (_vm.ActiveDocument != null)
+            {
+                _vm.ActiveDocument.Title = title;
+                ApplyUserSettings(_vm.ActiveDocument);
+            }
+        }
+
+        private void ApplyUserSettings(DocumentViewModel doc)
+        {
+            // Apply persisted settings to new documents
+            var settings = App.SettingsService.Load();
+            // Only the view mode and the visibility of empty fields come from settings; every
+            // other document property keeps its default.
+            doc.Hl7ViewMode = settings.Hl7ViewMode;
+            doc.ShowEmptyFields = settings.ShowEmptyFields;
+        }
+
+        private async void PasteMessage_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var doc = _vm.ActiveDocument;
+                if (doc is null || !doc.CanPaste)
+                {
+                    ModernDialog.ShowInfo(this,
+                        "Create a new empty database or open an existing database before pasting.",
+                        "Paste HL7 Message");
+                    return;
+                }
+
+                // ShiftDates on the document has three states: null means not yet answered, 0
+                // means no shift, and any other value is an offset in minutes. The user is asked
+                // only when the document has no answer and shifting is enabled in settings. Once
+                // an answer is stored, later pastes reuse it without asking.
+                var shiftDates = doc.ShiftDates;
+                if (shiftDates == null && Settings.Default.ShiftDates)
+                {
+                    switch (await ShiftDatesChoice.AskAsync(this, "paste",
+                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
+                    {
+                        case ShiftResult.Shift:
+                            // Draws a new offset and stores it on the document, so later pastes
+                            // into the same document shift by the same amount.
+                            shiftDates = ShiftChoice.NextOffsetMinutes();
+                            doc.ShiftDates = shiftDates;   // remember the choice
+                            break;
+                        case ShiftResult.NoShift:
+                            shiftDates = 0;
+                            doc.ShiftDates = 0;   // never shifted
+                            break;
+                        default:
+                            return;   // the user kept the date shift enabled by cancelling
+                    }
+                }
+                // Clipboard text already in the internal row-id format is pasted unchanged; any
+                // other text is converted first.
+                var clipboardText = ClipboardHelper.TryGetText();
+                
+                if (!WelviRoConverter.IsInternalRowIdTextV2(clipboardText))
+                {
+                    // The paste buffer is acquired before the conversion and released once the
+                    // converted text is available.
+                    var pasteBuffer = _vm.AcquirePasteBuffer();
+                    
+                    // The boolean result is discarded and convertedText replaces the clipboard
+                    // text. The count of shifted timestamps goes to the toast.
+                    _ = WelviRoConverter.TryParseRawHl7ToInternalRowIdV2FastIfApplicable(
+                            clipboardText, out var convertedText, out var shiftedTimestamps, 
+                            shiftDates: shiftDates, migrateInternalRowId: true);
+                    
+                    clipboardText = convertedText;
+                    _toast.SetShifted(shiftedTimestamps);
+                    _vm.ReleasePasteBuffer(pasteBuffer);
+                }
+
+                // Pastes into doc, captured at the start, rather than into whatever is active now.
+                // This keeps the target fixed across the awaited shift dialog.
+                _vm.PasteFromClipboard(clipboardText, doc);
+            }
+            catch (Exception ex)
+            {
+                // Failures are logged rather than rethrown; an exception escaping this async void
+                // handler would otherwise reach the dispatcher.
+                AppLogger.Error("WelviRo File Import Failed", "PasteMessage_Click", "Could not import the HL7 message from the clipboard.", ex);
+            }
+        }
+
+        private async void AddLocalFiles_Click(object sender, RoutedEventArgs e)
+        {
+            // The first file offers the blank document that New Database creates.
+            var reuseBlank = _vm.ActiveDocument is { CanPaste: true, HasData: false } blank;
+            // A shared offset answers the remaining files; "No Shift" answers
+            // with 0 (never shifted), kept separate from the unanswered null.
+            var ask = Settings.Default.ShiftDates;
+            // Starts from the document's stored answer, so a document that already has an answer
+            // is never asked again.
+            int? shared = _vm.ActiveDocument?.ShiftDates;
+
+            // The directory is remembered once imports are complete, not when
+            // the picker opens—cancelling shouldn't move the user.
+            var selection = await ImportFilesPanel.PickAsync(this, new ImportFileOptions(
+                "Open HL7 Files", "hl7", "Add HL7 Files to Current Document",
+                @"HL7 Text|*.hl7|All files|*.*", 9,
+                onFilesSelected: _ => Settings.Default.HL7FilesDirectory,
+                beforeImport: async index =>
+                {
+                    // Once shared holds an answer, whether from the document or from an earlier
+                    // file, every later call returns true without asking.
+                    if (!ask || shared.HasValue) return true;
+                    switch (await ShiftDatesChoice.AskAsync(this, "import",
+                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
+                    {
+                        case ShiftResult.Shift:
+                            // Index 0 takes SuggestedShift. A later index, reached only while
+                            // still unanswered, draws a fresh offset instead.
+                            shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
+                            return true;
+                        case ShiftResult.NoShift:
+                            shared = 0;
+                            return true;
+                        default:
+                            return false;   // nothing has been created yet
+                    }
+                }));
+            if (selection is not var (files, progress))
+                return;   // the user cancelled, or the directory had no HL7 files
+
+            var path = _vm.ActiveDocument!.DatabasePath;
+            // Free space is checked on the drive that holds the active document's database before
+            // any file is imported.
+            if (!HasSufficientSpace(path, files, out var error))
+            {
+                ModernDialog.ShowWarning(this, error, "WelviRo");
+                return;
+            }
+
+            // A NUL character cannot occur in a Windows path, so it separates the file list in one
+            // string without ambiguity.
+            var paths = string.Join("\0", files);
+            // 0 means no shift, so it must not become SQL NULL: the bloater
+            // would then apply its own default window instead.
+            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
+            try
+            {
+                var response = await _vm.RemoteDatabase.RunAsync(
+                    new ImportHl7FilesCommand(paths, shiftSeconds, reuseBlank,
+                                              Settings.Default.LocalDataProcessingMode));
+                if (response.Result is ImportOperationResult { Canceled: true })
+                {
+                    // Discard the document created just for this import.
+                    _vm.CloseDocument(_vm.ActiveDocument!);
+                    return;
+                }
+                // Reloads the document without a refresh, then remembers the picked directory and
+                // saves settings. The directory is therefore stored only after an import that
+                // succeeded and was not cancelled.
+                await _vm.ActiveDocument!.ReloadAsync(refresh: false);
+                Settings.Default.HL7FilesDirectory = selection.Directory;
+                Settings.Default.Save();
+                progress.Complete($"{files.Length} HL7 files added");
+            }
+            catch (Exception ex)
+            {
+                // On failure, the document's status and the progress completion show the same
+                // text. The finally block disposes the progress in every outcome, including the
+                // cancelled return.
+                AppLogger.Error("WelviRo File Import Failed", "HL7 Import", "Could not import HL7 files.", ex);
+                _vm.ActiveDocument!.StatusText = "The files could not be imported";
+                progress.Complete("The files could not be imported");
+            }
+            finally
+            {
+                progress.Dispose();
+            }
+        }
+
+        private async void AddRemoteFiles_Click(object sender, RoutedEventArgs e)
+        {
+            var document = _vm.ActiveDocument;
+            // The last remote directory used is where the browser window starts.
+            var directory = Settings.Default.SFTPDirectory;
+            // Connection storage and credential decryption are disk I/O.
+            await Task.Run(() => ConnectionStore.ApplyCredentials(Settings.Default.FTPConnections));
+            // The dialog is modal. Nothing is imported unless it returns true with at least one
+            // remote path selected.
+            var window = new RemoteFilesWindow(directory, document) { Owner = this };
+            if (window.ShowDialog() != true || window.SelectedRemotePaths.Length == 0)
+                return;
+
+            // The active document is checked only after the dialog, so the browser can open
+            // without one, but nothing is then imported.
+            if (document is null) return;
+
+            // The same offset covers every downloaded file.
+            var ask = Settings.Default.ShiftDates;
+            int? shared = document.ShiftDates;
+            // The progress panel calls back once per file index. While shifting is enabled and no
+            // answer is held, the callback asks the user, and its continuation runs on the UI
+            // synchronization context so shared is updated on the UI thread. Cancel yields false;
+            // in every other case the result is true.
+            var progress = ImportProgressPanel.Show(this, window.SelectedRemotePaths.Length,
+                index => ask && !shared.HasValue
+                    ? ShiftDatesChoice.AskAsync(this, "import")
+                          .ContinueWith(c =>
+                          {
+                              var choice = c.Result;
+                              if (choice == ShiftResult.Shift)
+                                  shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
+                              else if (choice == ShiftResult.NoShift)
+                                  shared = 0;
+                              return choice != ShiftResult.Cancel;
+                          }, TaskScheduler.FromCurrentSynchronizationContext())
+                    : Task.FromResult(true));
+            document.StatusText = "Importing remote HL7 files ...";
+            // The selected paths go through the repository's AddGeneratedRemoteImportPaths before
+            // they are joined with NUL separators.
+            var paths = string.Join("\0", document.Repository.AddGeneratedRemoteImportPaths(window.SelectedRemotePaths));
+            // 0 means no shift, so it must not become SQL NULL: the bloater
+            // would then apply its own default window instead.
+            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
+            try
+            {
+                // The server connection already exists by this point; only the
+                // individual files remain as work items.
+                var connectionString = ConnectionStore.Serialize([window.Connection]);
+                var response = await _vm.RemoteDatabase.RunAsync(
+                    new DownloadFtpFilesCommand(connectionString, paths, shiftSeconds,
+                                                   Settings.Default.LocalDataProcessingMode));
+                // The retry queue is synchronized from the response before the cancel check, so it
+                // is updated even when the download was cancelled.
+                _vm.SynchronizeRemoteRetryQueue(response.RemoteRetryQueue);
+                if (response.Result is DownloadOperationResult { Canceled: true })
+                {
+                    // Nothing was stored, so the document this import opened
+                    // has nothing to show; discard it like a cancelled file
+                    // pick. Everything in the queue is already on disk.
+                    _vm.CloseDocument(document);
+                    return;
+                }
+                await document.ReloadAsync(refresh: false);
+
+                // Settings keep the browsed directory and a connection list ordered most recent
+                // first. The used connection goes first and stored entries that are the Same as it
+                // are dropped. Entries without a last remote file are removed, and at most 10
+                // remain, each joined with '|' and separated by newlines.
+                Settings.Default.SFTPDirectory = window.CurrentDirectory;
+                var connections = new List<ConnectionSettings> { window.Connection };
+                connections.AddRange(Settings.Default.FTPConnections
+                    .Where(c => !c.Same(window.Connection)));
+                Settings.Default.FTPConnections = string.Join("\n", connections
+                    .Where(c => !string.IsNullOrWhiteSpace(c.LastRemoteFile))
+                    .Take(10).Select(c => new Metadata.RemoteConnectionRecord(c).JoinFields('|')));
+                
+                Settings.Default.Save();
+                // The completion text is RetryQueueStatusSuffix applied to "imported".
+                progress.Complete(_vm.RetryQueueStatusSuffix("imported"));
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("WelviRo File Download Failed", "HL7 Download", "Could not download the remote HL7 files.", ex);
+                document.StatusText = "The files could not be imported";
+                progress.Complete("The files could not be imported");
+            }
+            finally
+            {
+                progress.Dispose();   // remove the import screen either way
+            }
+        }
+        
+        /// <summary>Ribbon entry point (File ▸ Open ▸ Open Local Files).</summary>
+        public void TriggerOpenLocalFiles() => _ = AddLocalFilesAsync();
+
+        /// <summary>Ribbon entry point (File ▸ Open ▸ Connect to Remote ▸ Import from a remote server).</summary>
+        public void TriggerConnectRemote() => _ = AddRemoteFilesAsync();
+
+        /// <summary>HL7 Local Files dialog, button-less: Add opens the native file picker.</summary>
+        private async Task AddLocalFilesAsync()
+        {
+            // Repeats AddLocalFiles_Click step for step. Returning a Task lets
+            // TriggerOpenLocalFiles start it from the File menu.
+            var reuseBlank = _vm.ActiveDocument is { CanPaste: true, HasData: false } blank;
+            // A shared offset answers the remaining files; "No Shift" answers with
+            // 0 (never shifted), kept separate from the unanswered null.
+            var ask = Settings.Default.ShiftDates;
+            int? shared = _vm.ActiveDocument?.ShiftDates;
+            // The directory is remembered once imports are complete, not when the picker opens
+            var selection = await ImportFilesPanel.PickAsync(this, new ImportFileOptions(
+                "Open HL7 Files", "hl7", "Add HL7 Files to Current Document",
+                "HL7 Text|*.hl7|All files|*.*", 9,
+                onFilesSelected: _ => Settings.Default.HL7FilesDirectory,
+                beforeImport: async index =>
+                {
+                    if (!ask || shared.HasValue) return true;
+                    switch (await ShiftDatesChoice.AskAsync(this, "import",
+                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
+                    {
+                        case ShiftResult.Shift:
+                            shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
+                            return true;
+                        case ShiftResult.NoShift:
+                            shared = 0;
+                            return true;
+                        default:
+                            return false;   // nothing has been created yet
+                    }
+                }));
+            // A selection that does not deconstruct into files and progress ends the method before
+            // any space check or import.
+            if (selection is not var (files, progress))
+                return;
+
+            var path = _vm.ActiveDocument!.DatabasePath;
+            if (!HasSufficientSpace(path, files, out var error))
+            {
+                ModernDialog.ShowWarning(this, error, "WelviRo");
+                return;
+            }
+
+            var paths = string.Join("\0", files);
+            // 0 means no shift, so it must not become SQL NULL: the bloater
+            // would then apply its own default window instead.
+            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
+            try
+            {
+                var response = await _vm.RemoteDatabase.RunAsync(
+                    new ImportHl7FilesCommand(paths, shiftSeconds, reuseBlank,
+                        Settings.Default.LocalDataProcessingMode));
+                if (response.Result is ImportOperationResult { Canceled: true })
+                {
+                    _vm.CloseDocument(_vm.ActiveDocument!);
+                    return;
+                }
+                await _vm.ActiveDocument.ReloadAsync(refresh: false);
+                Settings.Default.HL7FilesDirectory = selection.Directory;
+                Settings.Default.Save();
+                progress.Complete($"{files.Length} HL7 files added");
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("WelviRo File Import Failed", "HL7 Import", "Could not import HL7 files.", ex);
+                _vm.ActiveDocument!.StatusText = "The files could not be imported";
+                progress.Complete("The files could not be imported");
+            }
+            finally
+            {
+                progress.Dispose();
+            }
+        }
+        
+        /// <summary>HL7 Remote Files dialog, button-less: Connect asks the server.</summary>
+        private async Task AddRemoteFilesAsync()
+        {
+            var document = _vm.ActiveDocument;
+            // Passes connectOnLoad: true so the window connects as soon as it loads.
+            var window = new RemoteFilesWindow(Settings.Default.SFTPDirectory, document, connectOnLoad: true) { Owner = this };
+            if (window.ShowDialog() != true || window.SelectedRemotePaths.Length == 0)
+                return;
+            if (document is null) return;
+
+            // The same offset covers every downloaded file.
+            var ask = Settings.Default.ShiftDates;
+            int? shared = document.ShiftDates;
+            var progress = ImportProgressPanel.Show(this, window.SelectedRemotePaths.Length,
+                index => ask && !shared.HasValue
+                    ? ShiftDatesChoice.AskAsync(this, "import")
+                          .ContinueWith(c =>
+                          {
+                              var choice = c.Result;
+                              if (choice == ShiftResult.Shift)
+                                  shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
+                              else if (choice == ShiftResult.NoShift)
+                                  shared = 0;
+                              return choice != ShiftResult.Cancel;
+                          }, TaskScheduler.FromCurrentSynchronizationContext())
+                    : Task.FromResult(true));
+            document.StatusText = "Importing remote HL7 files ...";
+            // Here the selected paths are joined directly, without going through the repository.
+            var paths = string.Join("\0", window.SelectedRemotePaths);
+            // 0 means no shift, so it must not become SQL NULL: the bloater
+            // would then apply its own default window instead.
+            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
+            try
+            {
+                var connectionString = ConnectionStore.Serialize([window.Connection]);
+                var response = await _vm.RemoteDatabase.RunAsync(
+                    new DownloadFtpFilesCommand(connectionString, paths, shiftSeconds,
+                                                   Settings.Default.LocalDataProcessingMode));
+                _vm.SynchronizeRemoteRetryQueue(response.RemoteRetryQueue);
+                if (response.Result is DownloadOperationResult { Canceled: true })
+                {
+                    // Nothing was stored; the document this import opened has
+                    // nothing to show, and everything is already on disk.
+                    _vm.CloseDocument(document);
+                    return;
+                }
+                await document.ReloadAsync(refresh: false);
+
+                Settings.Default.SFTPDirectory = window.CurrentDirectory;
+                var connections = new List<ConnectionSettings> { window.Connection };
+                connections.AddRange(Settings.Default.FTPConnections
+                    .Where(c => !c.Same(window.Connection)));
+                Settings.Default.FTPConnections = string.Join("\n", connections
+                    .Where(c => !string.IsNullOrWhiteSpace(c.LastRemoteFile))
+                    .Take(10).Select(c => new Metadata.RemoteConnectionRecord(c).JoinFields('|')));
+                Settings.Default.Save();
+                // The completion text counts the selected paths, for example "3 remote HL7 files
+                // added", before RetryQueueStatusSuffix is applied.
+                progress.Complete(_vm.RetryQueueStatusSuffix(
+                        $"{window.SelectedRemotePaths.Length} remote HL7 files added"));
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("WelviRo File Download Failed", "HL7 Download", "Could not download the remote HL7 files.", ex);
+                document.StatusText = "The files could not be imported";
+                progress.Complete("The files could not be imported");
+            }
+            finally
+            {
+                progress.Dispose();   // remove the import screen either way
+            }
+        }
+
+        private bool HasSufficientSpace(string databasePath, string[] files, out string error)
+        {
+            error = string.Empty;
+            // Sizes are summed in a double. A file whose length cannot be read adds nothing to the
+            // total.
+            double size = 0;
+            foreach (var file in files)
+            {
+                try { size += new FileInfo(file).Length; }
+                catch { }
+            }
+            // The import needs twice the files' combined size: 1.5 GB of files need 3 GB free.
+            var required = (long)Math.Ceiling(size * 2);
+            var root = Path.GetPathRoot(databasePath);
+            // A relative path has an empty root, so the root of the current directory is used
+            // instead.
+            if (string.IsNullOrWhiteSpace(root)) root = Path.GetPathRoot(Environment.CurrentDirectory);
+            if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) { error = "Could not find the database drive"; return false; }
+            var drive = new DriveInfo(root);
+            var available = drive.AvailableFreeSpace;
+            var total = drive.TotalSize;
+            // Rejects the import when more space is needed than is free, or when less than 10% of
+            // the drive would be left. Example: a 100 GB drive with 15 GB free and 3 GB of files
+            // needs 6 GB, leaves 9 GB, which is 9%, so it is rejected and the message reports 6 GB
+            // and 9 GB.
+            var remaining = available - required;
+            // A drive that reports a total size of zero counts as fully free, which avoids
+            // dividing by zero.
+            var fraction = total == 0 ? 1d : (double)remaining / total;
+            if (remaining < 0 || fraction < 0.1)
+            {
+                error = $"The files require {FormatBytes(required)}, but only {FormatBytes(Math.Max(remaining, 0))} remains at {fraction:P1} of the drive";
+                return false;
+            }
+            return true;
+        }
+
+        private static string FormatBytes(long bytes)
+        {
+            string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
+            double number = bytes; var scale = 0;
+            // Divides by 1024 until the number drops below 1024 or reaches TB, keeping at most two
+            // decimals. For example, 1536 gives "1.5 KB", 1500000 gives "1.43 MB", and 5120 TB
+            // stays "5120 TB".
+            while (number >= 1024 && scale < suffixes.Length - 1) { number /= 1024; scale++; }
+            return $"{number:0.##} {suffixes[scale]}";
+        }
+        #endregion
+        
+
+        #region Document events
+        private bool ConfirmCloseDocument(DocumentViewModel doc)
+        {
+            // Unmodified documents close without a prompt.
+            if (!doc.IsModified) return true;
+            // Clears any earlier pending-close mark first, so only the answer given now decides
+            // whether a later save closes the tab.
+            _pendingCloseAfterSave.Remove(doc);
+            var result = MessageBox.Show(this,
+                $"Do you want to save the changes you made to {doc.Title}?",
+                "WelviRo", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
+            switch (result)
+            {
+                // Yes marks the document and returns false, so the caller does not close it yet.
+                // The document is made active before a save handler is called, as SaveTab_Click
+                // also does, and CloseDocumentIfPendingSave closes it afterwards. When neither
+                // saving in place nor saving under a new name applies, no save runs and the tab
+                // stays open and marked.
+                case MessageBoxResult.Yes:
+                    _pendingCloseAfterSave.Add(doc);
+                    _vm.ActiveDocument = doc;
+                    if (doc.CanSave) Save_Click(this, new RoutedEventArgs());
+                    else if (doc.HasData) SaveAs_Click(this, new RoutedEventArgs());
+                    return false;
+                case MessageBoxResult.No:
+                    return true;
+                // Cancel, or closing the box, keeps the tab open.
+                default:
+                    return false;
+            }
+        }
+
+        private void CloseDocumentIfPendingSave(DocumentViewModel doc)
+        {
+            // Closes only documents that are still marked. Remove returns false for any other
+            // document, which stays open.
+            if (_pendingCloseAfterSave.Remove(doc)) _vm.CloseDocument(doc);
+        }
+
+        private bool ConfirmCloseMultipleDocuments(IReadOnlyList<DocumentViewModel> docs)
+        {
+            // A single modified document gets the per-document prompt, with its save-then-close
+            // path. Several share one prompt in which only No allows closing; Yes and Cancel both
+            // leave every tab open.
+            var modifiedDocs = docs.Where(d => d.IsModified).ToList();
+            if (modifiedDocs.Count == 0) return true;
+            if (modifiedDocs.Count == 1) return ConfirmCloseDocument(modifiedDocs[0]);
+            
+            var result = MessageBox.Show(this,
+                $"{modifiedDocs.Count} {(modifiedDocs.Count == 1 ? "tab has" : "tabs have")} unsaved changes. Do you want to save your changes before closing?",
+                "WelviRo", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
+            
+            return result switch
+            {
+                MessageBoxResult.Yes => false,
+                MessageBoxResult.No => true,
+                _ => false
+            };
+        }
+
+        private void SaveTab_Click(object sender, RoutedEventArgs e)
+        {
+            // The tab's button carries its document in Tag. The document is made active, then
+            // saved in place when possible, or saved under a new name if it holds data.
+            if (sender is Button { Tag: DocumentViewModel doc })
+            {
+                _vm.ActiveDocument = doc;
+                if (doc.CanSave) Save_Click(sender, e);
+                else if (doc.HasData) SaveAs_Click(sender, e);
+            }
+        }
+
+        private void CloseTab_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button { Tag: DocumentViewModel doc } && ConfirmCloseDocument(doc))
+                _vm.CloseDocument(doc);
+        }
+
+        private void RefreshTab_Click(object sender, RoutedEventArgs e)
+        {
+            // The refresh task is not awaited, so the click returns at once.
+            if (sender is Button { Tag: DocumentViewModel doc })
+                RefreshRemoteTabAsync(doc);
+        }
+
+        private DocumentViewModel? GetDocumentFromContextMenu(object sender)
+        {
+            // Resolves only an item placed directly in a context menu; the document comes from the
+            // DataContext of the menu's placement target. Items in a submenu have a MenuItem as
+            // their parent and yield null.
+            if (sender is MenuItem menuItem && menuItem.Parent is ContextMenu contextMenu &&
+                contextMenu.PlacementTarget is FrameworkElement fe &&
+                fe.DataContext is DocumentViewModel doc)
+                return doc;
+            return null;
+        }
+
+        private void RefreshTab_ContextMenu_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = GetDocumentFromContextMenu(sender);
+            if (doc != null) RefreshRemoteTabAsync(doc);
+        }
+
+        private void CloseTab_ContextMenu_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = GetDocumentFromContextMenu(sender);
+            if (doc != null && ConfirmCloseDocument(doc))
+                _vm.CloseDocument(doc);
+        }
+
+        private void CloseOtherTabs_ContextMenu_Click(object sender, RoutedEventArgs e)
+        {
+            if (GetDocumentFromContextMenu(sender) is not { } activeDoc) return;
+            // Closes every open document except the one clicked, after a single combined
+            // confirmation.
+            var docsToClose = _vm.Documents.Where(d => d != activeDoc).ToList();
+            if (ConfirmCloseMultipleDocuments(docsToClose))
+            {
+                foreach (var doc in docsToClose)
+                    _vm.CloseDocument(doc);
+            }
+        }
+
+        private void CloseAllTabs_ContextMenu_Click(object sender, RoutedEventArgs e)
+        {
+            // All documents are confirmed together before CloseAllDocuments runs.
+            if (ConfirmCloseMultipleDocuments(_vm.Documents.ToList()))
+            {
+                _vm.CloseAllDocuments();
+            }
+        }
+
+        private async Task RefreshRemoteTabAsync(DocumentViewModel doc)
+        {
+            // Only the active document keeps its selected row id across the refresh; a background
+            // tab refreshes with no row.
+            await RefreshRemoteTabAsync(doc, doc == _vm.ActiveDocument ? doc.SelectedRow?.Id : null);
+        }
+
+        private void Stats_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            // Requires data in the active document. The profile window that follows is modeless.
+            if (doc == null || !doc.HasData) return;
+            
+            // SourceFiles is a delegate, so the source file list is read from the repository each
+            // time the profile asks for it, not when the window opens.
+            var profile = new FeedProfileViewModel(
+                doc.Repository,
+                GetNhapiSampleMessageAsync,
+                doc.WriteLock,
+                doc.StatisticsCache,
+                GetStatisticsBackReferenceAsync)
+            {
+                SourceFiles = () => ChangedSourceFilesSnapshot.GetFullPaths(doc.Repository.GetSourceFiles()),
+            };
+            
+            var window = new FeedProfileWindow(profile) { Owner = this };
+            window.Show();
+        }
+
+        private async void Graph_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            if (doc == null || !doc.HasData) return;
+            
+            // StructureState is cached per document generation and shared with Stats,
+            // so repeatedly opening Graph does not repeatedly scan the database.
+            var structure = await doc.StructureState(doc.SelectedRow?.Id);
+            
+            // The structure can be null, and GraphWindow receives it as it is.
+            var window = new GraphWindow(
+                doc.Repository,
+                doc.WriteLock,
+                structure.Structure) { Owner = this };
+            window.Show();
+        }
+
+        private async void Hl7Structure_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            if (doc == null || !doc.HasData) return;
+
+            // First choice: the cached structure for the selected row.
+            var structure = await doc.StructureState(doc.SelectedRow?.Id);
+            if (structure.Structure is not null)
+            {
+                new StructureViewWindow(doc.Title, structure.Structure, _toast)
+                    { Owner = this }.Show();
+                return;
+            }
+
+            var metadataText = await doc.GetMetadataTextAsync();
+            Conversion.Hl7Structure? recoveredStructure = null;
+            // Second choice: metadata stored with the document, parsed on a background thread. If
+            // parsing fails, the structure is built from the document itself. Empty metadata skips
+            // both steps.
+            if (!string.IsNullOrWhiteSpace(metadataText))
+            {
+                recoveredStructure = await Task.Run(() =>
+                    StructureCompareHelper.TryParseStoredStructureMetadata(metadataText, out var parsed)
+                        ? parsed
+                        : StructureCompareHelper.BuildStructureFromDocument(doc));
+            }
+
+            if (recoveredStructure is not null)
+            {
+                // A recovered structure is memoized under the generation and row of the cached
+                // state, so the next request finds it directly.
+                doc.MemoizeStructure(structure.Generation, structure.SelectedRowId, recoveredStructure);
+                new StructureViewWindow(doc.Title, recoveredStructure, _toast)
+                    { Owner = this }.Show();
+                return;
+            }
+
+            // Last choice: when the selection has a sample message, a structure compare tab opens
+            // from that message. Otherwise the cached failure text, or a default text, is shown.
+            if (await doc.SelectedNhapiSampleMessageAsync() is { Length: > 0 })
+                await OpenStructureCompareAsync(doc, true);
+            else
+                UnableToRunMessageBox.Show("Structure Not Found", structure.Failure ?? "The message structure could not be loaded.");
+        }
+
+        private void FeedDefinitions_Click(object sender, RoutedEventArgs e)
+        {
+            new DefinitionsWindow(null) { Owner = this }.ShowDialog();
+        }
+        
+        
+        private void CompareMessages_Click(object sender, RoutedEventArgs e)
+        {
+            // Comparing needs at least two open documents, at least one of them with data.
+            if (_vm.Documents.Count < 2 || !_vm.Documents.Any(d => d.HasData)) return;
+            
+            new CompareWindow(_vm, null, null) { Owner = this }.ShowDialog();
+        }
+
+        private async void CompareStructure_Click(object sender, RoutedEventArgs e)
+        {
+            var source = _vm.ActiveDocument;
+            if (source is null || !source.HasData) return;
+
+            // Starts the structure task once and reuses it. If the task has already completed, the
+            // compare opens without a progress window, and a missing structure shows its failure
+            // text instead.
+            var structureTask = source.StructureState(source.SelectedRow?.Id);
+            if (structureTask.IsCompleted)
+            {
+                var state = await structureTask;
+                if (state.Structure is not null)
+                {
+                    await OpenStructureCompareAsync(source);
+                    EnsureStructure(source, state.Generation, structureLabel: null, state.SelectedRowId, state.Structure);
+                    return;
+                }
+                UnableToRunMessageBox.Show("Structure Compare Requires a Selected Message", state.Failure ?? "Unknown structure load failure.");
+                return;
+            }
+
+            // On the slower path, a busy window covers the wait. The finally block closes it even
+            // if opening the compare fails.
+            var progress = new BusyProgressWindow
+            {
+                Owner = this,
+                Title = "Opening Structure Compare",
+                InitialMessage = "Creating the Structure Compare window ...",
+            };
+            progress.Show();
+            try
+            {
+                // Let the progress window draw before the compare window is built.
+                await Task.Yield();
+                await OpenStructureCompareAsync(source);
+                // Build and memoize the document structure while the
+                // window is still appearing.
+                var state = await structureTask;
+                // On this path a null structure is neither memoized nor reported.
+                if (state.Structure is not null)
+                    EnsureStructure(source, state.Generation, structureLabel: null,
+                                    state.SelectedRowId, state.Structure);
+            }
+            finally
+            {
+                progress.Close();
+            }
+        }
+
+        internal async Task OpenStructureCompareAsync(DocumentViewModel source,
+                                               bool fromAMessage = false)
+        {
+            // A compare opened from a message is not prevalidated; every other compare is.
+            var doc = new StructureCompareDocumentViewModel(source, prevalidated: !fromAMessage) { StructureType = StructureReferenceType.AMessage };
+            var tab = new DocumentTab();
+            // Selection changes refresh the ribbon when the compare document is active. Otherwise
+            // the DocumentView bound to that document, if one is found, has its compare structure
+            // ensured.
+            doc.CompareSelectionChanged += docChanged =>
+            {
+                if (_vm.ActiveDocument == docChanged)
+                    UpdateRibbonState();
+                else if (FindVisualChildren<DocumentView>(DocumentTabs).FirstOrDefault(v => v.ViewModel == docChanged) is { } view)
+                    EnsureCompareStructure(view, docChanged);
+            };
+            tab.CompareSelectionChanged += _ => UpdateRibbonState();
+            // A live-mode change starts ApplyLiveModeAsync without awaiting it.
+            doc.LiveModeChanged += docChanged => _ = docChanged.ApplyLiveModeAsync();
+            tab.SetBinding(FrameworkElement.DataContextProperty, new Binding { Source = doc, Mode = BindingMode.OneWay });
+            // The tab copies IsCurrentStructureMatch once now and again on every guard mismatch
+            // change.
+            doc.GuardMismatchChanged += _ =>
+            {
+                tab.IsCurrentStructureMatch = doc.IsCurrentStructureMatch;
+            };
+            tab.IsCurrentStructureMatch = doc.IsCurrentStructureMatch;
+            // Only changes to structure reference, title and record count on the active compare
+            // document refresh the ribbon.
+            doc.PropertyChanged += (_, e) =>
+            {
+                if (object.ReferenceEquals(_vm.ActiveDocument, doc) &&
+                    e.PropertyName is nameof(DocumentViewModel.StructureReference) or nameof(DocumentViewModel.Title) or nameof(DocumentViewModel.RecordCount))
+                    UpdateRibbonState();
+            };
+
+            // Registers the document with the view model before the host view and the
+            // back-reference are set up.
+            _vm.AddCompareDocument(doc);
+            var view = new StructureCompareHostView { DataContext = doc };
+            view.StructureTypeChanged += (_, _) => UpdateRibbonState();
+            tab.Content = view;
+            doc.EnsureBackReference();
+            // The tab is visible only while the document reports IsBackReferenceTab.
+            tab.SetBinding(FrameworkElement.VisibilityProperty, new Binding(nameof(DocumentViewModel.IsBackReferenceTab))
+            {
+                Source = doc,
+                Mode = BindingMode.OneWay,
+                Converter = new BooleanToVisibilityConverter(),
+            });
+
+            tab.Opacity = 1;
+            TabEnterFade.Play(tab);
+            // Open the structure tab itself, not the ribbon tab which is already active when opening from a message
+            DocumentTabs.SelectedItem = tab;
+            // Queues the refresh at ApplicationIdle, after layout and input have been processed.
+            // Awaiting InvokeAsync waits only until the queued call has started the refresh, whose
+            // task is then discarded.
+            await Dispatcher.InvokeAsync(() => _ = RefreshStructureCompareAsync(doc), DispatcherPriority.ApplicationIdle);
+        }
+
+        private async void BackToStructureCompare_Click(object sender, RoutedEventArgs e)
+        {
+            // Acts only on an active compare tab that carries its source document in Tag and has a
+            // saved compare state.
+            if (_vm.ActiveDocument?.IsCompareTab != true ||
+                _vm.ActiveDocument.Tag is not DocumentViewModel source ||
+                _vm.ActiveDocument.SavedCompareState is not { } state)
+                return;
+
+            // If the source was closed independently, ignore the saved handle and
+            // reopen its detached database file rather than selecting a stale tab.
+            if (!_vm.Documents.Contains(source) || source.IsDetached)
+            {
+                await source.OpenDetachedDocumentAsync();
+                return;
+            }
+
+            // The generation encoded in the saved state is later compared with the source's
+            // current generation.
+            var generation = DocumentViewModel.DecodeGeneration(state);
+
+            // Stops here when the active document is detached and the close prompt keeps it open.
+            if ((_vm.ActiveDocument is { IsDetached: true } also && !ConfirmCloseDocument(also)) ||
+                (!source.HasData && state is null))
+                return;
+
+            // The informative message shape writes back only while its source
+            // document is unchanged. The plain placeholder message is omitted.
+            var composeMessage = CopyCodeToSourceButton.IsComposePlaceholder(source.CurrentRawMessage)
+                ? null
+                : CopyCodeToSourceButton.ComposeParameterWarning();
+
+            // Direct path: with no warning, the source still open and a selection available, the
+            // compare tab is taken down and the source is shown without a confirmation. The
+            // compare document is detached, removed and disposed while it is still active, and
+            // only then is the source made active, because those three calls read it through
+            // _vm.ActiveDocument. Control returns once the source view has loaded.
+            if (composeMessage is null && KeptTabOpen(source) &&
+                BackReferenceRequirements(source, null, null) is { } selection)
+            {
+                FindVisualChild<DocumentView>(DocumentTabs)?.BringIntoView(selection);
+                _vm.ActiveDocument.DetachCompareClose();
+                _vm.RemoveCompareDocument(_vm.ActiveDocument);
+                _vm.ActiveDocument.Dispose();
+                _vm.ActiveDocument = source;
+                await FindVisualChild<DocumentView>(DocumentTabs)!.WaitUntilLoadedAsync();
+                return;
+            }
+
+            // Leaving via "Back" tears down this window, so compose the
+            // confirmation first; only the source outlives the transition,
+            // and a source changed since the back-reference falls back to no
+            // selection rather than guessing which message to mark.
+            var outlived = source.Generation == generation;
+            // When a warning message exists, the dialog is built without a selected message.
+            // Otherwise a back-reference selection is looked up only if the source's generation
+            // still matches.
+            var compose = composeMessage is not null
+                ? BackConfirmMessage.WithoutSelectedMessage()
+                : BackConfirmMessage.MessageSelected(
+                    KeptTabOpen(source),
+                    outlived ? BackReferenceRequirements(source, CarryBackReferenceRow, null) : null,
+                    _vm.Documents.Any(d => !ReferenceEquals(d, source) && d.HasData));
+
+            // Switch first: the active tab is locked, so the dialog choices
+            // cannot act on this window. Cancel switches back.
+            var compareDocument = _vm.ActiveDocument;
+            // CarryBackReferenceRow is cleared when the source is still open. Otherwise it takes
+            // the compare document's row, but only when the generation matches.
+            if (KeptTabOpen(source))
+                CarryBackReferenceRow = 0;
+            else if (outlived)
+                CarryBackReferenceRow = compareDocument.BackReferenceRow;
+            compareDocument.DetachCompareClose();
+            _vm.ActiveDocument = source;
+            // A null FlightResult means the dialog was cancelled, and control switches back to the
+            // compare tab. compareDocument was captured before the switch so it can be restored
+            // here.
+            var committed = await DocumentActions.ShowBackConfirmAsync(source, source.StatusText, compose);
+            if (committed.FlightResult is null)
+            {
+                _vm.ActiveDocument = compareDocument;
+                return;
+            }
+            // Keeping the tab open, or a queued flight, clears the carried row.
+            if (committed.TabAction == TabAction.KeepOpen || committed.FlightResult == FlightResult.Queued)
+                CarryBackReferenceRow = 0;
+
+            // Always restore the source to the displayed data this structure was
+            // computed from, so a "Cancel back flight" from back-confirm action
+            // never leaves the source document frozen mid-flight.
+            if (outlived)
+            {
+                // The source is restored only when its generation still matches the one the
+                // structure was computed from.
+                if (committed.FlightResult.HasValue)
+                    source.RestoreAfterFlight(generation, state);
+                else if (state is not null)
+                    source.RestoreMessagesState(state, DetachedViewMode.LiveData);
+            }
+            var quicken = UserSettings.Load();
+            // The close is offered only when the settings say to ask and the dialog chose Close.
+            // The chosen tab action is then stored in UserSettings.
+            var offerClose = quicken.BackDoneTabRemoval == BackDoneTabRemoval.Ask &&
+                committed.TabAction == TabAction.Close;
+            UserSettings.CloseCompareTabOnBack = committed.TabAction;
+
+            await FindVisualChild<DocumentView>(DocumentTabs)!.WaitUntilLoadedAsync();
+            // Waits for the source view to load before scrolling. A queued flight passes the
+            // bitwise complement of Amrp, so Amrp 42 gives -43; any other flight passes Amrp
+            // unchanged.
+            source.BringMessageIntoView(committed.FlightResult.HasValue ?
+                committed.FlightResult == FlightResult.Queued
+                        ? ~Convert.ToInt64(committed.Amrp) : committed.Amrp
+            : 0);
+            // CloseDocumentIfPendingSave closes the source only if it is marked in
+            // _pendingCloseAfterSave; otherwise the source stays open.
+            if (offerClose)
+                CloseDocumentIfPendingSave(source);
+        }
+
+        /// <summary>Whether the document that a structure tab refers to is still open.</summary>
+        private bool KeptTabOpen(DocumentViewModel doc) =>
+            _vm.Documents.Contains(doc) && !doc.IsDetached;
+
+        /// <summary>
+        /// Combines the messages generation, the list cache key and the selected message refs,
+        /// joined by StructureComparer2.JoinMessageIds, into a single state value.
+        /// </summary>
+        private StructureState StructureStateOf(DocumentViewModel doc) =>
+            new(doc.MessagesGeneration, doc.BuildListCacheKey(),
+                StructureComparer2.JoinMessageIds((IEnumerable<MessageRef>)SelectedMessageRefsOf(doc)));
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WelviRo;
+
+public partial class MainWindow : Window
+{
+}
