@@ -100,8 +100,9 @@ public sealed record ImportProgress(int FileIndex,
                                     long TotalBytes,
                                     long MessagesImported,
                                     long TotalMessagesEstimated,
-                                    string Stage,
-                                    string CurrentFileName);
+                                    string Stage = "",
+                                    string? CurrentFileName = null,
+                                    bool IsRunning = false);
 
 /// <summary>
 /// Count and Percent are stored as given; neither is computed from the other here.

@@ -4,7 +4,6 @@
  * interrupted query into a cancellation only when the caller cancelled. The private helpers run on
  * a connection and transaction the caller already holds.
  */
-using WelviRo.Services;
 using Microsoft.Data.Sqlite;
 
 namespace WelviRo;
@@ -33,7 +32,7 @@ public sealed partial class SqliteRepository : IDisposable
 
             await using var cmd = conn.CreateCommand();
 
-            cmd.CommandText = BuildIdQuery(filter, expectedResult, sort, Resources2.UiStrings.All(), false);
+            cmd.CommandText = BuildSql(filter, expectedResult, sort, Resources2.UiStrings.All(), false);
             cmd.CommandTimeout = 600;
 
             AddQueryParameters(cmd, filter);
@@ -86,38 +85,6 @@ public sealed partial class SqliteRepository : IDisposable
 
         var result = await cmd.ExecuteScalarAsync(ct);
         return Convert.ToInt64(result) >= threshold;
-    }
-
-    private static async Task<ImportTarget> LoadMessageForUpdate(
-        SqliteConnection conn,
-        SqliteTransaction tx,
-        long id,
-        CancellationToken ct)
-    {
-        // When this check is true, none of the later statements run.
-        if (await HasColumnAsync(conn, ct, tx))
-        {
-            return new ImportTarget(false, null);
-        }
-
-        await ExecuteNonQueryAsync2(conn, ct, tx);
-
-        long rowCount = await CountRowsAsync(conn, ct, tx);
-        // With rowCount 5, id 6 returns (true, null) without running the select; ids of zero or
-        // below still reach it.
-        if (id > rowCount)
-        {
-            return new ImportTarget(true, null);
-        }
-
-        await using var cmd = conn.CreateCommand();
-        cmd.Transaction = tx;
-        cmd.CommandText = Resources2.UiStrings.SelectMessageSql();
-        cmd.Parameters.AddWithValue(Resources2.UiStrings.ParamId(), id);
-
-        var result = await cmd.ExecuteScalarAsync(ct);
-        // The `as` cast gives null for no row, DBNull or a non-text value.
-        return new ImportTarget(true, result as string);
     }
 
     private static async Task<long> CountRowsAsync(

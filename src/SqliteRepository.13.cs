@@ -14,35 +14,6 @@ namespace WelviRo;
 /// </summary>
 public sealed partial class SqliteRepository : IDisposable
 {
-    /// <summary>
-    /// Runs a query that yields a value and its count per row, skipping rows whose
-    /// value is null.
-    /// </summary>
-    private async Task<List<CountedValue>> QueryCountedValuesAsync(string sql, CancellationToken ct)
-    {
-        var values = new List<CountedValue>();
-        await using var connection = new SqliteConnection(ConnectionString);
-        await connection.OpenAsync(ct);
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        // The timeout is 600 seconds, which gives long queries over a large log ten minutes before
-        // the command fails.
-        command.CommandTimeout = 600;
-
-        await using var reader = await command.ExecuteReaderAsync(ct);
-        while (await reader.ReadAsync(ct))
-        {
-            // Cancellation is also checked on every row, so a long result set stops between rows
-            // and not only when the reader awaits.
-            ct.ThrowIfCancellationRequested();
-            // Column 0 is the value and column 1 is its count. Rows whose value is null are
-            // dropped, so both an empty result and an all-null result give an empty list.
-            if (!reader.IsDBNull(0))
-                values.Add(new CountedValue(reader.GetString(0), reader.GetInt64(1)));
-        }
-        return values;
-    }
-
     // ---------- search ----------
 
     /// <summary>

@@ -86,7 +86,7 @@ public sealed partial class SqliteRepository : IDisposable
         long offset, int pageSize, CancellationToken cancellation)
     {
         // Fills the remaining parameters of the wider overload with 0L and null.
-        return await SearchPageWithFieldFilterAsync(sql, searchText, fieldFilters, offset, pageSize, 0L, null, cancellation);
+        return await SearchPageAsync(sql, searchText, pageSize, fieldFilters, null, 0L, offset, cancellation);
     }
 
     public async Task<SearchPageResult> SearchPageAsync(
@@ -106,7 +106,7 @@ public sealed partial class SqliteRepository : IDisposable
             // this page.
             var totalCount = await QueryCountAsync(connection, sql, searchText, linkedToken);
             await using var command = connection.CreateCommand();
-            command.CommandText = BuildPageSql(sql, searchText, sort, Resources2.UiStrings.BCp(), true);
+            command.CommandText = BuildSql(sql, searchText, sort, Resources2.UiStrings.BCp(), true);
             AddQueryParameters(command, sql);
             command.Parameters.AddWithValue("@f", (object?)searchText ?? DBNull.Value);
             command.Parameters.AddWithValue("@offset", offset);

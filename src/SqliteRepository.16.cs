@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Data.Sqlite;
+using baa = Resources2;
 
 namespace WelviRo;
 

@@ -81,7 +81,7 @@ public sealed partial class SqliteRepository : IDisposable
         }
 
         // The index is rebuilt after either path, and true reports that a migration ran.
-        await RebuildSearchIndexAsync(conn, ct, null);
+        await RebuildSearchIndexAsync(conn, null, ct);
         return true;
     }
 }

@@ -11,28 +11,6 @@ namespace WelviRo;
 
 public sealed partial class SqliteRepository : IDisposable
 {
-    public async Task<List<string>> GetAdtEventTypesAsync(CancellationToken cancellationToken)
-    {
-        var names = new List<string>();
-        await using var connection = new SqliteConnection(ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var cmd = connection.CreateCommand();
-        cmd.CommandText =
-            Constant.SqliterepositoryExpr1;
-
-        await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
-        while (await reader.ReadAsync(cancellationToken))
-        {
-            // Null values are skipped, so the list holds only real strings.
-            if (!reader.IsDBNull(0))
-            {
-                names.Add(reader.GetString(0));
-            }
-        }
-
-        return names;
-    }
-
     public async Task<List<MessageRow>> GetMessagePageByIdsAsync(List<long> ids, int index, int batchSize, CancellationToken cancellationToken)
     {
         // An empty id list, or an index at or past its end, gives an empty page without opening a

@@ -14,18 +14,6 @@ namespace WelviRo;
 /// </summary>
 public sealed partial class SqliteRepository : IDisposable
 {
-    /// <summary>
-    /// Runs the reset and then the count on one open connection, so the count reflects the state
-    /// after the reset.
-    /// </summary>
-    internal async Task<long> ResetSearchIndexAsync(CancellationToken ct)
-    {
-        await using var conn = new SqliteConnection(ConnectionString);
-        await conn.OpenAsync(ct);
-        await ExecuteNonQueryAsync2(conn, ct, null);
-        return await CountRowsAsync(conn, ct, null);
-    }
-
     public async Task<(long, long)> GetResumePointAsync(CancellationToken ct, long lastId)
     {
         await using var conn = new SqliteConnection(ConnectionString);

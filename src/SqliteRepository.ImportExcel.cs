@@ -254,7 +254,7 @@ public sealed partial class SqliteRepository
     private static object? ConvertExcelCell(ClosedXML.Excel.IXLCell cell)
     {
         // Cells without data return null, which ExcelValue later turns into an empty field.
-        if (!cell.HasData) return null;
+        if (cell.IsEmpty()) return null;
 
         // Date/time cells
         if (cell.DataType == ClosedXML.Excel.XLDataType.DateTime)
@@ -265,7 +265,7 @@ public sealed partial class SqliteRepository
         {
             // A number whose format mentions date or time, or contains m/d, d/m or any y, is
             // returned as an ISO 8601 string instead of its serial value.
-            string fmt = (cell.Style.NumberFormat.NumberFormatString ?? "").ToLowerInvariant();
+            string fmt = (cell.Style.NumberFormat.Format ?? "").ToLowerInvariant();
             if (fmt.Contains("date") || fmt.Contains("time") || fmt.Contains("m/d") || fmt.Contains("d/m") || fmt.Contains("y"))
                 return cell.GetDateTime().ToString("o");
         }

@@ -500,7 +500,9 @@ namespace WelviRo
             var fileCounts = await GetMessageCountsByFileAsync(ct).ConfigureAwait(false);
             var eventTypeCounts = await QueryCountedValuesAsync(SqlFragment.MsgTypeCol, ct).ConfigureAwait(false);
             var facilityCounts = await QueryCountedValuesAsync(SqlFragment.FacilityCol, ct).ConfigureAwait(false);
-            return new FeedSummary(eventTypes, fileCounts, eventTypeCounts, facilityCounts);
+            var (first, last) = await GetMessageDateRangeAsync(ct).ConfigureAwait(false);
+            return new FeedSummary(fileCounts.Values.Sum(), first == DateTime.MinValue ? string.Empty : first.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture),
+                last == DateTime.MinValue ? string.Empty : last.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture), fileCounts.Count);
         }
 
         /// <summary>
@@ -740,6 +742,7 @@ namespace WelviRo
         public async Task<AdvancedSearchResult> AdvancedSearchAsync(List<SearchCriteria> groups, bool useAndLogic, long offset, int pageSize, IProgress<int>? progress, CancellationToken ct)
         {
             var findings = new List<SearchResultItem>();
+            var matchingIds = new List<long>();
             int totalMatches = 0;
 
             var conn = await GetOpenConnectionAsync(ct).ConfigureAwait(false);
@@ -754,6 +757,7 @@ namespace WelviRo
                     continue;
 
                 totalMatches++;
+                matchingIds.Add(reader.GetInt64(0));
                 // Every match is counted toward the total, but only matches whose 1-based ordinal
                 // exceeds offset are kept, up to pageSize. With offset 50 and pageSize 25, matches
                 // 51 to 75 are returned, and the scan still runs to the end to count the rest.
@@ -763,7 +767,7 @@ namespace WelviRo
 
             // Progress is reported only once, at completion.
             progress?.Report(100);
-            return new AdvancedSearchResult(findings, totalMatches);
+            return new AdvancedSearchResult(findings.Select(f => f.Row).ToList(), totalMatches, matchingIds);
         }
 
         /// <summary>
@@ -776,7 +780,7 @@ namespace WelviRo
             if (groups.Count == 0)
                 return false;
 
-            var results = groups.Select(criteria => MatchesSegmentRule(content, criteria.Segment, criteria.SearchFieldIndex, criteria.SearchComponentIndex, !criteria.NotToken, criteria.SearchValue, criteria.UseContains));
+            var results = groups.Select(criteria => MatchesSegmentRule(content, criteria.Segment, criteria.FieldIndex, criteria.ComponentIndex, criteria.MustExist, criteria.Phrase, criteria.WildcardSearch));
             if (!matchAll)
                 return results.Any(r => r);
             return results.All(r => r);
