@@ -15,7 +15,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using ApiPayloads;
-using Strings = Resources2.UiStrings;
+using UiStrings = Resources2.UiStrings;
 
 namespace WelviRo;
 
@@ -27,7 +27,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// </summary>
     private static ParsedNode BuildRootNode(IEnumerable<ParsedNode> children)
     {
-        var root = new ParsedNode { Display = Strings.WM(), Segment = "", FieldIndex = 0 };
+        var root = new ParsedNode { Display = UiStrings.WM(), Segment = "", FieldIndex = 0 };
 
         foreach (var child in children)
         {
@@ -81,7 +81,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // An empty tree still replaces the rows and raises the change, so a table left over
             // from a previous message is cleared.
             tableRows = new List<Hl7TableRow>();
-            RaisePropertyChanged(Strings.aMW());
+            RaisePropertyChanged(UiStrings.aMW());
             return;
         }
 
@@ -112,7 +112,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // Only repeated segments get the occurrence appended, wrapped in the two strings, so a
             // lone PID keeps its plain position while both OBX segments carry their number.
             string Label(string position) =>
-                repeated ? $"{position}{Strings.aJ()}{occurrence}{Strings.ai()}" : position;
+                repeated ? $"{position}{UiStrings.aJ()}{occurrence}{UiStrings.ai()}" : position;
 
             rows.Add(new Hl7TableRow(segmentId, Label(segmentId), segmentName, null, null, 0, false, null, EmbeddedContentType.None, null, false, false, false));
 
@@ -172,7 +172,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // The list is swapped in whole before the change is raised, so bindings never see a
         // half-built list.
         tableRows = rows;
-        RaisePropertyChanged(Strings.aMW());
+        RaisePropertyChanged(UiStrings.aMW());
     }
 
     /// <summary>
@@ -384,7 +384,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             return value;
         }
 
-        return Strings.WI();
+        return UiStrings.WI();
     }
 
     /// <summary>
@@ -398,7 +398,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         if (condition != null)
         {
             var conditionPath = FormatFieldPath(segment, condition.FieldIndex, condition.ComponentIndex, condition.SubComponentIndex);
-            description += $" (where {conditionPath} = {(string.IsNullOrEmpty(condition.Value) ? Strings.WI() : condition.Value)})";
+            description += $" (where {conditionPath} = {(string.IsNullOrEmpty(condition.Value) ? UiStrings.WI() : condition.Value)})";
         }
 
         return description;
@@ -417,7 +417,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             return "";
         }
 
-        return $"{Strings.aNr()}{FormatFieldPath(filter.Segment, condition.FieldIndex, condition.ComponentIndex, condition.SubComponentIndex)} = {(string.IsNullOrEmpty(condition.Value) ? Strings.WI() : condition.Value)}{Strings.aNS()}";
+        return $"{UiStrings.aNr()}{FormatFieldPath(filter.Segment, condition.FieldIndex, condition.ComponentIndex, condition.SubComponentIndex)} = {(string.IsNullOrEmpty(condition.Value) ? UiStrings.WI() : condition.Value)}{UiStrings.aNS()}";
     }
 
     /// <summary>
@@ -435,7 +435,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         if (filter.Condition is FieldCondition condition)
         {
-            conditionPath = $"{Strings.aNT()}{condition.FieldIndex}.{condition.ComponentIndex}.{condition.SubComponentIndex}{Strings.aNt()}{condition.Value}";
+            conditionPath = $"{UiStrings.aNT()}{condition.FieldIndex}.{condition.ComponentIndex}.{condition.SubComponentIndex}{UiStrings.aNt()}{condition.Value}";
         }
 
         return $"{messageTypePrefix}{basePath}{conditionPath}";
@@ -477,7 +477,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 return true;
             }
 
-            return !string.IsNullOrEmpty(SelectedMessageType) && SelectedMessageType != Strings.aMV();
+            return !string.IsNullOrEmpty(SelectedMessageType) && SelectedMessageType != UiStrings.aMV();
         }
     }
 
@@ -651,27 +651,27 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // is followed by its share of the total.
         if (indexStartOffset <= 0 || !AnyFilterActive)
         {
-            rowCountText = matchCount.ToString(Strings.fT()) + Strings.aNu();
+            rowCountText = matchCount.ToString(UiStrings.fT()) + UiStrings.aNu();
         }
         else
         {
-            rowCountText = Pluralizer.FormatWithCount(matchCount, Strings.HI(), Strings.amr())
-                + Strings.aK()
+            rowCountText = Pluralizer.FormatWithCount(matchCount, UiStrings.HI(), UiStrings.amr())
+                + UiStrings.aK()
                 + FormatPercent(matchCount, indexStartOffset)
-                + Strings.aNV();
+                + UiStrings.aNV();
         }
 
         RowCountText = rowCountText;
-        PageEntry = pageIndexBase.ToString(Strings.fT(), CultureInfo.CurrentCulture);
-        RaisePropertyChanged(Strings.aNv());
+        PageEntry = pageIndexBase.ToString(UiStrings.fT(), CultureInfo.CurrentCulture);
+        RaisePropertyChanged(UiStrings.aNv());
         CanGoPrev = pageIndexBase > 1;
         CanGoNext = pageIndexBase < pageCount;
         // HasData is set before StartBackgroundStructureAnalysis, which returns early while it is
         // false.
         HasData = indexStartOffset > 0;
         StartBackgroundStructureAnalysis();
-        RaisePropertyChanged(Strings.aNW());
-        RaisePropertyChanged(Strings.amm());
+        RaisePropertyChanged(UiStrings.aNW());
+        RaisePropertyChanged(UiStrings.amm());
 
         // A single match with no pending search and no excluded values switches searching to this
         // message only.
@@ -689,17 +689,17 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         if (total <= 0)
         {
-            return Strings.fV();
+            return UiStrings.fV();
         }
 
         var percent = count * 100d / total;
 
         if (count > 0 && percent < 1d)
         {
-            return Strings.aNw();
+            return UiStrings.aNw();
         }
 
-        return Math.Floor(percent).ToString(Strings.Gj()) + Strings.fv();
+        return Math.Floor(percent).ToString(UiStrings.Gj()) + UiStrings.fv();
     }
 
     /// <summary>
@@ -912,7 +912,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         ProgressDetailText = ProgressEstimator.JoinDetail(new[]
         {
             progressDetail,
-            Strings.Fv() + ProgressEstimator.FormatElapsed(elapsed),
+            UiStrings.Fv() + ProgressEstimator.FormatElapsed(elapsed),
         });
     }
 }
