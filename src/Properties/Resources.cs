@@ -11,7 +11,7 @@ public static class Resources
     public const string MainCsNoFilesExist = "None of the files exist any more.";
     public const string MainCsOneFileNotFound = "One file was not found";
     public const string MainCsFilesNotFound = "Some files were not found";
-    public const string MainCsSuchAs2 = ":\n\n";
+    public const string MainCsSuchAs2 = ", such as:\n\n";
     public const string MainCsDoYouWantToOpen = "\n\nDo you want to open the ";
     public const string MainCsRemainingFile = " remaining file";
     public const string MainCsRemainingFiles = " remaining files";
