@@ -127,8 +127,8 @@ public static class Hl7LookupSearch
     /// underscores, and at most two numbers follow. This lets it carry data-type names.
     /// </summary>
     private static readonly Regex ComponentPattern = new(@"^([A-Za-z][A-Za-z0-9_]{1,})\.(\d+)(?:\.(\d+))?$", RegexOptions.CultureInvariant);
-    private static readonly Regex EventPattern = new("EVENT_PATTERN", RegexOptions.CultureInvariant);
-    private static readonly Regex TablePattern = new("TABLE_PATTERN", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex EventPattern = new(@"^([A-Za-z][A-Za-z0-9]{2})([\^_])([A-Za-z0-9]{3})$", RegexOptions.CultureInvariant);
+    private static readonly Regex TablePattern = new(@"^(?:HL7|table\s*)?(\d{1,4})$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // A field path, a data-type component, a message type with its trigger
     // event (or the structure they name) or a table number. The first kind
@@ -174,7 +174,7 @@ public static class Hl7LookupSearch
             // An event known in some version wins. Only when no version has that message type and
             // event pair is the same text tried as a structure id.
             if (Hit(Hl7LookupGroup.Events, Hl7LookupTarget.Event(messageType, eventCode),
-                    messageType + "EVENT_SEPARATOR" + eventCode, selectedBit,
+                    messageType + "^" + eventCode, selectedBit,
                     v => v.GetEvent(messageType, eventCode) is { } ev ? ev.Name ?? "" : null) is { } eventHit)
             {
                 yield return eventHit;
@@ -183,10 +183,10 @@ public static class Hl7LookupSearch
             // The structure lookup runs only when the separator captured in group 2 is the
             // structure separator. Its name per version is a fixed label, so the hit only records
             // which versions define the structure.
-            if (e.Groups[2].Value == "STRUCTURE_SEPARATOR"
-                && TryStructure(messageType + "STRUCTURE_SEPARATOR" + e.Groups[3].Value) is { } structure
+            if (e.Groups[2].Value == "_"
+                && TryStructure(messageType + "_" + e.Groups[3].Value) is { } structure
                 && Hit(Hl7LookupGroup.Events, Hl7LookupTarget.Structure(structure), structure, selectedBit,
-                    v => v.FindStructure(structure) is not null ? "STRUCTURE_NAME" : null) is { } structureHit)
+                    v => v.FindStructure(structure) is not null ? "Message structure" : null) is { } structureHit)
                 yield return structureHit;
             yield break;
         }

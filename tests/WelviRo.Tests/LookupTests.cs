@@ -60,6 +60,18 @@ public class LookupTests
     }
 
     [Fact]
+    public void DataTypePageListsItsComponentsAndIndexPageListsTheVersionsSegments()
+    {
+        var type = Assert.IsType<Hl7LookupDataTypePage>(Hl7LookupPages.Build(Hl7LookupTarget.DataType("CX"), UiStrings.Ie()));
+        Assert.Equal(5, type.Components.Count);
+        Assert.Equal("Assigning Authority", type.Components[3].Name);
+        Assert.Equal(Hl7LookupTarget.DataType("HD"), type.Components[3].DataType!.Target);
+
+        var index = Assert.IsType<Hl7LookupIndexPage>(Hl7LookupPages.Build(Hl7LookupTarget.SegmentIndex, Hl7Reference.Versions[0]));
+        Assert.Equal(new[] { "MSH", "PID" }, index.Rows.Select(r => r.Id.Text));
+    }
+
+    [Fact]
     public void SearchSuggestsMatchesAndSaysWhenNothingMatches()
     {
         var vm = NewLookup();
@@ -91,6 +103,17 @@ public class LookupTests
         var groups = results.Groups.Select(g => g.Group).ToList();
         Assert.Equal(groups.OrderBy(g => g), groups);
         Assert.Same(Hl7LookupResults.None, Hl7LookupSearch.Search("  ", UiStrings.Ie()));
+    }
+
+    [Fact]
+    public void TableNumbersAndStructureIdsAreFoundDirectly()
+    {
+        var table = Hl7LookupSearch.Search("1", UiStrings.Ie()).Exact!;
+        Assert.Equal(Hl7LookupGroup.Tables, table.Group);
+        Assert.Equal(Hl7LookupTarget.Table("0001"), table.Target);
+        Assert.Equal("Administrative Sex", table.Name);
+
+        Assert.Equal(Hl7LookupTarget.Structure("ADT_A01"), Hl7LookupSearch.Search("adt_a01", UiStrings.Ie()).Exact!.Target);
     }
 
     [Fact]
