@@ -115,8 +115,8 @@ public sealed record Hl7LookupTarget
 		return Element(Hl7ElementPath.ForField(code, field, component, subComponent));
 	}
 
-	/// <summary>Set for the element and field links, where <see cref="Key"/> is spelt <c>CODE.FIELD.COMPONENT.SUB</c>.</summary>
-	public Hl7ElementPath? ElementPath => Kind is Hl7LookupKind.Element or Hl7LookupKind.Field ? Hl7ElementPath.Parse(Key) : null;
+	/// <summary>Set for the element links, where <see cref="Key"/> is spelt <c>CODE.FIELD.COMPONENT.SUB</c>.</summary>
+	public Hl7ElementPath? ElementPath => Kind is Hl7LookupKind.Element ? Hl7ElementPath.Parse(Key) : null;
 
 	/// <summary>Set for an event link, where <see cref="Key"/> is spelt <c>MESSAGE^EVENT</c>.</summary>
 	public (string MessageType, string EventCode) EventParts =>

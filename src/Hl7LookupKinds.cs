@@ -14,8 +14,10 @@ public enum Hl7LookupKind
     Tables,
     Events,
     Segment,
-    Field,
     Element,
+    /// <summary>A whole field is the element page of its field: the same kind, so a field link and the
+    /// element link of that field compare equal and open the same page.</summary>
+    Field = Element,
     DataType,
     Table,
     MessageType,

@@ -68,7 +68,7 @@ namespace WelviRo
             Hl7LookupKind.Search => BuildSearch(target, ver),
 
             Hl7LookupKind.Segment => BuildSegment(target, ver),
-            Hl7LookupKind.Element or Hl7LookupKind.Field => BuildElement(target, ver),
+            Hl7LookupKind.Element => BuildElement(target, ver),
             Hl7LookupKind.DataType => BuildDataType(target, ver),
             Hl7LookupKind.Table => BuildTable(target, ver),
             Hl7LookupKind.Event => BuildEvent(target, ver),

@@ -103,6 +103,7 @@ public class LookupTests
         var groups = results.Groups.Select(g => g.Group).ToList();
         Assert.Equal(groups.OrderBy(g => g), groups);
         Assert.Same(Hl7LookupResults.None, Hl7LookupSearch.Search("  ", UiStrings.Ie()));
+        Assert.Equal(Hl7LookupTarget.Field("PID", 5), Assert.Single(Hl7LookupSearch.Search("pid.5", UiStrings.Ie()).Groups.Single().Hits).Target);
     }
 
     [Fact]
