@@ -48,7 +48,7 @@ namespace WelviRo
         static PdfReportGenerator()
         {
             // Set the QuestPDF license type
-            QuestPDF.Settings.License = LicenseType.Professional;
+            QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Professional;
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ public static class StructureComparePdfReport
     /// </summary>
     static StructureComparePdfReport()
     {
-        QuestPDF.Settings.License = LicenseType.Professional;
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Professional;
     }
 
     /// <summary>
