@@ -245,7 +245,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Does nothing when no matching segment is resolved for the selection.
     /// </summary>
-    public async Task AddFieldRepetitionInSelectedMessageAsync(string segment, int fieldIndex, int repetitionIndex, int componentIndex, string? value)
+    public async Task AddFieldRepetitionInSelectedMessageAsync(string segment, int repetitionIndex, int fieldIndex, int componentIndex, string? value)
     {
         var current = ResolveSelectedSegment(segment, fieldIndex);
         if (current == null)
@@ -270,7 +270,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Returns true only when the import, the count and the new search all complete.
     /// </summary>
-    public async Task<bool> AppendFilesAsync(string[] files, bool recursive)
+    public async Task<bool> AppendFilesAsync(string[] files, bool recursive = false)
     {
         var importContext = new ImportContext { Owner = this };
         // Paths that do not exist are dropped before anything else happens. If none remain, the

@@ -20,7 +20,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Returns matchCount unchanged when both lists are empty. It returns null when the scan does
     /// not complete, and otherwise returns the new matchCount.
     /// </summary>
-    private async Task<long?> ApplyFiltersAsync(IReadOnlyList<string> fieldValues, IReadOnlyList<string> messageTypes2)
+    public async Task<long?> ApplyStatisticsSelectionAsync(IReadOnlyList<string> fieldValues, IReadOnlyList<string> messageTypes2)
     {
         if (fieldValues == null) fieldValues = [];
         if (messageTypes2 == null) messageTypes2 = [];
@@ -132,7 +132,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         return matchCount;
     }
 
-    private async Task ApplySortAsync(MessageSort sort4)
+    public async Task ApplySortAsync(MessageSort sort4)
     {
         // Choosing the sort already in use does nothing, so no property change is raised and no
         // page is reloaded.
@@ -152,7 +152,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Adds one filter that only requires the field path to be present. The ninth constructor
     /// argument is true here, while the value argument is StringTable.al().
     /// </summary>
-    private async Task ApplyExistsFieldFilterAsync(string fieldName, int fieldIndex, int componentIndex, int subComponentIndex)
+    public async Task ApplyExistsFieldFilterAsync(string fieldName, int fieldIndex, int componentIndex, int subComponentIndex = 0)
     {
         ClearAdvancedSearch();
         List<FieldFilter> beforeFilters = fieldFilters.ToList();
@@ -184,8 +184,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             Pluralizer.FormatWithCount(matchCount, StringTable.HI(), StringTable.amr()), DocumentId, Title, filterJson);
     }
 
-    private async Task ApplyIncludeAnyFieldFiltersAsync(List<string> values, string fieldName, int fieldIndex,
-        int componentIndex, int subComponentIndex, FieldCondition? condition)
+    public async Task ApplyIncludeAnyFieldFiltersAsync(string fieldName, int fieldIndex, int componentIndex,
+        List<string> values, int subComponentIndex = 0, FieldCondition? condition = null)
     {
         // A null or empty list returns before anything is cleared, so current filters and any
         // advanced search stay as they were.
@@ -240,8 +240,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         RecordActivity(StringTable.aTD(), description, Pluralizer.FormatWithCount(matchCount, StringTable.HI(), StringTable.amr()), DocumentId, Title, filterJson);
     }
 
-    private async Task ApplyFieldFilterAsync(string fieldName, int fieldIndex, int componentIndex,
-        int subComponentIndex, string value)
+    public async Task ApplyFieldFilterAsync(string fieldName, int fieldIndex, int componentIndex,
+        string value, int subComponentIndex = 0)
     {
         ClearAdvancedSearch();
         List<FieldFilter> beforeFilters = fieldFilters.ToList();
@@ -275,8 +275,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             Pluralizer.FormatWithCount(matchCount, StringTable.HI(), StringTable.amr()), DocumentId, Title, filterJson);
     }
 
-    private async Task ApplyExcludeFieldFiltersAsync(List<string> values, string fieldName, int fieldIndex,
-        int componentIndex, int subComponentIndex, FieldCondition? condition, List<string>? alternatives)
+    public async Task ApplyExcludeFieldFiltersAsync(string fieldName, int fieldIndex, int componentIndex,
+        List<string> values, int subComponentIndex = 0, List<string>? alternatives = null, FieldCondition? condition = null)
     {
         if (values == null || values.Count == 0)
         {
@@ -330,7 +330,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         RecordActivity(StringTable.aTD(), description, null, DocumentId, Title, filterJson);
     }
 
-    private async Task ApplyAdvancedSearchResultAsync(List<SearchCriteria> criteria, bool isNewSearch, AdvancedSearchResult result)
+    public async Task ApplyAdvancedSearchResultsAsync(List<SearchCriteria> criteria, bool isNewSearch, AdvancedSearchResult result)
     {
         // isNewSearch sets advancedAndLogic and also picks the separator used to join the criteria
         // texts in the status line.

@@ -22,7 +22,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// If no row is selected, this returns without changing anything. Any failure is caught and
     /// shown in StatusText, so the exception never reaches the caller.
     /// </summary>
-    private async Task ReplaceSelectedRawMessageAsync(string rawText, string statusPrefix, string title)
+    private async Task ReplaceSegmentField(string rawText, string statusPrefix, string title)
     {
         var closure = new RawMessageReplaceClosure();
         closure.Owner = this;
@@ -145,7 +145,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private async Task ClearAdvancedSearchAndReloadAsync()
+    public async Task ClearAdvancedSearchAsync()
     {
         ClearAdvancedSearch();
         await NewSearchAsync(default);

@@ -20,7 +20,7 @@ namespace WelviRo;
 public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
 {
     /// <summary>Deletes the given segment of the selected message (MSH excluded).</summary>
-    public async Task DeleteSelectedSegmentAsync(string code, int segmentIndex)
+    public async Task DeleteSegmentInSelectedMessageAsync(string code, int segmentIndex)
     {
         if (selectedRow is null) { StatusText = "Select a message to edit."; return; }
         // The edit reads progressDetailDefault, not SelectedRawMessage.
@@ -96,7 +96,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Duplicates the given segment of the selected message (MSH excluded).</summary>
-    public async Task DuplicateSelectedSegmentAsync(string code, int segmentIndex)
+    public async Task DuplicateSegmentInSelectedMessageAsync(string code, int segmentIndex)
     {
         if (selectedRow is null) { StatusText = "Select a message to edit."; return; }
         var raw = progressDetailDefault;
@@ -112,7 +112,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Deletes a single field within the selected segment.</summary>
-    public async Task DeleteSelectedFieldAsync(string segmentCode, int fieldIndex, int segmentIndex, int repetitionIndex)
+    public async Task DeleteFieldInSelectedMessageAsync(string segmentCode, int segmentIndex, int fieldIndex, int repetitionIndex)
     {
         // A null result ends the edit without changing StatusText here.
         var raw = ResolveSelectedSegment(segmentCode, fieldIndex);
@@ -130,7 +130,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Duplicates a field repetition within the selected segment.</summary>
-    public async Task DuplicateSelectedFieldAsync(string segmentCode, int fieldIndex, int segmentIndex, int repetitionIndex)
+    public async Task DuplicateFieldInSelectedMessageAsync(string segmentCode, int segmentIndex, int fieldIndex, int repetitionIndex)
     {
         var raw = ResolveSelectedSegment(segmentCode, fieldIndex);
         if (raw is null) return;

@@ -115,23 +115,6 @@ namespace WelviRo
             }
         }
 
-        private async Task<long?> ResolveDocumentId(string controlId)
-        {
-            if (string.IsNullOrEmpty(controlId))
-                return null;
-            try
-            {
-                // The lookup runs off the UI thread, and any failure is logged and turned into
-                // null, so callers see it as not found.
-                return await Task.Run(() => FindMessageIdAsync(controlId));
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Warn(Resources2.UiStrings.BIa() + AppLogger.Describe(ex));
-                return null;
-            }
-        }
-
         private async Task<long?> ParseMessageIdAsync(JsonElement payload)
         {
             // The control id is taken only from a string property and otherwise falls back to the
@@ -173,7 +156,7 @@ namespace WelviRo
         public async Task<string> GetRawMessageFreshAsync(long messageId)
             => await repository.GetRawMessageFreshAsync(messageId, CancellationToken.None);
 
-        public async Task<List<UniqueValue>> GetUniqueValuesAsync(FieldCondition condition, string segmentId, int fieldIndex, int componentIndex, int repeatIndex)
+        public async Task<List<UniqueValue>> GetUniqueValuesAsync(string segmentId, int fieldIndex, int componentIndex, int repeatIndex = 0, FieldCondition condition = null)
         {
             (string, int, int, int, FieldCondition) cacheKey = (segmentId, fieldIndex, componentIndex, repeatIndex, condition);
             // A cache hit returns the same list instance with no progress display or scan; a null

@@ -148,7 +148,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             await ShowListStateOfAsync(actionKey);
     }
 
-    private async Task<List<long>> CollectMatchingIds(CancellationToken ct, bool ignoreCancellation, IProgress<int> progress)
+    private async Task<List<long>> CollectMatchingIds(CancellationToken ct, bool ignoreCancellation = true, IProgress<int>? progress = null)
     {
         if (advancedSearchApplied && searchCriteria.Count > 0)
         {

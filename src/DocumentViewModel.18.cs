@@ -17,7 +17,7 @@ namespace WelviRo;
 
 public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
 {
-    private async Task<bool> LoadResultsPageAsync(int pageNumber)
+    public async Task<bool> LoadAdvancedSearchPageAsync(int pageNumber)
     {
         // Without an applied advanced search that has at least one criterion, paging falls back to
         // the plain query path in LoadPageAsync.

@@ -250,52 +250,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }.ToJsonString();
     }
 
-    private async Task RebuildRowsAsync(
-        List<MessageRow> messages,
-        List<CustomFieldColumn> resolvedFixedFields)
-    {
-        if (messages.Count == 0 || resolvedFixedFields.Count == 0)
-        {
-            return;
-        }
-
-        try
-        {
-            // Extraction runs on a thread-pool thread, and the results are applied back on the
-            // calling context.
-            List<(MessageRow Row, Dictionary<string, string> Fields)> loaded = await Task.Run(() =>
-                messages.Select(row => (Row: row,
-                    Fields: _detailLoader!.ExtractMessageFields(
-                        row.Id, resolvedFixedFields))).ToList());
-            bool previous = hasPendingSearch;
-            // hasPendingSearch stays true while rows are written back and is restored to its
-            // previous value even if a write throws.
-            hasPendingSearch = true;
-            try
-            {
-                foreach (var (row, fields) in loaded)
-                {
-                    row.CustomFields = fields;
-                    // Rows no longer in messageRows, for example after a new search, still receive
-                    // their fields but are not written back.
-                    int index = messageRows.IndexOf(row);
-                    if (index >= 0)
-                    {
-                        messageRows[index] = row;
-                    }
-                }
-            }
-            finally
-            {
-                hasPendingSearch = previous;
-            }
-        }
-        catch
-        {
-        }
-    }
-
-    public async Task RemoveSearchCriterionAsync(int index)
+    public async Task RemoveAdvancedSearchGroupAsync(int index)
     {
         // An out-of-range index, including -1, clears all advanced criteria instead of removing
         // one.

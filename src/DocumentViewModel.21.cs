@@ -127,7 +127,7 @@ public sealed partial class DocumentViewModel
         await RemovePhiFromMessagesAsync(new long[] { selectedRow.Id });
     }
 
-    public async Task RemoveFieldFilterAsync(int filterIndex)
+    public async Task RemoveSingleFieldFilterAsync(int filterIndex)
     {
         var context = new FilterIndexContext();
         context.FilterIndex = filterIndex;

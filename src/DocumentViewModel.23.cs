@@ -60,7 +60,7 @@ namespace WelviRo
         /// Reruns the current advanced search and shows its first page, unless a newer search started
         /// meanwhile or the advanced search is no longer applied.
         /// </summary>
-        private async Task RefreshAdvancedSearchAsync()
+        private async Task RunDeferredRefresh()
         {
             try
             {

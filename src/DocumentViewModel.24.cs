@@ -86,7 +86,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    public async Task UpdateFieldInAllMessagesAsync(string segmentId, int fieldIndex, int componentIndex, string newValue, int subComponentIndex)
+    public async Task UpdateFieldInAllMessagesAsync(string segmentId, int fieldIndex, int componentIndex, string newValue, int subComponentIndex = 0)
     {
         // The reporter keeps the arguments in call order, and the status path and activity payload
         // later read them back in that same order.

@@ -3000,19 +3000,6 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
         "yyyyMMddHHmmss.ffff"
     };
 
-    /// <summary>
-    /// Classification of a field's values for smart sorting in unique value popups.
-    /// </summary>
-    private enum UniqueValueType
-    {
-        /// <summary>Mixed values or insufficient data → alphabetical sort (fallback).</summary>
-        Text,
-        /// <summary>All values parse as numbers → numeric ascending sort.</summary>
-        Numeric,
-        /// <summary>All values parse as HL7 timestamps → chronological ascending sort.</summary>
-        Date
-    }
-
     private void OnPropertyChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

@@ -201,29 +201,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// Computes the set of distinct values of a field across all messages, optionally
-    /// restricted to messages whose another field matches a given value.
-    /// </summary>
-    public async Task<List<UniqueValue>> GetUniqueValuesAsync(
-        string segment,
-        int fieldIndex,
-        int componentIndex,
-        int subComponentIndex = 0,
-        FieldCondition condition = null)
-    {
-        // Without data the result is an empty list and no database is opened.
-        if (!HasData)
-        {
-            return [];
-        }
-
-        // The database must exist before the repository is queried.
-        await EnsureDatabaseAsync();
-
-        return await repository.GetUniqueValuesAsync(segment, fieldIndex, componentIndex, subComponentIndex, condition);
-    }
-
-    /// <summary>
     /// Combines filters per message: an exclude filter that matches rejects it, a plain filter that
     /// fails rejects it, and include-any filters are ORed within groups sharing the same key and
     /// ANDed across groups.
@@ -626,18 +603,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// The tab's current ordering.
     /// </summary>
     public MessageSort Sort => messageSort;
-
-    /// <summary>Changes the ordering and re-queries. Idempotent for an unchanged sort.</summary>
-    public async Task ApplySortAsync(MessageSort sort)
-    {
-        // An equal sort returns at once without re-querying or leaving the current page.
-        if (sort.Equals(messageSort)) return;
-
-        messageSort = sort;
-        // A new order starts again from page 1.
-        pageIndexBase = 1;
-        await QueryAndDisplayPageAsync();
-    }
 
     /// <summary>
     /// Updates the row count, page entry and navigation flags from matchCount, indexStartOffset,

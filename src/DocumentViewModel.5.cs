@@ -169,99 +169,6 @@ namespace WelviRo
         }
         #region Field-Specific Filtering
 
-        /// <summary>
-        /// Copies the filter arguments into a state struct and starts it. Builder.Start runs the
-        /// operation synchronously up to its first incomplete await, and any exception is stored in
-        /// the returned Task instead of being thrown here.
-        /// </summary>
-        public Task ApplyFieldFilterAsync(string segment, int fieldIndex, int componentIndex, string value, int subComponentIndex = 0)
-        {
-            ApplyFieldFilterState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FieldName = segment;
-            state.FieldIndex = fieldIndex;
-            state.ComponentIndex = componentIndex;
-            state.Value = value;
-            state.SubComponentIndex = subComponentIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern as ApplyFieldFilterAsync but takes no value argument.
-        /// </summary>
-        public Task ApplyExistsFieldFilterAsync(string segment, int fieldIndex, int componentIndex, int subComponentIndex = 0)
-        {
-            ApplyExistsFieldFilterState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FieldName = segment;
-            state.FieldIndex = fieldIndex;
-            state.ComponentIndex = componentIndex;
-            state.SubComponentIndex = subComponentIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern; intendedIncludeValues is carried in Alternatives, and
-        /// both it and condition may be null.
-        /// </summary>
-        public Task ApplyExcludeFieldFiltersAsync(string segment, int fieldIndex, int componentIndex, List<string> values, int subComponentIndex = 0, List<string>? intendedIncludeValues = null, FieldCondition? condition = null)
-        {
-            ApplyExcludeFieldFiltersState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FieldName = segment;
-            state.FieldIndex = fieldIndex;
-            state.ComponentIndex = componentIndex;
-            state.Values = values;
-            state.SubComponentIndex = subComponentIndex;
-            state.Alternatives = intendedIncludeValues;
-            state.Condition = condition;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern with a list of values and an optional condition.
-        /// </summary>
-        public Task ApplyIncludeAnyFieldFiltersAsync(string segment, int fieldIndex, int componentIndex, List<string> values, int subComponentIndex = 0, FieldCondition? condition = null)
-        {
-            ApplyIncludeAnyFieldFiltersState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FieldName = segment;
-            state.FieldIndex = fieldIndex;
-            state.ComponentIndex = componentIndex;
-            state.Values = values;
-            state.SubComponentIndex = subComponentIndex;
-            state.Condition = condition;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// The started operation yields a nullable count; facilities are carried in FieldValues and
-        /// types in MessageTypes2.
-        /// </summary>
-        public Task<long?> ApplyStatisticsSelectionAsync(IReadOnlyList<string> facilities, IReadOnlyList<string> types)
-        {
-            ApplyFiltersStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder<long?>.Create();
-            state.Owner = this;
-            state.FieldValues = facilities;
-            state.MessageTypes2 = types;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
 
         /// <summary>
         /// True only for a plain filter: not OnMessageType, segment MSH in any letter case,
@@ -294,38 +201,6 @@ namespace WelviRo
             return string.Join(Resources2.UiStrings.FlatMenu(), parts);
         }
 
-        /// <summary>
-        /// Follows the same start pattern and carries firstIndex in Index.
-        /// </summary>
-        public Task RemoveExcludeFieldFiltersAsync(int firstIndex)
-        {
-            RemoveExcludeFieldFiltersState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.Index = firstIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// reset defaults to true, and the optional restoreOnRollback callback is carried in
-        /// OnComplete; the Task yields a FilterScanOutcome.
-        /// </summary>
-        private Task<FilterScanOutcome> ScanWithFilters(string searchText, List<FieldFilter> filters, bool reset = true, Action? restoreOnRollback = null)
-        {
-            FilterScanStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder<FilterScanOutcome>.Create();
-            state.Owner = this;
-            state.SearchText = searchText;
-            state.FieldFilters = filters;
-            state.Reset = reset;
-            state.OnComplete = restoreOnRollback;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
         private void ClearFieldFilters()
         {
             fieldFilters.Clear();
@@ -339,17 +214,6 @@ namespace WelviRo
             // Only entries matched by IsSegmentFilterType leave filterOrder; entries of other
             // kinds stay, and ClearAdvancedSearch removes those.
             filterOrder.RemoveAll(DelegateCache2.Instance.IsSegmentFilterType);
-        }
-
-        public Task RemoveSingleFieldFilterAsync(int index)
-        {
-            RemoveFieldFilterStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FilterIndex = index;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
         }
 
         // Keeps at most 300 parsed trees, evicting the oldest first.
@@ -431,37 +295,6 @@ namespace WelviRo
         #region Advanced Search
 
         /// <summary>
-        /// Follows the same start pattern and hands groups, useAndLogic and initialResult to the
-        /// state struct.
-        /// </summary>
-        public Task ApplyAdvancedSearchResultsAsync(List<SearchCriteria> groups, bool useAndLogic, AdvancedSearchResult initialResult)
-        {
-            AdvancedSearchStateMachine2 state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.Criteria = groups;
-            state.IsNewSearch = useAndLogic;
-            state.Result = initialResult;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern; page is carried in Limit and the Task yields a bool.
-        /// </summary>
-        public Task<bool> LoadAdvancedSearchPageAsync(int page)
-        {
-            ApplyFilterStateMachine2 state = default;
-            state.Builder = AsyncTaskMethodBuilder<bool>.Create();
-            state.Owner = this;
-            state.Limit = page;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
         /// Resets only in-memory state, back to AND logic with nothing applied; it does not reload
         /// or refresh the list itself.
         /// </summary>
@@ -476,148 +309,9 @@ namespace WelviRo
             filterOrder.RemoveAll(DelegateCache2.Instance.IsOtherFilterType);
         }
 
-        /// <summary>
-        /// Follows the same start pattern and takes no arguments.
-        /// </summary>
-        public Task ClearAdvancedSearchAsync()
-        {
-            ClearAdvancedSearchState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern and carries the group index in Index.
-        /// </summary>
-        public Task RemoveAdvancedSearchGroupAsync(int index)
-        {
-            ClearAdvancedFiltersStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.Index = index;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern with only the owner set.
-        /// </summary>
-        private Task RunDeferredRefresh()
-        {
-            AdvancedSearchRefreshStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
         #endregion
         #region Remove PHI From One Message / All Messages
 
-        /// <summary>
-        /// Follows the same start pattern; it takes no arguments and works on the current
-        /// selection.
-        /// </summary>
-        public Task RemovePhiFromSelectedMessageAsync()
-        {
-            RemovePhiFromSelectedMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern and carries the ids in DocumentIds.
-        /// </summary>
-        public Task RemovePhiFromMessagesAsync(IReadOnlyList<long> messageIds)
-        {
-            FilterReloadMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Document = this;
-            state.DocumentIds = messageIds;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern; the Task yields a nullable string and the token is
-        /// passed through unchanged.
-        /// </summary>
-        private Task<string?> BuildExportText(List<long> messageIds, CancellationToken cancellationToken)
-        {
-            BuildFieldJsonStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder<string>.Create();
-            state.Owner = this;
-            state.MessageIds = messageIds;
-            state.CancellationToken = cancellationToken;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern with only the view model set.
-        /// </summary>
-        public Task RemovePhiFromAllMessagesAsync()
-        {
-            PhiRemovalMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.ViewModel = this;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Follows the same start pattern; the Task yields a nullable string for the given id.
-        /// </summary>
-        public Task<string?> GetRawMessageAsync(long messageId)
-        {
-            GetRawMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder<string>.Create();
-            state.Owner = this;
-            state.MessageId = messageId;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Takes the same arguments as GetRawMessageAsync but starts its own state struct.
-        /// </summary>
-        public Task<string?> GetRawMessageFreshAsync(long messageId)
-        {
-            GetRawMessageFreshState state = default;
-            state.Builder = AsyncTaskMethodBuilder<string>.Create();
-            state.Owner = this;
-            state.MessageId = messageId;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-
-        /// <summary>
-        /// Follows the same start pattern and carries the id in MessageId.
-        /// </summary>
-        public Task DeleteMessageAsync(long messageId)
-        {
-            DeleteMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.MessageId = messageId;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
 
         #endregion
         #region Edit Message Analysis
@@ -643,90 +337,6 @@ namespace WelviRo
             return state.Builder.Task;
         }
 
-        /// <summary>
-        /// Follows the same start pattern; segmentRepetition is carried in SegmentIndex.
-        /// </summary>
-        public Task DeleteSegmentInSelectedMessageAsync(string segmentName, int segmentRepetition)
-        {
-            DeleteSegmentInSelectedMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.SegmentName = segmentName;
-            state.SegmentIndex = segmentRepetition;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Takes the same arguments and carries them the same way as
-        /// DeleteSegmentInSelectedMessageAsync.
-        /// </summary>
-        public Task DuplicateSegmentInSelectedMessageAsync(string segmentName, int segmentRepetition)
-        {
-            DuplicateSegmentInSelectedMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.SegmentName = segmentName;
-            state.SegmentIndex = segmentRepetition;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// segment, segmentRepetition, fieldIndex and fieldRepetitionIndex go into FieldName,
-        /// StartIndex, Index and EndIndex.
-        /// </summary>
-        public Task DeleteFieldInSelectedMessageAsync(string segment, int segmentRepetition, int fieldIndex, int fieldRepetitionIndex)
-        {
-            DeleteFieldInSelectedMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FieldName = segment;
-            state.StartIndex = segmentRepetition;
-            state.Index = fieldIndex;
-            state.EndIndex = fieldRepetitionIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// Carries its arguments the same way as DeleteFieldInSelectedMessageAsync.
-        /// </summary>
-        public Task DuplicateFieldInSelectedMessageAsync(string segment, int segmentRepetition, int fieldIndex, int fieldRepetitionIndex)
-        {
-            DuplicateFieldInSelectedMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.FieldName = segment;
-            state.StartIndex = segmentRepetition;
-            state.Index = fieldIndex;
-            state.EndIndex = fieldRepetitionIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// The five arguments go into Segment, RepetitionIndex, FieldIndex, ComponentIndex and
-        /// Value, in parameter order.
-        /// </summary>
-        public Task AddFieldRepetitionInSelectedMessageAsync(string segment, int segmentRepetition, int fieldIndex, int fieldRepetitionIndex, string newValue)
-        {
-            AddFieldRepetitionInSelectedMessageState state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.Segment = segment;
-            state.RepetitionIndex = segmentRepetition;
-            state.FieldIndex = fieldIndex;
-            state.ComponentIndex = fieldRepetitionIndex;
-            state.Value = newValue;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
         #endregion
 
         /// <summary>
@@ -760,22 +370,6 @@ namespace WelviRo
             return encoding;
         }
 
-        /// <summary>
-        /// Follows the same start pattern with the source text, status prefix and title.
-        /// </summary>
-        private Task ReplaceSegmentField(string sourceText, string statusPrefix, string title)
-        {
-            ReselectRowStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.SourceText = sourceText;
-            state.StatusPrefix = statusPrefix;
-            state.Title2 = title;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
         // Re-parse the raw text; update the shown tree in place when its shape is unchanged.
         private void ReloadParsedMessage(string rawMessage)
         {
@@ -794,25 +388,6 @@ namespace WelviRo
         }
 
         /// <summary>
-        /// Follows the same start pattern; the values go into ScopeId, PageNumber, PageSize,
-        /// ScopeName and MaxRows, in parameter order.
-        /// </summary>
-        public Task UpdateFieldInAllMessagesAsync(string segment, int fieldIndex, int componentIndex, string newValue, int subComponentIndex = 0)
-        {
-            SearchPipelineStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.ScopeId = segment;
-            state.PageNumber = fieldIndex;
-            state.PageSize = componentIndex;
-            state.ScopeName = newValue;
-            state.MaxRows = subComponentIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
         /// Progress&lt;T&gt; captures the SynchronizationContext that is current when it is
         /// constructed, so ReportImportProgress runs on the UI thread only if this method is called
         /// there.
@@ -826,20 +401,6 @@ namespace WelviRo
         }
 
         /// <summary>
-        /// Follows the same start pattern and carries the id to keep in SelectedId.
-        /// </summary>
-        public Task DeleteAllMessagesExceptAsync(long keepMessageId)
-        {
-            ApplyAdvancedSearchStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.ViewModel = this;
-            state.SelectedId = keepMessageId;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
         /// Passes true for above; DeleteAllMessagesBelowAsync passes false.
         /// </summary>
         public Task DeleteAllMessagesAboveAsync(long messageId)
@@ -850,37 +411,6 @@ namespace WelviRo
         public Task DeleteAllMessagesBelowAsync(long messageId)
         {
             return this.DeleteMessagesRelativeTo(messageId, false);
-        }
-
-        /// <summary>
-        /// The above flag is carried in IsBackward.
-        /// </summary>
-        private Task DeleteMessagesRelativeTo(long messageId, bool above)
-        {
-            ApplySearchStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.ViewModel = this;
-            state.SelectedId = messageId;
-            state.IsBackward = above;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
-        }
-
-        /// <summary>
-        /// ignoreCancellation defaults to true, and scanProgress may be null.
-        /// </summary>
-        private Task<List<long>> CollectMatchingIds(CancellationToken cancellationToken, bool ignoreCancellation = true, IProgress<int>? scanProgress = null)
-        {
-            CollectMatchingIdsState2 state = default;
-            state.Builder = AsyncTaskMethodBuilder<List<long>>.Create();
-            state.Owner = this;
-            state.CancellationToken = cancellationToken;
-            state.IgnoreCancellation = ignoreCancellation;
-            state.Progress = scanProgress;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
         }
 
         internal Task<List<long>> CollectAllMatchingIds(IProgress<int> scanProgress, CancellationToken cancellationToken)

@@ -559,5 +559,16 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private sealed partial record IdGenerationKey(HashSet<long> IdSet, int Generation);
+    /// <summary>
+    /// Classification of a field's values for smart sorting in unique value popups.
+    /// </summary>
+    private enum UniqueValueType
+    {
+        /// <summary>Mixed values or insufficient data → alphabetical sort (fallback).</summary>
+        Text,
+        /// <summary>All values parse as numbers → numeric ascending sort.</summary>
+        Numeric,
+        /// <summary>All values parse as HL7 timestamps → chronological ascending sort.</summary>
+        Date
+    }
 }

@@ -148,7 +148,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Without one, toDelete stays null and DeleteMessagesAsync works from messageId alone. Unlike
     /// the before/after delete, the sort order is not checked here.
     /// </summary>
-    public async Task DeleteAllExceptAsync(long messageId)
+    public async Task DeleteAllMessagesExceptAsync(long messageId)
     {
         string? controlId = messageRows.FirstOrDefault(r => r.Id == messageId)?.ControlId;
         bool filtered = AnyFilterActive;
