@@ -101,7 +101,7 @@ public sealed class DiagnosticReportService
     }
 
     // Endpoint precedence: the test-only override env var wins ONLY in isolated mode
-    // (DataRootOverride non-null); otherwise DefaultEndpoint.
+    // (DataRootOverride non-null); otherwise DefaultEndpoint, moved by the server-base setting.
     private static string ResolveEndpointUrl()
     {
         if (AppPaths.DataRootOverride != null)
@@ -113,7 +113,7 @@ public sealed class DiagnosticReportService
             }
         }
 
-        return DefaultEndpoint;
+        return UpdateServiceConfig.ResolveAddress(DefaultEndpoint);
     }
 
     internal DiagnosticReportService(

@@ -489,7 +489,7 @@ namespace WelviRo
                     using var content = new StringContent(json, Encoding.UTF8, "application/json");
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 
-                    await _httpClient.PostAsync(ActivityTrackingUrl, content, cts.Token);
+                    await _httpClient.PostAsync(UpdateServiceConfig.ResolveAddress(ActivityTrackingUrl), content, cts.Token);
                 }
                 catch
                 {

@@ -93,7 +93,7 @@ public sealed class UsageTelemetryService
             queueFilePath: Path.Combine(AppPaths.LocalAppDataRoot, "usage-queue.json"),
             identity: CreateIdentity,
             isEnabled: IsTelemetryEnabled,
-            endpointUrl: Endpoint,
+            endpointUrl: UpdateServiceConfig.ResolveAddress(Endpoint),
             heartbeatInterval: TimeSpan.FromMinutes(5))
     {
     }
