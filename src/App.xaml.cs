@@ -153,9 +153,16 @@ namespace WelviRo
                 }
             }
 
+            // Behind the licence gate: move old session files, then start the session services.
+            SessionMigrationService.MigrateFromLegacyTempRoot(SettingsService);
+            _ = ActivityTimeline.LoadAsync();
+            UsageTelemetry.StartSession();
+
             // Hidden behind the splash overlay until content is rendered
             var mainWindow = new MainWindow();
             _mainWindow = mainWindow;
+            global::App.Diagnostics.CrashReporter.Start(Dispatcher, (MainViewModel)mainWindow.DataContext);
+            InstallerCloseListener.Start(Dispatcher, mainWindow.CloseForInstaller);
             // Closing the main window ends the app even if other windows are still open.
             mainWindow.Closed += (_, _) => { StopUpdateCheckTimer(); Shutdown(); };
             mainWindow.ContentRendered += (_, _) =>
@@ -323,6 +330,9 @@ namespace WelviRo
         public static UpdateService UpdateService { get; } = new UpdateService(null);
         public static UserSettingsService SettingsService { get; } = new UserSettingsService();
         public static SavedSearchService SavedSearchService { get; } = new SavedSearchService();
+        public static UsageTelemetryService UsageTelemetry { get; } = new UsageTelemetryService();
+        public static DiagnosticReportService Diagnostics { get; } = new DiagnosticReportService();
+        public static ActivityTimelineService ActivityTimeline { get; } = new ActivityTimelineService();
         private static readonly Uri LightThemeUri = new(@"Themes/LightTheme.xaml", UriKind.Relative);
         private static readonly Uri DarkThemeUri = new(@"Themes/DarkTheme.xaml", UriKind.Relative);
         /// <summary>
