@@ -205,7 +205,7 @@ namespace WelviRo
                 var json = JsonSerializer.Serialize(request);
                 var content = new StringContent(json, Encoding.UTF8, Res.Str("License.JsonContentType"));
 
-                using var response = await _httpClient.PostAsync(UpdateServiceConfig.ResolveAddress(Res.Str("License.ActivationUrl")), content);
+                using var response = await _httpClient.PostAsync(UpdateServiceConfig.GetLicenceUrl("License.ActivationUrl"), content);
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 // Server may return an HTML error page instead of JSON on 404/500
@@ -323,7 +323,7 @@ namespace WelviRo
                 var json = JsonSerializer.Serialize(body);
                 using var content = new StringContent(json, Encoding.UTF8, Res.Str("License.JsonContentType"));
 
-                using var response = await _httpClient.PostAsync(UpdateServiceConfig.ResolveAddress(Res.Str("License.ReverifyUrl")), content);
+                using var response = await _httpClient.PostAsync(UpdateServiceConfig.GetLicenceUrl("License.ReverifyUrl"), content);
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 // HTML / unexpected body = server unreachable / misconfigured, NOT a revocation.

@@ -14,6 +14,14 @@ namespace WelviRo
 
         public static string GetUserAgentPrefix() => "WelviRo/";
 
+        /// <summary>
+        /// The licence server's addresses (keys License.ActivationUrl and License.ReverifyUrl). The
+        /// code names only the activation path; the host is the program's site.
+        /// </summary>
+        public static string GetLicenceUrl(string key) => ResolveAddress(key == "License.ReverifyUrl"
+            ? "https://welviro.example/api/reverify-activation.php"
+            : "https://welviro.example/api/check-activation.php");
+
         /// <summary>Moves <paramref name="url"/> to the host of the server-base setting, if one is set.</summary>
         public static string ResolveAddress(string url)
         {

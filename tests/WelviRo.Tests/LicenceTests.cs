@@ -1,26 +1,113 @@
 using System.IO;
+using System.Text;
+using System.Text.Json;
 using StandInServers;
 using WelviRo;
 
 namespace WelviRo.Tests;
 
-// Update check and download against the stand-in server, reached through the program's
-// server-address setting.
+[CollectionDefinition("AppPaths", DisableParallelization = true)]
+public sealed class AppPathsCollection { }
+
+// Licence, update check and download against the stand-in server, reached through the
+// program's server-address setting; the program's files go to a temporary data root.
+[Collection("AppPaths")]
 public sealed class LicenceTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("welviro-updates-").FullName;
+    private readonly string _dataRoot = Directory.CreateTempSubdirectory("welviro-data-").FullName;
     private readonly StandInServer _server;
 
     public LicenceTests()
     {
         _server = new StandInServer(_folder);
         Environment.SetEnvironmentVariable(UpdateServiceConfig.ServerBaseVariable, _server.BaseAddress);
+        AppPaths.DataRootOverride = _dataRoot;
     }
 
     public void Dispose()
     {
+        AppPaths.DataRootOverride = null;
         _server.Dispose();
         Directory.Delete(_folder, true);
+        Directory.Delete(_dataRoot, true);
+    }
+
+    private static string LicenceFile => Path.Combine(AppPaths.LocalAppDataRoot, Res.Str("License.FileName"));
+
+    private static void WriteLicence(object content) => File.WriteAllText(LicenceFile, JsonSerializer.Serialize(content));
+
+    [Fact]
+    public void FreshLicenceIsTrialWithAllDaysLeftAndIsSaved()
+    {
+        var licence = new LicenseService().GetLicense();
+
+        Assert.Equal(LicenseType.Trial, licence.Type);
+        Assert.Equal(LicenseInfo.TrialDays, licence.TrialDaysRemaining);
+        Assert.False(licence.IsTrialExpired);
+        Assert.Equal(LicenseType.Trial, new LicenseService().GetLicense().Type);
+        Assert.True(File.Exists(LicenceFile));
+    }
+
+    [Fact]
+    public void StoredTrialRulesOldTrialExpiresOldSchemaResetsCorruptFileStartsTrial()
+    {
+        var started = DateTime.UtcNow.AddDays(-31);
+        WriteLicence(new { SchemaVersion = 2, Type = "Trial", TrialStartDate = started });
+        var expired = new LicenseService().GetLicense();
+        Assert.True(expired.IsTrialExpired);
+        Assert.False(expired.IsValid);
+        Assert.Equal(0, expired.TrialDaysRemaining);
+
+        // A file from before schema 2 claiming Registered goes back to Trial, keeping its start date.
+        WriteLicence(new { SchemaVersion = 1, Type = "Registered", TrialStartDate = started, RegistrationNumber = "R-1" });
+        var migrated = new LicenseService().GetLicense();
+        Assert.Equal(LicenseType.Trial, migrated.Type);
+        Assert.Equal(started, migrated.TrialStartDate.ToUniversalTime(), TimeSpan.FromSeconds(1));
+        Assert.True(migrated.IsTrialExpired);
+
+        // A corrupt file is replaced by a fresh trial.
+        File.WriteAllText(LicenceFile, "{ not json");
+        var fresh = new LicenseService().GetLicense();
+        Assert.Equal(LicenseType.Trial, fresh.Type);
+        Assert.Equal(LicenseInfo.TrialDays, fresh.TrialDaysRemaining);
+    }
+
+    [Fact]
+    public async Task ActivationRefusedByServerKeepsTrial()
+    {
+        var service = new LicenseService();
+        var changed = 0;
+        service.GetLicense();
+        service.LicenseChanged += (_, _) => changed++;
+
+        var result = await service.VerifyRegistrationAsync("user@example.org", "secret");
+
+        Assert.False(result.Success);
+        Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
+        Assert.Equal(LicenseType.Trial, service.GetLicense().Type);
+        Assert.Equal(LicenseType.Trial, new LicenseService().GetLicense().Type);
+        Assert.Equal(0, changed);
+        var post = Assert.Single(_server.Posts);
+        Assert.Contains("machine_id", post.Body);
+    }
+
+    [Fact]
+    public void OfflineLicenceFileWithBadSignatureOrFormatIsRejected()
+    {
+        var payload = JsonSerializer.Serialize(new { registration_number = "R-1", email = "a@b.c", issued_at = DateTime.UtcNow });
+        var body = Convert.ToBase64String(Encoding.UTF8.GetBytes(payload));
+        var file = Path.Combine(_dataRoot, "licence.lic");
+        var service = new LicenseService();
+
+        File.WriteAllText(file, body + "." + Convert.ToBase64String(new byte[32]));
+        var forged = service.ImportLicenseFile(file);
+        Assert.False(forged.Success);
+        Assert.Equal(Res.Str("License.InvalidOrTampered"), forged.ErrorMessage);
+
+        File.WriteAllText(file, body);
+        Assert.Equal(Res.Str("License.BadFormat"), service.ImportLicenseFile(file).ErrorMessage);
+        Assert.Equal(LicenseType.Trial, service.GetLicense().Type);
     }
 
     private string AddInstaller(string name, byte[] bytes)
