@@ -166,4 +166,36 @@ public sealed class LicenceTests : IDisposable
         Assert.Null(older);
         Assert.Null(noError);
     }
+
+    [Fact]
+    public void OldSessionFilesMoveOutOfTempRootAndSettingsFollow()
+    {
+        var oldRoot = AppPaths.LegacyTempRoot;
+        Directory.CreateDirectory(oldRoot);
+        var moved = Path.Combine(oldRoot, "a.db");
+        File.WriteAllText(moved, "db");
+        File.WriteAllText(moved + "-wal", "wal");
+        var alreadyThere = Path.Combine(oldRoot, "b.db");
+        File.WriteAllText(Path.Combine(AppPaths.SessionsDirectory, "b.db"), "db");
+        var elsewhere = Path.Combine(_dataRoot, "c.db");
+        File.WriteAllText(elsewhere, "db");
+        File.WriteAllText(Path.Combine(oldRoot, "activity-timeline.db"), "timeline");
+        var settingsService = new UserSettingsService();
+        var settings = settingsService.Load();
+        settings.LastSessionDocuments = new List<RestoredDocument>
+        {
+            new() { DatabasePath = moved }, new() { DatabasePath = alreadyThere }, new() { DatabasePath = elsewhere },
+        };
+        settingsService.Save(settings);
+
+        SessionMigrationService.MigrateFromLegacyTempRoot(new UserSettingsService());
+
+        var target = Path.Combine(AppPaths.SessionsDirectory, "a.db");
+        Assert.True(File.Exists(target) && File.Exists(target + "-wal"));
+        Assert.False(File.Exists(moved));
+        Assert.True(File.Exists(elsewhere));
+        Assert.True(File.Exists(AppPaths.ActivityTimelineDbPath));
+        var saved = new UserSettingsService().Load().LastSessionDocuments.Select(d => d.DatabasePath);
+        Assert.Equal(new[] { target, Path.Combine(AppPaths.SessionsDirectory, "b.db"), elsewhere }, saved);
+    }
 }
