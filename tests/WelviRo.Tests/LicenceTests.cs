@@ -198,4 +198,41 @@ public sealed class LicenceTests : IDisposable
         var saved = new UserSettingsService().Load().LastSessionDocuments.Select(d => d.DatabasePath);
         Assert.Equal(new[] { target, Path.Combine(AppPaths.SessionsDirectory, "b.db"), elsewhere }, saved);
     }
+
+#if WELVIRO_APP_BUILT // UsageTelemetryService joins the build with App.xaml.cs
+    private async Task<bool> WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
+        return condition();
+    }
+
+    [Fact]
+    public async Task UsageSessionPostsStartAndEndRowsAndKeepsThemUntilAccepted()
+    {
+        var queue = Path.Combine(_dataRoot, "usage-queue.json");
+        UsageTelemetryService Create(string endpoint) => new(null, queue,
+            () => new UsageTelemetryService.TelemetryIdentity(null, "machine-1", "9.9.9"), () => true,
+            _server.BaseAddress + endpoint, TimeSpan.FromHours(1));
+
+        // A server that refuses (non-2xx) leaves the start row queued on disk.
+        var refused = Create("/api/refused.php");
+        refused.StartSession();
+        Assert.True(await WaitFor(() => _server.Posts.Count == 1));
+        await refused.FlushNowAsync();
+        Assert.Equal("session_start", Assert.Single(refused.GetPendingEvents()).Type);
+
+        // The next start reads the queue back and sends it with its own rows once accepted.
+        var service = Create("/api/app-usage.php");
+        service.StartSession();
+        Assert.True(await WaitFor(() => service.GetPendingEvents().Count == 0));
+        service.EndSession();
+        Assert.Empty(service.GetPendingEvents());
+        var bodies = _server.Posts.Where(p => p.Path == "/api/app-usage.php").Select(p => p.Body).ToList();
+        var events = bodies.SelectMany(b => JsonDocument.Parse(b).RootElement.GetProperty("events").EnumerateArray())
+            .Select(e => (Session: e.GetProperty("session_id").GetString(), Type: e.GetProperty("type").GetString())).ToList();
+        Assert.Equal(new[] { "session_start", "session_start", "session_end" }, events.Select(e => e.Type));
+        Assert.Equal(service.SessionId, events[2].Session);
+        Assert.All(bodies, b => Assert.Contains("machine-1", b));
+    }
+#endif
 }
