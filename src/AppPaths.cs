@@ -89,5 +89,9 @@ namespace WelviRo
             // raises its own error about the missing folder.
             return dir;
         }
+
+        // SQLite keeps a database's write-ahead log and shared-memory index beside it under these suffixes.
+        public const string WalSuffix = "-wal";
+        public const string ShmSuffix = "-shm";
     }
 }

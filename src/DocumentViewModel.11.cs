@@ -23,22 +23,19 @@ namespace WelviRo;
 
 public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
 {
-    private sealed partial class DeleteContext
+    /// <summary>
+    /// Chooses one of three deletion modes. An explicit messageIds list wins over everything
+    /// else. Otherwise skipMissing picks the above or below direction relative to messageId. For
+    /// example, with messageIds null, skipMissing true and messageId 500, the above-500 path runs.
+    /// The result is the repository's returned count.
+    /// </summary>
+    private async Task<long> ImportAsync2(long messageId, bool skipMissing, List<long>? messageIds, IProgress<ImportProgress> progress, CancellationToken cancelToken)
     {
-        /// <summary>
-        /// Chooses one of three deletion modes. An explicit MessageIds list wins over everything
-        /// else. Otherwise SkipMissing picks the above or below direction relative to
-        /// Filter.MessageId. For example, with MessageIds null, SkipMissing true and MessageId 500,
-        /// the above-500 path runs. The result is the repository's returned count.
-        /// </summary>
-        internal async Task<long> ImportAsync2()
-        {
-            if (MessageIds != null)
-                return await Filter.Owner.repository.DeleteMessagesAsync(MessageIds, Filter.CancelToken, Progress);
-            if (Filter.SkipMissing)
-                return await Filter.Owner.repository.DeleteAllMessagesAboveAsync(Filter.MessageId, Filter.CancelToken, Progress);
-            return await Filter.Owner.repository.DeleteAllMessagesBelowAsync(Filter.MessageId, Filter.CancelToken, Progress);
-        }
+        if (messageIds != null)
+            return await repository.DeleteMessagesAsync(messageIds, cancelToken, progress);
+        if (skipMissing)
+            return await repository.DeleteAllMessagesAboveAsync(messageId, cancelToken, progress);
+        return await repository.DeleteAllMessagesBelowAsync(messageId, cancelToken, progress);
     }
 
     /// <summary>

@@ -348,7 +348,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         if (matchCount == 0)
         {
             SelectedRawMessage = StringTable.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RefreshPagingStatus();
             StatusText = StringTable.BHP();
             return;

@@ -173,7 +173,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         columnNames.Clear();
         ClearRemoteState();
         SelectedRawMessage = StringTable.al();
-        ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+        ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
         messageTypes.Clear();
         messageTypes.Add(StringTable.aMV());
         SelectedMessageType = StringTable.aMV();

@@ -74,7 +74,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             {
                 selectedRow = null;
                 SelectedRawMessage = "";
-                ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+                ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             }
             // The offset drops by one for each deleted message and is checked again once the new
             // search has finished.

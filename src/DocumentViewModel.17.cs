@@ -74,7 +74,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             // The total record count is stored in indexStartOffset and is used by both the status
             // label and the activity text.
-            indexStartOffset = await Task.Run(() => CountAllImportedRecords(), ct);
+            indexStartOffset = await Task.Run(() => CountAllMatchesAsync(), ct);
 
             if (isNewDocument)
                 ClearSearch();
@@ -143,7 +143,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             return;
 
         if (IsReplayMarker(kind))
-            await ReplayActionAsync(actionKey);
+            await RunReplayActionAsync(actionKey);
         else
             await ShowListStateOfAsync(actionKey);
     }

@@ -45,7 +45,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 {
                     Rows = new ObservableCollection<MessageRow>();
                     SelectedRawMessage = Resources2.UiStrings.al();
-                    ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+                    ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
                     RefreshPagingStatus();
                     return true;
                 }
@@ -86,7 +86,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 Rows = new ObservableCollection<MessageRow>();
                 matchCount = 0;
                 SelectedRawMessage = Resources2.UiStrings.al();
-                ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+                ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
                 RefreshPagingStatus();
                 return true;
             }
@@ -141,7 +141,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 {
                     Rows = new ObservableCollection<MessageRow>();
                     SelectedRawMessage = Resources2.UiStrings.al();
-                    ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+                    ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
                     RefreshPagingStatus();
                     return true;
                 }
@@ -167,7 +167,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 {
                     Rows = new ObservableCollection<MessageRow>();
                     SelectedRawMessage = Resources2.UiStrings.al();
-                    ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+                    ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
                     RefreshPagingStatus();
                     return true;
                 }
@@ -210,7 +210,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         if (message == null)
         {
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             return;
         }
 
@@ -222,7 +222,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             {
                 // Cached nodes are passed through CloneParsedNode before display, so the tree
                 // stored in the cache is not the one handed to the UI.
-                var cachedRoot = ApplyMessageTypes(cached.Item2.Select(CloneParsedNode));
+                var cachedRoot = BuildRootNode(cached.Item2.Select(CloneParsedNode));
                 SelectedRawMessage = cached.Item1;
                 ParsedRoot = cachedRoot;
                 return;
@@ -239,7 +239,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 return;
             }
 
-            var root = ApplyMessageTypes(nodes.Select(CloneParsedNode));
+            var root = BuildRootNode(nodes.Select(CloneParsedNode));
             SelectedRawMessage = rawText;
             ParsedRoot = root;
             // The cache keeps the nodes that were never passed through CloneParsedNode, so a later
@@ -253,7 +253,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Any other parse failure clears both the raw text and the tree.
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
         }
         finally
         {

@@ -206,7 +206,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             ? NoOpDisposable.Instance
             : await PauseIndexingAsync();
         // If the token is already cancelled, Task.Run never starts the operation.
-        return await Task.Run(() => operation(_repository!, cancellationToken), cancellationToken);
+        return await Task.Run(() => operation(repository!, cancellationToken), cancellationToken);
     }
 
     private async Task<string> BuildExportText(

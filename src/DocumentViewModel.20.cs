@@ -227,7 +227,7 @@ namespace WelviRo
                 var progress = new Progress<PhiRemovalProgress>(p =>
                 {
                     if (!silent)
-                        ReportStageProgress(p.Stage, p.Processed, p.Total);
+                        ReportStageProgress(p.Stage, p.ProcessedMessages, p.TotalMessages);
                 });
                 // Any running export is cancelled before the messages are rewritten.
                 exportCancellation?.Cancel();

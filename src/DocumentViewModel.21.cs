@@ -178,7 +178,7 @@ public sealed partial class DocumentViewModel
         // Cleared so the note reflects only this run. A default note is set only when the step
         // fails without providing one.
         LastReplayNote = null;
-        bool ok = await ExecuteReplayStepAsync(replayKey);
+        bool ok = await DispatchActionAsync(replayKey);
         if (!ok && LastReplayNote == null)
             LastReplayNote = Resources2.UiStrings.BiA();
         return ok;

@@ -17,7 +17,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using WelviRo.Core;
 
 namespace WelviRo
 {
@@ -241,7 +240,7 @@ namespace WelviRo
                     int field = root.GetProperty(Resources2.UiStrings.Bid()).GetInt32();
                     int component = root.GetProperty(Resources2.UiStrings.BiE()).GetInt32();
                     int subComponent = ReadOptionalInt(root, Resources2.UiStrings.Bie(), 0);
-                    await RemoveExcludeFieldFiltersByPathAsync(segment, field, component, subComponent, ParseFieldCondition(root));
+                    await RemoveExcludeFieldFilterAsync(segment, field, component, subComponent, ParseFieldCondition(root));
                     return true;
                 }
 
@@ -255,7 +254,7 @@ namespace WelviRo
                     string value = root.GetProperty(Resources2.UiStrings.Big()).GetString();
                     // When the payload cannot be applied, the edit is abandoned and the action
                     // reports false.
-                    if (!await ApplyPayloadAsync(root))
+                    if (!await ApplyMessagePayloadAsync(root))
                     {
                         return false;
                     }
@@ -274,7 +273,7 @@ namespace WelviRo
                     // A missing segment index means 1, so a payload without one acts on the
                     // segment instance numbered 1.
                     int segmentIndex = ReadOptionalInt(root, Resources2.UiStrings.Bih(), 1);
-                    if (!await ApplyPayloadAsync(root))
+                    if (!await ApplyMessagePayloadAsync(root))
                     {
                         return false;
                     }
@@ -286,7 +285,7 @@ namespace WelviRo
                 {
                     string segment = root.GetProperty(Resources2.UiStrings.gZ()).GetString();
                     int segmentIndex = ReadOptionalInt(root, Resources2.UiStrings.Bih(), 1);
-                    if (!await ApplyPayloadAsync(root))
+                    if (!await ApplyMessagePayloadAsync(root))
                     {
                         return false;
                     }
@@ -302,7 +301,7 @@ namespace WelviRo
                     int segmentIndex = ReadOptionalInt(root, Resources2.UiStrings.Bih(), 1);
                     int field = root.GetProperty(Resources2.UiStrings.Bid()).GetInt32();
                     int repetition = ReadOptionalInt(root, Resources2.UiStrings.BiH(), 0);
-                    if (!await ApplyPayloadAsync(root))
+                    if (!await ApplyMessagePayloadAsync(root))
                     {
                         return false;
                     }
@@ -400,7 +399,7 @@ namespace WelviRo
                 {
                     // Removes patient data from the selected message only after the payload step
                     // succeeds.
-                    if (!await ApplyPayloadAsync(root))
+                    if (!await ApplyMessagePayloadAsync(root))
                     {
                         return false;
                     }

@@ -130,45 +130,29 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
 
         // Before parsing, the index build is stopped and search state is reset, so nothing queries
-        // the repository while ImportPathsAsync resets and refills it.
-        IsBusy = true;
+        // the repository while ImportPathsAsync refills it.
+        IsImportInProgress = true;
         IsSessionRestorable = false;
         Title = Resources2.UiStrings.aMv();
         StatusText = $"{Resources2.UiStrings.@as()} {files.Length}{Resources2.UiStrings.aNj()}";
-        CancelIndexBuild();
+        importCancellation?.Cancel();
         IsDetached = false;
-        ApplyListReadOnly(false);
-        ResetSearchState();
-        NotifySearchAvailability();
-        NotifyPostCompleteAvailability();
+        ClearSearch();
 
         try
         {
             // Replaces filterCancellation, which CancelImport cancels, and forgets lastSearchKey.
             var cancellationToken = ResetImportToken();
             var progress = CreateProgressReporter();
-            var archiveWarnings = await ImportPathsAsync(files, progress, ExcludeAcks, cancellationToken);
+            var messageTypes = await ImportPathsAsync(files, progress, ExcludeAcks, cancellationToken);
 
-            // After a successful import the results are emptied rather than loaded: page 0, no
-            // matches and an empty tree, so the list starts blank over the new data.
-            Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
-            SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
-            matchCount = 0;
-            RaisePropertyChanged(nameof(ParsedRoot));
-            RefreshPagingStatus();
+            // After a successful import the message types, the total and the first page of the
+            // new data are loaded.
+            ApplyMessageTypes(messageTypes);
+            indexStartOffset = await Task.Run(CountAllMatchesAsync, cancellationToken);
+            await NewSearchAsync(cancellationToken);
 
-            StatusText = $"{Resources2.UiStrings.Ig()} {RowCount:n0} {Resources2.UiStrings.@as()} {files.Length} {Resources2.UiStrings.aNa()}{(excludeAcks ? Resources2.UiStrings.aNi() : Resources2.UiStrings.aMZ())}";
-            if (archiveWarnings.Count > 0)
-            {
-                // Warnings collected by the file reader are joined with semicolons after the
-                // summary.
-                StatusText += $"  -  {string.Join("; ", archiveWarnings)}";
-            }
-
+            StatusText = $"{Resources2.UiStrings.Ig()} {indexStartOffset:n0} {Resources2.UiStrings.@as()} {files.Length} {Resources2.UiStrings.aNa()}{(excludeAcks ? Resources2.UiStrings.aNi() : Resources2.UiStrings.aMZ())}";
             return true;
         }
         catch (OperationCanceledException)
@@ -176,12 +160,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // Cancellation clears the results but keeps columnNames, so the same files can be
             // imported again.
             Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
+            pageIndexBase = 0;
+            pageCount = 0;
             matchCount = 0;
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RaisePropertyChanged(nameof(ParsedRoot));
             RefreshPagingStatus();
             StatusText = Resources2.UiStrings.aNR();
@@ -192,7 +175,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Computed before anything is cleared. If files were listed or rows existed, the list
             // and title are dropped. Otherwise the message gets the aNj prefix.
-            var hadContent = RowCount > 0 || columnNames.Count > 0;
+            var hadContent = indexStartOffset > 0 || columnNames.Count > 0;
             if (hadContent)
             {
                 columnNames.Clear();
@@ -201,14 +184,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             }
 
             Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
+            pageIndexBase = 0;
+            pageCount = 0;
             matchCount = 0;
-            NotifySearchAvailability();
-            NotifyPostCompleteAvailability();
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RaisePropertyChanged(nameof(ParsedRoot));
             RefreshPagingStatus();
             StatusText = (hadContent
@@ -222,8 +202,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Runs on success, cancellation and failure alike, so busy is always cleared and the
             // token source released.
-            IsBusy = false;
-            ClearImportTokenSource();
+            IsImportInProgress = false;
+            filterCancellation?.Dispose();
+            filterCancellation = null;
         }
     }
 
@@ -271,19 +252,21 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         return new Progress<ImportProgress>(ReportImportProgress);
     }
 
-    public async Task ImportFromTextAsync(string text, bool append = false)
+    public async Task ImportFromTextAsync(string text, bool newSession = true)
     {
-        // aNr writes the text to a temporary file, which the finally block deletes after success,
+        // The text goes to a temporary file, which the finally block deletes after success,
         // failure or cancellation.
-        var tempFile = Resources2.UiStrings.aNr(text);
+        var tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        await File.WriteAllTextAsync(tempFile, text);
         try
         {
-            if (append)
+            if (!newSession)
             {
                 _ = await AppendFilesAsync([tempFile]);
             }
             else
             {
+                AddFiles([tempFile]);
                 _ = await ImportAsync();
             }
         }
@@ -300,19 +283,20 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         try
         {
             IsDetached = false;
-            ApplyListReadOnly(false);
-            CancelIndexBuild();
+            importCancellation?.Cancel();
             columnNames.Clear();
             IsSessionRestorable = false;
-            await Resources2.UiStrings.aD(() => repository.ClearDataFile());
+            await Task.Run(() => repository.ClearDataFile());
             repository.Reset();
             Title = Resources2.UiStrings.aMv();
-            ResetSearchState();
+            ClearSearch();
+            Rows = [];
+            indexStartOffset = 0;
+            matchCount = 0;
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RaisePropertyChanged(nameof(ParsedRoot));
             RefreshPagingStatus();
-            NotifySearchAvailability();
             StatusText = Resources2.UiStrings.amB();
         }
         catch (Exception ex)
@@ -543,104 +527,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    /// <summary>
-    /// Re-parses every path in columnNames into a reset repository, without progress,
-    /// acknowledgment filtering or warnings. It first cancels and replaces importCancellation,
-    /// which the index build uses, and drops intraImportHoldCts.
-    /// </summary>
-    public async Task NewSearchAsync(System.Threading.CancellationToken ct = default)
-    {
-        lastSearchKey = null;
-        filterCancellation?.Dispose();
-        filterCancellation = new CancellationTokenSource();
-        var cancellationToken = filterCancellation.Token;
-
-        IsBusy = true;
-
-        importCancellation?.Cancel();
-        importCancellation?.Dispose();
-        importCancellation = new CancellationTokenSource();
-        intraImportHoldCts?.Dispose();
-        intraImportHoldCts = null;
-
-        try
-        {
-            StatusText = Resources2.UiStrings.aNb;
-            repository.Reset();
-
-            var parser = new Hl7Parser();
-            using var chunkWriter = new SqliteChunkWriter(repository, cancellationToken);
-            const int ChunkSize = 5000;
-            var chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-            long nextId = 1;
-
-            // The lambda captures parser, chunk, nextId and chunkWriter, so all chunk handling
-            // happens on the pool thread.
-            await Task.Run(() =>
-            {
-                foreach (var file in columnNames)
-                {
-                    // Passing null means no warning list is collected.
-                    _ = Resources2.UiStrings.abI(file, null, parser, () =>
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
-
-                        while (true)
-                        {
-                            while (parser.TryRead(out var message))
-                            {
-                                chunk.Add((nextId++, message));
-                                if (chunk.Count >= ChunkSize)
-                                {
-                                    chunkWriter.Enqueue(chunk);
-                                    chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-                                }
-                            }
-
-                            if (chunk.Count > 0)
-                            {
-                                chunkWriter.Enqueue(chunk);
-                                chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-                            }
-
-                            if (parser.AwaitNext() == false)
-                            {
-                                continue;
-                            }
-
-                            break;
-                        }
-                    });
-                }
-
-                chunkWriter.Finish();
-            }, cancellationToken);
-
-            Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
-            SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
-            matchCount = 0L;
-            RaisePropertyChanged(nameof(ParsedRoot));
-            RefreshPagingStatus();
-            IsDetached = false;
-            // On success the results are emptied and the detached flag cleared. Any error,
-            // including cancellation, is logged and shown, and busy is always cleared.
-            StatusText = $"{Resources2.UiStrings.Ig()} {RowCount:n0} {Resources2.UiStrings.aMW()}";
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Error(Resources2.UiStrings.aNS(), ex);
-            StatusText = Resources2.UiStrings.aMY + AppLogger.Describe(ex);
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
-
     public bool IsSearchIndexBuilding
     {
         get => indexBuilding;
@@ -733,7 +619,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         lastSearchKey = status;
         Rows = new ObservableCollection<MessageRow>();
         SelectedRawMessage = Resources2.UiStrings.al();
-        ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+        ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
         matchCount = 0L;
         RefreshPagingStatus();
         StatusText = status;

@@ -433,7 +433,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         pendingReload = false;
 
-        return structureTask = BuildStructureAsync();
+        return structureTask = RebuildStructureAsync();
     }
 
     /// <summary>
@@ -623,7 +623,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             rowCountText = Pluralizer.FormatWithCount(matchCount, UiStrings.HI(), UiStrings.amr())
                 + UiStrings.aK()
                 + FormatPercent(matchCount, indexStartOffset)
-                + UiStrings.aNV();
+                + UiStrings.aNV;
         }
 
         RowCountText = rowCountText;
@@ -720,7 +720,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             lastRateSampleTime = DateTime.UtcNow;
             lastRateSampleCount = processed;
-            progressAnimation?.Invoke(done, target, progressEstimateMs, true);
+            ProgressAnimationRequested?.Invoke(done, target, progressEstimateMs, true);
             return;
         }
 
@@ -751,7 +751,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         lastRateSampleTime = DateTime.UtcNow;
         lastRateSampleCount = processed;
-        progressAnimation?.Invoke(done, target, progressEstimateMs, false);
+        ProgressAnimationRequested?.Invoke(done, target, progressEstimateMs, false);
     }
 
     /// <summary>
@@ -774,7 +774,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             lastDetailSampleTime = DateTime.UtcNow;
             lastDetailSampleCount = processed;
-            progressAnimation?.Invoke(done, target, detailRateEstimate, true);
+            ProgressAnimationRequested?.Invoke(done, target, detailRateEstimate, true);
             return;
         }
 
@@ -798,7 +798,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         lastDetailSampleTime = DateTime.UtcNow;
         lastDetailSampleCount = processed;
-        progressAnimation?.Invoke(done, target, detailRateEstimate, false);
+        ProgressAnimationRequested?.Invoke(done, target, detailRateEstimate, false);
     }
 
     /// <summary>

@@ -384,7 +384,7 @@ namespace WelviRo
             }
             // Otherwise a new root is built from clones of the parsed children and passed through
             // ApplyMessageTypes.
-            ParsedRoot = ApplyMessageTypes(parsed.Children.Select(CloneParsedNode));
+            ParsedRoot = BuildRootNode(parsed.Children.Select(CloneParsedNode));
         }
 
         /// <summary>

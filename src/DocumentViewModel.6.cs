@@ -313,7 +313,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private void RaisePropertyChanged([CallerMemberName] string? name = null)
     {
         // The caller's member name is used as the property name unless one is passed in.
-        propertyChangedHandler?.Invoke(this, new PropertyChangedEventArgs(name));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
     private void ReportImportProgress(ImportProgress progress)

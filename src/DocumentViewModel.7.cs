@@ -11,8 +11,13 @@ namespace WelviRo;
 
 public sealed partial class DocumentViewModel : System.ComponentModel.INotifyPropertyChanged, System.IDisposable
 {
-    private sealed partial class IdGenerationKey : System.IEquatable<DocumentViewModel.IdGenerationKey>
+    private sealed class IdGenerationKey : System.IEquatable<DocumentViewModel.IdGenerationKey>
     {
+        private System.Collections.Generic.HashSet<long> idSet;
+        private int generation;
+
+        public bool Contains(long id) => this.idSet.Contains(id);
+
         public IdGenerationKey(System.Collections.Generic.HashSet<long> Ids, int Generation)
         {
             this.idSet = Ids;

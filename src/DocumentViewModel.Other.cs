@@ -1018,3 +1018,101 @@
         {
         }
     }
+// ---- moved from DocumentViewModel.3.cs (another version's re-import, see ReloadDataAsync) ----
+    /// <summary>
+    /// Re-parses every path in columnNames into a reset repository, without progress,
+    /// acknowledgment filtering or warnings. It first cancels and replaces importCancellation,
+    /// which the index build uses, and drops intraImportHoldCts.
+    /// </summary>
+    public async Task NewSearchAsync(System.Threading.CancellationToken ct = default)
+    {
+        lastSearchKey = null;
+        filterCancellation?.Dispose();
+        filterCancellation = new CancellationTokenSource();
+        var cancellationToken = filterCancellation.Token;
+
+        IsBusy = true;
+
+        importCancellation?.Cancel();
+        importCancellation?.Dispose();
+        importCancellation = new CancellationTokenSource();
+        intraImportHoldCts?.Dispose();
+        intraImportHoldCts = null;
+
+        try
+        {
+            StatusText = Resources2.UiStrings.aNb;
+            repository.Reset();
+
+            var parser = new Hl7Parser();
+            using var chunkWriter = new SqliteChunkWriter(repository, cancellationToken);
+            const int ChunkSize = 5000;
+            var chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
+            long nextId = 1;
+
+            // The lambda captures parser, chunk, nextId and chunkWriter, so all chunk handling
+            // happens on the pool thread.
+            await Task.Run(() =>
+            {
+                foreach (var file in columnNames)
+                {
+                    // Passing null means no warning list is collected.
+                    _ = Resources2.UiStrings.abI(file, null, parser, () =>
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+
+                        while (true)
+                        {
+                            while (parser.TryRead(out var message))
+                            {
+                                chunk.Add((nextId++, message));
+                                if (chunk.Count >= ChunkSize)
+                                {
+                                    chunkWriter.Enqueue(chunk);
+                                    chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
+                                }
+                            }
+
+                            if (chunk.Count > 0)
+                            {
+                                chunkWriter.Enqueue(chunk);
+                                chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
+                            }
+
+                            if (parser.AwaitNext() == false)
+                            {
+                                continue;
+                            }
+
+                            break;
+                        }
+                    });
+                }
+
+                chunkWriter.Finish();
+            }, cancellationToken);
+
+            Rows = [];
+            Rows2 = [];
+            CurrentPage = 0;
+            TotalPages = 0;
+            SelectedRawMessage = Resources2.UiStrings.al();
+            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            matchCount = 0L;
+            RaisePropertyChanged(nameof(ParsedRoot));
+            RefreshPagingStatus();
+            IsDetached = false;
+            // On success the results are emptied and the detached flag cleared. Any error,
+            // including cancellation, is logged and shown, and busy is always cleared.
+            StatusText = $"{Resources2.UiStrings.Ig()} {RowCount:n0} {Resources2.UiStrings.aMW()}";
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error(Resources2.UiStrings.aNS(), ex);
+            StatusText = Resources2.UiStrings.aMY + AppLogger.Describe(ex);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }

@@ -497,7 +497,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             UpdateStatusText();
         }
 
-        if (e.PropertyName == nameof(DocumentViewModel.ProgressPercent))
+        if (e.PropertyName == nameof(DocumentViewModel.IsProgressVisible))
         {
             OnPropertyChanged(nameof(IsAnyDocumentLoading));
             OnPropertyChanged(nameof(CanAddNewTab));

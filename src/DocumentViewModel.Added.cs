@@ -1,0 +1,108 @@
+// Members of DocumentViewModel that the other pieces and their callers use and no piece defines.
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Threading;
+
+namespace WelviRo;
+
+public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
+{
+    // Raised by the CurrentMatchIndex and TotalMatchCount setters.
+    public string CurrentMatchCountDisplay => TotalMatchCount == 0 ? string.Empty : $"{CurrentMatchIndex + 1}/{TotalMatchCount}";
+
+    public bool HasZeroMatch => TotalMatchCount == 0;
+
+    public bool IsNoMatch => TotalMatchCount == 0 || CurrentMatchIndex < 0;
+
+    // Lets the dispatcher run its queued work down to the given priority before the caller goes on.
+    private static async Task DelayAtPriority(DispatcherPriority priority) => await Dispatcher.Yield(priority);
+
+    // MainViewModel closes a tab with this: waits for the background work, disposes the store and,
+    // when asked, deletes the database file with its two side files.
+    public Task ReleaseStorageAsync(bool deleteBackingFiles) => new DatabaseReleaseContext
+    {
+        Owner = this,
+        PendingTask = backgroundTask,
+        DeleteBackups = deleteBackingFiles,
+        DatabasePath2 = databasePath,
+    }.ReleaseDatabaseAsync();
+
+    // A file still held by a pooled connection is retried a few times after the pool is cleared.
+    private static async Task DeleteWithRetryAsync(string path, Action clearPool)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
+                return;
+            }
+            catch (IOException) when (attempt < 4)
+            {
+                clearPool();
+                await Task.Delay(100 * (attempt + 1)).ConfigureAwait(false);
+            }
+        }
+    }
+
+    // The background steps below are the bodies the pieces hand to Task.Run; each runs through the
+    // state class that holds its logic, or straight through the repository.
+    private Task<List<string>> LoadColumnNamesAsync() => repository.GetMessageTypesAsync();
+
+    private Task<List<UniqueValue>> ScanUniqueValuesAsync(SearchRequest request, string segmentId, int fieldIndex, int componentIndex, int repeatIndex,
+        FieldCondition? condition, bool skipEmptyFields, string suffix, long total, Stopwatch clock, ProgressEstimator estimator, Dispatcher? dispatcher, CancellationToken token) =>
+        new UniqueValueLoadContext
+        {
+            Owner = this, Source = request, SegmentId = segmentId, FieldIndex = fieldIndex, ComponentIndex = componentIndex, RepeatIndex = repeatIndex,
+            Condition = condition, SkipEmptyFields = skipEmptyFields, Suffix = suffix, Total = total, Clock = clock, Estimator = estimator,
+            Dispatcher = dispatcher, Token = token,
+        }.ScanUniqueValues();
+
+    private Task<AdvancedSearchResult> SearchAdvancedAsync(List<SearchCriteria> groups, bool useAndLogic, long offset, int pageSize, IProgress<int>? progress, CancellationToken ct) =>
+        repository.AdvancedSearchAsync(groups, useAndLogic, offset, pageSize, progress, ct);
+
+    private Task<List<long>> ListMatchingIdsAsync(string query, string? messageType, MessageSort sort, CancellationToken ct) =>
+        new MatchingIdsQuery { Owner = this, Query5 = query, Type2 = messageType, Sort3 = sort, Token = ct }.ListMatchingIdsAsync();
+
+    private Task<List<string>> ImportSingleFileAsync(string path, Progress<ImportProgress> progress, CancellationToken ct) =>
+        new ImportJob { FilePath = path, Progress = progress, Reporter = new ImportContext2 { Owner = this, Token = ct } }.RunSingleFileImport();
+
+    private Task<List<MessageRow>> FetchPageAsync(List<long> ids, int skip) =>
+        new FetchMessagesContext { Ids3 = ids, Skip = skip, Counter = new CountContext { Owner = this } }.FetchPageByIds();
+
+    private Task<long> CountMatchesAsync(string query, string? messageType, CancellationToken ct) =>
+        new CountContext { Owner = this, Query3 = query, MessageType = messageType, Token = ct }.CountMatches();
+
+    private Task<SearchPageResult> SearchPageAsync(string query, string? messageType, int offset, MessageSort sort, CancellationToken ct) =>
+        new SearchPageContext { Offset = offset, Sort2 = sort, Context = new CountContext { Owner = this, Query3 = query, MessageType = messageType, Token = ct } }.SearchPage();
+
+    private Task<SearchPageResult> SearchFirstPageAsync(string query, string? messageType, CancellationToken ct) =>
+        repository.SearchPageAsync(query, messageType, 0L, 250, ct);
+
+    private (string, List<ParsedNode>) ParseMessage(MessageRow message, bool strict, CancellationToken token) =>
+        new MessageSelectContext { Owner = this, Message = message, Strict = strict, Token = token }.ParseMessage();
+
+    private Task RemovePhiFromAllAsync(IProgress<PhiRemovalProgress> progress, CancellationToken ct) =>
+        repository.RemovePhiFromAllInDatabaseAsync(ct, progress);
+
+    private Task BuildSearchIndex(IProgress<ImportProgress> progress, long startOffset, CancellationToken ct) =>
+        new ImportScope { Owner = this, Progress = progress, StartOffset = startOffset, Token = ct }.BuildSearchIndex();
+
+    private void ReportScanProgress(string key, (long, long) sample) =>
+        new ProgressSampleHandler { Owner = this, Key = key }.ReportScanProgress(sample);
+
+    private Task<FilteredScanResult> ScanFilteredMessagesAsync(string query, string? messageType, List<FieldFilter> filters, IProgress<(long, long)> progress, CancellationToken ct) =>
+        repository.ScanFilteredMessagesAsync(query, messageType, filters, int.MaxValue, progress, 0L, ct);
+
+    // Keeps messageId: with an explicit list only those ids go, otherwise every other message.
+    private Task<long> DeleteMessagesAsync(long messageId, List<long>? toDelete, IProgress<ImportProgress> progress, CancellationToken ct) =>
+        toDelete != null ? repository.DeleteMessagesAsync(toDelete, ct, progress) : repository.DeleteAllMessagesExceptAsync(messageId, ct, progress);
+
+    private Task<long> CountWithFieldFilterAsync(SearchRequest request, CancellationToken ct) =>
+        new CountRequest { Owner = this, Criteria = request, Token = ct }.CountWithFieldFilterAsync();
+
+    private Task<long> CountAsync(SearchRequest request, CancellationToken ct) =>
+        new CountRequest { Owner = this, Criteria = request, Token = ct }.CountAsync();
+}
