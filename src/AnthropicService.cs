@@ -33,12 +33,18 @@ namespace WelviRo
         /// <summary>
         /// Address that TestAiServiceConnectivityAsync probes with a plain GET.
         /// </summary>
-        private const string ProxyUrl = "https://proxy.example/api/ai-proxy.php";
+        private static string ProxyUrl => ProxyBase + "/ai-proxy.php";
+        /// <summary>
+        /// The proxy's address: the setting WELVIRO_AI_PROXY (e.g. a server on this machine), or the
+        /// address the program names when it is not set.
+        /// </summary>
+        private static string ProxyBase => Environment.GetEnvironmentVariable("WELVIRO_AI_PROXY") is { Length: > 0 } b
+            ? b.TrimEnd('/') : "https://proxy.example/api";
         /// <summary>
         /// Endpoint for ClaimPlannerRunAsync, which POSTs the plan id and the local date there with
         /// the license key in a header.
         /// </summary>
-        private const string PlannerRunUrl = "https://proxy.example/api/planner-run.php";
+        private static string PlannerRunUrl => ProxyBase + "/planner-run.php";
         private const string Haiku = "claude-haiku-4-5-20251001";
         private const string Sonnet = "claude-sonnet-4-6";
 

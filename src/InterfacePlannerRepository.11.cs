@@ -6,7 +6,6 @@
  * either order.
  */
 using WelviRo;
-using WelviRo.Models;
 using Microsoft.Data.Sqlite;
 using System.Collections.Concurrent;
 using System.Text.Json;

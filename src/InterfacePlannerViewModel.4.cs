@@ -6,7 +6,6 @@
  * thread and saves them against the active plan.
  */
 using System.ComponentModel;
-using WelviRo.Services;
 
 namespace WelviRo;
 

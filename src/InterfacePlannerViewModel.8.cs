@@ -7,7 +7,6 @@
  * errors end the whole run, and IsAnalyzing is always reset at the end.
  */
 using ApiPayloads;
-using WelviRo.Common;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
