@@ -47,6 +47,9 @@ public sealed partial class InterfacePlannerRepository
     private static FieldOptionality ParseFieldOptionality(string? label) =>
         Enum.TryParse<FieldOptionality>(label, true, out var o) ? o : FieldOptionality.Optional;
 
+    /// <summary>An analysis result's optionality is already its label text.</summary>
+    private static string GetOptionalityLabel(string? label) => label ?? nameof(FieldOptionality.Optional);
+
     public static byte[] CompressBytes(byte[] data)
     {
         using var output = new MemoryStream();

@@ -1113,7 +1113,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 FieldPath = reader.GetString(4),
                 Segment = reader.GetString(5),
                 DataType = dataType,
-                Optionality = ParseFieldOptionality(reader.GetString(7)),
+                Optionality = reader.GetString(7),
                 IsRepeating = reader.GetInt32(8) != 0,
                 ValueCount = reader.GetInt32(9),
                 SortOrder = reader.GetInt32(10),

@@ -142,7 +142,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                             // The token is given only to Task.Run, not to the enrichment call, so
                             // once a call has started it runs to the end.
                             var enriched = await Task.Run(
-                                () => AnthropicService.EnrichFieldsAsync(evtFields, section.Text, section.EventType),
+                                () => aiService.EnrichFieldsAsync(section.Text, section.EventType, evtFields, apiKey, ct, null),
                                 ct);
                             // ToDictionary throws on two enriched entries with the same path in
                             // any casing; that exception lands in the catch below, and the whole
@@ -192,8 +192,8 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                     // The whole joined text goes to the extraction service along with the progress
                     // reporter and the token; its exceptions are not caught locally and end the
                     // pass in the outer handlers.
-                    result = await Task.Run(() => SpecExtractionService.ExtractSpecificationAsync(
-                        combinedText, null, null, innerProgress, ct), ct);
+                    result = await Task.Run(() => aiService.ExtractSpecFieldsAsync(
+                        combinedText, apiKey, innerProgress, ct), ct);
                 }
 
                 AppendAiLog(UiStrings.EmptyText());

@@ -22,6 +22,20 @@ public sealed class PlanEventType : INotifyPropertyChanged
     public string DisplayName { get; set; }             // e.g. "Admit/Check-In"
     public List<string> TriggerEvents { get; set; } = new(); // e.g. ["ADT^A04", "ADT^A05"]
 
+    // The names the planner database stores these under.
+    public string EventCode { get => EventType; set => EventType = value; }
+    public string? TriggerEvent
+    {
+        get => TriggerEvents.Count == 0 ? null : string.Join(",", TriggerEvents);
+        set => TriggerEvents = (value ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+    }
+    public string? Notes { get; set; }
+    public bool Selected => IsSelected;
+
+    /// <summary>The connections the event is sent on and received on (step 2 needs one of each).</summary>
+    public IReadOnlyList<string> SendingPaths => string.IsNullOrWhiteSpace(OutboundConnectionName) ? Array.Empty<string>() : new[] { OutboundConnectionName };
+    public IReadOnlyList<string> ReceivingPaths => string.IsNullOrWhiteSpace(InboundConnectionName) ? Array.Empty<string>() : new[] { InboundConnectionName };
+
     /// <summary>Sort order within a plan.</summary>
     public int SortOrder { get; set; }
 

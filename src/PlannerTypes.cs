@@ -14,7 +14,11 @@ public enum SpecDocumentType { Pdf, Docx, Xlsx, Other }
 
 public enum SourceFileType { RawHl7Example }
 
-public enum PlannerRunOutcome { Proceed, AlreadyCalled, Refused, Failed, Acquired, Reacquired }
+/// <summary>
+/// The proxy's answer to a planner-run claim. Acquired and Reacquired are the view model's names
+/// for a first claim of the day (Proceed) and a repeated one (AlreadyCalled).
+/// </summary>
+public enum PlannerRunOutcome { Proceed, AlreadyCalled, Refused, Failed, Acquired = Proceed, Reacquired = AlreadyCalled }
 
 /// <summary>Condition kinds an analysed field can carry; None means unconditional.</summary>
 public static class AnalysisConditionKind

@@ -21,6 +21,18 @@ public sealed class SourceFile
     public int MessageCount { get; set; }
     public DateTime ImportedAt { get; set; } = DateTime.UtcNow;
 
+    // The names the planner database stores these under; the stored bytes travel as base64 text.
+    public string Filename { get => FileName; set => FileName = value; }
+    public string? Content
+    {
+        get => Convert.ToBase64String(FileDataCompressed);
+        set => FileDataCompressed = string.IsNullOrEmpty(value) ? Array.Empty<byte>() : Convert.FromBase64String(value);
+    }
+
+    public string OriginalPath { get; set; } = "";
+    public SourceFileType FileType { get; set; }
+    public int SortOrder { get; set; }
+
     /// <summary>
     /// Built again on every read from MessageCount and left out of JSON, so only the number is
     /// saved; the wording comes from Pluralizer.

@@ -21,4 +21,16 @@ public sealed class SourceUniqueValue
 
     /// <summary>The actual component separator character used in the source file (e.g. '^').</summary>
     public char? ComponentSeparator { get; set; }
+
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+    public InterfaceDirection Direction { get; set; }
+    public string? SourceFileId { get; set; }
+    public string SourceFileName { get; set; } = "";
+    public string SegmentId { get; set; } = "";
+    public int? FieldNumber { get; set; }
+    public int? ComponentNumber { get; set; }
+    public int? SubComponentNumber { get; set; }
+
+    // The name the planner database stores the count under.
+    public int Occurrences { get => OccurrenceCount; set => OccurrenceCount = value; }
 }

@@ -20,4 +20,20 @@ public sealed class SpecDocument
     public byte[] FileData { get; set; } = Array.Empty<byte>();
     public string ExtractedText { get; set; }
     public DateTime ImportedAt { get; set; } = DateTime.UtcNow;
+
+    // The names the planner database stores these under.
+    public string DocumentName { get => FileName; set => FileName = value; }
+    public string RawMarkdown { get => ExtractedText; set => ExtractedText = value; }
+    public DateTime UploadedAt { get => ImportedAt; set => ImportedAt = value; }
+
+    public string? VendorName { get; set; }
+    public string? VendorVersion { get; set; }
+    public string? VendorConformanceProfile { get; set; }
+    public string? VendorSection { get; set; }
+    public string? VendorTableSection { get; set; }
+    public List<string> ParseWarnings { get; set; } = new();
+    public bool IsPrimarySpec { get; set; }
+
+    /// <summary>Whether the document takes part in AI extraction (its text is ready).</summary>
+    public bool IsProcessed { get; set; } = true;
 }

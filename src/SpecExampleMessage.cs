@@ -24,4 +24,13 @@ public sealed class SpecExampleMessage
 
     /// <summary>Which SpecDocument this example was extracted from.</summary>
     public string SourceDocumentId { get; set; }
+
+    // The names the planner database stores these under.
+    public string SpecDocumentId { get => SourceDocumentId; set => SourceDocumentId = value; }
+    public string EventType { get => EventTypeId; set => EventTypeId = value; }
+    public string MessageText { get => RawMessage; set => RawMessage = value; }
+
+    public MessageCategory Category { get; set; }
+    public List<string> SegmentIdsPresent { get; set; } = new();
+    public int SortOrder { get; set; }
 }

@@ -49,6 +49,12 @@ public sealed class SpecField
     public bool UserEdited { get; set; }
     public int SortOrder { get; set; }
 
+    /// <summary>The spec document the field was extracted from.</summary>
+    public string? SpecDocumentId { get; set; }
+
+    /// <summary>The event type named beside the field in the spec (e.g. "ADT^A04"), if any.</summary>
+    public string? EventType { get; set; }
+
     /// <summary>
     /// Copies every property, including Id, so the clone keeps the same identity; the two nullable
     /// lists get new List instances, so adding or removing items on the copy leaves the original
