@@ -198,7 +198,8 @@ public sealed partial class InterfacePlannerRepository : IDisposable
     }
 
     /// <summary>
-    /// Returns null when no row has this Id; otherwise maps the first row through MapPlan.
+    /// Returns null when no row has this Id; otherwise maps the first row through MapPlan and adds
+    /// the plan's event types.
     /// </summary>
     public async Task<InterfacePlan?> LoadPlanAsync(string id, CancellationToken ct = default)
     {
@@ -207,7 +208,14 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         cmd.CommandText = "SELECT Id, Name, Description, CreatedAt, UpdatedAt, Status FROM plans WHERE Id = @Id";
         cmd.Parameters.AddWithValue("@Id", id);
         await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
-        return await reader.ReadAsync(ct).ConfigureAwait(false) ? MapPlan(reader) : null;
+        var plan = await reader.ReadAsync(ct).ConfigureAwait(false) ? MapPlan(reader) : null;
+        // The plan comes back with its event types; only ticked ones are saved, so all are ticked.
+        if (plan != null)
+        {
+            plan.EventTypes = await LoadEventTypesAsync(id, ct).ConfigureAwait(false);
+            plan.EventTypes.ForEach(et => et.IsSelected = true);
+        }
+        return plan;
     }
 
     public async Task<List<InterfacePlan>> LoadAllPlansAsync(CancellationToken ct = default)

@@ -14,6 +14,9 @@ public enum SpecDocumentType { Pdf, Docx, Xlsx, Other }
 
 public enum SourceFileType { RawHl7Example }
 
+/// <summary>What an example message in a spec shows; the planner keeps them all as Other.</summary>
+public enum MessageCategory { Other }
+
 /// <summary>
 /// The proxy's answer to a planner-run claim. Acquired and Reacquired are the view model's names
 /// for a first claim of the day (Proceed) and a repeated one (AlreadyCalled).
