@@ -33,7 +33,10 @@ namespace WelviRo
         string FieldPath,
         string FieldName,
         List<string> SpecValues,
-        List<string> SourceValues);
+        List<string> SourceValues)
+    {
+        public FieldValueComparison() : this("", "", null, null) { }
+    }
 
     public sealed record TranslationSuggestion(
         string FieldPath,

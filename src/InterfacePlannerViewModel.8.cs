@@ -46,9 +46,9 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
         {
             // Ensure plan is saved to DB before FK-dependent operations
             await SavePlanAsync();
-            // If no plan is active the id falls back to 0, and that 0 is passed to every
-            // repository call below.
-            var planId = activePlan?.Id ?? 0;
+            // If no plan is active the id falls back to an empty string, and that is passed to
+            // every repository call below.
+            var planId = activePlan?.Id ?? "";
 
             // Sets with no files are skipped here and in the loop, so progress counts only the
             // sets that will actually run.
@@ -64,9 +64,9 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                 // becomes "ADT".
                 var eventCode = eventType.EventType.Split('^')[0].ToUpperInvariant();
 
-                // A field with EventTypeId 0 applies to every event type, and the others apply
+                // A field with no EventTypeId applies to every event type, and the others apply
                 // only to their own type.
-                var routeFields = ExtractedFields.Where(f => f.EventTypeId == 0 || f.EventTypeId == eventType.Id).ToList();
+                var routeFields = ExtractedFields.Where(f => string.IsNullOrEmpty(f.EventTypeId) || f.EventTypeId == eventType.Id).ToList();
                 // Only when the spec includes MSH-9 at all are the message code (9.1) and trigger
                 // (9.2) checks forced to match this event set. Entries are cloned before their
                 // values are changed, so ExtractedFields, which every set shares, stays as it was.
@@ -157,15 +157,11 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
 
                     // The token goes to both the parser and Task.Run, so a cancel can stop the
                     // work before it starts or while it runs.
-                    var (uniqueValues, msgCount, bytes) = await Task.Run(
-                        () => SourceAnalyzer.ExtractUniqueValues(
-                            file.FilePath, routeFields,
-                            eventType.MessageTypeFilter, eventType.TriggerEvents,
-                            eventType.MatchType, progress,
-                            intfSchema:  eventType.IntfSchema,
-                            intfTypeId:  eventType.IntfTypeId,
-                            intfSubTypeId: eventType.IntfSubTypeId,
-                            ct: ct), ct);
+                    var (uniqueValues, msgCount, _) = await Task.Run(
+                        () => SourceAnalyzer.ScanUniqueValuesAsync(
+                            file.FileDataCompressed, eventCode, routeFields,
+                            planId, eventType.Id, progress, ct), ct);
+                    long bytes = InterfacePlannerRepository.DecompressBytes(file.FileDataCompressed).LongLength;
 
                     // Message and byte totals add up across every file in the set, and unique
                     // values from all files go into one list.

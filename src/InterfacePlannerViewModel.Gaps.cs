@@ -15,6 +15,12 @@ public sealed partial class InterfacePlannerViewModel
     // OnPropertyChanged raises the event through this name.
     private PropertyChangedEventHandler? propertyChangedHandler => PropertyChanged;
 
+    // RunAnalysisAsync tells the PlannerRunRefused subscribers through this name.
+    private Action<string>? plannerRunRefusedHandler => PlannerRunRefused;
+
+    /// <summary>The holder's label as the refusal message hands it on.</summary>
+    private static string WrapPlainText(string text) => text;
+
     /// <summary>Whether the HOME screen has saved plans to list.</summary>
     public bool HasSavedPlans => ExistingPlans.Count > 0;
 

@@ -55,6 +55,9 @@ public sealed class SpecField
     /// <summary>The event type named beside the field in the spec (e.g. "ADT^A04"), if any.</summary>
     public string? EventType { get; set; }
 
+    /// <summary>The repetition the field names (e.g. 2 for PID-3(2)); 0 when none is named.</summary>
+    public int RepetitionIndex { get; set; }
+
     /// <summary>
     /// Copies every property, including Id, so the clone keeps the same identity; the two nullable
     /// lists get new List instances, so adding or removing items on the copy leaves the original

@@ -45,9 +45,13 @@ public class PlannerTests
         AcceptableValues = acceptable.Length == 0 ? null : acceptable.ToList(),
     };
 
+    // Each test gets its own planner database.
+    private static void FreshDataRoot() =>
+        AppPaths.DataRootOverride = Path.Combine(Path.GetTempPath(), "welviro-planner-" + Guid.NewGuid().ToString("N"));
+
     private static InterfacePlannerRepository NewRepository()
     {
-        AppPaths.DataRootOverride = Path.Combine(Path.GetTempPath(), "welviro-planner-" + Guid.NewGuid().ToString("N"));
+        FreshDataRoot();
         return new InterfacePlannerRepository();
     }
 
@@ -125,28 +129,46 @@ public class PlannerTests
     }
 
     [Fact]
-    public async Task SourceAnalysisFindsMatchesAValueToTranslateAndAMissingField()
+    public async Task AnalysingTheSourceFindsMatchesAValueToTranslateAndAMissingFieldAndKeepsThem()
     {
+        _ = Proxy;
         var source = string.Join("\r\n",
             "MSH|^~\\&|APP|FAC|REC|RFAC|20240101120000||ADT^A04|1|P|2.5",
             "PID|1||123^^^HOSP^MR||DOE^JANE||19800101|F",
             "",
             "MSH|^~\\&|APP|FAC|REC|RFAC|20240101120100||ADT^A04|2|P|2.5",
             "PID|1||456^^^HOSP^MR||ROE^RICHARD||19700101|U") + "\r\n";
-        var fields = new List<SpecField> { Field("PID", 5, 1), Field("PID", 8, 0, "F", "M"), Field("PID", 3, 5, "PI"), Field("PID", 19) };
+        FreshDataRoot();
+        using var vm = new InterfacePlannerViewModel();
+        vm.InterfacePlanName = "ADT in";
+        var et = new PlanEventType { EventType = "ADT", IsSelected = true };
+        vm.EventTypes.Add(et);
+        foreach (var f in new[] { Field("PID", 5, 1), Field("PID", 8, 0, "F", "M"), Field("PID", 3, 5, "PI"), Field("PID", 19) })
+        {
+            f.EventTypeId = null;
+            vm.ExtractedFields.Add(f);
+        }
+        var set = new EventTypeSourceFiles(et);
+        set.Files.Add(new SourceFile { FileName = "adt.hl7", MessageCount = 2, FileDataCompressed = InterfacePlannerRepository.CompressBytes(System.Text.Encoding.UTF8.GetBytes(source)) });
+        vm.SourceFileSets.Add(set);
 
-        var (values, total, matching) = await SourceAnalyzer.ScanUniqueValuesAsync(
-            InterfacePlannerRepository.CompressBytes(System.Text.Encoding.UTF8.GetBytes(source)), "ADT", fields, "plan", "et");
-        var results = SourceAnalyzer.CompareSpecVsSource(fields, values, "plan", "et", "ADT", total);
+        await vm.RunAnalysisAsync();
 
-        Assert.Equal((2L, 2L), (total, matching));
-        AnalysisResult Of(string path) => results.Single(r => r.FieldPath == path && !r.IsSourceOnly);
+        AnalysisResult Of(string path) => vm.Results.Single(r => r.FieldPath == path && !r.IsSourceOnly);
         Assert.Equal(MatchStatus.Match, Of("PID-5.1").MatchStatus);
         // One acceptable value seen is enough for a match; none at all needs a translation.
         Assert.Equal(MatchStatus.Match, Of("PID-8").MatchStatus);
         Assert.Equal(new[] { "F", "U" }, Of("PID-8").SourceUniqueValues!.OrderBy(v => v));
         Assert.Equal((MatchStatus.TranslationNeeded, "MR"), (Of("PID-3.5").MatchStatus, Assert.Single(Of("PID-3.5").SourceUniqueValues!)));
         Assert.Equal((MatchStatus.MissingRequired, false), (Of("PID-19").MatchStatus, Of("PID-19").SourcePresent));
+        Assert.Equal((1, 1), (vm.TranslationCount, vm.MissingCount));
+
+        using var reopened = new InterfacePlannerRepository();
+        var plan = Assert.Single(await reopened.LoadAllPlansAsync());
+        Assert.Equal(("ADT in", PlanStatus.Analyzed), (plan.Name, plan.Status));
+        var kept = await reopened.LoadAnalysisResultsAsync(plan.Id);
+        Assert.Equal(MatchStatus.TranslationNeeded, kept.Single(r => r.FieldPath == "PID-3.5").MatchStatus);
+        Assert.Single(await reopened.LoadSourceFilesAsync(plan.Id));
     }
 
     [Fact]
