@@ -4,6 +4,9 @@ namespace Resources2;
 
 public static class StringTable
 {
+    public static string @do() => nameof(@do);
+    public static string @if() => nameof(@if);
+    public static string @is() => nameof(@is);
     public static string AlreadyExists() => nameof(AlreadyExists);
     public static string BBZ() => nameof(BBZ);
     public static string BBs() => nameof(BBs);
