@@ -4,6 +4,10 @@ namespace Resources2;
 
 public static class UiStrings
 {
+    public static string @as() => nameof(@as);
+    public static string @if() => nameof(@if);
+    public static string @in() => nameof(@in);
+    public static string @is() => nameof(@is);
     public static string ActivityCountSeparator() => nameof(ActivityCountSeparator);
     public static string Against() => nameof(Against);
     public static string Ahl7SpecificAn() => nameof(Ahl7SpecificAn);
@@ -578,6 +582,7 @@ public static class UiStrings
     public static string FrameErrorTail => nameof(FrameErrorTail);
     public static string FrameLimitReached => nameof(FrameLimitReached);
     public static string FramePrefix => nameof(FramePrefix);
+    public static string Fv() => nameof(Fv);
     public static string Fw() => nameof(Fw);
     public static string GA() => nameof(GA);
     public static string GB() => nameof(GB);
@@ -591,6 +596,7 @@ public static class UiStrings
     public static string Gc() => nameof(Gc);
     public static string Gd() => nameof(Gd);
     public static string Ge() => nameof(Ge);
+    public static string Gj() => nameof(Gj);
     public static string Gt() => nameof(Gt);
     public static string HA() => nameof(HA);
     public static string HB() => nameof(HB);
@@ -871,6 +877,7 @@ public static class UiStrings
     public static string VersionsPrefix() => nameof(VersionsPrefix);
     public static string WD() => nameof(WD);
     public static string WI() => nameof(WI);
+    public static string WM() => nameof(WM);
     public static string WQ() => nameof(WQ);
     public static string WR() => nameof(WR);
     public static string WS() => nameof(WS);
@@ -1272,7 +1279,9 @@ public static class UiStrings
     public static string aNQ() => nameof(aNQ);
     public static string aNR() => nameof(aNR);
     public static string aNS() => nameof(aNS);
-    public static string aNV => nameof(aNV);
+    public static string aNT() => nameof(aNT);
+    public static string aNV() => nameof(aNV);
+    public static string aNW() => nameof(aNW);
     public static string aNa() => nameof(aNa);
     public static string aNb() => nameof(aNb);
     public static string aNc() => nameof(aNc);
@@ -1291,6 +1300,10 @@ public static class UiStrings
     public static string aNp() => nameof(aNp);
     public static string aNq() => nameof(aNq);
     public static string aNr() => nameof(aNr);
+    public static string aNt() => nameof(aNt);
+    public static string aNu() => nameof(aNu);
+    public static string aNv() => nameof(aNv);
+    public static string aNw() => nameof(aNw);
     public static string aON => nameof(aON);
     public static string aOU => nameof(aOU);
     public static string aOh => nameof(aOh);
@@ -1551,6 +1564,7 @@ public static class UiStrings
     public static string amY() => nameof(amY);
     public static string amZ() => nameof(amZ);
     public static string aml() => nameof(aml);
+    public static string amm() => nameof(amm);
     public static string amr() => nameof(amr);
     public static string ams() => nameof(ams);
     public static string amt() => nameof(amt);
@@ -1613,6 +1627,7 @@ public static class UiStrings
     public static string fJ() => nameof(fJ);
     public static string fT() => nameof(fT);
     public static string fU() => nameof(fU);
+    public static string fV() => nameof(fV);
     public static string fX() => nameof(fX);
     public static string fa() => nameof(fa);
     public static string faccats() => nameof(faccats);
