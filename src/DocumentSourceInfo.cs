@@ -5,7 +5,7 @@ namespace WelviRo;
 /// <summary>
 /// Init-only properties, so each instance is fixed once it is built.
 /// </summary>
-public sealed class DocumentSourceInfo
+public sealed record DocumentSourceInfo
 {
     public string OriginalPath { get; init; } = "";
     public string SaveFileName { get; init; } = "";

@@ -192,7 +192,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 Owner.repository.Dispose();
                 // Pooled connections can keep the file open after Dispose. Clearing the pool here
                 // is needed before the files can be deleted.
-                Owner.repository.ClearConnectionPool();
+                SqliteRepository.ClearConnectionPool();
                 clearElapsedMs = stopwatch.ElapsedMilliseconds;
                 if (DeleteBackups)
                 {
@@ -205,7 +205,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                         DatabasePath2 + Resources2.UiStrings.aKL()
                     };
                     for (var index = 0; index < backupPaths.Length; index++)
-                        await DeleteWithRetryAsync(backupPaths[index], Owner.repository.ClearConnectionPool).ConfigureAwait(false);
+                        await DeleteWithRetryAsync(backupPaths[index], SqliteRepository.ClearConnectionPool).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)

@@ -110,7 +110,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             FilterScanOutcome outcome = await ScanWithFilters(StringTable.BHx(), beforeFilters, true, () =>
             {
                 SelectedMessageType = filterType;
-                filterOrder = [.. beforeFilterOrder];
+                filterOrder.Clear(); filterOrder.AddRange(beforeFilterOrder);
                 currentPage = beforeCurrentPage;
             });
             // A scan that stops before completing skips the status update and activity record, and

@@ -24,9 +24,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// </summary>
     private async Task ReplaceSegmentField(string rawText, string statusPrefix, string title)
     {
-        var closure = new RawMessageReplaceClosure();
-        closure.Owner = this;
-        closure.RawText = rawText;
         if (selectedRow is null)
         {
             return;
@@ -34,22 +31,22 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         try
         {
-            closure.MessageId = selectedRow.Id;
+            long messageId = selectedRow.Id;
             // The position is taken before the reload so the same slot can be reselected later; it
             // is -1 if the row is not in messageRows.
             var rowIndex = messageRows.IndexOf(selectedRow);
-            var identity = await ResolveIdentityAsync(closure.MessageId, default);
+            var identity = await ResolveIdentityAsync(messageId, default);
             await ReanalyseAsync(false);
             // Indexing stays paused only while the replace runs, and the handle is released when
             // the block ends, even if the replace throws.
             using (await PauseIndexingAsync())
             {
-                await Task.Run(() => closure.ReplaceRawAsync());
+                await Task.Run(() => repository.ReplaceRawMessageAsync(messageId, rawText, CancellationToken.None));
             }
 
             // The cached parse for this message and every cache built from message text are
             // dropped, or they would still show the old content.
-            parsedCache.TryRemove(closure.MessageId, out _);
+            parsedCache.TryRemove(messageId, out _);
             uniqueValueCache = null;
             ResetStructureState(false);
             advancedMatchIds = null;

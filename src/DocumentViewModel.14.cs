@@ -46,13 +46,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>Deletes a stored message, refreshes the listing and records the deletion.</summary>
     public async Task DeleteMessageAsync(long messageId)
     {
-        var closure = new DeleteMessageClosure { MessageId = messageId, Owner = this };
         // The control id is read before deletion because the rows are rebuilt by the search that
         // follows.
-        var controlId = messageRows.FirstOrDefault(closure.MatchesMessageId)?.ControlId;
+        var controlId = messageRows.FirstOrDefault(r => r.Id == messageId)?.ControlId;
         // This runs outside the try, so a failure here propagates to the caller instead of being
         // shown in StatusText.
-        var identity = await ResolveIdentityAsync(closure.MessageId, default);
+        var identity = await ResolveIdentityAsync(messageId, default);
         try
         {
             await ReanalyseAsync(false);
@@ -61,16 +60,16 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             {
                 // Any exception from the worker thread comes back through this await and reaches
                 // the catch below.
-                await Task.Run(closure.DeleteAsync);
+                await Task.Run(() => repository.DeleteMessageAsync(messageId, CancellationToken.None));
             }
             // TryRemove does nothing when the message was never parsed.
-            parsedCache.TryRemove(closure.MessageId, out _);
+            parsedCache.TryRemove(messageId, out _);
             ResetStructureState(false);
             // filteredMessageIds can be null, so the removal is skipped in that case.
-            filteredMessageIds?.Remove(closure.MessageId);
+            filteredMessageIds?.Remove(messageId);
             // The selection and parsed tree are cleared only when the deleted message was the
             // selected one.
-            if (selectedRow?.Id == closure.MessageId)
+            if (selectedRow?.Id == messageId)
             {
                 selectedRow = null;
                 SelectedRawMessage = "";

@@ -22,7 +22,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Counts, paging and the unique-value cache are reset first, so a cancelled or failed run
     /// leaves an empty first-page state rather than stale numbers.
     /// </summary>
-    private async Task ApplyFilterAsync(CancellationToken cancellationToken)
+    public async Task NewSearchAsync(CancellationToken cancellationToken = default)
     {
         messageRows.Clear();
         matchCount = 0;

@@ -28,7 +28,7 @@ namespace WelviRo
         {
             try
             {
-                (long, long) resume = await repository.GetSearchIndexResumePointAsync(cancellationToken, startOffset);
+                (long, long) resume = await repository.GetResumePointAsync(cancellationToken, startOffset);
                 // Item2 is the total; when it is zero or negative there is nothing left to index,
                 // so the point is returned without a progress report.
                 if (resume.Item2 <= 0L)

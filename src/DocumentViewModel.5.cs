@@ -24,6 +24,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using System.Threading;
+using System.Text.Json;
 
 namespace WelviRo
 {
@@ -317,24 +318,36 @@ namespace WelviRo
         #region Edit Message Analysis
 
         /// <summary>
-        /// Follows the same start pattern; in parameter order the seven values go into DocumentKey,
-        /// PageNumber, PageSize, Label, MaxRows, Total and Offset.
+        /// Writes newValue at the field path of the selected message and stores it the way the
+        /// other edits of the selected message do. MSH-1/2 and a message without text are refused
+        /// with a status, and an unchanged message stores nothing.
         /// </summary>
-        public Task UpdateFieldInSelectedMessageAsync(string segment, int fieldIndex, int componentIndex, string newValue, int fieldRepetitionIndex = 0, int segmentRepetition = 0, int subComponentIndex = 0)
+        public async Task UpdateFieldInSelectedMessageAsync(string segment, int fieldIndex, int componentIndex, string newValue, int fieldRepetitionIndex = 0, int segmentRepetition = 0, int subComponentIndex = 0)
         {
-            DocumentLoadStateMachine state = default;
-            state.Builder = AsyncTaskMethodBuilder.Create();
-            state.Owner = this;
-            state.DocumentKey = segment;
-            state.PageNumber = fieldIndex;
-            state.PageSize = componentIndex;
-            state.Label = newValue;
-            state.MaxRows = fieldRepetitionIndex;
-            state.Total = segmentRepetition;
-            state.Offset = subComponentIndex;
-            state.State = -1;
-            state.Builder.Start(ref state);
-            return state.Builder.Task;
+            var current = ResolveSelectedSegment(segment, fieldIndex);
+            if (current == null)
+                return;
+            var label = FormatFieldPath(segment, fieldIndex, componentIndex, subComponentIndex);
+            var updated = SqliteRepository.UpdateFieldInText(current, segment, fieldIndex, componentIndex, newValue ?? string.Empty, fieldRepetitionIndex, segmentRepetition, subComponentIndex);
+            if (string.Equals(updated, current, StringComparison.Ordinal))
+            {
+                StatusText = Resources2.UiStrings.BHJ() + label + Resources2.UiStrings.ay();
+                return;
+            }
+            // The payload carries what DispatchActionAsync reads back for this kind.
+            var replay = JsonSerializer.Serialize(new Dictionary<string, object?>
+            {
+                [Resources2.UiStrings.aNJ()] = Resources2.UiStrings.Bib(),
+                [Resources2.UiStrings.gZ()] = segment,
+                [Resources2.UiStrings.Bid()] = fieldIndex,
+                [Resources2.UiStrings.BiE()] = componentIndex,
+                [Resources2.UiStrings.Big()] = newValue,
+                [Resources2.UiStrings.Bie()] = subComponentIndex,
+                [Resources2.UiStrings.BiH()] = fieldRepetitionIndex,
+                [Resources2.UiStrings.Bih()] = segmentRepetition,
+                [Resources2.UiStrings.anE()] = selectedRow?.ControlId ?? Resources2.UiStrings.al(),
+            });
+            await ReplaceSegmentField(updated, Resources2.UiStrings.FieldUpdatedStatusPrefix() + label, replay);
         }
 
         #endregion

@@ -591,7 +591,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // acquired. A cancelled wait never releases a slot it never held.
             try
             {
-                await Owner.repository.BuildSearchIndexAsync(Progress, Token, indexRange);
+                await Owner.repository.BuildSearchIndexAsync(Token, Progress);
             }
             finally
             {

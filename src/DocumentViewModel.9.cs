@@ -244,7 +244,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // without it.
             if (estimate.TotalInstances == 0L)
             {
-                return ordered.Select(DelegateCache2.Instance.GetKey).ToList();
+                return ordered.Select(DelegateCache2.Instance.ToUniqueValue).ToList();
             }
 
             // Shares are worked in tenths of a percent: 1 of 3 instances scales to 333.33.
@@ -255,7 +255,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // order of the selector, to the entry whose position is in Item1. If they add up to
             // 999, exactly one entry gets one more.
             int remaining = 1000 - shares.Sum();
-            foreach ((int, double) fraction in fractions.OrderByDescending(DelegateCache2.Instance.GetFirstItem))
+            foreach ((int, double) fraction in fractions.OrderByDescending(DelegateCache2.Instance.GetFraction))
             {
                 if (remaining <= 0)
                 {

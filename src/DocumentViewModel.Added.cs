@@ -84,8 +84,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private (string, List<ParsedNode>) ParseMessage(MessageRow message, bool strict, CancellationToken token) =>
         new MessageSelectContext { Owner = this, Message = message, Strict = strict, Token = token }.ParseMessage();
 
-    private Task RemovePhiFromAllAsync(IProgress<PhiRemovalProgress> progress, CancellationToken ct) =>
-        repository.RemovePhiFromAllInDatabaseAsync(ct, progress);
+    // Every stored message goes through the repository's batch removal.
+    private async Task RemovePhiFromAllAsync(IProgress<PhiRemovalProgress> progress, CancellationToken ct) =>
+        await repository.RemovePhiFromMessagesAsync(await repository.ListMatchingIdsAsync(string.Empty, null, null, ct), ct);
 
     private Task BuildSearchIndex(IProgress<ImportProgress> progress, long startOffset, CancellationToken ct) =>
         new ImportScope { Owner = this, Progress = progress, StartOffset = startOffset, Token = ct }.BuildSearchIndex();
@@ -105,4 +106,120 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     private Task<long> CountAsync(SearchRequest request, CancellationToken ct) =>
         new CountRequest { Owner = this, Criteria = request, Token = ct }.CountAsync();
+
+    // UpdateFieldInAllMessagesAsync keeps its arguments here in call order (segment, field,
+    // component, value, subcomponent) and reads them back for the status and the activity payload.
+    private sealed class FieldUpdateProgressReporter
+    {
+        public DocumentViewModel Owner = null!;
+        public string FieldName = null!;
+        public int ComponentIndex;
+        public int SubIndex;
+        public string NewValue = null!;
+        public int ValueKind;
+        public CancellationToken CancelToken;
+        public bool Silent;
+
+        internal void ReportFieldProgress(FieldUpdateProgress progress)
+        {
+            if (!Silent)
+                Owner.ReportStageProgress(progress.Stage, progress.ProcessedMessages, progress.TotalMessages);
+        }
+    }
+
+    private sealed class FieldUpdateAllClosure
+    {
+        public FieldUpdateProgressReporter Reporter = null!;
+        public long? MessageId;
+        public Progress<FieldUpdateProgress> Progress = null!;
+
+        internal Task<int> UpdateAllFieldsAsync() => Reporter.Owner.repository.UpdateFieldInAllMessagesAsync(
+            Reporter.FieldName, Reporter.ComponentIndex, Reporter.SubIndex, Reporter.NewValue, Progress, Reporter.CancelToken, Reporter.ValueKind);
+
+        internal bool MatchesMessageId(MessageRow row) => row.Id == MessageId;
+    }
+
+    // State of RemovePhiFromMessagesAsync: the distinct ids, the row to reselect and the token.
+    private sealed class PageLoadContext
+    {
+        public DocumentViewModel Owner = null!;
+        public List<long> MessageIds = null!;
+        public long? TargetId;
+        public CancellationToken CancelToken;
+
+        internal Task RemovePhiAsync() => Owner.repository.RemovePhiFromMessagesAsync(MessageIds, CancelToken);
+
+        internal bool MatchesTargetId(MessageRow row) => row.Id == TargetId;
+
+        internal bool ContainsId(MessageRow row) => MessageIds.Contains(row.Id);
+    }
+
+    // The order entry of the field filter RemoveSingleFieldFilterAsync removes.
+    private sealed class FilterIndexContext
+    {
+        public int FilterIndex;
+        public string FilterTypeName = null!;
+
+        internal bool Matches(FilterOrderEntry entry) => entry.FilterType == FilterTypeName && entry.Index == FilterIndex;
+    }
+
+    // Parses the rows of the shown page that are not cached yet, so selecting one later finds its
+    // tree ready. A cancelled build just stops.
+    private sealed class MessageTreeBuilder
+    {
+        public DocumentViewModel Owner = null!;
+        public CancellationToken CancelToken;
+        public List<MessageRow> Messages = null!;
+        public bool StrictMode;
+
+        internal void BuildTrees()
+        {
+            try
+            {
+                foreach (var message in Messages)
+                {
+                    if (Owner.parsedCache.ContainsKey(message.Id))
+                        continue;
+                    var (raw, nodes) = new MessageSelectContext { Owner = Owner, Message = message, Strict = StrictMode, Token = CancelToken }.ParseMessage();
+                    Owner.CacheParsedTree(message.Id, raw, nodes);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+    }
+
+    // Hands import progress on to the document while CancelCheck still allows it.
+    private sealed class ImportProgressReporter
+    {
+        public Func<bool> CancelCheck = null!;
+        public DocumentViewModel Owner = null!;
+
+        internal void ReportImportProgress(ImportProgress progress)
+        {
+            if (CancelCheck())
+                Owner.ReportImportProgress(progress);
+        }
+    }
+
+    // Waits until the running search-index build has ended; returns at once when none runs.
+    private async Task WaitForSearchIndexAsync(CancellationToken ct = default)
+    {
+        while (IsSearchIndexBuilding && backgroundTask is { } task)
+        {
+            await task.WaitAsync(ct);
+            if (ReferenceEquals(task, backgroundTask))
+                break;
+        }
+    }
+
+    // Re-imports every file of the document into the initialised store and takes the message
+    // types it reports.
+    private async Task ReloadDataAsync()
+    {
+        var scope = new ExcludeAcksScope { Owner = this, Token = ResetImportToken(), ForceReimport = ExcludeAcks };
+        var work = new ImportWorkItem { Context = scope, Progress = CreateProgressReporter() };
+        ApplyMessageTypes(await Task.Run(work.RunInitializeAndImport, scope.Token));
+    }
 }

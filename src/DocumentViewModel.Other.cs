@@ -1116,3 +1116,24 @@
             IsBusy = false;
         }
     }
+// ---- moved from DocumentViewModel.5.cs (kick-off stub; the body now stands in DocumentViewModel.5.cs) ----
+        /// <summary>
+        /// Follows the same start pattern; in parameter order the seven values go into DocumentKey,
+        /// PageNumber, PageSize, Label, MaxRows, Total and Offset.
+        /// </summary>
+        public Task UpdateFieldInSelectedMessageAsync(string segment, int fieldIndex, int componentIndex, string newValue, int fieldRepetitionIndex = 0, int segmentRepetition = 0, int subComponentIndex = 0)
+        {
+            DocumentLoadStateMachine state = default;
+            state.Builder = AsyncTaskMethodBuilder.Create();
+            state.Owner = this;
+            state.DocumentKey = segment;
+            state.PageNumber = fieldIndex;
+            state.PageSize = componentIndex;
+            state.Label = newValue;
+            state.MaxRows = fieldRepetitionIndex;
+            state.Total = segmentRepetition;
+            state.Offset = subComponentIndex;
+            state.State = -1;
+            state.Builder.Start(ref state);
+            return state.Builder.Task;
+        }

@@ -195,18 +195,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         [
             new(
                 Segment: "(no message selected)",
-                SegmentName: "(no message selected)",
-                FieldDescription: "(no message selected)",
-                FieldId: null,
-                DataTypeId: null,
-                FieldIndex: 0,
-                IsLeaf: false,
+                Field: "(no message selected)",
+                FieldName: "(no message selected)",
+                DataType: null,
                 Value: null,
-                ValueType: EmbeddedContentType.None,
-                ValueTooltip: null,
-                IsHighlighted: false,
-                IsObx5: false,
-                HasEmbeddedContent: false)
+                EmbeddedContentType: EmbeddedContentType.None,
+                HasEmbeddedPdf: false)
         ];
         // The first notification goes out while tableRows still holds the single placeholder row
         // built above.
@@ -794,11 +788,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // spellings of the same file still count as a clash.
         var newKey = FileIdentityKey.From(newPath);
         // When there is no running Application, the loop sees no windows and nothing is refused.
-        foreach (var other in Application.Current?.Windows.OfType<MainWindow>() ?? [])
+        foreach (var doc in Application.Current?.Windows.OfType<MainWindow>().SelectMany(w => (w.DataContext as MainViewModel)?.Documents ?? []) ?? [])
         {
-            // This window and windows without a DocumentViewModel are skipped. Remote and staging
-            // documents in other windows are never treated as owners of a local path.
-            if (other.ViewModel == this || other.ViewModel is not DocumentViewModel doc)
+            // This document is skipped. Remote and staging documents in other tabs and windows
+            // are never treated as owners of a local path.
+            if (doc == this)
                 continue;
             var info = doc.SourceInfo;
             if (info is null || info.IsRemote)
