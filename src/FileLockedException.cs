@@ -3,6 +3,8 @@
  * name and the locking-process list before the base constructor runs, and the path and list stay
  * on the exception for callers.
  */
+using System.IO;
+
 namespace WelviRo;
 
 /// <summary>

@@ -1,0 +1,12 @@
+namespace WelviRo;
+
+/// <summary>
+/// Whether a specification requires a field.
+/// </summary>
+public enum FieldOptionality
+{
+    Required,
+    Optional,
+    Conditional,
+    RequiredButEmpty
+}
