@@ -6,6 +6,7 @@
  */
 using System.Threading;
 using System.Windows;
+using ApiPayloads;
 
 namespace WelviRo
 {

@@ -6,6 +6,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using ApiPayloads;
 
 namespace WelviRo
 {

@@ -8,6 +8,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using ApiPayloads;
 
 namespace WelviRo;
 

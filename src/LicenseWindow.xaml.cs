@@ -8,6 +8,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
+using ApiPayloads;
 
 namespace WelviRo;
 

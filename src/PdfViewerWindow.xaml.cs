@@ -23,6 +23,7 @@ using System.Collections.ObjectModel;
 using Microsoft.Win32;
 using Docnet.Core;
 using Docnet.Core.Models;
+using ApiPayloads;
 
 namespace WelviRo
 {
