@@ -1,8 +1,4 @@
 using System.Collections.Concurrent;
-using WelviRo.Hl7;
-using WelviRo.Services;
-using NHapi.Base.Model;
-using NHapi.Base.Parser;
 
 namespace WelviRo;
 

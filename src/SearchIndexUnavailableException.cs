@@ -3,7 +3,6 @@
  * AppStrings.
  */
 using System;
-using WelviRo.Models;
 
 
 namespace WelviRo

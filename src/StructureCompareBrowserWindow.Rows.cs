@@ -13,7 +13,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using ApiPayloads;
-using WelviRo.Controls;
 
 namespace WelviRo;
 
