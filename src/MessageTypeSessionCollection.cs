@@ -42,6 +42,9 @@ namespace WelviRo
     /// </summary>
     public class MessageTypeStructure
     {
+        /// <summary>The message type shown for the combined profile of all types.</summary>
+        public const string SharedPatternName = "(All message types)";
+
         // ===== Identification Properties =====
         private readonly string messageTypeName;
         /// <summary>
