@@ -1,24 +1,31 @@
 namespace WelviRo;
 
 /// <summary>
-/// Static, so every file read and database write reports into one shared, process-wide total;
-/// the status bar samples it once per tick.
+/// Counts the bytes the program reads from and writes to disk, for the disk-speed display.
 /// </summary>
 public static class DiskUsageTracker
 {
     private static long _totalBytes;
-    private static readonly ByteRateMeter _meter = new();
+    private static long _lastTotal;
+    private static DateTime _lastCheck = DateTime.UtcNow;
     private static readonly object _gate = new();
 
-    /// <summary>Call this when bytes are read from disk.</summary>
     public static void ReportBytesRead(long bytes) => Interlocked.Add(ref _totalBytes, bytes);
 
-    /// <summary>Call this when bytes are written to disk.</summary>
     public static void ReportBytesWritten(long bytes) => Interlocked.Add(ref _totalBytes, bytes);
 
-    /// <summary>Bytes read and written per second since the last call.</summary>
+    /// <summary>Bytes per second since the previous call.</summary>
     public static double GetBytesPerSecond()
     {
-        lock (_gate) return _meter.Sample(Interlocked.Read(ref _totalBytes), DateTime.UtcNow);
+        lock (_gate)
+        {
+            var now = DateTime.UtcNow;
+            long total = Interlocked.Read(ref _totalBytes);
+            double seconds = (now - _lastCheck).TotalSeconds;
+            double rate = seconds > 0 ? (total - _lastTotal) / seconds : 0;
+            _lastTotal = total;
+            _lastCheck = now;
+            return rate;
+        }
     }
 }

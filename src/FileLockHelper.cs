@@ -1,87 +1,100 @@
-/*
- * Asks the Windows Restart Manager which processes hold a file open, so a locked export or update
- * file can name the program to close. Where the Restart Manager is not there (not Windows) or
- * fails, no process is known and the list is empty.
- */
+using System.IO;
 using System.Runtime.InteropServices;
 
-namespace WelviRo;
-
-/// <summary>Finds the processes that hold a file open.</summary>
-public static class FileLockHelper
+namespace WelviRo
 {
-    /// <summary>A process that holds a file open; its text is the program name and id.</summary>
-    public sealed record LockingProcess(int ProcessId, string Name)
+    /// <summary>
+    /// Names the processes that hold a file open, through the Windows Restart Manager. Elsewhere, or
+    /// when the Restart Manager can't tell, the list is empty.
+    /// </summary>
+    public static class FileLockHelper
     {
-        public override string ToString() => $"{Name} (PID {ProcessId})";
-    }
-
-    /// <summary>The locking processes joined with commas, or null when none is known.</summary>
-    public static string? GetLockingProcessesDescription(string path)
-    {
-        var processes = GetLockingProcesses(path);
-        return processes.Count == 0 ? null : string.Join(", ", processes);
-    }
-
-    public static List<LockingProcess> GetLockingProcesses(string path)
-    {
-        var result = new List<LockingProcess>();
-        try
+        public partial class LockingProcess
         {
-            if (RmStartSession(out uint session, 0, Guid.NewGuid().ToString()) != 0) return result;
+            public int ProcessId { get; init; }
+            public string Name { get; init; } = "";
+
+            public override string ToString() => $"{Name} (PID {ProcessId})";
+        }
+
+        /// <summary>The processes holding <paramref name="path"/> joined into one line, or null when none is known.</summary>
+        public static string? GetLockingProcessesDescription(string path)
+        {
+            var processes = GetLockingProcesses(path);
+            return processes.Count == 0 ? null : string.Join(", ", processes);
+        }
+
+        public static List<LockingProcess> GetLockingProcesses(string path)
+        {
+            var result = new List<LockingProcess>();
+            if (!OperatingSystem.IsWindows() || !File.Exists(path))
+                return result;
             try
             {
-                if (RmRegisterResources(session, 1, new[] { path }, 0, null, 0, null) != 0) return result;
-                uint needed, count = 0, reasons = 0;
-                int rc = RmGetList(session, out needed, ref count, null, ref reasons);
-                if (rc != ErrorMoreData || needed == 0) return result;
-                var infos = new RmProcessInfo[needed];
-                count = needed;
-                if (RmGetList(session, out needed, ref count, infos, ref reasons) != 0) return result;
-                for (int i = 0; i < count; i++)
-                    result.Add(new LockingProcess(infos[i].Process.ProcessId, infos[i].AppName));
+                if (RmStartSession(out var handle, 0, Guid.NewGuid().ToString("N")) != 0)
+                    return result;
+                try
+                {
+                    if (RmRegisterResources(handle, 1, new[] { path }, 0, null, 0, null) != 0)
+                        return result;
+                    uint needed = 0, count = 0;
+                    int rc = RmGetList(handle, out needed, ref count, null, out _);
+                    if (rc == ErrorMoreData && needed > 0)
+                    {
+                        var infos = new RmProcessInfo[needed];
+                        count = needed;
+                        rc = RmGetList(handle, out needed, ref count, infos, out _);
+                        if (rc == 0)
+                        {
+                            for (var i = 0; i < count; i++)
+                                result.Add(new LockingProcess { ProcessId = infos[i].Process.ProcessId, Name = infos[i].AppName });
+                        }
+                    }
+                }
+                finally
+                {
+                    RmEndSession(handle);
+                }
             }
-            finally
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
             {
-                RmEndSession(session);
             }
+            return result;
         }
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+
+        private const int ErrorMoreData = 234;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RmUniqueProcess
         {
+            public int ProcessId;
+            public System.Runtime.InteropServices.ComTypes.FILETIME StartTime;
         }
-        return result;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct RmProcessInfo
+        {
+            public RmUniqueProcess Process;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string AppName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)] public string ServiceShortName;
+            public int ApplicationType;
+            public uint AppStatus;
+            public uint TSSessionId;
+            [MarshalAs(UnmanagedType.Bool)] public bool Restartable;
+        }
+
+        [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
+        private static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
+
+        [DllImport("rstrtmgr.dll")]
+        private static extern int RmEndSession(uint pSessionHandle);
+
+        [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
+        private static extern int RmRegisterResources(uint pSessionHandle, uint nFiles, string[] rgsFilenames,
+            uint nApplications, RmUniqueProcess[]? rgApplications, uint nServices, string[]? rgsServiceNames);
+
+        [DllImport("rstrtmgr.dll")]
+        private static extern int RmGetList(uint dwSessionHandle, out uint pnProcInfoNeeded, ref uint pnProcInfo,
+            [In, Out] RmProcessInfo[]? rgAffectedApps, out uint lpdwRebootReasons);
     }
-
-    private const int ErrorMoreData = 234;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RmUniqueProcess
-    {
-        public int ProcessId;
-        public System.Runtime.InteropServices.ComTypes.FILETIME StartTime;
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct RmProcessInfo
-    {
-        public RmUniqueProcess Process;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string AppName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)] public string ServiceShortName;
-        public int ApplicationType;
-        public uint AppStatus;
-        public uint TSSessionId;
-        [MarshalAs(UnmanagedType.Bool)] public bool Restartable;
-    }
-
-    [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-    private static extern int RmStartSession(out uint session, int flags, string key);
-
-    [DllImport("rstrtmgr.dll")]
-    private static extern int RmEndSession(uint session);
-
-    [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-    private static extern int RmRegisterResources(uint session, uint files, string[] names, uint apps, RmUniqueProcess[]? processes, uint services, string[]? serviceNames);
-
-    [DllImport("rstrtmgr.dll")]
-    private static extern int RmGetList(uint session, out uint needed, ref uint count, [In, Out] RmProcessInfo[]? infos, ref uint rebootReasons);
 }

@@ -1,7 +1,8 @@
 namespace WelviRo;
 
 /// <summary>
-/// The column the message list is sorted on. Saved in the list state as the member name.
+/// Column the message grid is sorted by (MessageSort.Column). Original and Index keep the import order;
+/// None falls back to file and offset.
 /// </summary>
 public enum MessageSortColumn
 {
@@ -13,5 +14,5 @@ public enum MessageSortColumn
     PatientName,
     PatientId,
     File,
-    Timestamp
+    Timestamp,
 }
