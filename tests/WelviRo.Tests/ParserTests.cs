@@ -107,4 +107,15 @@ public class ParserTests
         Assert.Equal("1 message", new SegmentStatRow("PID", 1, 1, "", 1, 1, 1).MessagesText);
         Assert.Equal("1,234 messages", new SegmentStatRow("PID", 1234, 1, "", 1234, 1, 1).MessagesText);
     }
+
+    [Fact]
+    public void LongExampleValueIsCutToFortyCharactersAndLabelledWithItsSize()
+    {
+        var examples = new ExampleValues();
+        string value = new string('x', 50);
+        examples.StoreValue(default, "  " + value + "  ");
+        examples.StoreValue(default, "second");
+
+        Assert.Equal(new string('x', 40) + "…[50 B]", examples.Get(default));
+    }
 }
