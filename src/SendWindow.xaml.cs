@@ -660,12 +660,12 @@ public partial class SendWindow : Window
         {
             if (sendAll)
                 await SendMessagesFromSourceAsync(
-                    ThreadPoolAsyncEnumerable.A(
+                    ThreadPoolAsyncEnumerable.EnumerateOnThreadPool(
                         _repo.StreamRawMessagesAsync("", null, ct), ct),
                     _totalMessages, host, port, timeout, retryEnabled, ct);
             else if (sendFiltered)
                 await SendMessagesFromSourceAsync(
-                    ThreadPoolAsyncEnumerable.A(
+                    ThreadPoolAsyncEnumerable.EnumerateOnThreadPool(
                         _documentVm!.StreamFilteredMessagesAsync(ct), ct),
                     _filteredMessageCount, host, port, timeout, retryEnabled, ct);
             else if (_selectedMessageIds.Count == 1)

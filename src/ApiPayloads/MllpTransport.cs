@@ -169,7 +169,7 @@ internal static class MllpTransport
         ValueTuple<string, string> responseFields = ExtractFirstFields(valueOrDefault.Text);
         string item3 = responseFields.Item1;
         string item4 = responseFields.Item2;
-        return new ExchangeResult(global::WelviRo.ExchangeOutcome.ResponseReceived, ackText, valueOrDefault.Text, elapsed, controlId, mshFields4.MsgType, mshFields4.ControlId, item3, item4, isMessage, valueOrDefault.Complete, ackSent, hl7Issue);
+        return new ExchangeResult(global::WelviRo.ExchangeOutcome.Responded, ackText, valueOrDefault.Text, elapsed, controlId, mshFields4.MsgType, mshFields4.ControlId, item3, item4, isMessage, valueOrDefault.Complete, ackSent, hl7Issue);
     }
 
     /// <summary>
