@@ -299,49 +299,44 @@ namespace WelviRo
         private async void Send_Click(object sender, RoutedEventArgs e)
         {
             var doc = _vm.ActiveDocument;
-            // Nothing opens unless there is an active document that allows sending.
-            if (doc == null || !doc.CanSend) return;
-
-            var selected = doc.SelectedRow;
-            // Refresh directly before the dialog displays its first preview.
-            var dialog = new SendWindow(ConnectionStore.Load(), doc, selected) { Owner = this };
-            // ShowDialog starts a nested dispatcher loop, so this call, queued beforehand, runs
-            // inside that loop. Send is the highest dispatcher priority, which puts the refresh
-            // ahead of other queued work.
-            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
-                DispatcherPriority.Send);
-            dialog.ShowDialog();
+            // Nothing opens unless there is an active document with messages to send.
+            if (doc == null || !doc.HasData || doc.IsBusy) return;
+            await ShowSendWindowAsync(doc, TransmissionMode.Send);
         }
 
         private async void Bidirectional_Click(object sender, RoutedEventArgs e)
         {
             var doc = _vm.ActiveDocument;
-            if (doc == null || !doc.CanBidirectional) return;
+            if (doc == null || !doc.HasData || doc.IsBusy) return;
+            await ShowSendWindowAsync(doc, TransmissionMode.Bidirectional);
+        }
 
-            var selected = doc.SelectedRow;
-            // Follows the same pattern as Send_Click: the dialog's RefreshAsync is queued at Send
-            // priority and runs inside the modal loop.
-            var dialog = new BidirectionalWindow(doc, selected) { Owner = this };
-            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
-                DispatcherPriority.Send);
-            // Execution resumes only after the dialog closes. The tab is refreshed only when the
-            // dialog reports Selected and a row was selected before it opened, and that row's id
-            // is kept for the refresh.
+        // The exchange mode hands back the store of the responses, which opens as a new tab.
+        private async Task ShowSendWindowAsync(DocumentViewModel doc, TransmissionMode mode)
+        {
+            long total = await doc.CountAllMessagesAsync(default(System.Threading.CancellationToken));
+            var dialog = new SendWindow(doc.Repository, SelectedMessageIdsOf(doc), total, doc,
+                doc.ShownMessageCount, mode) { Owner = this };
             dialog.ShowDialog();
-            // "Select" brought the response messages into the opened document
-            if (dialog.Selected && selected != null)
-                await RefreshRemoteTabAsync(doc, selected.Id);
+            if (dialog.ResultDatabasePath != null)
+                await OpenStoreAsTabAsync(dialog.ResultDatabasePath);
+        }
+
+        // Opens a database another window filled, as session restore reattaches one.
+        private async Task OpenStoreAsTabAsync(string databasePath)
+        {
+            var doc = _vm.CreateDocumentFromExistingDatabase(databasePath);
+            ApplyUserSettings(doc);
+            await doc.AttachToExistingDatabaseAsync(Path.GetFileNameWithoutExtension(databasePath));
         }
 
         /// <summary>
-        /// Runs the matching click handler on the UI dispatcher. ShowDialog blocks inside the
-        /// handler, so the returned task completes only after the dialog has closed; for
-        /// Bidirectional it completes at the handler's first await after closing. Any other mode
-        /// completes at once and opens nothing.
+        /// Runs the matching click handler on the UI dispatcher. The returned task completes at the
+        /// handler's first await, before the window opens.
         /// </summary>
         private Task OpenTransmissionWindowAsync(TransmissionMode mode) => mode switch
         {
-            TransmissionMode.SendMessage => Dispatcher.InvokeAsync(() => Send_Click(this, new RoutedEventArgs())).Task,
+            TransmissionMode.Send => Dispatcher.InvokeAsync(() => Send_Click(this, new RoutedEventArgs())).Task,
             TransmissionMode.Bidirectional => Dispatcher.InvokeAsync(() => Bidirectional_Click(this, new RoutedEventArgs())).Task,
             _ => Task.CompletedTask
         };
@@ -359,25 +354,12 @@ namespace WelviRo
             return ids;
         }
 
-        private void Receive_Click(object sender, RoutedEventArgs e)
+        private async void Receive_Click(object sender, RoutedEventArgs e)
         {
-            // Declared as null first so that the OnCompleted lambda can capture the variable and
-            // refer to the window assigned to it.
-            ReceiveWindow? dialog = null;
-            dialog = new ReceiveWindow
-            {
-                Owner = this,
-                // The task result closes the window from the UI thread, which is
-                // safe even when its last server belongs to another window.
-                OnCompleted = imported => _ = Dispatcher.InvokeAsync(() =>
-                {
-                    dialog!.DialogResult = imported;
-                    dialog.Close();
-                }),
-            };
-            // Show keeps the window modeless, so the main window stays usable while messages are
-            // received.
-            dialog.Show();
+            // ReceiveWindow reports its result through DialogResult, so it is shown as a dialog.
+            var dialog = new ReceiveWindow { Owner = this };
+            if (dialog.ShowDialog() == true && dialog.ResultDatabasePath != null)
+                await OpenStoreAsTabAsync(dialog.ResultDatabasePath);
         }
         
         private bool CanPasteHl7Message()
