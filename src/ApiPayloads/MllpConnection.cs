@@ -6,12 +6,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-
-[assembly: InternalsVisibleTo("WelviRo.Tests")]
 
 namespace ApiPayloads;
 
@@ -32,8 +29,6 @@ internal sealed class ExchangeAbortedException : IOException
 
 internal class MllpConnection
 {
-    private const byte StartByte = 0x0B;
-    private const byte EndByte = 0x1C;
     private readonly Stream _stream;
     private readonly byte[] _buffer = new byte[8192];
     private readonly Queue<string> _frames = new();
@@ -87,13 +82,13 @@ internal class MllpConnection
             if (!_inFrame)
             {
                 // The carriage return after the end byte, and anything else between frames, is skipped.
-                if (b == StartByte)
+                if (b == MllpTransport.VerticalTab)
                 {
                     _inFrame = true;
                     _current.SetLength(0);
                 }
             }
-            else if (b == EndByte)
+            else if (b == MllpTransport.FileSeparator)
             {
                 _inFrame = false;
                 _frames.Enqueue(Encoding.UTF8.GetString(_current.GetBuffer(), 0, (int)_current.Length));

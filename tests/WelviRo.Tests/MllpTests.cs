@@ -9,45 +9,10 @@ namespace WelviRo.Tests;
 // MLLP send, exchange and receive over 127.0.0.1. The peer in each test reads frames with the
 // program's reader and answers through MllpTransport. AckBuilder cannot run here (its control id
 // format is a hidden text), so replies are built from the same members it uses.
-// The tests under MLLP_TRANSPORT wait for ApiPayloads.MllpTransport to join the build (it needs
-// Hl7Parser); the #if goes then.
 public class MllpTests
 {
     private const string Adt = "MSH|^~\\&|SND|SF|RCV|RF|20260101120000||ADT^A01|C1|P|2.5\rPID|1||123";
 
-    private static byte[] Frame(string text) =>
-        new byte[] { 0x0B }.Concat(Encoding.UTF8.GetBytes(text)).Concat(new byte[] { 0x1C, 0x0D }).ToArray();
-
-    [Fact]
-    public async Task ReaderJoinsFramesSplitAcrossReadsAndQueuesExtraFrames()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        async Task Serve()
-        {
-            using var peer = await listener.AcceptTcpClientAsync();
-            listener.Stop();
-            var s = peer.GetStream();
-            var reader = new MllpConnection(s);
-            Assert.Equal(new MllpReadResult(Adt, true), await reader.A(5, MllpReadMode.Message, CancellationToken.None));
-            Assert.Equal(1, reader.A());
-            Assert.Equal("second", (await reader.A(5, MllpReadMode.Message, CancellationToken.None)).Text);
-        }
-        var served = Serve();
-        using var client = new TcpClient { NoDelay = true };
-        await client.ConnectAsync(IPAddress.Loopback, port);
-        var w = client.GetStream();
-        byte[] frame = Frame(Adt);
-        foreach (var part in new[] { frame[..1], frame[1..20], frame[20..^2], frame[^2..].Concat(Frame("second")).ToArray() })
-        {
-            await w.WriteAsync(part);
-            await Task.Delay(50);
-        }
-        await served;
-    }
-
-#if MLLP_TRANSPORT
     private static readonly string Ack = Reply(UiStrings.Ho() + "^A01", UiStrings.hW(), "C1");
 
     // A reply whose type and acknowledgement code come from the program's own members.
@@ -210,6 +175,28 @@ public class MllpTests
     }
 
     [Fact]
+    public async Task ReaderJoinsFramesSplitAcrossReadsAndQueuesExtraFrames()
+    {
+        var (port, served) = Peer(async s =>
+        {
+            var reader = new MllpConnection(s);
+            Assert.Equal(new MllpReadResult(Adt, true), await reader.A(5, MllpReadMode.Message, CancellationToken.None));
+            Assert.Equal(1, reader.A());
+            Assert.Equal("second", (await reader.A(5, MllpReadMode.Message, CancellationToken.None)).Text);
+        });
+        using var client = new TcpClient { NoDelay = true };
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        var s = client.GetStream();
+        byte[] frame = MllpTransport.FrameMessage(Adt);
+        foreach (var part in new[] { frame[..1], frame[1..20], frame[20..^2], frame[^2..].Concat(MllpTransport.FrameMessage("second")).ToArray() })
+        {
+            await s.WriteAsync(part);
+            await Task.Delay(50);
+        }
+        await served;
+    }
+
+    [Fact]
     public async Task ConnectingToAClosedPortFails()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -219,5 +206,4 @@ public class MllpTests
         await Assert.ThrowsAnyAsync<SocketException>(
             () => MllpTransport.ConnectTcpClientAsync("127.0.0.1", port, 5, CancellationToken.None));
     }
-#endif
 }
