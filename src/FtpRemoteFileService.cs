@@ -154,11 +154,11 @@ public sealed class FtpRemoteFileService : IRemoteFileService
         var items = await _client.GetListing(path, ct);
         return items
             .Select(d => new RemoteFileInfo(
-                name: d.Name,
-                fullPath: d.FullName,
-                sizeBytes: d.Size,
-                lastWriteUtc: d.Modified,
-                isDirectory: d.Type == FtpObjectType.Directory))
+                d.Name,
+                d.FullName,
+                d.Size,
+                d.Modified,
+                d.Type == FtpObjectType.Directory))
             .OrderByDescending(d => d.IsDirectory)
             .ThenBy(d => d.Name)
             .ToList();
@@ -202,7 +202,7 @@ public sealed class FtpRemoteFileService : IRemoteFileService
                 long bytesReadTotal = 0;
                 var lastProgressUtc = DateTime.UtcNow;
 
-                using (var src = await _client.OpenRead(remotePath, FtpDataType.Binary, restartPosition: 0, checkIfFileExists: true, token: ct))
+                using (var src = await _client.OpenRead(remotePath, FtpDataType.Binary, restart: 0, checkIfFileExists: true, token: ct))
                 using (var dest = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                 {
                     var buffer = new byte[81920];

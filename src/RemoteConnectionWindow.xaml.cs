@@ -195,7 +195,7 @@ namespace WelviRo
         private void SyncProtocolCombo()
         {
             // Any protocol other than Sftp shows as FTP at index 0.
-            ProtocolCombo.SelectedIndex = _vm.SelectedProtocol == RemoteProtocol.Sftp ? 1 : 0;
+            ProtocolCombo.SelectedIndex = _vm.SelectedProtocol == RemoteProtocol.SFTP ? 1 : 0;
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace WelviRo
                 // The item Tag, not its display text, chooses the protocol; anything other than
                 // "sftp" means FTP.
                 _vm.SelectedProtocol = (item.Tag?.ToString() == "sftp")
-                    ? RemoteProtocol.Sftp : RemoteProtocol.Ftp;
+                    ? RemoteProtocol.SFTP : RemoteProtocol.FTP;
             }
         }
 

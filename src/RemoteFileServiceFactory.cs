@@ -3,6 +3,7 @@
  * FTP or SFTP throws ArgumentException.
  */
 using System;
+using static WelviRo.SlText;
 
 namespace WelviRo;
 

@@ -533,7 +533,9 @@ public class RemoteSaveAsViewModel : INotifyPropertyChanged, IDisposable
                 Port = Port,
                 Username = Username,
                 Protocol = SelectedProtocol,
-                FtpEncryption = FtpEncryption
+                FtpEncryption = FtpEncryption,
+                TrustServerCertificate = _selectedProfile?.TrustServerCertificate ?? false,
+                TrustedCertificateThumbprint = _selectedProfile?.TrustedCertificateThumbprint
             };
 
             await _remoteFileService.ConnectAsync(tempProfile, Password, _cts.Token);

@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renci.SshNet;
 using Renci.SshNet.Common;
+using static WelviRo.SlText;
 
 namespace WelviRo;
 
