@@ -11,6 +11,8 @@
 #   REMOTE_TEST_PASSWORD      welvirotest-pw
 #   REMOTE_TEST_DIR           /srv/welviro-remote/files   (the user's folder; tests write into it)
 #   REMOTE_TEST_SFTP_HOSTKEY  /srv/welviro-remote/ssh_host_ed25519_key.pub
+#   REMOTE_TEST_FTPS_CERT     /srv/welviro-remote/ftps.crt
+# These paths are fixed here; the two *_HOSTKEY/*_CERT names only let the tests find the files.
 set -euo pipefail
 
 HOST="${REMOTE_TEST_HOST:-127.0.0.1}"
@@ -54,8 +56,9 @@ EOF
 fi
 
 if ! listening "$FTP_PORT"; then
-    [ -f "$BASE/ftps.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=welviro-test" \
-        -keyout "$BASE/ftps.pem" -out "$BASE/ftps.pem" 2>/dev/null
+    [ -f "$BASE/ftps.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=welviro-test" \
+        -keyout "$BASE/ftps.key" -out "$BASE/ftps.crt" 2>/dev/null
+    chmod 0644 "$BASE/ftps.crt"
     cat > "$BASE/vsftpd.conf" <<EOF
 listen=YES
 listen_ipv6=NO
@@ -79,8 +82,8 @@ allow_anon_ssl=NO
 force_local_logins_ssl=NO
 force_local_data_ssl=NO
 require_ssl_reuse=NO
-rsa_cert_file=$BASE/ftps.pem
-rsa_private_key_file=$BASE/ftps.pem
+rsa_cert_file=$BASE/ftps.crt
+rsa_private_key_file=$BASE/ftps.key
 EOF
     /usr/sbin/vsftpd "$BASE/vsftpd.conf"
 fi

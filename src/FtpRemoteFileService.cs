@@ -104,7 +104,10 @@ public sealed class FtpRemoteFileService : IRemoteFileService
                 e.Accept = false;
             };
         }
-        await _client.Connect(ct);
+        // A refused login leaves FluentFTP's control connection open; dropping the client keeps
+        // IsConnected false after any failed connect.
+        try { await _client.Connect(ct); }
+        catch { _client.Dispose(); _client = null; throw; }
     }
 
     public async Task DisconnectAsync()
