@@ -1,6 +1,6 @@
 namespace WelviRo;
 
 /// <summary>
-/// One sending facility with its message count and the counts of its two blank buckets.
+/// One facility with its message count and the two kinds of blank value (FacilityIndex.GetFacilityCountsAsync).
 /// </summary>
-public sealed record FacilityCount(string Facility, long Total, long BlankNotSent, long BlankEmptyComponents);
+public sealed record FacilityCount(string Facility, long Count, long BlankNotSent, long BlankEmptyComponents);
