@@ -13,6 +13,7 @@ namespace WelviRo
     public partial class DownloadProgressWindow : Window
     {
         private CancellationTokenSource _cts;
+        private string _detail = "";
 
         public DownloadProgressWindow()
         {
@@ -70,6 +71,27 @@ namespace WelviRo
 
                 bar.Value = progress;
             });
+        }
+
+        /// <summary>
+        /// A remote download report: the bar takes the batch percentage, the texts the file and
+        /// its bytes.
+        /// </summary>
+        public void UpdateProgress(double percentComplete, (string CurrentFileName, int FileIndex, int TotalFiles, long BytesDownloaded, long TotalBytes) details)
+        {
+            UpdateProgress(percentComplete / 100);
+            UpdateFileName(details.CurrentFileName);
+            _detail = $"{details.FileIndex}/{details.TotalFiles}: {ProgressEstimator.FormatBytes(details.BytesDownloaded)} / {ProgressEstimator.FormatBytes(details.TotalBytes)}";
+            UpdateDetail(_detail);
+        }
+
+        /// <summary>
+        /// Adds the transfer speed to the detail line; null (not measured yet) leaves it as it is.
+        /// </summary>
+        public void UpdateSpeed(double? bytesPerSecond)
+        {
+            if (bytesPerSecond is { } speed)
+                UpdateDetail($"{_detail}  ({ProgressEstimator.FormatBytes((long)speed)}/s)");
         }
 
         public void SetIndeterminate(bool isIndeterminate)
