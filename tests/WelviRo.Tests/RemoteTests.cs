@@ -224,6 +224,58 @@ public sealed class RemoteTests : IDisposable
         Assert.Empty(vm.Files);
     }
 
+    [Fact]
+    public async Task ConnectionViewModelSavesSelectsAndDeletesProfiles()
+    {
+        var settingsPath = Path.Combine(_local, "profiles.json");
+        using var vm = new RemoteConnectionViewModel(new ConnectionProfileService(settingsPath))
+        {
+            SelectedProtocol = RemoteProtocol.FTP,
+            Host = "files.example",
+            Port = 2121,
+            Username = "me",
+            DefaultDirectory = "/in",
+        };
+        await vm.SaveCurrentProfileAsync();
+        var saved = Assert.Single(vm.SavedProfiles);
+        Assert.Same(saved, vm.SelectedProfile);
+        Assert.Equal("files.example:2121", saved.Name);
+
+        vm.ClearForm();
+        Assert.Null(vm.SelectedProfile);
+        Assert.Equal((RemoteProtocol.SFTP, 22, ""), (vm.SelectedProtocol, vm.Port, vm.Host));
+
+        using var reopened = new RemoteConnectionViewModel(new ConnectionProfileService(settingsPath));
+        await reopened.LoadProfilesAsync();
+        reopened.SelectedProfile = reopened.SavedProfiles[0];
+        Assert.Equal((RemoteProtocol.FTP, "files.example", 2121, "me", "/in"),
+            (reopened.SelectedProtocol, reopened.Host, reopened.Port, reopened.Username, reopened.DefaultDirectory));
+
+        await reopened.DeleteSelectedProfileAsync();
+        Assert.Empty(reopened.SavedProfiles);
+        Assert.Empty((await new ConnectionProfileService(settingsPath).LoadAsync()).Profiles);
+    }
+
+    [RemoteFact]
+    public async Task ConnectionViewModelTrustsTheHostKeyPinnedInTheSelectedProfile()
+    {
+        var service = new ConnectionProfileService(Path.Combine(_local, "profiles.json"));
+        var pinned = Profile(RemoteProtocol.SFTP);
+        pinned.Name = "pinned";
+        pinned.DefaultDirectory = _folder;
+        await service.SaveProfileAsync(pinned);
+
+        using var vm = new RemoteConnectionViewModel(service);
+        await vm.LoadProfilesAsync();
+        vm.SelectedProfile = vm.SavedProfiles[0];
+        vm.Password = Password;
+        await vm.ConnectAsync();
+
+        Assert.True(vm.IsConnected, vm.StatusText);
+        Assert.Equal(3, vm.Files.Count);
+        Assert.Equal(pinned.Id, (await service.LoadAsync()).LastUsedProfileId);
+    }
+
     /// <summary>
     /// Reports on the calling thread, so the list is complete when the upload returns.
     /// </summary>
