@@ -276,6 +276,29 @@ public sealed class RemoteTests : IDisposable
         Assert.Equal(pinned.Id, (await service.LoadAsync()).LastUsedProfileId);
     }
 
+    [RemoteFact]
+    public async Task SaveAsViewModelConnectsWithThePinnedProfileAndNamesTheTarget()
+    {
+        var service = new ConnectionProfileService(Path.Combine(_local, "profiles.json"));
+        var pinned = Profile(RemoteProtocol.SFTP);
+        pinned.DefaultDirectory = _folder;
+        await service.SaveProfileAsync(pinned);
+
+        using var vm = new RemoteSaveAsViewModel(service);
+        await vm.LoadProfilesAsync();
+        vm.SelectedProfile = vm.SavedProfiles[0];
+        vm.Password = Password;
+        vm.FileName = "out.hl7";
+        await vm.ConnectAsync();
+
+        Assert.True(vm.CanSave, vm.StatusText);
+        Assert.False(vm.IsFormEditable);
+        Assert.Equal(3, vm.RemoteFiles.Count);
+        var target = vm.CreateSourceInfo();
+        Assert.Equal((_folder + "/out.hl7", _folder, pinned.Id, RemoteProtocol.SFTP),
+            (target.OriginalPath, target.Directory, target.RemoteProfileId, target.RemoteProtocol));
+    }
+
     /// <summary>
     /// Reports on the calling thread, so the list is complete when the upload returns.
     /// </summary>
