@@ -157,11 +157,11 @@ public sealed class FtpRemoteFileService : IRemoteFileService
         var items = await _client.GetListing(path, ct);
         return items
             .Select(d => new RemoteFileInfo(
-                d.Name,
-                d.FullName,
-                d.Size,
-                d.Modified,
-                d.Type == FtpObjectType.Directory))
+                Name: d.Name,
+                FullPath: d.FullName,
+                Size: d.Size,
+                Modified: d.Modified,
+                IsDirectory: d.Type == FtpObjectType.Directory))
             .OrderByDescending(d => d.IsDirectory)
             .ThenBy(d => d.Name)
             .ToList();
