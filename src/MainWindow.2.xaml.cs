@@ -19,8 +19,7 @@ using System.Windows;using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Data;
 using System.Windows.Input;using System.Windows.Media;
-using System.Windows.Threading;using WelviRo.Properties;using WelviRo.Conversion;
-using WelviRo.ColumnDisplay;
+using System.Windows.Threading;using WelviRo.Properties;
 using Microsoft.Win32;
 using App.Diagnostics;
 
@@ -281,53 +280,27 @@ namespace WelviRo
 
         private async void Send_Click(object sender, RoutedEventArgs e)
         {
-            var doc = _vm.ActiveDocument;
-            // Nothing opens unless there is an active document that allows sending.
-            if (doc == null || !doc.CanSend) return;
-
-            var selected = doc.SelectedRow;
-            // Refresh directly before the dialog displays its first preview.
-            var dialog = new SendWindow(ConnectionStore.Load(), doc, selected) { Owner = this };
-            // ShowDialog starts a nested dispatcher loop, so this call, queued beforehand, runs
-            // inside that loop. Send is the highest dispatcher priority, which puts the refresh
-            // ahead of other queued work.
-            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
-                DispatcherPriority.Send);
-            dialog.ShowDialog();
+            await OpenTransmissionWindowAsync(TransmissionMode.Send);
         }
 
         private async void Bidirectional_Click(object sender, RoutedEventArgs e)
         {
-            var doc = _vm.ActiveDocument;
-            if (doc == null || !doc.CanBidirectional) return;
-
-            var selected = doc.SelectedRow;
-            // Follows the same pattern as Send_Click: the dialog's RefreshAsync is queued at Send
-            // priority and runs inside the modal loop.
-            var dialog = new BidirectionalWindow(doc, selected) { Owner = this };
-            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
-                DispatcherPriority.Send);
-            // Execution resumes only after the dialog closes. The tab is refreshed only when the
-            // dialog reports Selected and a row was selected before it opened, and that row's id
-            // is kept for the refresh.
-            dialog.ShowDialog();
-            // "Select" brought the response messages into the opened document
-            if (dialog.Selected && selected != null)
-                await RefreshRemoteTabAsync(doc, selected.Id);
+            await OpenTransmissionWindowAsync(TransmissionMode.Bidirectional);
         }
 
         /// <summary>
-        /// Runs the matching click handler on the UI dispatcher. ShowDialog blocks inside the
-        /// handler, so the returned task completes only after the dialog has closed; for
-        /// Bidirectional it completes at the handler's first await after closing. Any other mode
-        /// completes at once and opens nothing.
+        /// Opens the send window in the given mode for the active document, with its selected
+        /// messages and its total and filtered counts; nothing opens without a document holding data.
         /// </summary>
-        private Task OpenTransmissionWindowAsync(TransmissionMode mode) => mode switch
+        private async Task OpenTransmissionWindowAsync(TransmissionMode mode)
         {
-            TransmissionMode.SendMessage => Dispatcher.InvokeAsync(() => Send_Click(this, new RoutedEventArgs())).Task,
-            TransmissionMode.Bidirectional => Dispatcher.InvokeAsync(() => Bidirectional_Click(this, new RoutedEventArgs())).Task,
-            _ => Task.CompletedTask
-        };
+            var doc = _vm.ActiveDocument;
+            if (doc == null || !doc.HasData) return;
+
+            long total = await doc.CountAllMessagesAsync(default);
+            long filtered = await doc.CountFilteredMessagesAsync(default);
+            new SendWindow(doc.Repository, SelectedMessageIdsOf(doc), total, doc, filtered, mode) { Owner = this }.ShowDialog();
+        }
         
         private IReadOnlyList<long> SelectedMessageIdsOf(DocumentViewModel doc)
         {
@@ -342,25 +315,18 @@ namespace WelviRo
             return ids;
         }
 
-        private void Receive_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Receives messages in the receive window; when it hands back its database, that database
+        /// opens as a new document.
+        /// </summary>
+        private async void Receive_Click(object sender, RoutedEventArgs e)
         {
-            // Declared as null first so that the OnCompleted lambda can capture the variable and
-            // refer to the window assigned to it.
-            ReceiveWindow? dialog = null;
-            dialog = new ReceiveWindow
-            {
-                Owner = this,
-                // The task result closes the window from the UI thread, which is
-                // safe even when its last server belongs to another window.
-                OnCompleted = imported => _ = Dispatcher.InvokeAsync(() =>
-                {
-                    dialog!.DialogResult = imported;
-                    dialog.Close();
-                }),
-            };
-            // Show keeps the window modeless, so the main window stays usable while messages are
-            // received.
-            dialog.Show();
+            var dialog = new ReceiveWindow { Owner = this };
+            if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.ResultDatabasePath)) return;
+
+            var doc = _vm.CreateDocumentFromExistingDatabase(dialog.ResultDatabasePath);
+            ApplyUserSettings(doc);
+            await doc.AttachToExistingDatabaseAsync($"Received on port {dialog.ResultPort}");
         }
         
         private bool CanPasteHl7Message()
@@ -382,29 +348,9 @@ namespace WelviRo
             CreateNewEmptyDocument(switchToMainView: false);
         }
 
-        private async void CreateNewEmptyDocument(bool switchToMainView = false,
-                                                   string title = "New Document")
-        {
-            // Each new document gets its own database file under the app data root. The GUID in N
-            // format (32 hex digits without hyphens) keeps file names from colliding between
-            // documents.
-            var tempPath = Path.Combine(AppDataPaths.Root, "WelviRo_" + Guid.NewGuid().ToString("N") + ".hl7db");
-
-            // Switch view first if requested
-            if (switchToMainView)
-            {
-                _vm.IsMainViewActive = true;
-            }
-
-            // The title and the saved view settings are applied after opening, and only if an
-            // active document exists by then.
-            await _vm.OpenDatabaseAsync(tempPath);
-            if (_vm.ActiveDocument != null)
-            {
-                _vm.ActiveDocument.Title = title;
-                ApplyUserSettings(_vm.ActiveDocument);
-            }
-        }
+        private void CreateNewEmptyDocument(bool switchToMainView = false,
+                                            string title = "New Document")
+            => CreateDocument(title, hideEmptyState: switchToMainView);
 
         private void ApplyUserSettings(DocumentViewModel doc)
         {
@@ -493,78 +439,7 @@ namespace WelviRo
         public void TriggerConnectRemote() => _ = AddRemoteFilesAsync();
 
         /// <summary>HL7 Local Files dialog, button-less: Add opens the native file picker.</summary>
-        private async Task AddLocalFilesAsync()
-        {
-            // Repeats AddLocalFiles_Click step for step. Returning a Task lets
-            // TriggerOpenLocalFiles start it from the File menu.
-            var reuseBlank = _vm.ActiveDocument is { CanPaste: true, HasData: false } blank;
-            // A shared offset answers the remaining files; "No Shift" answers with
-            // 0 (never shifted), kept separate from the unanswered null.
-            var ask = Settings.Default.ShiftDates;
-            int? shared = _vm.ActiveDocument?.ShiftDates;
-            // The directory is remembered once imports are complete, not when the picker opens
-            var selection = await ImportFilesPanel.PickAsync(this, new ImportFileOptions(
-                "Open HL7 Files", "hl7", "Add HL7 Files to Current Document",
-                "HL7 Text|*.hl7|All files|*.*", 9,
-                onFilesSelected: _ => Settings.Default.HL7FilesDirectory,
-                beforeImport: async index =>
-                {
-                    if (!ask || shared.HasValue) return true;
-                    switch (await ShiftDatesChoice.AskAsync(this, "import",
-                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
-                    {
-                        case ShiftResult.Shift:
-                            shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
-                            return true;
-                        case ShiftResult.NoShift:
-                            shared = 0;
-                            return true;
-                        default:
-                            return false;   // nothing has been created yet
-                    }
-                }));
-            // A selection that does not deconstruct into files and progress ends the method before
-            // any space check or import.
-            if (selection is not var (files, progress))
-                return;
-
-            var path = _vm.ActiveDocument!.DatabasePath;
-            if (!HasSufficientSpace(path, files, out var error))
-            {
-                ModernDialog.ShowWarning(this, error, "WelviRo");
-                return;
-            }
-
-            var paths = string.Join("\0", files);
-            // 0 means no shift, so it must not become SQL NULL: the bloater
-            // would then apply its own default window instead.
-            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
-            try
-            {
-                var response = await _vm.RemoteDatabase.RunAsync(
-                    new ImportHl7FilesCommand(paths, shiftSeconds, reuseBlank,
-                        Settings.Default.LocalDataProcessingMode));
-                if (response.Result is ImportOperationResult { Canceled: true })
-                {
-                    _vm.CloseDocument(_vm.ActiveDocument!);
-                    return;
-                }
-                await _vm.ActiveDocument.ReloadAsync(refresh: false);
-                Settings.Default.HL7FilesDirectory = selection.Directory;
-                Settings.Default.Save();
-                progress.Complete($"{files.Length} HL7 files added");
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Error("WelviRo File Import Failed", "HL7 Import", "Could not import HL7 files.", ex);
-                _vm.ActiveDocument!.StatusText = "The files could not be imported";
-                progress.Complete("The files could not be imported");
-            }
-            finally
-            {
-                progress.Dispose();
-            }
-        }
+        private Task AddLocalFilesAsync() => AddFilesAsync();
         
         private bool HasSufficientSpace(string databasePath, string[] files, out string error)
         {

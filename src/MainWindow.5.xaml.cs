@@ -36,6 +36,15 @@ namespace WelviRo
             string[] files = dlg.FileNames.Where(File.Exists).ToArray();
             if (files.Length == 0) return;
 
+            await OpenLocalFilesAsync(files);
+        }
+
+        /// <summary>
+        /// Imports local files into the active document (appended when it holds data, filled when it
+        /// is empty) or into a new one, then records them in the recent files and folders lists.
+        /// </summary>
+        private async Task OpenLocalFilesAsync(string[] files)
+        {
             var (valid, skipped) = ValidateHl7Files(files);
             files = valid;
             NotifySkippedFiles(skipped);

@@ -43,10 +43,11 @@ namespace WelviRo
         /// Add remote files/folders into the current active document if one exists,
         /// otherwise open them in a new document.
         /// </summary>
-        private async Task AddRemoteFilesAsync()
+        private async Task AddRemoteFilesAsync(Action<RemoteConnectionWindow>? prepare = null)
         {
             var dialog = new RemoteConnectionWindow();
             dialog.Owner = this;
+            prepare?.Invoke(dialog);
 
             var result = dialog.ShowDialog();
             // Stops unless the user confirmed and the dialog produced at least one path; a null or

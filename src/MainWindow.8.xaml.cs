@@ -7,10 +7,6 @@
  * the stored schema version is 1. When that is skipped or fails, it re-imports the saved files
  * that still exist into a fresh document.
  */
-using WelviRo.Controls;
-using WelviRo.Data;
-using WelviRo.Models;
-using WelviRo.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1062,5 +1062,1079 @@ namespace WelviRo
 
             await SaveLocallyAsync(defaultFileName);
         }
+
+        // ── from MainWindow.3.xaml.cs (open-recent helpers of another version; this version's are in MainWindow.Helpers.cs) ──
+
+        /// <summary>
+        /// TryRestoreLocalPath runs on a pool thread for every path and keeps the non-null results,
+        /// which are paths backed by a removable copy of a remote file. If there are any, the user
+        /// chooses to recover the remote set, open the local copies, or cancel.
+        /// </summary>
+        private async Task OpenRecentLocalFilesAsync(string[] files)
+        {
+            List<DocumentSourceRestoreResult> restoreResults;
+            try
+            {
+                restoreResults = await Task.Run(() =>
+                    files
+                        .Select(DocumentSourceRestore.TryRestoreLocalPath)
+                        .Where(result => result != null)
+                        .Cast<DocumentSourceRestoreResult>()
+                        .ToList());
+            }
+            catch (IOException ex)
+            {
+                // An IOException while checking the paths stops the whole open and leaves the recent
+                // entries as they were.
+                MessageBox.Show(
+                    this,
+                    $"{ex.Message}\n\nThe recent file entry was not changed.",
+                    "Cannot remove file",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+                return;
+            }
+
+            if (restoreResults.Count > 0)
+            {
+                string names = string.Join(
+                    ", ",
+                    restoreResults.Select(result =>
+                        string.IsNullOrEmpty(result.SourceInfo.DisplayName)
+                            ? Path.GetFileName(result.OriginalPath)
+                            : result.SourceInfo.DisplayName));
+                var choice = MessageBox.Show(
+                    this,
+                    $"{names} {(restoreResults.Count == 1 ? "uses" : "use")} a removable remote-file copy.\n\nYes = Recover the remote file set\n\nNo = Open the stored local working copy",
+                    "Remote file",
+                    MessageBoxButton.YesNoCancel,
+                    MessageBoxImage.Question);
+
+                if (choice == MessageBoxResult.Cancel)
+                {
+                    return;
+                }
+
+                if (choice == MessageBoxResult.Yes)
+                {
+                    // On Yes, each path with a restore result is removed from recent files before
+                    // opening and added back if opening fails, which also ends the loop. Paths without
+                    // a result open as plain local files. Matching on the original path ignores case.
+                    for (int index = 0; index < files.Length; index++)
+                    {
+                        DocumentSourceRestoreResult result = restoreResults
+                                .FirstOrDefault(candidate =>
+                                    candidate.OriginalPath.Equals(
+                                        files[index],
+                                        StringComparison.OrdinalIgnoreCase));
+                        if (result != null)
+                        {
+                            _recentFilesService.Remove(files[index]);
+                            bool opened = await OpenRestoredDocumentAsync(
+                                result,
+                                () => !restoreResults.Remove(result));
+                            if (!opened)
+                            {
+                                _recentFilesService.Add(result.OriginalPath);
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            await OpenLocalAsync(files[index]);
+                        }
+                    }
+                    UpdateRecentFilesMenuVisibility();
+                    return;
+                }
+            }
+            else if (await OpenRestoredDocumentsAsync(files))
+            {
+                return;
+            }
+
+            // Reached after answering No, or when the restored-document handling declined. Every path
+            // is then opened as a local file.
+            foreach (string filePath in files)
+            {
+                await OpenLocalAsync(filePath);
+            }
+        }
+
+        /// <summary>
+        /// Entries without a Protocol are ignored here. The decision window supplies the dataset kind,
+        /// the credential and whether every peer is included. The download then runs on a pool thread
+        /// into the downloads folder, with a cancellable progress window.
+        /// </summary>
+        private async Task OpenRecentRemoteFileAsync(RecentFileEntry entry)
+        {
+            if (entry.Protocol == null) return;
+
+            var decisionWindow = new RecentRemoteFileDecisionWindow(entry, CountRemotePeers(entry)) { Owner = this };
+            if (decisionWindow.ShowDialog() != true) return;
+
+            // SelectedPeerCount is 0 unless every peer was chosen. In that case CountRemotePeers is
+            // evaluated again for the load options.
+            int selectedPeerCount = decisionWindow.UseEveryPeer ? CountRemotePeers(entry) : 0;
+            var datasetKind = decisionWindow.Kind;
+
+            var loadOptions = new RemoteLoadOptions
+            {
+                DownloadCopy = true,
+                Credential = decisionWindow.Credential,
+                SelectedPeerCount = selectedPeerCount
+            };
+
+            string? downloadDir = AppRuntime.DownloadsFolder;
+            bool optionsSaved = false;
+
+            var progressWindow = new SaveProgressWindow(this)
+            {
+                Owner = this,
+                Title = "Downloading Remote File"
+            };
+
+            var cts = new CancellationTokenSource();
+            var progress = CreateDownloadProgress(downloadDir, progressWindow, () => cts.Cancel());
+
+            progressWindow.Show();
+            Mouse.OverrideCursor = Cursors.Wait;
+
+            // Yielding at Render priority lets the progress window and the wait cursor appear before
+            // the download starts.
+            await Dispatcher.Yield(DispatcherPriority.Render);
+
+            try
+            {
+                // The token is passed both to DownloadForLoad and to Task.Run. A cancel that arrives
+                // before the task starts means the download never runs.
+                var result = await Task.Run(
+                    () => RemoteFileExchange.DownloadForLoad(entry.Url ?? "", downloadDir, progress, cts.Token, loadOptions),
+                    cts.Token);
+
+                optionsSaved = SaveRemoteOptions(loadOptions);
+
+                var (matchingItems, matchingFiles) = MatchSourceFiles(entry.GroupFiles ?? new List<string>(), result.Files);
+
+                // For a recorded multi-file set, the user picks the whole set or a subset. Closing
+                // either dialog returns without opening anything.
+                if (entry.GroupFiles != null && entry.GroupFiles.Count > 0)
+                {
+                    var decision = new RemoteFileSetDecisionWindow(entry, result.Files.Count) { Owner = this };
+
+                    Mouse.OverrideCursor = null;
+
+                    if (decision.ShowDialog() == true)
+                    {
+                        if (decision.UseWholeSet)
+                        {
+                            await OpenRemoteFilesAsync(
+                                async () => await OpenRemoteSetAsync(result, entry, datasetKind, decisionWindow),
+                                entry);
+                            return;
+                        }
+                        else
+                        {
+                            var messageSelectionWindow = new RemoteMessageSelectionWindow(matchingItems, result.Files.Count) { Owner = this };
+                            
+                            if (messageSelectionWindow.ShowDialog() == true)
+                            {
+                                var selectedItems = messageSelectionWindow.SelectedItems.ToList();
+
+                                var candidateUniqueFiles = selectedItems.Select(x => x.UniqueRelativePath).ToList();
+                                string documentLabel;
+                                
+                                // The document label is the relative path of the single selected file,
+                                // or the selection's common parent directory. When that parent is ".",
+                                // the entry's file name is used instead.
+                                if (candidateUniqueFiles.Count == 1)
+                                {
+                                    documentLabel = candidateUniqueFiles[0];
+                                }
+                                else
+                                {
+                                    string commonDir = CalculateCommonParentDirectory(candidateUniqueFiles);
+                                    documentLabel = commonDir == "." ? Path.GetFileName(entry.Path) : commonDir;
+                                }
+
+                                // A downloaded file is kept when its base path matches a selected
+                                // item's ProcurerPath, compared without regard to case.
+                                var selectedTargetPaths = selectedItems.Select(x => x.ProcurerPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                                var selectedResultFiles = result.Files
+                                    .Where(dl => selectedTargetPaths.Contains(FindBasePath(dl.RelativePath, dl.TargetPath)))
+                                    .ToList();
+
+                                // Recorded files matching no selection, by file name or by full path,
+                                // are passed on as skipped. When any are skipped, the recent entry is
+                                // rewritten to hold only the selected relative paths. A failure in
+                                // that rewrite is only logged.
+                                var skippedSourceFiles = entry.GroupFiles
+                                    .Where(src => !selectedItems.Any(sel => sel.UniqueRelativePath.Equals(Path.GetFileName(src), StringComparison.OrdinalIgnoreCase) || sel.ProcurerPath.Equals(src, StringComparison.OrdinalIgnoreCase)))
+                                    .ToList();
+
+                                if (skippedSourceFiles.Count > 0)
+                                {
+                                    var updatedSet = selectedItems.Select(x => x.UniqueRelativePath).ToList();
+                                    try
+                                    {
+                                        _recentFilesService.Remove(entry.Path);
+                                        _recentFilesService.Add(entry.Path, updatedSet, entry.GroupDisplayBase);
+                                    }
+                                    catch
+                                    {
+                                        AppLogger.Warn("Failed to update remote recent file set group.");
+                                    }
+                                }
+
+                                await OpenRemoteFilesAsync(
+                                    async () => await OpenRemoteSetAsync(
+                                        new RemoteFilesDownloadResult(selectedResultFiles, skippedSourceFiles),
+                                        new RecentFileEntry
+                                        {
+                                            Path = entry.Url ?? "",
+                                            DisplayName = documentLabel,
+                                            UploadObjectName = entry.UploadObjectName,
+                                            UploadObjectNames = entry.UploadObjectNames
+                                        },
+                                        datasetKind,
+                                        decisionWindow),
+                                    entry);
+                                return;
+                            }
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        return;
+                    }
+                }
+
+                // Reached when the entry has no recorded file set: the whole download opens as one
+                // set.
+                await OpenRemoteFilesAsync(
+                    async () => await OpenRemoteSetAsync(result, entry, datasetKind, decisionWindow),
+                    entry);
+            }
+            catch (RemoteArchiveSelectionRequiredException archiveEx)
+            {
+                // A downloaded archive that needs a member choice is passed to
+                // CreateRemoteArchiveDocumentAsync instead of opening directly.
+                Mouse.OverrideCursor = null;
+                progressWindow.Close();
+                await CreateRemoteArchiveDocumentAsync(entry, decisionWindow, archiveEx.ArchiveZipPath, archiveEx.Archive);
+                return;
+            }
+            catch (OperationCanceledException)
+            {
+                progressWindow.Close();
+                SetStatus("Download was cancelled.");
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error($"Failed to download remote file {entry.Url}", ex);
+                progressWindow.Close();
+                SetStatus($"Failed to download {entry.DisplayName}.");
+                MessageBox.Show(this, ex.Message, "Download failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+                // The progress sampler is disposed before the window closes, unless async write
+                // completion is enabled, in which case it is disposed afterwards. An async disposable
+                // is started and not awaited.
+                void StopProgressSampling()
+                {
+                    if (progress is IAsyncDisposable asyncDisposable)
+                    {
+                        _ = asyncDisposable.DisposeAsync();
+                    }
+                    else if (progress is IDisposable disposable)
+                    {
+                        disposable.Dispose();
+                    }
+                }
+
+                if (!AppSettings.IsResourceUsageAsyncWriteCompletionEnabled())
+                {
+                    StopProgressSampling();
+                }
+
+                if (progressWindow.IsLoaded)
+                {
+                    progressWindow.Close();
+                }
+
+                Mouse.OverrideCursor = null;
+
+                if (AppSettings.IsResourceUsageAsyncWriteCompletionEnabled())
+                {
+                    StopProgressSampling();
+                }
+            }
+        }
+
+        private async Task OpenRecentLocalFolderAsync(RecentFolderEntry entry)
+        {
+            var scanWindow = new FileScanWindow(entry.Path, false, entry.IncludeSubfolders) { Owner = this };
+            if (scanWindow.ShowDialog() != true) return;
+
+            // Only the selected files and the subfolder choice are used. An empty selection stops with
+            // a status message.
+            scanWindow.GetResult(out List<string> selectedFiles, out bool includeSubfolders, out bool download);
+            if (selectedFiles.Count == 0)
+            {
+                SetStatus("No files were selected.");
+                return;
+            }
+
+            await OpenLocalFilesAsync(entry.Path, selectedFiles, includeSubfolders);
+        }
+
+        private async Task OpenRecentRemoteFolderAsync(RecentFolderEntry entry)
+        {
+            var picker = new RemotePickerWindow(entry.Protocol, entry.Host, entry.Username, entry.Port, entry.Path, false, entry.IncludeSubfolders) { Owner = this };
+            if (picker.ShowDialog() != true) return;
+
+            if (picker.SelectedFiles.Count == 0)
+            {
+                SetStatus("No files were selected.");
+                return;
+            }
+
+            // The picker's result, or empty lists when it has none, is wrapped as a download result
+            // and opened under the folder's URL and display name.
+            await OpenRemoteFilesAsync(() => OpenDownloadedSetAsync(
+                new RemoteFilesDownloadResult(picker.Result?.Files ?? new List<RemoteDownloadedFile>(), picker.Result?.Skipped ?? new List<string>()),
+                new RecentFileEntry { Path = entry.FullUrl, DisplayName = entry.DisplayName },
+                picker.Kind,
+                picker.Credential));
+        }
+
+        private void ClearRecentFiles_Click(object sender, RoutedEventArgs e)
+        {
+            _recentFilesService.Clear();
+            UpdateRecentFilesMenuVisibility();
+        }
+
+        private void ClearRecentFolders_Click(object sender, RoutedEventArgs e)
+        {
+            _recentFoldersService.Clear();
+            UpdateRecentFoldersMenuVisibility();
+        }
+
+
+        /// <summary>
+        /// The output format is chosen by the extension of the picked file. .xlsx and .pdf are written
+        /// here in size-limited parts, split output for binary sources goes to SplitOutputBinary, and
+        /// everything else is written by SaveTarGzInMemory. The chosen rows' message bodies are
+        /// decrypted into memory first, and resource statistics are recorded before and after the
+        /// write.
+        /// </summary>
+        private async Task SaveLocallyAsync(string defaultFileName)
+        {
+            DocumentViewModel doc = _vm.ActiveDocument;
+
+            var dialog = new SaveFileDialog
+            {
+                Title = "Save HL7 File As",
+                Filter =
+                    "HL7 Files (*.hl7;*.txt;*.evn;*.dat)|" +
+                    "*.hl7;*.txt;*.evn;*.dat|" +
+                    "Excel Workbook (*.xlsx)|*.xlsx|" +
+                    "PDF Document (*.pdf)|*.pdf|" +
+                    "Tar Gzip Archive (*.tar.gz)|*.tar.gz|" +
+                    "All Files (*.*)|*.*",
+                FileName = defaultFileName,
+                DefaultExt = ".hl7",
+                AddExtension = true,
+                OverwritePrompt = true
+            };
+
+            bool? result = dialog.ShowDialog(this);
+
+            if (result != true)
+            {
+                SetStatus("Save canceled.");
+                return;
+            }
+
+            string localPath = dialog.FileName;
+            var selectedRows = SelectedMessageRefsOf(doc);
+            // When anything is selected, SaveAsWindow lets the user choose the client selection, a
+            // field filter view, or the document's selection rows. With no selection, the dialog is
+            // skipped and the empty ref list is passed on.
+            int clientSelectionCount = selectedRows.Count;
+
+            var saveOptions = new SaveAsOptions();
+
+            if (clientSelectionCount > 0)
+            {
+                var saveOptionsWindow = new SaveAsWindow(clientSelectionCount, saveOptions) { Owner = this };
+
+                if (saveOptionsWindow.ShowDialog() != true)
+                {
+                    SetStatus("Save canceled.");
+                    return;
+                }
+
+                if (saveOptions.UseClientSelection)
+                {
+                    // The selection is read again after the modal dialog closes, rather than reusing
+                    // the list taken before it.
+                    selectedRows = SelectedMessageRefsOf(doc);
+                }
+                else if (saveOptions.IsFilter)
+                {
+                    SetStatus("Building HL7 view filter...");
+                    // The filter option builds and opens a filtered document and switches to it. doc
+                    // is reassigned so that the rest of the save reads from the filtered document.
+                    var results = await doc.CreateHl7FieldFilterViewAsync(
+                        doc.GetSelectionRows().Select(row => row.Ref).ToList(),
+                        saveOptions.FilterFieldPath);
+
+                    await _vm.OpenDocumentAsync(
+                        results.Document,
+                        activateDocument: false,
+                        startSaveTracking: false);
+                    await _vm.SwitchToDocumentAsync(results.Document);
+                    doc = results.Document;
+
+                    SetStatus("Saving view filter...");
+                }
+                else
+                {
+                    selectedRows = doc.GetSelectionRows().Select(row => row.Ref).ToList();
+                }
+            }
+
+            var progressWindow = new SaveProgressWindow(this) { Owner = this };
+            var cts = new CancellationTokenSource();
+            // Decryption is started before the format is checked but awaited inside the try block. Any
+            // decryption failure therefore reaches the catch below.
+            var decryptTask = doc.LoadAllDecryptedAsync(selectedRows);
+
+            // ToLowerInvariant lets ".XLSX" and ".PDF" match. A name ending in ".tar.gz" yields ".gz"
+            // and so falls through to the archive branch.
+            string ext = System.IO.Path.GetExtension(localPath).ToLowerInvariant();
+
+            try
+            {
+                var memoryDecryption = await decryptTask;
+                // Memory figures from the decryption step are stored before any output is written, so
+                // the statistics show what was held in memory at the start of the save.
+                saveOptions.Statistics.DecryptedBytesHeldInMemory =
+                    memoryDecryption.DecryptedBytes;
+                saveOptions.Statistics.PeakDecryptedBytesHeldInMemory =
+                    memoryDecryption.PeakManagedBytes;
+                saveOptions.Statistics.PeakWorkingSetBytes =
+                    Environment.WorkingSet;
+                saveOptions.Statistics.Milestones.AfterDatabaseMessagesHeldInMemory =
+                    ResourceInventoryService.CaptureFunctionMemory(
+                        "Decrypted PGP bytes held in memory before save",
+                        memoryDecryption.PeakManagedBytes,
+                        "Save As",
+                        "Message bodies selected for this save combined in memory across all recipients.");
+
+                if (ext == ".xlsx")
+                {
+                    // Messages are packed into workbooks that each hold about 965,000 estimated bytes.
+                    // The first part uses the chosen path and later parts add " Part N".
+                    var roots = new List<XLWorkbook>();
+                    int XlsxPart = 1;
+                    const int XlsxThreshold = 965_000;
+                    // Each part's running estimate starts at 1,500 bytes and is reset to that value
+                    // after every flush.
+                    long xlsxSizeEstimate = 1500;
+
+                    // Example: "Out\Msgs.xlsx" stays as is for part 1 and becomes "Out\Msgs Part
+                    // 2.xlsx" for part 2. A path with no directory is combined with ".".
+                    string BuildXlsxPath(int partNumber) =>
+                        partNumber == 1 ? localPath
+                        : System.IO.Path.Combine(
+                            System.IO.Path.GetDirectoryName(localPath) ?? ".",
+                            System.IO.Path.GetFileNameWithoutExtension(localPath) +
+                            $" Part {partNumber}" +
+                            System.IO.Path.GetExtension(localPath));
+
+                    // Writes one workbook for the current batch, then clears the batch, advances the
+                    // part number and resets the size estimate. An empty batch writes nothing, so
+                    // calling it again after the loop cannot produce an empty file.
+                    void FlushXlsx(List<string> currentBatch, string path, string workbookTitle)
+                    {
+                        if (currentBatch.Count == 0) return;
+
+                        var root = new XLWorkbook();
+                        var worksheet = root.Worksheets.Add("HL7 Messages");
+                        var headerStyle = root.Style;
+                        
+                        headerStyle.Font.Bold = true;
+                        headerStyle.Fill.BackgroundColor = XLColor.FromArgb(0x3F, 0x72, 0xAF);
+                        headerStyle.Font.FontColor = XLColor.White;
+                        
+                        // Rows 1 to 4 hold the title, the save metadata and two header labels. Message
+                        // rows start at row 5.
+                        worksheet.Cell(1, 1).Value = workbookTitle;
+                        worksheet.Cell(1, 1).Style = headerStyle;
+                        worksheet.Cell(2, 1).SetValue(saveOptions.GetMetadataString());
+                        worksheet.Cell(3, 1).SetValue("Message Length");
+                        worksheet.Cell(4, 1).SetValue("HL7 Message");
+                        worksheet.Row(3).Style = headerStyle;
+                        worksheet.Row(4).Style = headerStyle;
+
+                        int currentRow = 5;
+                        const string charFontName = "Courier New";
+                        const double charFontSize = 6;
+                        const double metaWidth = 8.8;
+
+                        // Each message is split into lines, blank lines are skipped, and each
+                        // remaining line is cut into 8-character pieces, since (int)8.8 is 8. Each
+                        // piece is padded with spaces and written on its own row in column 2. Example:
+                        // a 20-character segment gives two full pieces and a last piece of 4
+                        // characters plus 4 spaces.
+                        foreach (var hl7 in currentBatch)
+                        {
+                            string cleaned = MainViewModel.RemoveIllegalChars(hl7 ?? string.Empty);
+                            var lineList = new List<string>();
+                            using var reader = new StringReader(cleaned);
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
+                            {
+                                line = MainViewModel.RemoveIllegalChars(line);
+                                if (string.IsNullOrWhiteSpace(line)) continue;
+
+                                int subLen = line.Length;
+                                int idx = 0;
+                                while (idx < subLen)
+                                {
+                                    char[] chunk = new char[(int)metaWidth];
+                                    Array.Fill(chunk, ' ');
+                                    int cap = Math.Min((int)metaWidth, line.Length - idx);
+                                    line.CopyTo(idx, chunk, 0, cap);
+                                    lineList.Add(new string(chunk));
+                                    idx += (int)metaWidth;
+                                }
+                            }
+
+                            // A message made only of blank lines adds no rows at all.
+                            if (lineList.Count == 0) continue;
+
+                            // The rows merged in column 1 are counted with the unrounded width 8.8,
+                            // plus one row per line, and lines shorter than 8.8 count as 9 characters.
+                            // Example: lines of 20 and 5 characters give ceil(20/8.8)+1 = 4 and
+                            // ceil(9/8.8)+1 = 3, so 7 rows.
+                            int mergeRows = 0;
+                            var charCounts = new List<int>();
+                            using var msgReader = new StringReader(cleaned);
+                            string msgLine;
+                            while ((msgLine = msgReader.ReadLine()) != null)
+                            {
+                                if (string.IsNullOrWhiteSpace(msgLine)) continue;
+                                charCounts.Add(msgLine.Length);
+                                int len = msgLine.Length;
+                                if (len < metaWidth) len = (int)metaWidth + 1;
+                                mergeRows += (int)Math.Ceiling(len / metaWidth) + 1;
+                            }
+                            if (charCounts.Count == 0) charCounts.Add(cleaned.Length);
+
+                            // Column 1 lists the length of each non-blank line, formatted with
+                            // thousands separators, for example "1,234, 56".
+                            string charString = string.Join(", ", charCounts.Select(c => c.ToString("N0")));
+                            worksheet.Cell(currentRow, 1).SetValue(charString);
+                            worksheet.Cell(currentRow, 1).Style.Alignment.SetVertical(XLAlignmentVerticalValues.Top);
+                            if (mergeRows > 1)
+                            {
+                                worksheet.Range(currentRow, 1, currentRow + mergeRows - 1, 1).Merge();
+                            }
+
+                            worksheet.Cell(currentRow, 1).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+                            worksheet.Cell(currentRow, 1).Style.Border.OutsideBorderColor = XLColor.LightGray;
+
+                            worksheet.Cell(currentRow, 2).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+                            worksheet.Cell(currentRow, 2).Style.Border.OutsideBorderColor = XLColor.LightGray;
+
+                            foreach (var subLine in lineList)
+                            {
+                                var cell = worksheet.Cell(currentRow, 2);
+                                cell.SetValue(subLine);
+                                cell.Style.Font.FontName = charFontName;
+                                cell.Style.Font.FontSize = charFontSize;
+                                currentRow++;
+                            }
+                        }
+
+                        // Every column first gets 144 / 6 / 0.9765 ≈ 24.6 width units and column 1 is
+                        // set to 8.8. AdjustToContents then sizes every column from its contents.
+                        worksheet.Columns().Width = 144.0 / charFontSize / 0.9765;
+                        worksheet.Column(1).Width = 8.8;
+                        worksheet.Columns()
+                            .ToList<IXLColumn>()
+                            .ForEach(col => col.AdjustToContents());
+                        // roots holds at most this one workbook. It is disposed right after saving and
+                        // the list is cleared, so only one batch's workbook is held in memory at a
+                        // time.
+                        roots.Add(root);
+
+                        root.SaveAs(path);
+                        foreach (var r in roots) r.Dispose();
+                        
+                        // The part and message totals build up across all parts and feed the final
+                        // progress update and the statistics.
+                        saveOptions.PartsSaved++;
+                        saveOptions.MessagesSaved += currentBatch.Count;
+                        currentBatch.Clear();
+                        XlsxPart++;
+                        xlsxSizeEstimate = 1500;
+                        roots.Clear();
+                    }
+
+                    var batch = new List<string>();
+                    // Each message's size is estimated through EstimateFileSizeBytes, from its raw
+                    // byte length when there is only one message and from its text otherwise, plus a
+                    // fixed per-message allowance. Only messages marked IncludeInSave are kept, and
+                    // they are ordered largest first, so the big messages fill the earlier parts.
+                    foreach (var (message, sizeEstimate) in memoryDecryption.Messages
+                        .Select(message => (
+                            message,
+                            sizeEstimate: AppSettings.EstimateFileSizeBytes(
+                                memoryDecryption.Messages.Count == 1
+                                    ? message.Bytes.LongLength
+                                    : AppSettings.EstimateFileSizeBytes(
+                                        message.Message,
+                                        Encoding.UTF8).SizeBytes,
+                                Encoding.UTF8).SizeBytes
+                                + AppSettings.EstimatedHl7MessageContentSizeBytes))
+                        .Where(item => item.message.IncludeInSave)
+                        .OrderByDescending(item => item.sizeEstimate))
+                    {
+                        // A message without decoded text is rendered from its bytes in the document's
+                        // current view mode.
+                        batch.Add(message.HasMessage
+                            ? message.Message
+                            : DocumentViewModel.TextForSaveMessage(doc.Hl7ViewMode, message.Bytes));
+                        xlsxSizeEstimate += sizeEstimate +
+                            Environment.NewLine.Length;
+
+                        // The check runs after the message is added, so a part includes the message
+                        // that crossed the limit. Example: 1,500 + 500,002 + 470,002 = 971,504 passes
+                        // 965,000, so both messages go into part 1.
+                        if (xlsxSizeEstimate >= XlsxThreshold)
+                        {
+                            FlushXlsx(batch, BuildXlsxPath(XlsxPart), saveOptions.Title);
+                        }
+                    }
+                    // Writes whatever is left in the batch. FlushXlsx returns at once when the last
+                    // flush already emptied it.
+                    FlushXlsx(batch, BuildXlsxPath(XlsxPart), saveOptions.Title);
+                }
+                else if (ext == ".pdf")
+                {
+                    // For PDF, messages marked IncludeInSave are ordered by raw byte length, largest
+                    // first, with ties kept in their original order through Ordinal. The text used is
+                    // cleaned of illegal characters.
+                    var messages = memoryDecryption.Messages
+                        .Where(message => message.IncludeInSave)
+                        .ToList();
+                    var pdfMessages = messages
+                        .Select((message, index) => (
+                            Text: MainViewModel.RemoveIllegalChars(
+                                message.HasMessage
+                                    ? message.Message
+                                    : DocumentViewModel.TextForSaveMessage(
+                                        doc.Hl7ViewMode,
+                                        message.Bytes)),
+                            Length: message.Bytes.LongLength,
+                            Ordinal: index))
+                        .OrderByDescending(message => message.Length)
+                        .ThenBy(message => message.Ordinal)
+                        .ToList();
+
+                    // QuestPDF requires a license type to be set before any document is generated.
+                    QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+
+                    int outFilePart = 1;
+                    bool fileExists;
+                    string finalPath;
+
+                    while (pdfMessages.Count > 0)
+                    {
+                        // The chosen path is used while no non-empty file exists there. Once one does,
+                        // the part is named with " Part N" from the current counter.
+                        fileExists = System.IO.File.Exists(localPath) && !new FileInfo(localPath).Length.Equals(0);
+                        finalPath = fileExists ? System.IO.Path.Combine(System.IO.Path.GetDirectoryName(localPath), System.IO.Path.GetFileNameWithoutExtension(localPath) + $" Part {outFilePart}" + System.IO.Path.GetExtension(localPath)) : localPath;
+
+                        int currentPdfSize = 0;
+                        var currentDocSet = new List<string>();
+
+                        // A part takes messages until its text length reaches 1,523,000 characters.
+                        // The message that crosses the limit stays in that part, so every part has at
+                        // least one message.
+                        while (currentPdfSize < 1_523_000 && pdfMessages.Count > 0)
+                        {
+                            currentDocSet.Add(pdfMessages[0].Text);
+                            currentPdfSize += pdfMessages[0].Text.Length;
+                            pdfMessages.RemoveAt(0);
+                        }
+
+                        saveOptions.PartsSaved++;
+                        saveOptions.MessagesSaved += currentDocSet.Count;
+
+                        new HL7ToPdfRenderer(doc.Hl7ViewMode, saveOptions.GetMetadataString(), currentDocSet, saveOptions.Title).GeneratePdf(finalPath);
+
+                        outFilePart++;
+                    }
+                }
+                else if (saveOptions.DoSplit && doc.SourceFormat == DocumentSourceFormat.Binary)
+                {
+                    // Split output applies only to binary-source documents with DoSplit set. When
+                    // AreSelected(selectedRows) is false, the overload without rows is used.
+                    if (!AreSelected(selectedRows))
+                    {
+                        await Task.Run(() => doc.SplitOutputBinary(
+                            localPath,
+                            saveOptions.SplitNumber,
+                            doc.Hl7ViewMode,
+                            memoryDecryption,
+                            environment: saveOptions.GetMetadataString(),
+                            title: saveOptions.Title,
+                            unique: saveOptions.DoUnique,
+                            parent: this));
+                    }
+                    else
+                    {
+                        await Task.Run(() => doc.SplitOutputBinary(
+                            selectedRows,
+                            localPath,
+                            saveOptions.SplitNumber,
+                            doc.Hl7ViewMode,
+                            memoryDecryption,
+                            environment: saveOptions.GetMetadataString(),
+                            title: saveOptions.Title,
+                            unique: saveOptions.DoUnique,
+                            parent: this));
+                    }
+                }
+                else
+                {
+                    // Any other extension, including .hl7, .txt and .tar.gz, is written by
+                    // SaveTarGzInMemory. This branch records one part and counts every decrypted
+                    // message returned by the load.
+                    await Task.Run(() => doc.SaveTarGzInMemory(
+                        memoryDecryption,
+                        localPath,
+                        doc.Hl7ViewMode,
+                        Environment.NewLine,
+                        saveOptions.GetMetadataString(),
+                        saveOptions.Title));
+                    
+                    saveOptions.PartsSaved = 1;
+                    saveOptions.MessagesSaved = memoryDecryption.Messages.Count();
+                }
+
+                cts.Cancel();
+
+                // Sets the progress display to complete, with the saved message count as both the done
+                // and the total.
+                progressWindow.UpdateProgress(1, saveOptions.Head,
+                    0, 1, TimeSpan.MaxValue, saveOptions.MessagesSaved, saveOptions.MessagesSaved);
+
+                // With more than one message, two refresh points are captured: ActiveSeconds floored
+                // at 1 s and at 1.01 s. With zero or one message the list is empty and
+                // DisplayedProgressSeconds is set to -1. Example: ActiveSeconds 0.3 gives points of 1
+                // s and 1.01 s.
+                var playback = ResourceInventoryService.CaptureProgressPlayback(
+                    saveOptions.Statistics.MessageCount <= 1
+                        ? Array.Empty<TimeSpan>()
+                        : new[]
+                        {
+                            TimeSpan.FromSeconds(
+                                Math.Max(1d,
+                                    saveOptions.Statistics.ActiveSeconds)),
+                            TimeSpan.FromSeconds(
+                                Math.Max(1.01d,
+                                    saveOptions.Statistics.ActiveSeconds))
+                        },
+                    maximumRefreshes: 2);
+                saveOptions.Statistics.ProgressSeconds = playback.Seconds;
+                saveOptions.Statistics.ProgressMilliseconds =
+                    playback.Milliseconds;
+                if (playback.Seconds.Length == 0)
+                {
+                    saveOptions.Statistics.DisplayedProgressSeconds = -1;
+                }
+                saveOptions.Statistics.RecordLifecycleMilestone(
+                    "After all save-progress refreshes",
+                    includedInSave: false);
+
+                saveOptions.Statistics.PeakWorkingSetBytes =
+                    Environment.WorkingSet;
+                // The format label and the process working set are recorded as this save's function
+                // memory. The entry is added both to the overall statistics and to the milestones.
+                var functionMemory = ResourceInventoryService.CaptureFunctionMemory(
+                    saveOptions.SaveFormatLabel,
+                    saveOptions.Statistics.ProcessWorkingSetBytes,
+                    "Save As",
+                    $"{saveOptions.SaveFormatLabel} output written from decrypted PGP message bytes held in memory.",
+                    milestones: saveOptions.Statistics.Milestones,
+                    completionBehaviorOnly: true);
+                saveOptions.Statistics.Functions.Add(functionMemory);
+                saveOptions.Statistics.Milestones.Functions.Add(functionMemory);
+                saveOptions.Statistics.Milestones.AfterSaveAllProgressRefreshes =
+                    new ResourceMilestone(
+                        "After save-all progress animation",
+                        false,
+                        ResourceInventoryService.CaptureCurrentProcessStatistics(
+                            saveOptions.Statistics.Milestones));
+                if (ext == ".pdf")
+                {
+                    saveOptions.Statistics.PdfFilesWritten = saveOptions.PartsSaved;
+                }
+                else if (doc.SourceFormat == DocumentSourceFormat.Binary)
+                {
+                    // For binary sources, one hidden file is counted for each part beyond the first.
+                    // The output size adds two 512-byte records to the file's length, so a 10,240-byte
+                    // file is recorded as 11,264 bytes.
+                    saveOptions.Statistics.HiddenZZZFilesWritten =
+                        Math.Max(0, saveOptions.PartsSaved - 1);
+                    long tarBytes = ExistingFileLength(localPath);
+                    foreach (string? ack in doc.Lines.Select(x => x.AckMessage))
+                    {
+                        AppendTarRecord(string.IsNullOrEmpty(ack)
+                            ? new byte[512]
+                            : ControlCharacters.Encode(Encoding.UTF8.GetBytes(ack)));
+                    }
+
+                    tarBytes += 2L * 512;
+                    saveOptions.Statistics.SaveTotals.FinalOutputBytes = tarBytes;
+                    var firstMessage = memoryDecryption.Messages.FirstOrDefault();
+                    // With exactly one loaded file, the source estimate is the first message's byte
+                    // length, or its UTF-8 estimate when it has no bytes. Otherwise it is the output
+                    // file's length. The tar byte figure is added unless ACKs are excluded.
+                    saveOptions.Statistics.SaveTotals.TarGzipSourceEstimatedBytes =
+                        (doc.LoadedFiles is { Count: 1 }
+                            ? firstMessage.HasBytes
+                                ? firstMessage.Bytes.LongLength
+                                : ResourceInventoryService.Utf8ByteCountEstimate(
+                                    firstMessage.Message)
+                            : ExistingFileLength(localPath))
+                        + (doc.ExcludeAcks ? 0 : tarBytes);
+                    saveOptions.Statistics.SaveTotals.TarGzipOutputBytes =
+                        tarBytes;
+                }
+                else
+                {
+                    saveOptions.Statistics.SaveTotals.FinalOutputBytes =
+                        ExistingFileLength(localPath);
+                }
+                saveOptions.Statistics.RecordLifecycleMilestone(
+                    "Save As completion behavior",
+                    false);
+
+                progressWindow.Close();
+                saveOptions.Statistics.RunTimer.Stop();
+
+                // Statistics are completed and recorded as the last activity only when detailed
+                // logging is on. Saving the usage file and tracking on the active document happen in
+                // either case.
+                if (saveOptions.Statistics.IsLoggingDetails)
+                {
+                    saveOptions.Statistics.Complete();
+                }
+                SaveResourceUsageFileIfEnabled(saveOptions.Statistics);
+                _vm.ActiveDocument?.TrackStatistics(saveOptions.Statistics);
+
+                if (saveOptions.Statistics.IsLoggingDetails)
+                {
+                    _vm.LastActivity = saveOptions.Statistics.ToActivityEntry();
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any exception from decrypting, writing or recording statistics lands here, including
+                // cancellation, and is logged and shown in an error box.
+                AppLogger.Error("Save As failed", ex);
+                SetStatus("Save As failed.");
+                MessageBox.Show(this, ex.Message, "Save As",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+
+        // ── from MainWindow.2.xaml.cs: bodies of another version; this version's pieces do the job (CreateDocument, AddFilesAsync) ──
+
+        private async void CreateNewEmptyDocument(bool switchToMainView = false,
+                                                   string title = "New Document")
+        {
+            // Each new document gets its own database file under the app data root. The GUID in N
+            // format (32 hex digits without hyphens) keeps file names from colliding between
+            // documents.
+            var tempPath = Path.Combine(AppDataPaths.Root, "WelviRo_" + Guid.NewGuid().ToString("N") + ".hl7db");
+
+            // Switch view first if requested
+            if (switchToMainView)
+            {
+                _vm.IsMainViewActive = true;
+            }
+
+            // The title and the saved view settings are applied after opening, and only if an
+            // active document exists by then.
+            await _vm.OpenDatabaseAsync(tempPath);
+            if (_vm.ActiveDocument != null)
+            {
+                _vm.ActiveDocument.Title = title;
+                ApplyUserSettings(_vm.ActiveDocument);
+            }
+        }
+
+        private async Task AddLocalFilesAsync()
+        {
+            // Repeats AddLocalFiles_Click step for step. Returning a Task lets
+            // TriggerOpenLocalFiles start it from the File menu.
+            var reuseBlank = _vm.ActiveDocument is { CanPaste: true, HasData: false } blank;
+            // A shared offset answers the remaining files; "No Shift" answers with
+            // 0 (never shifted), kept separate from the unanswered null.
+            var ask = Settings.Default.ShiftDates;
+            int? shared = _vm.ActiveDocument?.ShiftDates;
+            // The directory is remembered once imports are complete, not when the picker opens
+            var selection = await ImportFilesPanel.PickAsync(this, new ImportFileOptions(
+                "Open HL7 Files", "hl7", "Add HL7 Files to Current Document",
+                "HL7 Text|*.hl7|All files|*.*", 9,
+                onFilesSelected: _ => Settings.Default.HL7FilesDirectory,
+                beforeImport: async index =>
+                {
+                    if (!ask || shared.HasValue) return true;
+                    switch (await ShiftDatesChoice.AskAsync(this, "import",
+                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
+                    {
+                        case ShiftResult.Shift:
+                            shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
+                            return true;
+                        case ShiftResult.NoShift:
+                            shared = 0;
+                            return true;
+                        default:
+                            return false;   // nothing has been created yet
+                    }
+                }));
+            // A selection that does not deconstruct into files and progress ends the method before
+            // any space check or import.
+            if (selection is not var (files, progress))
+                return;
+
+            var path = _vm.ActiveDocument!.DatabasePath;
+            if (!HasSufficientSpace(path, files, out var error))
+            {
+                ModernDialog.ShowWarning(this, error, "WelviRo");
+                return;
+            }
+
+            var paths = string.Join("\0", files);
+            // 0 means no shift, so it must not become SQL NULL: the bloater
+            // would then apply its own default window instead.
+            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
+            try
+            {
+                var response = await _vm.RemoteDatabase.RunAsync(
+                    new ImportHl7FilesCommand(paths, shiftSeconds, reuseBlank,
+                        Settings.Default.LocalDataProcessingMode));
+                if (response.Result is ImportOperationResult { Canceled: true })
+                {
+                    _vm.CloseDocument(_vm.ActiveDocument!);
+                    return;
+                }
+                await _vm.ActiveDocument.ReloadAsync(refresh: false);
+                Settings.Default.HL7FilesDirectory = selection.Directory;
+                Settings.Default.Save();
+                progress.Complete($"{files.Length} HL7 files added");
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error("WelviRo File Import Failed", "HL7 Import", "Could not import HL7 files.", ex);
+                _vm.ActiveDocument!.StatusText = "The files could not be imported";
+                progress.Complete("The files could not be imported");
+            }
+            finally
+            {
+                progress.Dispose();
+            }
+        }
+
+
+        // ── from MainWindow.2.xaml.cs: send/receive against another version's windows; this version's SendWindow and ReceiveWindow are opened instead ──
+
+        private async void Send_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            // Nothing opens unless there is an active document that allows sending.
+            if (doc == null || !doc.CanSend) return;
+
+            var selected = doc.SelectedRow;
+            // Refresh directly before the dialog displays its first preview.
+            var dialog = new SendWindow(ConnectionStore.Load(), doc, selected) { Owner = this };
+            // ShowDialog starts a nested dispatcher loop, so this call, queued beforehand, runs
+            // inside that loop. Send is the highest dispatcher priority, which puts the refresh
+            // ahead of other queued work.
+            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
+                DispatcherPriority.Send);
+            dialog.ShowDialog();
+        }
+
+        private async void Bidirectional_Click(object sender, RoutedEventArgs e)
+        {
+            var doc = _vm.ActiveDocument;
+            if (doc == null || !doc.CanBidirectional) return;
+
+            var selected = doc.SelectedRow;
+            // Follows the same pattern as Send_Click: the dialog's RefreshAsync is queued at Send
+            // priority and runs inside the modal loop.
+            var dialog = new BidirectionalWindow(doc, selected) { Owner = this };
+            dialog.Dispatcher.BeginInvoke(new Func<Task>(() => dialog.RefreshAsync()),
+                DispatcherPriority.Send);
+            // Execution resumes only after the dialog closes. The tab is refreshed only when the
+            // dialog reports Selected and a row was selected before it opened, and that row's id
+            // is kept for the refresh.
+            dialog.ShowDialog();
+            // "Select" brought the response messages into the opened document
+            if (dialog.Selected && selected != null)
+                await RefreshRemoteTabAsync(doc, selected.Id);
+        }
+
+        /// <summary>
+        /// Runs the matching click handler on the UI dispatcher. ShowDialog blocks inside the
+        /// handler, so the returned task completes only after the dialog has closed; for
+        /// Bidirectional it completes at the handler's first await after closing. Any other mode
+        /// completes at once and opens nothing.
+        /// </summary>
+        private Task OpenTransmissionWindowAsync(TransmissionMode mode) => mode switch
+        {
+            TransmissionMode.SendMessage => Dispatcher.InvokeAsync(() => Send_Click(this, new RoutedEventArgs())).Task,
+            TransmissionMode.Bidirectional => Dispatcher.InvokeAsync(() => Bidirectional_Click(this, new RoutedEventArgs())).Task,
+            _ => Task.CompletedTask
+        };
+
+        private void Receive_Click(object sender, RoutedEventArgs e)
+        {
+            // Declared as null first so that the OnCompleted lambda can capture the variable and
+            // refer to the window assigned to it.
+            ReceiveWindow? dialog = null;
+            dialog = new ReceiveWindow
+            {
+                Owner = this,
+                // The task result closes the window from the UI thread, which is
+                // safe even when its last server belongs to another window.
+                OnCompleted = imported => _ = Dispatcher.InvokeAsync(() =>
+                {
+                    dialog!.DialogResult = imported;
+                    dialog.Close();
+                }),
+            };
+            // Show keeps the window modeless, so the main window stays usable while messages are
+            // received.
+            dialog.Show();
+        }
     }
 }

@@ -262,6 +262,10 @@ namespace WelviRo
             {
                 ReleaseSyntaxHighlightSuppression();
             }
+            else
+            {
+                StartSplashAnimations();
+            }
         }
 
         /// <summary>

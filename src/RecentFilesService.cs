@@ -302,6 +302,13 @@ public sealed class RecentFilesService
         return string.IsNullOrEmpty(commonDir) ? $"{files.Count} files" : $"{files.Count} files in {commonDir}";
     }
 
+    /// <summary>Removes the entry for the path (case-insensitive) and saves in the background.</summary>
+    public void Remove(string filePath)
+    {
+        _recentFiles.RemoveAll(e => string.Equals(e.Path, filePath, StringComparison.OrdinalIgnoreCase));
+        _ = SaveAsync();
+    }
+
     /// <summary>Clears all recent files and persists.</summary>
     public async Task ClearAsync()
     {

@@ -63,6 +63,8 @@ public sealed class RecentFoldersService
         }
     }
     public async Task ClearAsync() { recentFolders.Clear(); await SaveAsync(); }
+    /// <summary>Removes the entry for the path (case-insensitive) and saves in the background.</summary>
+    public void Remove(string folderPath) { recentFolders.RemoveAll(e => string.Equals(e.Path, folderPath, StringComparison.OrdinalIgnoreCase)); _ = SaveAsync(); }
     /// <summary>
     /// Property names are matched case-sensitively on load, so changing the naming policy would
     /// leave existing files' fields unread.

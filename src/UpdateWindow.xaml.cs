@@ -307,7 +307,7 @@ namespace WelviRo
             if (mainWin != null && !mainWin.ConfirmDiscardUnsavedChanges()) return;
 
             // Save session state before installing
-            try { mainWin?.SaveSessionState(saveUnsavedContent: false); } catch (Exception ex)
+            try { mainWin?.SaveSessionState(forInstaller: false); } catch (Exception ex)
             {
                 AppLogger.Error("Failed to save session state before update installation", ex);
             }
