@@ -2,6 +2,7 @@
  * App members the windows call besides those in App.xaml.cs: the session-wide services (usage
  * telemetry, diagnostics upload, activity timeline, recent searches), the start-up suppression of
  * syntax highlights that MainWindow lifts once its splash overlay hides, and the app-wide text size.
+ * The services are created here; the licence issue starts them from OnStartup after the gate.
  * Note: inside this class "App.Diagnostics" names the property below; the namespace App.Diagnostics
  * is reached as global::App.Diagnostics.
  */
@@ -54,20 +55,6 @@ public partial class App
         foreach (Window window in Current.Windows)
         {
             WindowHelper.Apply(window);
-        }
-    }
-
-    /// <summary>
-    /// The session services that nothing else starts: called once the licence gate has passed
-    /// and the main window exists.
-    /// </summary>
-    private static void StartSessionServices(MainWindow mainWindow)
-    {
-        _ = ActivityTimeline.LoadAsync();
-        UsageTelemetry.StartSession();
-        if (mainWindow.DataContext is MainViewModel main)
-        {
-            global::App.Diagnostics.CrashReporter.Start(mainWindow.Dispatcher, main);
         }
     }
 }

@@ -115,7 +115,6 @@ namespace WelviRo
             // Applied before any window is created, so the first window renders in the saved
             // theme.
             ApplyTheme(SettingsService.Load().Theme);
-            ApplyTextSize(SettingsService.Load().TextSizePercent);
             Hl7FieldNames.InitializeNHapiAsync();
             UpdateService.CleanupOldDownloads();
 
@@ -167,7 +166,6 @@ namespace WelviRo
                 mainWindow.Opacity = 1;
             };
             mainWindow.Show();
-            StartSessionServices(mainWindow);
 
             // Startup check (with 2s delay for responsiveness)
             CheckForUpdatesAsync(mainWindow, isStartup: true);

@@ -335,7 +335,7 @@ namespace WelviRo
             // Paste is offered only when the active document accepts pastes and the clipboard text
             // contains the start of an HL7 message.
             return doc is { CanPaste: true } &&
-                   Conversion.Hl7Parser.ContainsMessageStart(ClipboardHelper.TryGetText());
+                   Hl7Parser.ContainsMessageStart(ClipboardHelper.TryGetText());
         }
 
         private void NewDocument_Click(object sender, RoutedEventArgs e)
@@ -362,74 +362,23 @@ namespace WelviRo
             doc.ShowEmptyFields = settings.ShowEmptyFields;
         }
 
+        /// <summary>
+        /// Pastes the HL7 messages on the clipboard into the active document when it accepts a
+        /// paste; text without a message start only sets the status line.
+        /// </summary>
         private async void PasteMessage_Click(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                var doc = _vm.ActiveDocument;
-                if (doc is null || !doc.CanPaste)
-                {
-                    ModernDialog.ShowInfo(this,
-                        "Create a new empty database or open an existing database before pasting.",
-                        "Paste HL7 Message");
-                    return;
-                }
+            var doc = _vm.ActiveDocument;
+            if (doc is null || !doc.CanPaste) return;
 
-                // ShiftDates on the document has three states: null means not yet answered, 0
-                // means no shift, and any other value is an offset in minutes. The user is asked
-                // only when the document has no answer and shifting is enabled in settings. Once
-                // an answer is stored, later pastes reuse it without asking.
-                var shiftDates = doc.ShiftDates;
-                if (shiftDates == null && Settings.Default.ShiftDates)
-                {
-                    switch (await ShiftDatesChoice.AskAsync(this, "paste",
-                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
-                    {
-                        case ShiftResult.Shift:
-                            // Draws a new offset and stores it on the document, so later pastes
-                            // into the same document shift by the same amount.
-                            shiftDates = ShiftChoice.NextOffsetMinutes();
-                            doc.ShiftDates = shiftDates;   // remember the choice
-                            break;
-                        case ShiftResult.NoShift:
-                            shiftDates = 0;
-                            doc.ShiftDates = 0;   // never shifted
-                            break;
-                        default:
-                            return;   // the user kept the date shift enabled by cancelling
-                    }
-                }
-                // Clipboard text already in the internal row-id format is pasted unchanged; any
-                // other text is converted first.
-                var clipboardText = ClipboardHelper.TryGetText();
-                
-                if (!WelviRoConverter.IsInternalRowIdTextV2(clipboardText))
-                {
-                    // The paste buffer is acquired before the conversion and released once the
-                    // converted text is available.
-                    var pasteBuffer = _vm.AcquirePasteBuffer();
-                    
-                    // The boolean result is discarded and convertedText replaces the clipboard
-                    // text. The count of shifted timestamps goes to the toast.
-                    _ = WelviRoConverter.TryParseRawHl7ToInternalRowIdV2FastIfApplicable(
-                            clipboardText, out var convertedText, out var shiftedTimestamps, 
-                            shiftDates: shiftDates, migrateInternalRowId: true);
-                    
-                    clipboardText = convertedText;
-                    _toast.SetShifted(shiftedTimestamps);
-                    _vm.ReleasePasteBuffer(pasteBuffer);
-                }
-
-                // Pastes into doc, captured at the start, rather than into whatever is active now.
-                // This keeps the target fixed across the awaited shift dialog.
-                _vm.PasteFromClipboard(clipboardText, doc);
-            }
-            catch (Exception ex)
+            string? clipboardText = ClipboardHelper.TryGetText();
+            if (!Hl7Parser.ContainsMessageStart(clipboardText))
             {
-                // Failures are logged rather than rethrown; an exception escaping this async void
-                // handler would otherwise reach the dispatcher.
-                AppLogger.Error("WelviRo File Import Failed", "PasteMessage_Click", "Could not import the HL7 message from the clipboard.", ex);
+                doc.StatusText = Strings.DataCol_Paste_NoMessages;
+                return;
             }
+
+            await doc.PasteMessagesFromText(clipboardText);
         }
 
         /// <summary>Ribbon entry point (File ▸ Open ▸ Open Local Files).</summary>
@@ -652,50 +601,11 @@ namespace WelviRo
             window.Show();
         }
 
-        private async void Hl7Structure_Click(object sender, RoutedEventArgs e)
-        {
-            var doc = _vm.ActiveDocument;
-            if (doc == null || !doc.HasData) return;
-
-            // First choice: the cached structure for the selected row.
-            var structure = await doc.StructureState(doc.SelectedRow?.Id);
-            if (structure.Structure is not null)
-            {
-                new StructureViewWindow(doc.Title, structure.Structure, _toast)
-                    { Owner = this }.Show();
-                return;
-            }
-
-            var metadataText = await doc.GetMetadataTextAsync();
-            Conversion.Hl7Structure? recoveredStructure = null;
-            // Second choice: metadata stored with the document, parsed on a background thread. If
-            // parsing fails, the structure is built from the document itself. Empty metadata skips
-            // both steps.
-            if (!string.IsNullOrWhiteSpace(metadataText))
-            {
-                recoveredStructure = await Task.Run(() =>
-                    StructureCompareHelper.TryParseStoredStructureMetadata(metadataText, out var parsed)
-                        ? parsed
-                        : StructureCompareHelper.BuildStructureFromDocument(doc));
-            }
-
-            if (recoveredStructure is not null)
-            {
-                // A recovered structure is memoized under the generation and row of the cached
-                // state, so the next request finds it directly.
-                doc.MemoizeStructure(structure.Generation, structure.SelectedRowId, recoveredStructure);
-                new StructureViewWindow(doc.Title, recoveredStructure, _toast)
-                    { Owner = this }.Show();
-                return;
-            }
-
-            // Last choice: when the selection has a sample message, a structure compare tab opens
-            // from that message. Otherwise the cached failure text, or a default text, is shown.
-            if (await doc.SelectedNhapiSampleMessageAsync() is { Length: > 0 })
-                await OpenStructureCompareAsync(doc, true);
-            else
-                UnableToRunMessageBox.Show("Structure Not Found", structure.Failure ?? "The message structure could not be loaded.");
-        }
+        /// <summary>
+        /// Shows the HL7 structure of the active document; the structure window is this version's
+        /// field-filter window, so a field picked there filters the document as Field Filter does.
+        /// </summary>
+        private void Hl7Structure_Click(object sender, RoutedEventArgs e) => FieldFilter_Click(sender, e);
 
         private void FeedDefinitions_Click(object sender, RoutedEventArgs e)
         {
