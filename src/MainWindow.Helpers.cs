@@ -1,13 +1,15 @@
 /*
  * Helpers the other MainWindow pieces call: checking and collecting HL7 files before an import and
  * the question about acknowledgement messages, the status line, cancelling a tab drag, the ribbon's
- * document tests, the reload of a remote tab and the clean-up of downloaded remote files on close.
+ * document tests, the reload of a remote tab, the clean-up of downloaded remote files on close, the
+ * open-recent paths and the jump from an activity-timeline entry.
  */
 using System.IO;
 using System.IO.Compression;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using App.Diagnostics;
 
 namespace WelviRo;
 
@@ -325,5 +327,62 @@ public partial class MainWindow
         RestoreSingleFileSourceInfo(doc, new[] { dialog.FileName });
         Save_Click(this, new RoutedEventArgs());
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Jumps from an activity-timeline entry: the tab that holds its document or its files is
+    /// brought forward, and when that tab shows another list, or no tab matches, the entry is
+    /// replayed there or in a new tab opened from the files the document had loaded.
+    /// </summary>
+    private async Task NavigateToActivityEntryAsync(ActivityEntry entry)
+    {
+        var entries = string.IsNullOrEmpty(entry.DocumentId)
+            ? new[] { entry }
+            : App.ActivityTimeline.GetDocumentEntriesUpTo(entry.DocumentId, entry.Id);
+        var (files, _) = TimelineJumpResolver.CollectLoadedFiles(entries);
+        var (kind, tab) = TimelineJumpResolver.ResolveJumpTarget(entry, entries, files, _vm.Documents);
+
+        if (kind == TimelineJumpKind.ReplayInNewTab)
+        {
+            var existing = files.Where(File.Exists).ToArray();
+            if (existing.Length == 0 || !_vm.CanAddNewTab)
+            {
+                SetStatus("The files of this activity are no longer available.");
+                return;
+            }
+
+            tab = _vm.CreateNewDocument();
+            ApplyUserSettings(tab);
+            await tab.EnsureDatabaseAsync();
+            tab.AddFiles(existing);
+            if (!await tab.ImportAsync())
+            {
+                return;
+            }
+        }
+
+        if (tab == null)
+        {
+            return;
+        }
+
+        _vm.ActiveDocument = tab;
+        if (kind is TimelineJumpKind.Focus or TimelineJumpKind.ViewingThis || string.IsNullOrEmpty(entry.ReplayData))
+        {
+            return;
+        }
+
+        App.ActivityTimeline.IsReplaying = true;
+        try
+        {
+            if (!await tab.RunReplayActionAsync(entry.ReplayData))
+            {
+                SetStatus(tab.LastReplayNote ?? string.Empty);
+            }
+        }
+        finally
+        {
+            App.ActivityTimeline.IsReplaying = false;
+        }
     }
 }
