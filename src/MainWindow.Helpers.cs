@@ -2,11 +2,12 @@
  * Helpers the other MainWindow pieces call: checking and collecting HL7 files before an import and
  * the question about acknowledgement messages, the status line, cancelling a tab drag, the ribbon's
  * document tests, the reload of a remote tab, the clean-up of downloaded remote files on close, the
- * open-recent paths and the jump from an activity-timeline entry.
+ * open-recent paths, the jump from an activity-timeline entry and the rest of a tab drag.
  */
 using System.IO;
 using System.IO.Compression;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using App.Diagnostics;
@@ -185,14 +186,16 @@ public partial class MainWindow
     /// <summary>Drops a tab drag that has begun; the tabs keep their order.</summary>
     private void CancelTabDrag()
     {
+        // Only a drag that had begun holds the mouse capture, so only then is it released.
+        if (_isDraggingTab && Mouse.Captured != null)
+        {
+            Mouse.Capture(null);
+        }
+
         _isDraggingTab = false;
         _draggedTab = null;
         _dropTargetIndex = _dragFromIndex;
         _dropIndicator = null;
-        if (Mouse.Captured != null)
-        {
-            Mouse.Capture(null);
-        }
     }
 
     /// <summary>A document that can be picked for a message comparison: it holds data.</summary>
@@ -384,5 +387,56 @@ public partial class MainWindow
         {
             App.ActivityTimeline.IsReplaying = false;
         }
+    }
+
+    /// <summary>
+    /// Continues a tab drag that TabItem_PreviewMouseLeftButtonDown began: once the mouse has
+    /// moved past the system drag distance the tab is dragged, and the tab under the mouse becomes
+    /// the drop target.
+    /// </summary>
+    private void TabItem_PreviewMouseMove(object sender, MouseEventArgs e)
+    {
+        if (_draggedTab == null || e.LeftButton != MouseButtonState.Pressed)
+        {
+            return;
+        }
+
+        var position = e.GetPosition(this);
+        if (!_isDraggingTab)
+        {
+            if (Math.Abs(position.X - _dragStartPoint.X) < SystemParameters.MinimumHorizontalDragDistance
+                && Math.Abs(position.Y - _dragStartPoint.Y) < SystemParameters.MinimumVerticalDragDistance)
+            {
+                return;
+            }
+
+            _isDraggingTab = true;
+            Mouse.Capture(sender as IInputElement);
+        }
+
+        var hit = DocumentTabs.InputHitTest(e.GetPosition(DocumentTabs)) as DependencyObject;
+        if (FindVisualParent<TabItem>(hit) is { DataContext: DocumentViewModel target })
+        {
+            _dropTargetIndex = _vm.Documents.IndexOf(target);
+        }
+    }
+
+    /// <summary>Ends a tab drag: the dragged tab moves to the drop target and stays selected.</summary>
+    private void TabItem_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        var dragged = _draggedTab;
+        if (dragged == null)
+        {
+            return;
+        }
+
+        if (_isDraggingTab && _dropTargetIndex >= 0 && _dropTargetIndex != _dragFromIndex)
+        {
+            _vm.MoveDocument(_dragFromIndex, _dropTargetIndex);
+            _vm.ActiveDocument = dragged;
+            e.Handled = true;
+        }
+
+        CancelTabDrag();
     }
 }
