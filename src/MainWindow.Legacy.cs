@@ -2,7 +2,7 @@
  * Writes the active document's filtered messages out, either as an export to a file the user
  * picks, a save back to the document's local source or a save back to its remote server. All three
  * take a snapshot through BeginSaveReadAsync and hand it to Hl7FileWriter on a background task,
- * which writes one file, one gzipped file or split parts. Local paths block on a modal progress
+ * which writes one file, or parts split at its size limit. Local paths block on a modal progress
  * window until the task's continuation closes it, then read the shared savedPaths and saveError.
  * The remote path writes to a temp folder, resolves a password, uploads each file and always
  * deletes the temp files. Success marks the document saved, closes it if a close was pending and
@@ -89,37 +89,9 @@ public partial class MainWindow
         // The task is not awaited; instead the modal ShowDialog below blocks, and its message loop
         // lets the continuation's Dispatcher.Invoke run on the UI thread.
         Task.Run(() =>
-        {
-            // Splitting takes precedence, with the gzip flag passed through; gzip alone is handled
-            // next, and otherwise a single plain file is written.
-            if (_vm.SaveOptions.SplitEveryNMessages > 0)
-            {
-                return writer.SaveSplit(
-                    exportMessages,
-                    savePath,
-                    _vm.SaveOptions.SplitEveryNMessages,
-                    _vm.SaveOptions.GzipOutput,
-                    background: true,
-                    progress: new SaveProgressInfo(saveForm, background: true));
-            }
-            if (_vm.SaveOptions.GzipOutput)
-            {
-                writer.SaveGzippedFile(
-                    exportMessages,
-                    savePath,
-                    background: true,
-                    progress: new SaveProgressInfo(saveForm, background: true));
-                // The reported path carries ".gz" after the chosen path, and that name is what is
-                // shown, deleted on cancel and used for the document afterwards.
-                return new[] { savePath + ".gz" };
-            }
-            writer.SaveAllMessages(
-                exportMessages,
-                savePath,
-                background: true,
-                progress: new SaveProgressInfo(saveForm, background: true));
-            return new[] { savePath };
-        }).ContinueWith(task =>
+            // Messages are streamed from the snapshot into the file, which is split at the writer's size limit.
+            writer.ExportAsync(exportMessages.EnumerateResults(cts.Token), exportMessages.Count, savePath,
+                new SaveProgressInfo(saveForm, background: true), cts.Token)).ContinueWith(task =>
         {
             // Results are stored on the UI thread before the form closes, so they are already set
             // when ShowDialog returns.
@@ -252,33 +224,9 @@ public partial class MainWindow
         var savePath = Path.Combine(sourceInfo.Directory, sourceInfo.SaveFileName);
 
         Task.Run(() =>
-        {
-            if (_vm.SaveOptions.SplitEveryNMessages > 0)
-            {
-                return writer.SaveSplit(
-                    exportMessages,
-                    savePath,
-                    _vm.SaveOptions.SplitEveryNMessages,
-                    _vm.SaveOptions.GzipOutput,
-                    background: true,
-                    progress: new SaveProgressInfo(saveForm, background: true));
-            }
-            if (_vm.SaveOptions.GzipOutput)
-            {
-                writer.SaveGzippedFile(
-                    exportMessages,
-                    savePath,
-                    background: true,
-                    progress: new SaveProgressInfo(saveForm, background: true));
-                return new[] { savePath + ".gz" };
-            }
-            writer.SaveAllMessages(
-                exportMessages,
-                savePath,
-                background: true,
-                progress: new SaveProgressInfo(saveForm, background: true));
-            return new[] { savePath };
-        }).ContinueWith(task =>
+            // Messages are streamed from the snapshot into the file, which is split at the writer's size limit.
+            writer.ExportAsync(exportMessages.EnumerateResults(cts.Token), exportMessages.Count, savePath,
+                new SaveProgressInfo(saveForm, background: true), cts.Token)).ContinueWith(task =>
         {
             Dispatcher.Invoke(() =>
             {
@@ -372,35 +320,11 @@ public partial class MainWindow
         var writer = new Hl7FileWriter();
         string[]? savedPaths = null;
 
-        // Write to local temp file (handles gzip, split)
+        // Write to local temp file (split at the writer's size limit)
         var exportTask = Task.Run(() =>
-        {
-            if (_vm.SaveOptions.SplitEveryNMessages > 0)
-            {
-                return writer.SaveSplit(
-                    snapshot,
-                    tempPath,
-                    _vm.SaveOptions.SplitEveryNMessages,
-                    _vm.SaveOptions.GzipOutput,
-                    background: true,
-                    progress: new SaveProgressInfo(saveForm, background: true));
-            }
-            if (_vm.SaveOptions.GzipOutput)
-            {
-                writer.SaveGzippedFile(
-                    snapshot,
-                    tempPath,
-                    background: true,
-                    progress: new SaveProgressInfo(saveForm, background: true));
-                return new[] { tempPath + ".gz" };
-            }
-            writer.SaveAllMessages(
-                snapshot,
-                tempPath,
-                background: true,
-                progress: new SaveProgressInfo(saveForm, background: true));
-            return new[] { tempPath };
-        });
+            // Messages are streamed from the snapshot into the file, which is split at the writer's size limit.
+            writer.ExportAsync(snapshot.EnumerateResults(cts.Token), snapshot.Count, tempPath,
+                new SaveProgressInfo(saveForm, background: true), cts.Token));
 
         try
         {
