@@ -1424,6 +1424,8 @@ namespace WelviRo
         }
 
 
+        // ── from MainWindow.3.xaml.cs: local Save As of another version; this version's is in MainWindow.Helpers.cs ──
+
         /// <summary>
         /// The output format is chosen by the extension of the picked file. .xlsx and .pdf are written
         /// here in size-limited parts, split output for binary sources goes to SplitOutputBinary, and
@@ -2137,6 +2139,8 @@ namespace WelviRo
             dialog.Show();
         }
 
+
+        // ── from MainWindow.2.xaml.cs: paste and HL7 structure of another version; this version's pieces do the job ──
 
         private async void PasteMessage_Click(object sender, RoutedEventArgs e)
         {
