@@ -439,4 +439,10 @@ public partial class MainWindow
 
         CancelTabDrag();
     }
+
+    /// <summary>
+    /// A document view changed a segment of its message (DocumentView's segment edits): the ribbon
+    /// state follows the edited document.
+    /// </summary>
+    public void OnSegmentChanged() => QueueRibbonStateUpdate();
 }
