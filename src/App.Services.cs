@@ -1,10 +1,8 @@
 /*
- * App members the windows call besides those in App.xaml.cs: the session-wide services (usage
- * telemetry, diagnostics upload, activity timeline, recent searches), the start-up suppression of
- * syntax highlights that MainWindow lifts once its splash overlay hides, and the app-wide text size.
- * The services are created here; the licence issue starts them from OnStartup after the gate.
- * Note: inside this class "App.Diagnostics" names the property below; the namespace App.Diagnostics
- * is reached as global::App.Diagnostics.
+ * App members the windows call besides those in App.xaml.cs: the session-wide activity timeline and
+ * recent searches, the start-up suppression of syntax highlights that MainWindow lifts once its
+ * splash overlay hides, and the app-wide text size (usage telemetry and diagnostics upload are in
+ * App.Telemetry.cs).
  */
 using System.Windows;
 using ApiPayloads;
@@ -13,8 +11,6 @@ namespace WelviRo;
 
 public partial class App
 {
-    public static UsageTelemetryService UsageTelemetry { get; } = new UsageTelemetryService();
-    public static DiagnosticReportService Diagnostics { get; } = new DiagnosticReportService();
     public static ActivityTimelineService ActivityTimeline { get; } = new ActivityTimelineService();
     public static RecentSearchService RecentSearchService { get; } = new RecentSearchService();
     public static SearchFocusBackup FocusBak { get; } = new SearchFocusBackup();
