@@ -1,8 +1,7 @@
 /*
- * App members the windows call besides those in App.xaml.cs: the session-wide activity timeline and
- * recent searches, the start-up suppression of syntax highlights that MainWindow lifts once its
- * splash overlay hides, and the app-wide text size (usage telemetry and diagnostics upload are in
- * App.Telemetry.cs).
+ * App members the windows call besides those in App.xaml.cs: the session-wide recent searches, the
+ * start-up suppression of syntax highlights that MainWindow lifts once its splash overlay hides, and
+ * the app-wide text size.
  */
 using System.Windows;
 using ApiPayloads;
@@ -11,7 +10,6 @@ namespace WelviRo;
 
 public partial class App
 {
-    public static ActivityTimelineService ActivityTimeline { get; } = new ActivityTimelineService();
     public static RecentSearchService RecentSearchService { get; } = new RecentSearchService();
     public static SearchFocusBackup FocusBak { get; } = new SearchFocusBackup();
 
