@@ -280,27 +280,48 @@ namespace WelviRo
 
         private async void Send_Click(object sender, RoutedEventArgs e)
         {
-            await OpenTransmissionWindowAsync(TransmissionMode.Send);
+            var doc = _vm.ActiveDocument;
+            // Nothing opens unless there is an active document with messages to send.
+            if (doc == null || !doc.HasData || doc.IsBusy) return;
+            await ShowSendWindowAsync(doc, TransmissionMode.Send);
         }
 
         private async void Bidirectional_Click(object sender, RoutedEventArgs e)
         {
-            await OpenTransmissionWindowAsync(TransmissionMode.Bidirectional);
+            var doc = _vm.ActiveDocument;
+            if (doc == null || !doc.HasData || doc.IsBusy) return;
+            await ShowSendWindowAsync(doc, TransmissionMode.Bidirectional);
+        }
+
+        // The exchange mode hands back the store of the responses, which opens as a new tab.
+        private async Task ShowSendWindowAsync(DocumentViewModel doc, TransmissionMode mode)
+        {
+            long total = await doc.CountAllMessagesAsync(default(System.Threading.CancellationToken));
+            var dialog = new SendWindow(doc.Repository, SelectedMessageIdsOf(doc), total, doc,
+                doc.ShownMessageCount, mode) { Owner = this };
+            dialog.ShowDialog();
+            if (dialog.ResultDatabasePath != null)
+                await OpenStoreAsTabAsync(dialog.ResultDatabasePath);
+        }
+
+        // Opens a database another window filled, as session restore reattaches one.
+        private async Task OpenStoreAsTabAsync(string databasePath)
+        {
+            var doc = _vm.CreateDocumentFromExistingDatabase(databasePath);
+            ApplyUserSettings(doc);
+            await doc.AttachToExistingDatabaseAsync(Path.GetFileNameWithoutExtension(databasePath));
         }
 
         /// <summary>
-        /// Opens the send window in the given mode for the active document, with its selected
-        /// messages and its total and filtered counts; nothing opens without a document holding data.
+        /// Runs the matching click handler on the UI dispatcher. The returned task completes at the
+        /// handler's first await, before the window opens.
         /// </summary>
-        private async Task OpenTransmissionWindowAsync(TransmissionMode mode)
+        private Task OpenTransmissionWindowAsync(TransmissionMode mode) => mode switch
         {
-            var doc = _vm.ActiveDocument;
-            if (doc == null || !doc.HasData) return;
-
-            long total = await doc.CountAllMessagesAsync(default);
-            long filtered = await doc.CountFilteredMessagesAsync(default);
-            new SendWindow(doc.Repository, SelectedMessageIdsOf(doc), total, doc, filtered, mode) { Owner = this }.ShowDialog();
-        }
+            TransmissionMode.Send => Dispatcher.InvokeAsync(() => Send_Click(this, new RoutedEventArgs())).Task,
+            TransmissionMode.Bidirectional => Dispatcher.InvokeAsync(() => Bidirectional_Click(this, new RoutedEventArgs())).Task,
+            _ => Task.CompletedTask
+        };
         
         private IReadOnlyList<long> SelectedMessageIdsOf(DocumentViewModel doc)
         {
@@ -315,18 +336,12 @@ namespace WelviRo
             return ids;
         }
 
-        /// <summary>
-        /// Receives messages in the receive window; when it hands back its database, that database
-        /// opens as a new document.
-        /// </summary>
         private async void Receive_Click(object sender, RoutedEventArgs e)
         {
+            // ReceiveWindow reports its result through DialogResult, so it is shown as a dialog.
             var dialog = new ReceiveWindow { Owner = this };
-            if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.ResultDatabasePath)) return;
-
-            var doc = _vm.CreateDocumentFromExistingDatabase(dialog.ResultDatabasePath);
-            ApplyUserSettings(doc);
-            await doc.AttachToExistingDatabaseAsync($"Received on port {dialog.ResultPort}");
+            if (dialog.ShowDialog() == true && dialog.ResultDatabasePath != null)
+                await OpenStoreAsTabAsync(dialog.ResultDatabasePath);
         }
         
         private bool CanPasteHl7Message()
