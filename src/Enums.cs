@@ -43,7 +43,9 @@ public enum Hl7ViewMode
 public enum LicenseType
 {
     Trial = 0,
-    Registered = 1
+    Registered = 1,
+    /// <summary>No licence at all; the start-up gate shows the licence window for it.</summary>
+    None = 2
 }
 
 public enum MessageDialogIcon
