@@ -221,19 +221,23 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>The nearest ancestor of the given type in the visual (or else logical) tree.</summary>
+    /// <summary>
+    /// The element itself when it is of the given type, else its nearest such ancestor in the visual
+    /// tree (the logical tree for content elements such as a Run).
+    /// </summary>
     private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
     {
         var current = child;
         while (current != null)
         {
-            current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
-                ? VisualTreeHelper.GetParent(current)
-                : LogicalTreeHelper.GetParent(current);
             if (current is T found)
             {
                 return found;
             }
+
+            current = current is Visual || current is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
         }
 
         return null;
