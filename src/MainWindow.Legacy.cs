@@ -436,7 +436,7 @@ public partial class MainWindow
                     // messages and 500 of 1,000 bytes sent, 1,000 is shown, and with several files
                     // the value starts over for each one.
                     var bytesSent = p.TotalBytes > 0 ? (long)(totalWritten * ((double)p.BytesTransferred / p.TotalBytes)) : 0;
-                    saveForm.Update(bytesSent, totalWritten);
+                    saveForm.UpdateProgress((int)bytesSent, (int)totalWritten, savedPaths.Length, localPath);
                 });
                 await remote.UploadFileAsync(localPath, remotePath, progress, cts.Token);
             }
