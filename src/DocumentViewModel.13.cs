@@ -80,7 +80,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private async Task<bool> AfterImportAsync(string storedFileName)
+    public async Task<bool> AttachToExistingDatabaseAsync(string storedFileName)
     {
         try
         {
@@ -125,7 +125,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// On success the lock handle goes into the snapshot. If counting fails or is cancelled, the
     /// handle is disposed here before rethrowing.
     /// </summary>
-    private async Task<FilterSnapshot> OpenFilterSnapshotAsync(CancellationToken token)
+    internal async Task<FilterSnapshot> CaptureSnapshotAsync(CancellationToken token)
     {
         var criteria = BuildRequest();
         await RunQueryAsync(criteria.Query, token);
@@ -194,10 +194,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// This prepares the query the same way as OpenFilterSnapshotAsync but takes no index lock and
+    /// This prepares the query the same way as CaptureSnapshotAsync but takes no index lock and
     /// returns only the count.
     /// </summary>
-    private async Task<long> CountMessagesAsync(CancellationToken token)
+    public async Task<long> CountFilteredMessagesAsync(CancellationToken token)
     {
         var criteria = BuildRequest();
         await RunQueryAsync(criteria.Query, token);

@@ -74,7 +74,7 @@ namespace WelviRo
             }
         }
 
-        private async Task WaitForStructureAnalysisAsync(CancellationToken token)
+        public async Task EnsureStructureAnalysedAsync(CancellationToken token)
         {
             Task? current = backgroundAnalysisTask;
             // An analysis that already succeeded returns at once, without touching the pending

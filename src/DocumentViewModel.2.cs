@@ -74,7 +74,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Records the ids of <paramref name="rows"/> for the current statistics generation.
     /// </summary>
-    internal void ApplyMessageTypes(IEnumerable<MessageRow>? rows)
+    internal void SetSelectedRows(IEnumerable<MessageRow>? rows)
     {
         // A set drops duplicate ids, and null rows are skipped.
         var ids = new HashSet<long>();

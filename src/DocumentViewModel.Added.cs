@@ -222,4 +222,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         var work = new ImportWorkItem { Context = scope, Progress = CreateProgressReporter() };
         ApplyMessageTypes(await Task.Run(work.RunInitializeAndImport, scope.Token));
     }
+
+    // Every stored message, whatever the list shows.
+    public Task<long> CountAllMessagesAsync(CancellationToken ct = default) => repository.CountMatchesAsync(string.Empty, null, ct);
+
+    // The segment names the advanced search offers.
+    public Task<List<string>> GetDistinctSegmentsAsync(CancellationToken ct) => repository.GetDistinctSegmentsAsync(ct);
+
+    // Pasted text joins the messages the document already holds.
+    public Task PasteMessagesFromText(string text) => ImportFromTextAsync(text, newSession: false);
 }
