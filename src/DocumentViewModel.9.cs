@@ -65,7 +65,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Always asks for 250 rows starting at Skip within the given id list, the same page
             // size the text search uses.
-            return Counter.Owner.repository.GetMessagePageByIdsAsync(Ids3, Skip, 250, Counter.Token);
+            return Counter.Owner.repository.FetchPageByIdsAsync(Ids3, Skip, 250, Counter.Token);
         }
     }
 

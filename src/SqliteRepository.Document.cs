@@ -58,6 +58,34 @@ public sealed partial class SqliteRepository
             yield return (message.Id, message.Text);
     }
 
+    /// <summary>
+    /// One page of rows out of an id list: pageSize ids from skip on, in the list's order and
+    /// numbered from skip + 1. Ids without a stored message are left out.
+    /// </summary>
+    public async Task<List<MessageRow>> FetchPageByIdsAsync(List<long> ids, int skip, int pageSize, CancellationToken ct)
+    {
+        var pageIds = ids.Skip(skip).Take(pageSize).ToList();
+        var rows = new Dictionary<long, MessageRow>(pageIds.Count);
+        await using var conn = new SqliteConnection(ConnectionString);
+        await conn.OpenAsync(ct);
+        await using var cmd = conn.CreateCommand();
+        cmd.CommandText = SqlFragment.FtsMatchSnippetAll + " AND id IN (SELECT value FROM json_each(@ids))" + SqlFragment.Close;
+        cmd.Parameters.AddWithValue("@ids", JsonSerializer.Serialize(pageIds));
+        await using (var reader = await cmd.ExecuteReaderAsync(ct))
+        {
+            while (await reader.ReadAsync(ct))
+                rows[reader.GetInt64(0)] = ReadMessageRow(reader, 0);
+        }
+        var page = new List<MessageRow>(rows.Count);
+        int number = skip + 1;
+        foreach (long id in pageIds)
+        {
+            if (rows.TryGetValue(id, out var row))
+                page.Add(row.WithRowNumber(number++));
+        }
+        return page;
+    }
+
     public async Task<long> CountMatchesWithFieldFilterAsync(string query, string? msgType, List<FieldFilter>? filters, CancellationToken ct)
     {
         var ids = await ListMatchingIdsAsync(query, msgType, null, ct);
