@@ -7,7 +7,6 @@
  * collections start empty, so LoadTopics must run before search or navigation can find anything.
  * Two small relay command classes adapt delegates to ICommand.
  */
-using WelviRo.Models;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
