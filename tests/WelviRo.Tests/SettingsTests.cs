@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json;
 using WelviRo;
 
 namespace WelviRo.Tests;
@@ -129,5 +130,22 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(kept, reloaded.RecentFiles[1].Path);
         Assert.False(reloaded.RecentFiles[1].IsGroup);
         Assert.Equal("kept.hl7", reloaded.RecentFiles[1].DisplayName);
+    }
+
+    // The help window's view model needs WPF even to be built, so the shipped topics are read here the way
+    // its LoadTopics reads them: the table of contents and each page under the names the code asks for.
+    [Fact]
+    public void ShippedHelpTopicsHoldThePagesTheProgramOpensByName()
+    {
+        static string? Read(string path)
+        {
+            using var stream = typeof(HelpTopic).Assembly.GetManifestResourceStream(UiStrings.fC() + path);
+            return stream == null ? null : new StreamReader(stream).ReadToEnd();
+        }
+
+        var toc = JsonSerializer.Deserialize<HelpTableOfContents>(Read(UiStrings.aWh())!)!;
+
+        Assert.Equal(["hl7_lookup.md", "ThirdPartyNotices"], toc.Topics.Select(t => t.Id));
+        Assert.All(toc.Topics, t => Assert.StartsWith("# " + t.Title, Read(t.File)));
     }
 }
