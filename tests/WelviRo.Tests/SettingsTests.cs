@@ -148,4 +148,14 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(["hl7_lookup.md", "ThirdPartyNotices"], toc.Topics.Select(t => t.Id));
         Assert.All(toc.Topics, t => Assert.StartsWith("# " + t.Title, Read(t.File)));
     }
+
+    [Fact]
+    public void ReportedNetworkBytesShowInTheResourceMonitorRate()
+    {
+        NetworkUsageTracker.ReportBytesSent(3000);
+        NetworkUsageTracker.ReportBytesReceived(3000);
+        Thread.Sleep(150); // rates are taken at least a tenth of a second apart
+
+        Assert.True(NetworkUsageTracker.GetBytesPerSecond() > 0);
+    }
 }
