@@ -70,6 +70,9 @@ namespace WelviRo
         /// <summary>WelviRo portable test definitions under %AppData%\MelriFen. Created on first use.</summary>
         public static string DefinitionsDirectory => EnsureDir(Path.Combine(RoamingAppDataRoot, "WelviRo"));
 
+        /// <summary>The file ending of a saved feed definition (FeedDefinitionService).</summary>
+        public const string DefinitionFileExtension = ".welviro.json";
+
         /// <summary>%AppData%\MelriFen — per-user roaming data. Created on first use.</summary>
         public static string RoamingAppDataRoot => EnsureDir(RoamingAppDataRootRaw);
 

@@ -7,6 +7,8 @@
  * on a pool thread and assembles the result once that finishes. Nothing is written back to the
  * document or the store.
  */
+using System.IO;
+
 namespace WelviRo;
 
 /// <summary>
@@ -37,7 +39,7 @@ public static class FeedDefinitionCapture
         DocumentViewModel document,
         string? name,
         string? description,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // A null document throws straight away, before any structure or repository work begins.
         ArgumentNullException.ThrowIfNull(document);

@@ -29,7 +29,7 @@ namespace WelviRo
         /// Arguments are stored unchanged with no range checks, so negative or zero indexes are
         /// accepted.
         /// </summary>
-        public PositionPath(MessageTypeKey Type, SegmentKey Segment, int Field, DataTypeCode Variant, int Component, int SubComponent)
+        public PositionPath(MessageTypeKey Type, SegmentKey Segment, int Field = 0, DataTypeCode Variant = default, int Component = 0, int SubComponent = 0)
         {
             _type = Type;
             _segment = Segment;

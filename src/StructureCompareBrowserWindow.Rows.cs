@@ -320,7 +320,7 @@ public sealed class StructureExampleLine
 /// <summary>The example of one message of one side, as the structure view shows it.</summary>
 public sealed class StructureExampleView : INotifyPropertyChanged
 {
-    private readonly MessageRef? message;
+    private readonly MessageRef message;
     private readonly bool compareToSide;
     private string? raw;
     private int version;
@@ -348,7 +348,7 @@ public sealed class StructureExampleView : INotifyPropertyChanged
     /// <summary>
     /// Worked out on every read, and no notification is raised for it.
     /// </summary>
-    public string Title => Strings.Compare_LoadedExampleTitle + StructureCompareWording.MessageNumber(Message);
+    public string Title => Strings.Compare_LoadedExampleTitle + StructureCompareWording.MessageNumber(message);
     public IReadOnlyList<StructureExampleLine> Lines
     {
         get => lines;

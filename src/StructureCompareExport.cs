@@ -136,9 +136,9 @@ namespace WelviRo
             // facts line up under the chosen-side column.
             writer.AppendTable([
                 ["Source", CapitalizeFirst(StructureCompareWording.SideChoice(request.Source))],
-                [string.Empty, StructureCompareWording.SideFactsLine(report, compareTo: false)],
+                [string.Empty, StructureCompareWording.SideFactsLine(report, compareToSide: false)],
                 ["Compare To", CapitalizeFirst(StructureCompareWording.SideChoice(request.CompareTo))],
-                [string.Empty, StructureCompareWording.SideFactsLine(report, compareTo: true)],
+                [string.Empty, StructureCompareWording.SideFactsLine(report, compareToSide: true)],
             ]);
             writer.AppendLine();
             writer.AppendLine("HOW ONE MESSAGE IS SET DOWN AGAINST ANOTHER");
@@ -343,8 +343,8 @@ namespace WelviRo
             StringBuilder below = new();
             foreach (SequenceSlot slot in comparison.Sequence)
             {
-                string top = StructureCompareWording.SlotText(slot, sourceTurn: true);
-                string bottom = StructureCompareWording.SlotText(slot, sourceTurn: false);
+                string top = StructureCompareWording.SlotText(slot, source: true);
+                string bottom = StructureCompareWording.SlotText(slot, source: false);
                 // Both texts are padded to the wider one, so the two builders always have the same
                 // length and break at the same slot.
                 int cell = Math.Max(top.Length, bottom.Length);

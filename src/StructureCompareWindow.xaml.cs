@@ -8,6 +8,7 @@
  * and the async export handlers check _closed so they show no dialog once the window has closed.
  */
 using System.ComponentModel;
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -145,7 +146,7 @@ public partial class StructureCompareWindow : Window
 
     private void Example_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(StructureExampleView.Runs) or nameof(StructureExampleView.Text))
+        if (e.PropertyName is nameof(StructureExampleView.Lines) or nameof(StructureExampleView.Note))
             FitDetailToExamples();
     }
 

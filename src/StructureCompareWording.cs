@@ -39,6 +39,10 @@ public static class StructureCompareWording
     public const string StructureOnlyLine =
         "Structure only: no value from any message is in this report.";
     public const string TooFewToCount = "Too few messages to count a difference.";
+    /// <summary>The result of a message type that one side lacks.</summary>
+    public const string Missing = "Missing";
+    /// <summary>The rule under the segment order lines.</summary>
+    public static readonly string SequenceUnderline = new('-', 96);
 
     /// <summary>
     /// DifferenceText walks this array rather than the flag values, so the parts of a difference
@@ -160,7 +164,7 @@ public static class StructureCompareWording
         }
         // Any missing link in the chain of version, segment, field and type key gives null, which
         // is handed on to the label resolvers as it is.
-        return ApiPayloads.MessageStructureCache.GetVersion(version)?.FindSegment(segment)?.GetField(field)?.TypeKey;
+        return ApiPayloads.MessageStructureCache.GetVersion(version)?.GetSegment(segment)?.GetField(field)?.TypeKey;
     }
 
     /// <summary>The data types an element carries on each side.</summary>
@@ -481,16 +485,12 @@ public static class StructureCompareWording
         // Source's counts and has Compare To's zeroed.
         if (LifeOf(row, n.Kind, compareTo: true).Shared)
         {
-            var keepSource = n;
-            keepSource.CompareToRare = 0;
-            keepSource.CompareToTooFew = 0;
+            var keepSource = n with { CompareToRare = 0, CompareToTooFew = 0 };
             return keepSource;
         }
         if (LifeOf(row, n.Kind, compareTo: false).Shared)
         {
-            var keepCompareTo = n;
-            keepCompareTo.SourceRare = 0;
-            keepCompareTo.SourceTooFew = 0;
+            var keepCompareTo = n with { SourceRare = 0, SourceTooFew = 0 };
             return keepCompareTo;
         }
         return n;
@@ -1521,7 +1521,7 @@ public static class StructureCompareWording
     /// <summary>The messages a compare side reads, as named on the folder-choice panel.</summary>
     public static string SideChoice(StructureExportSide side) => side.Choice switch
     {
-        ExportChoice.Selected => SelectionChoice(side.Selected),
+        StructureSideChoice.Selected => SelectionChoice(side.Selected),
         _ => WholeListChoice(side.ShownCount, side.ListKind),
     };
 

@@ -1021,8 +1021,8 @@ public static partial class StructureComparer
 						CompareCounts(
 							sourceTypes, sourceSize, compareToTypes, compareToSize,
 							r.Judgement, r.WholeLists,
-							sourceHeld: sourceNode!.TypeMessages.A(),
-							compareToHeld: compareToNode!.TypeMessages.A(),
+							sourceHeld: sourceNode!.TypeMessages.ToDictionary(),
+							compareToHeld: compareToNode!.TypeMessages.ToDictionary(),
 							sourceHolders: sourceNode.PopulatedMessages,
 							compareToHolders: compareToNode.PopulatedMessages), DifferenceKinds.DataType, ref differences, notCounted);
 				}
@@ -1039,8 +1039,8 @@ public static partial class StructureComparer
 					CompareCounts(
 						sourceFormats, sourceSize, compareToFormats, compareToSize,
 						r.Judgement, r.WholeLists, coveredBy: NormalizeFormat,
-						sourceHeld: sourceNode!.FormatMessages.A(),
-						compareToHeld: compareToNode!.FormatMessages.A(),
+						sourceHeld: sourceNode!.FormatMessages.ToDictionary(),
+						compareToHeld: compareToNode!.FormatMessages.ToDictionary(),
 						sourceHolders: sourceNode.PopulatedMessages,
 						compareToHolders: compareToNode.PopulatedMessages), DifferenceKinds.Format, ref differences, notCounted);
 			}
@@ -1200,7 +1200,7 @@ public static partial class StructureComparer
 					// of Differs marks the variant too few.
 					tooFew = holdingTypes is { Count: > 0 } && holdingTypes.ContainsKey(variant) && otherTypes is { Count: > 0 }
 						? JudgeOneSide(
-							holdingTypes, messages, SumCounts(holdingTypes), holdingNode.TypeMessages.A(), holdingNode.PopulatedMessages,
+							holdingTypes, messages, SumCounts(holdingTypes), holdingNode.TypeMessages.ToDictionary(), holdingNode.PopulatedMessages,
 							otherTypes, SumCounts(otherTypes), otherNode.PopulatedMessages, true, null).Verdict != Verdict.Differs
 						: HasTooFewSamples(populated, holdingNode.Populated, otherNode.Populated, populatedMessages, otherNode.PopulatedMessages);
 				}
@@ -1561,6 +1561,10 @@ public static partial class StructureComparer
 			NoDataSamples = node.NoDataSamples.Items.ToArray(),
 		};
 	}
+
+	/// <summary>Each tallied value with its count, the most counted first.</summary>
+	private static CountOf<T>[] ToCountsOf<T>(System.Collections.Generic.Dictionary<T, int> counts) where T : notnull
+		=> counts.OrderByDescending(static entry => entry.Value).Select(static entry => new CountOf<T>(entry.Key, entry.Value)).ToArray();
 
 	/// <summary>
 	/// ReadAs lists versions by descending count.

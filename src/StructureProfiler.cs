@@ -230,7 +230,7 @@ namespace WelviRo
             if (mshIndex < 0)
             {
                 Profile.MessagesWithoutMsh++;
-                Profile.WithoutMsh.A(message);
+                Profile.WithoutMsh.AddSample(message);
                 return;
             }
             var mshSegment = text.Slice(lines[mshIndex].Start, lines[mshIndex].Length);
@@ -249,7 +249,7 @@ namespace WelviRo
             // stamp is this message's 1-based number within its type (the first message of a type
             // gets 1); it tags every sample recorded for the message below.
             var stamp = ++stats.MessageCount;
-            stats.FirstMessages.A(stamp, message);
+            stats.FirstMessages.AddSample(stamp, message);
             // Three outcomes: no structure component at all, a structure component that failed to
             // parse (structure left empty), or a parsed structure, which is counted.
             if (!declared)
@@ -327,7 +327,7 @@ namespace WelviRo
             {
                 stats.MessagesWithUnrecognisedLines++;
                 stats.UnrecognisedLines += unrecognisedLines;
-                stats.UnrecognisedSamples.A(message);
+                stats.UnrecognisedSamples.AddSample(message);
             }
             // Each recognised segment gets a key from the reachability rules, which receive the
             // whole code list and the index, not just the code.
@@ -360,7 +360,7 @@ namespace WelviRo
                 SegmentStats segmentStats = stats.Segments[segmentKey];
                 segmentStats.MessagesWith++;
                 Increment(segmentStats.CountPerMessage, count);
-                segmentStats.With.A(message);
+                segmentStats.With.AddSample(message);
             }
             // Segments seen in earlier messages of this type but absent here get this message as a
             // without-sample while room remains; segments first created by this message are in
@@ -369,10 +369,10 @@ namespace WelviRo
             {
                 if (!segmentCounts.ContainsKey(segmentStats.Key) && !segmentStats.Without.IsFull)
                 {
-                    segmentStats.Without.A(message);
+                    segmentStats.Without.AddSample(message);
                 }
             }
-            stats.Order.A((IReadOnlyList<int>)segmentOrder);
+            stats.Order.AddSet((IReadOnlyList<int>)segmentOrder);
             // Built once per message, after all type-level counting. The walk pairs keys[i] with
             // segmentSpans[i] and visits segments in message order, so each repeated segment adds
             // its own instance.
@@ -696,8 +696,7 @@ namespace WelviRo
                 }
                 // The example path for this component is the field's path with Component set;
                 // ProfileSubComponents adds its own index to it.
-                var componentPath = path;
-                componentPath.Component = component;
+                var componentPath = path with { Component = component };
                 if (ctx.Examples != null && !stats.HasExample)
                 {
                     ctx.Examples.StoreValue(in componentPath, part);
@@ -763,8 +762,7 @@ namespace WelviRo
                 }
                 if (ctx.Examples != null && !stats.HasExample)
                 {
-                    var subComponentPath = path;
-                    subComponentPath.SubComponent = subComponent;
+                    var subComponentPath = path with { SubComponent = subComponent };
                     ctx.Examples.StoreValue(in subComponentPath, part);
                     stats.HasExample = true;
                 }
