@@ -124,8 +124,8 @@ public enum StructureExampleRunKind
     FieldSeparator
 }
 
-/// <summary>What an export writes.</summary>
-public enum ExportChoice
+/// <summary>The side choices an export names.</summary>
+public static class ExportChoice
 {
-    Selected
+    public const StructureSideChoice Selected = StructureSideChoice.Selected;
 }

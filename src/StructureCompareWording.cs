@@ -1521,7 +1521,7 @@ public static class StructureCompareWording
     /// <summary>The messages a compare side reads, as named on the folder-choice panel.</summary>
     public static string SideChoice(StructureExportSide side) => side.Choice switch
     {
-        StructureSideChoice.Selected => SelectionChoice(side.Selected),
+        ExportChoice.Selected => SelectionChoice(side.Selected),
         _ => WholeListChoice(side.ShownCount, side.ListKind),
     };
 
