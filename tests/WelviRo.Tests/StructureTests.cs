@@ -74,6 +74,37 @@ public sealed class StructureTests : IDisposable
     }
 
     [Fact]
+    public void MissingFieldsAreJudgedByTheirExpectationAndTheBaselineSample()
+    {
+        static DefinitionField Field(string path, DefinitionExpectation expectation, long messages) =>
+            new() { FieldPath = path, Expectation = expectation, MessagesWithField = messages, PercentPresent = 100 };
+        var baseline = new FeedDefinition
+        {
+            MessageTypes =
+            [
+                new DefinitionMessageType
+                {
+                    MessageType = "ADT^A01", MessageCount = 30,
+                    Fields =
+                    [
+                        Field("PID-8", DefinitionExpectation.Required, 30), Field("PID-9", DefinitionExpectation.Ignore, 30),
+                        Field("PID-10", DefinitionExpectation.Optional, 30), Field("PID-11", DefinitionExpectation.Required, 5),
+                    ],
+                },
+            ],
+        };
+        var candidate = new FeedDefinition { MessageTypes = [new DefinitionMessageType { MessageType = "ADT^A01", MessageCount = 30 }] };
+
+        var report = FeedDefinitionComparer.Compare(baseline, candidate);
+
+        Assert.Equal([("PID-8", ComparisonSeverity.Fail), ("PID-10", ComparisonSeverity.Info)],
+            report.Findings.Where(f => f.Kind == ComparisonFindingKind.MissingField).Select(f => (f.ItemPath, f.Severity)).OrderBy(f => f.ItemPath.Length));
+        var thin = Assert.Single(report.LowConfidence);
+        Assert.Equal(("PID-11", ComparisonFindingKind.MissingField), (thin.ItemPath, thin.WouldHaveBeen));
+        Assert.Equal(1, report.SuppressedByIgnoreCount);
+    }
+
+    [Fact]
     public void DefinitionReportPdfCarriesTheDefinition()
     {
         var definition = new FeedDefinition
