@@ -19,8 +19,7 @@ using System.Windows;using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Data;
 using System.Windows.Input;using System.Windows.Media;
-using System.Windows.Threading;using WelviRo.Properties;using WelviRo.Conversion;
-using WelviRo.ColumnDisplay;
+using System.Windows.Threading;using WelviRo.Properties;
 using Microsoft.Win32;
 using App.Diagnostics;
 
@@ -28,23 +27,6 @@ namespace WelviRo
 {
     public partial class MainWindow : Window
     {
-        /// <summary>
-        /// True while only the strip shows. ApplyRibbonLayout reads it to hide the body and to swap
-        /// the chevron, border and tooltip, and SetRibbonCollapsed saves it to settings.
-        /// </summary>
-        private bool _ribbonCollapsed;
-        /// <summary>
-        /// Holds the collapse state captured at the first press of a click, before RibbonTab_Click
-        /// can expand the ribbon. The double-click handler reads it to tell whether that first
-        /// click already revealed the body.
-        /// </summary>
-        private bool _ribbonHiddenAtFirstPress;
-        /// <summary>
-        /// The tab whose panel is shown. While it is null, no tab matches in ApplyRibbonLayout, so
-        /// every panel stays collapsed.
-        /// </summary>
-        private RadioButton? _ribbonTab;
-
         /// <summary>
         /// The home command buttons currently on screen, in visual (left-to-right, top-to-bottom)
         /// order.
@@ -368,7 +350,7 @@ namespace WelviRo
             // Paste is offered only when the active document accepts pastes and the clipboard text
             // contains the start of an HL7 message.
             return doc is { CanPaste: true } &&
-                   Conversion.Hl7Parser.ContainsMessageStart(ClipboardHelper.TryGetText());
+                   Hl7Parser.ContainsMessageStart(ClipboardHelper.TryGetText());
         }
 
         private void NewDocument_Click(object sender, RoutedEventArgs e)
@@ -381,29 +363,9 @@ namespace WelviRo
             CreateNewEmptyDocument(switchToMainView: false);
         }
 
-        private async void CreateNewEmptyDocument(bool switchToMainView = false,
-                                                   string title = "New Document")
-        {
-            // Each new document gets its own database file under the app data root. The GUID in N
-            // format (32 hex digits without hyphens) keeps file names from colliding between
-            // documents.
-            var tempPath = Path.Combine(AppDataPaths.Root, "WelviRo_" + Guid.NewGuid().ToString("N") + ".hl7db");
-
-            // Switch view first if requested
-            if (switchToMainView)
-            {
-                _vm.IsMainViewActive = true;
-            }
-
-            // The title and the saved view settings are applied after opening, and only if an
-            // active document exists by then.
-            await _vm.OpenDatabaseAsync(tempPath);
-            if (_vm.ActiveDocument != null)
-            {
-                _vm.ActiveDocument.Title = title;
-                ApplyUserSettings(_vm.ActiveDocument);
-            }
-        }
+        private void CreateNewEmptyDocument(bool switchToMainView = false,
+                                            string title = "New Document")
+            => CreateDocument(title, hideEmptyState: switchToMainView);
 
         private void ApplyUserSettings(DocumentViewModel doc)
         {
@@ -415,258 +377,25 @@ namespace WelviRo
             doc.ShowEmptyFields = settings.ShowEmptyFields;
         }
 
+        /// <summary>
+        /// Pastes the HL7 messages on the clipboard into the active document when it accepts a
+        /// paste; text without a message start only sets the status line.
+        /// </summary>
         private async void PasteMessage_Click(object sender, RoutedEventArgs e)
         {
-            try
+            var doc = _vm.ActiveDocument;
+            if (doc is null || !doc.CanPaste) return;
+
+            string? clipboardText = ClipboardHelper.TryGetText();
+            if (!Hl7Parser.ContainsMessageStart(clipboardText))
             {
-                var doc = _vm.ActiveDocument;
-                if (doc is null || !doc.CanPaste)
-                {
-                    ModernDialog.ShowInfo(this,
-                        "Create a new empty database or open an existing database before pasting.",
-                        "Paste HL7 Message");
-                    return;
-                }
-
-                // ShiftDates on the document has three states: null means not yet answered, 0
-                // means no shift, and any other value is an offset in minutes. The user is asked
-                // only when the document has no answer and shifting is enabled in settings. Once
-                // an answer is stored, later pastes reuse it without asking.
-                var shiftDates = doc.ShiftDates;
-                if (shiftDates == null && Settings.Default.ShiftDates)
-                {
-                    switch (await ShiftDatesChoice.AskAsync(this, "paste",
-                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
-                    {
-                        case ShiftResult.Shift:
-                            // Draws a new offset and stores it on the document, so later pastes
-                            // into the same document shift by the same amount.
-                            shiftDates = ShiftChoice.NextOffsetMinutes();
-                            doc.ShiftDates = shiftDates;   // remember the choice
-                            break;
-                        case ShiftResult.NoShift:
-                            shiftDates = 0;
-                            doc.ShiftDates = 0;   // never shifted
-                            break;
-                        default:
-                            return;   // the user kept the date shift enabled by cancelling
-                    }
-                }
-                // Clipboard text already in the internal row-id format is pasted unchanged; any
-                // other text is converted first.
-                var clipboardText = ClipboardHelper.TryGetText();
-                
-                if (!WelviRoConverter.IsInternalRowIdTextV2(clipboardText))
-                {
-                    // The paste buffer is acquired before the conversion and released once the
-                    // converted text is available.
-                    var pasteBuffer = _vm.AcquirePasteBuffer();
-                    
-                    // The boolean result is discarded and convertedText replaces the clipboard
-                    // text. The count of shifted timestamps goes to the toast.
-                    _ = WelviRoConverter.TryParseRawHl7ToInternalRowIdV2FastIfApplicable(
-                            clipboardText, out var convertedText, out var shiftedTimestamps, 
-                            shiftDates: shiftDates, migrateInternalRowId: true);
-                    
-                    clipboardText = convertedText;
-                    _toast.SetShifted(shiftedTimestamps);
-                    _vm.ReleasePasteBuffer(pasteBuffer);
-                }
-
-                // Pastes into doc, captured at the start, rather than into whatever is active now.
-                // This keeps the target fixed across the awaited shift dialog.
-                _vm.PasteFromClipboard(clipboardText, doc);
-            }
-            catch (Exception ex)
-            {
-                // Failures are logged rather than rethrown; an exception escaping this async void
-                // handler would otherwise reach the dispatcher.
-                AppLogger.Error("WelviRo File Import Failed", "PasteMessage_Click", "Could not import the HL7 message from the clipboard.", ex);
-            }
-        }
-
-        private async void AddLocalFiles_Click(object sender, RoutedEventArgs e)
-        {
-            // The first file offers the blank document that New Database creates.
-            var reuseBlank = _vm.ActiveDocument is { CanPaste: true, HasData: false } blank;
-            // A shared offset answers the remaining files; "No Shift" answers
-            // with 0 (never shifted), kept separate from the unanswered null.
-            var ask = Settings.Default.ShiftDates;
-            // Starts from the document's stored answer, so a document that already has an answer
-            // is never asked again.
-            int? shared = _vm.ActiveDocument?.ShiftDates;
-
-            // The directory is remembered once imports are complete, not when
-            // the picker opens—cancelling shouldn't move the user.
-            var selection = await ImportFilesPanel.PickAsync(this, new ImportFileOptions(
-                "Open HL7 Files", "hl7", "Add HL7 Files to Current Document",
-                @"HL7 Text|*.hl7|All files|*.*", 9,
-                onFilesSelected: _ => Settings.Default.HL7FilesDirectory,
-                beforeImport: async index =>
-                {
-                    // Once shared holds an answer, whether from the document or from an earlier
-                    // file, every later call returns true without asking.
-                    if (!ask || shared.HasValue) return true;
-                    switch (await ShiftDatesChoice.AskAsync(this, "import",
-                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
-                    {
-                        case ShiftResult.Shift:
-                            // Index 0 takes SuggestedShift. A later index, reached only while
-                            // still unanswered, draws a fresh offset instead.
-                            shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
-                            return true;
-                        case ShiftResult.NoShift:
-                            shared = 0;
-                            return true;
-                        default:
-                            return false;   // nothing has been created yet
-                    }
-                }));
-            if (selection is not var (files, progress))
-                return;   // the user cancelled, or the directory had no HL7 files
-
-            var path = _vm.ActiveDocument!.DatabasePath;
-            // Free space is checked on the drive that holds the active document's database before
-            // any file is imported.
-            if (!HasSufficientSpace(path, files, out var error))
-            {
-                ModernDialog.ShowWarning(this, error, "WelviRo");
+                doc.StatusText = Strings.DataCol_Paste_NoMessages;
                 return;
             }
 
-            // A NUL character cannot occur in a Windows path, so it separates the file list in one
-            // string without ambiguity.
-            var paths = string.Join("\0", files);
-            // 0 means no shift, so it must not become SQL NULL: the bloater
-            // would then apply its own default window instead.
-            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
-            try
-            {
-                var response = await _vm.RemoteDatabase.RunAsync(
-                    new ImportHl7FilesCommand(paths, shiftSeconds, reuseBlank,
-                                              Settings.Default.LocalDataProcessingMode));
-                if (response.Result is ImportOperationResult { Canceled: true })
-                {
-                    // Discard the document created just for this import.
-                    _vm.CloseDocument(_vm.ActiveDocument!);
-                    return;
-                }
-                // Reloads the document without a refresh, then remembers the picked directory and
-                // saves settings. The directory is therefore stored only after an import that
-                // succeeded and was not cancelled.
-                await _vm.ActiveDocument!.ReloadAsync(refresh: false);
-                Settings.Default.HL7FilesDirectory = selection.Directory;
-                Settings.Default.Save();
-                progress.Complete($"{files.Length} HL7 files added");
-            }
-            catch (Exception ex)
-            {
-                // On failure, the document's status and the progress completion show the same
-                // text. The finally block disposes the progress in every outcome, including the
-                // cancelled return.
-                AppLogger.Error("WelviRo File Import Failed", "HL7 Import", "Could not import HL7 files.", ex);
-                _vm.ActiveDocument!.StatusText = "The files could not be imported";
-                progress.Complete("The files could not be imported");
-            }
-            finally
-            {
-                progress.Dispose();
-            }
+            await doc.PasteMessagesFromText(clipboardText);
         }
 
-        private async void AddRemoteFiles_Click(object sender, RoutedEventArgs e)
-        {
-            var document = _vm.ActiveDocument;
-            // The last remote directory used is where the browser window starts.
-            var directory = Settings.Default.SFTPDirectory;
-            // Connection storage and credential decryption are disk I/O.
-            await Task.Run(() => ConnectionStore.ApplyCredentials(Settings.Default.FTPConnections));
-            // The dialog is modal. Nothing is imported unless it returns true with at least one
-            // remote path selected.
-            var window = new RemoteFilesWindow(directory, document) { Owner = this };
-            if (window.ShowDialog() != true || window.SelectedRemotePaths.Length == 0)
-                return;
-
-            // The active document is checked only after the dialog, so the browser can open
-            // without one, but nothing is then imported.
-            if (document is null) return;
-
-            // The same offset covers every downloaded file.
-            var ask = Settings.Default.ShiftDates;
-            int? shared = document.ShiftDates;
-            // The progress panel calls back once per file index. While shifting is enabled and no
-            // answer is held, the callback asks the user, and its continuation runs on the UI
-            // synchronization context so shared is updated on the UI thread. Cancel yields false;
-            // in every other case the result is true.
-            var progress = ImportProgressPanel.Show(this, window.SelectedRemotePaths.Length,
-                index => ask && !shared.HasValue
-                    ? ShiftDatesChoice.AskAsync(this, "import")
-                          .ContinueWith(c =>
-                          {
-                              var choice = c.Result;
-                              if (choice == ShiftResult.Shift)
-                                  shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
-                              else if (choice == ShiftResult.NoShift)
-                                  shared = 0;
-                              return choice != ShiftResult.Cancel;
-                          }, TaskScheduler.FromCurrentSynchronizationContext())
-                    : Task.FromResult(true));
-            document.StatusText = "Importing remote HL7 files ...";
-            // The selected paths go through the repository's AddGeneratedRemoteImportPaths before
-            // they are joined with NUL separators.
-            var paths = string.Join("\0", document.Repository.AddGeneratedRemoteImportPaths(window.SelectedRemotePaths));
-            // 0 means no shift, so it must not become SQL NULL: the bloater
-            // would then apply its own default window instead.
-            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
-            try
-            {
-                // The server connection already exists by this point; only the
-                // individual files remain as work items.
-                var connectionString = ConnectionStore.Serialize([window.Connection]);
-                var response = await _vm.RemoteDatabase.RunAsync(
-                    new DownloadFtpFilesCommand(connectionString, paths, shiftSeconds,
-                                                   Settings.Default.LocalDataProcessingMode));
-                // The retry queue is synchronized from the response before the cancel check, so it
-                // is updated even when the download was cancelled.
-                _vm.SynchronizeRemoteRetryQueue(response.RemoteRetryQueue);
-                if (response.Result is DownloadOperationResult { Canceled: true })
-                {
-                    // Nothing was stored, so the document this import opened
-                    // has nothing to show; discard it like a cancelled file
-                    // pick. Everything in the queue is already on disk.
-                    _vm.CloseDocument(document);
-                    return;
-                }
-                await document.ReloadAsync(refresh: false);
-
-                // Settings keep the browsed directory and a connection list ordered most recent
-                // first. The used connection goes first and stored entries that are the Same as it
-                // are dropped. Entries without a last remote file are removed, and at most 10
-                // remain, each joined with '|' and separated by newlines.
-                Settings.Default.SFTPDirectory = window.CurrentDirectory;
-                var connections = new List<ConnectionSettings> { window.Connection };
-                connections.AddRange(Settings.Default.FTPConnections
-                    .Where(c => !c.Same(window.Connection)));
-                Settings.Default.FTPConnections = string.Join("\n", connections
-                    .Where(c => !string.IsNullOrWhiteSpace(c.LastRemoteFile))
-                    .Take(10).Select(c => new Metadata.RemoteConnectionRecord(c).JoinFields('|')));
-                
-                Settings.Default.Save();
-                // The completion text is RetryQueueStatusSuffix applied to "imported".
-                progress.Complete(_vm.RetryQueueStatusSuffix("imported"));
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Error("WelviRo File Download Failed", "HL7 Download", "Could not download the remote HL7 files.", ex);
-                document.StatusText = "The files could not be imported";
-                progress.Complete("The files could not be imported");
-            }
-            finally
-            {
-                progress.Dispose();   // remove the import screen either way
-            }
-        }
-        
         /// <summary>Ribbon entry point (File ▸ Open ▸ Open Local Files).</summary>
         public void TriggerOpenLocalFiles() => _ = AddLocalFilesAsync();
 
@@ -674,152 +403,8 @@ namespace WelviRo
         public void TriggerConnectRemote() => _ = AddRemoteFilesAsync();
 
         /// <summary>HL7 Local Files dialog, button-less: Add opens the native file picker.</summary>
-        private async Task AddLocalFilesAsync()
-        {
-            // Repeats AddLocalFiles_Click step for step. Returning a Task lets
-            // TriggerOpenLocalFiles start it from the File menu.
-            var reuseBlank = _vm.ActiveDocument is { CanPaste: true, HasData: false } blank;
-            // A shared offset answers the remaining files; "No Shift" answers with
-            // 0 (never shifted), kept separate from the unanswered null.
-            var ask = Settings.Default.ShiftDates;
-            int? shared = _vm.ActiveDocument?.ShiftDates;
-            // The directory is remembered once imports are complete, not when the picker opens
-            var selection = await ImportFilesPanel.PickAsync(this, new ImportFileOptions(
-                "Open HL7 Files", "hl7", "Add HL7 Files to Current Document",
-                "HL7 Text|*.hl7|All files|*.*", 9,
-                onFilesSelected: _ => Settings.Default.HL7FilesDirectory,
-                beforeImport: async index =>
-                {
-                    if (!ask || shared.HasValue) return true;
-                    switch (await ShiftDatesChoice.AskAsync(this, "import",
-                        baseOffsetMinutes: Settings.Default.ShiftBaseOffsetMinutes))
-                    {
-                        case ShiftResult.Shift:
-                            shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
-                            return true;
-                        case ShiftResult.NoShift:
-                            shared = 0;
-                            return true;
-                        default:
-                            return false;   // nothing has been created yet
-                    }
-                }));
-            // A selection that does not deconstruct into files and progress ends the method before
-            // any space check or import.
-            if (selection is not var (files, progress))
-                return;
-
-            var path = _vm.ActiveDocument!.DatabasePath;
-            if (!HasSufficientSpace(path, files, out var error))
-            {
-                ModernDialog.ShowWarning(this, error, "WelviRo");
-                return;
-            }
-
-            var paths = string.Join("\0", files);
-            // 0 means no shift, so it must not become SQL NULL: the bloater
-            // would then apply its own default window instead.
-            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
-            try
-            {
-                var response = await _vm.RemoteDatabase.RunAsync(
-                    new ImportHl7FilesCommand(paths, shiftSeconds, reuseBlank,
-                        Settings.Default.LocalDataProcessingMode));
-                if (response.Result is ImportOperationResult { Canceled: true })
-                {
-                    _vm.CloseDocument(_vm.ActiveDocument!);
-                    return;
-                }
-                await _vm.ActiveDocument.ReloadAsync(refresh: false);
-                Settings.Default.HL7FilesDirectory = selection.Directory;
-                Settings.Default.Save();
-                progress.Complete($"{files.Length} HL7 files added");
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Error("WelviRo File Import Failed", "HL7 Import", "Could not import HL7 files.", ex);
-                _vm.ActiveDocument!.StatusText = "The files could not be imported";
-                progress.Complete("The files could not be imported");
-            }
-            finally
-            {
-                progress.Dispose();
-            }
-        }
+        private Task AddLocalFilesAsync() => AddFilesAsync();
         
-        /// <summary>HL7 Remote Files dialog, button-less: Connect asks the server.</summary>
-        private async Task AddRemoteFilesAsync()
-        {
-            var document = _vm.ActiveDocument;
-            // Passes connectOnLoad: true so the window connects as soon as it loads.
-            var window = new RemoteFilesWindow(Settings.Default.SFTPDirectory, document, connectOnLoad: true) { Owner = this };
-            if (window.ShowDialog() != true || window.SelectedRemotePaths.Length == 0)
-                return;
-            if (document is null) return;
-
-            // The same offset covers every downloaded file.
-            var ask = Settings.Default.ShiftDates;
-            int? shared = document.ShiftDates;
-            var progress = ImportProgressPanel.Show(this, window.SelectedRemotePaths.Length,
-                index => ask && !shared.HasValue
-                    ? ShiftDatesChoice.AskAsync(this, "import")
-                          .ContinueWith(c =>
-                          {
-                              var choice = c.Result;
-                              if (choice == ShiftResult.Shift)
-                                  shared = index == 0 ? SuggestedShift() : ShiftChoice.NextOffsetMinutes();
-                              else if (choice == ShiftResult.NoShift)
-                                  shared = 0;
-                              return choice != ShiftResult.Cancel;
-                          }, TaskScheduler.FromCurrentSynchronizationContext())
-                    : Task.FromResult(true));
-            document.StatusText = "Importing remote HL7 files ...";
-            // Here the selected paths are joined directly, without going through the repository.
-            var paths = string.Join("\0", window.SelectedRemotePaths);
-            // 0 means no shift, so it must not become SQL NULL: the bloater
-            // would then apply its own default window instead.
-            var shiftSeconds = shared is > 0 ? (int?)(shared.Value * 60) : 0;
-            try
-            {
-                var connectionString = ConnectionStore.Serialize([window.Connection]);
-                var response = await _vm.RemoteDatabase.RunAsync(
-                    new DownloadFtpFilesCommand(connectionString, paths, shiftSeconds,
-                                                   Settings.Default.LocalDataProcessingMode));
-                _vm.SynchronizeRemoteRetryQueue(response.RemoteRetryQueue);
-                if (response.Result is DownloadOperationResult { Canceled: true })
-                {
-                    // Nothing was stored; the document this import opened has
-                    // nothing to show, and everything is already on disk.
-                    _vm.CloseDocument(document);
-                    return;
-                }
-                await document.ReloadAsync(refresh: false);
-
-                Settings.Default.SFTPDirectory = window.CurrentDirectory;
-                var connections = new List<ConnectionSettings> { window.Connection };
-                connections.AddRange(Settings.Default.FTPConnections
-                    .Where(c => !c.Same(window.Connection)));
-                Settings.Default.FTPConnections = string.Join("\n", connections
-                    .Where(c => !string.IsNullOrWhiteSpace(c.LastRemoteFile))
-                    .Take(10).Select(c => new Metadata.RemoteConnectionRecord(c).JoinFields('|')));
-                Settings.Default.Save();
-                // The completion text counts the selected paths, for example "3 remote HL7 files
-                // added", before RetryQueueStatusSuffix is applied.
-                progress.Complete(_vm.RetryQueueStatusSuffix(
-                        $"{window.SelectedRemotePaths.Length} remote HL7 files added"));
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Error("WelviRo File Download Failed", "HL7 Download", "Could not download the remote HL7 files.", ex);
-                document.StatusText = "The files could not be imported";
-                progress.Complete("The files could not be imported");
-            }
-            finally
-            {
-                progress.Dispose();   // remove the import screen either way
-            }
-        }
-
         private bool HasSufficientSpace(string databasePath, string[] files, out string error)
         {
             error = string.Empty;
@@ -1031,67 +616,11 @@ namespace WelviRo
             window.Show();
         }
 
-        private async void Graph_Click(object sender, RoutedEventArgs e)
-        {
-            var doc = _vm.ActiveDocument;
-            if (doc == null || !doc.HasData) return;
-            
-            // StructureState is cached per document generation and shared with Stats,
-            // so repeatedly opening Graph does not repeatedly scan the database.
-            var structure = await doc.StructureState(doc.SelectedRow?.Id);
-            
-            // The structure can be null, and GraphWindow receives it as it is.
-            var window = new GraphWindow(
-                doc.Repository,
-                doc.WriteLock,
-                structure.Structure) { Owner = this };
-            window.Show();
-        }
-
-        private async void Hl7Structure_Click(object sender, RoutedEventArgs e)
-        {
-            var doc = _vm.ActiveDocument;
-            if (doc == null || !doc.HasData) return;
-
-            // First choice: the cached structure for the selected row.
-            var structure = await doc.StructureState(doc.SelectedRow?.Id);
-            if (structure.Structure is not null)
-            {
-                new StructureViewWindow(doc.Title, structure.Structure, _toast)
-                    { Owner = this }.Show();
-                return;
-            }
-
-            var metadataText = await doc.GetMetadataTextAsync();
-            Conversion.Hl7Structure? recoveredStructure = null;
-            // Second choice: metadata stored with the document, parsed on a background thread. If
-            // parsing fails, the structure is built from the document itself. Empty metadata skips
-            // both steps.
-            if (!string.IsNullOrWhiteSpace(metadataText))
-            {
-                recoveredStructure = await Task.Run(() =>
-                    StructureCompareHelper.TryParseStoredStructureMetadata(metadataText, out var parsed)
-                        ? parsed
-                        : StructureCompareHelper.BuildStructureFromDocument(doc));
-            }
-
-            if (recoveredStructure is not null)
-            {
-                // A recovered structure is memoized under the generation and row of the cached
-                // state, so the next request finds it directly.
-                doc.MemoizeStructure(structure.Generation, structure.SelectedRowId, recoveredStructure);
-                new StructureViewWindow(doc.Title, recoveredStructure, _toast)
-                    { Owner = this }.Show();
-                return;
-            }
-
-            // Last choice: when the selection has a sample message, a structure compare tab opens
-            // from that message. Otherwise the cached failure text, or a default text, is shown.
-            if (await doc.SelectedNhapiSampleMessageAsync() is { Length: > 0 })
-                await OpenStructureCompareAsync(doc, true);
-            else
-                UnableToRunMessageBox.Show("Structure Not Found", structure.Failure ?? "The message structure could not be loaded.");
-        }
+        /// <summary>
+        /// Shows the HL7 structure of the active document; the structure window is this version's
+        /// field-filter window, so a field picked there filters the document as Field Filter does.
+        /// </summary>
+        private void Hl7Structure_Click(object sender, RoutedEventArgs e) => FieldFilter_Click(sender, e);
 
         private void FeedDefinitions_Click(object sender, RoutedEventArgs e)
         {
@@ -1105,56 +634,6 @@ namespace WelviRo
             if (_vm.Documents.Count < 2 || !_vm.Documents.Any(d => d.HasData)) return;
             
             new CompareWindow(_vm, null, null) { Owner = this }.ShowDialog();
-        }
-
-        private async void CompareStructure_Click(object sender, RoutedEventArgs e)
-        {
-            var source = _vm.ActiveDocument;
-            if (source is null || !source.HasData) return;
-
-            // Starts the structure task once and reuses it. If the task has already completed, the
-            // compare opens without a progress window, and a missing structure shows its failure
-            // text instead.
-            var structureTask = source.StructureState(source.SelectedRow?.Id);
-            if (structureTask.IsCompleted)
-            {
-                var state = await structureTask;
-                if (state.Structure is not null)
-                {
-                    await OpenStructureCompareAsync(source);
-                    EnsureStructure(source, state.Generation, structureLabel: null, state.SelectedRowId, state.Structure);
-                    return;
-                }
-                UnableToRunMessageBox.Show("Structure Compare Requires a Selected Message", state.Failure ?? "Unknown structure load failure.");
-                return;
-            }
-
-            // On the slower path, a busy window covers the wait. The finally block closes it even
-            // if opening the compare fails.
-            var progress = new BusyProgressWindow
-            {
-                Owner = this,
-                Title = "Opening Structure Compare",
-                InitialMessage = "Creating the Structure Compare window ...",
-            };
-            progress.Show();
-            try
-            {
-                // Let the progress window draw before the compare window is built.
-                await Task.Yield();
-                await OpenStructureCompareAsync(source);
-                // Build and memoize the document structure while the
-                // window is still appearing.
-                var state = await structureTask;
-                // On this path a null structure is neither memoized nor reported.
-                if (state.Structure is not null)
-                    EnsureStructure(source, state.Generation, structureLabel: null,
-                                    state.SelectedRowId, state.Structure);
-            }
-            finally
-            {
-                progress.Close();
-            }
         }
 
         internal async Task OpenStructureCompareAsync(DocumentViewModel source,
@@ -1216,127 +695,6 @@ namespace WelviRo
             // Awaiting InvokeAsync waits only until the queued call has started the refresh, whose
             // task is then discarded.
             await Dispatcher.InvokeAsync(() => _ = RefreshStructureCompareAsync(doc), DispatcherPriority.ApplicationIdle);
-        }
-
-        private async void BackToStructureCompare_Click(object sender, RoutedEventArgs e)
-        {
-            // Acts only on an active compare tab that carries its source document in Tag and has a
-            // saved compare state.
-            if (_vm.ActiveDocument?.IsCompareTab != true ||
-                _vm.ActiveDocument.Tag is not DocumentViewModel source ||
-                _vm.ActiveDocument.SavedCompareState is not { } state)
-                return;
-
-            // If the source was closed independently, ignore the saved handle and
-            // reopen its detached database file rather than selecting a stale tab.
-            if (!_vm.Documents.Contains(source) || source.IsDetached)
-            {
-                await source.OpenDetachedDocumentAsync();
-                return;
-            }
-
-            // The generation encoded in the saved state is later compared with the source's
-            // current generation.
-            var generation = DocumentViewModel.DecodeGeneration(state);
-
-            // Stops here when the active document is detached and the close prompt keeps it open.
-            if ((_vm.ActiveDocument is { IsDetached: true } also && !ConfirmCloseDocument(also)) ||
-                (!source.HasData && state is null))
-                return;
-
-            // The informative message shape writes back only while its source
-            // document is unchanged. The plain placeholder message is omitted.
-            var composeMessage = CopyCodeToSourceButton.IsComposePlaceholder(source.CurrentRawMessage)
-                ? null
-                : CopyCodeToSourceButton.ComposeParameterWarning();
-
-            // Direct path: with no warning, the source still open and a selection available, the
-            // compare tab is taken down and the source is shown without a confirmation. The
-            // compare document is detached, removed and disposed while it is still active, and
-            // only then is the source made active, because those three calls read it through
-            // _vm.ActiveDocument. Control returns once the source view has loaded.
-            if (composeMessage is null && KeptTabOpen(source) &&
-                BackReferenceRequirements(source, null, null) is { } selection)
-            {
-                FindVisualChild<DocumentView>(DocumentTabs)?.BringIntoView(selection);
-                _vm.ActiveDocument.DetachCompareClose();
-                _vm.RemoveCompareDocument(_vm.ActiveDocument);
-                _vm.ActiveDocument.Dispose();
-                _vm.ActiveDocument = source;
-                await FindVisualChild<DocumentView>(DocumentTabs)!.WaitUntilLoadedAsync();
-                return;
-            }
-
-            // Leaving via "Back" tears down this window, so compose the
-            // confirmation first; only the source outlives the transition,
-            // and a source changed since the back-reference falls back to no
-            // selection rather than guessing which message to mark.
-            var outlived = source.Generation == generation;
-            // When a warning message exists, the dialog is built without a selected message.
-            // Otherwise a back-reference selection is looked up only if the source's generation
-            // still matches.
-            var compose = composeMessage is not null
-                ? BackConfirmMessage.WithoutSelectedMessage()
-                : BackConfirmMessage.MessageSelected(
-                    KeptTabOpen(source),
-                    outlived ? BackReferenceRequirements(source, CarryBackReferenceRow, null) : null,
-                    _vm.Documents.Any(d => !ReferenceEquals(d, source) && d.HasData));
-
-            // Switch first: the active tab is locked, so the dialog choices
-            // cannot act on this window. Cancel switches back.
-            var compareDocument = _vm.ActiveDocument;
-            // CarryBackReferenceRow is cleared when the source is still open. Otherwise it takes
-            // the compare document's row, but only when the generation matches.
-            if (KeptTabOpen(source))
-                CarryBackReferenceRow = 0;
-            else if (outlived)
-                CarryBackReferenceRow = compareDocument.BackReferenceRow;
-            compareDocument.DetachCompareClose();
-            _vm.ActiveDocument = source;
-            // A null FlightResult means the dialog was cancelled, and control switches back to the
-            // compare tab. compareDocument was captured before the switch so it can be restored
-            // here.
-            var committed = await DocumentActions.ShowBackConfirmAsync(source, source.StatusText, compose);
-            if (committed.FlightResult is null)
-            {
-                _vm.ActiveDocument = compareDocument;
-                return;
-            }
-            // Keeping the tab open, or a queued flight, clears the carried row.
-            if (committed.TabAction == TabAction.KeepOpen || committed.FlightResult == FlightResult.Queued)
-                CarryBackReferenceRow = 0;
-
-            // Always restore the source to the displayed data this structure was
-            // computed from, so a "Cancel back flight" from back-confirm action
-            // never leaves the source document frozen mid-flight.
-            if (outlived)
-            {
-                // The source is restored only when its generation still matches the one the
-                // structure was computed from.
-                if (committed.FlightResult.HasValue)
-                    source.RestoreAfterFlight(generation, state);
-                else if (state is not null)
-                    source.RestoreMessagesState(state, DetachedViewMode.LiveData);
-            }
-            var quicken = UserSettings.Load();
-            // The close is offered only when the settings say to ask and the dialog chose Close.
-            // The chosen tab action is then stored in UserSettings.
-            var offerClose = quicken.BackDoneTabRemoval == BackDoneTabRemoval.Ask &&
-                committed.TabAction == TabAction.Close;
-            UserSettings.CloseCompareTabOnBack = committed.TabAction;
-
-            await FindVisualChild<DocumentView>(DocumentTabs)!.WaitUntilLoadedAsync();
-            // Waits for the source view to load before scrolling. A queued flight passes the
-            // bitwise complement of Amrp, so Amrp 42 gives -43; any other flight passes Amrp
-            // unchanged.
-            source.BringMessageIntoView(committed.FlightResult.HasValue ?
-                committed.FlightResult == FlightResult.Queued
-                        ? ~Convert.ToInt64(committed.Amrp) : committed.Amrp
-            : 0);
-            // CloseDocumentIfPendingSave closes the source only if it is marked in
-            // _pendingCloseAfterSave; otherwise the source stays open.
-            if (offerClose)
-                CloseDocumentIfPendingSave(source);
         }
 
         /// <summary>Whether the document that a structure tab refers to is still open.</summary>
