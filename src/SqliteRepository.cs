@@ -655,10 +655,10 @@ namespace WelviRo
         /// <summary>
         /// Returns hour, type and count rows for hour keys between fromHourKey and toHourKey, as
         /// the SQL bounds them. Rows with any null column are skipped. includeMsh is applied to the
-        /// message type in memory after the query, so excluded types are still read from the
+        /// message type in memory after the query (null keeps every row), so excluded types are still read from the
         /// database.
         /// </summary>
-        public async Task<List<(string Hour, string MsgType, long Count)>> GetHourlyTypeCountsAsync(string fromHourKey, string toHourKey, Func<string, bool> includeMsh, CancellationToken ct)
+        public async Task<List<(string Hour, string MsgType, long Count)>> GetHourlyTypeCountsAsync(string fromHourKey, string toHourKey, Func<string, bool>? includeMsh, CancellationToken ct)
         {
             using var timer = NewDbTimer().RegisterExtraContext(() => new System.Collections.Generic.Dictionary<string, object?> { [Db_ExtraContextCacheHit] = false });
             const string sql = SqlFragment.SelectHourMsgTypeCount;
@@ -676,7 +676,7 @@ namespace WelviRo
                     string hour = r.GetString(0);
                     string msgType = r.GetString(1);
                     long count = r.GetInt64(2);
-                    if (includeMsh(msgType))
+                    if (includeMsh == null || includeMsh(msgType))
                         results.Add((hour, msgType, count));
                 }
             }

@@ -190,7 +190,7 @@ namespace WelviRo
             {
                 // A series with null Data becomes an empty array, so the index stays aligned with
                 // SelectedSeries.
-                var data = series.Data?.Select(d => (double)d.count).ToArray() ?? Array.Empty<double>();
+                var data = series.Data?.Select(d => (double)d.Count).ToArray() ?? Array.Empty<double>();
                 _targetYsList.Add(data);
                 // The zero-filled copy is what makes the curves grow up from the x-axis.
                 _currentYsList.Add(new double[data.Length]);
@@ -291,7 +291,7 @@ namespace WelviRo
                     continue;
                     
                 // X values are OLE Automation dates, which the date axis style expects.
-                double[] xs = series.Data.Select(d => d.time.ToOADate()).ToArray();
+                double[] xs = series.Data.Select(d => d.Time.ToOADate()).ToArray();
                 // Falls back to the animated values if no target array exists at this index.
                 double[] targetYs = (_targetYsList != null && i < _targetYsList.Count) ? _targetYsList[i] : ys;
                 PlotHelper.PlotFilledSeries(plot, xs, ys, targetYs, series.ColorHex, series.EventType);
