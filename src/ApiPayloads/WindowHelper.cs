@@ -53,4 +53,13 @@ public static class WindowHelper
     public static void Configure(Window window) => Apply(window);
     public static void EnableDarkTitleBar(Window window) => Apply(window);
     public static void Initialize(Window window) => Apply(window);
+
+    /// <summary>Themes a chart control's plot from the app's brushes and draws it once.</summary>
+    public static void InitializePlot(ScottPlot.WPF.WpfPlot plot)
+    {
+        App.Diagnostics.PlotHelper.ApplyPlotTheme(plot.Plot, null, null);
+        plot.Refresh();
+    }
+
+    public static void ConfigurePlot(ScottPlot.WPF.WpfPlot plot) => InitializePlot(plot);
 }
