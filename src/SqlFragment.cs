@@ -82,7 +82,8 @@ internal static class SqlFragment
     public const string SelectAdtTypesOrderBy = "SELECT DISTINCT msgtype FROM Messages WHERE msgtype LIKE 'ADT%' ORDER BY msgtype";
     public const string SelectMdmTypesOrderBy = "SELECT DISTINCT msgtype FROM Messages WHERE msgtype LIKE 'MDM%' ORDER BY msgtype";
     public const string SelectMinAndMaxFromMessages = "SELECT MIN(msg7), MAX(msg7) FROM Messages WHERE msg7 <> ''";
-    public const string SelectHourMsgTypeCount = "SELECT substr(msg7, 1, 10) AS hour, msgtype, COUNT(*) FROM Messages WHERE substr(msg7, 1, 10) BETWEEN @fromHour AND @toHour GROUP BY hour, msgtype ORDER BY hour, msgtype";
+    // One row per hour, type and sending facility, with one of the group's MSH segments for the caller's facility test.
+    public const string SelectHourMsgTypeCount = "SELECT substr(msg7, 1, 10) AS hour, msgtype, COUNT(*), MIN(msh_raw) FROM Messages WHERE substr(msg7, 1, 10) BETWEEN @fromHour AND @toHour GROUP BY hour, msgtype, " + FacilityCol + " ORDER BY hour, msgtype";
     public const string SelectSegmentFromCodemappingOrderBy = "SELECT DISTINCT segment FROM codemapping ORDER BY segment";
 
     public static string SelectValueTotalCountFromLastCountCache(string columnName) =>

@@ -654,9 +654,9 @@ namespace WelviRo
 
         /// <summary>
         /// Returns hour, type and count rows for hour keys between fromHourKey and toHourKey, as
-        /// the SQL bounds them. Rows with any null column are skipped. includeMsh is applied to the
-        /// message type in memory after the query (null keeps every row), so excluded types are still read from the
-        /// database.
+        /// the SQL bounds them, one row per sending facility. Rows with a null hour, type or count
+        /// are skipped. includeMsh is applied in memory to an MSH segment of each row's facility
+        /// (null keeps every row), so excluded facilities are still read from the database.
         /// </summary>
         public async Task<List<(string Hour, string MsgType, long Count)>> GetHourlyTypeCountsAsync(string fromHourKey, string toHourKey, Func<string, bool>? includeMsh, CancellationToken ct)
         {
@@ -676,7 +676,7 @@ namespace WelviRo
                     string hour = r.GetString(0);
                     string msgType = r.GetString(1);
                     long count = r.GetInt64(2);
-                    if (includeMsh == null || includeMsh(msgType))
+                    if (includeMsh == null || includeMsh(r.IsDBNull(3) ? "" : r.GetString(3)))
                         results.Add((hour, msgType, count));
                 }
             }

@@ -134,4 +134,20 @@ public sealed class ChartTests : IDisposable
         Assert.Equal("FAC", vm.Facilities[1].Label);
         Assert.True(vm.FacilitiesReady);
     }
+
+    [Fact]
+    public async Task HourlyTypeCountsForTheGraphKeepOnlyTheChosenFacility()
+    {
+        using var repo = await StoreAsync();
+        var fac = new FacilityChoice("FAC", "FAC");
+
+        // The filter the graph passes for one facility; null stands for all facilities.
+        var rows = await repo.GetHourlyTypeCountsAsync("2024010508", "2024010511",
+            raw => fac.Includes(FeedProfileViewModel.ParseSendingFacility(raw).Key), CancellationToken.None);
+        var all = await repo.GetHourlyTypeCountsAsync("2024010508", "2024010511", null, CancellationToken.None);
+
+        Assert.Equal([("2024010508", "ADT^A01", 2L), ("2024010510", "ADT^A01", 1L)],
+            rows.GroupBy(r => (r.Hour, r.MsgType)).Select(g => (g.Key.Hour, g.Key.MsgType, g.Sum(r => r.Count))));
+        Assert.Equal(5, all.Sum(r => r.Count));
+    }
 }
