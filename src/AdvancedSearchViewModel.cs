@@ -175,15 +175,8 @@ namespace WelviRo
             // give two criteria. An unselected field or component is saved as null, while the
             // "Any" choice is saved as index 0.
             var criteriaList = Groups
-                .Where(g => !string.IsNullOrEmpty(g.SelectedSegment))
-                .Select(g => new SearchCriteria(
-                    g.SelectedSegment,
-                    g.SelectedField?.Index,
-                    g.SelectedComponent?.Index,
-                    g.MustExist,
-                    g.Phrase,
-                    g.WildcardSearch
-                ))
+                .Where(g => g.IsValid)
+                .Select(g => g.ToSearchCriteria())
                 .ToList();
 
             // Both timestamps take the same local clock reading.

@@ -265,12 +265,6 @@ public partial class DocumentView : UserControl
 
     // ---- Filters ----
 
-    private async void ClearAllFilters_Click(object sender, RoutedEventArgs e)
-    {
-        if (ViewModel == null) return;
-        await ViewModel.ClearAllFiltersAndReapply();
-    }
-
     private async void RemoveFilter_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
@@ -323,12 +317,6 @@ public partial class DocumentView : UserControl
         {
             MessageBox.Show(Window.GetWindow(this), "Copy failed: " + ex.Message, "Copy", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-    }
-
-    private async void DismissNoResults_Click(object sender, RoutedEventArgs e)
-    {
-        if (ViewModel == null) return;
-        await ViewModel.ReapplyCurrentFilter();
     }
 
     // ---- Page navigation ----

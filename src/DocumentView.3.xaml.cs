@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
-using WelviRo.Services;
 
 namespace WelviRo;
 

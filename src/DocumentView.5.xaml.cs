@@ -419,37 +419,6 @@ public partial class DocumentView : UserControl
         }
     }
 
-    private async Task CommitPageBoxAsync()
-    {
-        if (ViewModel == null)
-            return;
-
-        // Text that is not a number or falls outside 1..TotalPages only restores the displayed
-        // page. Example: with 5 pages, "7" is rejected. With TotalPages 0, every page is rejected.
-        if (!int.TryParse(PageBox.Text.Trim(), out int page) || page < 1 || page > ViewModel.TotalPages)
-        {
-            ViewModel.UpdatePageBoxDisplay();
-            return;
-        }
-
-        try
-        {
-            // Reloads only when the page changes. Entering the current page just refreshes the
-            // display.
-            if (page != ViewModel.CurrentPage)
-            {
-                ViewModel.CurrentPage = page;
-                await ViewModel.LoadMessages();
-            }
-
-            ViewModel.UpdatePageBoxDisplay();
-        }
-        catch
-        {
-            ViewModel.UpdatePageBoxDisplay();
-        }
-    }
-
     private async void PageBox_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)

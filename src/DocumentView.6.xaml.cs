@@ -7,7 +7,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using NHapi.Base.Model;
-using WelviRo.Models;
 
 namespace WelviRo;
 

@@ -10,8 +10,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WelviRo.Services;
-using WelviRo.Utilities;
 
 namespace WelviRo;
 
@@ -20,7 +18,7 @@ namespace WelviRo;
 /// </summary>
 public partial class DocumentView : UserControl
 {
-    private async Task DoAddFieldAsync(string segmentName, int fieldIndex, int segmentRepetition, int fieldRepetition)
+    private async Task DoAddFieldAsync(string segmentName, int segmentRepetition, int fieldIndex, int fieldRepetition)
     {
         // Field numbers start at 1, so a zero or negative index ends the method before any dialog
         // opens.
@@ -47,8 +45,6 @@ public partial class DocumentView : UserControl
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            // The view-model call takes the segment repetition before the field index, unlike the
-            // delete and duplicate calls, which take the field index first.
             await ViewModel.AddFieldRepetitionInSelectedMessageAsync(segmentName, segmentRepetition, fieldIndex, fieldRepetition, newValue);
         }
         finally
@@ -64,9 +60,7 @@ public partial class DocumentView : UserControl
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            // The arguments pass in the order segmentName, fieldIndex, segmentRepetition,
-            // fieldRepetition, which differs from this method's own parameter order.
-            await ViewModel.DeleteFieldInSelectedMessageAsync(segmentName, fieldIndex, segmentRepetition, fieldRepetition);
+            await ViewModel.DeleteFieldInSelectedMessageAsync(segmentName, segmentRepetition, fieldIndex, fieldRepetition);
         }
         finally
         {
@@ -144,7 +138,7 @@ public partial class DocumentView : UserControl
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            await ViewModel.DuplicateFieldInSelectedMessageAsync(segmentName, fieldIndex, segmentRepetition, fieldRepetition);
+            await ViewModel.DuplicateFieldInSelectedMessageAsync(segmentName, segmentRepetition, fieldIndex, fieldRepetition);
         }
         finally
         {

@@ -169,13 +169,6 @@ public partial class DocumentView : UserControl
     }
   }
 
-  private async Task ScrollToFieldAfterEditAsync(string fieldPath, int fieldIndex, int repeatIndex, int componentIndex, int subComponentIndex)
-  {
-    // Let pending layout work finish before scrolling to the edited field
-    await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
-    ScrollToFieldDirect(fieldPath, fieldIndex, repeatIndex, componentIndex, subComponentIndex);
-  }
-
   private async void OnSearchBoxKeyDown(object sender, KeyEventArgs e)
   {
     // Enter with a blank query is neither acted on nor marked Handled, so it continues on to other

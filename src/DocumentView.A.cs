@@ -7,7 +7,6 @@ using ApiPayloads;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using WelviRo.Core;
 using Microsoft.Win32;
 using System.Text.Json;
 using System.Windows;

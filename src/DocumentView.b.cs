@@ -11,7 +11,6 @@ using ApiPayloads;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using WelviRo.Core;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -11,8 +11,6 @@ using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using WelviRo.Models;
-using WelviRo.Services;
 
 namespace WelviRo;
 

@@ -227,6 +227,23 @@ namespace WelviRo
         }
 
         /// <summary>
+        /// A group takes part in a search only once a segment is chosen.
+        /// </summary>
+        public bool IsValid => !string.IsNullOrEmpty(SelectedSegment);
+
+        /// <summary>
+        /// The saved form of this group. An unselected field or component becomes null, while the
+        /// "Any" choice becomes index 0.
+        /// </summary>
+        public SearchCriteria ToSearchCriteria() => new SearchCriteria(
+            SelectedSegment,
+            SelectedField?.Index,
+            SelectedComponent?.Index,
+            MustExist,
+            Phrase,
+            WildcardSearch);
+
+        /// <summary>
         /// Tell the parent window to remove this group
         /// </summary>
         public void RequestRemove()

@@ -1,0 +1,105 @@
+using System.IO;
+using System.Text;
+using WelviRo;
+
+namespace WelviRo.Tests;
+
+[Collection("AppPaths")]
+public class DocumentViewTests : IDisposable
+{
+    private readonly string _dataRoot = Path.Combine(Path.GetTempPath(), "welviro-docview-" + Guid.NewGuid().ToString("N"));
+
+    public DocumentViewTests() => AppPaths.DataRootOverride = _dataRoot;
+
+    public void Dispose()
+    {
+        AppPaths.DataRootOverride = null;
+        try { Directory.Delete(_dataRoot, true); } catch (IOException) { }
+    }
+
+    private static SearchCriteriaGroup Group(string segment, int field, bool mustExist, string phrase)
+    {
+        var g = new SearchCriteriaGroup(["MSH", "PID", "PV1"], 1) { SelectedSegment = segment };
+        g.SelectedField = g.Fields.First(f => f.Index == field);
+        g.MustExist = mustExist;
+        g.Phrase = phrase;
+        return g;
+    }
+
+    [Fact]
+    public async Task AdvancedSearchGroupsSaveAndLoadBackWithTheirLogic()
+    {
+        var groups = new[] { Group("PID", 5, true, "DOE"), Group("PV1", 0, false, "") };
+        var andSearch = new SavedSearch { Name = "and", UseAndLogic = true, Groups = groups.Where(g => g.IsValid).Select(g => g.ToSearchCriteria()).ToList() };
+        var orSearch = new SavedSearch { Name = "or", UseAndLogic = false, Groups = [groups[0].ToSearchCriteria()] };
+
+        var service = new SavedSearchService();
+        await service.SaveAsync(andSearch);
+        await service.SaveAsync(orSearch);
+
+        var reloaded = new SavedSearchService();
+        await reloaded.LoadAsync();
+        Assert.Equal(["and", "or"], reloaded.SavedSearches.Select(s => s.Name));
+        Assert.True(reloaded.SavedSearches[0].UseAndLogic);
+        Assert.False(reloaded.SavedSearches[1].UseAndLogic);
+        Assert.Equal(new SearchCriteria("PID", 5, 0, true, "DOE", false), reloaded.SavedSearches[0].Groups[0]);
+        Assert.Equal(new SearchCriteria("PV1", 0, 0, false, "", false), reloaded.SavedSearches[0].Groups[1]);
+
+        // A restored group shows the saved choice again.
+        var restored = new SearchCriteriaGroup(["MSH", "PID", "PV1"], 1);
+        restored.RestoreFromCriteria(reloaded.SavedSearches[0].Groups[0]);
+        Assert.Equal(("PID", 5, "DOE"), (restored.SelectedSegment, restored.SelectedField.Index, restored.Phrase));
+    }
+
+    [Fact]
+    public void GroupWithoutSegmentIsNotASearchCriterion()
+    {
+        var empty = new SearchCriteriaGroup([], 1);
+        Assert.False(empty.IsValid);
+        Assert.True(Group("PID", 3, true, "x").IsValid);
+    }
+
+    [Fact]
+    public async Task DeletingASavedSearchRenumbersAndMovesSwapNeighbours()
+    {
+        var service = new SavedSearchService();
+        var a = new SavedSearch { Name = "a" }; var b = new SavedSearch { Name = "b" }; var c = new SavedSearch { Name = "c" };
+        await service.SaveAsync(a); await service.SaveAsync(b); await service.SaveAsync(c);
+
+        await service.ReorderAsync(c.Id, -1);
+        await service.ReorderAsync(a.Id, -1); // already first: nothing moves
+        await service.DeleteAsync(a.Id);
+
+        var reloaded = new SavedSearchService();
+        await reloaded.LoadAsync();
+        Assert.Equal([("c", 0), ("b", 1)], reloaded.SavedSearches.Select(s => (s.Name, s.SortOrder)));
+    }
+
+    [Fact]
+    public void EmbeddedPdfIsExtractedFromObx5()
+    {
+        var pdf = "%PDF-1.4\n" + new string('x', 200) + "\n%%EOF";
+        var b64 = Convert.ToBase64String(Encoding.ASCII.GetBytes(pdf));
+        var raw = "MSH|^~\\&|A|B|C|D|20240101||ORU^R01|1|P|2.5\rPID|1||123\r" +
+                  "OBX|1|ED|PDF^Report||^AP^" + UiStrings.WR() + "^Base64^" + b64 + "||||||F\r";
+
+        var (data, type, subtype) = Hl7Parser.ExtractEmbeddedDataFromRawMessage(raw);
+
+        Assert.Equal(EmbeddedContentType.Pdf, type);
+        Assert.Equal(UiStrings.WR(), subtype);
+        Assert.Equal(pdf, Encoding.ASCII.GetString(Convert.FromBase64String(data!)));
+    }
+
+    [Fact]
+    public void UnlabelledBase64InLastObx5FieldIsTakenAsPdfAndShortFieldsAreSkipped()
+    {
+        var b64 = Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4\n" + new string('y', 150)));
+        var unlabelled = "MSH|^~\\&|A|B|C|D|20240101||ORU^R01|1|P|2.5\rOBX|1|ED|DOC||^^^^" + b64;
+        var (data, type, subtype) = Hl7Parser.ExtractEmbeddedDataFromRawMessage(unlabelled);
+        Assert.Equal((EmbeddedContentType.Pdf, (string?)null), (type, subtype));
+        Assert.Equal(b64, data);
+
+        var shortField = "MSH|^~\\&|A|B|C|D|20240101||ORU^R01|1|P|2.5\rOBX|1|ED|DOC||^^^^QUJD|";
+        Assert.Equal((null, EmbeddedContentType.None, null), Hl7Parser.ExtractEmbeddedDataFromRawMessage(shortField));
+    }
+}
