@@ -94,12 +94,11 @@ public partial class DocumentView : UserControl
         if (string.IsNullOrEmpty(segmentName) || fieldIndex <= 0)
             return;
 
-        // The tree path passes searchAll as false, together with the subcomponent value from the
-        // parsed tuple.
+        // The tree path selects without moving focus to the tree.
         if (ViewModel.IsTreeViewMode)
         {
             ExpandAndSelectTreeViewItem(segmentName, segInstance,
-                fieldIndex, compIndex, searchAll: false, subComponentIndex: subCompIndex);
+                fieldIndex, compIndex, focusTreeView: false);
         }
         else if (ViewModel.IsTableViewMode)
         {
@@ -265,15 +264,6 @@ public partial class DocumentView : UserControl
 
     // ---- Filters ----
 
-    private async void RemoveFilter_Click(object sender, RoutedEventArgs e)
-    {
-        if (ViewModel == null) return;
-        // The clicked chip's DataContext identifies the ActiveFilter to remove; clicks from any
-        // other element are ignored.
-        if ((sender as FrameworkElement)?.DataContext is not ActiveFilter filter) return;
-        await ViewModel.RemoveFilterAndReapply(filter);
-    }
-
     // ---- Copy / chips ----
 
     private void FilterChip_ContextMenuOpening(object sender, ContextMenuEventArgs e)
@@ -326,25 +316,25 @@ public partial class DocumentView : UserControl
         if (ViewModel == null) return;
         // Each paging handler awaits the matching view model command after a null check; page
         // bounds are decided there.
-        await ViewModel.GoToFirstPageCommand();
+        await ViewModel.GoToFirstPageAsync();
     }
 
     private async void PrevPage_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
-        await ViewModel.GoToPreviousPageCommand();
+        await ViewModel.GoToPreviousPageAsync();
     }
 
     private async void NextPage_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
-        await ViewModel.GoToNextPageCommand();
+        await ViewModel.GoToNextPageAsync();
     }
 
     private async void LastPage_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
-        await ViewModel.GoToLastPageCommand();
+        await ViewModel.GoToLastPageAsync();
     }
 
     // ---- Import progress ----

@@ -156,13 +156,8 @@ public partial class DocumentView : UserControl
         string fieldName = dgr.Field;
         string currentValue = dgr.Value ?? string.Empty;
 
-        // The parsed Path is used as the segment name and its Segment value as the field number,
-        // as the label below shows.
-        var parsedPath = ParseFieldPath(fieldName);
-        string baseName = parsedPath.Path;
-        int segment = parsedPath.Segment;
-        int component = parsedPath.Component;
-        int sub = parsedPath.Subcomponent;
+        // The parsed segment name and field number, as the label below shows.
+        var (baseName, segment, component, sub) = ParseFieldPath(fieldName);
 
         if (segment <= 0 || string.IsNullOrWhiteSpace(baseName))
         {

@@ -159,4 +159,14 @@ public partial class DocumentView
     await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
     ScrollToFieldDirect(fieldPath, fieldIndex, repeatIndex, componentIndex, subComponentIndex);
   }
+
+    // from DocumentView.2.xaml.cs
+    private async void RemoveFilter_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel == null) return;
+        // The clicked chip's DataContext identifies the ActiveFilter to remove; clicks from any
+        // other element are ignored.
+        if ((sender as FrameworkElement)?.DataContext is not ActiveFilter filter) return;
+        await ViewModel.RemoveFilterAndReapply(filter);
+    }
 }

@@ -109,7 +109,7 @@ public partial class FieldPickerDialog : Window
         int sampled = 0;
 
         // Read straight from the DB, sample up to 1000.
-        await foreach (var msg in _repo.StreamRawMessagesAsync("", ct: ct))
+        await foreach (var msg in _repo.StreamRawMessagesAsync("", null, ct))
         {
             if (ct.IsCancellationRequested) break;
             ScanMessage(msg.Item2, counts, segmentOrderSums, segmentOrderHits);

@@ -6,6 +6,7 @@
  * one place, and ApplyZoom keeps the scale transform, the percentage text and the button states
  * together.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
