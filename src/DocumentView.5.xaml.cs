@@ -705,9 +705,7 @@ public partial class DocumentView : UserControl
 
         if (rowHit)
         {
-            // Header rows are not counted. Example: three selected rows, one of them a header row,
-            // produces the label for 2 rows.
-            int selCount = MessagesGrid.SelectedItems.OfType<MessageRow>().Count(r => !r.IsHeaderRow);
+            int selCount = MessagesGrid.SelectedItems.OfType<MessageRow>().Count();
             CopyMessageMenuItem.Header = selCount <= 1
                 ? Strings.DataCol_Copy_Single
                 : $"{Strings.DataCol_Copy_Multiple_Prefix}{selCount}{Strings.Common_Rows}";

@@ -92,7 +92,7 @@ namespace WelviRo
             // Rows are sorted by RowNum so the clipboard follows grid order, whatever order they
             // were selected in.
             var selected = MessagesGrid.SelectedItems.OfType<MessageRow>()
-                .OrderBy(r => r.RowNum).ToList();
+                .OrderBy(r => r.RowNumber).ToList();
             // With at most one row selected, the copy acts on the row the user right-clicked.
             if (selected.Count <= 1 && _rightClickedRow != null)
             {

@@ -59,10 +59,9 @@ public partial class DocumentView : UserControl
     if (row != null)
       await Dispatcher.InvokeAsync(() =>
       {
-        if (GridControl.IsRowVisible(row))
-          _ = GridControl.SelectItemAndScrollAsync(row);
-        else
-          GridControl.SelectedItem = row;
+        MessagesGrid.SelectedItem = row;
+        if (MessagesGrid.ItemContainerGenerator.ContainerFromItem(row) is DataGridRow { IsVisible: true })
+          MessagesGrid.ScrollIntoView(row);
       }, DispatcherPriority.Background);
   }
 
