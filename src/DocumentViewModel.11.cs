@@ -23,22 +23,19 @@ namespace WelviRo;
 
 public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
 {
-    private sealed partial class DeleteContext
+    /// <summary>
+    /// Chooses one of three deletion modes. An explicit messageIds list wins over everything
+    /// else. Otherwise skipMissing picks the above or below direction relative to messageId. For
+    /// example, with messageIds null, skipMissing true and messageId 500, the above-500 path runs.
+    /// The result is the repository's returned count.
+    /// </summary>
+    private async Task<long> ImportAsync2(long messageId, bool skipMissing, List<long>? messageIds, IProgress<ImportProgress> progress, CancellationToken cancelToken)
     {
-        /// <summary>
-        /// Chooses one of three deletion modes. An explicit MessageIds list wins over everything
-        /// else. Otherwise SkipMissing picks the above or below direction relative to
-        /// Filter.MessageId. For example, with MessageIds null, SkipMissing true and MessageId 500,
-        /// the above-500 path runs. The result is the repository's returned count.
-        /// </summary>
-        internal async Task<long> ImportAsync2()
-        {
-            if (MessageIds != null)
-                return await Filter.Owner.repository.DeleteMessagesAsync(MessageIds, Filter.CancelToken, Progress);
-            if (Filter.SkipMissing)
-                return await Filter.Owner.repository.DeleteAllMessagesAboveAsync(Filter.MessageId, Filter.CancelToken, Progress);
-            return await Filter.Owner.repository.DeleteAllMessagesBelowAsync(Filter.MessageId, Filter.CancelToken, Progress);
-        }
+        if (messageIds != null)
+            return await repository.DeleteMessagesAsync(messageIds, cancelToken, progress);
+        if (skipMissing)
+            return await repository.DeleteAllMessagesAboveAsync(messageId, cancelToken, progress);
+        return await repository.DeleteAllMessagesBelowAsync(messageId, cancelToken, progress);
     }
 
     /// <summary>
@@ -195,7 +192,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 Owner.repository.Dispose();
                 // Pooled connections can keep the file open after Dispose. Clearing the pool here
                 // is needed before the files can be deleted.
-                Owner.repository.ClearConnectionPool();
+                SqliteRepository.ClearConnectionPool();
                 clearElapsedMs = stopwatch.ElapsedMilliseconds;
                 if (DeleteBackups)
                 {
@@ -208,7 +205,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                         DatabasePath2 + Resources2.UiStrings.aKL()
                     };
                     for (var index = 0; index < backupPaths.Length; index++)
-                        await DeleteWithRetryAsync(backupPaths[index], Owner.repository.ClearConnectionPool).ConfigureAwait(false);
+                        await DeleteWithRetryAsync(backupPaths[index], SqliteRepository.ClearConnectionPool).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -245,7 +242,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Does nothing when no matching segment is resolved for the selection.
     /// </summary>
-    public async Task AddFieldRepetitionInSelectedMessageAsync(string segment, int fieldIndex, int repetitionIndex, int componentIndex, string? value)
+    public async Task AddFieldRepetitionInSelectedMessageAsync(string segment, int repetitionIndex, int fieldIndex, int componentIndex, string? value)
     {
         var current = ResolveSelectedSegment(segment, fieldIndex);
         if (current == null)
@@ -270,7 +267,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Returns true only when the import, the count and the new search all complete.
     /// </summary>
-    public async Task<bool> AppendFilesAsync(string[] files, bool recursive)
+    public async Task<bool> AppendFilesAsync(string[] files, bool recursive = false)
     {
         var importContext = new ImportContext { Owner = this };
         // Paths that do not exist are dropped before anything else happens. If none remain, the

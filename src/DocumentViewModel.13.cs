@@ -22,11 +22,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// If no row is selected, this returns without changing anything. Any failure is caught and
     /// shown in StatusText, so the exception never reaches the caller.
     /// </summary>
-    private async Task ReplaceSelectedRawMessageAsync(string rawText, string statusPrefix, string title)
+    private async Task ReplaceSegmentField(string rawText, string statusPrefix, string title)
     {
-        var closure = new RawMessageReplaceClosure();
-        closure.Owner = this;
-        closure.RawText = rawText;
         if (selectedRow is null)
         {
             return;
@@ -34,22 +31,22 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         try
         {
-            closure.MessageId = selectedRow.Id;
+            long messageId = selectedRow.Id;
             // The position is taken before the reload so the same slot can be reselected later; it
             // is -1 if the row is not in messageRows.
             var rowIndex = messageRows.IndexOf(selectedRow);
-            var identity = await ResolveIdentityAsync(closure.MessageId, default);
+            var identity = await ResolveIdentityAsync(messageId, default);
             await ReanalyseAsync(false);
             // Indexing stays paused only while the replace runs, and the handle is released when
             // the block ends, even if the replace throws.
             using (await PauseIndexingAsync())
             {
-                await Task.Run(() => closure.ReplaceRawAsync());
+                await Task.Run(() => repository.ReplaceRawMessageAsync(messageId, rawText, CancellationToken.None));
             }
 
             // The cached parse for this message and every cache built from message text are
             // dropped, or they would still show the old content.
-            parsedCache.TryRemove(closure.MessageId, out _);
+            parsedCache.TryRemove(messageId, out _);
             uniqueValueCache = null;
             ResetStructureState(false);
             advancedMatchIds = null;
@@ -83,7 +80,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private async Task<bool> AfterImportAsync(string storedFileName)
+    public async Task<bool> AttachToExistingDatabaseAsync(string storedFileName)
     {
         try
         {
@@ -128,7 +125,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// On success the lock handle goes into the snapshot. If counting fails or is cancelled, the
     /// handle is disposed here before rethrowing.
     /// </summary>
-    private async Task<FilterSnapshot> OpenFilterSnapshotAsync(CancellationToken token)
+    internal async Task<FilterSnapshot> CaptureSnapshotAsync(CancellationToken token)
     {
         var criteria = BuildRequest();
         await RunQueryAsync(criteria.Query, token);
@@ -145,7 +142,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private async Task ClearAdvancedSearchAndReloadAsync()
+    public async Task ClearAdvancedSearchAsync()
     {
         ClearAdvancedSearch();
         await NewSearchAsync(default);
@@ -173,7 +170,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         columnNames.Clear();
         ClearRemoteState();
         SelectedRawMessage = StringTable.al();
-        ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+        ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
         messageTypes.Clear();
         messageTypes.Add(StringTable.aMV());
         SelectedMessageType = StringTable.aMV();
@@ -197,10 +194,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// This prepares the query the same way as OpenFilterSnapshotAsync but takes no index lock and
+    /// This prepares the query the same way as CaptureSnapshotAsync but takes no index lock and
     /// returns only the count.
     /// </summary>
-    private async Task<long> CountMessagesAsync(CancellationToken token)
+    public async Task<long> CountFilteredMessagesAsync(CancellationToken token)
     {
         var criteria = BuildRequest();
         await RunQueryAsync(criteria.Query, token);

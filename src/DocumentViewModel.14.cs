@@ -20,7 +20,7 @@ namespace WelviRo;
 public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
 {
     /// <summary>Deletes the given segment of the selected message (MSH excluded).</summary>
-    public async Task DeleteSelectedSegmentAsync(string code, int segmentIndex)
+    public async Task DeleteSegmentInSelectedMessageAsync(string code, int segmentIndex)
     {
         if (selectedRow is null) { StatusText = "Select a message to edit."; return; }
         // The edit reads progressDetailDefault, not SelectedRawMessage.
@@ -46,13 +46,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// <summary>Deletes a stored message, refreshes the listing and records the deletion.</summary>
     public async Task DeleteMessageAsync(long messageId)
     {
-        var closure = new DeleteMessageClosure { MessageId = messageId, Owner = this };
         // The control id is read before deletion because the rows are rebuilt by the search that
         // follows.
-        var controlId = messageRows.FirstOrDefault(closure.MatchesMessageId)?.ControlId;
+        var controlId = messageRows.FirstOrDefault(r => r.Id == messageId)?.ControlId;
         // This runs outside the try, so a failure here propagates to the caller instead of being
         // shown in StatusText.
-        var identity = await ResolveIdentityAsync(closure.MessageId, default);
+        var identity = await ResolveIdentityAsync(messageId, default);
         try
         {
             await ReanalyseAsync(false);
@@ -61,20 +60,20 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             {
                 // Any exception from the worker thread comes back through this await and reaches
                 // the catch below.
-                await Task.Run(closure.DeleteAsync);
+                await Task.Run(() => repository.DeleteMessageAsync(messageId, CancellationToken.None));
             }
             // TryRemove does nothing when the message was never parsed.
-            parsedCache.TryRemove(closure.MessageId, out _);
+            parsedCache.TryRemove(messageId, out _);
             ResetStructureState(false);
             // filteredMessageIds can be null, so the removal is skipped in that case.
-            filteredMessageIds?.Remove(closure.MessageId);
+            filteredMessageIds?.Remove(messageId);
             // The selection and parsed tree are cleared only when the deleted message was the
             // selected one.
-            if (selectedRow?.Id == closure.MessageId)
+            if (selectedRow?.Id == messageId)
             {
                 selectedRow = null;
                 SelectedRawMessage = "";
-                ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+                ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             }
             // The offset drops by one for each deleted message and is checked again once the new
             // search has finished.
@@ -96,7 +95,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Duplicates the given segment of the selected message (MSH excluded).</summary>
-    public async Task DuplicateSelectedSegmentAsync(string code, int segmentIndex)
+    public async Task DuplicateSegmentInSelectedMessageAsync(string code, int segmentIndex)
     {
         if (selectedRow is null) { StatusText = "Select a message to edit."; return; }
         var raw = progressDetailDefault;
@@ -112,7 +111,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Deletes a single field within the selected segment.</summary>
-    public async Task DeleteSelectedFieldAsync(string segmentCode, int fieldIndex, int segmentIndex, int repetitionIndex)
+    public async Task DeleteFieldInSelectedMessageAsync(string segmentCode, int segmentIndex, int fieldIndex, int repetitionIndex)
     {
         // A null result ends the edit without changing StatusText here.
         var raw = ResolveSelectedSegment(segmentCode, fieldIndex);
@@ -130,7 +129,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Duplicates a field repetition within the selected segment.</summary>
-    public async Task DuplicateSelectedFieldAsync(string segmentCode, int fieldIndex, int segmentIndex, int repetitionIndex)
+    public async Task DuplicateFieldInSelectedMessageAsync(string segmentCode, int segmentIndex, int fieldIndex, int repetitionIndex)
     {
         var raw = ResolveSelectedSegment(segmentCode, fieldIndex);
         if (raw is null) return;

@@ -74,7 +74,7 @@ namespace WelviRo
             }
         }
 
-        private async Task WaitForStructureAnalysisAsync(CancellationToken token)
+        public async Task EnsureStructureAnalysedAsync(CancellationToken token)
         {
             Task? current = backgroundAnalysisTask;
             // An analysis that already succeeded returns at once, without touching the pending
@@ -112,23 +112,6 @@ namespace WelviRo
             {
                 if (Interlocked.Decrement(ref pendingOperations) == 0)
                     OnStructureTaskFinished(structureTask);
-            }
-        }
-
-        private async Task<long?> ResolveDocumentId(string controlId)
-        {
-            if (string.IsNullOrEmpty(controlId))
-                return null;
-            try
-            {
-                // The lookup runs off the UI thread, and any failure is logged and turned into
-                // null, so callers see it as not found.
-                return await Task.Run(() => FindMessageIdAsync(controlId));
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Warn(Resources2.UiStrings.BIa() + AppLogger.Describe(ex));
-                return null;
             }
         }
 
@@ -173,7 +156,7 @@ namespace WelviRo
         public async Task<string> GetRawMessageFreshAsync(long messageId)
             => await repository.GetRawMessageFreshAsync(messageId, CancellationToken.None);
 
-        public async Task<List<UniqueValue>> GetUniqueValuesAsync(FieldCondition condition, string segmentId, int fieldIndex, int componentIndex, int repeatIndex)
+        public async Task<List<UniqueValue>> GetUniqueValuesAsync(string segmentId, int fieldIndex, int componentIndex, int repeatIndex = 0, FieldCondition condition = null)
         {
             (string, int, int, int, FieldCondition) cacheKey = (segmentId, fieldIndex, componentIndex, repeatIndex, condition);
             // A cache hit returns the same list instance with no progress display or scan; a null

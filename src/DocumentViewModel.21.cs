@@ -127,7 +127,7 @@ public sealed partial class DocumentViewModel
         await RemovePhiFromMessagesAsync(new long[] { selectedRow.Id });
     }
 
-    public async Task RemoveFieldFilterAsync(int filterIndex)
+    public async Task RemoveSingleFieldFilterAsync(int filterIndex)
     {
         var context = new FilterIndexContext();
         context.FilterIndex = filterIndex;
@@ -178,7 +178,7 @@ public sealed partial class DocumentViewModel
         // Cleared so the note reflects only this run. A default note is set only when the step
         // fails without providing one.
         LastReplayNote = null;
-        bool ok = await ExecuteReplayStepAsync(replayKey);
+        bool ok = await DispatchActionAsync(replayKey);
         if (!ok && LastReplayNote == null)
             LastReplayNote = Resources2.UiStrings.BiA();
         return ok;

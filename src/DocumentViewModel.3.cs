@@ -33,20 +33,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         return fieldFilters.RemoveAll(f => f.Segment == segment && f.FieldIndex == fieldIndex && f.ComponentIndex == componentIndex);
     }
 
-    public async Task<bool> RemoveFieldFilterMatchingAsync(string segment, int fieldIndex, int componentIndex, string value)
-    {
-        // Only the first filter matching all four parts is removed, so a duplicate added twice
-        // needs two calls; values are compared with ordinal, case-sensitive equality.
-        var index = fieldFilters.FindIndex(f => f.Segment == segment && f.FieldIndex == fieldIndex && f.ComponentIndex == componentIndex && f.Value == value);
-        if (index < 0)
-        {
-            return false;
-        }
-
-        fieldFilters.RemoveAt(index);
-        return true;
-    }
-
     public void ClearFieldFilterPublic() => ClearFieldFilters();
 
     /// <summary>
@@ -144,45 +130,29 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
 
         // Before parsing, the index build is stopped and search state is reset, so nothing queries
-        // the repository while ImportPathsAsync resets and refills it.
-        IsBusy = true;
+        // the repository while ImportPathsAsync refills it.
+        IsImportInProgress = true;
         IsSessionRestorable = false;
         Title = Resources2.UiStrings.aMv();
         StatusText = $"{Resources2.UiStrings.@as()} {files.Length}{Resources2.UiStrings.aNj()}";
-        CancelIndexBuild();
+        importCancellation?.Cancel();
         IsDetached = false;
-        ApplyListReadOnly(false);
-        ResetSearchState();
-        NotifySearchAvailability();
-        NotifyPostCompleteAvailability();
+        ClearSearch();
 
         try
         {
             // Replaces filterCancellation, which CancelImport cancels, and forgets lastSearchKey.
             var cancellationToken = ResetImportToken();
             var progress = CreateProgressReporter();
-            var archiveWarnings = await ImportPathsAsync(files, progress, ExcludeAcks, cancellationToken);
+            var messageTypes = await ImportPathsAsync(files, progress, ExcludeAcks, cancellationToken);
 
-            // After a successful import the results are emptied rather than loaded: page 0, no
-            // matches and an empty tree, so the list starts blank over the new data.
-            Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
-            SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
-            matchCount = 0;
-            RaisePropertyChanged(nameof(ParsedRoot));
-            RefreshPagingStatus();
+            // After a successful import the message types, the total and the first page of the
+            // new data are loaded.
+            ApplyMessageTypes(messageTypes);
+            indexStartOffset = await Task.Run(CountAllMatchesAsync, cancellationToken);
+            await NewSearchAsync(cancellationToken);
 
-            StatusText = $"{Resources2.UiStrings.Ig()} {RowCount:n0} {Resources2.UiStrings.@as()} {files.Length} {Resources2.UiStrings.aNa()}{(excludeAcks ? Resources2.UiStrings.aNi() : Resources2.UiStrings.aMZ())}";
-            if (archiveWarnings.Count > 0)
-            {
-                // Warnings collected by the file reader are joined with semicolons after the
-                // summary.
-                StatusText += $"  -  {string.Join("; ", archiveWarnings)}";
-            }
-
+            StatusText = $"{Resources2.UiStrings.Ig()} {indexStartOffset:n0} {Resources2.UiStrings.@as()} {files.Length} {Resources2.UiStrings.aNa()}{(excludeAcks ? Resources2.UiStrings.aNi() : Resources2.UiStrings.aMZ())}";
             return true;
         }
         catch (OperationCanceledException)
@@ -190,12 +160,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // Cancellation clears the results but keeps columnNames, so the same files can be
             // imported again.
             Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
+            pageIndexBase = 0;
+            pageCount = 0;
             matchCount = 0;
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RaisePropertyChanged(nameof(ParsedRoot));
             RefreshPagingStatus();
             StatusText = Resources2.UiStrings.aNR();
@@ -206,7 +175,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Computed before anything is cleared. If files were listed or rows existed, the list
             // and title are dropped. Otherwise the message gets the aNj prefix.
-            var hadContent = RowCount > 0 || columnNames.Count > 0;
+            var hadContent = indexStartOffset > 0 || columnNames.Count > 0;
             if (hadContent)
             {
                 columnNames.Clear();
@@ -215,14 +184,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             }
 
             Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
+            pageIndexBase = 0;
+            pageCount = 0;
             matchCount = 0;
-            NotifySearchAvailability();
-            NotifyPostCompleteAvailability();
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RaisePropertyChanged(nameof(ParsedRoot));
             RefreshPagingStatus();
             StatusText = (hadContent
@@ -236,8 +202,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Runs on success, cancellation and failure alike, so busy is always cleared and the
             // token source released.
-            IsBusy = false;
-            ClearImportTokenSource();
+            IsImportInProgress = false;
+            filterCancellation?.Dispose();
+            filterCancellation = null;
         }
     }
 
@@ -285,205 +252,21 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         return new Progress<ImportProgress>(ReportImportProgress);
     }
 
-    private async Task<List<string>> ImportPathsAsync(string[] paths, IProgress<ImportProgress> progress, bool excludeAcks, CancellationToken cancellationToken)
+    public async Task ImportFromTextAsync(string text, bool newSession = true)
     {
-        // The whole parse runs on the thread pool and starts by resetting the repository. For each
-        // file the parser is handed to abI together with HandleReady, and the collected warnings
-        // are returned.
-        return await Task.Run(() =>
-        {
-            repository.Reset();
-
-            var parser = new Hl7Parser();
-            // The using block disposes the writer even when cancellation or a parse error throws
-            // out of the loop.
-            using var chunkWriter = new SqliteChunkWriter(repository, cancellationToken);
-            const int ChunkSize = 5000;
-            var chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-            // Ids start at 1 and keep counting across files, so rows from later files follow those
-            // from earlier ones.
-            long nextId = 1;
-            var totalFiles = paths.Length;
-            var scratch = new List<string>();
-            var warnings = new List<string>();
-
-            foreach (var file in paths)
-            {
-                // The progress percent restarts at 0 for each file.
-                var percent = 0;
-                const int FlushAt = ChunkSize * 2;
-
-                // Callback run by abI when the parser has input. It reports progress, checks
-                // cancellation, then moves every available message into chunks.
-                void HandleReady()
-                {
-                    if (progress != null)
-                    {
-                        var newPercent = chunk.Count + nextId >= parser.TotalBytesRead
-                            ? 100
-                            : (int)(parser.TotalBytesRead * 100 / Math.Max(1, file.Length));
-                        if (chunk.Count >= FlushAt && newPercent != percent)
-                        {
-                            percent = newPercent;
-                            progress.Report(new ImportProgress(file, percent, totalFiles));
-                        }
-                    }
-
-                    // Each callback is a cancellation point; the exception leaves Task.Run and
-                    // reaches ImportAsync's cancellation handler.
-                    cancellationToken.ThrowIfCancellationRequested();
-
-                    // Drains all ready messages, then enqueues any partial chunk before waiting,
-                    // so rows reach the writer promptly. AwaitNext returning false drains again,
-                    // and any other result ends this callback. For example, 12,000 ready messages
-                    // become two 5,000-message chunks in the inner loop plus a 2,000-message chunk
-                    // after it.
-                    while (true)
-                    {
-                        while (parser.TryRead(out var message))
-                        {
-                            // Acknowledgments are skipped before an id is taken, so ids stay
-                            // contiguous when they are excluded.
-                            if (excludeAcks && MessageDetailChanges.IsAcknowledgment(message))
-                            {
-                                continue;
-                            }
-
-                            chunk.Add((nextId++, message));
-                            if (chunk.Count >= ChunkSize)
-                            {
-                                chunkWriter.Enqueue(chunk);
-                                // A fresh list is allocated instead of clearing the old one, so a
-                                // list handed to the writer is never modified afterwards.
-                                chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-                            }
-                        }
-
-                        if (chunk.Count > 0)
-                        {
-                            chunkWriter.Enqueue(chunk);
-                            chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-                        }
-
-                        if (parser.AwaitNext() == false)
-                        {
-                            continue;
-                        }
-
-                        break;
-                    }
-                }
-
-                _ = Resources2.UiStrings.abI(file, scratch, parser, HandleReady);
-                foreach (var warning in scratch)
-                {
-                    warnings.Add(warning);
-                }
-            }
-
-            // Reached only when every file parsed without throwing.
-            chunkWriter.Finish();
-
-            importingFile = null;
-            return warnings;
-        }, cancellationToken);
-    }
-
-    /// <summary>
-    /// Adds files to the existing data between BeginAppend and FinishAppend, both run through aD.
-    /// columnNames is left as it is, and an empty array returns false at once.
-    /// </summary>
-    public async Task<bool> AppendFilesAsync(string[] files, bool excludeAcks = false)
-    {
-        if (files.Length == 0)
-        {
-            return false;
-        }
-
-        IsBusy = true;
-        Title = Resources2.UiStrings.aMm();
-        StatusText = $"{Resources2.UiStrings.et} {files.Length} {Resources2.UiStrings.aNj()}";
-
-        try
-        {
-            await Resources2.UiStrings.aD(() => repository.BeginAppend());
-
-            var cancellationToken = ResetImportToken();
-            var progress = CreateProgressReporter();
-            var archiveWarnings = await ImportPathsAsync(files, progress, excludeAcks, cancellationToken);
-
-            Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
-            SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
-            matchCount = 0;
-            RaisePropertyChanged(nameof(ParsedRoot));
-            RefreshPagingStatus();
-
-            // FinishAppend returns the number of rows skipped, which the final status reports.
-            var skippedAfterRepair = await Resources2.UiStrings.aD(() => repository.FinishAppend());
-
-            if (archiveWarnings.Count > 0)
-            {
-                StatusText += $"  -  {string.Join("; ", archiveWarnings)}";
-            }
-
-            var skipped = skippedAfterRepair;
-            var truncatingQuotesWarning = repository.PopTruncatingQuotesWarning();
-            if (truncatingQuotesWarning != null)
-            {
-                StatusText += $"  -  {truncatingQuotesWarning}";
-            }
-
-            // For example, 1,234 rows from 2 files with 1 skipped uses the singular word from aOo.
-            // When nothing is skipped, the empty string from al is appended instead.
-            StatusText = $"{RowCount:n0} {Resources2.UiStrings.Ig()} {files.Length} {Resources2.UiStrings.aOp()}{(skipped > 0 ? $" {Resources2.UiStrings.D9} {skipped} {(skipped == 1 ? Resources2.UiStrings.aOo() : Resources2.UiStrings.aOn())}" : Resources2.UiStrings.al())}";
-            return true;
-        }
-        catch (InvalidOperationException ex)
-        {
-            StatusText = ex.Message;
-            return false;
-        }
-        catch (Exception ex)
-        {
-            Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
-            matchCount = 0;
-            NotifySearchAvailability();
-            NotifyPostCompleteAvailability();
-            SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
-            RaisePropertyChanged(nameof(ParsedRoot));
-            RefreshPagingStatus();
-            AppLogger.Error(Resources2.UiStrings.aOh, ex);
-            StatusText = Resources2.UiStrings.aOU + AppLogger.Describe(ex);
-            return false;
-        }
-        finally
-        {
-            IsBusy = false;
-            ClearImportTokenSource();
-        }
-    }
-
-    public async Task ImportFromTextAsync(string text, bool append = false)
-    {
-        // aNr writes the text to a temporary file, which the finally block deletes after success,
+        // The text goes to a temporary file, which the finally block deletes after success,
         // failure or cancellation.
-        var tempFile = Resources2.UiStrings.aNr(text);
+        var tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        await File.WriteAllTextAsync(tempFile, text);
         try
         {
-            if (append)
+            if (!newSession)
             {
                 _ = await AppendFilesAsync([tempFile]);
             }
             else
             {
+                AddFiles([tempFile]);
                 _ = await ImportAsync();
             }
         }
@@ -500,19 +283,20 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         try
         {
             IsDetached = false;
-            ApplyListReadOnly(false);
-            CancelIndexBuild();
+            importCancellation?.Cancel();
             columnNames.Clear();
             IsSessionRestorable = false;
-            await Resources2.UiStrings.aD(() => repository.ClearDataFile());
+            await Task.Run(() => repository.ClearDataFile());
             repository.Reset();
             Title = Resources2.UiStrings.aMv();
-            ResetSearchState();
+            ClearSearch();
+            Rows = [];
+            indexStartOffset = 0;
+            matchCount = 0;
             SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+            ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RaisePropertyChanged(nameof(ParsedRoot));
             RefreshPagingStatus();
-            NotifySearchAvailability();
             StatusText = Resources2.UiStrings.amB();
         }
         catch (Exception ex)
@@ -743,194 +527,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private Task RestoreListStateAsync(ListState? state)
-    {
-        // Queries, text and message type are reset first. A null state then clears every filter
-        // and refreshes.
-        LoadRecentQueries([]);
-        QueryText = Resources2.UiStrings.al();
-        SelectedMessageType = Resources2.UiStrings.aMV();
-
-        if (state is null)
-        {
-            SearchThisMessageOnly = false;
-            ClearFieldFilters();
-            ClearAdvancedSearch();
-            RefreshActiveFilters();
-            return Task.CompletedTask;
-        }
-
-        // Restored queries skip aps entries and are capped at maxRecentSearches.
-        LoadRecentQueries((state.Queries ?? [])
-            .Where(q => !string.Equals(q, Resources2.UiStrings.aps, StringComparison.Ordinal))
-            .Take(maxRecentSearches));
-
-        var types = MessageTypeEntries;
-        // A message type is restored only if the current data still lists it; otherwise the
-        // all-types entry stays selected.
-        if (!string.IsNullOrEmpty(state.MessageType) && state.MessageType != Resources2.UiStrings.aMV() &&
-            types.Any(entry => string.Equals(entry.Key, state.MessageType, StringComparison.Ordinal)))
-        {
-            SelectedMessageType = state.MessageType;
-        }
-
-        // Depends on LoadRecentQueries having filled excludedValues, and is ignored when
-        // IsSearchThisMessageOnlyBlocked is set.
-        SearchThisMessageOnly = state.ThisMessageOnly &&
-            excludedValues.Count > 0 &&
-            !IsSearchThisMessageOnlyBlocked;
-
-        fieldFilters.Clear();
-        foreach (var filter in state.FieldFilters ?? [])
-        {
-            fieldFilters.Add(filter);
-        }
-
-        excludedFieldValues.Clear();
-        foreach (var pair in state.FieldFilterExclusions ?? [])
-        {
-            excludedFieldValues[pair.Key] = pair.Value;
-        }
-
-        // Cleared before layering. A recorded filter order is replayed through
-        // ApplyFilterLayering; otherwise groups are normalized to EffectiveDocumentPageSize, empty
-        // ones are dropped, and ApplyFilters runs once.
-        filterOrder.Clear();
-
-        var order = state.FilterOrder ?? [];
-        // A missing or unknown sort column falls back to MessageSort.CreatedAscending.
-        var sort = Enum.TryParse<MessageSortColumn>(state.SortColumn, out var column)
-            ? new MessageSort(column, state.SortDescending)
-            : MessageSort.CreatedAscending;
-
-        bool advanced;
-        if (order.Count > 0)
-        {
-            ApplyFilterLayering(order, sort);
-            advanced = anyAdvancedCriteria;
-        }
-        else
-        {
-            var groups = (state.AdvancedGroups ?? [])
-                .Select(group => group.NormalizeRangeBounds(EffectiveDocumentPageSize))
-                .Where(group => group.Criteria.Count > 0)
-                .ToList();
-            ApplyFilters(state.MessageType, state.ThisMessageOnly && excludedValues.Count > 0, sort,
-                state.AdvancedAndLogic, groups);
-            advanced = groups.Count > 0;
-        }
-
-        // Only a positive bookmark replaces currentPage; 0 keeps the page the filters produced.
-        if (state.Bookmark > 0)
-        {
-            currentPage = state.Bookmark;
-        }
-        wasAdvancedSearch = false;
-
-        // Also true when the state had groups that normalization emptied.
-        hasAdvancedSearch = advanced || state.AdvancedGroups is { Count: > 0 };
-        RefreshActiveFilters();
-        return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Re-parses every path in columnNames into a reset repository, without progress,
-    /// acknowledgment filtering or warnings. It first cancels and replaces importCancellation,
-    /// which the index build uses, and drops intraImportHoldCts.
-    /// </summary>
-    public async Task NewSearchAsync(System.Threading.CancellationToken ct = default)
-    {
-        lastSearchKey = null;
-        filterCancellation?.Dispose();
-        filterCancellation = new CancellationTokenSource();
-        var cancellationToken = filterCancellation.Token;
-
-        IsBusy = true;
-
-        importCancellation?.Cancel();
-        importCancellation?.Dispose();
-        importCancellation = new CancellationTokenSource();
-        intraImportHoldCts?.Dispose();
-        intraImportHoldCts = null;
-
-        try
-        {
-            StatusText = Resources2.UiStrings.aNb;
-            repository.Reset();
-
-            var parser = new Hl7Parser();
-            using var chunkWriter = new SqliteChunkWriter(repository, cancellationToken);
-            const int ChunkSize = 5000;
-            var chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-            long nextId = 1;
-
-            // The lambda captures parser, chunk, nextId and chunkWriter, so all chunk handling
-            // happens on the pool thread.
-            await Task.Run(() =>
-            {
-                foreach (var file in columnNames)
-                {
-                    // Passing null means no warning list is collected.
-                    _ = Resources2.UiStrings.abI(file, null, parser, () =>
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
-
-                        while (true)
-                        {
-                            while (parser.TryRead(out var message))
-                            {
-                                chunk.Add((nextId++, message));
-                                if (chunk.Count >= ChunkSize)
-                                {
-                                    chunkWriter.Enqueue(chunk);
-                                    chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-                                }
-                            }
-
-                            if (chunk.Count > 0)
-                            {
-                                chunkWriter.Enqueue(chunk);
-                                chunk = new List<(long Id, Hl7Message Message)>(ChunkSize);
-                            }
-
-                            if (parser.AwaitNext() == false)
-                            {
-                                continue;
-                            }
-
-                            break;
-                        }
-                    });
-                }
-
-                chunkWriter.Finish();
-            }, cancellationToken);
-
-            Rows = [];
-            Rows2 = [];
-            CurrentPage = 0;
-            TotalPages = 0;
-            SelectedRawMessage = Resources2.UiStrings.al();
-            ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
-            matchCount = 0L;
-            RaisePropertyChanged(nameof(ParsedRoot));
-            RefreshPagingStatus();
-            IsDetached = false;
-            // On success the results are emptied and the detached flag cleared. Any error,
-            // including cancellation, is logged and shown, and busy is always cleared.
-            StatusText = $"{Resources2.UiStrings.Ig()} {RowCount:n0} {Resources2.UiStrings.aMW()}";
-        }
-        catch (Exception ex)
-        {
-            AppLogger.Error(Resources2.UiStrings.aNS(), ex);
-            StatusText = Resources2.UiStrings.aMY + AppLogger.Describe(ex);
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
-
     public bool IsSearchIndexBuilding
     {
         get => indexBuilding;
@@ -1023,7 +619,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         lastSearchKey = status;
         Rows = new ObservableCollection<MessageRow>();
         SelectedRawMessage = Resources2.UiStrings.al();
-        ParsedRoot = ApplyMessageTypes(Enumerable.Empty<ParsedNode>());
+        ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
         matchCount = 0L;
         RefreshPagingStatus();
         StatusText = status;

@@ -201,29 +201,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// Computes the set of distinct values of a field across all messages, optionally
-    /// restricted to messages whose another field matches a given value.
-    /// </summary>
-    public async Task<List<UniqueValue>> GetUniqueValuesAsync(
-        string segment,
-        int fieldIndex,
-        int componentIndex,
-        int subComponentIndex = 0,
-        FieldCondition condition = null)
-    {
-        // Without data the result is an empty list and no database is opened.
-        if (!HasData)
-        {
-            return [];
-        }
-
-        // The database must exist before the repository is queried.
-        await EnsureDatabaseAsync();
-
-        return await repository.GetUniqueValuesAsync(segment, fieldIndex, componentIndex, subComponentIndex, condition);
-    }
-
-    /// <summary>
     /// Combines filters per message: an exclude filter that matches rejects it, a plain filter that
     /// fails rejects it, and include-any filters are ORed within groups sharing the same key and
     /// ANDed across groups.
@@ -456,7 +433,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         pendingReload = false;
 
-        return structureTask = BuildStructureAsync();
+        return structureTask = RebuildStructureAsync();
     }
 
     /// <summary>
@@ -627,18 +604,6 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// </summary>
     public MessageSort Sort => messageSort;
 
-    /// <summary>Changes the ordering and re-queries. Idempotent for an unchanged sort.</summary>
-    public async Task ApplySortAsync(MessageSort sort)
-    {
-        // An equal sort returns at once without re-querying or leaving the current page.
-        if (sort.Equals(messageSort)) return;
-
-        messageSort = sort;
-        // A new order starts again from page 1.
-        pageIndexBase = 1;
-        await QueryAndDisplayPageAsync();
-    }
-
     /// <summary>
     /// Updates the row count, page entry and navigation flags from matchCount, indexStartOffset,
     /// pageIndexBase and pageCount, then tries to start structure analysis.
@@ -658,7 +623,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             rowCountText = Pluralizer.FormatWithCount(matchCount, UiStrings.HI(), UiStrings.amr())
                 + UiStrings.aK()
                 + FormatPercent(matchCount, indexStartOffset)
-                + UiStrings.aNV();
+                + UiStrings.aNV;
         }
 
         RowCountText = rowCountText;
@@ -755,7 +720,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             lastRateSampleTime = DateTime.UtcNow;
             lastRateSampleCount = processed;
-            progressAnimation?.Invoke(done, target, progressEstimateMs, true);
+            ProgressAnimationRequested?.Invoke(done, target, progressEstimateMs, true);
             return;
         }
 
@@ -786,7 +751,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         lastRateSampleTime = DateTime.UtcNow;
         lastRateSampleCount = processed;
-        progressAnimation?.Invoke(done, target, progressEstimateMs, false);
+        ProgressAnimationRequested?.Invoke(done, target, progressEstimateMs, false);
     }
 
     /// <summary>
@@ -809,7 +774,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             lastDetailSampleTime = DateTime.UtcNow;
             lastDetailSampleCount = processed;
-            progressAnimation?.Invoke(done, target, detailRateEstimate, true);
+            ProgressAnimationRequested?.Invoke(done, target, detailRateEstimate, true);
             return;
         }
 
@@ -833,7 +798,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         lastDetailSampleTime = DateTime.UtcNow;
         lastDetailSampleCount = processed;
-        progressAnimation?.Invoke(done, target, detailRateEstimate, false);
+        ProgressAnimationRequested?.Invoke(done, target, detailRateEstimate, false);
     }
 
     /// <summary>

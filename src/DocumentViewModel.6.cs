@@ -313,7 +313,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private void RaisePropertyChanged([CallerMemberName] string? name = null)
     {
         // The caller's member name is used as the property name unless one is passed in.
-        propertyChangedHandler?.Invoke(this, new PropertyChangedEventArgs(name));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
     private void ReportImportProgress(ImportProgress progress)
@@ -559,5 +559,16 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private sealed partial record IdGenerationKey(HashSet<long> IdSet, int Generation);
+    /// <summary>
+    /// Classification of a field's values for smart sorting in unique value popups.
+    /// </summary>
+    private enum UniqueValueType
+    {
+        /// <summary>Mixed values or insufficient data → alphabetical sort (fallback).</summary>
+        Text,
+        /// <summary>All values parse as numbers → numeric ascending sort.</summary>
+        Numeric,
+        /// <summary>All values parse as HL7 timestamps → chronological ascending sort.</summary>
+        Date
+    }
 }

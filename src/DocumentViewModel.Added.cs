@@ -1,0 +1,234 @@
+// Members of DocumentViewModel that the other pieces and their callers use and no piece defines.
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Threading;
+
+namespace WelviRo;
+
+public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
+{
+    // Raised by the CurrentMatchIndex and TotalMatchCount setters.
+    public string CurrentMatchCountDisplay => TotalMatchCount == 0 ? string.Empty : $"{CurrentMatchIndex + 1}/{TotalMatchCount}";
+
+    public bool HasZeroMatch => TotalMatchCount == 0;
+
+    public bool IsNoMatch => TotalMatchCount == 0 || CurrentMatchIndex < 0;
+
+    // Lets the dispatcher run its queued work down to the given priority before the caller goes on.
+    private static async Task DelayAtPriority(DispatcherPriority priority) => await Dispatcher.Yield(priority);
+
+    // MainViewModel closes a tab with this: waits for the background work, disposes the store and,
+    // when asked, deletes the database file with its two side files.
+    public Task ReleaseStorageAsync(bool deleteBackingFiles) => new DatabaseReleaseContext
+    {
+        Owner = this,
+        PendingTask = backgroundTask,
+        DeleteBackups = deleteBackingFiles,
+        DatabasePath2 = databasePath,
+    }.ReleaseDatabaseAsync();
+
+    // A file still held by a pooled connection is retried a few times after the pool is cleared.
+    private static async Task DeleteWithRetryAsync(string path, Action clearPool)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
+                return;
+            }
+            catch (IOException) when (attempt < 4)
+            {
+                clearPool();
+                await Task.Delay(100 * (attempt + 1)).ConfigureAwait(false);
+            }
+        }
+    }
+
+    // The background steps below are the bodies the pieces hand to Task.Run; each runs through the
+    // state class that holds its logic, or straight through the repository.
+    private Task<List<string>> LoadColumnNamesAsync() => repository.GetMessageTypesAsync();
+
+    private Task<List<UniqueValue>> ScanUniqueValuesAsync(SearchRequest request, string segmentId, int fieldIndex, int componentIndex, int repeatIndex,
+        FieldCondition? condition, bool skipEmptyFields, string suffix, long total, Stopwatch clock, ProgressEstimator estimator, Dispatcher? dispatcher, CancellationToken token) =>
+        new UniqueValueLoadContext
+        {
+            Owner = this, Source = request, SegmentId = segmentId, FieldIndex = fieldIndex, ComponentIndex = componentIndex, RepeatIndex = repeatIndex,
+            Condition = condition, SkipEmptyFields = skipEmptyFields, Suffix = suffix, Total = total, Clock = clock, Estimator = estimator,
+            Dispatcher = dispatcher, Token = token,
+        }.ScanUniqueValues();
+
+    private Task<AdvancedSearchResult> SearchAdvancedAsync(List<SearchCriteria> groups, bool useAndLogic, long offset, int pageSize, IProgress<int>? progress, CancellationToken ct) =>
+        repository.AdvancedSearchAsync(groups, useAndLogic, offset, pageSize, progress, ct);
+
+    private Task<List<long>> ListMatchingIdsAsync(string query, string? messageType, MessageSort sort, CancellationToken ct) =>
+        new MatchingIdsQuery { Owner = this, Query5 = query, Type2 = messageType, Sort3 = sort, Token = ct }.ListMatchingIdsAsync();
+
+    private Task<List<string>> ImportSingleFileAsync(string path, Progress<ImportProgress> progress, CancellationToken ct) =>
+        new ImportJob { FilePath = path, Progress = progress, Reporter = new ImportContext2 { Owner = this, Token = ct } }.RunSingleFileImport();
+
+    private Task<List<MessageRow>> FetchPageAsync(List<long> ids, int skip) =>
+        new FetchMessagesContext { Ids3 = ids, Skip = skip, Counter = new CountContext { Owner = this } }.FetchPageByIds();
+
+    private Task<long> CountMatchesAsync(string query, string? messageType, CancellationToken ct) =>
+        new CountContext { Owner = this, Query3 = query, MessageType = messageType, Token = ct }.CountMatches();
+
+    private Task<SearchPageResult> SearchPageAsync(string query, string? messageType, int offset, MessageSort sort, CancellationToken ct) =>
+        new SearchPageContext { Offset = offset, Sort2 = sort, Context = new CountContext { Owner = this, Query3 = query, MessageType = messageType, Token = ct } }.SearchPage();
+
+    private Task<SearchPageResult> SearchFirstPageAsync(string query, string? messageType, CancellationToken ct) =>
+        repository.SearchPageAsync(query, messageType, 0L, 250, ct);
+
+    private (string, List<ParsedNode>) ParseMessage(MessageRow message, bool strict, CancellationToken token) =>
+        new MessageSelectContext { Owner = this, Message = message, Strict = strict, Token = token }.ParseMessage();
+
+    // Every stored message goes through the repository's batch removal.
+    private async Task RemovePhiFromAllAsync(IProgress<PhiRemovalProgress> progress, CancellationToken ct) =>
+        await repository.RemovePhiFromMessagesAsync(await repository.ListMatchingIdsAsync(string.Empty, null, null, ct), ct);
+
+    private Task BuildSearchIndex(IProgress<ImportProgress> progress, long startOffset, CancellationToken ct) =>
+        new ImportScope { Owner = this, Progress = progress, StartOffset = startOffset, Token = ct }.BuildSearchIndex();
+
+    private void ReportScanProgress(string key, (long, long) sample) =>
+        new ProgressSampleHandler { Owner = this, Key = key }.ReportScanProgress(sample);
+
+    private Task<FilteredScanResult> ScanFilteredMessagesAsync(string query, string? messageType, List<FieldFilter> filters, IProgress<(long, long)> progress, CancellationToken ct) =>
+        repository.ScanFilteredMessagesAsync(query, messageType, filters, int.MaxValue, progress, 0L, ct);
+
+    // Keeps messageId: with an explicit list only those ids go, otherwise every other message.
+    private Task<long> DeleteMessagesAsync(long messageId, List<long>? toDelete, IProgress<ImportProgress> progress, CancellationToken ct) =>
+        toDelete != null ? repository.DeleteMessagesAsync(toDelete, ct, progress) : repository.DeleteAllMessagesExceptAsync(messageId, ct, progress);
+
+    private Task<long> CountWithFieldFilterAsync(SearchRequest request, CancellationToken ct) =>
+        new CountRequest { Owner = this, Criteria = request, Token = ct }.CountWithFieldFilterAsync();
+
+    private Task<long> CountAsync(SearchRequest request, CancellationToken ct) =>
+        new CountRequest { Owner = this, Criteria = request, Token = ct }.CountAsync();
+
+    // UpdateFieldInAllMessagesAsync keeps its arguments here in call order (segment, field,
+    // component, value, subcomponent) and reads them back for the status and the activity payload.
+    private sealed class FieldUpdateProgressReporter
+    {
+        public DocumentViewModel Owner = null!;
+        public string FieldName = null!;
+        public int ComponentIndex;
+        public int SubIndex;
+        public string NewValue = null!;
+        public int ValueKind;
+        public CancellationToken CancelToken;
+        public bool Silent;
+
+        internal void ReportFieldProgress(FieldUpdateProgress progress)
+        {
+            if (!Silent)
+                Owner.ReportStageProgress(progress.Stage, progress.ProcessedMessages, progress.TotalMessages);
+        }
+    }
+
+    private sealed class FieldUpdateAllClosure
+    {
+        public FieldUpdateProgressReporter Reporter = null!;
+        public long? MessageId;
+        public Progress<FieldUpdateProgress> Progress = null!;
+
+        internal Task<int> UpdateAllFieldsAsync() => Reporter.Owner.repository.UpdateFieldInAllMessagesAsync(
+            Reporter.FieldName, Reporter.ComponentIndex, Reporter.SubIndex, Reporter.NewValue, Progress, Reporter.CancelToken, Reporter.ValueKind);
+
+        internal bool MatchesMessageId(MessageRow row) => row.Id == MessageId;
+    }
+
+    // State of RemovePhiFromMessagesAsync: the distinct ids, the row to reselect and the token.
+    private sealed class PageLoadContext
+    {
+        public DocumentViewModel Owner = null!;
+        public List<long> MessageIds = null!;
+        public long? TargetId;
+        public CancellationToken CancelToken;
+
+        internal Task RemovePhiAsync() => Owner.repository.RemovePhiFromMessagesAsync(MessageIds, CancelToken);
+
+        internal bool MatchesTargetId(MessageRow row) => row.Id == TargetId;
+
+        internal bool ContainsId(MessageRow row) => MessageIds.Contains(row.Id);
+    }
+
+    // The order entry of the field filter RemoveSingleFieldFilterAsync removes.
+    private sealed class FilterIndexContext
+    {
+        public int FilterIndex;
+        public string FilterTypeName = null!;
+
+        internal bool Matches(FilterOrderEntry entry) => entry.FilterType == FilterTypeName && entry.Index == FilterIndex;
+    }
+
+    // Parses the rows of the shown page that are not cached yet, so selecting one later finds its
+    // tree ready. A cancelled build just stops.
+    private sealed class MessageTreeBuilder
+    {
+        public DocumentViewModel Owner = null!;
+        public CancellationToken CancelToken;
+        public List<MessageRow> Messages = null!;
+        public bool StrictMode;
+
+        internal void BuildTrees()
+        {
+            try
+            {
+                foreach (var message in Messages)
+                {
+                    if (Owner.parsedCache.ContainsKey(message.Id))
+                        continue;
+                    var (raw, nodes) = new MessageSelectContext { Owner = Owner, Message = message, Strict = StrictMode, Token = CancelToken }.ParseMessage();
+                    Owner.CacheParsedTree(message.Id, raw, nodes);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+    }
+
+    // Hands import progress on to the document while CancelCheck still allows it.
+    private sealed class ImportProgressReporter
+    {
+        public Func<bool> CancelCheck = null!;
+        public DocumentViewModel Owner = null!;
+
+        internal void ReportImportProgress(ImportProgress progress)
+        {
+            if (CancelCheck())
+                Owner.ReportImportProgress(progress);
+        }
+    }
+
+    // Waits until the running search-index build has ended; returns at once when none runs.
+    private async Task WaitForSearchIndexAsync(CancellationToken ct = default)
+    {
+        while (IsSearchIndexBuilding && backgroundTask is { } task)
+        {
+            await task.WaitAsync(ct);
+            if (ReferenceEquals(task, backgroundTask))
+                break;
+        }
+    }
+
+    // Re-imports every file of the document into the initialised store and takes the message
+    // types it reports.
+    private async Task ReloadDataAsync()
+    {
+        var scope = new ExcludeAcksScope { Owner = this, Token = ResetImportToken(), ForceReimport = ExcludeAcks };
+        var work = new ImportWorkItem { Context = scope, Progress = CreateProgressReporter() };
+        ApplyMessageTypes(await Task.Run(work.RunInitializeAndImport, scope.Token));
+    }
+
+    // Every stored message, whatever the list shows.
+    public Task<long> CountAllMessagesAsync(CancellationToken ct = default) => repository.CountMatchesAsync(string.Empty, null, ct);
+
+    // The segment names the advanced search offers.
+    public Task<List<string>> GetDistinctSegmentsAsync(CancellationToken ct) => repository.GetDistinctSegmentsAsync(ct);
+
+    // Pasted text joins the messages the document already holds.
+    public Task PasteMessagesFromText(string text) => ImportFromTextAsync(text, newSession: false);
+}
