@@ -30,11 +30,11 @@ public partial class DocumentView
             Header_Strings.PromptFieldPathTitle,
             Header_Strings.PromptFieldPathMessage,
             labelWidth: 220);
-        if (!string.IsNullOrWhiteSpace(userPath))
+        if (!string.IsNullOrWhiteSpace(userPath) && ViewModel != null)
         {
             // The trimmed text is both the header and the field path, so " PID.3 " becomes a
             // column headed "PID.3" for path "PID.3".
-            ViewModel?.AddCustomColumn(userPath.Trim(), userPath.Trim());
+            await ViewModel.AddCustomFieldColumnAsync(userPath.Trim(), userPath.Trim());
         }
     }
 

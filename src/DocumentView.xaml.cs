@@ -535,12 +535,12 @@ public partial class DocumentView : UserControl
 
     void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(DocumentViewModel.DisplayRows))
+        if (e.PropertyName == nameof(DocumentViewModel.Rows))
         {
             QueueSortIndicators();
         }
 
-        if (e.PropertyName == nameof(DocumentViewModel.RawMessage))
+        if (e.PropertyName == nameof(DocumentViewModel.SelectedRawMessageDisplay))
         {
             // The binding target is refreshed before highlighting, so the adorner reads the new
             // Text and not the old.
