@@ -86,7 +86,7 @@ namespace WelviRo
             await mainWindow.OpenStructureCompareAsync(vm, true);
         }
 
-        private async void CopySelectedAsRaw()
+        private async void CopySelectedAsRaw(object sender, RoutedEventArgs e)
         {
             if (ViewModel == null) return;
             // Rows are sorted by RowNum so the clipboard follows grid order, whatever order they
