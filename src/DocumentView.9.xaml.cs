@@ -59,10 +59,9 @@ public partial class DocumentView : UserControl
     if (row != null)
       await Dispatcher.InvokeAsync(() =>
       {
-        if (GridControl.IsRowVisible(row))
-          _ = GridControl.SelectItemAndScrollAsync(row);
-        else
-          GridControl.SelectedItem = row;
+        MessagesGrid.SelectedItem = row;
+        if (MessagesGrid.ItemContainerGenerator.ContainerFromItem(row) is DataGridRow { IsVisible: true })
+          MessagesGrid.ScrollIntoView(row);
       }, DispatcherPriority.Background);
   }
 
@@ -167,13 +166,6 @@ public partial class DocumentView : UserControl
           await ViewModel.ClearAdvancedSearchAsync();
       }
     }
-  }
-
-  private async Task ScrollToFieldAfterEditAsync(string fieldPath, int fieldIndex, int repeatIndex, int componentIndex, int subComponentIndex)
-  {
-    // Let pending layout work finish before scrolling to the edited field
-    await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
-    ScrollToFieldDirect(fieldPath, fieldIndex, repeatIndex, componentIndex, subComponentIndex);
   }
 
   private async void OnSearchBoxKeyDown(object sender, KeyEventArgs e)
