@@ -240,44 +240,4 @@ public partial class DocumentView : UserControl
       }
     }
   }
-
-  private async void OnSearchFieldExactClick(object sender, RoutedEventArgs e)
-  {
-    if (sender is MenuItem menuItem && menuItem.Tag is Hl7TableRow row && ViewModel != null)
-    {
-      // Parse Field to get segment name, segment index, and field index
-      var (segmentName, segmentIdx, fieldIdx, componentIndex) = ParseFieldPath(row.Field);
-
-      if (segmentIdx <= 0 || string.IsNullOrWhiteSpace(segmentName))
-      {
-        MessageBox.Show(Window.GetWindow(this),
-          Resources2.StringTable.BMq(),
-          Resources2.StringTable.aTc(),
-            MessageBoxButton.OK, MessageBoxImage.Information);
-        return;
-      }
-
-      // Show field-level search dialog: segment[segmentIndex]-field[fieldIndex]
-      var path = componentIndex > 0
-        ? $"{segmentName}[{segmentIdx}]-field[{fieldIdx}].{componentIndex}"
-        : fieldIdx > 0
-          ? $"{segmentName}[{segmentIdx}]-field[{fieldIdx}]"
-          : $"{segmentName}[{segmentIdx}]";
-      var dialog = new SearchFieldWindow(path)
-      {
-        Owner = Window.GetWindow(this)
-      };
-
-      var dialogResult = dialog.ShowDialog();
-      if (dialogResult == true && !string.IsNullOrEmpty(dialog.SearchValue))
-      {
-        Mouse.OverrideCursor = Cursors.Wait;
-        ViewModel.StatusText = $"Searching {path} for exact match '{dialog.SearchValue}'...";
-        // This is the same filter call as the plain field search, but with exactMatch: true.
-        await ViewModel.ApplyFieldFilterAsync(segmentName, segmentIdx, fieldIdx, dialog.SearchValue, componentIndex, exactMatch: true);
-        ViewModel.ShowReady();
-        Mouse.OverrideCursor = null;
-      }
-    }
-  }
 }

@@ -47,4 +47,48 @@ public partial class DocumentView
         if (first.Left < 0 || last.Right > viewport)
             RawMessageBox.ScrollToHorizontalOffset(Math.Max(0, RawMessageBox.HorizontalOffset + first.Left - 20));
     }
+
+    // "Copy to beginning/end of 'SEG'": a copy of the first SEG segment of the selected message goes
+    // right after MSH, or after the last segment.
+    private Task CopyToBeginning(string segment) => CopySegmentAsync(segment, false);
+    private Task CopyToEnd(string segment) => CopySegmentAsync(segment, true);
+
+    private Task CopySegmentAsync(string segment, bool atEnd)
+    {
+        var raw = ViewModel?.SelectedRawMessage;
+        if (ViewModel == null || string.IsNullOrEmpty(raw)) return Task.CompletedTask;
+        var text = Hl7LineEndings.Normalize(raw);
+        var sep = Hl7EncodingCharacters.FromMessage(text).FieldSeparator;
+        var lines = text.Split('\r').ToList();
+        int at = lines.FindIndex(l => l.StartsWith(segment + sep, StringComparison.OrdinalIgnoreCase));
+        if (at < 0) return Task.CompletedTask;
+        lines.Insert(atEnd ? lines.FindLastIndex(l => l.Length > 0) + 1 : 1, lines[at]);
+        return ViewModel.ReplaceSelectedRawAsync(string.Join('\r', lines), (atEnd ? "Copy to end of " : "Copy to beginning of ") + segment);
+    }
+
+    // "Move SEG.n to first repetition": the segment is that of the parsed-table row the menu was
+    // opened on (the right-click selects it); a target below 0 means the first place.
+    private Task MoveFieldRepetition(int fieldIndex, int repetition, int target)
+    {
+        var raw = ViewModel?.SelectedRawMessage;
+        if (ViewModel == null || string.IsNullOrEmpty(raw) || ParsedTable.SelectedItem is not Hl7TableRow row) return Task.CompletedTask;
+        var segment = ParseFieldPath(row.Field).segment;
+        var text = Hl7LineEndings.Normalize(raw);
+        var enc = Hl7EncodingCharacters.FromMessage(text);
+        var lines = text.Split('\r');
+        int at = Array.FindIndex(lines, l => l.StartsWith(segment + enc.FieldSeparator, StringComparison.OrdinalIgnoreCase));
+        if (at < 0) return Task.CompletedTask;
+        var fields = lines[at].Split(enc.FieldSeparator);
+        int pos = segment.Equals("MSH", StringComparison.OrdinalIgnoreCase) ? fieldIndex - 1 : fieldIndex;
+        int from = repetition > 0 ? repetition - 1 : 0;
+        if (pos < 1 || pos >= fields.Length) return Task.CompletedTask;
+        var reps = fields[pos].Split(enc.RepetitionSeparator).ToList();
+        if (from >= reps.Count) return Task.CompletedTask;
+        var moved = reps[from];
+        reps.RemoveAt(from);
+        reps.Insert(Math.Clamp(target, 0, reps.Count), moved);
+        fields[pos] = string.Join(enc.RepetitionSeparator, reps);
+        lines[at] = string.Join(enc.FieldSeparator, fields);
+        return ViewModel.ReplaceSelectedRawAsync(string.Join('\r', lines), $"Move {segment}.{fieldIndex} to first repetition");
+    }
 }

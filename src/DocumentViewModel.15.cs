@@ -17,7 +17,7 @@ namespace WelviRo
 {
     public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposable
     {
-        private async Task RefreshAsync(CancellationToken token)
+        internal async Task RefreshAsync(CancellationToken token)
         {
             // Loops at most twice, so an index that is still missing after the first wait gets one
             // more build request; cancellation of the token comes out of WaitForSearchIndexAsync.

@@ -153,7 +153,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// and awaits it. Later callers increment indexPauseCount and await the same resumeTask. If
     /// nothing is running, no pause is counted and a no-op lease is returned.
     /// </summary>
-    private async Task<IDisposable> PauseIndexingAsync()
+    internal async Task<IDisposable> PauseIndexingAsync()
     {
         bool cancelBackground = false;
         Task? waitFor;

@@ -2,6 +2,8 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.ObjectModel;
+using System.Text.Json;
 using System.Windows.Threading;
 
 namespace WelviRo;
@@ -60,7 +62,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             Dispatcher = dispatcher, Token = token,
         }.ScanUniqueValues();
 
-    private Task<AdvancedSearchResult> SearchAdvancedAsync(List<SearchCriteria> groups, bool useAndLogic, long offset, int pageSize, IProgress<int>? progress, CancellationToken ct) =>
+    internal Task<AdvancedSearchResult> SearchAdvancedAsync(List<SearchCriteria> groups, bool useAndLogic, long offset, int pageSize, IProgress<int>? progress, CancellationToken ct) =>
         repository.AdvancedSearchAsync(groups, useAndLogic, offset, pageSize, progress, ct);
 
     private Task<List<long>> ListMatchingIdsAsync(string query, string? messageType, MessageSort sort, CancellationToken ct) =>
@@ -231,4 +233,51 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     // Pasted text joins the messages the document already holds.
     public Task PasteMessagesFromText(string text) => ImportFromTextAsync(text, newSession: false);
+
+    // The sort the grid header asked for: the column already sorted flips its direction, another
+    // column starts ascending.
+    public void SortBy(MessageSortColumn column) =>
+        _ = ApplySortAsync(new MessageSort(column, messageSort.Column == column && !messageSort.Descending));
+
+    private string? customSortPath;
+    private bool customSortDescending;
+
+    // A custom column sorts the loaded page by its value in each row; clicking it again flips the order.
+    public void SortByCustomField(string path)
+    {
+        customSortDescending = customSortPath == path && !customSortDescending;
+        customSortPath = path;
+        string Key(MessageRow r) => r.CustomFields?.GetValueOrDefault(path) ?? "";
+        Rows = new ObservableCollection<MessageRow>(customSortDescending
+            ? Rows.OrderByDescending(Key, StringComparer.OrdinalIgnoreCase)
+            : Rows.OrderBy(Key, StringComparer.OrdinalIgnoreCase));
+    }
+
+    // The ids of the grid's rows in their shown order.
+    public List<long> CurrentOrderIds => Rows.Select(r => r.Id).ToList();
+
+    // The column the search box is set to, and the one the last search ran on (null: the whole message).
+    public string? SearchColumn { get; set; }
+    public string? CommittedSearchColumn { get; set; }
+    public string? EffectiveSearchColumn => CommittedSearchColumn ?? SearchColumn;
+
+    public List<SearchCriteria> AdvancedSearchGroups => searchCriteria;
+
+    // The query last picked from the recent-searches list.
+    public string? SelectedOptionSearchQuery { get; set; }
+
+    // The unique-values window's filter: the chosen values, with the empty value for "blank".
+    public Task ApplyBulkFieldFilterAsync(string fieldName, int fieldIndex, int componentIndex, int subComponentIndex,
+        List<string> values, bool includeBlank, FieldCondition? condition) =>
+        ApplyIncludeAnyFieldFiltersAsync(fieldName, fieldIndex, componentIndex,
+            includeBlank ? [.. values, ""] : values, subComponentIndex, condition);
+
+    // Writes an edit the view built from the selected message's raw text (structural copy/move items).
+    public Task ReplaceSelectedRawAsync(string edited, string operation)
+    {
+        if (string.IsNullOrEmpty(edited) || string.Equals(edited, progressDetailDefault, StringComparison.Ordinal))
+            return Task.CompletedTask;
+        return ReplaceSegmentField(edited, operation,
+            JsonSerializer.Serialize(new MessageKey<string, string>(operation, selectedRow?.ControlId ?? "")));
+    }
 }

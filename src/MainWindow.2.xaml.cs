@@ -600,17 +600,8 @@ namespace WelviRo
             // Requires data in the active document. The profile window that follows is modeless.
             if (doc == null || !doc.HasData) return;
             
-            // SourceFiles is a delegate, so the source file list is read from the repository each
-            // time the profile asks for it, not when the window opens.
-            var profile = new FeedProfileViewModel(
-                doc.Repository,
-                GetNhapiSampleMessageAsync,
-                doc.WriteLock,
-                doc.StatisticsCache,
-                GetStatisticsBackReferenceAsync)
-            {
-                SourceFiles = () => ChangedSourceFilesSnapshot.GetFullPaths(doc.Repository.GetSourceFiles()),
-            };
+            // A selection made in the profile filters the document's message list.
+            var profile = new FeedProfileViewModel(doc.Repository, doc.StatisticsCache, doc.ApplyStatisticsSelectionAsync);
             
             var window = new FeedProfileWindow(profile) { Owner = this };
             window.Show();
@@ -636,65 +627,18 @@ namespace WelviRo
             new CompareWindow(_vm, null, null) { Owner = this }.ShowDialog();
         }
 
-        internal async Task OpenStructureCompareAsync(DocumentViewModel source,
+        // This version compares structures in StructureCompareWindow: the source document against
+        // the other open documents with data, each side as its selection or its whole list.
+        internal Task OpenStructureCompareAsync(DocumentViewModel source,
                                                bool fromAMessage = false)
         {
-            // A compare opened from a message is not prevalidated; every other compare is.
-            var doc = new StructureCompareDocumentViewModel(source, prevalidated: !fromAMessage) { StructureType = StructureReferenceType.AMessage };
-            var tab = new DocumentTab();
-            // Selection changes refresh the ribbon when the compare document is active. Otherwise
-            // the DocumentView bound to that document, if one is found, has its compare structure
-            // ensured.
-            doc.CompareSelectionChanged += docChanged =>
+            StructureCompareTab TabOf(DocumentViewModel d) => new()
             {
-                if (_vm.ActiveDocument == docChanged)
-                    UpdateRibbonState();
-                else if (FindVisualChildren<DocumentView>(DocumentTabs).FirstOrDefault(v => v.ViewModel == docChanged) is { } view)
-                    EnsureCompareStructure(view, docChanged);
+                Document = d, Selected = SelectedMessageRefsOf(d), ShownCount = d.ShownMessageCount, ListKind = d.ShownListKind,
             };
-            tab.CompareSelectionChanged += _ => UpdateRibbonState();
-            // A live-mode change starts ApplyLiveModeAsync without awaiting it.
-            doc.LiveModeChanged += docChanged => _ = docChanged.ApplyLiveModeAsync();
-            tab.SetBinding(FrameworkElement.DataContextProperty, new Binding { Source = doc, Mode = BindingMode.OneWay });
-            // The tab copies IsCurrentStructureMatch once now and again on every guard mismatch
-            // change.
-            doc.GuardMismatchChanged += _ =>
-            {
-                tab.IsCurrentStructureMatch = doc.IsCurrentStructureMatch;
-            };
-            tab.IsCurrentStructureMatch = doc.IsCurrentStructureMatch;
-            // Only changes to structure reference, title and record count on the active compare
-            // document refresh the ribbon.
-            doc.PropertyChanged += (_, e) =>
-            {
-                if (object.ReferenceEquals(_vm.ActiveDocument, doc) &&
-                    e.PropertyName is nameof(DocumentViewModel.StructureReference) or nameof(DocumentViewModel.Title) or nameof(DocumentViewModel.RecordCount))
-                    UpdateRibbonState();
-            };
-
-            // Registers the document with the view model before the host view and the
-            // back-reference are set up.
-            _vm.AddCompareDocument(doc);
-            var view = new StructureCompareHostView { DataContext = doc };
-            view.StructureTypeChanged += (_, _) => UpdateRibbonState();
-            tab.Content = view;
-            doc.EnsureBackReference();
-            // The tab is visible only while the document reports IsBackReferenceTab.
-            tab.SetBinding(FrameworkElement.VisibilityProperty, new Binding(nameof(DocumentViewModel.IsBackReferenceTab))
-            {
-                Source = doc,
-                Mode = BindingMode.OneWay,
-                Converter = new BooleanToVisibilityConverter(),
-            });
-
-            tab.Opacity = 1;
-            TabEnterFade.Play(tab);
-            // Open the structure tab itself, not the ribbon tab which is already active when opening from a message
-            DocumentTabs.SelectedItem = tab;
-            // Queues the refresh at ApplicationIdle, after layout and input have been processed.
-            // Awaiting InvokeAsync waits only until the queued call has started the refresh, whose
-            // task is then discarded.
-            await Dispatcher.InvokeAsync(() => _ = RefreshStructureCompareAsync(doc), DispatcherPriority.ApplicationIdle);
+            var others = _vm.Documents.Where(d => d != source && d.HasData).Select(TabOf).ToList();
+            new StructureCompareWindow(new StructureCompareViewModel(TabOf(source), others)) { Owner = this }.Show();
+            return Task.CompletedTask;
         }
 
         /// <summary>Whether the document that a structure tab refers to is still open.</summary>
@@ -706,8 +650,8 @@ namespace WelviRo
         /// joined by StructureComparer2.JoinMessageIds, into a single state value.
         /// </summary>
         private StructureState StructureStateOf(DocumentViewModel doc) =>
-            new(doc.MessagesGeneration, doc.BuildListCacheKey(),
-                StructureComparer2.JoinMessageIds((IEnumerable<MessageRef>)SelectedMessageRefsOf(doc)));
+            new() { Generation = doc.MessagesGeneration, ListKey = doc.BuildListCacheKey(),
+                SelectionKey = StructureComparer2.JoinMessageIds((IEnumerable<MessageRef>)SelectedMessageRefsOf(doc)) };
         #endregion
     }
 }

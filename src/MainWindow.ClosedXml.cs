@@ -31,6 +31,9 @@ public sealed class MessageRow(long Id, int RowNumber, string File, long Offset,
     public string PatientId { get; } = PatientId;
     public string MshRaw { get; } = MshRaw;
 
+    // The row's message as MainWindow hands it to the structure comparison.
+    public MessageRef Ref => new(Id, RowNumber);
+
     /// <summary>
     /// Returns a copy of this row with the given row number, keeping its custom fields.
     /// </summary>

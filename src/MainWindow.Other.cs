@@ -2257,5 +2257,69 @@ namespace WelviRo
             else
                 UnableToRunMessageBox.Show("Structure Not Found", structure.Failure ?? "The message structure could not be loaded.");
         }
-    }
+    
+
+        // from MainWindow.2.xaml.cs: the other version's structure compare tab (StructureCompareDocumentViewModel,
+        // DocumentTab, StructureCompareHostView); the built copy opens StructureCompareWindow.
+        internal async Task OpenStructureCompareAsync(DocumentViewModel source,
+                                               bool fromAMessage = false)
+        {
+            // A compare opened from a message is not prevalidated; every other compare is.
+            var doc = new StructureCompareDocumentViewModel(source, prevalidated: !fromAMessage) { StructureType = StructureReferenceType.AMessage };
+            var tab = new DocumentTab();
+            // Selection changes refresh the ribbon when the compare document is active. Otherwise
+            // the DocumentView bound to that document, if one is found, has its compare structure
+            // ensured.
+            doc.CompareSelectionChanged += docChanged =>
+            {
+                if (_vm.ActiveDocument == docChanged)
+                    UpdateRibbonState();
+                else if (FindVisualChildren<DocumentView>(DocumentTabs).FirstOrDefault(v => v.ViewModel == docChanged) is { } view)
+                    EnsureCompareStructure(view, docChanged);
+            };
+            tab.CompareSelectionChanged += _ => UpdateRibbonState();
+            // A live-mode change starts ApplyLiveModeAsync without awaiting it.
+            doc.LiveModeChanged += docChanged => _ = docChanged.ApplyLiveModeAsync();
+            tab.SetBinding(FrameworkElement.DataContextProperty, new Binding { Source = doc, Mode = BindingMode.OneWay });
+            // The tab copies IsCurrentStructureMatch once now and again on every guard mismatch
+            // change.
+            doc.GuardMismatchChanged += _ =>
+            {
+                tab.IsCurrentStructureMatch = doc.IsCurrentStructureMatch;
+            };
+            tab.IsCurrentStructureMatch = doc.IsCurrentStructureMatch;
+            // Only changes to structure reference, title and record count on the active compare
+            // document refresh the ribbon.
+            doc.PropertyChanged += (_, e) =>
+            {
+                if (object.ReferenceEquals(_vm.ActiveDocument, doc) &&
+                    e.PropertyName is nameof(DocumentViewModel.StructureReference) or nameof(DocumentViewModel.Title) or nameof(DocumentViewModel.RecordCount))
+                    UpdateRibbonState();
+            };
+
+            // Registers the document with the view model before the host view and the
+            // back-reference are set up.
+            _vm.AddCompareDocument(doc);
+            var view = new StructureCompareHostView { DataContext = doc };
+            view.StructureTypeChanged += (_, _) => UpdateRibbonState();
+            tab.Content = view;
+            doc.EnsureBackReference();
+            // The tab is visible only while the document reports IsBackReferenceTab.
+            tab.SetBinding(FrameworkElement.VisibilityProperty, new Binding(nameof(DocumentViewModel.IsBackReferenceTab))
+            {
+                Source = doc,
+                Mode = BindingMode.OneWay,
+                Converter = new BooleanToVisibilityConverter(),
+            });
+
+            tab.Opacity = 1;
+            TabEnterFade.Play(tab);
+            // Open the structure tab itself, not the ribbon tab which is already active when opening from a message
+            DocumentTabs.SelectedItem = tab;
+            // Queues the refresh at ApplicationIdle, after layout and input have been processed.
+            // Awaiting InvokeAsync waits only until the queued call has started the refresh, whose
+            // task is then discarded.
+            await Dispatcher.InvokeAsync(() => _ = RefreshStructureCompareAsync(doc), DispatcherPriority.ApplicationIdle);
+        }
+}
 }

@@ -45,13 +45,13 @@ public sealed partial class SqliteRepository
         }
     }
 
-    public async IAsyncEnumerable<(long, string)> StreamRawMessagesByIdsAsync(List<long> ids, [EnumeratorCancellation] CancellationToken ct)
+    public async IAsyncEnumerable<(long, string)> StreamRawMessagesByIdsAsync(List<long> ids, [EnumeratorCancellation] CancellationToken ct = default)
     {
         await foreach (var message in ReadMessagesByIdsAsync(ids, ct))
             yield return (message.Id, message.Text);
     }
 
-    public async IAsyncEnumerable<(long, string)> StreamRawMessagesAsync(string query, string? msgType, [EnumeratorCancellation] CancellationToken ct)
+    public async IAsyncEnumerable<(long Id, string Raw)> StreamRawMessagesAsync(string query, string? msgType, [EnumeratorCancellation] CancellationToken ct)
     {
         var ids = await ListMatchingIdsAsync(query, msgType, null, ct);
         await foreach (var message in ReadMessagesByIdsAsync(ids, ct))
