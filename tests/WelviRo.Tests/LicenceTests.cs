@@ -199,7 +199,6 @@ public sealed class LicenceTests : IDisposable
         Assert.Equal(new[] { target, Path.Combine(AppPaths.SessionsDirectory, "b.db"), elsewhere }, saved);
     }
 
-#if WELVIRO_APP_BUILT // UsageTelemetryService joins the build with App.xaml.cs
     private async Task<bool> WaitFor(Func<bool> condition)
     {
         for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
@@ -234,5 +233,4 @@ public sealed class LicenceTests : IDisposable
         Assert.Equal(service.SessionId, events[2].Session);
         Assert.All(bodies, b => Assert.Contains("machine-1", b));
     }
-#endif
 }

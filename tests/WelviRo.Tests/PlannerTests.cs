@@ -128,6 +128,7 @@ public class PlannerTests
         Assert.True(vm.HasSavedPlans);
     }
 
+#if WELVIRO_WPF_RUNTIME // RunAnalysisAsync reads App.s: App is a WPF Application, which does not load on Linux
     [Fact]
     public async Task AnalysingTheSourceFindsMatchesAValueToTranslateAndAMissingFieldAndKeepsThem()
     {
@@ -170,6 +171,7 @@ public class PlannerTests
         Assert.Equal(MatchStatus.TranslationNeeded, kept.Single(r => r.FieldPath == "PID-3.5").MatchStatus);
         Assert.Single(await reopened.LoadSourceFilesAsync(plan.Id));
     }
+#endif
 
     [Fact]
     public async Task TheAiProxyGrantsOneRunPerPlanAndDayAndExtractsTheFieldsItIsSent()
