@@ -66,13 +66,17 @@ public partial class DocumentView
         return ViewModel.ReplaceSelectedRawAsync(string.Join('\r', lines), (atEnd ? "Copy to end of " : "Copy to beginning of ") + segment);
     }
 
-    // "Move SEG.n to first repetition": the segment is that of the parsed-table row the menu was
-    // opened on (the right-click selects it); a target below 0 means the first place.
+    // "Move SEG.n to first repetition" in the first SEG segment: the segment is that of the tree node
+    // or parsed-table row the menu was opened on (the right-click selects it in the view shown); a
+    // target below 0 means the first place.
     private Task MoveFieldRepetition(int fieldIndex, int repetition, int target)
     {
         var raw = ViewModel?.SelectedRawMessage;
-        if (ViewModel == null || string.IsNullOrEmpty(raw) || ParsedTable.SelectedItem is not Hl7TableRow row) return Task.CompletedTask;
-        var segment = ParseFieldPath(row.Field).segment;
+        if (ViewModel == null || string.IsNullOrEmpty(raw)) return Task.CompletedTask;
+        var segment = ViewModel.IsTreeViewMode
+            ? (ParsedTree.SelectedItem as ParsedNode)?.Segment
+            : ParsedTable.SelectedItem is Hl7TableRow row ? ParseFieldPath(row.Field).segment : null;
+        if (string.IsNullOrEmpty(segment)) return Task.CompletedTask;
         var text = Hl7LineEndings.Normalize(raw);
         var enc = Hl7EncodingCharacters.FromMessage(text);
         var lines = text.Split('\r');
