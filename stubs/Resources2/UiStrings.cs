@@ -19,24 +19,7 @@ public static class UiStrings
     public static string AtVersion() => nameof(AtVersion);
     public static string BAA() => nameof(BAA);
     public static string BAB() => nameof(BAB);
-    public static string BAC() => nameof(BAC);
-    public static string BAD() => nameof(BAD);
-    public static string BAE() => nameof(BAE);
-    public static string BAF() => nameof(BAF);
-    public static string BAG() => nameof(BAG);
-    public static string BAH() => nameof(BAH);
-    public static string BAI() => nameof(BAI);
-    public static string BAJ() => nameof(BAJ);
     public static string BAa() => nameof(BAa);
-    public static string BAb() => nameof(BAb);
-    public static string BAc() => nameof(BAc);
-    public static string BAd() => nameof(BAd);
-    public static string BAe() => nameof(BAe);
-    public static string BAf() => nameof(BAf);
-    public static string BAg() => nameof(BAg);
-    public static string BAh() => nameof(BAh);
-    public static string BAi() => nameof(BAi);
-    public static string BAj() => nameof(BAj);
     public static string BBF() => nameof(BBF);
     public static string BBG() => nameof(BBG);
     public static string BBH() => nameof(BBH);
@@ -49,7 +32,6 @@ public static class UiStrings
     public static string BBT() => nameof(BBT);
     public static string BBU() => nameof(BBU);
     public static string BBi() => nameof(BBi);
-    public static string BBk() => nameof(BBk);
     public static string BBl() => nameof(BBl);
     public static string BBm() => nameof(BBm);
     public static string BBn() => nameof(BBn);
@@ -63,7 +45,6 @@ public static class UiStrings
     public static string BCD() => nameof(BCD);
     public static string BCE() => nameof(BCE);
     public static string BCF() => nameof(BCF);
-    public static string BCP() => nameof(BCP);
     public static string BCQ() => nameof(BCQ);
     public static string BCS() => nameof(BCS);
     public static string BCT() => nameof(BCT);
@@ -77,7 +58,6 @@ public static class UiStrings
     public static string BCd() => nameof(BCd);
     public static string BCe() => nameof(BCe);
     public static string BCf() => nameof(BCf);
-    public static string BCo() => nameof(BCo);
     public static string BCp() => nameof(BCp);
     public static string BCq() => nameof(BCq);
     public static string BCr() => nameof(BCr);
@@ -182,14 +162,10 @@ public static class UiStrings
     public static string BHm() => nameof(BHm);
     public static string BHn() => nameof(BHn);
     public static string BHo() => nameof(BHo);
-    public static string BHs() => nameof(BHs);
     public static string BHv() => nameof(BHv);
     public static string BHw() => nameof(BHw);
     public static string BIB() => nameof(BIB);
     public static string BIC() => nameof(BIC);
-    public static string BID() => nameof(BID);
-    public static string BIE() => nameof(BIE);
-    public static string BIF() => nameof(BIF);
     public static string BIH() => nameof(BIH);
     public static string BIJ() => nameof(BIJ);
     public static string BIL() => nameof(BIL);
@@ -206,12 +182,9 @@ public static class UiStrings
     public static string BIX() => nameof(BIX);
     public static string BIY() => nameof(BIY);
     public static string BIZ() => nameof(BIZ);
-    public static string BIa() => nameof(BIa);
     public static string BIb() => nameof(BIb);
     public static string BIc() => nameof(BIc);
-    public static string BId() => nameof(BId);
     public static string BIe() => nameof(BIe);
-    public static string BIf() => nameof(BIf);
     public static string BIh() => nameof(BIh);
     public static string BIi() => nameof(BIi);
     public static string BIk() => nameof(BIk);
@@ -468,7 +441,6 @@ public static class UiStrings
     public static string CountOpen() => nameof(CountOpen);
     public static string CountRowsSql() => nameof(CountRowsSql);
     public static string CountSeparator() => nameof(CountSeparator);
-    public static string D9 => nameof(D9);
     public static string DataTypeLine() => nameof(DataTypeLine);
     public static string DefaultVersion() => nameof(DefaultVersion);
     public static string DiffersMany() => nameof(DiffersMany);
@@ -606,7 +578,6 @@ public static class UiStrings
     public static string HG() => nameof(HG);
     public static string HH() => nameof(HH);
     public static string HI() => nameof(HI);
-    public static string HM() => nameof(HM);
     public static string HP() => nameof(HP);
     public static string HQ() => nameof(HQ);
     public static string HR() => nameof(HR);
@@ -745,7 +716,6 @@ public static class UiStrings
     public static string OwnTypeSuffix() => nameof(OwnTypeSuffix);
     public static string PagSep() => nameof(PagSep);
     public static string ParamExpected() => nameof(ParamExpected);
-    public static string ParamId() => nameof(ParamId);
     public static string ParamKey() => nameof(ParamKey);
     public static string ParamThreshold() => nameof(ParamThreshold);
     public static string ParseThisFulld() => nameof(ParseThisFulld);
@@ -804,7 +774,6 @@ public static class UiStrings
     public static string SegmentNoun() => nameof(SegmentNoun);
     public static string SegmentPresentState() => nameof(SegmentPresentState);
     public static string SelectGeneratedReportsByPlan() => nameof(SelectGeneratedReportsByPlan);
-    public static string SelectMessageSql() => nameof(SelectMessageSql);
     public static string SelectPlanById() => nameof(SelectPlanById);
     public static string SelectSpecExamplesByPlanAscending() => nameof(SelectSpecExamplesByPlanAscending);
     public static string SelectedMessagePropertyName() => nameof(SelectedMessagePropertyName);
@@ -1126,7 +1095,6 @@ public static class UiStrings
     public static string aBj() => nameof(aBj);
     public static string aCI() => nameof(aCI);
     public static string aCJ() => nameof(aCJ);
-    public static string aD() => nameof(aD);
     public static string aDA() => nameof(aDA);
     public static string aDM() => nameof(aDM);
     public static string aEH() => nameof(aEH);
@@ -1255,10 +1223,8 @@ public static class UiStrings
     public static string aMF() => nameof(aMF);
     public static string aMV() => nameof(aMV);
     public static string aMW() => nameof(aMW);
-    public static string aMY => nameof(aMY);
     public static string aMZ() => nameof(aMZ);
     public static string aMe() => nameof(aMe);
-    public static string aMm() => nameof(aMm);
     public static string aMv() => nameof(aMv);
     public static string aNA() => nameof(aNA);
     public static string aNB() => nameof(aNB);
@@ -1280,7 +1246,7 @@ public static class UiStrings
     public static string aNR() => nameof(aNR);
     public static string aNS() => nameof(aNS);
     public static string aNT() => nameof(aNT);
-    public static string aNV() => nameof(aNV);
+    public static string aNV => nameof(aNV);
     public static string aNW() => nameof(aNW);
     public static string aNa() => nameof(aNa);
     public static string aNb() => nameof(aNb);
@@ -1305,11 +1271,6 @@ public static class UiStrings
     public static string aNv() => nameof(aNv);
     public static string aNw() => nameof(aNw);
     public static string aON => nameof(aON);
-    public static string aOU => nameof(aOU);
-    public static string aOh => nameof(aOh);
-    public static string aOn() => nameof(aOn);
-    public static string aOo() => nameof(aOo);
-    public static string aOp() => nameof(aOp);
     public static string aOu() => nameof(aOu);
     public static string aPj() => nameof(aPj);
     public static string aQa() => nameof(aQa);
@@ -1398,7 +1359,6 @@ public static class UiStrings
     public static string aax() => nameof(aax);
     public static string aay() => nameof(aay);
     public static string aaz() => nameof(aaz);
-    public static string abI() => nameof(abI);
     public static string ac() => nameof(ac);
     public static string acN() => nameof(acN);
     public static string acO() => nameof(acO);
@@ -1622,7 +1582,6 @@ public static class UiStrings
     public static string azq() => nameof(azq);
     public static string azt() => nameof(azt);
     public static string azz() => nameof(azz);
-    public static string et => nameof(et);
     public static string fC() => nameof(fC);
     public static string fJ() => nameof(fJ);
     public static string fT() => nameof(fT);
@@ -1645,7 +1604,6 @@ public static class UiStrings
     public static string gT() => nameof(gT);
     public static string gU() => nameof(gU);
     public static string gV() => nameof(gV);
-    public static string gX() => nameof(gX);
     public static string gY() => nameof(gY);
     public static string gZ() => nameof(gZ);
     public static string gd() => nameof(gd);
