@@ -637,7 +637,13 @@ namespace WelviRo
                 Document = d, Selected = SelectedMessageRefsOf(d), ShownCount = d.ShownMessageCount, ListKind = d.ShownListKind,
             };
             var others = _vm.Documents.Where(d => d != source && d.HasData).Select(TabOf).ToList();
-            new StructureCompareWindow(new StructureCompareViewModel(TabOf(source), others)) { Owner = this }.Show();
+            var vm = new StructureCompareViewModel(TabOf(source), others, _vm.KeptStructureCompare);
+            // An example's go-to opens its message in the side's tab; the last comparison is kept for the next one.
+            vm.GoToRequested += async (_, view) => await GoToMessageAsync(
+                view.CompareToSide ? vm.CompareToTab!.Document : vm.SourceTab.Document, view.Message!.Value.MessageId);
+            var window = new StructureCompareWindow(vm) { Owner = this };
+            window.Closed += (_, _) => _vm.KeptStructureCompare = vm.Session ?? _vm.KeptStructureCompare;
+            window.Show();
             return Task.CompletedTask;
         }
 
