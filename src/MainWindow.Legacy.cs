@@ -360,16 +360,17 @@ public partial class MainWindow
 
         // Resolve password: use explicitly provided, profile password, or prompt
         string? password = resolvedPassword;
+        // The saved profile also gives the trusted host key or certificate for the upload.
+        var store = await new ConnectionProfileService().LoadAsync();
+        // A profile matches on host and username case-insensitively and on the exact port;
+        // Find returns the first match or null.
+        var savedProfile = store.Profiles.Find(p =>
+            string.Equals(p.Host, sourceInfo.RemoteHost, StringComparison.OrdinalIgnoreCase) &&
+            p.Port == sourceInfo.RemotePort &&
+            string.Equals(p.Username, sourceInfo.RemoteUsername, StringComparison.OrdinalIgnoreCase));
         if (string.IsNullOrEmpty(password))
         {
-            // Try to load from profile
-            var store = await new ConnectionProfileService().LoadAsync();
-            // A profile matches on host and username case-insensitively and on the exact port;
-            // Find returns the first match or null.
-            var profile = store.Profiles.Find(p =>
-                string.Equals(p.Host, sourceInfo.RemoteHost, StringComparison.OrdinalIgnoreCase) &&
-                p.Port == sourceInfo.RemotePort &&
-                string.Equals(p.Username, sourceInfo.RemoteUsername, StringComparison.OrdinalIgnoreCase));
+            var profile = savedProfile;
             // A stored password is used only when the profile remembers it and holds a non-empty
             // encrypted value.
             if (profile != null && profile.RememberPassword && !string.IsNullOrEmpty(profile.EncryptedPassword))
@@ -410,7 +411,9 @@ public partial class MainWindow
                 Port = sourceInfo.RemotePort,
                 Protocol = sourceInfo.RemoteProtocol ?? RemoteProtocol.SFTP,
                 Username = sourceInfo.RemoteUsername ?? string.Empty,
-                FtpEncryption = sourceInfo.RemoteFtpEncryption
+                FtpEncryption = sourceInfo.RemoteFtpEncryption,
+                TrustServerCertificate = savedProfile?.TrustServerCertificate ?? false,
+                TrustedCertificateThumbprint = savedProfile?.TrustedCertificateThumbprint
             };
 
             remote = RemoteFileServiceFactory.Create(profile.Protocol);
