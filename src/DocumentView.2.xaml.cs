@@ -426,6 +426,10 @@ public partial class DocumentView : UserControl
         copyValueItem.Click += CopyValue_Click;
         menu.Items.Add(copyValueItem);
 
+        var copyFieldPathItem = new MenuItem { Header = "Copy Field _Path", Tag = node };
+        copyFieldPathItem.Click += CopyFieldPath_Click;
+        menu.Items.Add(copyFieldPathItem);
+
         AddNodeStructuralMenuItems(menu, node);
 
         item!.ContextMenu = menu;

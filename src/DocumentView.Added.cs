@@ -1,7 +1,8 @@
 /*
  * DocumentView members that its pieces call and none of them holds: the deferred end of a
  * DataContext switch, the Enter-key search queue that Search_Click empties, the closing of an
- * advanced-search window this view's window owns, and scrolling the raw text to a range.
+ * advanced-search window this view's window owns, scrolling the raw text to a range, and the grid
+ * menu's add-column item.
  */
 using System.Windows;
 
@@ -23,6 +24,9 @@ public partial class DocumentView
         RestoreRememberedSelection(newDataContext as DocumentViewModel, _switchGeneration);
         SettleSwitch(_switchGeneration);
     }
+
+    // The grid menu's "Add column..." item picks the field from the document's messages.
+    void AddCustomColumnMenuItem_Click(object sender, RoutedEventArgs e) => AddCustomColumn();
 
     void CloseAdvancedSearch()
     {

@@ -96,8 +96,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private void ReportScanProgress(string key, (long, long) sample) =>
         new ProgressSampleHandler { Owner = this, Key = key }.ReportScanProgress(sample);
 
-    private Task<FilteredScanResult> ScanFilteredMessagesAsync(string query, string? messageType, List<FieldFilter> filters, IProgress<(long, long)> progress, CancellationToken ct) =>
-        repository.ScanFilteredMessagesAsync(query, messageType, filters, int.MaxValue, progress, 0L, ct);
+    // The scan keeps every matching id and the rows of the first page, which the filter shows.
+    internal Task<FilteredScanResult> ScanFilteredMessagesAsync(string query, string? messageType, List<FieldFilter> filters, IProgress<(long, long)> progress, CancellationToken ct) =>
+        repository.ScanFilteredMessagesAsync(query, messageType, filters, PageSize, progress, 0L, ct);
 
     // Keeps messageId: with an explicit list only those ids go, otherwise every other message.
     private Task<long> DeleteMessagesAsync(long messageId, List<long>? toDelete, IProgress<ImportProgress> progress, CancellationToken ct) =>

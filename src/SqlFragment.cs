@@ -50,7 +50,10 @@ internal static class SqlFragment
 
     // Whole row selects in ReadMessageRow order (id, file, offset, msh7, type, control id, name, patient id,
     // msh_raw) plus the compressed message as column 9; each is closed with Close.
-    private const string RowSelect = "SELECT m.id, m.source, m.id, m.msg7, m.msgtype, m.controlid, m.patientname, m.patientid, m.msh_raw, m.hl7_compressed FROM Messages m";
+    private const string RowColumns = "m.id, m.source, m.id, m.msg7, m.msgtype, m.controlid, m.patientname, m.patientid, m.msh_raw";
+    private const string RowSelect = "SELECT " + RowColumns + ", m.hl7_compressed FROM Messages m";
+    // The same row with the message's plain text as column 9, for BuildSql's column list.
+    public const string RowColumnsWithText = RowColumns + ", m.hl7_text";
     public const string FtsMatchSnippetAll = RowSelect + FtsMatchAll;
     public const string WrapUnionExpanded = RowSelect + UnionOverSegmentQuery;
     public const string FtsSnippetStart = RowSelect + FtsJoinMsgRawMatch;
@@ -84,7 +87,12 @@ internal static class SqlFragment
     public const string SelectMinAndMaxFromMessages = "SELECT MIN(msg7), MAX(msg7) FROM Messages WHERE msg7 <> ''";
     // One row per hour, type and sending facility, with one of the group's MSH segments for the caller's facility test.
     public const string SelectHourMsgTypeCount = "SELECT substr(msg7, 1, 10) AS hour, msgtype, COUNT(*), MIN(msh_raw) FROM Messages WHERE substr(msg7, 1, 10) BETWEEN @fromHour AND @toHour GROUP BY hour, msgtype, " + FacilityCol + " ORDER BY hour, msgtype";
-    public const string SelectSegmentFromCodemappingOrderBy = "SELECT DISTINCT segment FROM codemapping ORDER BY segment";
+    // The distinct segment names of the stored messages: each message's text is cut into its lines (segments end in CR)
+    // and each line's name is the text before its first field separator.
+    public const string SelectSegmentFromCodemappingOrderBy =
+        "WITH RECURSIVE seg(line, rest) AS (SELECT '', hl7_text || char(13) FROM Messages " +
+        "UNION ALL SELECT substr(rest, 1, instr(rest, char(13)) - 1), substr(rest, instr(rest, char(13)) + 1) FROM seg WHERE rest <> '') " +
+        "SELECT DISTINCT substr(line, 1, instr(line || '|', '|') - 1) AS segment FROM seg WHERE segment <> '' ORDER BY segment";
 
     public static string SelectValueTotalCountFromLastCountCache(string columnName) =>
         $"SELECT {columnName} AS value, COUNT(*) AS total FROM Messages WHERE {columnName} IS NOT NULL GROUP BY value ORDER BY total DESC, value";

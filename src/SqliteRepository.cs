@@ -746,13 +746,13 @@ namespace WelviRo
             int totalMatches = 0;
 
             var conn = await GetOpenConnectionAsync(ct).ConfigureAwait(false);
-            await using var cmd = new SqliteCommand(BuildSql(string.Empty, null, includePaging: false), conn);
+            await using var cmd = new SqliteCommand(BuildSql(string.Empty, null, selectColumns: SqlFragment.RowColumnsWithText, includePaging: false), conn);
             cmd.CommandTimeout = Db_DefaultCommandTimeoutSeconds;
 
             await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
             {
-                string hl7Content = reader.IsDBNull(8) ? string.Empty : reader.GetString(8);
+                string hl7Content = reader.IsDBNull(9) ? string.Empty : reader.GetString(9);
                 if (!MatchesCriteriaGroups(hl7Content, groups, useAndLogic))
                     continue;
 

@@ -14,6 +14,7 @@ public class DocumentViewTests : IDisposable
     public void Dispose()
     {
         AppPaths.DataRootOverride = null;
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dataRoot, true); } catch (IOException) { }
     }
 
@@ -102,4 +103,62 @@ public class DocumentViewTests : IDisposable
         var shortField = "MSH|^~\\&|A|B|C|D|20240101||ORU^R01|1|P|2.5\rOBX|1|ED|DOC||^^^^QUJD|";
         Assert.Equal((null, EmbeddedContentType.None, null), Hl7Parser.ExtractEmbeddedDataFromRawMessage(shortField));
     }
+
+    /// <summary>
+    /// A document with three messages, one of them with two OBX segments, imported through its own store. (Disposing
+    /// the document detaches it from the dispatcher, which WPF cannot run here; the test's end clears the pools.)
+    /// </summary>
+    private async Task<DocumentViewModel> DocumentAsync()
+    {
+        Directory.CreateDirectory(_dataRoot);
+        var file = Path.Combine(_dataRoot, "feed.hl7");
+        File.WriteAllText(file,
+            "MSH|^~\\&|APP|FAC|RCV|RFAC|20240105103000||ADT^A01|C1|P|2.5\rPID|1||111||SMITH^JOHN\rPV1|1|I\r\n" +
+            "MSH|^~\\&|APP|FAC|RCV|RFAC|20240105103000||ORU^R01|C2|P|2.5\rPID|1||222||JONES^MARY\rOBX|1|NM|GLU||5\rOBX|2|NM|K||4\r\n" +
+            "MSH|^~\\&|APP|FAC|RCV|RFAC|20240105103000||ADT^A08|C3|P|2.5\rPID|1||333||SMITH^ANNA\r");
+        var doc = new DocumentViewModel(Path.Combine(_dataRoot, "doc.db"));
+        await doc.Repository.InitializeAsync();
+        await doc.Repository.ImportFilesAsync([file], null, CancellationToken.None, excludeAcks: false);
+        return doc;
+    }
+
+    [Fact]
+    public async Task FieldFilterScanOfTheDocumentKeepsTheMatchingRows()
+    {
+        var doc = await DocumentAsync();
+        var progress = new Progress<(long, long)>();
+
+        var smith = await doc.ScanFilteredMessagesAsync("", null, [new FieldFilter("PID", 5, 1, "SMITH")], progress, CancellationToken.None);
+        var notSmith = await doc.ScanFilteredMessagesAsync("", null, [new FieldFilter("PID", 5, 1, "SMITH", Exclude: true)], progress, CancellationToken.None);
+
+        Assert.Equal(["C1", "C3"], smith.Rows.Select(r => r.ControlId));
+        Assert.Equal(2, smith.MatchingIds.Count);
+        Assert.Equal(["C2"], notSmith.Rows.Select(r => r.ControlId));
+    }
+
+    [Fact]
+    public async Task AdvancedSearchListsTheStoredSegmentsAndFindsAMessageBySegmentAndField()
+    {
+        var doc = await DocumentAsync();
+
+        Assert.Equal(["MSH", "OBX", "PID", "PV1"], await doc.GetDistinctSegmentsAsync(CancellationToken.None));
+
+        var byObx = await doc.SearchAdvancedAsync([new SearchCriteria("OBX", 3, 1, true, "K", false)], true, 0, 250, null, CancellationToken.None);
+        var mary = await doc.SearchAdvancedAsync([new SearchCriteria("PID", 5, 2, true, "mary", false)], true, 0, 250, null, CancellationToken.None);
+
+        Assert.Equal(["C2"], byObx.Rows.Select(r => r.ControlId));
+        Assert.Equal(["C2"], mary.Rows.Select(r => r.ControlId));
+    }
+
+#if WELVIRO_WPF_RUNTIME // the converter is a WPF IValueConverter, and PresentationFramework does not load on Linux
+    [Fact]
+    public void CustomColumnShowsTheRowValueForItsPath()
+    {
+        var fields = new Dictionary<string, string> { ["PID-5"] = "SMITH^JOHN" };
+        var converter = new CustomFieldValueConverter();
+
+        Assert.Equal("SMITH^JOHN", converter.Convert(fields, typeof(string), "PID-5", System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal("", converter.Convert(fields, typeof(string), "PV1-2", System.Globalization.CultureInfo.InvariantCulture));
+    }
+#endif
 }
