@@ -5,8 +5,9 @@ namespace WelviRo;
 /// </summary>
 public sealed class ActivityEntry
 {
-    public string Id { get; set; } = "";
-    public DateTime Timestamp { get; set; }
+    // A new entry has its own id and the time it was made; entries read back take the stored ones.
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public DateTime Timestamp { get; set; } = DateTime.Now;
     public string Category { get; set; } = "";
     public string Description { get; set; } = "";
     public string? Details { get; set; }

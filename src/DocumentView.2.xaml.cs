@@ -679,7 +679,7 @@ public partial class DocumentView : UserControl
         var menu = new ContextMenu();
 
         var editItem = new MenuItem { Header = "_Edit Field...", Tag = item };
-        editItem.Click += EditFieldFromTable_Click;
+        editItem.Click += OnUpdateField;
         menu.Items.Add(editItem);
 
         menu.Items.Add(new Separator());

@@ -337,7 +337,9 @@ public partial class DocumentView : System.Windows.Controls.UserControl
                 segment,
                 fieldIndex,
                 componentIndex,
-                dialog.NewValue);
+                dialog.NewValue,
+                node.RepetitionIndex,
+                segmentRepetition);
         }
         
         // Re-select just this one item in tree view (after edit, so tree gets fresh data)

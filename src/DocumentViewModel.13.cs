@@ -41,7 +41,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // the block ends, even if the replace throws.
             using (await PauseIndexingAsync())
             {
-                await Task.Run(() => repository.ReplaceRawMessageAsync(messageId, rawText, CancellationToken.None));
+                await Task.Run(() => repository.UpdateMessageAsync(messageId, rawText, CancellationToken.None));
             }
 
             // The cached parse for this message and every cache built from message text are

@@ -136,8 +136,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         public long? MessageId;
         public Progress<FieldUpdateProgress> Progress = null!;
 
-        internal Task<int> UpdateAllFieldsAsync() => Reporter.Owner.repository.UpdateFieldInAllMessagesAsync(
-            Reporter.FieldName, Reporter.ComponentIndex, Reporter.SubIndex, Reporter.NewValue, Progress, Reporter.CancelToken, Reporter.ValueKind);
+        // The store's fifth argument reaches the text rewrite as its sub-component index.
+        internal Task<int> UpdateAllFieldsAsync() => Reporter.Owner.repository.SetFieldValueInAllMessagesAsync(
+            Reporter.FieldName, Reporter.ComponentIndex, Reporter.SubIndex, Reporter.NewValue, Reporter.ValueKind, Progress, Reporter.CancelToken);
 
         internal bool MatchesMessageId(MessageRow row) => row.Id == MessageId;
     }

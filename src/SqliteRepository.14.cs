@@ -1,7 +1,7 @@
 /*
  * Writes stored messages back to SQLite, and each call opens its own connection and transaction.
- * ProcessMessagesAsync passes every id to ProcessMessageInTransactionAsync and commits once, so
- * the whole batch is stored together. UpdateMessageAsync parses the header and patient fields,
+ * (ProcessMessagesAsync, which passed every id to another version's ProcessMessageInTransactionAsync,
+ * is kept in SqliteRepository.Other.cs.) UpdateMessageAsync parses the header and patient fields,
  * overwrites the row, then calls UpdateMessageText with the row it loaded beforehand.
  * RollbackAndRefreshAsync undoes a failed transaction and then sets IsSearchIndexReady from a
  * fresh column check.
@@ -27,30 +27,6 @@ namespace WelviRo;
 /// </summary>
 public sealed partial class SqliteRepository : IDisposable
 {
-    public async Task ProcessMessagesAsync(IReadOnlyList<long> ids, CancellationToken cancellationToken)
-    {
-        // An empty list returns before any connection is opened.
-        if (ids.Count == 0)
-            return;
-
-        await using var connection = new SqliteConnection(ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
-
-        foreach (var id in ids)
-        {
-            // Checked between messages so that a cancelled batch stops early and the transaction
-            // is left uncommitted.
-            cancellationToken.ThrowIfCancellationRequested();
-            await ProcessMessageInTransactionAsync(connection, transaction, id, cancellationToken);
-        }
-
-        cancellationToken.ThrowIfCancellationRequested();
-        // The commit runs with CancellationToken.None, so once the final check above has passed,
-        // the token cannot interrupt it.
-        await transaction.CommitAsync(CancellationToken.None);
-    }
-
     public async Task UpdateMessageAsync(long messageId, string message, CancellationToken cancellationToken)
     {
         if (message == null)

@@ -30,6 +30,32 @@ public sealed partial class SqliteRepository
         await incompCmd.ExecuteNonQueryAsync(ct);
     }
 
+    // from SqliteRepository.14.cs: it passes every id to ProcessMessageInTransactionAsync, which only
+    // another version's pieces hold (SqliteRepository.2.cs, .3.cs), and nothing calls it.
+    public async Task ProcessMessagesAsync(IReadOnlyList<long> ids, CancellationToken cancellationToken)
+    {
+        // An empty list returns before any connection is opened.
+        if (ids.Count == 0)
+            return;
+
+        await using var connection = new SqliteConnection(ConnectionString);
+        await connection.OpenAsync(cancellationToken);
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
+
+        foreach (var id in ids)
+        {
+            // Checked between messages so that a cancelled batch stops early and the transaction
+            // is left uncommitted.
+            cancellationToken.ThrowIfCancellationRequested();
+            await ProcessMessageInTransactionAsync(connection, transaction, id, cancellationToken);
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+        // The commit runs with CancellationToken.None, so once the final check above has passed,
+        // the token cannot interrupt it.
+        await transaction.CommitAsync(CancellationToken.None);
+    }
+
     // from SqliteRepository.8.cs
     /// <summary>
     /// Runs the reset and then the count on one open connection, so the count reflects the state

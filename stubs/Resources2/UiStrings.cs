@@ -58,6 +58,8 @@ public static class UiStrings
     public static string BCd() => nameof(BCd);
     public static string BCe() => nameof(BCe);
     public static string BCf() => nameof(BCf);
+    public static string BCo() => nameof(BCo);
+    public static string BCP() => nameof(BCP);
     public static string BCp() => nameof(BCp);
     public static string BCq() => nameof(BCq);
     public static string BCr() => nameof(BCr);

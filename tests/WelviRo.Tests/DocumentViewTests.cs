@@ -150,6 +150,30 @@ public class DocumentViewTests : IDisposable
         Assert.Equal(["C2"], mary.Rows.Select(r => r.ControlId));
     }
 
+    [Fact]
+    public void EditOfOneSegmentRepetitionChangesOnlyThatRepetition()
+    {
+        const string raw = "MSH|^~\\&|A|B|C|D|20240101||ORU^R01|1|P|2.5\rOBX|1|NM|GLU||5\rOBX|2|NM|K||4~6\r";
+
+        // As the tree and table edit pass them: the second OBX, the second repetition of its field 5.
+        var edited = SqliteRepository.UpdateFieldInText(raw, "OBX", 5, 0, "9", fieldRepetitionIndex: 2, segmentRepetition: 2);
+
+        Assert.Equal(raw.Replace("4~6", "4~9"), edited);
+    }
+
+    [Fact]
+    public void RecordedTimelineEntriesHaveTheirOwnIdAndTime()
+    {
+        var before = DateTime.Now;
+        // As ActivityTimelineService.Record makes them.
+        var first = new ActivityEntry { Category = "Edit", Description = "a" };
+        var second = new ActivityEntry { Category = "Edit", Description = "b" };
+
+        Assert.False(string.IsNullOrEmpty(first.Id));
+        Assert.NotEqual(first.Id, second.Id);
+        Assert.InRange(first.Timestamp, before, DateTime.Now);
+    }
+
 #if WELVIRO_WPF_RUNTIME // the converter is a WPF IValueConverter, and PresentationFramework does not load on Linux
     [Fact]
     public void CustomColumnShowsTheRowValueForItsPath()
