@@ -75,6 +75,8 @@ namespace WelviRo
             catch
             {
             }
+            // Sent once the answer is known: when the process is ending, the send is waited for.
+            global::App.Diagnostics.CrashReporter.Report(Resources2.UiStrings.S(), e.Exception, !e.Handled);
         }
         /// <summary>
         /// Covers exceptions outside the dispatcher. The process can't be kept alive here; the
@@ -85,6 +87,7 @@ namespace WelviRo
             if (e.ExceptionObject is Exception ex)
             {
                 AppLogger.Fatal("Unhandled background exception", ex);
+                global::App.Diagnostics.CrashReporter.Report(Resources2.UiStrings.S(), ex, e.IsTerminating);
 
                 if (e.IsTerminating)
                 {
@@ -107,14 +110,18 @@ namespace WelviRo
             System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
         {
             AppLogger.Fatal("Unobserved task exception", e.Exception);
+            global::App.Diagnostics.CrashReporter.Report(Resources2.UiStrings.S(), e.Exception, false);
             e.SetObserved(); // Prevent the process from terminating
         }
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
             // Applied before any window is created, so the first window renders in the saved
-            // theme.
-            ApplyTheme(SettingsService.Load().Theme);
+            // theme, text size and colours.
+            var settings = SettingsService.Load();
+            ApplyTheme(settings.Theme);
+            ApplyTextSize(settings.TextSizePercent);
+            SettingsWindow.ApplyColors(settings.SegmentNameColor, settings.DelimiterColor);
             Hl7FieldNames.InitializeNHapiAsync();
             UpdateService.CleanupOldDownloads();
 

@@ -299,7 +299,7 @@ public partial class MainWindow : Window
             first = false;
 
             // A group holding only one file is shown as a plain entry and opened through
-            // RecentFile_Click.
+            // OnOpenRecentFileEntryClick, which also reconnects remote entries.
             var isMultiFileSet = entry.GroupFiles != null && entry.GroupFiles.Count > 1;
             if (isMultiFileSet)
             {
@@ -342,7 +342,7 @@ public partial class MainWindow : Window
                     Tag = entry
                 };
 
-                item.Click += RecentFile_Click;
+                item.Click += OnOpenRecentFileEntryClick;
                 RecentFilesMenuItem.Items.Add(item);
             }
         }

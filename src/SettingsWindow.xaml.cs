@@ -328,42 +328,11 @@ namespace WelviRo
         }
 
         // Applies color changes to application resources for live preview (wrapped in try-catch for safety).
-        // The segment name color also overrides the high-contrast accent alias so surfaces keyed
-        // off either resource reflect the chosen color without an app restart.
         private void ApplyColorPreview()
         {
             try
             {
-                // Top-level application resources take precedence over merged theme dictionaries,
-                // so writing a key here overrides the theme brush for every DynamicResource user.
-                if (!string.IsNullOrEmpty(_segmentNameColor))
-                {
-                    var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_segmentNameColor));
-                    // Frozen because the same brush instance is shared by two resource keys and
-                    // many elements.
-                    brush.Freeze();
-                    System.Windows.Application.Current.Resources["AccentBrush"] = brush;
-                    System.Windows.Application.Current.Resources["AccentBrushHighContrast"] = brush;
-                }
-                else
-                {
-                    // Removing the runtime override re-exposes the theme-defined values.
-                    System.Windows.Application.Current.Resources.Remove("AccentBrush");
-                    // Both keys are removed together so the high-contrast alias does not keep an
-                    // old custom colour after a reset.
-                    System.Windows.Application.Current.Resources.Remove("AccentBrushHighContrast");
-                }
-
-                if (!string.IsNullOrEmpty(_delimiterColor))
-                {
-                    var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(_delimiterColor));
-                    brush.Freeze();
-                    System.Windows.Application.Current.Resources["SyntaxDelimiterBrush"] = brush;
-                }
-                else
-                {
-                    System.Windows.Application.Current.Resources.Remove("SyntaxDelimiterBrush");
-                }
+                ApplyColors(_segmentNameColor, _delimiterColor);
 
                 // Refresh syntax highlighting on any open viewer to show changes immediately.
                 (Owner as MainWindow)?.RefreshActiveSyntaxHighlights();
@@ -371,6 +340,43 @@ namespace WelviRo
             catch
             {
                 // Silently ignore errors — colors will apply correctly on next app launch
+            }
+        }
+
+        // The segment name color also overrides the high-contrast accent alias so surfaces keyed
+        // off either resource reflect the chosen color without an app restart. App applies the
+        // saved colors at start the same way.
+        internal static void ApplyColors(string? segmentNameColor, string? delimiterColor)
+        {
+            // Top-level application resources take precedence over merged theme dictionaries,
+            // so writing a key here overrides the theme brush for every DynamicResource user.
+            if (!string.IsNullOrEmpty(segmentNameColor))
+            {
+                var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(segmentNameColor));
+                // Frozen because the same brush instance is shared by two resource keys and
+                // many elements.
+                brush.Freeze();
+                System.Windows.Application.Current.Resources["AccentBrush"] = brush;
+                System.Windows.Application.Current.Resources["AccentBrushHighContrast"] = brush;
+            }
+            else
+            {
+                // Removing the runtime override re-exposes the theme-defined values.
+                System.Windows.Application.Current.Resources.Remove("AccentBrush");
+                // Both keys are removed together so the high-contrast alias does not keep an
+                // old custom colour after a reset.
+                System.Windows.Application.Current.Resources.Remove("AccentBrushHighContrast");
+            }
+
+            if (!string.IsNullOrEmpty(delimiterColor))
+            {
+                var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(delimiterColor));
+                brush.Freeze();
+                System.Windows.Application.Current.Resources["SyntaxDelimiterBrush"] = brush;
+            }
+            else
+            {
+                System.Windows.Application.Current.Resources.Remove("SyntaxDelimiterBrush");
             }
         }
 

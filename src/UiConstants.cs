@@ -7,9 +7,10 @@ public static class ResourceKeys
 {
     public const string HighlightFieldMatch = "HighlightFieldMatchBrush";
     public const string HighlightCurrentFieldMatch = "HighlightCurrentFieldMatchBrush";
-    public const string SyntaxSegmentName = "SyntaxSegmentNameBrush";
+    // The segment-name and delimiter colours are the ones Settings writes.
+    public const string SyntaxSegmentName = "AccentBrush";
     public const string SyntaxHeaderSegmentName = "SyntaxHeaderSegmentNameBrush";
-    public const string SyntaxFieldSeparator = "SyntaxFieldSeparatorBrush";
+    public const string SyntaxFieldSeparator = "SyntaxDelimiterBrush";
 }
 
 /// <summary>App-wide user-interface constants.</summary>

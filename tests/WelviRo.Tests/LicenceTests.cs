@@ -233,4 +233,17 @@ public sealed class LicenceTests : IDisposable
         Assert.Equal(service.SessionId, events[2].Session);
         Assert.All(bodies, b => Assert.Contains("machine-1", b));
     }
+
+#if WELVIRO_WPF_RUNTIME // CrashReporter hands reports to App.Diagnostics: App is a WPF Application, which does not load on Linux
+    [Fact]
+    public void UnhandledExceptionReachesTheDiagnosticsServerAsAReport()
+    {
+        Environment.SetEnvironmentVariable("WELVIRO_DIAG_TEST_ENDPOINT", _server.BaseAddress + "/api/app-diagnostics.php");
+
+        // What App's handlers do with an exception nobody caught while the process ends.
+        global::App.Diagnostics.CrashReporter.Report(UiStrings.S(), new InvalidOperationException("boom"), wait: true);
+
+        Assert.Contains(_server.Posts, p => p.Path.Contains("diagnostics") && p.Body.Contains(nameof(InvalidOperationException)));
+    }
+#endif
 }

@@ -135,6 +135,13 @@ public sealed class SettingsTests : IDisposable
     // The help window's view model needs WPF even to be built, so the shipped topics are read here the way
     // its LoadTopics reads them: the table of contents and each page under the names the code asks for.
     [Fact]
+    public void MessageTextHighlightReadsTheColoursSettingsWrites()
+    {
+        // SettingsWindow writes the chosen segment-name and delimiter colours under these keys.
+        Assert.Equal(("AccentBrush", "SyntaxDelimiterBrush"), (ResourceKeys.SyntaxSegmentName, ResourceKeys.SyntaxFieldSeparator));
+    }
+
+    [Fact]
     public void ShippedHelpTopicsHoldThePagesTheProgramOpensByName()
     {
         static string? Read(string path)
