@@ -267,9 +267,11 @@ public partial class ReceiveWindow : Window
             stream.ReadTimeout = 300_000;
             stream.WriteTimeout = 30_000;
 
+            // One reader per client: frames that arrive together wait in it for the next read.
+            var reader = new MllpConnection(stream);
             while (!ct.IsCancellationRequested && client.Connected)
             {
-                var message = await ReadMllpMessageAsync(stream, ct);
+                var message = await ReadMllpMessageAsync(reader, ct);
                 if (message is null)
                     break;
 
@@ -343,55 +345,17 @@ public partial class ReceiveWindow : Window
         }
     }
 
-    // Returns after the first complete MLLP frame, or null when the stream ends.
-    // The caller loops for further messages.
-    private async Task<string?> ReadMllpMessageAsync(NetworkStream stream, CancellationToken ct)
+    // Returns the client's next complete MLLP frame, or null when the stream ends. The caller
+    // loops for further messages.
+    private static async Task<string?> ReadMllpMessageAsync(MllpConnection reader, CancellationToken ct)
     {
-        var buffer = new byte[4096];
-        var messageBytes = new MemoryStream();
-        bool inMessage = false;
-
-        while (true)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-
-            int bytesRead;
-            try
-            {
-                bytesRead = await stream.ReadAsync(buffer, ct);
-            }
-            catch (IOException)
-            {
-                return null;
-            }
-
-            if (bytesRead == 0)
-                return null;
-
-            NetworkUsageTracker.ReportBytesReceived(bytesRead);
-
-            for (int i = 0; i < bytesRead; i++)
-            {
-                var b = buffer[i];
-
-                if (!inMessage)
-                {
-                    if (b == MLLP_START)
-                    {
-                        inMessage = true;
-                        messageBytes.SetLength(0);
-                    }
-                    continue;
-                }
-
-                if (b == MLLP_END_1)
-                {
-                    inMessage = false;
-                    return Encoding.UTF8.GetString(messageBytes.ToArray());
-                }
-
-                messageBytes.WriteByte(b);
-            }
+            return (await reader.A(Timeout.Infinite, MllpReadMode.Acknowledgement, ct)).Text;
+        }
+        catch (IOException)
+        {
+            return null;
         }
     }
 

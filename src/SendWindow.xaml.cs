@@ -829,6 +829,7 @@ public partial class SendWindow : Window
                 // the wait, so cancel still works while paused.
                 while (_isPaused) { await Task.Delay(100, ct); ct.ThrowIfCancellationRequested(); }
 
+                bool skipped = false;
                 while (true)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -876,8 +877,8 @@ public partial class SendWindow : Window
                         client?.Dispose();
                         client = null;
 
-                        // Yes resends the same message. No counts an error and returns, ending
-                        // this batch with the remaining messages unsent.
+                        // Yes resends the same message. No counts an error and goes on with the
+                        // next message.
                         if (ShowNakDialog(nakEx.NakDetails) == MessageBoxResult.Yes)
                         {
                             _retryCount++;
@@ -897,7 +898,8 @@ public partial class SendWindow : Window
                             $"{_sentCount:N0} / {totalCount:N0} ({Pluralizer.ChooseForm(totalCount, StringTable.aEl(), null)})" +
                             $", {Pluralizer.FormatWithCount(_errorCount, "error", null)}";
                         ProgressLabel.Text = "Message skipped due to NAK.";
-                        return;
+                        skipped = true;
+                        break;
                     }
                     catch (Exception ex)
                     {
@@ -943,8 +945,11 @@ public partial class SendWindow : Window
                     }
                 }
 
+                if (skipped)
+                    continue;
+
                 // Reached only after a success broke out of the inner loop.
-                ProgressBar.Value = _sentCount;
+                ProgressBar.Value = _sentCount + _errorCount;
                 ProgressDetail.Text = SentDetail(totalCount);
                 ProgressLabel.Text = $"Sending to {host}:{port}…";
                 StatusLabel.Text = "";

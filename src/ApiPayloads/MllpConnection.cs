@@ -41,7 +41,7 @@ internal class MllpConnection
     internal int A() => _frames.Count;
 
     /// <summary>
-    /// Returns the next frame. When timeoutSeconds pass without one, a TimeoutException is thrown;
+    /// Returns the next frame. When timeoutSeconds (Timeout.Infinite: no limit) pass without one, a TimeoutException is thrown;
     /// in Message mode a frame that had begun is returned incomplete instead. When the peer closes
     /// first, an ExchangeAbortedException is thrown; in Message mode a begun frame is returned
     /// incomplete. A cancel by the caller surfaces as OperationCanceledException.
@@ -49,7 +49,7 @@ internal class MllpConnection
     internal async Task<MllpReadResult> A(int timeoutSeconds, global::WelviRo.MllpReadMode mode, CancellationToken cancelToken)
     {
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancelToken);
-        timeout.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
+        timeout.CancelAfter(timeoutSeconds == Timeout.Infinite ? Timeout.InfiniteTimeSpan : TimeSpan.FromSeconds(timeoutSeconds));
         while (_frames.Count == 0)
         {
             int read;
