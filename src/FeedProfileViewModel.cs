@@ -208,7 +208,7 @@ public sealed class FeedProfileViewModel : INotifyPropertyChanged
     /// <summary>
     /// With nothing selected the whole profile shows again. Otherwise the type panel is counted over
     /// the selected facilities, the facility panel over the selected types, and the total and the
-    /// hours over both.
+    /// hours over both; segments are counted for the whole profile only.
     /// </summary>
     private async Task ApplySelectionAsync()
     {
@@ -242,7 +242,7 @@ public sealed class FeedProfileViewModel : INotifyPropertyChanged
                         ProfileRow? row = named.GetValueOrDefault(key);
                         return (row?.Value ?? key, count, row?.DistinctSpellings ?? 1, row?.Spellings ?? "", notSent, empty);
                     }).ToList(),
-                    hours);
+                    hours, []);
             });
             Show(selected);
         }
@@ -285,6 +285,20 @@ public sealed class FeedProfileViewModel : INotifyPropertyChanged
                 entry.Labels, entry.Spellings);
         }
 
+        // How many messages hold each segment, and how often one message repeats it.
+        var segments = new Dictionary<string, (long Messages, long Occurrences, long Max)>(StringComparer.Ordinal);
+        await foreach (var (_, raw) in _repo.StreamRawMessagesAsync("", null, ct))
+        {
+            char separator = Hl7EncodingCharacters.FromMessage(raw).FieldSeparator;
+            foreach (var names in raw.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+                .Select(line => line.Split(separator)[0]).Where(name => name.Length > 0).GroupBy(name => name, StringComparer.Ordinal))
+            {
+                var (messages, occurrences, max) = segments.GetValueOrDefault(names.Key);
+                long count = names.Count();
+                segments[names.Key] = (messages + 1, occurrences + count, Math.Max(max, count));
+            }
+        }
+
         string span = summary.FirstTimestamp.Length == 0
             ? ""
             : FormatTimestamp(summary.FirstTimestamp) + " to " + FormatTimestamp(summary.LastTimestamp);
@@ -294,16 +308,17 @@ public sealed class FeedProfileViewModel : INotifyPropertyChanged
             facilities.Values.Select(f => (
                 f.Labels.OrderByDescending(l => l.Value).ThenBy(l => l.Key, StringComparer.Ordinal).First().Key,
                 f.Count, f.Spellings.Count, string.Join(", ", f.Spellings.Order(StringComparer.Ordinal)), f.NotSent, f.Empty)).ToList(),
-            hours);
+            hours, segments.Select(s => (s.Key, s.Value.Messages, s.Value.Occurrences, s.Value.Max)).ToList());
     }
 
     /// <summary>
     /// Rows in count order with their share of the total, and one bucket per hour from the first to
-    /// the last busy hour, the hours with no message marked as gaps.
+    /// the last busy hour, the hours with no message marked as gaps. Segments go in the order of the
+    /// messages holding them.
     /// </summary>
     private static FeedProfileSnapshot BuildSnapshot(long total, string span, string files, List<CountedValue> types,
         List<(string Label, long Count, int Spellings, string SpellingList, long NotSent, long Empty)> facilities,
-        List<CountedValue> hourCounts)
+        List<CountedValue> hourCounts, List<(string Segment, long Messages, long Occurrences, long Max)> segments)
     {
         double Share(long count) => total > 0 ? (double)count / total : 0;
         string Percent(long count) => Share(count).ToString("P1", CultureInfo.CurrentCulture);
@@ -324,6 +339,10 @@ public sealed class FeedProfileViewModel : INotifyPropertyChanged
             if (TryParseHour(hour.Value) is DateTime time)
                 byHour[time] = byHour.GetValueOrDefault(time) + hour.Count;
         }
+        List<SegmentStatRow> segmentRows = segments
+            .OrderByDescending(g => g.Messages).ThenBy(g => g.Segment, StringComparer.Ordinal)
+            .Select(g => new SegmentStatRow(g.Segment, g.Messages, Share(g.Messages), Percent(g.Messages), g.Occurrences, (double)g.Occurrences / g.Messages, g.Max))
+            .ToList();
         List<HourBucket> buckets = [];
         string gapSummary = "";
         if (byHour.Count > 0)
@@ -336,7 +355,7 @@ public sealed class FeedProfileViewModel : INotifyPropertyChanged
             }
             gapSummary = FormatGap(buckets.Count(b => b.IsGap), buckets.Count, first, last);
         }
-        return new FeedProfileSnapshot(total, span, files, typeRows, facilityRows, [], buckets, gapSummary);
+        return new FeedProfileSnapshot(total, span, files, typeRows, facilityRows, segmentRows, buckets, gapSummary);
     }
 
     private static string FormatTimestamp(string timestamp) =>

@@ -57,7 +57,7 @@ namespace WelviRo
 
         /// <summary>Adds a source file to the event type, compressing it once at import so it
         /// never needs recompressing at save.</summary>
-        private async Task AddSourceFileAsync(string filePath, EventTypeSourceFiles eventType, CancellationToken ct)
+        internal async Task AddSourceFileAsync(string filePath, EventTypeSourceFiles eventType, CancellationToken ct)
         {
             // Classify the file on its content, not the filename — an HL7 interface file has no
             // extension.
@@ -125,7 +125,7 @@ namespace WelviRo
 
         /// <summary>Loads a spec document and extracts its text. Both the file bytes and the
         /// extracted text are kept on the spec document.</summary>
-        private async Task AddSpecFileAsync(string filePath, CancellationToken ct)
+        internal async Task AddSpecFileAsync(string filePath, CancellationToken ct)
         {
             // The flag is cleared in finally on every path, including the size-limit return and
             // failures.

@@ -320,7 +320,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
 
         // This is worked out once, outside the loop, so every match call gets the same answer to
         // whether any extracted field carries message types at all.
-        var anyHasMessageTypes = ExtractedFields.Any(f => f.MessageTypes.Count > 0);
+        var anyHasMessageTypes = ExtractedFields.Any(f => f.MessageTypes is { Count: > 0 });
 
         foreach (var eventType in selectedTypes)
         {

@@ -1,6 +1,7 @@
 /*
  * The interface planner's window in its plainest form: the view model's steps, lists and
- * commands, with the saved plans listed on opening.
+ * commands, with the saved plans listed on opening, and file dialogs that add a spec document and
+ * source files.
  */
 using System.IO;
 using System.Windows;
@@ -33,6 +34,26 @@ public partial class InterfacePlannerWindow : Window
     private void Back_Click(object sender, RoutedEventArgs e) => vm.GoBack();
 
     private async void Next_Click(object sender, RoutedEventArgs e) => await vm.GoNextAsync();
+
+    private async void AddSpec_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog();
+        if (dialog.ShowDialog(this) == true)
+            await vm.AddSpecFileAsync(dialog.FileName, CancellationToken.None);
+    }
+
+    // The files go to the event type of the set the button stands in; a file that is not HL7 is reported.
+    private async void AddSource_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is not EventTypeSourceFiles set) return;
+        var dialog = new OpenFileDialog { Multiselect = true };
+        if (dialog.ShowDialog(this) != true) return;
+        foreach (var file in dialog.FileNames)
+        {
+            try { await vm.AddSourceFileAsync(file, set, CancellationToken.None); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, "Add source files", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        }
+    }
 
     private async void Extract_Click(object sender, RoutedEventArgs e) => await vm.ExtractFromDocumentAsync();
 

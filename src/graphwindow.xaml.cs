@@ -135,7 +135,7 @@ namespace WelviRo
         private void ConfigureChartStyle()
         {
             var plot = WpfPlot1.Plot;
-            PlotHelper.ApplyPlotTheme(plot, "WindowBackgroundBrush", "#1E1E1E");
+            PlotHelper.ApplyPlotTheme(plot, null, null);
             WpfPlot1.Refresh();
         }
 
@@ -202,7 +202,7 @@ namespace WelviRo
             {
                 var plot = WpfPlot1.Plot;
                 ClearPlot(plot);
-                PlotHelper.ApplyPlotTheme(plot, "WindowBackgroundBrush", "#1E1E1E");
+                PlotHelper.ApplyPlotTheme(plot, null, null);
                 WpfPlot1.Refresh();
                 return;
             }
@@ -259,7 +259,7 @@ namespace WelviRo
         {
             var plot = WpfPlot1.Plot;
             ClearPlot(plot);
-            PlotHelper.ApplyPlotTheme(plot, "WindowBackgroundBrush", "#1E1E1E");
+            PlotHelper.ApplyPlotTheme(plot, null, null);
             
             if (_vm.SelectedSeries.Count == 0 || ysList == null || ysList.Count == 0)
             {

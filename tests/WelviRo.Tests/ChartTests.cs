@@ -74,6 +74,21 @@ public sealed class ChartTests : IDisposable
     }
 
     [Fact]
+    public async Task FeedProfileListsEachSegmentWithTheMessagesHoldingIt()
+    {
+        using var repo = await StoreAsync();
+        await repo.InsertSingleMessageAsync(Msg("ORU^R01", "C6", "20240105110500", "LAB") + "OBX|1|NM|GLU||5\rOBX|2|NM|K||4\r", "more.hl7");
+        var vm = new FeedProfileViewModel(repo, new FeedProfileCache());
+
+        await vm.LoadAsync(CancellationToken.None, reset: false);
+
+        Assert.Equal([("MSH", 6L), ("PID", 6L), ("OBX", 1L)], vm.Segments.Select(s => (s.Segment, s.Messages)));
+        // OBX stands twice in its one message; MSH once in each.
+        Assert.Equal((2.0, 2L), (vm.Segments[2].AverageRepeats, vm.Segments[2].MaxRepeats));
+        Assert.False(vm.Segments[0].Repeats);
+    }
+
+    [Fact]
     public async Task SecondProfileOfTheDocumentComesFromItsCacheUntilRefreshed()
     {
         using var repo = await StoreAsync();

@@ -128,6 +128,28 @@ public class PlannerTests
         Assert.True(vm.HasSavedPlans);
     }
 
+    [Fact]
+    public async Task SourceFilesAddedToAnEventTypeCountTheirMessagesAndANonHl7FileIsRefused()
+    {
+        FreshDataRoot();
+        using var vm = new InterfacePlannerViewModel();
+        var set = new EventTypeSourceFiles(new PlanEventType { EventType = "ADT", IsSelected = true });
+        string dir = Directory.CreateTempSubdirectory("planner-sources").FullName;
+        // An interface file often has no extension: it is classified on its content.
+        string feed = Path.Combine(dir, "adt-feed");
+        File.WriteAllText(feed, "MSH|^~\\&|APP|FAC|REC|RFAC|20240101120000||ADT^A04|1|P|2.5\rPID|1\r\n" +
+            "MSH|^~\\&|APP|FAC|REC|RFAC|20240101120100||ADT^A04|2|P|2.5\rPID|1\r\n");
+        string notes = Path.Combine(dir, "notes.txt");
+        File.WriteAllText(notes, "interface notes");
+
+        await vm.AddSourceFileAsync(feed, set, CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidDataException>(() => vm.AddSourceFileAsync(notes, set, CancellationToken.None));
+
+        var added = Assert.Single(set.Files);
+        Assert.Equal(("adt-feed", 2), (added.FileName, added.MessageCount));
+        Assert.Equal(2, set.TotalMessageCount);
+    }
+
 #if WELVIRO_WPF_RUNTIME // RunAnalysisAsync reads App.s: App is a WPF Application, which does not load on Linux
     [Fact]
     public async Task AnalysingTheSourceFindsMatchesAValueToTranslateAndAMissingFieldAndKeepsThem()
