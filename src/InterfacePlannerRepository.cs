@@ -108,6 +108,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         await ExecAsync(connection, @"CREATE TABLE IF NOT EXISTS plan_source_files (
             Id TEXT PRIMARY KEY, PlanId TEXT NOT NULL, EventTypeId TEXT, Filename TEXT NOT NULL,
             OriginalPath TEXT NOT NULL, FileType TEXT NOT NULL, Content TEXT, SortOrder INTEGER NOT NULL,
+            MessageCount INTEGER NOT NULL DEFAULT 0,
             FOREIGN KEY (PlanId) REFERENCES plans(Id) ON DELETE CASCADE
         )", ct).ConfigureAwait(false);
         // FieldNumber, ComponentNumber and SubComponentNumber are nullable here, but the save
@@ -791,7 +792,8 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             }
         }
 
-        // AcceptableValues is parsed as a JSON string list whenever the column is not NULL. The
+        // AcceptableValues is parsed as a JSON string list whenever the column holds text; NULL and
+        // the empty string a null list is saved as both give null. The
         // MessageTypes value already read above is placed into the new field.
         return new SpecField
         {
@@ -809,7 +811,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             MaxLength = reader.IsDBNull(reader.GetOrdinal(_colMaxLength)) ? null : reader.GetInt32(reader.GetOrdinal(_colMaxLength)),
             Optionality = ParseFieldOptionality(reader.GetString(reader.GetOrdinal(_colOptionality))),
             IsRepeating = reader.GetInt32(reader.GetOrdinal(_colIsRepeating)) != 0,
-            AcceptableValues = acceptableValuesJson != null ? JsonSerializer.Deserialize<List<string>>(acceptableValuesJson, jsonOptions) : null,
+            AcceptableValues = !string.IsNullOrEmpty(acceptableValuesJson) ? JsonSerializer.Deserialize<List<string>>(acceptableValuesJson, jsonOptions) : null,
             ValueTable = reader.IsDBNull(reader.GetOrdinal(_colValueTable)) ? null : reader.GetString(reader.GetOrdinal(_colValueTable)),
             Notes = reader.IsDBNull(reader.GetOrdinal(_colNotes)) ? null : reader.GetString(reader.GetOrdinal(_colNotes)),
             UserEdited = reader.GetInt32(reader.GetOrdinal(_colUserEdited)) != 0,
@@ -822,15 +824,15 @@ public sealed partial class InterfacePlannerRepository : IDisposable
 
     /// <summary>
     /// Upsert keyed on Id. PlanId is kept from the first insert, and the event type, name, path,
-    /// type, content and order are replaced.
+    /// type, content, order and message count are replaced.
     /// </summary>
     public async Task SaveSourceFileAsync(SourceFile file, CancellationToken ct = default)
     {
         var connection = OpenConnection();
         var cmd = connection.CreateCommand();
-        cmd.CommandText = @"INSERT INTO plan_source_files (Id, PlanId, EventTypeId, Filename, OriginalPath, FileType, Content, SortOrder)
-            VALUES (@Id, @PlanId, @EventTypeId, @Filename, @OriginalPath, @FileType, @Content, @SortOrder)
-            ON CONFLICT(Id) DO UPDATE SET EventTypeId=excluded.EventTypeId, Filename=excluded.Filename, OriginalPath=excluded.OriginalPath, FileType=excluded.FileType, Content=excluded.Content, SortOrder=excluded.SortOrder";
+        cmd.CommandText = @"INSERT INTO plan_source_files (Id, PlanId, EventTypeId, Filename, OriginalPath, FileType, Content, SortOrder, MessageCount)
+            VALUES (@Id, @PlanId, @EventTypeId, @Filename, @OriginalPath, @FileType, @Content, @SortOrder, @MessageCount)
+            ON CONFLICT(Id) DO UPDATE SET EventTypeId=excluded.EventTypeId, Filename=excluded.Filename, OriginalPath=excluded.OriginalPath, FileType=excluded.FileType, Content=excluded.Content, SortOrder=excluded.SortOrder, MessageCount=excluded.MessageCount";
         cmd.Parameters.AddWithValue("@Id", file.Id);
         cmd.Parameters.AddWithValue("@PlanId", file.PlanId);
         cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.GetValue(file.EventTypeId));
@@ -839,6 +841,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         cmd.Parameters.AddWithValue("@FileType", file.FileType.ToString());
         cmd.Parameters.AddWithValue("@Content", InterfacePlannerRepository.GetValue(file.Content));
         cmd.Parameters.AddWithValue("@SortOrder", file.SortOrder);
+        cmd.Parameters.AddWithValue("@MessageCount", file.MessageCount);
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
@@ -853,12 +856,12 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         var cmd = connection.CreateCommand();
         if (string.IsNullOrWhiteSpace(eventTypeId))
         {
-            cmd.CommandText = "SELECT Id, PlanId, EventTypeId, Filename, OriginalPath, FileType, Content, SortOrder FROM plan_source_files WHERE PlanId = @PlanId ORDER BY SortOrder";
+            cmd.CommandText = "SELECT Id, PlanId, EventTypeId, Filename, OriginalPath, FileType, Content, SortOrder, MessageCount FROM plan_source_files WHERE PlanId = @PlanId ORDER BY SortOrder";
             cmd.Parameters.AddWithValue("@PlanId", planId);
         }
         else
         {
-            cmd.CommandText = "SELECT Id, PlanId, EventTypeId, Filename, OriginalPath, FileType, Content, SortOrder FROM plan_source_files WHERE PlanId = @PlanId AND (EventTypeId = @ETid OR EventTypeId = '' OR EventTypeId IS NULL) ORDER BY SortOrder";
+            cmd.CommandText = "SELECT Id, PlanId, EventTypeId, Filename, OriginalPath, FileType, Content, SortOrder, MessageCount FROM plan_source_files WHERE PlanId = @PlanId AND (EventTypeId = @ETid OR EventTypeId = '' OR EventTypeId IS NULL) ORDER BY SortOrder";
             cmd.Parameters.AddWithValue("@PlanId", planId);
             cmd.Parameters.AddWithValue("@ETid", eventTypeId);
         }
@@ -877,7 +880,8 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 OriginalPath = reader.GetString(4),
                 FileType = Enum.TryParse<SourceFileType>(reader.GetString(5), out var t) ? t : SourceFileType.RawHl7Example,
                 Content = reader.IsDBNull(6) ? null : reader.GetString(6),
-                SortOrder = reader.GetInt32(7)
+                SortOrder = reader.GetInt32(7),
+                MessageCount = reader.GetInt32(8)
             });
         }
 

@@ -120,7 +120,7 @@ namespace WelviRo
             // The total is recomputed only after the add, so it includes the new file.
             eventType.UpdateTotalMessageCount();
 
-            OnPropertyChanged(Loc.Str("StatusSourcesUpdated"));
+            OnPropertyChanged(nameof(CanGoNext));
         }
 
         /// <summary>Loads a spec document and extracts its text. Both the file bytes and the
@@ -240,7 +240,7 @@ namespace WelviRo
         }
 
         /// <summary>Deletes a saved plan; when it is the open plan, a new plan is started.</summary>
-        private async Task DeletePlanAsync(InterfacePlan plan)
+        internal async Task DeletePlanAsync(InterfacePlan plan)
         {
             // The repository delete runs first. If it throws, the list and the open plan are left
             // as they were.

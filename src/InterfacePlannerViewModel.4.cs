@@ -79,6 +79,13 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
         return await planRepository.LoadAllSpecDocumentSummariesAsync(cancellationToken);
     }
 
+    /// <summary>Adds a copy of an earlier plan's spec document, with its extracted text, to this plan.</summary>
+    internal void ReuseSpecDocument(SpecDocument document)
+    {
+        SpecDocuments.Add(new SpecDocument { PlanId = activePlan?.Id ?? "", FileName = document.FileName, FileType = document.FileType, ExtractedText = document.ExtractedText });
+        OnPropertyChanged(nameof(CanGoNext));
+    }
+
     public async Task AdvanceStepAsync()
     {
         if (CanGoNext && CurrentStep < TotalSteps)

@@ -24,7 +24,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
     /// Loads the stored plan and fills event types, spec documents, extracted fields,
     /// example messages, source file sets and analysis results.
     /// </summary>
-    private async Task OpenPlanAsync(InterfacePlan plan)
+    internal async Task OpenPlanAsync(InterfacePlan plan)
     {
         // If the plan cannot be loaded, the method returns before clearing anything, so the screen
         // keeps its previous contents.
@@ -141,7 +141,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
     /// Clears stored spec fields and analysis results, re-runs the AI extraction and
     /// restores the saved settings of each event type before saving the plan.
     /// </summary>
-    private async Task RefreshPlanAsync()
+    internal async Task RefreshPlanAsync()
     {
         // Both checks run before anything is deleted, so a failed check leaves stored data intact.
         if (!EnsureLicenseKey()) return;

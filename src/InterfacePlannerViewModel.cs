@@ -221,13 +221,13 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
     /// <summary>
     /// Commits the current step and advances to the next. When leaving step 1, all
     /// specification documents are first extracted to plain text and the selected event
-    /// types are saved.
+    /// types are saved; the step then moves on as AdvanceStepAsync moves it.
     /// </summary>
     public async Task GoNextAsync()
     {
         // Leaving step 1 does extra work before the step changes. Text extraction is awaited
         // first, then the ticked event types are saved, and only after that does the step number
-        // move on.
+        // move on, starting extraction on step 2 and filling the source file sets on step 3.
         if (CurrentStep == 1)
         {
             System.Diagnostics.Debug.WriteLine("[GoNextAsync] leaving step 1 — saving (refresh, not replace)");
@@ -235,7 +235,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
             EnsureAllSelectedEventTypesSaved();
         }
 
-        CurrentStep++;
+        await AdvanceStepAsync();
     }
 
     #endregion

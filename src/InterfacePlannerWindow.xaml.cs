@@ -1,10 +1,12 @@
 /*
  * The interface planner's window in its plainest form: the view model's steps, lists and
- * commands, with the saved plans listed on opening, and file dialogs that add a spec document and
- * source files.
+ * commands, with the saved plans listed on opening and on the way home (open, refresh, delete),
+ * file dialogs that add a spec document and source files, and each step's remove, reuse and
+ * go-to actions.
  */
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Win32;
 
 namespace WelviRo;
@@ -23,7 +25,34 @@ public partial class InterfacePlannerWindow : Window
 
     private void Window_Closed(object? sender, EventArgs e) => vm.Dispose();
 
-    private void Home_Click(object sender, RoutedEventArgs e) => vm.GoHome();
+    // Plans saved since the window opened are listed again on the way home.
+    private async void Home_Click(object sender, RoutedEventArgs e)
+    {
+        vm.GoHome();
+        await vm.LoadExistingPlansAsync();
+    }
+
+    private async void OpenPlan_Click(object sender, RoutedEventArgs e)
+    {
+        if (vm.SelectedExistingPlan is not { } plan) return;
+        await vm.OpenPlanAsync(plan);
+        vm.EnterWizard();
+    }
+
+    private async void RefreshPlan_Click(object sender, RoutedEventArgs e)
+    {
+        if (vm.SelectedExistingPlan is not { } plan) return;
+        await vm.OpenPlanAsync(plan);
+        vm.EnterWizard();
+        await vm.RefreshPlanAsync();
+    }
+
+    private async void DeletePlan_Click(object sender, RoutedEventArgs e)
+    {
+        if (vm.SelectedExistingPlan is { } plan
+            && MessageBox.Show(this, $"Delete the plan \"{plan.Name}\"?", "Delete plan", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            await vm.DeletePlanAsync(plan);
+    }
 
     private void NewPlan_Click(object sender, RoutedEventArgs e)
     {
@@ -42,6 +71,24 @@ public partial class InterfacePlannerWindow : Window
             await vm.AddSpecFileAsync(dialog.FileName, CancellationToken.None);
     }
 
+    private void RemoveSpec_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is SpecDocument document) vm.RemoveSpecDocument(document);
+    }
+
+    // The spec documents of the saved plans, each offered with its plan's name.
+    private async void ReuseSpec_Click(object sender, RoutedEventArgs e)
+    {
+        var menu = new ContextMenu { PlacementTarget = (UIElement)sender };
+        foreach (var (document, planName) in await vm.GetReusableSpecDocumentsAsync())
+        {
+            var item = new MenuItem { Header = $"{document.FileName} ({planName})" };
+            item.Click += (_, _) => vm.ReuseSpecDocument(document);
+            menu.Items.Add(item);
+        }
+        menu.IsOpen = true;
+    }
+
     // The files go to the event type of the set the button stands in; a file that is not HL7 is reported.
     private async void AddSource_Click(object sender, RoutedEventArgs e)
     {
@@ -54,6 +101,22 @@ public partial class InterfacePlannerWindow : Window
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "Add source files", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
     }
+
+    private void RemoveSource_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is not SourceFile file) return;
+        vm.RemoveSourceFile(vm.SourceFileSets.First(s => s.Files.Contains(file)), file);
+    }
+
+    private async void RetryAdvanced_Click(object sender, RoutedEventArgs e) => await vm.RetryWithAdvancedAiAsync();
+
+    private async void ClearExtraction_Click(object sender, RoutedEventArgs e) => await vm.ReRunExtractionAsync();
+
+    private void GoToSourceFiles_Click(object sender, RoutedEventArgs e) => vm.GoToSourceFiles();
+
+    private void ReAnalyze_Click(object sender, RoutedEventArgs e) => vm.GoToReAnalyze();
+
+    private void NewSpec_Click(object sender, RoutedEventArgs e) => vm.GoToNewSpec();
 
     private async void Extract_Click(object sender, RoutedEventArgs e) => await vm.ExtractFromDocumentAsync();
 

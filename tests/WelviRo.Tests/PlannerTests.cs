@@ -128,6 +128,75 @@ public class PlannerTests
         Assert.True(vm.HasSavedPlans);
     }
 
+    // A saved plan with a field that has no acceptable values and a source file opens with both.
+    private static async Task<InterfacePlan> SavedPlanAsync()
+    {
+        using var repo = NewRepository();
+        await repo.InitializeAsync();
+        var plan = new InterfacePlan { Name = "ADT out" };
+        var et = new PlanEventType { PlanId = plan.Id, EventType = "ADT", IsSelected = true };
+        var field = Field("PID", 5);
+        (field.PlanId, field.EventTypeId) = (plan.Id, et.Id);
+        await repo.SavePlanAsync(plan);
+        await repo.SaveEventTypeAsync(et);
+        await repo.SaveSpecFieldsAsync(new() { field });
+        await repo.SaveSourceFileAsync(new SourceFile { PlanId = plan.Id, EventTypeId = et.Id, FileName = "adt.hl7", MessageCount = 2 });
+        return plan;
+    }
+
+    [Fact]
+    public async Task OpeningASavedPlanBringsBackItsFieldsAndTheMessageCountOfItsFiles()
+    {
+        await SavedPlanAsync();
+        _ = Proxy;
+        using var vm = new InterfacePlannerViewModel();
+        await vm.InitializePlansAsync();
+
+        await vm.OpenPlanAsync(Assert.Single(vm.ExistingPlans));
+
+        Assert.Null(Assert.Single(vm.ExtractedFields).AcceptableValues);
+        var set = Assert.Single(vm.SourceFileSets);
+        Assert.Equal((2, true), (Assert.Single(set.Files).MessageCount, set.HasReadySource));
+        Assert.Equal(4, vm.CurrentStep);
+    }
+
+    [Fact]
+    public async Task DeletingTheOpenPlanTakesItFromTheListAndTheStoreAndStartsANewOne()
+    {
+        await SavedPlanAsync();
+        _ = Proxy;
+        using var vm = new InterfacePlannerViewModel();
+        await vm.InitializePlansAsync();
+        var plan = Assert.Single(vm.ExistingPlans);
+        await vm.OpenPlanAsync(plan);
+
+        await vm.DeletePlanAsync(plan);
+
+        Assert.Empty(vm.ExistingPlans);
+        Assert.Empty(vm.ExtractedFields);
+        await vm.LoadExistingPlansAsync();
+        Assert.Empty(vm.ExistingPlans);
+    }
+
+    [Fact]
+    public async Task NextFromTheFieldsStepNeedsBothConnectionsAndFillsTheSourceFileSets()
+    {
+        FreshDataRoot();
+        using var vm = new InterfacePlannerViewModel();
+        var et = new PlanEventType { EventType = "ADT", IsSelected = true, InboundConnectionName = "ADT in" };
+        vm.EventTypes.Add(et);
+        vm.ExtractedFields.Add(Field("PID", 5));
+        vm.CurrentStep = 2;
+
+        await vm.GoNextAsync();
+        Assert.Equal(2, vm.CurrentStep);
+        et.OutboundConnectionName = "ADT out";
+        await vm.GoNextAsync();
+
+        Assert.Equal(3, vm.CurrentStep);
+        Assert.Same(et, Assert.Single(vm.SourceFileSets).EventType);
+    }
+
     [Fact]
     public async Task SourceFilesAddedToAnEventTypeCountTheirMessagesAndANonHl7FileIsRefused()
     {
