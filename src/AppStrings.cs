@@ -1,7 +1,7 @@
 /*
  * Texts of the main view model, the reference lookup, the import progress and the definitions
- * window. W looks a dotted key up and WF formats the found text with the caller's arguments; an
- * unknown key comes back as itself.
+ * window (in Dutch, as the window's own texts are). W looks a dotted key up and WF formats the
+ * found text with the caller's arguments; an unknown key comes back as itself.
  */
 using System.Globalization;
 
@@ -35,20 +35,20 @@ public static class AppStrings
 
     private static readonly Dictionary<string, string> Texts = new()
     {
-        ["def.lib"] = "Definition library",
-        ["def.list.unnamed"] = "(unnamed)",
-        ["def.captured"] = "Captured {0}",
+        ["def.lib"] = "Definitiebibliotheek",
+        ["def.list.unnamed"] = "(naamloos)",
+        ["def.captured"] = "Vastgelegd {0}",
         ["def.item.segment"] = "Segment",
-        ["def.item.field"] = "Field",
-        ["def.item.repeats"] = "repeats",
-        ["def.badge.required"] = "Required",
-        ["def.badge.optional"] = "Optional",
-        ["def.badge.ignored"] = "Ignored",
-        ["def.compare"] = "Compare definitions",
-        ["def.exportpdf"] = "Export PDF",
-        ["def.exportpdf.working"] = "Exporting PDF...",
-        ["def.exportpdf.preview"] = "Definition {0}",
-        ["def.exportpdf.failed"] = "PDF export failed: {0}",
+        ["def.item.field"] = "Veld",
+        ["def.item.repeats"] = "herhaalt",
+        ["def.badge.required"] = "Verplicht",
+        ["def.badge.optional"] = "Optioneel",
+        ["def.badge.ignored"] = "Genegeerd",
+        ["def.compare"] = "Definities vergelijken",
+        ["def.exportpdf"] = "PDF exporteren",
+        ["def.exportpdf.working"] = "PDF exporteren...",
+        ["def.exportpdf.preview"] = "Definitie {0}",
+        ["def.exportpdf.failed"] = "PDF exporteren mislukt: {0}",
         ["common.pdf.ready"] = "PDF ready",
     };
 

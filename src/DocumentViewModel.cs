@@ -322,17 +322,20 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         var paths = columns.Select(c => c.FieldPath).ToList();
         foreach (var row in rows)
         {
-            // A row that already holds a dictionary is left as is. Only rows whose CustomFields is
-            // still null get filled.
-            if (row.CustomFields is not null)
+            // A row keeps the values it already holds; only the columns it lacks are fetched, so
+            // a column added later fills in on the rows already shown.
+            var missing = paths.Where(p => row.CustomFields?.ContainsKey(p) != true).ToList();
+            if (missing.Count == 0)
                 continue;
-            var buffer = new Dictionary<string, string?>(paths.Count);
-            // One awaited lookup per column per row, done one at a time. For 250 rows and 2
-            // columns that is 500 sequential calls.
-            foreach (var path in paths)
+            var buffer = row.CustomFields is null
+                ? new Dictionary<string, string?>(paths.Count)
+                : new Dictionary<string, string?>(row.CustomFields, row.CustomFields.Comparer);
+            // One awaited lookup per missing column per row, done one at a time. For 250 rows and
+            // 2 columns that is 500 sequential calls.
+            foreach (var path in missing)
                 buffer[path] = await repository.GetCustomFieldValueAsync(row.Id, path);
-            // The dictionary is assigned only after all of its columns are fetched, so a row never
-            // exposes a partly filled set.
+            // A new dictionary is assigned only after all of its columns are fetched, so a row
+            // never exposes a partly filled set and the grid refreshes.
             row.CustomFields = buffer;
         }
     }

@@ -298,8 +298,9 @@ public partial class MainWindow : Window
             }
             first = false;
 
-            // A group holding only one file is shown as a plain entry and opened through
-            // OnOpenRecentFileEntryClick, which also reconnects remote entries.
+            // A group holding only one file is shown as a plain entry. A remote one opens through
+            // OnOpenRecentFileEntryClick, which reconnects it; a local one through RecentFile_Click,
+            // which offers to locate a moved file or remove it from the list.
             var isMultiFileSet = entry.GroupFiles != null && entry.GroupFiles.Count > 1;
             if (isMultiFileSet)
             {
@@ -342,7 +343,7 @@ public partial class MainWindow : Window
                     Tag = entry
                 };
 
-                item.Click += OnOpenRecentFileEntryClick;
+                item.Click += entry.IsRemote ? OnOpenRecentFileEntryClick : RecentFile_Click;
                 RecentFilesMenuItem.Items.Add(item);
             }
         }

@@ -675,9 +675,10 @@ public partial class SendWindow : Window
                 await SendMessagesFromSourceAsync(ReadSelectedMessagesAsync(ct),
                     _selectedMessageIds.Count, host, port, timeout, retryEnabled, ct);
 
-            // A skipped or failed message leaves _errorCount above zero, so the status line keeps
-            // the red text the sender set instead of the success summary. The exchange summary
-            // adds the ACK-only count only when it is non-zero.
+            // A skipped or failed message leaves _errorCount above zero, so the status line ends
+            // in red with the sent and error counts, after the failure text a failed message left
+            // there, instead of the success summary. The exchange summary adds the ACK-only count
+            // only when it is non-zero.
             if (_errorCount == 0)
             {
                 StatusLabel.Text = _mode == TransmissionMode.Bidirectional
@@ -686,6 +687,13 @@ public partial class SendWindow : Window
                     : $"✓  {_sentCount:N0} sent";
                 StatusLabel.Foreground = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0x4C, 0xAF, 0x50));
+            }
+            else
+            {
+                StatusLabel.Text = (string.IsNullOrEmpty(StatusLabel.Text) ? "" : StatusLabel.Text + " — ")
+                    + $"{_sentCount:N0} sent, {Pluralizer.FormatWithCount(_errorCount, "error", null)}";
+                StatusLabel.Foreground = new System.Windows.Media.SolidColorBrush(
+                    System.Windows.Media.Color.FromRgb(0xF4, 0x43, 0x36));
             }
             PauseButton.Visibility = Visibility.Collapsed;
             ShowSendAgain();
@@ -788,7 +796,8 @@ public partial class SendWindow : Window
 
     /// <summary>
     /// Builds the progress detail from _sentCount and the total. The noun form follows the total,
-    /// not the sent count, and exchange mode appends the response count.
+    /// not the sent count, and exchange mode appends the response count; skipped or failed
+    /// messages add the error count.
     /// </summary>
     private string SentDetail(long totalCount)
     {
@@ -796,6 +805,8 @@ public partial class SendWindow : Window
             + $"{Pluralizer.ChooseForm(totalCount, StringTable.aEl(), null)}{StringTable.ayA()}";
         if (_mode == TransmissionMode.Bidirectional)
             detail = detail + StringTable.fU() + Pluralizer.FormatWithCount(_runResponses, StringTable.aya(), null);
+        if (_errorCount > 0)
+            detail += $", {Pluralizer.FormatWithCount(_errorCount, "error", null)}";
         return detail;
     }
 

@@ -180,7 +180,8 @@ namespace WelviRo
             return GetThemeDefaultBrush(resourceKey) ?? Brushes.Gray;
         }
 
-        // Looks up the per-theme default color resource (AppDark.xaml / AppLight.xaml)
+        // Looks up the per-theme default color resource in the theme dictionary App.ApplyTheme
+        // merges (Themes/DarkTheme.xaml / Themes/LightTheme.xaml)
         private static SolidColorBrush? GetThemeDefaultBrush(string resourceKey)
         {
             // Search merged dictionaries for the theme file
@@ -189,7 +190,7 @@ namespace WelviRo
                 // Reads the theme dictionary itself rather than the top-level resources, so the
                 // runtime overrides written by `ApplyColorPreview` never mask the theme default;
                 // the first matching dictionary wins.
-                if (dict.Source != null && (dict.Source.OriginalString.Contains("AppDark") || dict.Source.OriginalString.Contains("AppLight")))
+                if (dict.Source != null && (dict.Source.OriginalString.Contains("DarkTheme") || dict.Source.OriginalString.Contains("LightTheme")))
                 {
                     if (dict[resourceKey] is SolidColorBrush brush)
                         return brush;

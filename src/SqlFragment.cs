@@ -98,7 +98,7 @@ internal static class SqlFragment
         $"SELECT {columnName} AS value, COUNT(*) AS total FROM Messages WHERE {columnName} IS NOT NULL GROUP BY value ORDER BY total DESC, value";
 
     // One message's stored text, read and written back inside a transaction. hl7_text follows the
-    // compressed copy through the hl7_text_of function the repository registers on its connection.
+    // compressed copy through the hl7_text_of function the repository registers on its connections.
     public const string SelectMessageTextById = "SELECT hl7_compressed FROM Messages WHERE id = @id";
     public const string UpdateMessageTextById = "UPDATE Messages SET hl7_compressed = @text, hl7_text = hl7_text_of(@text) WHERE id = @id";
 

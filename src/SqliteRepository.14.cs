@@ -34,6 +34,8 @@ public sealed partial class SqliteRepository : IDisposable
 
         await using var connection = new SqliteConnection(ConnectionString);
         await connection.OpenAsync(cancellationToken);
+        // UpdateMessageText below stores the text through hl7_text_of.
+        AddTextOfFunction(connection);
 
         // Parsing happens before the transaction begins, so a message that fails to parse never
         // reaches a write.

@@ -137,6 +137,20 @@ public class DocumentViewTests : IDisposable
     }
 
     [Fact]
+    public async Task ASecondCustomColumnFillsInOnTheRowsAlreadyShown()
+    {
+        var doc = await DocumentAsync();
+        var page = await doc.ScanFilteredMessagesAsync("", null, [new FieldFilter("PID", 5, 1, "SMITH")], new Progress<(long, long)>(), CancellationToken.None);
+        foreach (var row in page.Rows)
+            doc.Rows.Add(row);
+
+        await doc.AddCustomFieldColumnAsync("PID-5", "Name");
+        await doc.AddCustomFieldColumnAsync("PID-3", "Id");
+
+        Assert.Equal([("SMITH^JOHN", "111"), ("SMITH^ANNA", "333")], doc.Rows.Select(r => (r.CustomFields!["PID-5"], r.CustomFields["PID-3"])));
+    }
+
+    [Fact]
     public async Task AdvancedSearchListsTheStoredSegmentsAndFindsAMessageBySegmentAndField()
     {
         var doc = await DocumentAsync();
