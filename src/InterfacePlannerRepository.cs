@@ -100,6 +100,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         await ExecAsync(connection, @"CREATE TABLE IF NOT EXISTS plan_event_types (
             Id TEXT PRIMARY KEY, PlanId TEXT NOT NULL, EventCode TEXT NOT NULL,
             TriggerEvent TEXT, Direction TEXT NOT NULL, Notes TEXT,
+            InboundConnectionName TEXT NOT NULL DEFAULT '', OutboundConnectionName TEXT NOT NULL DEFAULT '', InterfaceName TEXT NOT NULL DEFAULT '',
             FOREIGN KEY (PlanId) REFERENCES plans(Id) ON DELETE CASCADE
         )", ct).ConfigureAwait(false);
         // EventTypeId is plain text with no foreign key, here and in the later tables. Deleting an
@@ -278,16 +279,20 @@ public sealed partial class InterfacePlannerRepository : IDisposable
     {
         var connection = OpenConnection();
         var cmd = connection.CreateCommand();
-        cmd.CommandText = @"INSERT INTO plan_event_types (Id, PlanId, EventCode, TriggerEvent, Direction, Notes)
-            VALUES (@Id, @PlanId, @EventCode, @TriggerEvent, @Direction, @Notes)
+        cmd.CommandText = @"INSERT INTO plan_event_types (Id, PlanId, EventCode, TriggerEvent, Direction, Notes, InboundConnectionName, OutboundConnectionName, InterfaceName)
+            VALUES (@Id, @PlanId, @EventCode, @TriggerEvent, @Direction, @Notes, @Inbound, @Outbound, @InterfaceName)
             ON CONFLICT(Id) DO UPDATE SET EventCode=excluded.EventCode, TriggerEvent=excluded.TriggerEvent,
-            Direction=excluded.Direction, Notes=excluded.Notes";
+            Direction=excluded.Direction, Notes=excluded.Notes, InboundConnectionName=excluded.InboundConnectionName,
+            OutboundConnectionName=excluded.OutboundConnectionName, InterfaceName=excluded.InterfaceName";
         cmd.Parameters.AddWithValue("@Id", eventType.Id);
         cmd.Parameters.AddWithValue("@PlanId", eventType.PlanId);
         cmd.Parameters.AddWithValue("@EventCode", eventType.EventCode);
         cmd.Parameters.AddWithValue("@TriggerEvent", InterfacePlannerRepository.GetValue(eventType.TriggerEvent));
         cmd.Parameters.AddWithValue("@Direction", eventType.Direction.ToString());
         cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.GetValue(eventType.Notes));
+        cmd.Parameters.AddWithValue("@Inbound", eventType.InboundConnectionName ?? "");
+        cmd.Parameters.AddWithValue("@Outbound", eventType.OutboundConnectionName ?? "");
+        cmd.Parameters.AddWithValue("@InterfaceName", eventType.InterfaceName ?? "");
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
@@ -300,7 +305,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         var list = new List<PlanEventType>();
         var connection = OpenConnection();
         var cmd = connection.CreateCommand();
-        cmd.CommandText = "SELECT Id, PlanId, EventCode, TriggerEvent, Direction, Notes FROM plan_event_types WHERE PlanId = @PlanId";
+        cmd.CommandText = "SELECT Id, PlanId, EventCode, TriggerEvent, Direction, Notes, InboundConnectionName, OutboundConnectionName, InterfaceName FROM plan_event_types WHERE PlanId = @PlanId";
         cmd.Parameters.AddWithValue("@PlanId", planId);
         await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
@@ -314,7 +319,12 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 EventCode = reader.GetString(2),
                 TriggerEvent = reader.IsDBNull(3) ? null : reader.GetString(3),
                 Direction = Enum.TryParse<InterfaceDirection>(reader.GetString(4), true, out var d) ? d : InterfaceDirection.Unknown,
-                Notes = reader.IsDBNull(5) ? null : reader.GetString(5)
+                Notes = reader.IsDBNull(5) ? null : reader.GetString(5),
+                InboundConnectionName = reader.GetString(6),
+                OutboundConnectionName = reader.GetString(7),
+                InterfaceName = reader.GetString(8),
+                // Only ticked event types are saved, so each stored one is ticked.
+                IsSelected = true
             });
         }
 

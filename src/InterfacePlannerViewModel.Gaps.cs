@@ -1,6 +1,7 @@
 /*
  * The parts of the planner view model its other pieces call and none holds: the change event's
- * raiser, the connectivity check, saving the plan with its event types, specs, fields and source files,
+ * raiser, the connectivity check, saving the plan with its event types, specs, fields and source files
+ * (and dropping those taken off it),
  * the spec text readiness checks, the segment order used for sorting, the related results of one
  * analysis result, the advanced extraction's state and the result-count predicates of the
  * delegate cache.
@@ -74,7 +75,8 @@ public sealed partial class InterfacePlannerViewModel
 
     /// <summary>
     /// Creates the plan when none is open, then stores it with its ticked event types, spec
-    /// documents, extracted fields, example messages and source files.
+    /// documents, extracted fields, example messages and source files, and drops the stored event
+    /// types, spec documents and source files that are no longer on it.
     /// </summary>
     private async Task SavePlanAsync()
     {
@@ -107,6 +109,16 @@ public sealed partial class InterfacePlannerViewModel
             file.PlanId = activePlan.Id;
             await planRepository.SaveSourceFileAsync(file);
         }
+
+        var eventTypeIds = activePlan.EventTypes.Select(et => et.Id).ToHashSet();
+        foreach (var stored in await planRepository.LoadEventTypesAsync(activePlan.Id))
+            if (!eventTypeIds.Contains(stored.Id)) await planRepository.DeleteEventTypeAsync(stored.Id);
+        var documentIds = SpecDocuments.Select(d => d.Id).ToHashSet();
+        foreach (var stored in await planRepository.LoadSpecDocumentsAsync(activePlan.Id))
+            if (!documentIds.Contains(stored.Id)) await planRepository.DeleteSpecDocumentAsync(stored.Id);
+        var fileIds = SourceFileSets.SelectMany(s => s.Files).Select(f => f.Id).ToHashSet();
+        foreach (var stored in await planRepository.LoadSourceFilesAsync(activePlan.Id))
+            if (!fileIds.Contains(stored.Id)) await planRepository.DeleteSourceFileAsync(stored.Id);
     }
 
     /// <summary>The results of the same field path and event type as the given one, itself included.</summary>

@@ -1,8 +1,8 @@
 /*
  * The interface planner's window in its plainest form: the view model's steps, lists and
  * commands, with the saved plans listed on opening and on the way home (open, refresh, delete),
- * file dialogs that add a spec document and source files, and each step's remove, reuse and
- * go-to actions.
+ * file dialogs that add a spec document and source files, each step's remove, reuse and
+ * go-to actions, and the tab of the step shown as the step changes.
  */
 using System.IO;
 using System.Windows;
@@ -19,6 +19,14 @@ public partial class InterfacePlannerWindow : Window
     {
         InitializeComponent();
         DataContext = vm;
+        vm.PropertyChanged += OnStepChanged;
+    }
+
+    // The tab shown follows the step: Plans on the home screen, else the step's tab (steps 4 and 5 share Results).
+    private void OnStepChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(vm.CurrentStep) or nameof(vm.IsOnHomeScreen))
+            StepTabs.SelectedIndex = vm.IsOnHomeScreen ? 0 : Math.Min(vm.CurrentStep, 4);
     }
 
     private async void Window_Loaded(object sender, RoutedEventArgs e) => await vm.InitializePlansAsync();

@@ -2,8 +2,8 @@
 // only; it listens on 127.0.0.1 and the program reaches it through the WELVIRO_AI_PROXY setting.
 // It answers the reachability probe, the per-plan/day run claim (the first claim of a plan on a
 // date proceeds, later ones are told it was already called) and prompt requests: the reply lists
-// the HL7 field tokens (SEG-N[.c[.s]]) found in the request's own text, in the reply shape the
-// program parses. A request without a licence token is refused.
+// the HL7 field tokens (SEG-N[.c[.s]]) and the message types (MSG^T99, each class with its
+// trigger events) found in the request's own text, in the reply shape the program parses. A request without a licence token is refused.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -15,6 +15,7 @@ namespace WelviRo.Stubs;
 public sealed class AiProxyServer : IDisposable
 {
     private static readonly Regex FieldToken = new(@"\b(?<seg>[A-Z][A-Z0-9]{2})-(?<f>\d+)(?:\.(?<c>\d+))?(?:\.(?<s>\d+))?", RegexOptions.Compiled);
+    private static readonly Regex MessageType = new(@"\b(?<class>[A-Z][A-Z0-9]{2})\^(?<trigger>[A-Z0-9]{3})\b", RegexOptions.Compiled);
 
     private readonly HttpListener listener = new();
     private readonly HashSet<string> claimed = new(StringComparer.Ordinal);
@@ -105,7 +106,11 @@ public sealed class AiProxyServer : IDisposable
             if (m.Groups["s"].Success) field[UiStrings.Ha()] = int.Parse(m.Groups["s"].Value);
             fields.Add(field);
         }
-        var reply = JsonSerializer.Serialize(new Dictionary<string, object> { [UiStrings.aIh()] = Array.Empty<object>(), [UiStrings.ahz()] = fields });
+        var eventTypes = MessageType.Matches(text.ToString())
+            .GroupBy(m => m.Groups["class"].Value)
+            .Select(g => new Dictionary<string, object> { [UiStrings.aIE()] = g.Key, [UiStrings.aII()] = g.Select(m => m.Groups["trigger"].Value).Distinct().ToList() })
+            .ToList();
+        var reply = JsonSerializer.Serialize(new Dictionary<string, object> { [UiStrings.aIh()] = eventTypes, [UiStrings.ahz()] = fields });
         return new Dictionary<string, object>
         {
             ["content"] = new[] { new Dictionary<string, string> { ["type"] = "text", ["text"] = reply } },

@@ -128,24 +128,27 @@ public class PlannerTests
         Assert.True(vm.HasSavedPlans);
     }
 
-    // A saved plan with a field that has no acceptable values and a source file opens with both.
+    // A saved, analysed plan with a field that has no acceptable values, an event type with its
+    // connections and two source files opens with all of them.
     private static async Task<InterfacePlan> SavedPlanAsync()
     {
         using var repo = NewRepository();
         await repo.InitializeAsync();
         var plan = new InterfacePlan { Name = "ADT out" };
-        var et = new PlanEventType { PlanId = plan.Id, EventType = "ADT", IsSelected = true };
+        var et = new PlanEventType { PlanId = plan.Id, EventType = "ADT", IsSelected = true, InboundConnectionName = "IN_ADT", OutboundConnectionName = "OUT_ADT", InterfaceName = "ADT feed" };
         var field = Field("PID", 5);
         (field.PlanId, field.EventTypeId) = (plan.Id, et.Id);
         await repo.SavePlanAsync(plan);
         await repo.SaveEventTypeAsync(et);
         await repo.SaveSpecFieldsAsync(new() { field });
-        await repo.SaveSourceFileAsync(new SourceFile { PlanId = plan.Id, EventTypeId = et.Id, FileName = "adt.hl7", MessageCount = 2 });
+        await repo.SaveSourceFileAsync(new SourceFile { PlanId = plan.Id, EventTypeId = et.Id, FileName = "adt.hl7", MessageCount = 2, SortOrder = 0 });
+        await repo.SaveSourceFileAsync(new SourceFile { PlanId = plan.Id, EventTypeId = et.Id, FileName = "adt2.hl7", MessageCount = 1, SortOrder = 1 });
+        await repo.ReplaceAnalysisResultsAsync(plan.Id, et.Id, new() { new AnalysisResult { PlanId = plan.Id, EventTypeId = et.Id, FieldPath = "PID-5", MatchStatus = MatchStatus.Match } });
         return plan;
     }
 
     [Fact]
-    public async Task OpeningASavedPlanBringsBackItsFieldsAndTheMessageCountOfItsFiles()
+    public async Task OpeningASavedPlanBringsBackItsFieldsConnectionsAndFilesAndASavedRemovalStaysAway()
     {
         await SavedPlanAsync();
         _ = Proxy;
@@ -155,9 +158,20 @@ public class PlannerTests
         await vm.OpenPlanAsync(Assert.Single(vm.ExistingPlans));
 
         Assert.Null(Assert.Single(vm.ExtractedFields).AcceptableValues);
+        var et = Assert.Single(vm.EventTypes);
+        Assert.Equal(("IN_ADT", "OUT_ADT", "ADT feed"), (et.InboundConnectionName, et.OutboundConnectionName, et.InterfaceName));
         var set = Assert.Single(vm.SourceFileSets);
-        Assert.Equal((2, true), (Assert.Single(set.Files).MessageCount, set.HasReadySource));
-        Assert.Equal(4, vm.CurrentStep);
+        Assert.Equal(new[] { 2, 1 }, set.Files.Select(f => f.MessageCount));
+        Assert.True(set.HasReadySource);
+        Assert.Equal(5, vm.CurrentStep);
+
+        // The report saves the plan first; a file removed before that is gone from the store.
+        vm.RemoveSourceFile(set, set.Files[1]);
+        await vm.GenerateReportAsync();
+        using var reopened = new InterfacePlannerViewModel();
+        await reopened.InitializePlansAsync();
+        await reopened.OpenPlanAsync(Assert.Single(reopened.ExistingPlans));
+        Assert.Equal("adt.hl7", Assert.Single(Assert.Single(reopened.SourceFileSets).Files).FileName);
     }
 
     [Fact]
