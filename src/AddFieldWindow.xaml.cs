@@ -79,7 +79,7 @@ namespace WelviRo
             // Display string: label followed by the component name, or just the label if name unknown
             string displayLabel = string.IsNullOrWhiteSpace(componentName)
                 ? label
-                : label + " (" + componentName;
+                : label + " (" + componentName + ")";
 
             var grid = new Grid { Margin = new Thickness(0, 0, 0, 6) };
             // Fixed-width label column; the textbox takes the remaining width.
