@@ -730,6 +730,8 @@ namespace WelviRo
                 if (text.EndsWith("```")) text = text.Substring(0, text.Length - 3);
                 text = text.Trim();
             }
+            int jsonStart = text.IndexOf('{');
+            if (jsonStart > 0) text = text.Substring(jsonStart);
             // Walks backwards over every closing brace or bracket, closes the prefix ending there
             // and keeps the first candidate that parses. For {"f":[{"a":1},{"b": the cut at the
             // last } gives {"f":[{"a":1}, which is closed to {"f":[{"a":1}]}. Each attempt parses
@@ -803,7 +805,7 @@ namespace WelviRo
                 var root = doc.RootElement;
 
                 // Event types
-                if (root.TryGetProperty(Resources2.UiStrings.aIh(), out var etsJson))
+                if (root.TryGetProperty(Resources2.UiStrings.aIh(), out var etsJson) && etsJson.ValueKind == JsonValueKind.Array)
                 {
                     // Only kept event types take a number, so the order has no gaps.
                     int order = 0;
@@ -834,7 +836,7 @@ namespace WelviRo
                 }
 
                 // Fields
-                if (root.TryGetProperty(Resources2.UiStrings.ahz(), out var fieldsJson))
+                if (root.TryGetProperty(Resources2.UiStrings.ahz(), out var fieldsJson) && fieldsJson.ValueKind == JsonValueKind.Array)
                 {
                     // sort advances for every entry, including those dropped later for lacking a
                     // segment. SortOrder can therefore have gaps until a merge or
@@ -934,7 +936,7 @@ namespace WelviRo
                 }
 
                 // Example messages
-                if (root.TryGetProperty(Resources2.UiStrings.aIS(), out var exJson))
+                if (root.TryGetProperty(Resources2.UiStrings.aIS(), out var exJson) && exJson.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var ex in exJson.EnumerateArray())
                     {
