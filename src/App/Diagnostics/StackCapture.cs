@@ -48,10 +48,10 @@ internal static class StackCapture
     /// </summary>
     public static string CaptureStacks(int diagnosticThreadId)
     {
-        var processStack = StackDumper.DumpCurrentProcessStack();
+        var processStack = Truncate(StackDumper.DumpCurrentProcessStack());
         // The thread section gets only the budget the dump leaves: with a 30,000-character dump it
         // is cut to 250,000 characters, and the dump is appended after it.
-        return CaptureStacks(diagnosticThreadId, MaxTextLength - processStack.Length) + processStack;
+        return CaptureStacks(diagnosticThreadId, Math.Max(0, MaxTextLength - processStack.Length)) + processStack;
     }
 
     private static string CaptureStacks(int diagnosticThreadId, int maxChars)
