@@ -15,6 +15,7 @@ public partial class CompareWindow : Window
     private readonly List<int> _diffIndices = new();
     private bool _isSyncingScroll;
     private int _currentDiffIndex = -1;
+    private int _comparisonVersion;
     private bool _isInitializing = true;
     private bool _showFieldNames;
     private Brush _modifiedBackground;
@@ -40,7 +41,7 @@ public partial class CompareWindow : Window
         {
             // Matched on document and message id rather than by reference, so an item built
             // elsewhere for the same message still finds its entry.
-            var match = _availableMessages.FirstOrDefault(m =>
+            var match = LeftMessageCombo.Items.OfType<CompareMessageItem>().FirstOrDefault(m =>
                 m.Document.DocumentId == preselectedLeft.Document.DocumentId &&
                 m.MessageId == preselectedLeft.MessageId);
             if (match != null)
@@ -49,7 +50,7 @@ public partial class CompareWindow : Window
 
         if (preselectedRight != null)
         {
-            var match = _availableMessages.FirstOrDefault(m =>
+            var match = RightMessageCombo.Items.OfType<CompareMessageItem>().FirstOrDefault(m =>
                 m.Document.DocumentId == preselectedRight.Document.DocumentId &&
                 m.MessageId == preselectedRight.MessageId);
             if (match != null)
@@ -127,6 +128,7 @@ public partial class CompareWindow : Window
 
     private async Task PerformComparisonAsync()
     {
+        var version = ++_comparisonVersion;
         var leftItem = LeftMessageCombo.SelectedItem as CompareMessageItem;
         var rightItem = RightMessageCombo.SelectedItem as CompareMessageItem;
 
@@ -147,6 +149,7 @@ public partial class CompareWindow : Window
         if (leftItem.Document.DocumentId == rightItem.Document.DocumentId &&
             leftItem.MessageId == rightItem.MessageId)
         {
+            ClearComparison();
             SummaryText.Text = "Same message selected - please select different messages to compare";
             NoComparisonText.Visibility = Visibility.Visible;
             return;
@@ -156,11 +159,14 @@ public partial class CompareWindow : Window
         {
             var leftRaw = await leftItem.Document.GetRawMessageFreshAsync(leftItem.MessageId);
             var rightRaw = await rightItem.Document.GetRawMessageFreshAsync(rightItem.MessageId);
+            if (version != _comparisonVersion)
+                return;
 
             // Either side null or empty stops here. The summary shows both lengths, with 0 for
             // null.
             if (string.IsNullOrEmpty(leftRaw) || string.IsNullOrEmpty(rightRaw))
             {
+                ClearComparison();
                 SummaryText.Text = $"Error: Empty message data (left={leftRaw?.Length ?? 0}, right={rightRaw?.Length ?? 0})";
                 return;
             }
@@ -371,8 +377,9 @@ public partial class CompareWindow : Window
             for (int i = 0; i < rightFields.Length; i++)
             {
                 var fieldIdx = GetFieldIndex(segName, i);
-                // The field index equals the array index after splitting on '|'. Index 0 is the
-                // segment name and is labelled with the name alone.
+                // The field index equals the array index after splitting on '|', except in MSH
+                // where it is one higher. Index 0 is the segment name and is labelled with the
+                // name alone.
                 AddFieldWithComponents(leftLines, rightLines, segName, fieldIdx, "", rightFields[i],
                     _addedBackground, isAdded: true);
             }
@@ -453,7 +460,7 @@ public partial class CompareWindow : Window
         var rightComponents = rightField.Split('^');
 
         // If no components (simple field), just show as modified
-        if (leftComponents.Length == 1 && rightComponents.Length == 1)
+        if ((leftComponents.Length == 1 && rightComponents.Length == 1) || (segmentName == "MSH" && fieldIdx == 2))
         {
             var label = GetFieldLabel(segmentName, fieldIdx);
             leftLines.Add(($"{label}: {leftField}", _modifiedBackground));
@@ -509,7 +516,7 @@ public partial class CompareWindow : Window
         var fieldKey = $"{segmentName}-{fieldIdx}";
         var dataType = _showFieldNames ? Hl7FieldNames.GetDataTypeForField(fieldKey) : null;
 
-        if (components.Length == 1)
+        if (components.Length == 1 || (segmentName == "MSH" && fieldIdx == 2))
         {
             // Simple field - no components
             var label = GetFieldLabel(segmentName, fieldIdx);
@@ -546,7 +553,7 @@ public partial class CompareWindow : Window
 
     private int GetFieldIndex(string segmentName, int arrayIndex)
     {
-        return arrayIndex;
+        return segmentName == "MSH" && arrayIndex > 0 ? arrayIndex + 1 : arrayIndex;
     }
 
     private string GetFieldLabel(string segmentName, int fieldIdx)

@@ -663,10 +663,11 @@ public partial class CompareWindow : Window
         var rightComponents = rightField.Split(rightEnc.ComponentSeparator);
 
         // Simple field (no components)
-        if (leftComponents.Length == 1 && rightComponents.Length == 1)
+        if ((leftComponents.Length == 1 && rightComponents.Length == 1) || (segmentName == "MSH" && fieldIdx == 2))
         {
-            // This branch only applies when neither side contains a component separator; if just
-            // one side has components, the other is compared as a single first component.
+            // This branch applies when neither side contains a component separator, and to MSH-2,
+            // whose encoding characters are not split; if just one side has components, the other
+            // is compared as a single first component.
             var label = GetFieldLabel(segmentName, fieldIdx);
             leftLines.Add((label + ": " + leftField, _modifiedBackground));
             rightLines.Add((label + ": " + rightField, _modifiedBackground));
@@ -723,7 +724,7 @@ public partial class CompareWindow : Window
 
         // An empty field splits into one empty component, so it is shown as one labelled row with
         // an empty value.
-        if (components.Length == 1)
+        if (components.Length == 1 || (segmentName == "MSH" && fieldIdx == 2))
         {
             // Simple field, no components
             var label = GetFieldLabel(segmentName, fieldIdx);
