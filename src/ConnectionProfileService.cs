@@ -57,6 +57,17 @@ public sealed class ConnectionProfileService
         }
     }
 
+    private async Task<RemoteConnectionSettings> LoadForUpdateAsync()
+    {
+        if (!File.Exists(_settingsPath))
+        {
+            return new RemoteConnectionSettings();
+        }
+
+        string json = await File.ReadAllTextAsync(_settingsPath);
+        return JsonSerializer.Deserialize<RemoteConnectionSettings>(json, s_jsonOptions) ?? new RemoteConnectionSettings();
+    }
+
     public async Task SaveAsync(RemoteConnectionSettings settings)
     {
         string json = JsonSerializer.Serialize(settings, s_jsonOptions);
@@ -65,7 +76,7 @@ public sealed class ConnectionProfileService
 
     public async Task SaveProfileAsync(RemoteConnectionProfile profile)
     {
-        RemoteConnectionSettings settings = await LoadAsync();
+        RemoteConnectionSettings settings = await LoadForUpdateAsync();
 
         // A matching Id replaces the first profile with that Id and keeps its position. Otherwise
         // the profile is appended to the end.
@@ -84,7 +95,7 @@ public sealed class ConnectionProfileService
 
     public async Task DeleteProfileAsync(string id)
     {
-        RemoteConnectionSettings settings = await LoadAsync();
+        RemoteConnectionSettings settings = await LoadForUpdateAsync();
         // Every profile with this Id is removed, duplicates included. An unknown Id leaves the
         // list unchanged, but the file is still rewritten.
         settings.Profiles.RemoveAll(d => d.Id == id);

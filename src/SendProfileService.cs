@@ -2,7 +2,7 @@
  * Keeps send profiles as one indented, camelCase JSON document. Every change reloads the whole
  * file, edits the settings in memory and writes everything back through SaveAsync, so each update
  * is a read-modify-write of the full file. A missing or unreadable file counts as empty settings
- * and is not an error.
+ * and is not an error when loading; a change refuses to overwrite a file it cannot read.
  */
 using System.IO;
 using System.Text.Json;
@@ -39,8 +39,7 @@ public sealed class SendProfileService
     /// <summary>Charge les profils depuis le disque.</summary>
     public async Task<SendProfileSettings> LoadAsync()
     {
-        // A missing file, invalid JSON or a literal null document all give fresh defaults. An
-        // unreadable file is therefore replaced on the next save.
+        // A missing file, invalid JSON or a literal null document all give fresh defaults.
         if (!File.Exists(_path)) return new SendProfileSettings();
         try
         {
@@ -54,6 +53,13 @@ public sealed class SendProfileService
         }
     }
 
+    private async Task<SendProfileSettings> LoadForUpdateAsync()
+    {
+        if (!File.Exists(_path)) return new SendProfileSettings();
+        var json = await File.ReadAllTextAsync(_path);
+        return JsonSerializer.Deserialize<SendProfileSettings>(json, _jsonOpts) ?? new SendProfileSettings();
+    }
+
     /// <summary>Enregistre les profils sur le disque.</summary>
     public async Task SaveAsync(SendProfileSettings settings)
     {
@@ -64,7 +70,7 @@ public sealed class SendProfileService
     /// <summary>Ajoute ou met à jour un profil.</summary>
     public async Task SaveProfileAsync(SendProfile profile)
     {
-        var settings = await LoadAsync();
+        var settings = await LoadForUpdateAsync();
         // Profiles are matched by Id only. A match is replaced in place, which keeps list order,
         // and a new Id is appended at the end.
         var existing = settings.Profiles.FindIndex(p => p.Id == profile.Id);
@@ -78,7 +84,7 @@ public sealed class SendProfileService
     /// <summary>Supprime un profil par Id.</summary>
     public async Task DeleteProfileAsync(string id)
     {
-        var settings = await LoadAsync();
+        var settings = await LoadForUpdateAsync();
         // This removes every profile with that Id. It also clears LastUsedProfileId so it cannot
         // point at a removed profile. The file is rewritten even when nothing matched.
         settings.Profiles.RemoveAll(p => p.Id == id);
