@@ -101,6 +101,7 @@ public partial class DefinitionsWindow : Window
         // New LibraryEntry objects replace the old ones, so this assignment changes the selection
         // and, with suppression off, drives DefinitionsList_SelectionChanged to redraw the detail.
         DefinitionsList.SelectedItem = target ?? _library.FirstOrDefault();
+        if (DefinitionsList.SelectedItem == null) DefinitionsList_SelectionChanged(DefinitionsList, null!);
     }
 
     /// <summary>
