@@ -180,6 +180,10 @@ public partial class DocumentView : System.Windows.Controls.UserControl
         // text into RawMessageBox before UpdateSearchHighlights reads RawMessageBox.Text.
         if (e.PropertyName == nameof(DocumentViewModel.SelectedRawMessageDisplay))
         {
+            // Positions found in the previous text do not apply to the new one
+            _matchPositions.Clear();
+            _currentMatchIdx = -1;
+            _lastSearchText = null;
             // Delay slightly to ensure TextBox has content rendered
             Dispatcher.BeginInvoke(new Action(UpdateSearchHighlights), 
                 System.Windows.Threading.DispatcherPriority.Loaded);
@@ -1445,7 +1449,7 @@ public partial class DocumentView : System.Windows.Controls.UserControl
             var lineEnd = currentPos + line.Length;
             
             // Check if charIndex is within this line (or its line break)
-            if (charIndex <= lineEnd + Environment.NewLine.Length || lineIdx == lines.Length - 1)
+            if (charIndex < lineEnd + Environment.NewLine.Length || lineIdx == lines.Length - 1)
             {
                 lineIndex = lineIdx;
                 currentLine = line;
@@ -2219,7 +2223,7 @@ public partial class DocumentView : System.Windows.Controls.UserControl
             var lineEnd = currentPos + line.Length;
 
             // An index anywhere up to the end of this line's break still belongs to this line.
-            if (charIndex <= lineEnd + Environment.NewLine.Length || lineIdx == lines.Length - 1)
+            if (charIndex < lineEnd + Environment.NewLine.Length || lineIdx == lines.Length - 1)
             {
                 lineIndex = lineIdx;
                 currentLine = line;

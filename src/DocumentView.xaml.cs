@@ -542,6 +542,8 @@ public partial class DocumentView : UserControl
 
         if (e.PropertyName == nameof(DocumentViewModel.SelectedRawMessageDisplay))
         {
+            // Positions found in the previous text do not apply to the new one.
+            ClearMatchState();
             // The binding target is refreshed before highlighting, so the adorner reads the new
             // Text and not the old.
             RawMessageBox.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
