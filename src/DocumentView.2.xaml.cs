@@ -739,8 +739,7 @@ public partial class DocumentView : UserControl
         {
             // The copy and move lambdas capture segName, fieldIndex and fieldRepIdx when the menu
             // is built, not when an item is clicked.
-            int fieldRepIdx = ExtractRepetitionFromHeader(item.Field);
-            int groupRepIdx = item.FieldRepetitionIndex;
+            int fieldRepIdx = item.FieldRepetitionIndex;
             var segmentFieldRef = $"{segName}.{fieldIndex}";
 
             menu.Items.Add(new Separator());
