@@ -327,6 +327,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // The row is removed from the current page in place, with no page reload or refilter.
             var removed = MessageRows.FirstOrDefault(r => r.Id == messageId);
             if (removed is not null) MessageRows.Remove(removed);
+            if (_filteredIdsCache.Remove(messageId) && _filteredTotalCount > 0)
+            {
+                _filteredTotalCount--;
+                totalRowCount = _filteredTotalCount;
+                totalPages = Math.Max(1, (int)Math.Ceiling((double)totalRowCount / PageSize));
+                OnPropertyChanged(nameof(CurrentPageText));
+            }
         }
         finally { SetBusy(false); }
     }
@@ -404,6 +411,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             var updated = await Task.Run(async () => await repository.UpdateFieldInAllMessagesAsync(
                 segment, field, comp, newValue, prog, ct, subComp));
+
+            ClearCache();
 
             if (selectedMessageId.HasValue)
                 await RestoreSelectionAfterMutationAsync(selectedMessageId.Value, currentPage, 0, snapshot, ct);
