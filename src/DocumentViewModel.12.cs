@@ -309,6 +309,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         await ScanWithFilters(StringTable.BHq() + fieldDescription + StringTable.Wq(), beforeFilters, true, null);
 
+        ShowReady();
+
         string filterJson = JsonSerializer.Serialize(new ConditionalComponentKey<string, string, int, int, List<string>, int, string[]?, int?, int?, int?, string?>(
             StringTable.BHR(),
             fieldName,
@@ -343,10 +345,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // messages are listed.
         ClearFieldFilters();
         matchCount = result.TotalMatches;
-        // With no matches the method returns early, so Rows and pageCount keep their earlier
-        // values while the raw message and parsed tree are emptied.
+        // With no matches the method returns early, after Rows, the raw message and the parsed
+        // tree are emptied and pageCount is reset to a single page.
         if (matchCount == 0)
         {
+            pageCount = 1;
+            pageIndexBase = 1;
+            Rows = new ObservableCollection<MessageRow>();
             SelectedRawMessage = StringTable.al();
             ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
             RefreshPagingStatus();
