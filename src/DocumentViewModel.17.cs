@@ -53,7 +53,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // The millisecond timestamp gives calls made within the same second distinct temp
             // names.
             tempFile = Path.Combine(tempDir, $"{UiStrings.BIh()}{DateTime.Now:HHmmss_fff}.temp");
-            await File.WriteAllTextAsync(tempFile, filePath, ct);
+            await using (var source = File.OpenRead(filePath))
+            await using (var target = File.Create(tempFile))
+                await source.CopyToAsync(target, ct);
 
             var progress = new Progress<ImportProgress>(p => ReportImportProgress(p));
             string importPath = tempFile;
@@ -170,7 +172,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         string query = GetCombinedSearchQuery();
         if (ignoreCancellation)
-            await RunQueryAsync(query, ct);
+            await RunQueryAsync(query, default);
         else if (!string.IsNullOrWhiteSpace(query))
             await RefreshAsync(ct);
 
@@ -185,12 +187,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
 
         if (!string.IsNullOrWhiteSpace(query))
-            await RefreshAsync(ct);
+            await RefreshAsync(ignoreCancellation ? default : ct);
 
         // If the selected type equals the aMV entry, the list is not filtered by message type.
         string messageType = SelectedMessageType == UiStrings.aMV() ? null : SelectedMessageType;
         var sort = messageSort;
-        return await Task.Run(() => ListMatchingIdsAsync(query, messageType, sort, ct), ct);
+        var listCt = ignoreCancellation ? default : ct;
+        return await Task.Run(() => ListMatchingIdsAsync(query, messageType, sort, listCt), listCt);
     }
 }
 }
