@@ -78,7 +78,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         // A set drops duplicate ids, and null rows are skipped.
         var ids = new HashSet<long>();
-        foreach (var row in rows)
+        foreach (var row in rows ?? Array.Empty<MessageRow>())
         {
             if (row is not null)
                 ids.Add(row.Id);
