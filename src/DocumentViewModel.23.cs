@@ -83,6 +83,7 @@ namespace WelviRo
                 advancedMatchIds = result.MatchingIds;
                 tertiarySort = MessageSort.Default;
                 matchCount = result.TotalMatches;
+                pageCount = Math.Max(1, (int)Math.Ceiling(matchCount / 250d));
                 Rows = new ObservableCollection<MessageRow>(result.Rows);
                 RefreshPagingStatus();
                 // With a non-default sort, page 1 is loaded again through

@@ -1035,6 +1035,7 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
         _importCts?.Cancel();
             _importCts = new CancellationTokenSource();
         var ct = _importCts.Token;
+        string tempFile = "";
 
         try
         {
@@ -1045,7 +1046,7 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
             // The import pipeline reads files, so pasted text goes through a temp file named to
             // the second.
             Directory.CreateDirectory(tempDir);
-            var tempFile = Path.Combine(tempDir, $"pasted-{DateTime.Now:yyyyMMdd-HHmmss}.hl7");
+            tempFile = Path.Combine(tempDir, $"pasted-{DateTime.Now:yyyyMMdd-HHmmss}.hl7");
             await File.WriteAllTextAsync(tempFile, text, ct);
 
             var progress = new Progress<ImportProgress>(p =>
@@ -1113,6 +1114,17 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
             IsProgressVisible = false;
             StatusText = "ERROR: " + ex.Message;
         }
+        finally
+        {
+            try
+            {
+                if (tempFile.Length > 0) File.Delete(tempFile);
+            }
+            catch
+            {
+                // Ignore cleanup errors
+            }
+        }
     }
 
     public async Task ClearAllDataAsync()
@@ -1144,6 +1156,7 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
         
         // Reset paging
         _totalMatches = 0;
+        _totalRowsInDb = 0;
         _currentPage = 1;
         _totalPages = 1;
         UpdatePagingState();
@@ -1680,6 +1693,7 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
                 _messageTypes.Add(t);
 
             // NewSearchAsync handles all pagination and parsed tree UI updates
+            _totalRowsInDb = await _repo.CountMatchesAsync("", null);
             await NewSearchAsync();
 
             // Count all received messages
@@ -1962,10 +1976,13 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
 
         // Set up paging state
         _totalMatches = initialResult.TotalMatches;
-        // With no results, Rows and the chip bar are left as they were. Only the paging text and
-        // status change.
+        // With no results, Rows is emptied and the chip bar is left as it was. The paging text and
+        // status change too.
         if (_totalMatches == 0)
         {
+            _rows.Clear();
+            _currentPage = 1;
+            _totalPages = 1;
             UpdatePagingState();
             StatusText = "Advanced search returned no results";
             return;
@@ -2367,6 +2384,7 @@ public sealed class DocumentViewModel : INotifyPropertyChanged, IDisposable
                 PageSize);
 
             _totalMatches = result.TotalMatches;
+            _totalPages = Math.Max(1, (int)Math.Ceiling(_totalMatches / (double)PageSize));
             Rows = new ObservableCollection<MessageRow>(result.Rows);
             UpdatePagingState();
 
