@@ -116,7 +116,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             catch (OperationCanceledException)
             {
                 // If detachVersion has moved on, a newer scan owns the state, so nothing is
-                // restored and the progress display is simply reset.
+                // restored and the progress display is left to the newer scan.
                 if (scanVersion != detachVersion)
                     return FilterScanOutcome.Superseded;
 
@@ -164,11 +164,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
         finally
         {
-            // A persistent status replaces the progress display; otherwise, including after a
-            // superseded scan, progress is reset.
+            // A persistent status replaces the progress display; otherwise progress is reset,
+            // unless a newer scan has taken over the display.
             if (persistentStatus != null)
                 SetPersistentStatus(persistentStatus);
-            else
+            else if (scanVersion == detachVersion)
                 ResetProgress();
         }
     }
