@@ -42,9 +42,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     private async Task<long> CountExaminedAsync(SearchRequest request, CancellationToken token)
     {
-        // A non-empty cached field list is returned without refreshing. An empty one is treated
-        // like none and falls through to a repository count of Query and Type.
-        if (request.HasField && request.CachedIds is { Count: > 0 })
+        // A cached field list, even an empty one, is returned without refreshing. Without one,
+        // the count falls through to a repository count of Query and Type.
+        if (request.HasField && request.CachedIds != null)
             return request.CachedIds.Count;
         if (!string.IsNullOrWhiteSpace(request.Query))
             await RefreshAsync(token);
