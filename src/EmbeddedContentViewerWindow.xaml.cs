@@ -125,9 +125,9 @@ namespace WelviRo
 
             if (head.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase))
             {
-                // An XML declaration yields Html if any tag in the head matches the pattern, and
-                // Xml only when none does.
-                return HtmlTagPattern.IsMatch(head) ? ContentKind.Html : ContentKind.Xml;
+                // An XML declaration yields Html only when the head contains an html element,
+                // as in XHTML, and Xml otherwise.
+                return head.IndexOf("<html", StringComparison.OrdinalIgnoreCase) >= 0 ? ContentKind.Html : ContentKind.Xml;
             }
 
             // Because && binds tighter than ||, "<html" alone returns Html, while "<!DOCTYPE" also
