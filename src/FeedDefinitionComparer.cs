@@ -305,7 +305,7 @@ public static class FeedDefinitionComparer
         // the same fall is Info, and any growth is always Info.
         var severity = fell && !candidateHasFewerMessages ? ToSeverity(item.Expectation) : ComparisonSeverity.Info;
         var direction = fell ? "fell" : "grew";
-        var effect = fell && candidateHasFewerMessages ? "a real change in how the message is built" : "background noise";
+        var effect = fell && !candidateHasFewerMessages ? "a real change in how the message is built" : "background noise";
 
         // The finding records the candidate segment's presence rate and count, and it still goes
         // through the Ignore and minimum-count checks.
