@@ -47,6 +47,7 @@ public sealed class FtpRemoteFileService : IRemoteFileService
     {
         // Host kept in the closure for certificate-warning log messages.
 
+        try { _client?.Dispose(); } catch { }
         _client = new AsyncFtpClient(profile.Host, profile.Username, password, profile.Port);
         // The values are milliseconds: 30 s to open control and data connections, 60 s for reads
         // on either.
