@@ -625,11 +625,11 @@ public class GraphViewModel : INotifyPropertyChanged
 
                 _lastCounts = (totals, byType, rangeStart, rangeEnd);
                 UpdateGaps(SumSelected(totals, byType), rangeStart, rangeEnd);
-                // Only non-empty keys with some message in range become addable, so the picker
-                // narrows to the types present in this range.
+                // Only keys with some message in range become addable, the empty key under the
+                // StringTable.WI() type name, so the picker narrows to the types present in this range.
                 _typesInRange = byType
-                    .Where(kv => kv.Key.Length > 0 && kv.Value.Any(c => c > 0))
-                    .Select(kv => kv.Key)
+                    .Where(kv => kv.Value.Any(c => c > 0))
+                    .Select(kv => kv.Key.Length > 0 ? kv.Key : StringTable.WI())
                     .ToHashSet(StringComparer.Ordinal);
                 RefreshAvailableEventTypes();
                 DataUpdated?.Invoke();
