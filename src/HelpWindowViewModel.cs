@@ -285,8 +285,8 @@ namespace WelviRo
         private static string NormaliseMarkdown(string md)
         {
             // Replaces one fixed string with another and strips leading newlines. If the result
-            // starts with the marker string, the first line is dropped; otherwise the original
-            // input is returned as given.
+            // starts with the marker string, the first line is dropped; otherwise the normalised
+            // text is returned as is.
             var result = md.Replace(Resources2.UiStrings.Fm(), Resources2.UiStrings.ae()).TrimStart('\n');
             if (result.StartsWith(Resources2.UiStrings.Fw()))
             {
@@ -296,7 +296,7 @@ namespace WelviRo
                 return newlineIndex >= 0 ? result.Substring(newlineIndex + 1).TrimStart('\n') : string.Empty;
             }
 
-            return md;
+            return result;
         }
 
         private FlowDocument CreateErrorDocument(string message)
