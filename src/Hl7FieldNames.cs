@@ -1012,7 +1012,7 @@ public static class Hl7FieldNames
                 // The description lookup upper-cases internally, while the label keeps the
                 // caller's casing of the code.
                 string desc = GetDataTypeDescription(t);
-                return string.IsNullOrEmpty(desc) ? t : t + " - " + desc + "]";
+                return string.IsNullOrEmpty(desc) ? t : t + " - " + desc;
             });
     }
 
@@ -1613,7 +1613,7 @@ public static class Hl7FieldNames
             // Type names are built from the version with its dots removed; for example "2.5.1"
             // gives "251".
             string namespacePart = version.Replace(".", string.Empty);
-            string segmentClassName = "NHapi.Model." + namespacePart + ".Composite." + segment;
+            string segmentClassName = "NHapi.Model.V" + namespacePart + ".Segment." + segment;
             Type? segmentType = asm.GetType(segmentClassName);
 
             // The resolved type must implement ISegment; otherwise there are no names.
@@ -1659,7 +1659,7 @@ public static class Hl7FieldNames
 
             // Names are read through a public instance method that takes one int. Without it, the
             // map stays empty and null is returned.
-            MethodInfo? getNameMethod = segmentType.GetMethod("GetCe", BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(int) }, null);
+            MethodInfo? getNameMethod = segmentType.GetMethod("GetFieldDescription", BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(int) }, null);
             if (getNameMethod != null)
             {
                 for (int i = 1; i <= numFields; i++)
