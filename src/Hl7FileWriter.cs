@@ -129,9 +129,17 @@ namespace WelviRo
                         vmOutputFiles.Count > 0 ? vmOutputFiles[vmOutputFiles.Count - 1] : basePath));
                 }
             }
+            catch
+            {
+                // On failure the open file is closed here, and a second error while closing does
+                // not replace the one that ended the loop.
+                try { vmCurrentWriter?.Dispose(); } catch { }
+                vmCurrentWriter = null;
+                throw;
+            }
             finally
             {
-                // The finally block flushes and closes the open file even when cancellation or an
+                // The open file is flushed and closed even when cancellation or an
                 // exception ends the loop, so files written up to that point stay on disk.
                 if (vmCurrentWriter is not null)
                 {
@@ -222,6 +230,14 @@ namespace WelviRo
                         vmOutputFiles.Count,
                         vmOutputFiles.Count > 0 ? vmOutputFiles[vmOutputFiles.Count - 1] : basePath));
                 }
+            }
+            catch
+            {
+                // On failure the open file is closed here, and a second error while closing does
+                // not replace the one that ended the loop.
+                try { vmCurrentWriter?.Dispose(); } catch { }
+                vmCurrentWriter = null;
+                throw;
             }
             finally
             {
