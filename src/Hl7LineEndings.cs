@@ -11,7 +11,7 @@ namespace WelviRo
     public static class Hl7LineEndings
     {
         /// <summary>
-        /// Replaces "\n\n" with "\r", then any remaining "\n" with "\r".
+        /// Replaces "\r\n" with "\r", then "\n\n" with "\r", then any remaining "\n" with "\r".
         /// No-op on null/empty strings and when no "\n" is present.
         /// </summary>
         public static string Normalize(string raw)
@@ -20,7 +20,7 @@ namespace WelviRo
                 return raw;
             // A double LF becomes one CR before single LFs are replaced. For example, "A\n\nB\nC"
             // becomes "A\rB\rC".
-            return raw.Replace("\n\n", "\r").Replace('\n', '\r');
+            return raw.Replace("\r\n", "\r").Replace("\n\n", "\r").Replace('\n', '\r');
         }
     }
 }
