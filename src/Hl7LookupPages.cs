@@ -566,7 +566,7 @@ namespace WelviRo
         static string? ValueNote(RefTableValue v) => v.Status switch
         {
             Hl7LookupPath.TableValueActive or Hl7LookupPath.TableValueWarning or Hl7LookupPath.TableValueDeprecated => v.Comment,
-            _ => "Deprecated status: \"" + v.Status + "\"." + (v.Comment != null ? " " + v.Comment : string.Empty),
+            _ => "Unrecognised status: \"" + v.Status + "\"." + (v.Comment != null ? " " + v.Comment : string.Empty),
         };
 
         // ── Event & structure ─────────────────────────────────────────────────
