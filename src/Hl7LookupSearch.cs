@@ -143,8 +143,9 @@ public static class Hl7LookupSearch
         // version, otherwise the query falls through to the component pattern.
         if (m.Success && IsSegment(m.Groups[1].Value))
         {
-            Hl7ElementPath path = Hl7ElementPath.ForField(m.Groups[1].Value,
-                IntOf(m.Groups[2].Value), IntOf(m.Groups[3].Value), IntOf(m.Groups[4].Value));
+            int fieldNo = IntOf(m.Groups[2].Value), componentNo = IntOf(m.Groups[3].Value), subNo = IntOf(m.Groups[4].Value);
+            if (fieldNo < 0 || componentNo < 0 || subNo < 0) yield break;
+            Hl7ElementPath path = Hl7ElementPath.ForField(m.Groups[1].Value, fieldNo, componentNo, subNo);
             // A field number of 0 (as in PID.0) gives no hit, but it still stops the search.
             if (path.Field >= 1 && Hit(Hl7LookupGroup.Fields, Hl7LookupTarget.Element(path), path.ToString(),
                     selectedBit, v => v.ResolveElement(path)?.Name) is { } field)
@@ -159,7 +160,9 @@ public static class Hl7LookupSearch
         if (c.Success && !IsSegment(c.Groups[1].Value)
             && TypeContaining(c.Groups[1].Value, selectedVersion) is { } component)
         {
-            Hl7ElementPath typePath = Hl7ElementPath.ForType(component, IntOf(c.Groups[2].Value), IntOf(c.Groups[3].Value));
+            int typeComponentNo = IntOf(c.Groups[2].Value), typeSubNo = IntOf(c.Groups[3].Value);
+            if (typeComponentNo < 0 || typeSubNo < 0) yield break;
+            Hl7ElementPath typePath = Hl7ElementPath.ForType(component, typeComponentNo, typeSubNo);
             if (typePath.Component >= 1 && Hit(Hl7LookupGroup.DataTypes, Hl7LookupTarget.Element(typePath), typePath.ToString(),
                     selectedBit, v => v.ResolveElement(typePath)?.Name) is { } typeHit)
                 yield return typeHit;
@@ -517,9 +520,10 @@ public static class Hl7LookupSearch
 
     /// <summary>
     /// An empty capture, such as an absent optional component, becomes 0. NumberStyles.None accepts
-    /// plain digits only.
+    /// plain digits only; text that does not parse to an int becomes -1.
     /// </summary>
-    private static int IntOf(string s) => s.Length == 0 ? 0 : int.Parse(s, NumberStyles.None, CultureInfo.InvariantCulture);
+    private static int IntOf(string s) => s.Length == 0 ? 0
+        : int.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n : -1;
 
     internal static string[] SplitWords(string lowerText)
     {
