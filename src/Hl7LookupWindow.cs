@@ -192,6 +192,7 @@ public partial class Hl7LookupWindow : Window
             {
                 // Ready still completes in the outer finally after this.
                 AppLogger.Error("HL7 lookup window failed to load.", ex);
+                _loadingTimer?.Stop();
                 LoadingOverlay.Visibility = Visibility.Collapsed;
                 ErrorText.Text = "The HL7 lookup could not be opened.\n" + ex.Message + "\n\nClose this window and try again.";
                 ErrorOverlay.Visibility = Visibility.Visible;
