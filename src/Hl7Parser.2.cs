@@ -462,7 +462,7 @@ namespace WelviRo
             if (pos < segLine.Length)
             {
                 // Count remaining fields
-                int remainingFieldCount = 0;
+                int remainingFieldCount = 1;
                 for (int i = pos; i < segLine.Length; i++)
                 {
                     if (segLine[i] == fieldSep) remainingFieldCount++;
