@@ -397,9 +397,8 @@ namespace WelviRo
             if (fieldStart < line.Length)
             {
                 // Count remaining fields
-                var remainingFields = 0;
-                // Counts the field separators in the unscanned tail; a tail with no separator adds
-                // no note.
+                var remainingFields = 1;
+                // The unscanned tail holds one more field than it has field separators.
                 for (var i = fieldStart; i < line.Length; i++)
                 {
                     if (line[i] == fs) remainingFields++;
