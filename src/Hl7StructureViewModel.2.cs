@@ -297,7 +297,7 @@ public class Hl7StructureViewModel : INotifyPropertyChanged
                 // Add counts for messages with this segment
                 for (int i = 0; i < seg.MessagesWithSegment; i++)
                 {
-                    analysis.AddOccurrence(seg.MaxOccurrences);
+                    analysis.AddOccurrence(i == 0 ? Math.Max(1, seg.MinOccurrences) : seg.MaxOccurrences);
                 }
                 // Add zeros for messages without this segment
                 for (int i = 0; i < seg.TotalMessages - seg.MessagesWithSegment; i++)
