@@ -271,6 +271,7 @@ public partial class Hl7StructureWindow : Window
         // A failed load falls back to an empty name list so the save dialog still opens.
         try { existing = await _definitions.LoadAllAsync(); }
         catch { existing = new(); }
+        if (_busy) return;
 
         var dialog = new SaveDefinitionDialog(existing.Select(candidate => candidate.Name), SuggestedName())
         { Owner = this };
