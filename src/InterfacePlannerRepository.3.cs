@@ -36,7 +36,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             // keyed by (PlanId, StepId), so one step id can recur across plans but not within one.
             // No foreign keys are declared, so steps and documents are not removed with their
             // plan. The two indexes serve lookups by plan in Position or ImportedAt order.
-            cmd.CommandText = """
+            var script = """
                 CREATE TABLE IF NOT EXISTS InterfacePlans(
                     Id TEXT PRIMARY KEY,
                     Name TEXT NOT NULL,
@@ -104,7 +104,12 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 ALTER TABLE InterfacePlans ADD COLUMN BackupDestinationIp TEXT NOT NULL DEFAULT '';
                 ALTER TABLE InterfacePlans ADD COLUMN BackupDestinationPort TEXT NOT NULL DEFAULT '';
                 """;
-            await cmd.ExecuteNonQueryAsync(cancellationToken);
+            foreach (var statement in script.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                cmd.CommandText = statement;
+                try { await cmd.ExecuteNonQueryAsync(cancellationToken); }
+                catch (SqliteException ex) when (ex.Message.Contains("duplicate column", StringComparison.OrdinalIgnoreCase)) { }
+            }
         }
 
         // Runs after the script, on the connection that is still open.
@@ -149,7 +154,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             // MapPlan builds the plan from the current row; the summary is set separately
             // afterwards.
             var plan = MapPlan(reader);
-            plan.EventTypeSummary = reader.IsDBNull(6) ? null : reader.GetString(6);
+            plan.EventTypeSummary = reader.IsDBNull(26) ? null : reader.GetString(26);
             result.Add(plan);
         }
         return result;
@@ -179,9 +184,9 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 PlanId = reader.GetString(1),
                 FileName = reader.GetString(2),
                 FileType = Enum.TryParse<SpecDocumentType>(reader.GetString(3), true, out var ft) ? ft : SpecDocumentType.Other,
-                ImportedAt = DateTime.TryParse(reader.GetString(4), out var at) ? at : DateTime.UtcNow
+                ImportedAt = DateTime.TryParse(reader.GetString(5), out var at) ? at : DateTime.UtcNow
             };
-            result.Add((doc, reader.GetString(5)));
+            result.Add((doc, reader.GetString(4)));
         }
         return result;
     }
