@@ -222,10 +222,11 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                     await using (SqliteCommand cmd2 = conn.CreateCommand())
                     {
                         cmd2.Transaction = (SqliteTransaction)transaction;
-                        cmd2.CommandText = "\r\n                    INSERT INTO interface_plan_source_unique_values (Id, PlanId, InboundFile, SourceValue, OccurrenceCount, CreatedAt, ParsedValueJson)\r\n                    VALUES (@Id, @PlanId, @InboundFile, @SourceValue, @OccurrenceCount, @CreatedAt, @ParsedValueJson)";
+                        cmd2.CommandText = "\r\n                    INSERT INTO interface_plan_source_unique_values (Id, PlanId, EventTypeId, InboundFile, SourceValue, OccurrenceCount, CreatedAt, ParsedValueJson)\r\n                    VALUES (@Id, @PlanId, @EventTypeId, @InboundFile, @SourceValue, @OccurrenceCount, @CreatedAt, @ParsedValueJson)";
                         cmd2.Parameters.AddWithValue("@Id", suv.Id);
                         // PlanId comes from each value, not from the planId argument.
                         cmd2.Parameters.AddWithValue("@PlanId", suv.PlanId);
+                        cmd2.Parameters.AddWithValue("@EventTypeId", eventTypeId);
                         cmd2.Parameters.AddWithValue("@InboundFile", suv.InboundFile);
                         cmd2.Parameters.AddWithValue("@SourceValue", suv.SourceValue);
                         cmd2.Parameters.AddWithValue("@OccurrenceCount", suv.OccurrenceCount);
