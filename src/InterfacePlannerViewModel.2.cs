@@ -211,6 +211,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
         ExtractedExamples.Clear();
         SourceFileSets.Clear();
         Results.Clear();
+        NotifyCountsChanged();
         // Wizard progress goes back to step 1 together with the step limit, the same as in
         // GoToNewSpec.
         highestStepValue = 1;
