@@ -54,6 +54,8 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
             cancellationSource?.Cancel();
             cancellationSource = new CancellationTokenSource();
             var ct = cancellationSource.Token;
+            var passSource = cancellationSource;
+            extractionPassSource = passSource;
 
             try
             {
@@ -380,8 +382,11 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                 // This also catches TaskCanceledException from the delays and from Task.Run, since
                 // it derives from OperationCanceledException; the cleared collections may keep
                 // whatever was added before the cancel.
-                ExtractionStatus = UiStrings.Cancelled();
-                AppendAiLog(UiStrings.ExtractionCancelle());
+                if (ReferenceEquals(extractionPassSource, passSource))
+                {
+                    ExtractionStatus = UiStrings.Cancelled();
+                    AppendAiLog(UiStrings.ExtractionCancelle());
+                }
             }
             catch (Exception ex)
             {
@@ -395,7 +400,8 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
             {
                 // The finally block runs on every exit from the try, including the early return
                 // for empty text, so the busy flag is never left set.
-                IsExtracting = false;
+                if (ReferenceEquals(extractionPassSource, passSource))
+                    IsExtracting = false;
             }
         }
 }

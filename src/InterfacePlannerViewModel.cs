@@ -24,6 +24,8 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
     private readonly InterfacePlannerRepository planRepository;
     private readonly AnthropicService aiService;
     private CancellationTokenSource? cancellationSource;
+    // The source of the newest extraction pass; an older pass leaves the extraction state to it.
+    private CancellationTokenSource? extractionPassSource;
 
     private string? apiKey;
     public event PropertyChangedEventHandler? PropertyChanged;
