@@ -167,7 +167,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                 3 => SourceFileSets.Any(s => s.TotalMessageCount > 0)
                      && SourceFileSets.Where(s => s.TotalMessageCount > 0).All(s => s.HasReadySource),
                 4 => !IsAnalyzing && Results.Count > 0,
-                5 => true,
+                5 => false,
                 _ => false,
             };
         }
