@@ -75,9 +75,9 @@ public partial class MainWindow
         }
 
         DocumentViewModel document;
-        // An open document with no data is reused, so a drop into a blank document fills it.
+        // An open document with no data and no work running is reused, so a drop into a blank document fills it.
         // Otherwise a new document is created and given the user's settings.
-        if (_vm.ActiveDocument != null && !_vm.ActiveDocument.HasData)
+        if (_vm.ActiveDocument != null && !_vm.ActiveDocument.HasData && !_vm.ActiveDocument.IsBusy)
         {
             document = _vm.ActiveDocument;
         }

@@ -78,7 +78,7 @@ namespace WelviRo
                 target = _vm.ActiveDocument;
                 appendToExisting = true;
             }
-            else if (_vm.ActiveDocument != null && !_vm.ActiveDocument.HasData)
+            else if (_vm.ActiveDocument != null && !_vm.ActiveDocument.HasData && !_vm.ActiveDocument.IsBusy)
             {
                 target = _vm.ActiveDocument;
             }

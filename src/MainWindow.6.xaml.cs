@@ -88,7 +88,7 @@ namespace WelviRo
                 doc = existing;
                 usedExisting = true;
             }
-            else if (_vm.ActiveDocument is not null && !_vm.ActiveDocument.HasData)
+            else if (_vm.ActiveDocument is not null && !_vm.ActiveDocument.HasData && !_vm.ActiveDocument.IsBusy)
             {
                 doc = _vm.ActiveDocument;
             }
@@ -126,7 +126,9 @@ namespace WelviRo
                     {
                         doc.AddRemoteProvenance(group.Key, group.Select(r => r.RemotePath));
                     }
-                    await _recentFilesService.AddRemoteFilesAsync(remoteFiles);
+                    await _recentFilesService.AddRemoteFilesAsync(remoteFiles
+                        .Where(r => acceptedSet.Contains(Path.GetFullPath(r.LocalPath)))
+                        .ToArray());
                 }
                 UpdateRecentFilesMenuVisibility();
                 return;
