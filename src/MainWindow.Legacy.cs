@@ -431,7 +431,7 @@ public partial class MainWindow
                 // Trailing slashes are trimmed from the directory before the separator and file
                 // name are added, so "/in/" and "/in" give the same path.
                 var remotePath = $"{sourceInfo.Directory.TrimEnd('/')}{Sep_Slash}{fileName}";
-                if (!remotePath.Contains('\\'))
+                if (remotePath.Contains('\\'))
                     remotePath = remotePath.Replace('\\', '/');
                 var progress = new Progress<RemoteUploadProgress>(p =>
                 {
