@@ -47,6 +47,7 @@ public partial class MainWindow
         if (analyticsVm.AllEventTypes.Count == 0)
         {
             MessageBox.Show(this, AllText.Message("L8LDNEriFscfLHCB"), AllText.Message("CN1H6i0GFgqlfjgJ"), MessageBoxButton.OK, MessageBoxImage.Information);
+            window.Close();
             return;
         }
 
