@@ -205,7 +205,7 @@ namespace WelviRo
                     // Gives "1 page", "3 pages" or "0 pages".
                     PageInfo.Text = $"{sizes.Count} page{(sizes.Count != 1 ? "s" : "")}";
                     StatusText.Text = sizes.Count > 0
-                        ? $"Document loaded ({_pdfBytes.Length:N0} KB)"
+                        ? $"Document loaded ({_pdfBytes.Length / 1024.0:N0} KB)"
                         : "Empty document";
                 });
 
