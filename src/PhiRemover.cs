@@ -112,11 +112,11 @@ namespace WelviRo
             ["SCH"] = new List<(int, string)>
             {
                 (12, "Placer Contact Person"),
-                (14, "Placer Contact Phone"),
-                (15, "Placer Contact Address"),
+                (13, "Placer Contact Phone"),
+                (14, "Placer Contact Address"),
                 (16, "Filler Contact Person"),
-                (18, "Filler Contact Phone"),
-                (19, "Filler Contact Address")
+                (17, "Filler Contact Phone"),
+                (18, "Filler Contact Address")
             }
         };
 
@@ -181,8 +181,8 @@ namespace WelviRo
             // Get encoding characters from the message
             var enc = Hl7EncodingCharacters.FromMessage(rawMessage);
 
-            // Split into segments by carriage return
-            var segments = rawMessage.Split('\r');
+            // Split into segments by CR LF, carriage return or line feed
+            var segments = rawMessage.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
             var result = new StringBuilder();
 
             for (int segmentIndex = 0; segmentIndex < segments.Length; segmentIndex++)
@@ -426,11 +426,11 @@ namespace WelviRo
                     case 12: // Placer Contact Person
                     case 16: // Filler Contact Person
                         return AnonymizePatientName(value, enc);
-                    case 14: // Placer Contact Phone
-                    case 18: // Filler Contact Phone
+                    case 13: // Placer Contact Phone
+                    case 17: // Filler Contact Phone
                         return AnonymizePhone(value, enc);
-                    case 15: // Placer Contact Address
-                    case 19: // Filler Contact Address
+                    case 14: // Placer Contact Address
+                    case 18: // Filler Contact Address
                         return GenerateFakeAddress(value, enc);
                 }
             }
