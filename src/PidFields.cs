@@ -193,9 +193,10 @@ public static class Hl7Msh
             string? mrRep = null;
             foreach (string r in reps)
             {
-                // The MR marker is searched with a literal '^' on both sides. Example:
+                // The MR marker is searched with the component separator on both sides, one being
+                // appended so a trailing MR also counts. Example:
                 // "A1^^^X^PI~B2^^^X^MR^Y" picks the second repetition and returns "B2".
-                if (r.IndexOf("^MR^", StringComparison.OrdinalIgnoreCase) >= 0) { mrRep = r; break; }
+                if ((r + enc.ComponentSeparator).IndexOf($"{enc.ComponentSeparator}MR{enc.ComponentSeparator}", StringComparison.OrdinalIgnoreCase) >= 0) { mrRep = r; break; }
             }
             // Split always yields at least one element, so reps[0] exists when no MR repetition is
             // found.
