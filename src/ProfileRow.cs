@@ -26,9 +26,8 @@ public sealed record ProfileRow(
     long BlankEmptyComponents = 0L) : INotifyPropertyChanged
 {
     /// <summary>
-    /// This is the backing field for IsSelected. As an instance field of a record, it also counts
-    /// in the synthesized equality, so two rows with equal values stop comparing equal once only
-    /// one of them is selected.
+    /// This is the backing field for IsSelected. Equality compares only the positional values,
+    /// so selecting a row does not change how it compares or hashes.
     /// </summary>
     private bool isSelected;
 
@@ -37,6 +36,23 @@ public sealed record ProfileRow(
     /// that never change, so none of them needs a notification.
     /// </summary>
     public event PropertyChangedEventHandler? PropertyChanged;
+
+    /// <summary>
+    /// Compares the positional values only, leaving out selection state and event handlers.
+    /// </summary>
+    public bool Equals(ProfileRow? other) =>
+        other is not null && Value == other.Value && Count == other.Count && Share.Equals(other.Share)
+        && PercentText == other.PercentText && Kind == other.Kind && DistinctSpellings == other.DistinctSpellings
+        && Spellings == other.Spellings && BlankNotSent == other.BlankNotSent
+        && BlankEmptyComponents == other.BlankEmptyComponents;
+
+    /// <summary>
+    /// Hashes the same positional values that <see cref="Equals(ProfileRow?)" /> compares.
+    /// </summary>
+    public override int GetHashCode() =>
+        System.HashCode.Combine(
+            System.HashCode.Combine(Value, Count, Share, PercentText, Kind, DistinctSpellings, Spellings, BlankNotSent),
+            BlankEmptyComponents);
 
     /// <summary>
     /// Case-insensitive, trimmed lookup key for this row's value.
