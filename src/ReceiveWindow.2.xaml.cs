@@ -44,6 +44,9 @@ namespace WelviRo
         private TcpClient _activeClient;
         private int _listeningPort;
         private readonly object _clientLock = new object();
+        private readonly byte[] _readBuffer = new byte[4096];
+        private int _readPos;
+        private int _readLen;
 
         public ReceiveWindow()
         {
@@ -229,6 +232,8 @@ namespace WelviRo
             try
             {
                 client.NoDelay = true;
+                _readPos = 0;
+                _readLen = 0;
                 using (var stream = client.GetStream())
                 {
                     stream.ReadTimeout = 300000; // 5 minute read timeout
@@ -291,6 +296,12 @@ namespace WelviRo
                             }
                             catch (Exception ex)
                             {
+                                if (ex is not OperationCanceledException)
+                                    Dispatcher.Invoke(() =>
+                                    {
+                                        StatusLabel.Text = "Message save failed: " + ex.Message;
+                                    });
+
                                 // Send NAK response only if SendAckResponses is enabled
                                 if (_sendAckResponses)
                                 {
@@ -317,7 +328,7 @@ namespace WelviRo
 
         private async Task<string> ReadMllpMessageAsync(NetworkStream stream, CancellationToken ct)
         {
-            var buffer = new byte[4096];
+            var buffer = _readBuffer;
             var messageBuilder = new MemoryStream();
             var inMessage = false;
 
@@ -327,15 +338,16 @@ namespace WelviRo
                 int bytesRead;
                 try
                 {
-                    bytesRead = await stream.ReadAsync(buffer, ct);
+                    bytesRead = _readPos < _readLen ? _readLen : await ReadWithTimeoutAsync(stream, buffer, ct);
                 }
                 catch (IOException)
                 {
                     return null; // Connection closed or timeout
                 }
                 if (bytesRead == 0) return null; // Connection closed
+                if (_readPos >= _readLen) { _readPos = 0; _readLen = bytesRead; }
 
-                for (int i = 0; i < bytesRead; i++)
+                for (int i = _readPos; i < bytesRead; i++)
                 {
                     var b = buffer[i];
 
@@ -353,6 +365,7 @@ namespace WelviRo
                         {
                             // The trailing CR after FS is not checked
                             inMessage = false;
+                            _readPos = i + 1;
                             var messageBytes = messageBuilder.ToArray();
                             return Encoding.UTF8.GetString(messageBytes);
                         }
@@ -362,6 +375,16 @@ namespace WelviRo
                         }
                     }
                 }
+                _readPos = bytesRead;
+            }
+        }
+
+        private static async Task<int> ReadWithTimeoutAsync(NetworkStream stream, byte[] buffer, CancellationToken ct)
+        {
+            using (var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                readCts.CancelAfter(stream.ReadTimeout);
+                return await stream.ReadAsync(buffer, readCts.Token);
             }
         }
 

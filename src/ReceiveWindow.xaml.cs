@@ -315,6 +315,8 @@ public partial class ReceiveWindow : Window
                 }
                 catch (Exception ex)
                 {
+                    if (ex is not OperationCanceledException)
+                        Dispatcher.BeginInvoke(() => StatusLabel.Text = $"Save error: {ex.Message}");
                     if (_sendAckResponses)
                     {
                         try
