@@ -343,8 +343,10 @@ public partial class RemoteConnectionWindow : Window
         {
             // User cancellation — stay in dialog
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MessageBox.Show(this, $"Download failed: {ex.Message}",
+                "Download Failed", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }
