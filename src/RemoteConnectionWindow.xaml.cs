@@ -435,7 +435,13 @@ namespace WelviRo
                     Close();
                 }
             }
-            catch { }
+            catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("RemoteConnectionWindow.DownloadAndLoadAsync: download failed. " + AppLogger.Describe(ex));
+                MessageBox.Show(this, $"Download failed: {ex.Message}", "Download Failed",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }
