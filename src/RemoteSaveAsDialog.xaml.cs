@@ -410,8 +410,8 @@ namespace WelviRo
         private void SaveToRemote_Click(object sender, RoutedEventArgs e)
         {
             // Checks run in order: connection, then file name, then the overwrite prompt. Each
-            // failure keeps the dialog open.
-            if (!_vm.IsConnected)
+            // failure keeps the dialog open. The open session must be the one the form names.
+            if (!_vm.IsConnected || !_vm.IsViewingConnectedEndpoint)
             {
                 MessageBox.Show(this, "Please connect to a remote server first.",
                     "Not Connected", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -299,10 +299,10 @@ public class RemoteSaveAsViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// Requires an open session and a non-blank file name; the session need not match the current
+    /// Requires an open session and a non-blank file name; the session must match the current
     /// form fields.
     /// </summary>
-    public bool CanSave => IsConnected && !string.IsNullOrWhiteSpace(FileName);
+    public bool CanSave => IsViewingConnectedEndpoint && !string.IsNullOrWhiteSpace(FileName);
 
     public RemoteConnectionState ConnectionState
     {
