@@ -37,7 +37,7 @@ public static class RuleBasedSpecExtractor
     /// followed by the segment name.
     /// </summary>
     private static readonly Regex EssentialsBareRowRegex = new(
-        @"^\s*(?<seg>[A-Z][A-Z0-9]{2})\s*[—–-]?\s*(?<name>[A-Za-z][A-Za-z0-9/'’\-\.,&()\s]*)",
+        @"^\s*(?<seg>[A-Z][A-Z0-9]{2})\s*[—–-]?\s*(?<name>[A-Za-z][A-Za-z0-9/'’\-\.,&() \t]*)",
         RegexOptions.Compiled | RegexOptions.Multiline);
 
     /// <summary>Fields, event types and event-typed sections found in a document.</summary>
@@ -255,12 +255,12 @@ public static class RuleBasedSpecExtractor
         {
             return true;
         }
-        if (seg == "OBR" && (fieldIndex == 7 || fieldIndex == 8 || fieldIndex == 9 || fieldIndex == 17 ||
+        if (seg == "OBR" && (fieldIndex == 17 ||
                              fieldIndex == 52))
         {
             return true;
         }
-        if (seg == "NTE" && (fieldIndex == 16 || fieldIndex == 28 || fieldIndex == 32 || fieldIndex == 33))
+        if (seg == "OBR" && (fieldIndex == 16 || fieldIndex == 28 || fieldIndex == 32 || fieldIndex == 33))
         {
             return true;
         }
