@@ -104,12 +104,8 @@ public sealed class SavedSearchService
 
     private async Task SaveToDiskAsync()
     {
-        try
-        {
-            string json = JsonSerializer.Serialize(searches, JsonOptions);
-            // A failed write leaves the in-memory changes unsaved without any signal.
-            await File.WriteAllTextAsync(filePath, json).ConfigureAwait(false);
-        }
-        catch { }
+        string json = JsonSerializer.Serialize(searches, JsonOptions);
+        // A failed write reaches the caller as an exception; the in-memory changes stay unsaved.
+        await File.WriteAllTextAsync(filePath, json).ConfigureAwait(false);
     }
 }
