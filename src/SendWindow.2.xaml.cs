@@ -183,7 +183,14 @@ public partial class SendWindow : Window
                         connectCts.CancelAfter(timeout * 1000);
                         
                         ProgressLabel.Text = $"Connecting to {host}:{port}...";
-                        await client.ConnectAsync(host, port, connectCts.Token);
+                        try
+                        {
+                            await client.ConnectAsync(host, port, connectCts.Token);
+                        }
+                        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                        {
+                            throw new SocketException((int)SocketError.TimedOut);
+                        }
                         
                         stream = client.GetStream();
                     }
@@ -374,7 +381,14 @@ public partial class SendWindow : Window
         using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         connectCts.CancelAfter(timeout * 1000);
         
-        await client.ConnectAsync(host, port, connectCts.Token);
+        try
+        {
+            await client.ConnectAsync(host, port, connectCts.Token);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new SocketException((int)SocketError.TimedOut);
+        }
         
         await using var stream = client.GetStream();
         await SendMessageOnStreamAsync(stream, timeout, message, ct);
@@ -401,13 +415,26 @@ public partial class SendWindow : Window
         // The reply wait has its own timeout of timeout × 1000 ms, e.g. 30 s becomes 30000 ms.
         readCts.CancelAfter(timeout * 1000);
         
-        var bytesRead = await stream.ReadAsync(buffer, readCts.Token);
+        using var received = new MemoryStream();
+        int bytesRead;
+        try
+        {
+            do
+            {
+                bytesRead = await stream.ReadAsync(buffer, readCts.Token);
+                received.Write(buffer, 0, bytesRead);
+            } while (bytesRead > 0 && !HasFrameEnd(received));
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new IOException("No response received from server within the timeout");
+        }
         // Zero bytes means the peer closed without replying. The plain Exception has no inner
         // exception, so IsConnectionFailure returns false and it is not retried.
-        if (bytesRead == 0)
+        if (received.Length == 0)
             throw new Exception("No response received from server");
             
-        var response = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+        var response = Encoding.UTF8.GetString(received.GetBuffer(), 0, (int)received.Length);
         // Remove MLLP framing from response
         if (response.Length > 0 && response[0] == MLLP_START)
             response = response[1..];
@@ -422,6 +449,10 @@ public partial class SendWindow : Window
             throw new NakException(response);
         }
     }
+
+    // The reply is complete at its end-of-block byte; the CR after it is not waited for.
+    private static bool HasFrameEnd(MemoryStream received)
+        => Array.IndexOf(received.GetBuffer(), MLLP_END_1, 0, (int)received.Length) >= 0;
 
     /// <summary>
     /// The flag is read between messages, and the label is restored from the locked host and port
