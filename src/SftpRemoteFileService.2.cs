@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 
@@ -10,12 +11,19 @@ namespace WelviRo;
 public sealed class SftpRemoteFileService : IRemoteFileService
 {
     private SftpClient? _client;
+    private static readonly ConcurrentDictionary<string, string> KnownHostKeys = new();
 
     public bool IsConnected => _client?.IsConnected ?? false;
 
     public Task ConnectAsync(RemoteConnectionProfile profile, string password, CancellationToken ct)
     {
         _client = new SftpClient(profile.Host, profile.Port, profile.Username, password);
+        var hostId = $"{profile.Host}:{profile.Port}";
+        _client.HostKeyReceived += (_, e) =>
+        {
+            var key = Convert.ToBase64String(e.HostKey);
+            e.CanTrust = KnownHostKeys.GetOrAdd(hostId, key) == key;
+        };
         _client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(30);
         _client.OperationTimeout = TimeSpan.FromSeconds(30);
         _client.Connect();
