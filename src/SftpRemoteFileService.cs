@@ -89,7 +89,16 @@ public sealed class SftpRemoteFileService : IRemoteFileService
         };
 
         // Wrap synchronous Connect in Task.Run to avoid blocking the caller
-        await Task.Run(() => client.Connect(), ct).ConfigureAwait(false);
+        try
+        {
+            await Task.Run(() => client.Connect(), ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            try { client.Dispose(); } catch { }
+            throw;
+        }
+        try { _client?.Dispose(); } catch { }
         _client = client;
     }
 
