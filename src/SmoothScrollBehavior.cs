@@ -3,8 +3,8 @@
  * property. Turning it on subscribes to PreviewMouseWheel and Unloaded. Each wheel event finds the
  * first ScrollViewer in the element's visual subtree, moves a per-element target offset, and
  * starts a per-frame loop that eases VerticalOffset toward that target. The per-element state is
- * kept in a private attached property; turning the behavior off or unloading runs Detach, which
- * unsubscribes, stops the animation and clears that state.
+ * kept in a private attached property; turning the behavior off runs Detach, which unsubscribes,
+ * stops the animation and clears that state. Unloading only stops the animation and clears that state.
  */
 using System;
 using System.Linq;
@@ -137,8 +137,15 @@ namespace WelviRo
 
         private static void OnElementUnloaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (sender is UIElement element)
-                Detach(element);
+            if (!(sender is UIElement element))
+                return;
+
+            var state = (SmoothScrollState)element.GetValue(SmoothScrollStateProperty);
+            if (state != null)
+            {
+                state.StopAnimation();
+                element.ClearValue(SmoothScrollStateProperty);
+            }
         }
 
         private static void Detach(UIElement element)
