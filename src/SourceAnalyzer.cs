@@ -768,7 +768,7 @@ public static class SourceAnalyzer
             // no '|'. Ordering by ParseComponentIndex, which gives 0 when the text after the first
             // dot is not an integer, makes lower components come first.
             var componentPaths = sourceByPath.Keys
-                .Where(k => k.StartsWith(pathPrefix, StringComparison.OrdinalIgnoreCase) && k.IndexOf('|') < 0 && !processedPaths.Contains(k))
+                .Where(k => k.StartsWith(pathPrefix, StringComparison.OrdinalIgnoreCase) && k.IndexOf('|') < 0 && !processedPaths.Contains(k) && ParseComponentIndex(k) > 0)
                 .OrderBy(ParseComponentIndex)
                 .ToList();
 
