@@ -21,7 +21,7 @@ namespace WelviRo;
 /// </summary>
 public sealed partial class SqliteRepository : IDisposable
 {
-    /// <summary>Deletes the single message with the given Id. Only cancellation is rethrown.</summary>
+    /// <summary>Deletes the single message with the given Id. Errors are traced and rethrown.</summary>
     public async Task DeleteMessageAsync(long messageId, CancellationToken ct)
     {
         try
@@ -35,7 +35,11 @@ public sealed partial class SqliteRepository : IDisposable
             await cmd.ExecuteNonQueryAsync(ct);
         }
         catch (OperationCanceledException) { throw; }
-        catch { }
+        catch (Exception ex)
+        {
+            Trace.WriteLine($"[DeleteMessage] Failed to delete message {messageId}: {ex.Message}");
+            throw;
+        }
     }
 
     /// <summary>Replaces the full raw message text for a stored message id.</summary>
