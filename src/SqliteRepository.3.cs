@@ -78,7 +78,7 @@ public sealed partial class SqliteRepository : IDisposable
                 rows.Add(new MessageRow(
                     dispReader.GetInt64(0),
                     rank++,
-                    dispReader.GetString(1),
+                    dispReader.IsDBNull(1) ? null : dispReader.GetString(1),
                     dispReader.GetInt64(2),
                     dispReader.IsDBNull(3) ? null : dispReader.GetString(3),
                     dispReader.IsDBNull(4) ? null : dispReader.GetString(4),
