@@ -105,7 +105,7 @@ public static class StructureCompareWording
     /// variant's data type code follows the field location.
     /// </summary>
     private static string Location(string segment, int field, DataTypeCode variant) =>
-        variant.IsEmpty ? $"{segment}-{field}{UiStrings.OwnTypeSuffix()}" : $"{segment}-{field} ({variant.Value}";
+        variant.IsEmpty ? $"{segment}-{field}{UiStrings.OwnTypeSuffix()}" : $"{segment}-{field} ({variant.Value})";
 
     /// <summary>What a field, a variant, a component or a sub-component is called, where it can be said.</summary>
     public static string Name(StructureDiffRow row, VersionCode version)
@@ -723,7 +723,7 @@ public static class StructureCompareWording
         {
             return UiStrings.RepeatsMixed();
         }
-        return repeated ? UiStrings.RepeatsUnbounded() : "Blank";
+        return repeated ? UiStrings.RepeatsUnbounded() : "Does not repeat";
     }
 
     #endregion
@@ -870,7 +870,7 @@ public static class StructureCompareWording
         // wording; 4 reads as "up to 4 times" after the UiStrings prefix.
         parts.Add(field.MaxRepetitions switch
         {
-            1 => "Blank",
+            1 => "Does not repeat",
             int.MaxValue => UiStrings.RepeatsUnbounded(),
             _ => UiStrings.RepeatsUpTo() + Number(field.MaxRepetitions) + " times",
         });
@@ -1090,7 +1090,7 @@ public static class StructureCompareWording
         if (row.Level is RowLevel.Segment or RowLevel.UnrecognisedLines)
         {
             Add(row.Level == RowLevel.Segment ? UiStrings.SegmentPresentState() : UiStrings.SetAsidePresentState(), cell.PopulatedSamples, cell.MessagesWith);
-            Add(row.Level == RowLevel.Segment ? UiStrings.SegmentAbsentState() : "set-aside line", cell.NoDataSamples, cell.Instances - cell.MessagesWith);
+            Add(row.Level == RowLevel.Segment ? UiStrings.SegmentAbsentState() : "Nothing set aside", cell.NoDataSamples, cell.Instances - cell.MessagesWith);
         }
         else
         {
@@ -1556,12 +1556,12 @@ public static class StructureCompareWording
                 ? "The same events in both: " + Events(shared) + "."
                 : $"The same {Number(shared.Count)} events in both lists.";
         }
-        // The shared clause always leads, even as "No events in common.". The one-side clauses
+        // The shared clause always leads, even as "No events in common". The one-side clauses
         // follow, and Sentence raises the first letter.
         List<string> extras = [
-            shared.Count == 0 ? "No events in common."
-                : shared.Count > ExampleCount ? Number(shared.Count) + " events in common."
-                : Events(shared) + " events in common.",
+            shared.Count == 0 ? "No events in common"
+                : shared.Count > ExampleCount ? Number(shared.Count) + " events in common"
+                : Events(shared) + " events in common",
         ];
         if (onlySource.Count > 0)
         {
@@ -1660,7 +1660,7 @@ public static class StructureCompareWording
     /// <summary>
     /// One and two have their own words, and anything higher reads "n times".
     /// </summary>
-    private static string Times(int n) => n switch { 1 => "Blank", 2 => "Twice", _ => Number(n) + " times" };
+    private static string Times(int n) => n switch { 1 => "Once", 2 => "Twice", _ => Number(n) + " times" };
 
     /// <summary>A number with its thousands separated.</summary>
     private static string Number(int number) => number.ToString(UiStrings.NumberFormat(), CultureInfo.CurrentCulture);
