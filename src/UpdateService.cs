@@ -109,7 +109,7 @@ namespace WelviRo
         {
             try
             {
-                var response = await _httpClient.GetAsync(BuildCheckUri(), cancellationToken);
+                using var response = await _httpClient.GetAsync(BuildCheckUri(), cancellationToken);
                 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -292,8 +292,10 @@ namespace WelviRo
                         stream, cancellationToken);
                     return Convert.ToHexString(hash).ToUpperInvariant();
                 }
-                catch (IOException ex) when ((uint)ex.HResult == 0x80070020u && attempt < maxSleeps)
+                catch (IOException ex) when ((uint)ex.HResult == 0x80070020u)
                 {
+                    if (attempt == maxSleeps)
+                        break;
                     // Sleep before the next attempt so the other process has
                     // time to release the file.
                     var delay = TimeSpan.FromMilliseconds(300 * Math.Pow(2, attempt));
