@@ -144,7 +144,7 @@ namespace WelviRo
                 StopFeatureCarousel();
 
                 DownloadStatusText.Text = "Download complete. Click \u201cRestart & Install\u201d to apply the update.";
-                DownloadButton.Content = "Restart && Install";
+                DownloadButton.Content = "Restart & Install";
                 DownloadButton.IsEnabled = true;
                 RemindLaterButton.Content = "Remind Me Later";
 
