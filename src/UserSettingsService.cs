@@ -78,7 +78,10 @@ public sealed class UserSettingsService
             var json = JsonSerializer.Serialize(settings, _options);
             await AtomicFile.WriteAllTextAsync(SettingsPath, json);
         }
-        catch { /* non-fatal */ }
+        catch (Exception ex)
+        {
+            AppLogger.Warn("Could not write user settings to " + SettingsPath + ": " + AppLogger.Describe(ex));
+        }
     }
 
     /// <summary>Synchronous save for <see cref="AppSession"/>'s shutdown
