@@ -64,10 +64,10 @@ namespace WelviRo
             menu.Clear();
             
             // Opens the save-image dialog while the title and legend are temporarily on the plot.
-            menu.Add("Go to Home", plot => ExportWithTitle(plot, () => menu.OpenSaveImageDialog(plot)));
+            menu.Add("Save Image", plot => ExportWithTitle(plot, () => menu.OpenSaveImageDialog(plot)));
             
             // Copies the plot image, with title and legend, to the clipboard.
-            menu.Add("Export as PDF", plot => ExportWithTitle(plot, () => WpfPlotMenu.CopyImageToClipboard(plot)));
+            menu.Add("Copy to Clipboard", plot => ExportWithTitle(plot, () => WpfPlotMenu.CopyImageToClipboard(plot)));
             
             menu.Add("Autoscale All Axes", c => menu.Autoscale(c));
             menu.Add("Open Plot in New Window", c => menu.OpenInNewWindow(c));
