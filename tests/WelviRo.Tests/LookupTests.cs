@@ -118,6 +118,12 @@ public class LookupTests
     }
 
     [Fact]
+    public void ANumberTooLongForAFieldFindsNothingDirectly()
+    {
+        Assert.Null(Record.Exception(() => Hl7LookupSearch.Search("pid.99999999999", UiStrings.Ie())));
+    }
+
+    [Fact]
     public void UnknownVersionFallsBackToTheDefaultAndIsNotSaved()
     {
         var saved = new List<string>();

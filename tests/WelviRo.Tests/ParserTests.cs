@@ -102,6 +102,29 @@ public class ParserTests
     }
 
     [Fact]
+    public void WindowsLineEndingsBecomeOneSegmentBreak()
+    {
+        Assert.Equal("MSH|a\rPID|1\r", Hl7LineEndings.Normalize("MSH|a\r\nPID|1\r\n"));
+    }
+
+    [Fact]
+    public void PatientIdComesFromTheRepetitionWhoseLastComponentIsMr()
+    {
+        Assert.Equal("123", Hl7Msh.ParsePidFields(Msh1 + "\rPID|1||X9^^^HOSP^PI~123^^^HOSP^MR||DOE^JANE").PatientId);
+    }
+
+    [Fact]
+    public void PhiRemovalReachesScheduleContactsAndSegmentsAfterWindowsLineEndings()
+    {
+        string output = PhiRemover.RemovePhi(Msh1 + "\r\nPID|1||123^^^H^MR||SMITH^JOHN\r\nSCH|A1" + new string('|', 11)
+            + "DOE^JOHN|5551234567|1 ELM ST^^SPRINGFIELD^IL^62701");
+
+        Assert.DoesNotContain("SMITH", output);
+        Assert.DoesNotContain("5551234567", output);
+        Assert.DoesNotContain("ELM ST", output);
+    }
+
+    [Fact]
     public void CountsTakeTheSingularOnlyForOne()
     {
         Assert.Equal("1 message", new SegmentStatRow("PID", 1, 1, "", 1, 1, 1).MessagesText);

@@ -71,6 +71,17 @@ public class PlannerTests
     }
 
     [Fact]
+    public void SegmentNamesEndAtTheirLineAndOrderFieldsRepeatAsTheStandardSays()
+    {
+        var outcome = RuleBasedSpecExtractor.Extract("MSH Message Header\nPID Patient Identification\nOBR-16 Ordering Provider\nOBR-7 Observation Date\n");
+
+        Assert.Equal(new[] { ("MSH", "Message Header"), ("PID", "Patient Identification") },
+            outcome.Fields.Where(f => f.FieldIndex == 0).Select(f => (f.Segment, f.FieldName)));
+        Assert.True(outcome.Fields.Single(f => f.FieldPath == "OBR-16").IsRepeating);
+        Assert.False(outcome.Fields.Single(f => f.FieldPath == "OBR-7").IsRepeating);
+    }
+
+    [Fact]
     public async Task APlanComesBackFromThePlannerDatabaseWithItsPartsAndGoesWithThem()
     {
         using var repo = NewRepository();

@@ -254,6 +254,12 @@ public sealed class RemoteTests : IDisposable
         await reopened.DeleteSelectedProfileAsync();
         Assert.Empty(reopened.SavedProfiles);
         Assert.Empty((await new ConnectionProfileService(settingsPath).LoadAsync()).Profiles);
+
+        // A settings file that cannot be read is not overwritten by a later save.
+        File.AppendAllText(settingsPath, "{");
+        var unreadable = File.ReadAllText(settingsPath);
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => vm.SaveCurrentProfileAsync());
+        Assert.Equal(unreadable, File.ReadAllText(settingsPath));
     }
 
     [RemoteFact]

@@ -132,6 +132,14 @@ public sealed class StructureTests : IDisposable
     }
 
     [Fact]
+    public void AnElementThatCameOnceIsWordedAsOnceAndNotAsBlank()
+    {
+        List<CountOf<int>> once = [new(1, 4)];
+        Assert.Equal("Once", StructureCompareWording.CountList(once));
+        Assert.Equal("Does not repeat", StructureCompareWording.RepeatKind(once));
+    }
+
+    [Fact]
     public void ComparisonCsvHasARowForTheTypeOneSideLacksAndTheSegmentOnlyOneSideHas()
     {
         var adt = MessageTypeKey.Unrecognised;
