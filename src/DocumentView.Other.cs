@@ -1,25 +1,25 @@
 // Second copies of DocumentView members: the kept copy of each stands in the partial piece named in the csproj's
-// repeats block comment (DocumentView.7/.8/.3/.A). This file stays out of the build.
+// repeats block comment (DocumentView.GridCommands, .SegmentFieldEdits, .LinkedSelection and .LocationRecords). This file stays out of the build.
 namespace WelviRo;
 
 public partial class DocumentView
 {
 
-    // from DocumentView.2.xaml.cs
+    // from DocumentView.MatchesAndMenus.xaml.cs
     private async void ClearAllFilters_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
         await ViewModel.ClearAllFiltersAndReapply();
     }
 
-    // from DocumentView.2.xaml.cs
+    // from DocumentView.MatchesAndMenus.xaml.cs
     private async void DismissNoResults_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
         await ViewModel.ReapplyCurrentFilter();
     }
 
-    // from DocumentView.4.xaml.cs
+    // from DocumentView.RawLocations.xaml.cs
         private async void AddField_Click(object sender, RoutedEventArgs e)
         {
             if (_rightClickedLocation == null) return;
@@ -27,7 +27,7 @@ public partial class DocumentView
             await DoAddFieldAsync(segment, segmentRepetition, fieldIndex, fieldRepetition);
         }
 
-    // from DocumentView.4.xaml.cs
+    // from DocumentView.RawLocations.xaml.cs
         private async Task DoDuplicateSegmentAsync(string segment, int segmentRepetition)
         {
             // The view model's raw message is preferred and the text box content is used only when
@@ -45,7 +45,7 @@ public partial class DocumentView
             }
         }
 
-    // from DocumentView.4.xaml.cs
+    // from DocumentView.RawLocations.xaml.cs
         private async Task DoDeleteSegmentAsync(string segment, int segmentRepetition)
         {
             var raw = ViewModel.RawMessage ?? RawMessageBox.Text;
@@ -71,7 +71,7 @@ public partial class DocumentView
             }
         }
 
-    // from DocumentView.4.xaml.cs
+    // from DocumentView.RawLocations.xaml.cs
         private async Task DoDuplicateFieldAsync(string segment, int segmentRepetition, int fieldIndex, int fieldRepetition)
         {
             var raw = ViewModel.RawMessage ?? RawMessageBox.Text;
@@ -86,7 +86,7 @@ public partial class DocumentView
             }
         }
 
-    // from DocumentView.4.xaml.cs
+    // from DocumentView.RawLocations.xaml.cs
         private async Task DoDeleteFieldAsync(string segment, int segmentRepetition, int fieldIndex, int fieldRepetition)
         {
             var raw = ViewModel.RawMessage ?? RawMessageBox.Text;
@@ -102,7 +102,7 @@ public partial class DocumentView
             }
         }
 
-    // from DocumentView.4.xaml.cs
+    // from DocumentView.RawLocations.xaml.cs
         private async Task DoAddFieldAsync(string segment, int segmentRepetition, int fieldIndex, int fieldRepetition)
         {
             var dlg = new AddFieldDialog(ViewModel.MessageVersion);
@@ -120,7 +120,7 @@ public partial class DocumentView
             }
         }
 
-    // from DocumentView.5.xaml.cs
+    // from DocumentView.MessagesGrid.xaml.cs
     private async Task CommitPageBoxAsync()
     {
         if (ViewModel == null)
@@ -152,7 +152,7 @@ public partial class DocumentView
         }
     }
 
-    // from DocumentView.9.xaml.cs
+    // from DocumentView.ToolbarHandlers.xaml.cs
   private async Task ScrollToFieldAfterEditAsync(string fieldPath, int fieldIndex, int repeatIndex, int componentIndex, int subComponentIndex)
   {
     // Let pending layout work finish before scrolling to the edited field
@@ -160,7 +160,7 @@ public partial class DocumentView
     ScrollToFieldDirect(fieldPath, fieldIndex, repeatIndex, componentIndex, subComponentIndex);
   }
 
-    // from DocumentView.2.xaml.cs
+    // from DocumentView.MatchesAndMenus.xaml.cs
     private async void RemoveFilter_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel == null) return;
@@ -170,7 +170,7 @@ public partial class DocumentView
         await ViewModel.RemoveFilterAndReapply(filter);
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// Opens the Edit from Grid modal scoped to the clicked table row.
     /// Populates Domain / Field index / Old value and runs the count
@@ -233,7 +233,7 @@ public partial class DocumentView
             new Action(() => { ViewModel.EditFilterBox.Focus(); }));
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>Pops the Field Search dialog for the clicked table row.</summary>
     private async void SearchFieldFromTable_Click(object sender, RoutedEventArgs e)
     {
@@ -246,7 +246,7 @@ public partial class DocumentView
         await RunFieldSearchAsync(fieldPath);
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// Appends "AND {fieldPath} = {value}" to the main filter text.
     /// Only the filter text is touched; the normal filter pipeline reloads the rows.
@@ -294,7 +294,7 @@ public partial class DocumentView
             new Action(() => { if (ViewModel.FilterBox != null) ViewModel.FilterBox.Focus(); }));
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// "Show All Unique Values For Domain": queries the value history with
     /// segment-level scoping (no field filter) so the overlay shows every
@@ -333,7 +333,7 @@ public partial class DocumentView
         }
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// Document View tree: Edit all with this value opens the Edit from Grid modal
     /// with Domain and column repetition bound from the selected node.
@@ -431,7 +431,7 @@ public partial class DocumentView
             new Action(() => { ViewModel.EditFilterBox.Focus(); }));
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// Document View tree: Search shows every value seen so far for the
     /// selected tree node.
@@ -483,7 +483,7 @@ public partial class DocumentView
         await RunFieldSearchAsync(fieldPath);
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// Document View tree: Filter on value appends "AND PID-N.X = 'value'" (or IS NULL)
     /// to the main FilterText box.
@@ -557,7 +557,7 @@ public partial class DocumentView
         }
     }
 
-    // from DocumentView.3.xaml.cs
+    // from DocumentView.LinkedSelection.xaml.cs
     /// <summary>
     /// Document View tree: Show Unique Values queries the value history for
     /// the selected node's field and shows every value observed in the
@@ -652,7 +652,7 @@ public partial class DocumentView
         }
     }
 
-    // from DocumentView.9.xaml.cs (wired nowhere; calls another version's ApplyFieldFilterAsync(..., exactMatch))
+    // from DocumentView.ToolbarHandlers.xaml.cs (wired nowhere; calls another version's ApplyFieldFilterAsync(..., exactMatch))
   private async void OnSearchFieldExactClick(object sender, RoutedEventArgs e)
   {
     if (sender is MenuItem menuItem && menuItem.Tag is Hl7TableRow row && ViewModel != null)
