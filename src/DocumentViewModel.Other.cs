@@ -1,7 +1,7 @@
 // Second copies of DocumentViewModel members, moved out of the built pieces: the copy the callers use
 // stays in its piece (see notes/duplicates-DocumentView.md). This file stays out of the build.
 
-// ---- moved from DocumentViewModel.3.cs (second copy) ----
+// ---- moved from DocumentViewModel.ImportSession.cs (second copy) ----
     public async Task<bool> RemoveFieldFilterMatchingAsync(string segment, int fieldIndex, int componentIndex, string value)
     {
         // Only the first filter matching all four parts is removed, so a duplicate added twice
@@ -16,7 +16,7 @@
         return true;
     }
 
-// ---- moved from DocumentViewModel.3.cs (second copy) ----
+// ---- moved from DocumentViewModel.ImportSession.cs (second copy) ----
     private async Task<List<string>> ImportPathsAsync(string[] paths, IProgress<ImportProgress> progress, bool excludeAcks, CancellationToken cancellationToken)
     {
         // The whole parse runs on the thread pool and starts by resetting the repository. For each
@@ -121,7 +121,7 @@
         }, cancellationToken);
     }
 
-// ---- moved from DocumentViewModel.3.cs (second copy) ----
+// ---- moved from DocumentViewModel.ImportSession.cs (second copy) ----
     /// <summary>
     /// Adds files to the existing data between BeginAppend and FinishAppend, both run through aD.
     /// columnNames is left as it is, and an empty array returns false at once.
@@ -204,7 +204,7 @@
         }
     }
 
-// ---- moved from DocumentViewModel.3.cs (second copy) ----
+// ---- moved from DocumentViewModel.ImportSession.cs (second copy) ----
     private Task RestoreListStateAsync(ListState? state)
     {
         // Queries, text and message type are reset first. A null state then clears every filter
@@ -294,7 +294,7 @@
         RefreshActiveFilters();
         return Task.CompletedTask;
     }
-// ---- moved from DocumentViewModel.4.cs (second copy) ----
+// ---- moved from DocumentViewModel.TreeFiltersProgress.cs (second copy) ----
     /// <summary>
     /// Computes the set of distinct values of a field across all messages, optionally
     /// restricted to messages whose another field matches a given value.
@@ -318,7 +318,7 @@
         return await repository.GetUniqueValuesAsync(segment, fieldIndex, componentIndex, subComponentIndex, condition);
     }
 
-// ---- moved from DocumentViewModel.4.cs (second copy) ----
+// ---- moved from DocumentViewModel.TreeFiltersProgress.cs (second copy) ----
     /// <summary>Changes the ordering and re-queries. Idempotent for an unchanged sort.</summary>
     public async Task ApplySortAsync(MessageSort sort)
     {
@@ -330,7 +330,7 @@
         pageIndexBase = 1;
         await QueryAndDisplayPageAsync();
     }
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Copies the filter arguments into a state struct and starts it. Builder.Start runs the
         /// operation synchronously up to its first incomplete await, and any exception is stored in
@@ -351,7 +351,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern as ApplyFieldFilterAsync but takes no value argument.
         /// </summary>
@@ -369,7 +369,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; intendedIncludeValues is carried in Alternatives, and
         /// both it and condition may be null.
@@ -391,7 +391,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern with a list of values and an optional condition.
         /// </summary>
@@ -411,7 +411,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// The started operation yields a nullable count; facilities are carried in FieldValues and
         /// types in MessageTypes2.
@@ -428,7 +428,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and carries firstIndex in Index.
         /// </summary>
@@ -443,7 +443,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// reset defaults to true, and the optional restoreOnRollback callback is carried in
         /// OnComplete; the Task yields a FilterScanOutcome.
@@ -462,7 +462,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         public Task RemoveSingleFieldFilterAsync(int index)
         {
             RemoveFieldFilterStateMachine state = default;
@@ -474,7 +474,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and hands groups, useAndLogic and initialResult to the
         /// state struct.
@@ -492,7 +492,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; page is carried in Limit and the Task yields a bool.
         /// </summary>
@@ -507,7 +507,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and takes no arguments.
         /// </summary>
@@ -521,7 +521,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and carries the group index in Index.
         /// </summary>
@@ -536,7 +536,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern with only the owner set.
         /// </summary>
@@ -550,7 +550,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; it takes no arguments and works on the current
         /// selection.
@@ -565,7 +565,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and carries the ids in DocumentIds.
         /// </summary>
@@ -580,7 +580,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; the Task yields a nullable string and the token is
         /// passed through unchanged.
@@ -597,7 +597,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern with only the view model set.
         /// </summary>
@@ -611,7 +611,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; the Task yields a nullable string for the given id.
         /// </summary>
@@ -626,7 +626,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Takes the same arguments as GetRawMessageAsync but starts its own state struct.
         /// </summary>
@@ -641,7 +641,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and carries the id in MessageId.
         /// </summary>
@@ -656,7 +656,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; segmentRepetition is carried in SegmentIndex.
         /// </summary>
@@ -672,7 +672,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Takes the same arguments and carries them the same way as
         /// DeleteSegmentInSelectedMessageAsync.
@@ -689,7 +689,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// segment, segmentRepetition, fieldIndex and fieldRepetitionIndex go into FieldName,
         /// StartIndex, Index and EndIndex.
@@ -708,7 +708,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Carries its arguments the same way as DeleteFieldInSelectedMessageAsync.
         /// </summary>
@@ -726,7 +726,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// The five arguments go into Segment, RepetitionIndex, FieldIndex, ComponentIndex and
         /// Value, in parameter order.
@@ -746,7 +746,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern with the source text, status prefix and title.
         /// </summary>
@@ -763,7 +763,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern; the values go into ScopeId, PageNumber, PageSize,
         /// ScopeName and MaxRows, in parameter order.
@@ -783,7 +783,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// Follows the same start pattern and carries the id to keep in SelectedId.
         /// </summary>
@@ -798,7 +798,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// The above flag is carried in IsBackward.
         /// </summary>
@@ -814,7 +814,7 @@
             return state.Builder.Task;
         }
 
-// ---- moved from DocumentViewModel.5.cs (second copy) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (second copy) ----
         /// <summary>
         /// ignoreCancellation defaults to true, and scanProgress may be null.
         /// </summary>
@@ -830,9 +830,9 @@
             state.Builder.Start(ref state);
             return state.Builder.Task;
         }
-// ---- moved from DocumentViewModel.6.cs (second copy) ----
+// ---- moved from DocumentViewModel.StateHelpers.cs (second copy) ----
     private sealed partial record IdGenerationKey(HashSet<long> IdSet, int Generation);
-// ---- moved from DocumentViewModel.15.cs (second copy) ----
+// ---- moved from DocumentViewModel.BackgroundWork.cs (second copy) ----
         private async Task<long?> ResolveDocumentId(string controlId)
         {
             if (string.IsNullOrEmpty(controlId))
@@ -849,7 +849,7 @@
                 return null;
             }
         }
-// ---- moved from DocumentViewModel.16.cs (second copy) ----
+// ---- moved from DocumentViewModel.Paging.cs (second copy) ----
     /// <summary>
     /// Returns true only when the re-import completes. It returns false when no column names are
     /// loaded, on cancellation and on any failure.
@@ -973,7 +973,7 @@
             IsImportInProgress = false;
         }
     }
-// ---- moved from DocumentViewModel.19.cs (second copy) ----
+// ---- moved from DocumentViewModel.NewSearch.cs (second copy) ----
     private async Task RebuildRowsAsync(
         List<MessageRow> messages,
         List<CustomFieldColumn> resolvedFixedFields)
@@ -1018,7 +1018,7 @@
         {
         }
     }
-// ---- moved from DocumentViewModel.3.cs (another version's re-import, see ReloadDataAsync) ----
+// ---- moved from DocumentViewModel.ImportSession.cs (another version's re-import, see ReloadDataAsync) ----
     /// <summary>
     /// Re-parses every path in columnNames into a reset repository, without progress,
     /// acknowledgment filtering or warnings. It first cancels and replaces importCancellation,
@@ -1116,7 +1116,7 @@
             IsBusy = false;
         }
     }
-// ---- moved from DocumentViewModel.5.cs (kick-off stub; the body now stands in DocumentViewModel.5.cs) ----
+// ---- moved from DocumentViewModel.StatusAndOperations.cs (kick-off stub; the body now stands in DocumentViewModel.StatusAndOperations.cs) ----
         /// <summary>
         /// Follows the same start pattern; in parameter order the seven values go into DocumentKey,
         /// PageNumber, PageSize, Label, MaxRows, Total and Offset.
