@@ -1,5 +1,5 @@
 /*
- * Second copies of MainWindow members that stand twice (MainWindow.2.xaml.cs and MainWindow.3.xaml.cs,
+ * Second copies of MainWindow members that stand twice (MainWindow.RibbonAndTabs.xaml.cs and MainWindow.MenusAndClosing.xaml.cs,
  * written against another version of the program). The copies the program calls stay in the built
  * pieces; these are kept here, out of the build (README: "Left out of the build").
  */
@@ -13,7 +13,7 @@ namespace WelviRo
 {
     public partial class MainWindow : Window
     {
-        // ── from MainWindow.2.xaml.cs ──
+        // ── from MainWindow.RibbonAndTabs.xaml.cs ──
 
         /// <summary>
         /// True while only the strip shows. ApplyRibbonLayout reads it to hide the body and to swap
@@ -475,7 +475,7 @@ namespace WelviRo
                 CloseDocumentIfPendingSave(source);
         }
 
-        // ── from MainWindow.3.xaml.cs ──
+        // ── from MainWindow.MenusAndClosing.xaml.cs ──
 
         /// <summary>
         /// Yields at Render priority so pending layout can run, switches tabs, then yields at
@@ -1063,7 +1063,7 @@ namespace WelviRo
             await SaveLocallyAsync(defaultFileName);
         }
 
-        // ── from MainWindow.3.xaml.cs (open-recent helpers of another version; this version's are in MainWindow.Helpers.cs) ──
+        // ── from MainWindow.MenusAndClosing.xaml.cs (open-recent helpers of another version; this version's are in MainWindow.Helpers.cs) ──
 
         /// <summary>
         /// TryRestoreLocalPath runs on a pool thread for every path and keeps the non-null results,
@@ -1424,7 +1424,7 @@ namespace WelviRo
         }
 
 
-        // ── from MainWindow.3.xaml.cs: local Save As of another version; this version's is in MainWindow.Helpers.cs ──
+        // ── from MainWindow.MenusAndClosing.xaml.cs: local Save As of another version; this version's is in MainWindow.Helpers.cs ──
 
         /// <summary>
         /// The output format is chosen by the extension of the picked file. .xlsx and .pdf are written
@@ -1966,7 +1966,7 @@ namespace WelviRo
         }
 
 
-        // ── from MainWindow.2.xaml.cs: bodies of another version; this version's pieces do the job (CreateDocument, AddFilesAsync) ──
+        // ── from MainWindow.RibbonAndTabs.xaml.cs: bodies of another version; this version's pieces do the job (CreateDocument, AddFilesAsync) ──
 
         private async void CreateNewEmptyDocument(bool switchToMainView = false,
                                                    string title = "New Document")
@@ -2066,7 +2066,7 @@ namespace WelviRo
         }
 
 
-        // ── from MainWindow.2.xaml.cs: send/receive against another version's windows; this version's SendWindow and ReceiveWindow are opened instead ──
+        // ── from MainWindow.RibbonAndTabs.xaml.cs: send/receive against another version's windows; this version's SendWindow and ReceiveWindow are opened instead ──
 
         private async void Send_Click(object sender, RoutedEventArgs e)
         {
@@ -2140,7 +2140,7 @@ namespace WelviRo
         }
 
 
-        // ── from MainWindow.2.xaml.cs: paste and HL7 structure of another version; this version's pieces do the job ──
+        // ── from MainWindow.RibbonAndTabs.xaml.cs: paste and HL7 structure of another version; this version's pieces do the job ──
 
         private async void PasteMessage_Click(object sender, RoutedEventArgs e)
         {
@@ -2259,7 +2259,7 @@ namespace WelviRo
         }
     
 
-        // from MainWindow.2.xaml.cs: the other version's structure compare tab (StructureCompareDocumentViewModel,
+        // from MainWindow.RibbonAndTabs.xaml.cs: the other version's structure compare tab (StructureCompareDocumentViewModel,
         // DocumentTab, StructureCompareHostView); the built copy opens StructureCompareWindow.
         internal async Task OpenStructureCompareAsync(DocumentViewModel source,
                                                bool fromAMessage = false)
