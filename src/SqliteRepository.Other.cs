@@ -1,6 +1,6 @@
 /*
  * SqliteRepository members that stay out of the build: the second copies of members that stand twice
- * (the built copies are the ones the callers fit), and the members of SqliteRepository.2.cs that rest on
+ * (the built copies are the ones the callers fit), and the members of SqliteRepository.EditsAndDeletes.cs that rest on
  * a per-segment store of another version (ReadKeyboardCodeAsync, ImportFromPathAsync,
  * LoadMessageSegmentsAsync, Hl7FieldExtractor, ...) that no file has.
  */
@@ -12,7 +12,7 @@ namespace WelviRo;
 
 public sealed partial class SqliteRepository
 {
-    // from SqliteRepository.2.cs
+    // from SqliteRepository.EditsAndDeletes.cs
     /// <summary>
     /// Sets Incomplete=1 on a message row, also updating MessageSize to match current MessageRaw length.
     /// </summary>
@@ -30,8 +30,8 @@ public sealed partial class SqliteRepository
         await incompCmd.ExecuteNonQueryAsync(ct);
     }
 
-    // from SqliteRepository.14.cs: it passes every id to ProcessMessageInTransactionAsync, which only
-    // another version's pieces hold (SqliteRepository.2.cs, .3.cs), and nothing calls it.
+    // from SqliteRepository.MessageUpdate.cs: it passes every id to ProcessMessageInTransactionAsync, which only
+    // another version's pieces hold (SqliteRepository.EditsAndDeletes.cs, .3.cs), and nothing calls it.
     public async Task ProcessMessagesAsync(IReadOnlyList<long> ids, CancellationToken cancellationToken)
     {
         // An empty list returns before any connection is opened.
@@ -56,7 +56,7 @@ public sealed partial class SqliteRepository
         await transaction.CommitAsync(CancellationToken.None);
     }
 
-    // from SqliteRepository.8.cs
+    // from SqliteRepository.ResumePoint.cs
     /// <summary>
     /// Runs the reset and then the count on one open connection, so the count reflects the state
     /// after the reset.
@@ -69,7 +69,7 @@ public sealed partial class SqliteRepository
         return await CountRowsAsync(conn, ct, null);
     }
 
-    // from SqliteRepository.13.cs
+    // from SqliteRepository.SearchIndexBuild.cs
     /// <summary>
     /// Runs a query that yields a value and its count per row, skipping rows whose
     /// value is null.
@@ -99,7 +99,7 @@ public sealed partial class SqliteRepository
         return values;
     }
 
-    // from SqliteRepository.7.cs
+    // from SqliteRepository.PageByIds.cs
     public async Task<List<string>> GetAdtEventTypesAsync(CancellationToken cancellationToken)
     {
         var names = new List<string>();
@@ -122,7 +122,7 @@ public sealed partial class SqliteRepository
         return names;
     }
 
-    // from SqliteRepository.12.cs
+    // from SqliteRepository.IdQueries.cs
     private static async Task<ImportTarget> LoadMessageForUpdate(
         SqliteConnection conn,
         SqliteTransaction tx,
@@ -155,7 +155,7 @@ public sealed partial class SqliteRepository
         return new ImportTarget(true, result as string);
     }
 
-    // from SqliteRepository.2.cs
+    // from SqliteRepository.EditsAndDeletes.cs
     /// <summary>
     /// Scans ALL messages and removes any PHI from Incomplete segments.
     /// For each file-open message, re-imports from FilePath if accessible, otherwise zeros Incomplete segment content.
@@ -263,7 +263,7 @@ public sealed partial class SqliteRepository
         }
     }
 
-    // from SqliteRepository.2.cs
+    // from SqliteRepository.EditsAndDeletes.cs
     /// <summary>
     /// Updates a single field (and optionally a sub-component) in one stored HL7 message by ID.
     /// Field index is 1-based matching the UI visible columns.
@@ -313,7 +313,7 @@ public sealed partial class SqliteRepository
             null, ignoredSegments: null, incomplete: false, ct: ct, hashString: hashString);
     }
 
-    // from SqliteRepository.2.cs
+    // from SqliteRepository.EditsAndDeletes.cs
     /// <summary>
     /// Full rebuild of the search index in a single staging-table pass: every message is parsed once
     /// and its rows are written into SortIndex_Staging, which then replaces the live index.
