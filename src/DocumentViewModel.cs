@@ -274,7 +274,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     private readonly ObservableCollection<CustomFieldColumn> customFieldColumns = [];
 
-    /// <summary>The user-added extra columns rendered after Received (issue #15).</summary>
+    /// <summary>The user-added extra columns rendered after Received.</summary>
     public ObservableCollection<CustomFieldColumn> CustomFieldColumns => customFieldColumns;
 
     /// <summary>Adds a field-path column (idempotent), persists it, and backfills its values.</summary>
@@ -472,7 +472,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// True when the whole document was upgraded from per-file to flat attribution
-    /// (issue #36) and no per-file save has confirmed the flat plan yet.
+    /// and no per-file save has confirmed the flat plan yet.
     /// </summary>
     public bool FileAttributionFlattened
     {
@@ -509,7 +509,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// Re-applies the modified flag after a per-file save (issue #30) that succeeded
+    /// Re-applies the modified flag after a per-file save that succeeded
     /// except for records it had to skip past in a damaged source file.
     /// </summary>
     public void RestoreUnsavedFlag()
@@ -543,7 +543,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// Suppresses <see cref="IsModified"/> transitions while an extension preview
-    /// applies its edits to this document (issue #20); <see cref="ResumeModified"/>
+    /// applies its edits to this document; <see cref="ResumeModified"/>
     /// lifts the suppression once the preview window closes.
     /// </summary>
     public void SuppressModified() { modifiedSuppressed = true; }
@@ -562,7 +562,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// The document's origin description (issue #43): a file path, or the remote
+    /// The document's origin description: a file path, or the remote
     /// triple for network-pasted or feed-fetched transients. Null until set.
     /// Feeds the tooltip origin line.
     /// </summary>
@@ -608,13 +608,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public IReadOnlyList<string> ExtraRemoteFiles => extraRemoteFiles;
 
     /// <summary>
-    /// Every file recorded for the document (issue #43), staging temp files excluded.
+    /// Every file recorded for the document, staging temp files excluded.
     /// </summary>
     public IEnumerable<string> AllRecordedFiles =>
         columnNames.Concat(missingPaths).Where(p => !IsStagingPath(p));
 
     /// <summary>
-    /// The file paths behind the document (issue #43): the origin file(s) first,
+    /// The file paths behind the document: the origin file(s) first,
     /// then every remote file seen along the way, deduplicated case-insensitively.
     /// </summary>
     public IReadOnlyList<string> SourceFiles
@@ -657,7 +657,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             .Select(p => string.IsNullOrWhiteSpace(host) ? p : host + ":" + p));
 
     /// <summary>
-    /// Restores persisted remote file paths (issue #43), in saved order, skipping
+    /// Restores persisted remote file paths, in saved order, skipping
     /// entries that are already recorded.
     /// </summary>
     public void RestoreExtraRemoteFiles(IEnumerable<string>? lines)
@@ -703,7 +703,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// Tooltip text for the status-bar icon: the full local file path, or for remote
-    /// documents the files on each server (issue #43).
+    /// documents the files on each server.
     /// </summary>
     public string TooltipText
     {
@@ -749,7 +749,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     // -------------------------------------------------------------------------
-    // File Explorer > File Properties rename (issue #27)
+    // File Explorer > File Properties rename
     // -------------------------------------------------------------------------
 
     /// <summary>
@@ -897,7 +897,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// Whether a progress overlay (issue #42) may offer Cancel.
+    /// Whether a progress overlay may offer Cancel.
     /// </summary>
     private bool progressCancellable = true;
     public bool IsProgressCancellable
@@ -953,7 +953,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private string progressDetailBacking = string.Empty;
 
     /// <summary>
-    /// Filename and byte completion for the current multi-file load (issue #55).
+    /// Filename and byte completion for the current multi-file load.
     /// Empty whenever it does not apply.
     /// </summary>
     public string ProgressDetailText
@@ -970,7 +970,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     // -------------------------------------------------------------------------
-    // Progress bar animation (issue #54)
+    // Progress bar animation
     // -------------------------------------------------------------------------
 
     /// <summary>
@@ -1100,7 +1100,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// The 0..10 most recently used search terms for this document, newest first: the
-    /// search bar dropdown (issue #32). In-memory only.
+    /// search bar dropdown. In-memory only.
     /// </summary>
     public ObservableCollection<string> RecentSearches => fieldPaths;
 
