@@ -116,10 +116,10 @@ public class ParserTests
     [Fact]
     public void PhiRemovalReachesScheduleContactsAndSegmentsAfterWindowsLineEndings()
     {
-        string output = PhiRemover.RemovePhi(Msh1 + "\r\nPID|1||123^^^H^MR||SMITH^JOHN\r\nSCH|A1" + new string('|', 11)
+        string output = PhiRemover.RemovePhi(Msh1 + "\r\nPID|1||123^^^H^MR||ZYLSTRA^QUENTIN\r\nSCH|A1" + new string('|', 11)
             + "DOE^JOHN|5551234567|1 ELM ST^^SPRINGFIELD^IL^62701");
 
-        Assert.DoesNotContain("SMITH", output);
+        Assert.DoesNotContain("ZYLSTRA", output);
         Assert.DoesNotContain("5551234567", output);
         Assert.DoesNotContain("ELM ST", output);
     }
