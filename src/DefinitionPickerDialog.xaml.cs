@@ -21,7 +21,7 @@ namespace WelviRo
         /// This collection is the grid's ItemsSource, so clearing and refilling it is how the
         /// visible list refreshes.
         /// </summary>
-        private readonly ObservableCollection<Common2> _rows = new();
+        private readonly ObservableCollection<DefinitionRow> _rows = new();
 
         /// <summary>
         /// Stays null unless Choose_Click ran, so callers read it only after ShowDialog returns
@@ -62,7 +62,7 @@ namespace WelviRo
 
             _rows.Clear();
             foreach (var d in definitions)
-                _rows.Add(new Common2(d));
+                _rows.Add(new DefinitionRow(d));
 
             EmptyText.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -86,7 +86,7 @@ namespace WelviRo
         {
             // Clearing the rows also arrives here with no selection, which disables Choose and
             // blanks the detail line.
-            if (DefinitionsGrid.SelectedItem is not Common2 row)
+            if (DefinitionsGrid.SelectedItem is not DefinitionRow row)
             {
                 ChooseButton.IsEnabled = false;
                 DetailText.Text = string.Empty;
@@ -101,13 +101,13 @@ namespace WelviRo
         {
             // Only a double-click on the row that is already selected counts. It goes through
             // Choose_Click so both paths set the result the same way.
-            if (item is Common2 && DefinitionsGrid.SelectedItem == item)
+            if (item is DefinitionRow && DefinitionsGrid.SelectedItem == item)
                 Choose_Click(DefinitionsGrid, new RoutedEventArgs());
         }
 
         private void Choose_Click(object sender, RoutedEventArgs e)
         {
-            if (DefinitionsGrid.SelectedItem is not Common2 row)
+            if (DefinitionsGrid.SelectedItem is not DefinitionRow row)
                 return;
             SelectedDefinition = row.Definition;
             DialogResult = true;
@@ -144,9 +144,9 @@ namespace WelviRo
         /// Read-only row wrapper that formats a definition's fields for the grid columns and the
         /// detail line.
         /// </summary>
-        private sealed class Common2
+        private sealed class DefinitionRow
         {
-            public Common2(FeedDefinition definition) => Definition = definition;
+            public DefinitionRow(FeedDefinition definition) => Definition = definition;
             public FeedDefinition Definition { get; }
             public string Name => string.IsNullOrWhiteSpace(Definition.Name) ? "(unnamed)" : Definition.Name;
             /// <summary>
