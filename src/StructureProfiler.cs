@@ -474,13 +474,13 @@ namespace WelviRo
         /// Records a header field that the walk does not parse: always populated, one repetition,
         /// and the data type from the reference definition when one exists and parses.
         /// </summary>
-        private static void RecordMshField(SegmentStats segment, int field, int instance, Segment2 definition, in ProfileContext ctx)
+        private static void RecordMshField(SegmentStats segment, int field, int instance, SchemaSegment definition, in ProfileContext ctx)
         {
             FieldStats stats = segment.GetOrAddField(field, instance);
             stats.LastSeen = instance;
             stats.RecordPosition(PositionState.Populated, ctx.Message, ctx.Stamp);
             stats.RecordRepetition(1, ctx.Stamp);
-            Field2 fieldDefinition = definition?.GetField(field);
+            SchemaField fieldDefinition = definition?.GetField(field);
             if (fieldDefinition != null && DataTypeCode.TryParse(fieldDefinition.TypeCode.AsSpan(), ctx.Vocabulary, out DataTypeCode typeCode))
             {
                 stats.RecordType(typeCode, ctx.Stamp);
@@ -492,7 +492,7 @@ namespace WelviRo
         /// records only its position. Populated fields go on to repetition, length and type checks,
         /// then each populated repetition is profiled down to its components.
         /// </summary>
-        private static PositionState ProfileField(SegmentStats segment, int field, ReadOnlySpan<char> value, int instance, Segment2 definition, bool isVariant, DataTypeCode variantType, in ProfileContext ctx)
+        private static PositionState ProfileField(SegmentStats segment, int field, ReadOnlySpan<char> value, int instance, SchemaSegment definition, bool isVariant, DataTypeCode variantType, in ProfileContext ctx)
         {
             var enc = ctx.Enc;
             // Classify gets the three nested separators here. At the lower levels '\0' fills the
@@ -549,7 +549,7 @@ namespace WelviRo
             {
                 stats.LongerThanDefined++;
             }
-            DataType2 type;
+            SchemaDataType type;
             FieldStats target;
             bool isTimestamp;
             FormatKind formatKind;
@@ -634,7 +634,7 @@ namespace WelviRo
         /// the parent's data type, stored as examples and split into sub-components. The highest
         /// component with data raises parent.MaxLastChild, which only ever grows.
         /// </summary>
-        private static void ProfileComponents(FieldStats parent, ReadOnlySpan<char> value, DataType2 type, int instance, bool isTimestamp, PositionPath path, in ProfileContext ctx)
+        private static void ProfileComponents(FieldStats parent, ReadOnlySpan<char> value, SchemaDataType type, int instance, bool isTimestamp, PositionPath path, in ProfileContext ctx)
         {
             var enc = ctx.Enc;
             var component = 0;
@@ -669,7 +669,7 @@ namespace WelviRo
                 {
                     stats.RecordType(code, ctx.Stamp);
                 }
-                DataType2 componentType = ctx.Schema?.GetComponentDataType(type, component);
+                SchemaDataType componentType = ctx.Schema?.GetComponentDataType(type, component);
                 // A component counts as a timestamp when either the schema's resolved component
                 // type or the listed component type code equals StringTable.Kn().
                 var componentIsTimestamp = componentType?.Code == StringTable.Kn() || (type != null && component <= type.Components.Length && type.Components[component - 1].TypeCode == StringTable.Kn());
@@ -716,7 +716,7 @@ namespace WelviRo
         /// no child instances. Numbering is 1-based and counts empty parts, and the highest
         /// sub-component with data raises parent.MaxLastChild.
         /// </summary>
-        private static void ProfileSubComponents(FieldStats parent, ReadOnlySpan<char> value, DataType2 type, int instance, bool isTimestamp, PositionPath path, in ProfileContext ctx)
+        private static void ProfileSubComponents(FieldStats parent, ReadOnlySpan<char> value, SchemaDataType type, int instance, bool isTimestamp, PositionPath path, in ProfileContext ctx)
         {
             var subComponent = 0;
             var lastSubComponent = 0;

@@ -4,7 +4,7 @@
  * entry from the underlying reference on the first request, so later calls get the stored object.
  * A segment is built from its fields, and each field fetches its data type through GetDataType, so
  * the segment and data-type caches fill together. A lookup by name resolves to a key and then uses
- * the key cache, so both paths return the same DataType2 instance.
+ * the key cache, so both paths return the same SchemaDataType instance.
  */
 using System.Collections.Concurrent;
 
@@ -21,7 +21,7 @@ namespace ApiPayloads;
 /// ordinally, and each entry is built on first lookup and then cached.
 ///
 /// Field and component nodes are value-equal <see langword="record"/>s
-/// (<see cref="Field2"/>, <see cref="Component2"/>).
+/// (<see cref="SchemaField"/>, <see cref="SchemaComponent"/>).
 /// </summary>
 internal sealed class ReferenceVersion
 {
@@ -32,12 +32,12 @@ internal sealed class ReferenceVersion
     /// Misses are cached too. A factory that returns null stores null, so an unknown code is
     /// searched for in the reference only once.
     /// </summary>
-    private readonly ConcurrentDictionary<string, Segment2> segments = new(StringComparer.Ordinal);
-    private readonly ConcurrentDictionary<string, DataType2> dataTypes = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, SchemaSegment> segments = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, SchemaDataType> dataTypes = new(StringComparer.Ordinal);
     /// <summary>
     /// Maps a name to the instance held in dataTypes rather than to a separate copy.
     /// </summary>
-    private readonly ConcurrentDictionary<string, DataType2> dataTypesByName = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, SchemaDataType> dataTypesByName = new(StringComparer.Ordinal);
 
     /// <summary>Indexes <paramref name="view"/> under the (possibly empty) version.</summary>
     internal ReferenceVersion(string version, Hl7RefVersion view)
@@ -52,25 +52,25 @@ internal sealed class ReferenceVersion
     /// The field layout of segment <paramref name="code"/> in this version, or
     /// <see langword="null"/> when the reference has no such segment.
     /// </summary>
-    internal Segment2 GetSegment(string code)
+    internal SchemaSegment GetSegment(string code)
     {
         // GetOrAdd throws ArgumentNullException for a null code. If several threads make the first
         // call at once, the factory may run more than once, but only one result is stored and
         // returned.
-        return segments.GetOrAdd(code, new Func<string, Segment2>(this.BuildSegment));
+        return segments.GetOrAdd(code, new Func<string, SchemaSegment>(this.BuildSegment));
     }
 
     /// <summary>
     /// The data type stored under pseudo-key <paramref name="key"/>;
     /// <see langword="null"/> for an unknown or empty key.
     /// </summary>
-    internal DataType2 GetDataType(string key)
+    internal SchemaDataType GetDataType(string key)
     {
         if (!String.IsNullOrEmpty(key))
         {
             // The empty check comes first because the dictionary cannot take a null key; an empty
             // key is never cached.
-            return dataTypes.GetOrAdd(key, new Func<string, DataType2>(this.CreateDataType));
+            return dataTypes.GetOrAdd(key, new Func<string, SchemaDataType>(this.CreateDataType));
         }
         return null;
     }
@@ -79,18 +79,18 @@ internal sealed class ReferenceVersion
     /// The data type the reference finds under <paramref name="name"/>;
     /// <see langword="null"/> when unknown or empty.
     /// </summary>
-    internal DataType2 GetDataTypeByName(string name)
+    internal SchemaDataType GetDataTypeByName(string name)
     {
         if (!String.IsNullOrEmpty(name))
         {
             // FindDataTypeByName ends in GetDataType, so a name and its key yield one shared
             // object.
-            return dataTypesByName.GetOrAdd(name, new Func<string, DataType2>(this.FindDataTypeByName));
+            return dataTypesByName.GetOrAdd(name, new Func<string, SchemaDataType>(this.FindDataTypeByName));
         }
         return null;
     }
 
-    private Segment2 BuildSegment(string code)
+    private SchemaSegment BuildSegment(string code)
     {
         WelviRo.RefSegment segment;
         // An unknown code returns null, and GetSegment then caches that null.
@@ -99,7 +99,7 @@ internal sealed class ReferenceVersion
             return null;
         }
 
-        Field2[] fields = new Field2[segment.Fields.Count];
+        SchemaField[] fields = new SchemaField[segment.Fields.Count];
 
         for (int index = 0; index < fields.Length; ++index)
         {
@@ -107,16 +107,16 @@ internal sealed class ReferenceVersion
 
             // Resolving the field's type here also fills the dataTypes cache. A null or empty key
             // gives a null type.
-            DataType2 dataType = GetDataType(field.TypeKey);
+            SchemaDataType dataType = GetDataType(field.TypeKey);
 
             // The format is worked out once, when the segment is built, from the field's code and
-            // resolved type. Field2.Format therefore matches what GetFormatKind would return
+            // resolved type. SchemaField.Format therefore matches what GetFormatKind would return
             // later.
-            fields[index] = new Field2(field.Index, field.TypeCode, field.TypeKey, field.Length, field.Required, field.MaxRepetitions, dataType,
+            fields[index] = new SchemaField(field.Index, field.TypeCode, field.TypeKey, field.Length, field.Required, field.MaxRepetitions, dataType,
                 GetFormatKind(field.TypeCode, dataType));
         }
 
-        return new Segment2(code, fields);
+        return new SchemaSegment(code, fields);
     }
 
     /// <summary>
@@ -124,10 +124,10 @@ internal sealed class ReferenceVersion
     /// telling the classifier whether the type is a primitive; shared with
     /// <see cref="GetComponentFormat" /> so fields and components agree.
     /// </summary>
-    internal static WelviRo.FormatKind GetFormatKind(string typeCode, DataType2 dataType)
+    internal static WelviRo.FormatKind GetFormatKind(string typeCode, SchemaDataType dataType)
     {
         // The Kn() code is excluded before classification, so such fields report no format;
-        // Field2.IsTs tests for the same code.
+        // SchemaField.IsTs tests for the same code.
         if (typeCode == Kn())
         {
             return FormatKind.None;
@@ -143,7 +143,7 @@ internal sealed class ReferenceVersion
     /// consuming field is. Uses <see cref="ValueClassifier.ParseFormatKind"/> so fields and
     /// components infer identically.
     /// </summary>
-    internal FormatKind GetComponentFormat(DataType2 dataType, int position)
+    internal FormatKind GetComponentFormat(SchemaDataType dataType, int position)
     {
         // Example: a position of 0, or a null type, gives None without reading the components.
         if (dataType == null || position < 1)
@@ -165,7 +165,7 @@ internal sealed class ReferenceVersion
 
         // Positions are 1-based. With three components, position 3 reads index 2, and position 4
         // has already returned None above.
-        Component2 component = dataType.Components[position - 1];
+        SchemaComponent component = dataType.Components[position - 1];
 
         // Follows the same rule as GetFormatKind, but the primitive flag comes from the
         // component's own data type, looked up by its key.
@@ -173,7 +173,7 @@ internal sealed class ReferenceVersion
     }
 
     /// <summary>The data type of component <paramref name="position" /> (1-based) of <paramref name="dataType" />.</summary>
-    internal DataType2 GetComponentDataType(DataType2 dataType, int position)
+    internal SchemaDataType GetComponentDataType(SchemaDataType dataType, int position)
     {
         if (dataType != null && position >= 1 && position <= dataType.Components.Length)
         {
@@ -185,18 +185,18 @@ internal sealed class ReferenceVersion
     }
 
     /// <summary>The definition under pseudo-key <paramref name="key"/>, or <see langword="null"/>.</summary>
-    private DataType2 CreateDataType(string key)
+    private SchemaDataType CreateDataType(string key)
     {
         WelviRo.RefDataType definition;
         if (!refVersion.DataTypes.TryGetValue(key, out definition))
         {
             return null;
         }
-        return new DataType2(definition);
+        return new SchemaDataType(definition);
     }
 
     /// <summary>The definition the reference finds under <paramref name="name" />, or <see langword="null" />.</summary>
-    private DataType2 FindDataTypeByName(string name)
+    private SchemaDataType FindDataTypeByName(string name)
     {
         // FindDataType decides how a name matches; only the key of its result is used here.
         WelviRo.RefDataType definition = refVersion.FindDataType(name);

@@ -6,17 +6,17 @@ using App.Diagnostics;
 
 namespace ApiPayloads;
 
-internal sealed class DataType2(WelviRo.RefDataType t)
+internal sealed class SchemaDataType(WelviRo.RefDataType t)
 {
     private readonly string key = t.Key;
     private readonly string code = t.Code;
     private readonly char kind = t.Kind;
-    private readonly Component2[] components = t.Components.Select(component => new Component2(component.Index, component.TypeCode, component.TypeKey)).ToArray();
+    private readonly SchemaComponent[] components = t.Components.Select(component => new SchemaComponent(component.Index, component.TypeCode, component.TypeKey)).ToArray();
 
     internal string Key => key;
     internal string Code => code;
     internal char Kind => kind;
-    internal Component2[] Components => components;
+    internal SchemaComponent[] Components => components;
 
     /// <summary>
     /// The component count to browse: 1 for a primitive, otherwise the number of

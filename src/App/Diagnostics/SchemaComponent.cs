@@ -3,4 +3,4 @@
  */
 namespace App.Diagnostics;
 
-internal sealed record Component2(int Index, string TypeCode, string TypeKey);
+internal sealed record SchemaComponent(int Index, string TypeCode, string TypeKey);

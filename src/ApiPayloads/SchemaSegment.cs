@@ -4,15 +4,15 @@
  */
 namespace ApiPayloads;
 
-internal sealed class Segment2(string code, Field2[] fields)
+internal sealed class SchemaSegment(string code, SchemaField[] fields)
 {
     private readonly string segmentCode = code;
-    private readonly Field2[] segmentFields = fields;
+    private readonly SchemaField[] segmentFields = fields;
 
     internal string Code => segmentCode;
-    internal Field2[] Fields => segmentFields;
+    internal SchemaField[] Fields => segmentFields;
 
-    internal Field2 GetField(int position)
+    internal SchemaField GetField(int position)
     {
         if (position < 1 || position > Fields.Length)
         {

@@ -5,8 +5,8 @@ namespace ApiPayloads;
 
 using static Resources2.UiStrings;
 
-internal sealed record Field2(int Index, string TypeCode, string TypeKey, int Length, bool Required,
-    int MaxRepetitions, DataType2 Type, WelviRo.FormatKind Format)
+internal sealed record SchemaField(int Index, string TypeCode, string TypeKey, int Length, bool Required,
+    int MaxRepetitions, SchemaDataType Type, WelviRo.FormatKind Format)
 {
     internal bool IsTs => TypeCode == Kn();
 }
