@@ -77,7 +77,7 @@ public class RemoteSaveAsViewModel : INotifyPropertyChanged, IDisposable
     /// Backs ConnectedIdentity, which records the target of the latest attempt and keeps it even
     /// when that attempt fails, unlike _connectedIdentity.
     /// </summary>
-    private string? _connectedIdentityValue = string.Empty;
+    private string? _attemptedIdentity = string.Empty;
     private string _statusText = string.Empty;
     
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -322,10 +322,10 @@ public class RemoteSaveAsViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     public string? ConnectedIdentity
     {
-        get => _connectedIdentityValue;
+        get => _attemptedIdentity;
         private set
         {
-            _connectedIdentityValue = value;
+            _attemptedIdentity = value;
             OnPropertyChanged(nameof(ConnectedIdentity));
         }
     }
