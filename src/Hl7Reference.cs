@@ -33,7 +33,7 @@ public static class Hl7Reference
     private static int _loadFailureLogged;
 
     /// <summary>Available versions.</summary>
-    public static IReadOnlyList<string> Versions => Versions3;
+    public static IReadOnlyList<string> Versions => KnownVersions;
 
     public static string ResolveVersion(string declared) => Hl7FieldDataTypes.ResolveVersion(declared);
 
@@ -232,7 +232,7 @@ public static class Hl7Reference
     /// Order matters: a version's position here is the bit VersionsFromMask reads and the index
     /// handed to the catalogs and BuildVersion.
     /// </summary>
-    private static readonly IReadOnlyList<string> Versions3 = [
+    private static readonly IReadOnlyList<string> KnownVersions = [
         Resources2.UiStrings.IG(), Resources2.UiStrings.Ig(), Resources2.UiStrings.IH(), Resources2.UiStrings.Ih(),
         Resources2.UiStrings.II(), Resources2.UiStrings.Ii(), Resources2.UiStrings.Ie(), Resources2.UiStrings.IJ(),
         Resources2.UiStrings.Ij(), Resources2.UiStrings.IK(), Resources2.UiStrings.Ik(), Resources2.UiStrings.IL(),
