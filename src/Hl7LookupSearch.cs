@@ -2,7 +2,7 @@
  * Resolves a typed query against every loaded HL7 reference version and returns hits grouped by
  * kind. Search first asks Direct, which recognises field paths, data-type components, message-type
  * and event pairs (or their structure) and table numbers by pattern, and builds each hit through
- * Hit. It then scans the index held in kind, whose IndexEntry objects merge one segment, type,
+ * Hit. It then scans the index held in corpusIndex, whose IndexEntry objects merge one segment, type,
  * table, field, message type or event across all versions. Versions are bits of an int mask,
  * numbered like Hl7Reference.Versions, and both paths choose the version to display with
  * FindNearestVersion.
@@ -27,7 +27,7 @@ public static class Hl7LookupSearch
     {
         // Reading Value builds the index. Lazy's default thread-safe mode means a Search that
         // starts during warm-up waits for this same build instead of starting a second one.
-        try { _ = kind.Value; }
+        try { _ = corpusIndex.Value; }
         catch (Exception ex) { AppLogger.Warn("lookup warm failed " + AppLogger.Describe(ex)); }
     });
 
@@ -78,7 +78,7 @@ public static class Hl7LookupSearch
         string exactText = target.ToUpperInvariant();
         string newestText = target.ToLowerInvariant();
         string[] tokens = SplitWords(newestText);
-        foreach (var entry in kind.Value.SortedEntries)
+        foreach (var entry in corpusIndex.Value.SortedEntries)
         {
             var m = entry.Match(exactText, newestText, tokens);
             if (m.Rank < 0) continue;
@@ -514,7 +514,7 @@ public static class Hl7LookupSearch
     /// The index is built once on first access of Value, either by WarmAsync or by the first
     /// search.
     /// </summary>
-    private static readonly Lazy<SearchIndex> kind = new(static () => new SearchIndex());
+    private static readonly Lazy<SearchIndex> corpusIndex = new(static () => new SearchIndex());
 
     private static bool IsSegment(string value) => Hl7Reference.VersionsWithSegment(value.ToUpperInvariant()) is { Count: > 0 };
 
