@@ -74,7 +74,7 @@ namespace WelviRo
         /// restores exactly what was on screen at open.
         /// </summary>
         private AppTheme _originalTheme;
-        private int _originalTextSize;
+        private int _originalTextSizePercent;
         /// <summary>
         /// True only after OK has saved changed settings; Cancel or a close with nothing changed
         /// leaves it false.
@@ -96,7 +96,7 @@ namespace WelviRo
             // These must be read before `LoadSettings` and before any preview, because later
             // handlers overwrite the app-wide theme, text size and resources.
             _originalTheme = App.CurrentTheme;
-            _originalTextSize = WindowHelper.Percent;
+            _originalTextSizePercent = WindowHelper.Percent;
             _originalSegmentNameColor = _settings.SegmentNameColor;
             _originalDelimiterColor = _settings.DelimiterColor;
             LoadSettings();
@@ -437,8 +437,8 @@ namespace WelviRo
         {
             // Compares against the live percent, so no reapply or relayout happens when the size
             // never changed.
-            if (WindowHelper.Percent != _originalTextSize)
-                App.ApplyTextSize(_originalTextSize);
+            if (WindowHelper.Percent != _originalTextSizePercent)
+                App.ApplyTextSize(_originalTextSizePercent);
         }
 
         // Restores the theme to what it was when Settings opened.
