@@ -191,7 +191,7 @@ public sealed partial class SqliteRepository
     public void Reset()
     {
         lastImportedId = 0;
-        indexDeferred = false;
+        searchIndexReady = false;
         IsSearchIndexReady = false;
     }
 

@@ -509,9 +509,9 @@ public sealed partial class SqliteRepository : IDisposable
 
     public bool IsSearchIndexReady
     {
-        // Backed by the indexDeferred field; the private setter means only this class changes it.
-        get => indexDeferred;
-        private set => indexDeferred = value;
+        // Backed by the searchIndexReady field; the private setter means only this class changes it.
+        get => searchIndexReady;
+        private set => searchIndexReady = value;
     }
 
     internal long LastIndexBuildRowsInserted
