@@ -190,7 +190,7 @@ public sealed partial class SqliteRepository
     /// <summary>Forgets what the store knew about its contents, after ClearDataFile.</summary>
     public void Reset()
     {
-        lastImportedId = 0;
+        lastIndexBuildRowsInserted = 0;
         searchIndexReady = false;
         IsSearchIndexReady = false;
     }

@@ -516,9 +516,9 @@ public sealed partial class SqliteRepository : IDisposable
 
     internal long LastIndexBuildRowsInserted
     {
-        // Backed by the lastImportedId field and settable only from within this class.
-        get => lastImportedId;
-        private set => lastImportedId = value;
+        // Backed by the lastIndexBuildRowsInserted field and settable only from within this class.
+        get => lastIndexBuildRowsInserted;
+        private set => lastIndexBuildRowsInserted = value;
     }
 
     /// <summary>True when SQLite reports the database as busy or locked.</summary>
