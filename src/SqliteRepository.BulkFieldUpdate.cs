@@ -72,9 +72,9 @@ namespace WelviRo
                 selectCommand.Transaction = transaction;
                 selectCommand.CommandText = Resources2.UiStrings.BCu();
                 var lastIdParameter = selectCommand.Parameters.Add(Resources2.UiStrings.BCV(), SqliteType.Integer);
-                selectCommand.Parameters.AddWithValue(Resources2.UiStrings.BBH(), ScanReportBatchSize);
+                selectCommand.Parameters.AddWithValue(Resources2.UiStrings.BBH(), ReadBatchSize);
 
-                var batch = new List<(long Id, byte[] Data)>(ScanReportBatchSize);
+                var batch = new List<(long Id, byte[] Data)>(ReadBatchSize);
                 // Starting at long.MinValue lets the first query begin before any real id; after
                 // each batch the last id read is passed into the next query.
                 long lastId = long.MinValue;

@@ -33,12 +33,12 @@ public sealed partial class SqliteRepository
     {
         await using var conn = new SqliteConnection(ConnectionString);
         await conn.OpenAsync(ct);
-        for (int start = 0; start < ids.Count; start += ScanReportBatchSize)
+        for (int start = 0; start < ids.Count; start += ReadBatchSize)
         {
             ct.ThrowIfCancellationRequested();
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT m.id, m.hl7_compressed, m.msgtype FROM json_each(@ids) j JOIN Messages m ON m.id = j.value ORDER BY j.key";
-            cmd.Parameters.AddWithValue("@ids", JsonSerializer.Serialize(ids.Skip(start).Take(ScanReportBatchSize)));
+            cmd.Parameters.AddWithValue("@ids", JsonSerializer.Serialize(ids.Skip(start).Take(ReadBatchSize)));
             await using var reader = await cmd.ExecuteReaderAsync(ct);
             while (await reader.ReadAsync(ct))
                 yield return (reader.GetInt64(0), DecompressText((byte[])reader.GetValue(1)), reader.IsDBNull(2) ? string.Empty : reader.GetString(2));

@@ -19,12 +19,12 @@ public sealed partial class SqliteRepository
         await using var conn = new SqliteConnection(ConnectionString);
         await conn.OpenAsync(ct);
 
-        for (var batchStart = 0; batchStart < ids.Count; batchStart += ScanReportBatchSize)
+        for (var batchStart = 0; batchStart < ids.Count; batchStart += ReadBatchSize)
         {
             ct.ThrowIfCancellationRequested();
             // With 250 ids and a batch size of 100, the batches would cover positions 0-99,
             // 100-199 and 200-249.
-            var batch = ids.Skip(batchStart).Take(ScanReportBatchSize).ToList();
+            var batch = ids.Skip(batchStart).Take(ReadBatchSize).ToList();
             var paramNames = new string[batch.Count];
             for (var i = 0; i < batch.Count; i++)
                 paramNames[i] = $"@id{i}";
