@@ -94,7 +94,7 @@ public sealed partial class SqliteRepository : IDisposable {
         var firstNewId = 0L;
         if (hasIdentityTable) {
             await using (var selectCommand = connection.CreateCommand()) {
-                selectCommand.CommandText = DestBindingSql;
+                selectCommand.CommandText = MaxIdSql;
                 firstNewId = Convert.ToInt64(await selectCommand.ExecuteScalarAsync(ct)) + 1L;
             }
 
@@ -224,7 +224,7 @@ public sealed partial class SqliteRepository : IDisposable {
                 try {
                     long maxId;
                     await using (var lookup = connection.CreateCommand()) {
-                        lookup.CommandText = DestBindingSql;
+                        lookup.CommandText = MaxIdSql;
                         maxId = Convert.ToInt64(await lookup.ExecuteScalarAsync(CancellationToken.None));
                     }
 
