@@ -125,9 +125,9 @@ public sealed partial class SqliteRepository : IDisposable
                     var upper = Math.Min(next + 2500L - 1L, endId);
                     countFrom.Value = next;
                     countTo.Value = upper;
-                    // The value returned by ReadRowsAsync replaces upper, so this batch's end can
+                    // The value returned by ShrinkBatchEndAsync replaces upper, so this batch's end can
                     // differ from the 2,500-id step.
-                    upper = await ReadRowsAsync(count, upper, batchLimit, ct);
+                    upper = await ShrinkBatchEndAsync(count, upper, batchLimit, ct);
 
                     await using (var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct))
                     {
