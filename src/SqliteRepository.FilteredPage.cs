@@ -6,12 +6,12 @@ namespace WelviRo;
 
 public sealed partial class SqliteRepository : IDisposable
 {
-    private static async System.Threading.Tasks.Task InsertRowAsync(SqliteConnection connection, string tableName, string value, CancellationToken cancellation)
+    private static async System.Threading.Tasks.Task SetConnectionSettingAsync(SqliteConnection connection, string settingName, string value, CancellationToken cancellation)
     {
         try
         {
             await using SqliteCommand command = connection.CreateCommand();
-            command.CommandText = $"{baa.StringTable.BCR()}{tableName}{baa.StringTable.aGU()}{value}{baa.StringTable.hH()}";
+            command.CommandText = $"{baa.StringTable.BCR()}{settingName}{baa.StringTable.aGU()}{value}{baa.StringTable.hH()}";
             command.CommandTimeout = 1;
             await command.ExecuteNonQueryAsync(cancellation);
         }

@@ -52,9 +52,9 @@ public sealed partial class SqliteRepository : IDisposable
                     savedSetting3 = (await cmd.ExecuteScalarAsync(ct))?.ToString();
                 }
 
-                await InsertRowAsync(conn, Resources2.UiStrings.Bby(), Resources2.UiStrings.BbZ(), ct);
-                await InsertRowAsync(conn, Resources2.UiStrings.Bbz(), Resources2.UiStrings.BCA(), ct);
-                await InsertRowAsync(conn, Resources2.UiStrings.BCa(), Resources2.UiStrings.BCB(), ct);
+                await SetConnectionSettingAsync(conn, Resources2.UiStrings.Bby(), Resources2.UiStrings.BbZ(), ct);
+                await SetConnectionSettingAsync(conn, Resources2.UiStrings.Bbz(), Resources2.UiStrings.BCA(), ct);
+                await SetConnectionSettingAsync(conn, Resources2.UiStrings.BCa(), Resources2.UiStrings.BCB(), ct);
                 await ExecuteNonQueryAsync2(conn, ct, null);
 
                 await using var insert = conn.CreateCommand();
@@ -171,13 +171,13 @@ public sealed partial class SqliteRepository : IDisposable
         {
             // Restored without the caller's token so a cancelled copy still
             // puts the settings back.
-            await InsertRowAsync(conn, Resources2.UiStrings.Bby(),
+            await SetConnectionSettingAsync(conn, Resources2.UiStrings.Bby(),
                 savedSetting1 ?? Resources2.UiStrings.BCe(), CancellationToken.None);
             // The settings are restored one at a time; a null saved value falls back to the
             // matching fallback string.
-            await InsertRowAsync(conn, Resources2.UiStrings.Bbz(),
+            await SetConnectionSettingAsync(conn, Resources2.UiStrings.Bbz(),
                 savedSetting2 ?? Resources2.UiStrings.BCF(), CancellationToken.None);
-            await InsertRowAsync(conn, Resources2.UiStrings.BCa(),
+            await SetConnectionSettingAsync(conn, Resources2.UiStrings.BCa(),
                 savedSetting3 ?? Resources2.UiStrings.BCf(), CancellationToken.None);
         }
     }
