@@ -89,10 +89,10 @@ public sealed partial class SqliteRepository : IDisposable {
         await connection.OpenAsync(ct);
         // The next-id baseline is read before any insert, so that the cleanup step can later tell
         // which ids are new.
-        var hasIdentityTable = await HasColumnAsync(connection, ct, null);
+        var hasFtsTable = await HasColumnAsync(connection, ct, null);
 
         var firstNewId = 0L;
-        if (hasIdentityTable) {
+        if (hasFtsTable) {
             await using (var selectCommand = connection.CreateCommand()) {
                 selectCommand.CommandText = MaxIdSql;
                 firstNewId = Convert.ToInt64(await selectCommand.ExecuteScalarAsync(ct)) + 1L;
@@ -220,7 +220,7 @@ public sealed partial class SqliteRepository : IDisposable {
             // This runs even after cancellation or failure and uses CancellationToken.None, so
             // committed rows are still indexed. For example, if the baseline scalar was 40,
             // firstNewId is 41, and after 10 inserts the range is 41..50 with a count of 10.
-            if (hasIdentityTable) {
+            if (hasFtsTable) {
                 try {
                     long maxId;
                     await using (var lookup = connection.CreateCommand()) {
@@ -245,13 +245,13 @@ public sealed partial class SqliteRepository : IDisposable {
             }
         }
 
-        if (hasIdentityTable && failure is not null) {
+        if (hasFtsTable && failure is not null) {
             throw new InvalidOperationException("Import completed with one or more errors.", failure);
         }
 
-        // Without the identity table, the stored count is handed to ImportBatchAsync. This step
+        // Without the hl7_fts table, the stored count is handed to ImportBatchAsync. This step
         // honours ct and is skipped when stopRebuild is set.
-        if (!hasIdentityTable && !stopRebuild) {
+        if (!hasFtsTable && !stopRebuild) {
             progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead, 0,
                 recordsStored, "Rebuilding indices...", null));
             await ImportBatchAsync(connection, recordsStored, progress, ct, 2097152L);
