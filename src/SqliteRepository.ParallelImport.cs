@@ -107,15 +107,15 @@ public sealed partial class SqliteRepository : IDisposable {
         // The parameters are created once and only their values change per message, so the same
         // prepared command serves every insert.
         var fileParam = command.Parameters.Add("@file", SqliteType.Text);
-        var offset = command.Parameters.Add("@offset", SqliteType.Integer);
-        var mshId = command.Parameters.Add("@mshId", SqliteType.Text);
-        var hl7Type = command.Parameters.Add("@hl7Type", SqliteType.Text);
-        var msgCtrlId = command.Parameters.Add("@msgCtrlId", SqliteType.Text);
-        var patientName = command.Parameters.Add("@patientName", SqliteType.Text);
-        var patId = command.Parameters.Add("@patId", SqliteType.Text);
-        var mshProvenance = command.Parameters.Add("@mshProvenance", SqliteType.Text);
-        var identityParam = command.Parameters.Add("@identity", SqliteType.Blob);
-        var hl7Param = command.Parameters.Add("@hl7", SqliteType.Text);
+        var offsetParam = command.Parameters.Add("@offset", SqliteType.Integer);
+        var msh7Param = command.Parameters.Add("@mshId", SqliteType.Text);
+        var msgTypeParam = command.Parameters.Add("@hl7Type", SqliteType.Text);
+        var controlIdParam = command.Parameters.Add("@msgCtrlId", SqliteType.Text);
+        var patientNameParam = command.Parameters.Add("@patientName", SqliteType.Text);
+        var patientIdParam = command.Parameters.Add("@patId", SqliteType.Text);
+        var mshRawParam = command.Parameters.Add("@mshProvenance", SqliteType.Text);
+        var compressedParam = command.Parameters.Add("@identity", SqliteType.Blob);
+        var hl7TextParam = command.Parameters.Add("@hl7", SqliteType.Text);
         SqliteTransaction? transaction = null;
         var batchRows = 0L;
         Exception? failure = null;
@@ -159,15 +159,15 @@ public sealed partial class SqliteRepository : IDisposable {
                     }
 
                     fileParam.Value = currentFile;
-                    offset.Value = currentMessage.Offset;
-                    mshId.Value = mshFields.Msh7 ?? (object)DBNull.Value;
-                    hl7Type.Value = mshFields.MsgType ?? (object)DBNull.Value;
-                    msgCtrlId.Value = mshFields.ControlId ?? (object)DBNull.Value;
-                    patientName.Value = pidFields.PatientName ?? (object)DBNull.Value;
-                    patId.Value = pidFields.PatientId ?? (object)DBNull.Value;
-                    mshProvenance.Value = mshFields.MshRaw ?? (object)DBNull.Value;
-                    identityParam.Value = payload;
-                    hl7Param.Value = text;
+                    offsetParam.Value = currentMessage.Offset;
+                    msh7Param.Value = mshFields.Msh7 ?? (object)DBNull.Value;
+                    msgTypeParam.Value = mshFields.MsgType ?? (object)DBNull.Value;
+                    controlIdParam.Value = mshFields.ControlId ?? (object)DBNull.Value;
+                    patientNameParam.Value = pidFields.PatientName ?? (object)DBNull.Value;
+                    patientIdParam.Value = pidFields.PatientId ?? (object)DBNull.Value;
+                    mshRawParam.Value = mshFields.MshRaw ?? (object)DBNull.Value;
+                    compressedParam.Value = payload;
+                    hl7TextParam.Value = text;
 
                     await command.ExecuteNonQueryAsync(ct);
                     DiskUsageTracker.ReportBytesWritten(payload.Length);
@@ -186,8 +186,8 @@ public sealed partial class SqliteRepository : IDisposable {
                         batchRows = 0;
                         // Clearing the blob and text values drops the command's references to the
                         // last payload once its batch is committed.
-                        identityParam.Value = DBNull.Value;
-                        hl7Param.Value = DBNull.Value;
+                        compressedParam.Value = DBNull.Value;
+                        hl7TextParam.Value = DBNull.Value;
                     }
 
                     emitted++;
