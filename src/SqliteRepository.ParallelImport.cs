@@ -33,7 +33,7 @@ public sealed partial class SqliteRepository : IDisposable {
         var source = paths;
         var totalBytes = 0L;
         var stopwatch = Stopwatch.StartNew();
-        var emitted = 0L;
+        var messagesSinceReport = 0L;
         var fileSizes = new long[source.Length];
 
         // A file that cannot be sized is logged and keeps a size of zero, so it adds nothing to
@@ -190,14 +190,14 @@ public sealed partial class SqliteRepository : IDisposable {
                         hl7TextParam.Value = DBNull.Value;
                     }
 
-                    emitted++;
+                    messagesSinceReport++;
                     // Reports are throttled to every 250 messages or 150 ms, whichever comes
                     // first. The stopwatch has been running since the start of the scan, so the
                     // first stored message usually reports at once.
-                    if (shouldCommit || emitted >= 250 || stopwatch.ElapsedMilliseconds >= 150) {
+                    if (shouldCommit || messagesSinceReport >= 250 || stopwatch.ElapsedMilliseconds >= 150) {
                         progress?.Report(new ImportProgress(f + 1, source.Length, recordsStored, totalMessages,
                             recordsStored, totalMessages, AppStrings.ImportingStoredTurbo, currentFile));
-                        emitted = 0;
+                        messagesSinceReport = 0;
                         stopwatch.Restart();
                     }
                 }
