@@ -261,13 +261,13 @@ public sealed partial class SqliteRepository : IDisposable {
         progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead,
             recordsStored, recordsStored, AppStrings.ImportCompleted));
 
-        var dbBytesAfter = 0L;
+        var walBytes = 0L;
         try {
             // The size of the "-wal" file is read before FinalizeImportSql runs, and any error
             // leaves it at zero.
-            var currentDbPath = connection.DataSource + "-wal";
-            if (File.Exists(currentDbPath))
-                dbBytesAfter = new FileInfo(currentDbPath).Length;
+            var walPath = connection.DataSource + "-wal";
+            if (File.Exists(walPath))
+                walBytes = new FileInfo(walPath).Length;
         } catch { }
 
         await using (var lookup = connection.CreateCommand()) {
@@ -277,7 +277,7 @@ public sealed partial class SqliteRepository : IDisposable {
 
         // The write-ahead log size measured earlier is added to the disk usage only after
         // finalization has succeeded.
-        if (dbBytesAfter > 0L) DiskUsageTracker.ReportBytesWritten(dbBytesAfter);
+        if (walBytes > 0L) DiskUsageTracker.ReportBytesWritten(walBytes);
         // Completion is reported a second time once finalization is done.
         progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead,
             recordsStored, recordsStored, AppStrings.ImportCompleted));
