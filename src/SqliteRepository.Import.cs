@@ -8,5 +8,5 @@ public sealed partial class SqliteRepository
     /// </summary>
     public Task ImportFilesAsync(string[] paths, IProgress<ImportProgress>? progress, CancellationToken ct,
         bool excludeAcks = true, bool forceRebuild = false) =>
-        ImportFilesInParallel(paths, progress, ct, excludeAcks, stopRebuild: !forceRebuild);
+        ImportFilesInParallel(paths, progress, ct, excludeAcks, skipRebuild: !forceRebuild);
 }

@@ -19,7 +19,7 @@ namespace WelviRo;
 /// </summary>
 public sealed partial class SqliteRepository : IDisposable {
     /// <summary>
-    /// Files are read one after another in array order. stopRebuild is only consulted when
+    /// Files are read one after another in array order. skipRebuild is only consulted when
     /// HasColumnAsync returned false, and excludeHeartbeats drops every message whose type
     /// satisfies IsMshLine.
     /// </summary>
@@ -28,7 +28,7 @@ public sealed partial class SqliteRepository : IDisposable {
         IProgress<ImportProgress>? progress,
         CancellationToken ct,
         bool excludeHeartbeats = true,
-        bool stopRebuild = false) {
+        bool skipRebuild = false) {
 
         var source = paths;
         var totalBytes = 0L;
@@ -250,8 +250,8 @@ public sealed partial class SqliteRepository : IDisposable {
         }
 
         // Without the hl7_fts table, the stored count is handed to ImportBatchAsync. This step
-        // honours ct and is skipped when stopRebuild is set.
-        if (!hasFtsTable && !stopRebuild) {
+        // honours ct and is skipped when skipRebuild is set.
+        if (!hasFtsTable && !skipRebuild) {
             progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead, 0,
                 recordsStored, "Rebuilding indices...", null));
             await ImportBatchAsync(connection, recordsStored, progress, ct, 2097152L);
