@@ -30,20 +30,19 @@ public sealed partial class SqliteRepository : IDisposable {
         bool excludeHeartbeats = true,
         bool skipRebuild = false) {
 
-        var source = paths;
         var totalBytes = 0L;
         var stopwatch = Stopwatch.StartNew();
         var messagesSinceReport = 0L;
-        var fileSizes = new long[source.Length];
+        var fileSizes = new long[paths.Length];
 
         // A file that cannot be sized is logged and keeps a size of zero, so it adds nothing to
         // totalBytes, but it is still imported later.
-        for (var f = 0; f < source.Length; f++) {
+        for (var f = 0; f < paths.Length; f++) {
             try {
-                fileSizes[f] = new FileInfo(source[f]).Length;
+                fileSizes[f] = new FileInfo(paths[f]).Length;
             } catch (Exception ex) {
                 AppLogger.Warn(
-                    $"Could not size file {f + 1} of {source.Length} for import progress estimation: {AppLogger.Describe(ex)}");
+                    $"Could not size file {f + 1} of {paths.Length} for import progress estimation: {AppLogger.Describe(ex)}");
             }
             totalBytes += fileSizes[f];
         }
@@ -51,13 +50,13 @@ public sealed partial class SqliteRepository : IDisposable {
         // This keeps the planned byte total at least one. If every file is empty or unsizable, the
         // total is 1 rather than 0.
         var totalBytesPlanned = Math.Max(1L, totalBytes);
-        progress?.Report(new ImportProgress(0, source.Length, 0, totalBytesPlanned, 0, 0, AppStrings.ScanningInputFiles));
+        progress?.Report(new ImportProgress(0, paths.Length, 0, totalBytesPlanned, 0, 0, AppStrings.ScanningInputFiles));
 
         var messagesFound = 0L;
         var bytesRead = 0L;
-        for (var f = 0; f < source.Length; f++) {
+        for (var f = 0; f < paths.Length; f++) {
             ct.ThrowIfCancellationRequested();
-            var filePath = source[f];
+            var filePath = paths[f];
             var fileName = Path.GetFileName(filePath);
             var filesScanned = f + 1;
             // These snapshots are captured by the callback below, so progress inside a file is
@@ -65,12 +64,12 @@ public sealed partial class SqliteRepository : IDisposable {
             // file reports 100 + bytesDone.
             var readOffset = bytesRead;
             var messagesFoundSnapshot = messagesFound;
-            progress?.Report(new ImportProgress(filesScanned, source.Length, readOffset, totalBytesPlanned,
+            progress?.Report(new ImportProgress(filesScanned, paths.Length, readOffset, totalBytesPlanned,
                 messagesFoundSnapshot, 0, AppStrings.ScanningInputFiles, fileName));
             var baseOffset = messagesFound;
 
             messagesFound = baseOffset + await CountAllMessagesAsync(filePath, ct, (bytesDone, messagesDone) =>
-                progress?.Report(new ImportProgress(filesScanned, source.Length, readOffset + bytesDone,
+                progress?.Report(new ImportProgress(filesScanned, paths.Length, readOffset + bytesDone,
                     totalBytesPlanned, messagesFoundSnapshot + messagesDone, 0, AppStrings.ScanningInputFiles, fileName)));
             // The offset advances by the size measured earlier rather than by the bytes the
             // counter read, so the next file starts exactly where fileSizes says.
@@ -121,15 +120,15 @@ public sealed partial class SqliteRepository : IDisposable {
         Exception? failure = null;
 
         try {
-            for (var f = 0; f < source.Length; f++) {
+            for (var f = 0; f < paths.Length; f++) {
                 ct.ThrowIfCancellationRequested();
-                var filePath = source[f];
+                var filePath = paths[f];
                 var currentFile = Path.GetFileName(filePath);
 
                 // Archives with the HtmCollector extension get their own status report before
                 // their messages are read.
                 if (filePath.EndsWith(HtmCollector.Extension, StringComparison.OrdinalIgnoreCase))
-                    progress?.Report(new ImportProgress(f + 1, source.Length, recordsStored,
+                    progress?.Report(new ImportProgress(f + 1, paths.Length, recordsStored,
                         totalMessages, recordsStored, totalMessages, AppStrings.ImportingHtmArchive, currentFile));
 
                 await foreach (var currentMessage in Hl7StreamReader.ReadMessagesAsync(filePath, ct)) {
@@ -149,7 +148,6 @@ public sealed partial class SqliteRepository : IDisposable {
 
                     var pidFields = Hl7Msh.ParsePidFields(raw);
                     var payload = CompressText(raw);
-                    var text = raw;
 
                     // The transaction is opened lazily on the first stored row, so input in which
                     // every message is skipped never opens one.
@@ -167,7 +165,7 @@ public sealed partial class SqliteRepository : IDisposable {
                     patientIdParam.Value = pidFields.PatientId ?? (object)DBNull.Value;
                     mshRawParam.Value = mshFields.MshRaw ?? (object)DBNull.Value;
                     compressedParam.Value = payload;
-                    hl7TextParam.Value = text;
+                    hl7TextParam.Value = raw;
 
                     await command.ExecuteNonQueryAsync(ct);
                     DiskUsageTracker.ReportBytesWritten(payload.Length);
@@ -195,7 +193,7 @@ public sealed partial class SqliteRepository : IDisposable {
                     // first. The stopwatch has been running since the start of the scan, so the
                     // first stored message usually reports at once.
                     if (shouldCommit || messagesSinceReport >= 250 || stopwatch.ElapsedMilliseconds >= 150) {
-                        progress?.Report(new ImportProgress(f + 1, source.Length, recordsStored, totalMessages,
+                        progress?.Report(new ImportProgress(f + 1, paths.Length, recordsStored, totalMessages,
                             recordsStored, totalMessages, AppStrings.ImportingStoredTurbo, currentFile));
                         messagesSinceReport = 0;
                         stopwatch.Restart();
@@ -229,7 +227,7 @@ public sealed partial class SqliteRepository : IDisposable {
                     }
 
                     if (maxId >= firstNewId) {
-                        progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead, 0,
+                        progress?.Report(new ImportProgress(paths.Length, paths.Length, scheduledRead, scheduledRead, 0,
                             recordsStored, "Rebuilding indices...", null));
                         await ImportRangeAsync(connection, firstNewId, maxId, Math.Max(1L, maxId - firstNewId + 1L), false,
                             progress, CancellationToken.None, 2097152L);
@@ -252,13 +250,13 @@ public sealed partial class SqliteRepository : IDisposable {
         // Without the hl7_fts table, the stored count is handed to ImportBatchAsync. This step
         // honours ct and is skipped when skipRebuild is set.
         if (!hasFtsTable && !skipRebuild) {
-            progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead, 0,
+            progress?.Report(new ImportProgress(paths.Length, paths.Length, scheduledRead, scheduledRead, 0,
                 recordsStored, "Rebuilding indices...", null));
             await ImportBatchAsync(connection, recordsStored, progress, ct, 2097152L);
             await GetMessageCountAsync(connection, ct, null);
         }
 
-        progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead,
+        progress?.Report(new ImportProgress(paths.Length, paths.Length, scheduledRead, scheduledRead,
             recordsStored, recordsStored, AppStrings.ImportCompleted));
 
         var walBytes = 0L;
@@ -279,7 +277,7 @@ public sealed partial class SqliteRepository : IDisposable {
         // finalization has succeeded.
         if (walBytes > 0L) DiskUsageTracker.ReportBytesWritten(walBytes);
         // Completion is reported a second time once finalization is done.
-        progress?.Report(new ImportProgress(source.Length, source.Length, scheduledRead, scheduledRead,
+        progress?.Report(new ImportProgress(paths.Length, paths.Length, scheduledRead, scheduledRead,
             recordsStored, recordsStored, AppStrings.ImportCompleted));
 
         // This requests an optimized, non-blocking generation 2 collection after the large import
