@@ -20,14 +20,14 @@ public sealed partial class SqliteRepository : IDisposable
         }
     }
 
-    public async System.Threading.Tasks.Task<SearchPageResult> SearchPageAsync(string query, string? keyword, int pageSize, List<FieldFilter>? fieldFilters, IProgress<(long scanned, long total)>? progress, long offset, long skip, CancellationToken cancellation)
+    public async System.Threading.Tasks.Task<SearchPageResult> SearchPageAsync(string query, string? msgType, int pageSize, List<FieldFilter>? fieldFilters, IProgress<(long scanned, long total)>? progress, long progressTotal, long skip, CancellationToken cancellation)
     {
         await using SqliteConnection connection = new(ConnectionString);
         await connection.OpenAsync(cancellation);
         await using SqliteCommand command = connection.CreateCommand();
-        command.CommandText = BuildPlainMatchClause(query, keyword);
+        command.CommandText = BuildPlainMatchClause(query, msgType);
         AddQueryParameters(command, query);
-        command.Parameters.AddWithValue(baa.StringTable.BBw(), (object?)keyword ?? System.DBNull.Value);
+        command.Parameters.AddWithValue(baa.StringTable.BBw(), (object?)msgType ?? System.DBNull.Value);
         List<MessageRow> rows = new(pageSize);
         long matched = 0;
         long rowTotal = 0;
@@ -38,7 +38,7 @@ public sealed partial class SqliteRepository : IDisposable
             rowTotal++;
             if (!MatchesFieldFilters(DecompressText((byte[])reader.GetValue(9)), fieldFilters, reader.IsDBNull(4) ? baa.StringTable.al() : reader.GetString(4)))
             {
-                if (progress != null && rowTotal % 500 == 0) progress.Report((rowTotal, offset));
+                if (progress != null && rowTotal % 500 == 0) progress.Report((rowTotal, progressTotal));
                 continue;
             }
             if (matched >= skip && rows.Count < pageSize)
@@ -48,10 +48,10 @@ public sealed partial class SqliteRepository : IDisposable
             matched++;
             if (progress != null && rowTotal % 500 == 0)
             {
-                progress.Report((rowTotal, offset));
+                progress.Report((rowTotal, progressTotal));
             }
         }
-        progress?.Report((rowTotal, offset));
+        progress?.Report((rowTotal, progressTotal));
         return new SearchPageResult(rows, matched);
     }
 }

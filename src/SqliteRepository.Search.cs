@@ -25,15 +25,15 @@ public sealed partial class SqliteRepository : IDisposable
     /// that passes the field filters, together with up to maxRows preview rows.
     /// </summary>
     public async Task<FilteredScanResult> ScanFilteredMessagesAsync(
-        string query, string keyword, List<FieldFilter> fieldFilters, int maxRows,
-        IProgress<(long done, long total)>? progress, long startId, CancellationToken cancellation)
+        string query, string msgType, List<FieldFilter> fieldFilters, int maxRows,
+        IProgress<(long done, long total)>? progress, long progressTotal, CancellationToken cancellation)
     {
         await using var connection = new SqliteConnection(ConnectionString);
         await connection.OpenAsync(cancellation);
         await using var command = connection.CreateCommand();
-        command.CommandText = BuildPlainMatchClause(query, keyword);
+        command.CommandText = BuildPlainMatchClause(query, msgType);
         AddQueryParameters(command, query);
-        command.Parameters.AddWithValue("@f", (object?)keyword ?? DBNull.Value);
+        command.Parameters.AddWithValue("@f", (object?)msgType ?? DBNull.Value);
 
         var matchedIds = new List<long>();
         // The capacity is only a hint, because matchedIds can grow far beyond maxRows while rows
@@ -48,14 +48,14 @@ public sealed partial class SqliteRepository : IDisposable
             // Column 9 holds the compressed message body, which is decompressed for every row,
             // including rows that the filters reject.
             var text = DecompressText((byte[])reader.GetValue(9));
-            // A null message id becomes an empty string so the filter check never receives null.
-            var msgId = reader.IsDBNull(4) ? "" : reader.GetString(4);
-            if (!MatchesFieldFilters(text, fieldFilters, msgId))
+            // A null message type becomes an empty string so the filter check never receives null.
+            var rowMsgType = reader.IsDBNull(4) ? "" : reader.GetString(4);
+            if (!MatchesFieldFilters(text, fieldFilters, rowMsgType))
             {
                 // Rejected rows still count toward processed, so progress advances every 500 rows
                 // scanned, not every 500 matches.
                 if (progress is not null && processed % 500 == 0)
-                    progress.Report((processed, startId));
+                    progress.Report((processed, progressTotal));
                 continue;
             }
             matchedIds.Add(reader.GetInt64(0));
@@ -64,33 +64,33 @@ public sealed partial class SqliteRepository : IDisposable
             if (rows.Count < maxRows)
                 rows.Add(ReadMessageRow(reader, rows.Count + 1));
             if (progress is not null && processed % 500 == 0)
-                progress.Report((processed, startId));
+                progress.Report((processed, progressTotal));
         }
         // A final report runs after the loop so the last count is delivered even when it is not a
         // multiple of 500.
-        progress?.Report((processed, startId));
+        progress?.Report((processed, progressTotal));
         return new FilteredScanResult(rows, matchedIds);
     }
 
     /// <summary>Paged view of the same search without a sort.</summary>
     public async Task<SearchPageResult> SearchPageAsync(
-        string sql, string searchText, long offset, int pageSize,
+        string query, string msgType, long offset, int pageSize,
         CancellationToken cancellation)
     {
         // Passes a null sort to the sorted overload.
-        return await SearchPageAsync(sql, searchText, offset, pageSize, null, cancellation);
+        return await SearchPageAsync(query, msgType, offset, pageSize, null, cancellation);
     }
 
     public async Task<SearchPageResult> SearchPageWithFieldFilterAsync(
-        string sql, string searchText, List<FieldFilter> fieldFilters,
+        string query, string msgType, List<FieldFilter> fieldFilters,
         long offset, int pageSize, CancellationToken cancellation)
     {
         // Fills the remaining parameters of the wider overload with 0L and null.
-        return await SearchPageAsync(sql, searchText, pageSize, fieldFilters, null, 0L, offset, cancellation);
+        return await SearchPageAsync(query, msgType, pageSize, fieldFilters, null, 0L, offset, cancellation);
     }
 
     public async Task<SearchPageResult> SearchPageAsync(
-        string sql, string searchText, long offset, int pageSize,
+        string query, string msgType, long offset, int pageSize,
         MessageSort? sort, CancellationToken cancellation)
     {
         using var timeoutSource = CreateTimeoutSource(cancellation, DefaultTimeoutSeconds);
@@ -104,11 +104,11 @@ public sealed partial class SqliteRepository : IDisposable
             using var cancelRegistration = RegisterInterrupt(connection, cancellation);
             // The total is counted before the page is read, so it covers all matches and not only
             // this page.
-            var totalCount = await QueryCountAsync(connection, sql, searchText, linkedToken);
+            var totalCount = await QueryCountAsync(connection, query, msgType, linkedToken);
             await using var command = connection.CreateCommand();
-            command.CommandText = BuildSql(sql, searchText, sort, Resources2.UiStrings.BCp(), true);
-            AddQueryParameters(command, sql);
-            command.Parameters.AddWithValue("@f", (object?)searchText ?? DBNull.Value);
+            command.CommandText = BuildSql(query, msgType, sort, Resources2.UiStrings.BCp(), true);
+            AddQueryParameters(command, query);
+            command.Parameters.AddWithValue("@f", (object?)msgType ?? DBNull.Value);
             command.Parameters.AddWithValue("@offset", offset);
             command.Parameters.AddWithValue("@pageSize", pageSize);
 
