@@ -120,7 +120,7 @@ public sealed partial class SqliteRepository : IDisposable
                     selectCommand.CommandText = Resources2.UiStrings.BbH() + selectIds + Resources2.UiStrings.BBi();
                     selectCommand.Parameters.AddWithValue(Resources2.UiStrings.BbF(), batchSize);
 
-                    long pageId = 0;
+                    long deletedTotal = 0;
                     while (true)
                     {
                         // Checking the token before each chunk means a cancellation between chunks
@@ -129,14 +129,14 @@ public sealed partial class SqliteRepository : IDisposable
                         if (rowCount > 0)
                             await insertCommand.ExecuteNonQueryAsync(cancellationToken);
 
-                        // The loop ends only when this command affects no rows. pageId sums the
+                        // The loop ends only when this command affects no rows. deletedTotal sums the
                         // affected counts and is reported against stepResult as the total.
                         int deleted = await selectCommand.ExecuteNonQueryAsync(cancellationToken);
                         if (deleted == 0)
                             break;
 
-                        pageId += deleted;
-                        progress?.Report(new ImportProgress(0, 0, 0L, 0L, pageId, stepResult, Resources2.UiStrings.Bbh(), Resources2.UiStrings.al()));
+                        deletedTotal += deleted;
+                        progress?.Report(new ImportProgress(0, 0, 0L, 0L, deletedTotal, stepResult, Resources2.UiStrings.Bbh(), Resources2.UiStrings.al()));
                     }
 
                     if (hasMore)
@@ -165,7 +165,7 @@ public sealed partial class SqliteRepository : IDisposable
                     // The token is checked just before committing, and the commit itself gets
                     // CancellationToken.None so a late cancellation cannot interrupt it.
                     await transaction.CommitAsync(CancellationToken.None);
-                    return pageId;
+                    return deletedTotal;
                 }
             }
         }
