@@ -70,12 +70,12 @@ public sealed partial class SqliteRepository : IDisposable
         SqliteConnection conn,
         SqliteTransaction tx,
         string key,
-        long seed,
+        long totalCount,
         CancellationToken ct)
     {
-        // Integer division gives a strict majority: seed 10 gives 6, seed 7 gives 3 + 1 = 4, seed
+        // Integer division gives a strict majority: totalCount 10 gives 6, 7 gives 3 + 1 = 4, and
         // 0 gives 1.
-        long threshold = seed / 2 + 1;
+        long threshold = totalCount / 2 + 1;
 
         await using var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
