@@ -400,17 +400,17 @@ public sealed partial class SqliteRepository : IDisposable
     }
 
     /// <summary>
-    /// Collects every id greater than or equal to belowMessageId, so the given id itself is deleted
+    /// Collects every id greater than or equal to fromMessageId, so the given id itself is deleted
     /// too, then deletes them in batches and returns the number of ids submitted.
     /// </summary>
-    public async Task<long> DeleteAllMessagesAboveAsync(long belowMessageId, CancellationToken ct, IProgress<ImportProgress>? progress = null)
+    public async Task<long> DeleteAllMessagesAboveAsync(long fromMessageId, CancellationToken ct, IProgress<ImportProgress>? progress = null)
     {
         await using var conn = new SqliteConnection(ConnectionString);
         await conn.OpenAsync(ct);
 
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT Id FROM Messages WHERE Id >= @id";
-        cmd.Parameters.AddWithValue("@id", belowMessageId);
+        cmd.Parameters.AddWithValue("@id", fromMessageId);
 
         var toDelete = new List<long>();
         await using var reader = await cmd.ExecuteReaderAsync(ct);
@@ -421,19 +421,19 @@ public sealed partial class SqliteRepository : IDisposable
     }
 
     /// <summary>
-    /// Deletes all message rows with ids up to and including <paramref name="aboveMessageId"/> —
+    /// Deletes all message rows with ids up to and including <paramref name="upToMessageId"/> —
     /// the mirror of <see cref="DeleteAllMessagesAboveAsync"/>.
     /// </summary>
-    public async Task<long> DeleteAllMessagesBelowAsync(long aboveMessageId, CancellationToken ct, IProgress<ImportProgress>? progress = null)
+    public async Task<long> DeleteAllMessagesBelowAsync(long upToMessageId, CancellationToken ct, IProgress<ImportProgress>? progress = null)
     {
         await using var conn = new SqliteConnection(ConnectionString);
         await conn.OpenAsync(ct);
 
         using var cmd = conn.CreateCommand();
-        // Mirrors the method above with <=: for ids 1 to 10 and aboveMessageId 4, ids 1, 2, 3 and
+        // Mirrors the method above with <=: for ids 1 to 10 and upToMessageId 4, ids 1, 2, 3 and
         // 4 are removed.
         cmd.CommandText = "SELECT Id FROM Messages WHERE Id <= @id";
-        cmd.Parameters.AddWithValue("@id", aboveMessageId);
+        cmd.Parameters.AddWithValue("@id", upToMessageId);
 
         var toDelete = new List<long>();
         await using var reader = await cmd.ExecuteReaderAsync(ct);
