@@ -295,15 +295,15 @@ public sealed partial class SqliteRepository : IDisposable
         var parts = line.Split(enc.FieldSeparator);
 
         // Adjusted 0-based index into parts, accounting for MSH special counting
-        int displayIdx = isMSH ? fieldIndex - 1 : fieldIndex;           // MSH-2 is parts[1]
+        int partIndex = isMSH ? fieldIndex - 1 : fieldIndex;           // MSH-2 is parts[1]
 
         // Fields are never appended: an index past the last field returns the line as it was,
         // unlike the component and sub-component paths below, which pad.
-        if (displayIdx < 0 || displayIdx >= parts.Length)
+        if (partIndex < 0 || partIndex >= parts.Length)
             return line; // field out of range — leave unchanged
 
         // Split the target field by repetition separator to see all values in this field.
-        var fieldReps = parts[displayIdx].Split(enc.RepetitionSeparator);
+        var fieldReps = parts[partIndex].Split(enc.RepetitionSeparator);
 
         // Resolve which repetition to target.
         int resolvedRepIdx = fieldRepetitionIndex > 0 ? fieldRepetitionIndex - 1 : 0; // default = first
@@ -369,7 +369,7 @@ public sealed partial class SqliteRepository : IDisposable
         }
 
         // Reassemble the field with its repetition separators and write it back.
-        parts[displayIdx] = string.Join(enc.RepetitionSeparator.ToString(), fieldReps);
+        parts[partIndex] = string.Join(enc.RepetitionSeparator.ToString(), fieldReps);
 
         // Every other field is rejoined untouched, so empty fields and separators elsewhere in the
         // line are kept exactly.
