@@ -34,7 +34,7 @@ namespace WelviRo
         /// (or no sort) is plain id order and is done in memory; any other column loads the
         /// ids into a temporary table and lets SQLite order them.
         /// </summary>
-        public async Task<List<long>> GetAllMshIdsAsync(
+        public async Task<List<long>> SortMessageIdsAsync(
             List<long> ids,
             MessageSort sort,
             CancellationToken cancellationToken = default)
