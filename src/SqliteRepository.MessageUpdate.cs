@@ -42,7 +42,6 @@ public sealed partial class SqliteRepository : IDisposable
         var mshSegment = Hl7Msh.ParseMshFields(message);
         var pidSegment = Hl7Msh.ParsePidFields(message);
         var messageBytes = CompressText(message);
-        var rawMessage = message;
 
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
 
@@ -56,7 +55,7 @@ public sealed partial class SqliteRepository : IDisposable
             command.CommandText = UiStrings.BBl();
             command.Parameters.AddWithValue(UiStrings.Hm(), messageId);
             command.Parameters.AddWithValue(UiStrings.BBM(), messageBytes);
-            command.Parameters.AddWithValue(UiStrings.BBm(), rawMessage);
+            command.Parameters.AddWithValue(UiStrings.BBm(), message);
             // Fields the parser returned as null are stored as SQL NULL through DBNull.Value.
             command.Parameters.AddWithValue(UiStrings.BBN(), (object?)mshSegment.Msh7 ?? DBNull.Value);
             command.Parameters.AddWithValue(UiStrings.BBn(), (object?)mshSegment.MsgType ?? DBNull.Value);
@@ -67,7 +66,7 @@ public sealed partial class SqliteRepository : IDisposable
             await command.ExecuteNonQueryAsync(cancellationToken);
         }
 
-        await UpdateMessageText(connection, transaction, messageId, target, rawMessage, cancellationToken);
+        await UpdateMessageText(connection, transaction, messageId, target, message, cancellationToken);
         await transaction.CommitAsync(cancellationToken);
     }
 
