@@ -71,7 +71,6 @@ public sealed partial class SqliteRepository
             // One import timestamp in ISO 8601 round-trip form is shared by every row of this tab,
             // separate from each row's logtime.
             var importTime = DateTime.UtcNow.ToString("o");
-            var logFileName = filePath;
 
             // If anything throws before commit, disposing the uncommitted transaction rolls back
             // this tab's rows.
@@ -82,7 +81,7 @@ public sealed partial class SqliteRepository
 
                 await using var cmd = conn.CreateCommand();
                 cmd.CommandText = insertSql;
-                ((SqliteCommand)cmd).Transaction = (SqliteTransaction)tx;
+                cmd.Transaction = (SqliteTransaction)tx;
                 // Parameters are declared once with their types; only their values are rebound for
                 // each row.
                 cmd.Parameters.Add("@RawMessage", SqliteType.Text);
@@ -130,7 +129,7 @@ public sealed partial class SqliteRepository
 
                     cmd.Parameters["@RawMessage"].Value = rawMessage;
                     cmd.Parameters["@LogTime"].Value = logTime;
-                    cmd.Parameters["@LogFileName"].Value = logFileName;
+                    cmd.Parameters["@LogFileName"].Value = filePath;
                     cmd.Parameters["@InterfaceId"].Value = interfaceId;
                     cmd.Parameters["@SectionId"].Value = sectionId;
                     cmd.Parameters["@Time"].Value = importTime;
