@@ -283,7 +283,7 @@ namespace WelviRo
         /// </summary>
         internal static bool IsInterruptedError(SqliteException ex)
         {
-            return ex.SqliteErrorCode == 9;
+            return ex.SqliteErrorCode == raw.SQLITE_INTERRUPT;
         }
 
         /// <summary>
