@@ -525,7 +525,7 @@ public sealed partial class SqliteRepository : IDisposable
     private static bool IsBusyOrLockedError(SqliteException ex)
     {
         // SQLITE_BUSY (5) or SQLITE_LOCKED (6)
-        return ex.SqliteErrorCode is 5 or 6;
+        return ex.SqliteErrorCode is SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED;
     }
 
     /// <summary>
