@@ -807,13 +807,13 @@ namespace WelviRo
             var lines = hl7Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Where(l => l.StartsWith(segment, StringComparison.OrdinalIgnoreCase))
                 .ToList();
-            bool anyMeaningfulSegment = lines.Count > 0;
+            bool hasSegment = lines.Count > 0;
 
             if (rawFieldIndex is null or 0)
             {
                 // With no such segment, an include rule fails and an exclude rule passes. An empty
                 // phrase means presence alone.
-                if (!anyMeaningfulSegment)
+                if (!hasSegment)
                     return !include;
                 if (string.IsNullOrEmpty(phrase))
                     return include;
@@ -842,25 +842,25 @@ namespace WelviRo
                         // contains component or subcomponent separators, its non-empty components
                         // and subcomponents are added as well. With standard separators, the field
                         // A^B&C~D contributes A^B&C, A, B&C, B, C and D.
-                        foreach (string repSeg in fval.Split(ec.RepetitionSeparator))
+                        foreach (string repetition in fval.Split(ec.RepetitionSeparator))
                         {
-                            if (string.IsNullOrEmpty(repSeg))
+                            if (string.IsNullOrEmpty(repetition))
                                 continue;
-                            if (!Hl7Parser.IsStructurallyEmpty(repSeg.AsSpan(), ec))
-                                allContentNoField.Add(repSeg);
-                            if (repSeg.IndexOf(ec.ComponentSeparator) >= 0 || repSeg.IndexOf(ec.SubComponentSeparator) >= 0)
+                            if (!Hl7Parser.IsStructurallyEmpty(repetition.AsSpan(), ec))
+                                allContentNoField.Add(repetition);
+                            if (repetition.IndexOf(ec.ComponentSeparator) >= 0 || repetition.IndexOf(ec.SubComponentSeparator) >= 0)
                             {
-                                foreach (string csegNf in repSeg.Split(ec.ComponentSeparator))
+                                foreach (string component in repetition.Split(ec.ComponentSeparator))
                                 {
-                                    if (string.IsNullOrEmpty(csegNf))
+                                    if (string.IsNullOrEmpty(component))
                                         continue;
-                                    allContentNoField.Add(csegNf);
-                                    if (csegNf.IndexOf(ec.SubComponentSeparator) >= 0)
+                                    allContentNoField.Add(component);
+                                    if (component.IndexOf(ec.SubComponentSeparator) >= 0)
                                     {
-                                        foreach (string subSegNf in csegNf.Split(ec.SubComponentSeparator))
+                                        foreach (string subComponent in component.Split(ec.SubComponentSeparator))
                                         {
-                                            if (!string.IsNullOrEmpty(subSegNf))
-                                                allContentNoField.Add(subSegNf);
+                                            if (!string.IsNullOrEmpty(subComponent))
+                                                allContentNoField.Add(subComponent);
                                         }
                                     }
                                 }
@@ -908,45 +908,45 @@ namespace WelviRo
                 if (string.IsNullOrEmpty(segFieldVal))
                     continue;
 
-                foreach (string singleRepSeg in segFieldVal.Split(ec.RepetitionSeparator))
+                foreach (string repetition in segFieldVal.Split(ec.RepetitionSeparator))
                 {
-                    if (string.IsNullOrEmpty(singleRepSeg))
+                    if (string.IsNullOrEmpty(repetition))
                         continue;
                     // With a component index, only that 1-based component of each repetition is
                     // collected, whole and without subcomponent splitting. Repetitions that lack
                     // it or leave it empty add nothing.
                     if (rawComponentIndex is > 0)
                     {
-                        string[] comps = singleRepSeg.Split(ec.ComponentSeparator);
+                        string[] comps = repetition.Split(ec.ComponentSeparator);
                         if (comps.Length < rawComponentIndex.Value)
                             continue;
 
-                        string csegpFull = comps[rawComponentIndex.Value - 1];
-                        if (string.IsNullOrEmpty(csegpFull))
+                        string component = comps[rawComponentIndex.Value - 1];
+                        if (string.IsNullOrEmpty(component))
                             continue;
 
                         found = true;
-                        allContent.Add(csegpFull);
+                        allContent.Add(component);
                         continue;
                     }
 
                     // Without a component index, the repetition, its components and its
                     // subcomponents are all collected, as in the whole-segment search.
                     found = true;
-                    allContent.Add(singleRepSeg);
-                    if (singleRepSeg.IndexOf(ec.ComponentSeparator) >= 0 || singleRepSeg.IndexOf(ec.SubComponentSeparator) >= 0)
+                    allContent.Add(repetition);
+                    if (repetition.IndexOf(ec.ComponentSeparator) >= 0 || repetition.IndexOf(ec.SubComponentSeparator) >= 0)
                     {
-                        foreach (string csegp in singleRepSeg.Split(ec.ComponentSeparator))
+                        foreach (string component in repetition.Split(ec.ComponentSeparator))
                         {
-                            if (!string.IsNullOrEmpty(csegp))
+                            if (!string.IsNullOrEmpty(component))
                             {
-                                allContent.Add(csegp);
-                                if (csegp.IndexOf(ec.SubComponentSeparator) >= 0)
+                                allContent.Add(component);
+                                if (component.IndexOf(ec.SubComponentSeparator) >= 0)
                                 {
-                                    foreach (string subSeg in csegp.Split(ec.SubComponentSeparator))
+                                    foreach (string subComponent in component.Split(ec.SubComponentSeparator))
                                     {
-                                        if (!string.IsNullOrEmpty(subSeg))
-                                            allContent.Add(subSeg);
+                                        if (!string.IsNullOrEmpty(subComponent))
+                                            allContent.Add(subComponent);
                                     }
                                 }
                             }
