@@ -465,7 +465,7 @@ public sealed partial class SqliteRepository : IDisposable
         await conn.OpenAsync(ct);
 
         // Build a batch-id IN clause and accumulate rows across batches (bounded memory).
-        var allIds = new List<long>();
+        var submittedIds = new List<long>();
         // Example: 2,500 ids with a batch size of 1,000 give totalBatches 3 and batches of 1,000,
         // 1,000 and 500.
         int totalBatches = (int)Math.Ceiling(ids!.Count / (double)MaxDeleteBatchSize);
@@ -496,15 +496,15 @@ public sealed partial class SqliteRepository : IDisposable
                 cmd.Parameters.AddWithValue(placeholders[i], batchIds[i]);
 
             await cmd.ExecuteNonQueryAsync(ct);
-            // allIds counts every id sent, whether or not a row with that id still existed, and
+            // submittedIds counts every id sent, whether or not a row with that id still existed, and
             // its count becomes the return value.
-            allIds.AddRange(batchIds);
+            submittedIds.AddRange(batchIds);
 
             batchesDone++;
-            progress?.Report(new ImportProgress(batchesDone, totalBatches, allIds.Count, ids.Count, 0, 0, IsRunning: true));
+            progress?.Report(new ImportProgress(batchesDone, totalBatches, submittedIds.Count, ids.Count, 0, 0, IsRunning: true));
         }
 
-        return allIds.Count;
+        return submittedIds.Count;
     }
 
     public bool IsSearchIndexReady
