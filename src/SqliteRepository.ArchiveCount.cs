@@ -3,7 +3,7 @@
  * field separator. It decompresses the file first when the path ends with the compressed suffix,
  * and reports progress at most every 120 ms or so. The other members work on the SQLite store:
  * refreshing one message inside a single transaction, running the search-index rebuild command and
- * marking the index ready, and forwarding bulk operations to DeleteMessagesMatchingAsync with a
+ * marking the index ready, and forwarding bulk operations to DeleteMessagesInBatchesAsync with a
  * command text from StringTable.
  */
 using System;
@@ -143,18 +143,18 @@ public sealed partial class SqliteRepository : IDisposable
     public async Task<long> ImportPrimaryAsync(long startId, IProgress<ImportProgress>? progress, CancellationToken cancellationToken)
     {
         // The primary, secondary and tertiary variants differ only in the StringTable command
-        // text, and each returns the count from DeleteMessagesMatchingAsync.
-        return await DeleteMessagesMatchingAsync(StringTable.BbB(), startId, progress, cancellationToken, null);
+        // text, and each returns the count from DeleteMessagesInBatchesAsync.
+        return await DeleteMessagesInBatchesAsync(StringTable.BbB(), startId, progress, cancellationToken, null);
     }
 
     public async Task<long> ImportSecondaryAsync(long startId, IProgress<ImportProgress>? progress, CancellationToken cancellationToken)
     {
-        return await DeleteMessagesMatchingAsync(StringTable.Bbb(), startId, progress, cancellationToken, null);
+        return await DeleteMessagesInBatchesAsync(StringTable.Bbb(), startId, progress, cancellationToken, null);
     }
 
     public async Task<long> ImportTertiaryAsync(long startId, IProgress<ImportProgress>? progress, CancellationToken cancellationToken)
     {
-        return await DeleteMessagesMatchingAsync(StringTable.BbC(), startId, progress, cancellationToken, null);
+        return await DeleteMessagesInBatchesAsync(StringTable.BbC(), startId, progress, cancellationToken, null);
     }
 
     public async Task<long> ImportSelectedAsync(IReadOnlyCollection<long> ids, IProgress<ImportProgress>? progress, CancellationToken cancellationToken)
@@ -163,6 +163,6 @@ public sealed partial class SqliteRepository : IDisposable
         if (ids.Count == 0)
             return 0L;
         // Unlike the other three methods, this one passes the id collection instead of null.
-        return await DeleteMessagesMatchingAsync(StringTable.BbD(), 0L, progress, cancellationToken, ids);
+        return await DeleteMessagesInBatchesAsync(StringTable.BbD(), 0L, progress, cancellationToken, ids);
     }
 }

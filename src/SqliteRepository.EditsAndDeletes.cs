@@ -5,7 +5,7 @@
  * connection is held between calls. Field edits all pass through UpdateFieldInText, which walks
  * CR-separated lines and hands matching ones to SetFieldValue using the message's own encoding
  * characters. Every delete path first gathers row ids and then gives them to
- * DeleteMessagesMatchingAsync, which removes them in bounded batches. The index rebuild runs in
+ * DeleteMessagesInBatchesAsync, which removes them in bounded batches. The index rebuild runs in
  * phases: invalidate every message, rebuild FTS, fill SortIndex_Staging batch by batch, then swap
  * the staging tables into place.
  */
@@ -386,7 +386,7 @@ public sealed partial class SqliteRepository : IDisposable
 
         using var cmd = conn.CreateCommand();
         // Ids are collected on this connection, and the deletion runs on a separate connection
-        // opened by DeleteMessagesMatchingAsync. If keepMessageId is not present, every id is
+        // opened by DeleteMessagesInBatchesAsync. If keepMessageId is not present, every id is
         // collected and all messages are deleted.
         cmd.CommandText = "SELECT Id FROM Messages WHERE Id != @id";
         cmd.Parameters.AddWithValue("@id", keepMessageId);
@@ -396,7 +396,7 @@ public sealed partial class SqliteRepository : IDisposable
         while (await reader.ReadAsync(ct))
             toDelete.Add(reader.GetInt64(0));
 
-        return await DeleteMessagesMatchingAsync(null, 0, progress, ct, toDelete);
+        return await DeleteMessagesInBatchesAsync(null, 0, progress, ct, toDelete);
     }
 
     /// <summary>
@@ -417,7 +417,7 @@ public sealed partial class SqliteRepository : IDisposable
         while (await reader.ReadAsync(ct))
             toDelete.Add(reader.GetInt64(0));
 
-        return await DeleteMessagesMatchingAsync(null, 0, progress, ct, toDelete);
+        return await DeleteMessagesInBatchesAsync(null, 0, progress, ct, toDelete);
     }
 
     /// <summary>
@@ -440,7 +440,7 @@ public sealed partial class SqliteRepository : IDisposable
         while (await reader.ReadAsync(ct))
             toDelete.Add(reader.GetInt64(0));
 
-        return await DeleteMessagesMatchingAsync(null, 0, progress, ct, toDelete);
+        return await DeleteMessagesInBatchesAsync(null, 0, progress, ct, toDelete);
     }
 
     /// <summary>
@@ -451,7 +451,7 @@ public sealed partial class SqliteRepository : IDisposable
     {
         // The returned count is the number of ids passed in, which can exceed the rows removed
         // when some ids no longer exist.
-        return await DeleteMessagesMatchingAsync(null, 0, progress, ct, ids);
+        return await DeleteMessagesInBatchesAsync(null, 0, progress, ct, ids);
     }
 
     /// <summary>
@@ -459,7 +459,7 @@ public sealed partial class SqliteRepository : IDisposable
     /// reports progress after each batch. ids must be non-null; an empty collection runs no batch,
     /// reports nothing and returns 0.
     /// </summary>
-    private async Task<long> DeleteMessagesMatchingAsync(string? placeholdersSql, long scopeId, IProgress<ImportProgress>? progress, CancellationToken ct, IReadOnlyCollection<long>? ids = null)
+    private async Task<long> DeleteMessagesInBatchesAsync(string? placeholdersSql, long scopeId, IProgress<ImportProgress>? progress, CancellationToken ct, IReadOnlyCollection<long>? ids = null)
     {
         await using var conn = new SqliteConnection(ConnectionString);
         await conn.OpenAsync(ct);
