@@ -168,7 +168,7 @@ namespace WelviRo
         {
             public DocumentView view;
             public DocumentViewModel viewModel;
-            public int rememberedSelectionIndex;
+            public int switchGeneration;
             /// <summary>
             /// The segment highlights, search highlights and queued sort indicators are refreshed
             /// in that order. If one throws, the steps after it are skipped and the failure is
@@ -190,13 +190,13 @@ namespace WelviRo
                 {
                     try
                     {
-                        this.view.RestoreRememberedSelection(this.viewModel, this.rememberedSelectionIndex);
+                        this.view.RestoreRememberedSelection(this.viewModel, this.switchGeneration);
                     }
                     catch (Exception ex)
                     {
                         AppLogger.Warn(Resources2.UiStrings.BMb() + AppLogger.Describe(ex));
                     }
-                    this.view.SettleSwitch(this.rememberedSelectionIndex);
+                    this.view.SettleSwitch(this.switchGeneration);
                 }
             }
         }
@@ -205,13 +205,13 @@ namespace WelviRo
             public DocumentView view;
             public double fromValue;
             public double toValue;
-            public double duration;
-            public bool isIndeterminate;
+            public double durationMs;
+            public bool resetToActual;
             /// <summary>
-            /// Passes the captured range, duration and indeterminate flag unchanged to
+            /// Passes the captured range, duration and reset flag unchanged to
             /// OnProgressAnimationRequested.
             /// </summary>
-            internal void RaiseProgressAnimation() => this.view.OnProgressAnimationRequested(this.fromValue, this.toValue, this.duration, this.isIndeterminate);
+            internal void RaiseProgressAnimation() => this.view.OnProgressAnimationRequested(this.fromValue, this.toValue, this.durationMs, this.resetToActual);
         }
         /// <summary>
         /// Segment menu actions for one tree node. The repetition picks which occurrence of

@@ -716,16 +716,16 @@ public partial class DocumentView : System.Windows.Controls.UserControl
             !ReferenceEquals(scrollViewer.TemplatedParent, ParsedTable))
             return;
 
-        // _parsedTableValueWidthSet holds the width this handler last assigned, and is NaN before
+        // _parsedTableValueLastSetWidth holds the width this handler last assigned, and is NaN before
         // the first assignment.
         var targetColumn = ParsedTableValueColumn;
-        if (!double.IsNaN(_parsedTableValueWidthSet))
+        if (!double.IsNaN(_parsedTableValueLastSetWidth))
         {
             // A column that is no longer an absolute width, or that differs from the last set
             // width by half a pixel or more, was resized by the user. Its current width becomes
             // the floor for later stretching.
             if (!targetColumn.Width.IsAbsolute ||
-                Math.Abs(targetColumn.Width.Value - _parsedTableValueWidthSet) >= 0.5)
+                Math.Abs(targetColumn.Width.Value - _parsedTableValueLastSetWidth) >= 0.5)
             {
                 // The width differs from the one last set here, so the user resized it.
                 _parsedTableValueUserWidth = targetColumn.ActualWidth;
@@ -759,7 +759,7 @@ public partial class DocumentView : System.Windows.Controls.UserControl
             targetColumn.Width = new System.Windows.Controls.DataGridLength(newValueWidth);
         }
         // Recorded on every pass so the next call can tell the user's resizes apart from its own.
-        _parsedTableValueWidthSet = targetColumn.Width.Value;
+        _parsedTableValueLastSetWidth = targetColumn.Width.Value;
     }
 
 

@@ -98,7 +98,7 @@ public partial class DocumentView : UserControl
 
     bool _countingForEdit;
     double _parsedTableValueUserWidth;
-    double _parsedTableValueWidthSet = double.NaN;
+    double _parsedTableValueLastSetWidth = double.NaN;
     bool _isSnapping;
     readonly Dictionary<DataGridColumn, string> _customColumnPaths = new();
     string? _lastFieldLocationTooltip;
@@ -338,16 +338,16 @@ public partial class DocumentView : UserControl
             }
 
             // Build a 2-level tree (segment node + field node), lay it out once and remove it again.
-            var children0 = ViewModel.ParsedRoot.Children.Count;
+            var rootChildCount = ViewModel.ParsedRoot.Children.Count;
             // Adding one temporary segment node with one field child and forcing a layout makes
             // the tree build containers for a two-level item before a real message arrives.
-            if (children0 > 1)
+            if (rootChildCount > 1)
             {
                 return; // a message is already shown - leave the tree alone
             }
             // With exactly one root child the temporary node is skipped, but the background
             // warm-up below still runs.
-            if (children0 == 0)
+            if (rootChildCount == 0)
             {
                 var previewSegment = new ParsedNode
                 {
