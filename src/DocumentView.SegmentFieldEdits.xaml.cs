@@ -149,27 +149,27 @@ public partial class DocumentView : UserControl
     private async void OnUpdateField(object sender, RoutedEventArgs e)
     {
         // The menu item's Tag must carry the table row being edited. Otherwise the handler exits.
-        if (sender is not MenuItem menuItem || menuItem.Tag is not Hl7TableRow dgr)
+        if (sender is not MenuItem menuItem || menuItem.Tag is not Hl7TableRow tableRow)
             return;
         if (ViewModel == null) return;
 
-        string fieldName = dgr.Field;
-        string currentValue = dgr.Value ?? string.Empty;
+        string fieldName = tableRow.Field;
+        string currentValue = tableRow.Value ?? string.Empty;
 
         // The parsed segment name and field number, as the label below shows.
-        var (baseName, segment, component, sub) = ParseFieldPath(fieldName);
+        var (segmentName, fieldIndex, component, sub) = ParseFieldPath(fieldName);
 
-        if (segment <= 0 || string.IsNullOrWhiteSpace(baseName))
+        if (fieldIndex <= 0 || string.IsNullOrWhiteSpace(segmentName))
         {
             System.Windows.MessageBox.Show(Window.GetWindow(this), L.T("msg.path_parse_failed_edit_body"), L.T("msg.field_edit"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             return;
         }
 
-        // With baseName "PID", segment 5 and component 1, the label is "PID-5.1" when sub is 0,
+        // With segmentName "PID", fieldIndex 5 and component 1, the label is "PID-5.1" when sub is 0,
         // and "PID-5.1.2" when sub is 2.
         string fieldLabel = component > 0
-            ? (sub > 0 ? $"{baseName}-{segment}.{component}.{sub}" : $"{baseName}-{segment}.{component}")
-            : $"{baseName}-{segment}";
+            ? (sub > 0 ? $"{segmentName}-{fieldIndex}.{component}.{sub}" : $"{segmentName}-{fieldIndex}.{component}")
+            : $"{segmentName}-{fieldIndex}";
 
         long? selectedCount = await CountForEditAsync(ViewModel);
         // A null count cancels the edit before the dialog opens.
@@ -180,8 +180,8 @@ public partial class DocumentView : UserControl
 
         // The segment repetition is read from the row's Field text, while the field repetition
         // comes from a property of the row.
-        int segmentRepetition = ExtractRepetitionFromHeader(dgr.Field);
-        int fieldRepetition = dgr.FieldRepetitionIndex;
+        int segmentRepetition = ExtractRepetitionFromHeader(tableRow.Field);
+        int fieldRepetition = tableRow.FieldRepetitionIndex;
 
         try
         {
@@ -196,21 +196,21 @@ public partial class DocumentView : UserControl
                 ViewModel.StatusText = $"{L.T("prefix.update")}{fieldLabel}{L.T("status.suffix.all_messages")}";
                 // The all-messages update passes no repetition indexes, only the field path and
                 // the new value.
-                await ViewModel.UpdateFieldInAllMessagesAsync(baseName, segment, component, win.NewValue, sub);
+                await ViewModel.UpdateFieldInAllMessagesAsync(segmentName, fieldIndex, component, win.NewValue, sub);
             }
             else
             {
                 ViewModel.StatusText = $"{L.T("prefix.update")}{fieldLabel}{L.T("status.suffix.selected_message")}";
-                await ViewModel.UpdateFieldInSelectedMessageAsync(baseName, segment, component, win.NewValue, fieldRepetition, segmentRepetition, sub);
+                await ViewModel.UpdateFieldInSelectedMessageAsync(segmentName, fieldIndex, component, win.NewValue, fieldRepetition, segmentRepetition, sub);
             }
 
             // The cursor is cleared before scrolling so the scroll runs with the normal cursor.
             // The finally block clears it again, which does no harm.
             Mouse.OverrideCursor = null;
             await ScrollToFieldAfterEditAsync(
-                baseName,
+                segmentName,
                 segmentRepetition,
-                segment,
+                fieldIndex,
                 component,
                 fieldRepetition);
         }

@@ -204,10 +204,10 @@ public partial class DocumentView : UserControl
   {
     if (sender is MenuItem menuItem && menuItem.Tag is Hl7TableRow row && ViewModel != null)
     {
-      // Parse Field to get segment name, segment index, and field index
-      var (segmentName, segmentIndex, fieldIndex, componentIndex) = ParseFieldPath(row.Field);
+      // Parse Field to get segment name, field index, component and subcomponent
+      var (segmentName, fieldIndex, componentIndex, subComponentIndex) = ParseFieldPath(row.Field);
 
-      if (segmentIndex <= 0 || string.IsNullOrWhiteSpace(segmentName))
+      if (fieldIndex <= 0 || string.IsNullOrWhiteSpace(segmentName))
       {
         MessageBox.Show(Window.GetWindow(this),
           Resources2.StringTable.BMq(),
@@ -217,11 +217,11 @@ public partial class DocumentView : UserControl
       }
 
       // Show field-level search dialog
-      var path = componentIndex > 0
-        ? $"{segmentName}{Resources2.StringTable.GQ()}{segmentIndex}{Resources2.StringTable.ay()}{fieldIndex}{Resources2.StringTable.ay()}{componentIndex}"
-        : fieldIndex > 0
-          ? $"{segmentName}{Resources2.StringTable.GQ()}{segmentIndex}{Resources2.StringTable.ay()}{fieldIndex}"
-          : $"{segmentName}{Resources2.StringTable.GQ()}{segmentIndex}";
+      var path = subComponentIndex > 0
+        ? $"{segmentName}{Resources2.StringTable.GQ()}{fieldIndex}{Resources2.StringTable.ay()}{componentIndex}{Resources2.StringTable.ay()}{subComponentIndex}"
+        : componentIndex > 0
+          ? $"{segmentName}{Resources2.StringTable.GQ()}{fieldIndex}{Resources2.StringTable.ay()}{componentIndex}"
+          : $"{segmentName}{Resources2.StringTable.GQ()}{fieldIndex}";
       var dialog = new SearchFieldWindow(path)
       {
         Owner = Window.GetWindow(this)
@@ -234,7 +234,7 @@ public partial class DocumentView : UserControl
       {
         Mouse.OverrideCursor = Cursors.Wait;
         ViewModel.StatusText = Resources2.StringTable.BHT() + path + Resources2.StringTable.aMe() + dialog.SearchValue + Resources2.StringTable.BHV();
-        await ViewModel.ApplyFieldFilterAsync(segmentName, segmentIndex, fieldIndex, dialog.SearchValue, componentIndex);
+        await ViewModel.ApplyFieldFilterAsync(segmentName, fieldIndex, componentIndex, dialog.SearchValue, subComponentIndex);
         ViewModel.ShowReady();
         Mouse.OverrideCursor = null;
       }
