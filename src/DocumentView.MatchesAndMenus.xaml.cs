@@ -86,7 +86,7 @@ public partial class DocumentView : UserControl
         if (ViewModel == null || string.IsNullOrEmpty(rawText))
             return;
 
-        var (segmentName, segInstance, fieldIndex, compIndex, subCompIndex) =
+        var (segmentName, segInstance, fieldIndex, compIndex, fieldRepIndex) =
             ParsePositionInRawMessage(rawText, charIndex);
 
         // An offset inside the segment name, or on a line without a field separator, yields field
@@ -103,7 +103,7 @@ public partial class DocumentView : UserControl
         else if (ViewModel.IsTableViewMode)
         {
             SelectTableViewRow(segmentName, segInstance, fieldIndex,
-                compIndex, subCompIndex);
+                compIndex, fieldRepIndex);
         }
     }
 
@@ -112,7 +112,7 @@ public partial class DocumentView : UserControl
     /// segment, field, and component indices at that position. Used for
     /// keeping the parsed view in sync when navigating search matches.
     /// </summary>
-    internal static (string segmentName, int segmentInstance, int fieldIndex, int componentIndex, int subComponentIndex)
+    internal static (string segmentName, int segmentInstance, int fieldIndex, int componentIndex, int fieldRepetitionIndex)
         ParsePositionInRawMessage(string rawText, int charIndex)
     {
         // Offsets advance by the platform newline length to match this split, so charIndex is
@@ -200,7 +200,7 @@ public partial class DocumentView : UserControl
 
         // Now find component index within the field
         int compIdx = 0;
-        int subCompIdx = 0;
+        int fieldRepIdx = 0;
         // Field 0 means the offset lies in the segment name. For MSH the counted number has
         // already been raised by one, because the separator itself is MSH-1 and the first text
         // after it is MSH-2. That field holds the encoding characters, so its separator-like
@@ -237,11 +237,11 @@ public partial class DocumentView : UserControl
                 // contains a repetition separator anywhere. For example, "A~B~C" with the match in
                 // C gives 3, while a field without repetitions keeps 0.
                 if (currentLine.IndexOf(encoding.RepetitionSeparator, fieldStart, fieldEnd - fieldStart) >= 0)
-                    subCompIdx = repParts + 1;
+                    fieldRepIdx = repParts + 1;
             }
         }
 
-        return (segName, segInstance, fieldIdx, compIdx, subCompIdx);
+        return (segName, segInstance, fieldIdx, compIdx, fieldRepIdx);
     }
 
     /// <summary>
@@ -446,42 +446,42 @@ public partial class DocumentView : UserControl
         if (ViewModel == null)
             return;
 
-        // Find the message root for this node
-        ParsedNode? msgRoot = null;
+        // Find the segment root for this node
+        ParsedNode? segmentRoot = null;
         // Each top-level child is searched with a recursive reference walk until one contains the
         // node.
         foreach (var child in ViewModel.ParsedRoot.Children)
         {
             if (ReferenceEquals(child, node) || SubtreeContains(child, node))
             {
-                msgRoot = child;
+                segmentRoot = child;
                 break;
             }
         }
 
-        if (msgRoot is null || string.IsNullOrEmpty(msgRoot.Segment))
+        if (segmentRoot is null || string.IsNullOrEmpty(segmentRoot.Segment))
             return;
 
         int segmentOrdinal = 0;
         foreach (var r in ViewModel.ParsedRoot.Children)
         {
-            if (r.Segment.Equals(msgRoot.Segment, StringComparison.OrdinalIgnoreCase))
+            if (r.Segment.Equals(segmentRoot.Segment, StringComparison.OrdinalIgnoreCase))
             {
                 segmentOrdinal++;
-                if (ReferenceEquals(r, msgRoot)) break;
+                if (ReferenceEquals(r, segmentRoot)) break;
             }
         }
 
-        bool isMsh = msgRoot.Segment.Equals("MSH", StringComparison.OrdinalIgnoreCase);
+        bool isMsh = segmentRoot.Segment.Equals("MSH", StringComparison.OrdinalIgnoreCase);
 
         // ---- If node is the segment root, offer segment-level structural options
-        if (ReferenceEquals(node, msgRoot))
+        if (ReferenceEquals(node, segmentRoot))
         {
             if (isMsh) return;
 
             menu.Items.Add(new Separator());
-            menu.Items.Add(MakeClickItem($"Copy to beginning of '{msgRoot.Segment}'", () => CopyToBeginning(msgRoot.Segment)));
-            menu.Items.Add(MakeClickItem($"Copy to end of '{msgRoot.Segment}'", () => CopyToEnd(msgRoot.Segment)));
+            menu.Items.Add(MakeClickItem($"Copy to beginning of '{segmentRoot.Segment}'", () => CopyToBeginning(segmentRoot.Segment)));
+            menu.Items.Add(MakeClickItem($"Copy to end of '{segmentRoot.Segment}'", () => CopyToEnd(segmentRoot.Segment)));
             return;
         }
 
@@ -495,11 +495,11 @@ public partial class DocumentView : UserControl
             // The lambdas capture fieldIdx, repIdx and the segment name when the menu is built, so
             // the actions act on the right-clicked node even if the selection changes afterwards.
             int repIdx = node.RepetitionIndex;
-            string fieldRef = $"{msgRoot.Segment}.{fieldIdx}";
+            string fieldRef = $"{segmentRoot.Segment}.{fieldIdx}";
 
             menu.Items.Add(new Separator());
-            menu.Items.Add(MakeClickItem($"Copy to beginning of '{fieldRef}'", () => CopyToBeginning(msgRoot.Segment)));
-            menu.Items.Add(MakeClickItem($"Copy to end of '{fieldRef}'", () => CopyToEnd(msgRoot.Segment)));
+            menu.Items.Add(MakeClickItem($"Copy to beginning of '{fieldRef}'", () => CopyToBeginning(segmentRoot.Segment)));
+            menu.Items.Add(MakeClickItem($"Copy to end of '{fieldRef}'", () => CopyToEnd(segmentRoot.Segment)));
             menu.Items.Add(MakeClickItem($"Move {fieldRef} to first repetition", () => MoveFieldRepetition(fieldIdx, repIdx, -1)));
         }
     }
@@ -537,23 +537,23 @@ public partial class DocumentView : UserControl
     /// </summary>
     private Hl7LookupTarget? LookupTargetFor(ParsedNode node)
     {
-        var msgRoot = ViewModel?.ParsedRoot.Children
+        var segmentRoot = ViewModel?.ParsedRoot.Children
             .FirstOrDefault(c => ReferenceEquals(c, node) || DocumentView.SubtreeContains(c, node));
-        if (msgRoot == null || string.IsNullOrEmpty(msgRoot.Segment))
+        if (segmentRoot == null || string.IsNullOrEmpty(segmentRoot.Segment))
             return null;
 
-        if (ReferenceEquals(node, msgRoot))
-            return Hl7LookupTarget.ForElement(msgRoot.Segment, 0, 0, 0, null);
+        if (ReferenceEquals(node, segmentRoot))
+            return Hl7LookupTarget.ForElement(segmentRoot.Segment, 0, 0, 0, null);
 
         if (node.FieldIndex <= 0)
             return null;
 
         return Hl7LookupTarget.ForElement(
-            msgRoot.Segment,
+            segmentRoot.Segment,
             node.FieldIndex,
             node.ComponentIndex,
             node.SubComponentIndex,
-            Obx2Of(msgRoot));
+            Obx2Of(segmentRoot));
     }
 
     /// <summary>
@@ -628,15 +628,15 @@ public partial class DocumentView : UserControl
         // Segment header rows: build a segment-level menu (lookup + structural moves).
         if (item.IsSegmentHeader)
         {
-            var msr = ExtractSegmentFromHeader(item.Field);
-            bool msrMsh = msr.Equals("MSH", StringComparison.OrdinalIgnoreCase);
+            var headerSegment = ExtractSegmentFromHeader(item.Field);
+            bool isMshHeader = headerSegment.Equals("MSH", StringComparison.OrdinalIgnoreCase);
             // The lookup target is built before the check below. The menu is suppressed for an
             // empty segment name, and for MSH only when no lookup target exists, because MSH never
             // gets copy items.
-            var segLookupTarget = Hl7LookupTarget.ForElement(msr, 0, 0, 0, null);
+            var segLookupTarget = Hl7LookupTarget.ForElement(headerSegment, 0, 0, 0, null);
 
             // No structural moves for MSH and no value-lookup if nothing applies.
-            if (string.IsNullOrEmpty(msr) || (msrMsh && segLookupTarget == null))
+            if (string.IsNullOrEmpty(headerSegment) || (isMshHeader && segLookupTarget == null))
             {
                 row!.ContextMenu = null;
                 e.Handled = true;
@@ -651,14 +651,14 @@ public partial class DocumentView : UserControl
             if (segLookupTarget != null)
                 segMenu.Items.Add(MakeLookupItem(segLookupTarget));
 
-            if (!msrMsh)
+            if (!isMshHeader)
             {
                 // A separator is added only after a lookup item, so the menu never begins with
                 // one.
                 if (segMenu.Items.Count > 0)
                     segMenu.Items.Add(new Separator());
-                segMenu.Items.Add(MakeClickItem($"Copy to beginning of '{msr}'", () => CopyToBeginning(msr)));
-                segMenu.Items.Add(MakeClickItem($"Copy to end of '{msr}'", () => CopyToEnd(msr)));
+                segMenu.Items.Add(MakeClickItem($"Copy to beginning of '{headerSegment}'", () => CopyToBeginning(headerSegment)));
+                segMenu.Items.Add(MakeClickItem($"Copy to end of '{headerSegment}'", () => CopyToEnd(headerSegment)));
             }
 
             row!.ContextMenu = segMenu;
