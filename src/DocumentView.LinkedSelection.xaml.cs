@@ -777,8 +777,8 @@ public partial class DocumentView : System.Windows.Controls.UserControl
         if (e.AddedItems[0] is not Hl7TableRow row) return;
         if (ViewModel == null) return;
 
-        string fieldValue = row.Field;
-        if (string.IsNullOrEmpty(fieldValue)) return;
+        string fieldCellText = row.Field;
+        if (string.IsNullOrEmpty(fieldCellText)) return;
 
         string fieldSegment;
         int fieldIndex = 0;
@@ -786,20 +786,20 @@ public partial class DocumentView : System.Windows.Controls.UserControl
         int targetRepetition = 1;
 
         // A Field cell without a dash has no field number and is ignored.
-        if (!fieldValue.Contains('-')) return;
+        if (!fieldCellText.Contains('-')) return;
 
         // The segment repetition comes from ExtractRepetitionFromHeader on the full cell text,
         // before the name part is removed.
-        targetRepetition = ExtractRepetitionFromHeader(fieldValue);
+        targetRepetition = ExtractRepetitionFromHeader(fieldCellText);
 
         // Strip a trailing " (NAME)" part.
-        string fieldPath = fieldValue;
+        string fieldPath = fieldCellText;
         // The trailing name is cut at the last space only when an opening parenthesis follows it,
         // so "PID-5.1 (PATIENT_NAME)" becomes "PID-5.1".
-        int lastSpace = fieldValue.LastIndexOf(' ');
-        if (lastSpace > 0 && fieldValue.IndexOf('(', lastSpace) > 0)
+        int lastSpace = fieldCellText.LastIndexOf(' ');
+        if (lastSpace > 0 && fieldCellText.IndexOf('(', lastSpace) > 0)
         {
-            fieldPath = fieldValue[..lastSpace];
+            fieldPath = fieldCellText[..lastSpace];
         }
 
         int dashPos = fieldPath.IndexOf('-');
@@ -909,13 +909,13 @@ public partial class DocumentView : System.Windows.Controls.UserControl
             }
 
             // Marks MSH lines for the two special cases and the shifted numbering below.
-            bool isMshFixture = segment.Equals(StringResources.Segment_MSH, StringComparison.OrdinalIgnoreCase);
+            bool isMsh = segment.Equals(StringResources.Segment_MSH, StringComparison.OrdinalIgnoreCase);
             // MSH-1 is the field separator character itself.
-            if (isMshFixture && fieldIndex == 1)
+            if (isMsh && fieldIndex == 1)
                 return (charPosition + 3, 1);
 
             // In MSH the separator counts as field 1, so the field numbers shift by one.
-            int segFieldIndex = isMshFixture ? fieldIndex - 1 : fieldIndex;
+            int segFieldIndex = isMsh ? fieldIndex - 1 : fieldIndex;
 
             // Navigate to the target field with a single forward scan over the separators.
             int fieldCount = 0;
@@ -956,7 +956,7 @@ public partial class DocumentView : System.Windows.Controls.UserControl
             int targetStart = fieldStart;
             int targetEnd = fieldEnd;
             // MSH-2 (encoding characters) is returned whole.
-            if (isMshFixture && fieldIndex == 2)
+            if (isMsh && fieldIndex == 2)
                 return (charPosition + fieldStart, fieldEnd - fieldStart);
 
             // Repetitions are one-based, and 0 keeps the whole field. In the PID example,

@@ -211,8 +211,8 @@ namespace WelviRo
             int repEnd = fieldEnd;
             // Repetitions and components are split only inside a real field. MSH-2 is excluded so
             // its encoding characters are not taken as separators.
-            bool hasRep = fieldNum > 0 && (!isMsh || fieldNum != 2);
-            if (hasRep)
+            bool isSplittableField = fieldNum > 0 && (!isMsh || fieldNum != 2);
+            if (isSplittableField)
             {
                 int repIndex = 0;
                 bool hasSeparator = false;
@@ -234,7 +234,7 @@ namespace WelviRo
             int compNum = 0;
             int compStart = repStart;
             int compEnd = repEnd;
-            if (hasRep)
+            if (isSplittableField)
             {
                 int compIndex = 0;
                 idx = repStart;
@@ -289,27 +289,27 @@ namespace WelviRo
 
             bool hasContent = ViewModel != null && !string.IsNullOrEmpty(RawMessageBox.Text);
             bool showSegment = false, showField = false;
-            if (hasContent && _rightClickedLocation is { } loc2)
+            if (hasContent && _rightClickedLocation is { } clickedLocation)
             {
                 // Field 0 means the segment name was hit and segment items are offered. Any other
                 // field number offers the field items.
-                if (loc2.FieldIndex == 0)
+                if (clickedLocation.FieldIndex == 0)
                 {
-                    showSegment = !string.IsNullOrEmpty(loc2.Segment);
+                    showSegment = !string.IsNullOrEmpty(clickedLocation.Segment);
                     if (showSegment)
                     {
-                        DuplicateSegmentMenuItem.Header = "Duplicate " + loc2.Segment + " Segment";
-                        DeleteSegmentMenuItem.Header = "Delete " + loc2.Segment + " Segment";
+                        DuplicateSegmentMenuItem.Header = "Duplicate " + clickedLocation.Segment + " Segment";
+                        DeleteSegmentMenuItem.Header = "Delete " + clickedLocation.Segment + " Segment";
                     }
                 }
                 else
                 {
                     // MSH-1 and MSH-2 hold the separator and encoding characters, so no field
                     // items are shown for them.
-                    if (!IsProtectedMshField(loc2))
+                    if (!IsProtectedMshField(clickedLocation))
                     {
                         showField = true;
-                        var fieldLabel = FieldDisplayLabel(loc2);
+                        var fieldLabel = FieldDisplayLabel(clickedLocation);
                         AddFieldMenuItem.Header = "Add Field Before " + fieldLabel;
                         DeleteFieldMenuItem.Header = "Delete Field " + fieldLabel;
                         DuplicateFieldMenuItem.Header = "Duplicate Field " + fieldLabel;
@@ -531,8 +531,8 @@ namespace WelviRo
             int targetSegmentCount = 0;
             foreach (var row in ViewModel.ParsedTableRows)
             {
-                bool isCompRow = row.Field.Contains('-');
-                if (!isCompRow)
+                bool isFieldRow = row.Field.Contains('-');
+                if (!isFieldRow)
                 {
                     string rowSegName = ExtractSegmentFromHeader(row.Field);
                     if (rowSegName.Equals(segment, StringComparison.OrdinalIgnoreCase))
@@ -556,10 +556,10 @@ namespace WelviRo
                 exactTarget = targetSegmentCount <= 1 ? $"{segment}-{fieldIndex}" : $"{segment}-{fieldIndex}[{segmentRepetition}]";
             }
 
-            // headerPrefix and headerSuffix together match any component row of the requested
-            // field in the same segment occurrence, such as "OBX-5.1[2]".
-            string headerPrefix = $"{segment}-{fieldIndex}.";
-            string headerSuffix = targetSegmentCount <= 1
+            // componentRowPrefix and componentRowSuffix together match any component row of the
+            // requested field in the same segment occurrence, such as "OBX-5.1[2]".
+            string componentRowPrefix = $"{segment}-{fieldIndex}.";
+            string componentRowSuffix = targetSegmentCount <= 1
                 ? ""
                 : $"[{segmentRepetition}]";
             string? fieldRowTarget = componentIndex > 0
@@ -588,7 +588,7 @@ namespace WelviRo
                     fieldFallback = row;
                 }
                 // First component row of the requested field
-                if (componentIndex == 0 && componentFallback == null && row.Field.StartsWith(headerPrefix) && row.Field.EndsWith(headerSuffix) && row.FieldRepetitionIndex == fieldRepetitionIndex)
+                if (componentIndex == 0 && componentFallback == null && row.Field.StartsWith(componentRowPrefix) && row.Field.EndsWith(componentRowSuffix) && row.FieldRepetitionIndex == fieldRepetitionIndex)
                 {
                     componentFallback = row;
                 }
