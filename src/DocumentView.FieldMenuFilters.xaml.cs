@@ -96,8 +96,8 @@ namespace WelviRo
 
             // The same location check as the header handlers applies here, but to the four parts
             // parsed from the row's Field string.
-            var (f, fi, comp, sub) = ParseFieldPath(row.Field);
-            if (fi <= 0 || string.IsNullOrWhiteSpace(f))
+            var (segment, fieldIndex, comp, sub) = ParseFieldPath(row.Field);
+            if (fieldIndex <= 0 || string.IsNullOrWhiteSpace(segment))
             {
                 MessageBox.Show(
                     Window.GetWindow(this),
@@ -108,26 +108,26 @@ namespace WelviRo
 
             // The label shows only the levels that are set; with sub 2 and comp 1 it reads
             // "OBX.5.1.2", and the component is still printed when sub is positive.
-            string displayField = sub > 0 ? $"{f}.{fi}.{comp}.{sub}"
-                                : comp > 0 ? $"{f}.{fi}.{comp}"
-                                : $"{f}.{fi}";
+            string displayField = sub > 0 ? $"{segment}.{fieldIndex}.{comp}.{sub}"
+                                : comp > 0 ? $"{segment}.{fieldIndex}.{comp}"
+                                : $"{segment}.{fieldIndex}";
 
             Mouse.OverrideCursor = Cursors.Wait;
             ViewModel.StatusText = $"Loading values for {displayField}…";
             // The first list is loaded without filter text and only after that is the window built
             // from it.
-            var values = await ViewModel.GetUniqueValuesAsync(f, fi, comp, sub);
+            var values = await ViewModel.GetUniqueValuesAsync(segment, fieldIndex, comp, sub);
             ViewModel.ShowReady();
             Mouse.OverrideCursor = null;
 
             // The window gets three callbacks: apply a bulk filter with the chosen values, blank
             // flag and condition; reload values that match filter text; and a third that here
             // always yields an empty list.
-            var uvm = new UniqueValuesViewModel(values, f, fi, comp, sub);
+            var uvm = new UniqueValuesViewModel(values, segment, fieldIndex, comp, sub);
             new UniqueValuesWindow(uvm,
                 (vals, isBlank, cond) => ViewModel.ApplyBulkFieldFilterAsync(
-                    f, fi, comp, sub, vals, isBlank, cond),
-                filter => ViewModel.GetUniqueValuesAsync(f, fi, comp, sub, filter),
+                    segment, fieldIndex, comp, sub, vals, isBlank, cond),
+                filter => ViewModel.GetUniqueValuesAsync(segment, fieldIndex, comp, sub, filter),
                 _ => Task.FromResult(new List<UniqueValue>()),
                 ViewModel)
             {
@@ -145,8 +145,8 @@ namespace WelviRo
             if (sender is not MenuItem mi || mi.Tag is not Hl7TableRow row) return;
             if (ViewModel is null) return;
 
-            var (f, fi, comp, sub) = ParseFieldPath(row.Field);
-            if (fi <= 0 || string.IsNullOrWhiteSpace(f))
+            var (segment, fieldIndex, comp, sub) = ParseFieldPath(row.Field);
+            if (fieldIndex <= 0 || string.IsNullOrWhiteSpace(segment))
             {
                 MessageBox.Show(Window.GetWindow(this),
                     "Field path is unavailable for this child row.  Re-import the document to parse it.",
@@ -155,13 +155,13 @@ namespace WelviRo
             }
 
             // The label uses the same level-by-level format as the unique-values label above.
-            string displayField = sub > 0 ? $"{f}.{fi}.{comp}.{sub}"
-                                : comp > 0 ? $"{f}.{fi}.{comp}"
-                                : $"{f}.{fi}";
+            string displayField = sub > 0 ? $"{segment}.{fieldIndex}.{comp}.{sub}"
+                                : comp > 0 ? $"{segment}.{fieldIndex}.{comp}"
+                                : $"{segment}.{fieldIndex}";
             Mouse.OverrideCursor = Cursors.Wait;
             ViewModel.StatusText = $"Filtering {displayField} Is Not Null…";
             // The exists filter receives all four indices, so it can target a single subcomponent.
-            await ViewModel.ApplyExistsFieldFilterAsync(f, fi, comp, sub);
+            await ViewModel.ApplyExistsFieldFilterAsync(segment, fieldIndex, comp, sub);
             ViewModel.ShowReady();
             Mouse.OverrideCursor = null;
         }

@@ -133,7 +133,7 @@ namespace WelviRo
             catch (Exception ex) { ViewModel.StatusText = Strings.ErrorStatus + ex.Message; }
         }
 
-        private async Task<long?> TryLoadEditCountAsync(DocumentViewModel needed)
+        private async Task<long?> TryLoadEditCountAsync(DocumentViewModel viewModel)
         {
             // This guard stops overlapping counts: a second call made while one is still running
             // gets null at once.
@@ -143,9 +143,9 @@ namespace WelviRo
             {
                 // If counting throws, the finally block still clears the flag and the exception
                 // goes to the caller.
-                long fileCount = await needed.CountAllMessagesAsync();
-                if (ViewModel != needed) return null;          // user switched away meanwhile
-                return fileCount;
+                long messageCount = await viewModel.CountAllMessagesAsync();
+                if (ViewModel != viewModel) return null;          // user switched away meanwhile
+                return messageCount;
             }
             finally { _countingForEdit = false; }
         }
