@@ -234,10 +234,10 @@ namespace WelviRo
         private sealed class FieldActions
         {
             public int fieldRepetition;
-            public DocumentView.NodeMenuContext segmentActions;
-            internal Task DuplicateField() => this.segmentActions.view.DoDuplicateFieldAsync(this.segmentActions.node.Segment, this.segmentActions.repetition, this.segmentActions.fieldNode.FieldIndex, this.fieldRepetition);
-            internal Task AddField() => this.segmentActions.view.DoAddFieldAsync(this.segmentActions.node.Segment, this.segmentActions.repetition, this.segmentActions.fieldNode.FieldIndex, this.fieldRepetition);
-            internal Task DeleteField() => this.segmentActions.view.DoDeleteFieldAsync(this.segmentActions.node.Segment, this.segmentActions.repetition, this.segmentActions.fieldNode.FieldIndex, this.fieldRepetition);
+            public DocumentView.NodeMenuContext nodeMenu;
+            internal Task DuplicateField() => this.nodeMenu.view.DoDuplicateFieldAsync(this.nodeMenu.node.Segment, this.nodeMenu.repetition, this.nodeMenu.fieldNode.FieldIndex, this.fieldRepetition);
+            internal Task AddField() => this.nodeMenu.view.DoAddFieldAsync(this.nodeMenu.node.Segment, this.nodeMenu.repetition, this.nodeMenu.fieldNode.FieldIndex, this.fieldRepetition);
+            internal Task DeleteField() => this.nodeMenu.view.DoDeleteFieldAsync(this.nodeMenu.node.Segment, this.nodeMenu.repetition, this.nodeMenu.fieldNode.FieldIndex, this.fieldRepetition);
         }
         private sealed class AsyncClickHandler
         {

@@ -54,24 +54,24 @@ namespace WelviRo
             // An index on a separator is moved past it, so the separator counts as lying before
             // the index. The character after it then belongs to the next field.
             if (lineCharIdx < lineContent.Length && lineContent[lineCharIdx] == encoding.FieldSeparator) lineCharIdx++;
-            int sepCount = 0, fieldStart = 0, fieldEnd = lineContent.Length;
+            int fieldNum = 0, fieldStart = 0, fieldEnd = lineContent.Length;
             for (int i = 0; i < lineContent.Length; i++)
             {
                 if (lineContent[i] == encoding.FieldSeparator)
                 {
                     // Counts separators before the index and remembers where the field containing
                     // it starts. The first separator at or after the index closes the field.
-                    if (i < lineCharIdx) { sepCount++; fieldStart = i + 1; }
+                    if (i < lineCharIdx) { fieldNum++; fieldStart = i + 1; }
                     else { fieldEnd = i; break; }
                 }
             }
             // Without this, MSH numbering would run one behind, for example "MSH|x|APP" with the
             // index in "APP" would give 2 instead of MSH-3.
-            if (isMsh && sepCount > 0) sepCount++;
+            if (isMsh && fieldNum > 0) fieldNum++;
             int compNum = 0;
             // Components are not counted in the segment name or in MSH-2, whose characters are the
             // encoding characters themselves.
-            if (sepCount > 0 && (!isMsh || sepCount != 2))
+            if (fieldNum > 0 && (!isMsh || fieldNum != 2))
             {
                 for (int i = fieldStart; i < fieldEnd && i < lineCharIdx; i++)
                 {
@@ -85,9 +85,9 @@ namespace WelviRo
                 // returned.
                 if (compNum > 0) compNum++;
             }
-            if (sepCount == 0) return segName;
-            if (compNum > 0) return segName + "-" + sepCount + "." + compNum;
-            return segName + "-" + sepCount;
+            if (fieldNum == 0) return segName;
+            if (compNum > 0) return segName + "-" + fieldNum + "." + compNum;
+            return segName + "-" + fieldNum;
         }
 
         /// <summary>

@@ -129,16 +129,16 @@ public partial class DocumentView : UserControl
     // The chip passes its ActiveFilter through Tag, and any other sender is ignored. Match state
     // is cleared before any branch runs, so it is cleared even when the filter type matches no
     // branch.
-    if (sender is FrameworkElement fe && fe.Tag is ActiveFilter f)
+    if (sender is FrameworkElement fe && fe.Tag is ActiveFilter activeFilter)
     {
       ClearMatchState();
-      var filterType = f.FilterType;
+      var filterType = activeFilter.FilterType;
       // FilterType is compared with string-table entries in order, and a type that matches none
       // does nothing more. Only the first two branches call NewSearchAsync themselves.
       if (filterType == Resources2.StringTable.amY())
       {
         // single search box — clear it and re-search
-        ViewModel.RemoveSearchQuery(f.Index);
+        ViewModel.RemoveSearchQuery(activeFilter.Index);
         await ViewModel.NewSearchAsync();
       }
       else if (filterType == Resources2.StringTable.aNa())
@@ -150,18 +150,18 @@ public partial class DocumentView : UserControl
       else if (filterType == Resources2.StringTable.aFR())
       {
         // field search
-        await ViewModel.RemoveSingleFieldFilterAsync(f.Index);
+        await ViewModel.RemoveSingleFieldFilterAsync(activeFilter.Index);
       }
       else if (filterType == Resources2.StringTable.aND() || filterType == Resources2.StringTable.aNb())
       {
         // exclude-field filter
-        await ViewModel.RemoveExcludeFieldFiltersAsync(f.Index);
+        await ViewModel.RemoveExcludeFieldFiltersAsync(activeFilter.Index);
       }
       else if (filterType == Resources2.StringTable.aNG())
       {
         // advanced search
-        if (f.Index >= 0)
-          await ViewModel.RemoveAdvancedSearchGroupAsync(f.Index);
+        if (activeFilter.Index >= 0)
+          await ViewModel.RemoveAdvancedSearchGroupAsync(activeFilter.Index);
         else
           await ViewModel.ClearAdvancedSearchAsync();
       }
