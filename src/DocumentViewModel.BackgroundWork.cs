@@ -50,9 +50,9 @@ namespace WelviRo
             else
                 BeginProgress(Resources2.UiStrings.aNP(), false, true);
             using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(token);
-            // Other code can cancel this wait through cancelImportC without cancelling the
+            // Other code can cancel this wait through indexWaitCancellation without cancelling the
             // caller's token.
-            cancelImportC = linkedSource;
+            indexWaitCancellation = linkedSource;
             // The handler is attached only for the duration of the wait and is detached in
             // finally, even on failure or cancellation.
             PropertyChanged += OnSearchIndexPropertyChanged;
@@ -65,8 +65,8 @@ namespace WelviRo
                 PropertyChanged -= OnSearchIndexPropertyChanged;
                 // Clears the field only if it still holds this source, because a later call may
                 // have replaced it.
-                if (ReferenceEquals(cancelImportC, linkedSource))
-                    cancelImportC = null;
+                if (ReferenceEquals(indexWaitCancellation, linkedSource))
+                    indexWaitCancellation = null;
                 if (!wasProgressVisible)
                     ResetProgress();
                 else
@@ -166,9 +166,9 @@ namespace WelviRo
             string suffix = FormatFieldPathWithCondition(segmentId, fieldIndex, componentIndex, repeatIndex, condition);
             // Cancels any earlier scan still running, so only the newest scan gets to cache its
             // result.
-            cancelImportB?.Cancel();
-            cancelImportB = new CancellationTokenSource();
-            CancellationToken token = cancelImportB.Token;
+            uniqueValuesCancellation?.Cancel();
+            uniqueValuesCancellation = new CancellationTokenSource();
+            CancellationToken token = uniqueValuesCancellation.Token;
             SearchRequest request = BuildRequest();
             bool skipEmptyFields = MatchesAdvancedGroups(request, segmentId, fieldIndex, componentIndex, repeatIndex);
             BeginProgress(Resources2.UiStrings.BHg() + suffix, true, true);

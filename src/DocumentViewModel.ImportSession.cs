@@ -239,10 +239,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         cancelPendingImport?.Cancel();
         searchCancellation?.Cancel();
-        cancelImportB?.Cancel();
+        uniqueValuesCancellation?.Cancel();
         filterCancellation?.Cancel();
-        cancelImportC?.Cancel();
-        cancelImportD?.Cancel();
+        indexWaitCancellation?.Cancel();
+        firstPageLoadCancellation?.Cancel();
     }
 
     private Progress<ImportProgress> CreateProgressReporter()

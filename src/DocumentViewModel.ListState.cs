@@ -35,7 +35,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // Each scan bumps detachVersion, so a later scan changes the value this one compares
         // against in its catch blocks.
         var scanVersion = ++detachVersion;
-        cancelImportB?.Cancel();
+        uniqueValuesCancellation?.Cancel();
         uniqueValueCache = null;
 
         // These are kept so a cancelled or failed scan can put the previous result set back.

@@ -60,7 +60,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         else
         {
             // A separate progress display appears only when exclusions exist and no progress is
-            // already visible. Its linked source lets either the caller's token or cancelImportD
+            // already visible. Its linked source lets either the caller's token or firstPageLoadCancellation
             // stop the load.
             bool showProgress = excludedValues.Count > 0 && !IsProgressVisible;
             using CancellationTokenSource? cancellation =
@@ -68,7 +68,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             if (cancellation != null)
             {
-                cancelImportD = cancellation;
+                firstPageLoadCancellation = cancellation;
             }
 
             if (showProgress)
@@ -97,9 +97,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             {
                 // The shared field is cleared only if it still holds this source, since a later
                 // run may have replaced it.
-                if (cancellation != null && ReferenceEquals(cancelImportD, cancellation))
+                if (cancellation != null && ReferenceEquals(firstPageLoadCancellation, cancellation))
                 {
-                    cancelImportD = null;
+                    firstPageLoadCancellation = null;
                 }
 
                 if (showProgress)

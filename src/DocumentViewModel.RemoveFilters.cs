@@ -64,7 +64,7 @@ namespace WelviRo
                 {
                     // Published so other code can cancel this run; the finally clears it only if
                     // no later operation has replaced it.
-                    cancelImportD = cts;
+                    firstPageLoadCancellation = cts;
                     BeginProgress(progressTitle, true, true);
                     try
                     {
@@ -136,8 +136,8 @@ namespace WelviRo
                     }
                     finally
                     {
-                        if (ReferenceEquals(cancelImportD, cts))
-                            cancelImportD = null;
+                        if (ReferenceEquals(firstPageLoadCancellation, cts))
+                            firstPageLoadCancellation = null;
                         ResetProgress();
                         if (errorText != null)
                             StatusText = errorText;

@@ -210,10 +210,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         cancelPendingImport?.Cancel();
         exportCancellation?.Cancel();
         searchCancellation?.Cancel();
-        cancelImportB?.Cancel();
+        uniqueValuesCancellation?.Cancel();
         filterCancellation?.Cancel();
-        cancelImportC?.Cancel();
-        cancelImportD?.Cancel();
+        indexWaitCancellation?.Cancel();
+        firstPageLoadCancellation?.Cancel();
         importCancellation?.Cancel();
         columnNames.Clear();
         ClearRemoteState();

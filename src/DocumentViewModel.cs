@@ -80,10 +80,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private readonly Dictionary<string, List<string>> excludedFieldValues = [];
     private CancellationTokenSource? searchCancellation;
     private int detachVersion;
-    private CancellationTokenSource? cancelImportB;
+    private CancellationTokenSource? uniqueValuesCancellation;
     private CancellationTokenSource? filterCancellation;
-    private CancellationTokenSource? cancelImportC;
-    private CancellationTokenSource? cancelImportD;
+    private CancellationTokenSource? indexWaitCancellation;
+    private CancellationTokenSource? firstPageLoadCancellation;
     private string? lastSearchKey;
     private CancellationTokenSource? pageCancellation;
     private List<long>? filteredMessageIds;
