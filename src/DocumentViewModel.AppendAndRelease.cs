@@ -297,11 +297,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // switches to showing the count.
             foreach (var file in files)
             {
-                if (!columnNames.Contains(file))
-                    columnNames.Add(file);
+                if (!loadedFiles.Contains(file))
+                    loadedFiles.Add(file);
             }
-            if (columnNames.Count > 1)
-                Title = $"{columnNames.Count}{Resources2.UiStrings.ajw()}";
+            if (loadedFiles.Count > 1)
+                Title = $"{loadedFiles.Count}{Resources2.UiStrings.ajw()}";
             RaisePropertyChanged(Resources2.UiStrings.amB());
             ApplyMessageTypes(messageTypes);
             // Counts on the thread pool. The token passed to Task.Run only stops the task from

@@ -414,7 +414,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         /// <summary>
         /// Each StampIdentity call is made before its step runs: first with a null fraction around
         /// initialisation, then 0 before the import, then 1 once the import finishes. The owner's
-        /// columnNames array is passed as the first import argument, along with ForceReimport and
+        /// loadedFiles array is passed as the first import argument, along with ForceReimport and
         /// true.
         /// </summary>
         internal async Task<List<string>> RunInitializeAndImport()
@@ -425,7 +425,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             await owner.repository.InitializeAsync(Context.Token);
 
             owner.StampIdentity(Resources2.UiStrings.BPv(), 0d);
-            await owner.repository.ImportFilesAsync(owner.columnNames.ToArray(), Progress, Context.Token, Context.ForceReimport, true);
+            await owner.repository.ImportFilesAsync(owner.loadedFiles.ToArray(), Progress, Context.Token, Context.ForceReimport, true);
 
             owner.StampIdentity(Resources2.UiStrings.BPW(), 1d);
             // CompactOnce applies to the next blocking full collection and then resets to the

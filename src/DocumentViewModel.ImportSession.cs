@@ -1,10 +1,10 @@
 /*
  * Manages the document's imported data and how its message list is saved and restored. Paths
- * collected in columnNames are parsed on a worker thread. The parsed messages go in chunks to the
+ * collected in loadedFiles are parsed on a worker thread. The parsed messages go in chunks to the
  * repository, and the visible results are then cleared. Import, search, filter and index work each
  * use their own cancellation token sources, and CancelImport cancels them all. Activity records
  * carry a JSON snapshot of the current list state, which can later be compared with the live state
- * through a normalized signature or applied again. ImportAsync reads columnNames, so AddFiles or
+ * through a normalized signature or applied again. ImportAsync reads loadedFiles, so AddFiles or
  * RestoreFileList must run first. EnsureSearchIndex starts the background index unless it is held
  * by a pause count, which ResumeIndexing releases.
  */
@@ -36,10 +36,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public void ClearFieldFilterPublic() => ClearFieldFilters();
 
     /// <summary>
-    /// Read-only view of columnNames, which AddFiles and RestoreFileList fill and ImportAsync
+    /// Read-only view of loadedFiles, which AddFiles and RestoreFileList fill and ImportAsync
     /// snapshots.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<string> LoadedFiles => columnNames;
+    public System.Collections.Generic.IReadOnlyList<string> LoadedFiles => loadedFiles;
 
     public bool ExcludeAcks
     {
@@ -69,9 +69,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             if (File.Exists(path))
             {
-                if (!columnNames.Contains(path))
+                if (!loadedFiles.Contains(path))
                 {
-                    columnNames.Add(path);
+                    loadedFiles.Add(path);
                 }
             }
             else if (!IsStagingPath(path) &&
@@ -100,22 +100,22 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         IsSessionRestorable = true;
         foreach (var path in paths.Where(File.Exists))
         {
-            columnNames.Add(path);
+            loadedFiles.Add(path);
         }
 
         // One file shows its file name as the title, several show the count plus a suffix, and an
         // empty list leaves Title unchanged.
-        if (columnNames.Count == 1)
+        if (loadedFiles.Count == 1)
         {
-            Title = Path.GetFileName(columnNames[0]);
+            Title = Path.GetFileName(loadedFiles[0]);
         }
-        else if (columnNames.Count > 1)
+        else if (loadedFiles.Count > 1)
         {
-            Title = $"{columnNames.Count}{Resources2.UiStrings.ajw()}";
+            Title = $"{loadedFiles.Count}{Resources2.UiStrings.ajw()}";
         }
 
         // The count covers the whole list, not just the paths added in this call.
-        StatusText = $"{columnNames.Count}{Resources2.UiStrings.FK()}{(columnNames.Count == 1 ? Resources2.UiStrings.aNI() : Resources2.UiStrings.aNh())}{Resources2.UiStrings.aNi()}";
+        StatusText = $"{loadedFiles.Count}{Resources2.UiStrings.FK()}{(loadedFiles.Count == 1 ? Resources2.UiStrings.aNI() : Resources2.UiStrings.aNh())}{Resources2.UiStrings.aNi()}";
     }
 
     public async Task<bool> ImportAsync(bool excludeAcks = false)
@@ -123,7 +123,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         ExcludeAcks = excludeAcks;
         // Snapshots the list so the import works on a fixed set of paths; an empty list returns
         // false before any state changes.
-        var files = columnNames.ToArray();
+        var files = loadedFiles.ToArray();
         if (files.Length == 0)
         {
             return false;
@@ -157,7 +157,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
         catch (OperationCanceledException)
         {
-            // Cancellation clears the results but keeps columnNames, so the same files can be
+            // Cancellation clears the results but keeps loadedFiles, so the same files can be
             // imported again.
             Rows = [];
             pageIndexBase = 0;
@@ -175,10 +175,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Computed before anything is cleared. If files were listed or rows existed, the list
             // and title are dropped. Otherwise the message gets the aNj prefix.
-            var hadContent = indexStartOffset > 0 || columnNames.Count > 0;
+            var hadContent = indexStartOffset > 0 || loadedFiles.Count > 0;
             if (hadContent)
             {
-                columnNames.Clear();
+                loadedFiles.Clear();
                 IsSessionRestorable = false;
                 Title = Resources2.UiStrings.aMv();
             }
@@ -214,7 +214,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// </summary>
     private void ResetSession()
     {
-        columnNames.Clear();
+        loadedFiles.Clear();
         IsSessionRestorable = false;
         Title = Resources2.UiStrings.aMv();
         ClearRemoteState();
@@ -284,7 +284,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             IsDetached = false;
             importCancellation?.Cancel();
-            columnNames.Clear();
+            loadedFiles.Clear();
             IsSessionRestorable = false;
             await Task.Run(() => repository.ClearDataFile());
             repository.Reset();
@@ -562,15 +562,15 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     public string? SearchIndexStatusText
     {
-        get => emptyStatusText;
+        get => searchIndexStatusText;
         private set
         {
-            if (emptyStatusText == value)
+            if (searchIndexStatusText == value)
             {
                 return;
             }
 
-            emptyStatusText = value;
+            searchIndexStatusText = value;
             RaisePropertyChanged(Resources2.UiStrings.aNo());
         }
     }

@@ -167,7 +167,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         parsedTreeCacheOrder.Clear();
         await ReanalyseAsync(false);
 
-        columnNames.Clear();
+        loadedFiles.Clear();
         ClearRemoteState();
         SelectedRawMessage = StringTable.al();
         ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());

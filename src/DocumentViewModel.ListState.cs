@@ -240,13 +240,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         var rawText = await repository.GetRawMessageAsync(messageId, CancellationToken.None);
         // Selection can change while parsing is awaited, so success needs the row still selected
-        // and progressDetailDefault equal to the raw text.
+        // and selectedRawMessage equal to the raw text.
         for (var attempts = 0; attempts < 3; attempts++)
         {
             selectedRow = row;
             RaisePropertyChanged(UiStrings.SelectedRowProperty());
             await ParseMessageAsync(row);
-            if (ReferenceEquals(selectedRow, row) && string.Equals(progressDetailDefault, rawText, StringComparison.Ordinal))
+            if (ReferenceEquals(selectedRow, row) && string.Equals(selectedRawMessage, rawText, StringComparison.Ordinal))
                 return true;
         }
         return false;

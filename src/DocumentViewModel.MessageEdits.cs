@@ -23,8 +23,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public async Task DeleteSegmentInSelectedMessageAsync(string code, int segmentIndex)
     {
         if (selectedRow is null) { StatusText = "Select a message to edit."; return; }
-        // The edit reads progressDetailDefault, not SelectedRawMessage.
-        var raw = progressDetailDefault;
+        // The edit reads the selectedRawMessage field, not the SelectedRawMessage property.
+        var raw = selectedRawMessage;
         if (string.IsNullOrEmpty(raw)) { StatusText = "Nothing to edit."; return; }
         if (code.Equals("MSH", StringComparison.OrdinalIgnoreCase))
             { StatusText = "Cannot delete the MSH segment."; return; }
@@ -98,7 +98,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public async Task DuplicateSegmentInSelectedMessageAsync(string code, int segmentIndex)
     {
         if (selectedRow is null) { StatusText = "Select a message to edit."; return; }
-        var raw = progressDetailDefault;
+        var raw = selectedRawMessage;
         if (string.IsNullOrEmpty(raw)) { StatusText = "Nothing to edit."; return; }
         if (code.Equals("MSH", StringComparison.OrdinalIgnoreCase))
             { StatusText = "Cannot duplicate MSH here."; return; }

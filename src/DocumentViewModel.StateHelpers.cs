@@ -215,7 +215,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         indexWaitCancellation?.Cancel();
         firstPageLoadCancellation?.Cancel();
         importCancellation?.Cancel();
-        columnNames.Clear();
+        loadedFiles.Clear();
         ClearRemoteState();
         messageRows.Clear();
         messageTypes.Clear();

@@ -364,10 +364,10 @@ namespace WelviRo
                 this.StatusText = Resources2.UiStrings.ReopenToEditFirst();
                 return null;
             }
-            // The encoding is read from progressDetailDefault, and a null or empty value blocks
+            // The raw message is read from selectedRawMessage, and a null or empty value blocks
             // the edit.
-            string? encoding = progressDetailDefault;
-            if(string.IsNullOrEmpty(encoding))
+            string? rawMessage = selectedRawMessage;
+            if(string.IsNullOrEmpty(rawMessage))
             {
                 this.StatusText = Resources2.UiStrings.CodeSearchStatusNoMessageAnalysisToEditAgain();
                 return null;
@@ -380,7 +380,7 @@ namespace WelviRo
                 this.StatusText = Resources2.UiStrings.MSHReadOnlyStatus();
                 return null;
             }
-            return encoding;
+            return rawMessage;
         }
 
         // Re-parse the raw text; update the shown tree in place when its shape is unchanged.

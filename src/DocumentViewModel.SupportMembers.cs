@@ -277,7 +277,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     // Writes an edit the view built from the selected message's raw text (structural copy/move items).
     public Task ReplaceSelectedRawAsync(string edited, string operation)
     {
-        if (string.IsNullOrEmpty(edited) || string.Equals(edited, progressDetailDefault, StringComparison.Ordinal))
+        if (string.IsNullOrEmpty(edited) || string.Equals(edited, selectedRawMessage, StringComparison.Ordinal))
             return Task.CompletedTask;
         return ReplaceSegmentField(edited, operation,
             JsonSerializer.Serialize(new MessageKey<string, string>(operation, selectedRow?.ControlId ?? "")));

@@ -640,7 +640,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         // A single match with no pending search and no excluded values switches searching to this
         // message only.
-        if (matchCount == 1 && !hasPendingSearch2 && excludedValues.Count == 0)
+        if (matchCount == 1 && !searchThisMessageOnly && excludedValues.Count == 0)
         {
             SearchThisMessageOnly = true;
         }

@@ -28,10 +28,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public bool HasSearchMatches => matchTotal > 0;
     public string? SelectedMessageType
     {
-        get => emptyMessageText;
+        get => selectedMessageType;
         set
         {
-            emptyMessageText = value;
+            selectedMessageType = value;
             RaisePropertyChanged(nameof(SelectedMessageType));
         }
     }
@@ -125,7 +125,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     public string? SelectedRawMessage
     {
-        get => progressDetailDefault;
+        get => selectedRawMessage;
         private set => ApplyRawMessage(value, false);
     }
 
@@ -137,7 +137,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         // The raw text is stored here; SelectedRawMessageDisplay and the cut note read it through
         // RawDisplay.
-        progressDetailDefault = value;
+        selectedRawMessage = value;
         importState = null; // re-truncate/re-normalize lazily on next render
         if (!preserveShowAll)
             isStructureLoading = false; // re-truncate for newly loaded content
@@ -157,7 +157,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>Normalized, possibly truncated raw-message view cached for reuse across all raw-message bindings.</summary>
     private ImportState2 RawDisplay =>
-        importState ??= BuildRawDisplay(progressDetailDefault ?? string.Empty, isStructureLoading ? int.MaxValue : 5000000);
+        importState ??= BuildRawDisplay(selectedRawMessage ?? string.Empty, isStructureLoading ? int.MaxValue : 5000000);
 
     /// <summary>
     /// The first read after a change builds RawDisplay with a budget of 5000000 characters, or

@@ -68,10 +68,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private CancellationTokenSource? importCancellation;
     private bool indexBuilding;
     private double indexPercentValue;
-    private string emptyStatusText = string.Empty;
-    private string emptyMessageText = "All";
+    private string searchIndexStatusText = string.Empty;
+    private string selectedMessageType = "All";
     private MessageRow? selectedRow;
-    private string progressDetailDefault = string.Empty;
+    private string selectedRawMessage = string.Empty;
     private bool pendingReload;
     private string progressHeading = string.Empty;
     private string progressDetail = string.Empty;
@@ -263,7 +263,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 _ = RebuildRowsAsync(messageRows.ToList(), customFieldColumns.ToList());
         }
     }
-    private readonly ObservableCollection<string> columnNames = [];
+    private readonly ObservableCollection<string> loadedFiles = [];
     private readonly ObservableCollection<string> messageTypes = ["All"];
     public ObservableCollection<string> MessageTypes => messageTypes;
     public SqliteRepository Repository => repository;
@@ -611,7 +611,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Every file recorded for the document, staging temp files excluded.
     /// </summary>
     public IEnumerable<string> AllRecordedFiles =>
-        columnNames.Concat(missingPaths).Where(p => !IsStagingPath(p));
+        loadedFiles.Concat(missingPaths).Where(p => !IsStagingPath(p));
 
     /// <summary>
     /// The file paths behind the document: the origin file(s) first,
@@ -727,7 +727,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // Recorded local paths are listed only for non-remote documents. Staging copies are
             // left out.
             if (sourceInfo is not { IsRemote: true })
-                files.AddRange(columnNames.Where(p => !IsStagingPath(p)));
+                files.AddRange(loadedFiles.Where(p => !IsStagingPath(p)));
             // Missing files stay in the list with a "(missing)" suffix. After that suffix they no
             // longer match the same path in other entries during deduplication.
             files.AddRange(missingPaths.Select(p => p + " (missing)"));
@@ -830,7 +830,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         // Reconcile every remembered spelling of the old path before announcing the
         // change: bindings read the paths when they fire.
-        ReplacePath(columnNames, oldPath, newPath);
+        ReplacePath(loadedFiles, oldPath, newPath);
         // Both lists are edited in place, matching entries case-insensitively against the old
         // path.
         ReplacePath(extraRemoteFiles, oldPath, newPath);
@@ -1136,14 +1136,14 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     // CurrentMatchIndex and TotalMatchCount drive the match counter.
     // -------------------------------------------------------------------------
 
-    private bool hasPendingSearch2;
+    private bool searchThisMessageOnly;
     /// <summary>
     /// Bound to the "Search this message only" checkbox.
     /// </summary>
     public bool SearchThisMessageOnly
     {
-        get => hasPendingSearch2;
-        set { hasPendingSearch2 = value; RaisePropertyChanged(nameof(SearchThisMessageOnly)); }
+        get => searchThisMessageOnly;
+        set { searchThisMessageOnly = value; RaisePropertyChanged(nameof(SearchThisMessageOnly)); }
     }
 
     private string? activeHighlight;
