@@ -1,5 +1,5 @@
 /*
- * Nested helpers of the document view model. IdGenerationKey, ImportState2 and SearchRequest are
+ * Nested helpers of the document view model. IdGenerationKey, RawMessageDisplay and SearchRequest are
  * immutable carriers that compare field by field, and their list and set fields compare by
  * reference. ScopeDisposer and NoOpDisposable hand back IDisposable scopes: only the first has any
  * effect, which is a single call to ResumeIndexing. A FilterSnapshot keeps a SearchRequest, a
@@ -138,7 +138,7 @@ public sealed partial class DocumentViewModel : System.ComponentModel.INotifyPro
     /// A text plus two counts (RowsShown and Rows, stored in rowCount). Two instances compare equal
     /// when all three values match, so callers can compare states by value.
     /// </summary>
-    internal sealed class ImportState2 : System.IEquatable<DocumentViewModel.ImportState2>
+    internal sealed class RawMessageDisplay : System.IEquatable<DocumentViewModel.RawMessageDisplay>
     {
         private readonly string text;
 
@@ -146,7 +146,7 @@ public sealed partial class DocumentViewModel : System.ComponentModel.INotifyPro
 
         private readonly int rowCount;
 
-        public ImportState2(
+        public RawMessageDisplay(
                     string Text,
                     int RowsShown,
                     int Rows)
@@ -157,7 +157,7 @@ public sealed partial class DocumentViewModel : System.ComponentModel.INotifyPro
         }
 
         private System.Type EqualityContract =>
-            typeof(DocumentViewModel.ImportState2);
+            typeof(DocumentViewModel.RawMessageDisplay);
 
         public string Text
         {
@@ -209,13 +209,13 @@ public sealed partial class DocumentViewModel : System.ComponentModel.INotifyPro
         }
 
         public static bool operator !=(
-                    DocumentViewModel.ImportState2 left,
-                    DocumentViewModel.ImportState2 right) =>
+                    DocumentViewModel.RawMessageDisplay left,
+                    DocumentViewModel.RawMessageDisplay right) =>
             !(left==right);
 
         public static bool operator ==(
-                    DocumentViewModel.ImportState2 left,
-                    DocumentViewModel.ImportState2 right) =>
+                    DocumentViewModel.RawMessageDisplay left,
+                    DocumentViewModel.RawMessageDisplay right) =>
             object.ReferenceEquals(left,right)||(object)left!=null&&left.Equals(right);
 
         /// <summary>
@@ -226,24 +226,24 @@ public sealed partial class DocumentViewModel : System.ComponentModel.INotifyPro
             ((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(this.EqualityContract)*-1521134295+System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(this.text))*-1521134295+System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(this.rowsShown))*-1521134295+System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(this.rowCount);
 
         public override bool Equals(object obj) =>
-            this.Equals(obj as DocumentViewModel.ImportState2);
+            this.Equals(obj as DocumentViewModel.RawMessageDisplay);
 
         /// <summary>
         /// Text is compared ordinally and case-sensitively, and a null text equals only a null
         /// text.
         /// </summary>
         public bool Equals(
-                    DocumentViewModel.ImportState2 other) =>
+                    DocumentViewModel.RawMessageDisplay other) =>
             object.ReferenceEquals(this,other)||(object)other!=null&&this.EqualityContract==other.EqualityContract&&System.Collections.Generic.EqualityComparer<string>.Default.Equals(this.text,other.text)&&System.Collections.Generic.EqualityComparer<int>.Default.Equals(this.rowsShown,other.rowsShown)&&System.Collections.Generic.EqualityComparer<int>.Default.Equals(this.rowCount,other.rowCount);
 
         /// <summary>
         /// Copies all three fields into a new instance that compares equal to this one.
         /// </summary>
-        public ImportState2 Clone() =>
-            new DocumentViewModel.ImportState2(this);
+        public RawMessageDisplay Clone() =>
+            new DocumentViewModel.RawMessageDisplay(this);
 
-        private ImportState2(
-                    DocumentViewModel.ImportState2 original)
+        private RawMessageDisplay(
+                    DocumentViewModel.RawMessageDisplay original)
         {
             this.text = original.text;
             this.rowsShown = original.rowsShown;

@@ -138,9 +138,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // The raw text is stored here; SelectedRawMessageDisplay and the cut note read it through
         // RawDisplay.
         selectedRawMessage = value;
-        importState = null; // re-truncate/re-normalize lazily on next render
+        rawDisplayCache = null; // re-truncate/re-normalize lazily on next render
         if (!preserveShowAll)
-            isStructureLoading = false; // re-truncate for newly loaded content
+            showFullRawMessage = false; // re-truncate for newly loaded content
         RaisePropertyChanged(nameof(SelectedRawMessage));
         // The display-dependent properties are announced after the cache is cleared, so bindings
         // that read them get the rebuilt view.
@@ -156,8 +156,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>Normalized, possibly truncated raw-message view cached for reuse across all raw-message bindings.</summary>
-    private ImportState2 RawDisplay =>
-        importState ??= BuildRawDisplay(selectedRawMessage ?? string.Empty, isStructureLoading ? int.MaxValue : 5000000);
+    private RawMessageDisplay RawDisplay =>
+        rawDisplayCache ??= BuildRawDisplay(selectedRawMessage ?? string.Empty, showFullRawMessage ? int.MaxValue : 5000000);
 
     /// <summary>
     /// The first read after a change builds RawDisplay with a budget of 5000000 characters, or
@@ -179,9 +179,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         // Repeated calls do nothing once the full view is on. Even the full view still shortens
         // oversized lines, because BuildRawDisplay checks line length apart from the budget.
-        if (isStructureLoading) return;
-        isStructureLoading = true;
-        importState = null;
+        if (showFullRawMessage) return;
+        showFullRawMessage = true;
+        rawDisplayCache = null;
         NotifyRawDisplayChanged();
     }
 
@@ -194,10 +194,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// Builds the line-break-normalized raw-message text. When the text exceeds
-    /// <paramref name="maxRows"/> characters or holds oversized lines, it is cut after the last
+    /// <paramref name="maxChars"/> characters or holds oversized lines, it is cut after the last
     /// whole line that fits and oversized lines are shortened.
     /// </summary>
-    internal static ImportState2 BuildRawDisplay(string raw, int maxRows)
+    internal static RawMessageDisplay BuildRawDisplay(string raw, int maxChars)
     {
         var normalized = NormalizeLineBreaks(raw);
         var lines = normalized.Split(Environment.NewLine, StringSplitOptions.None);
@@ -206,15 +206,15 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         var nonEmptyRows = lines.Count(line => line.Length > 0);
         // The fast path needs both the whole text within the budget and no line over 65536
         // characters; either failing sends the text through the line loop.
-        var fitsWhole = normalized.Length <= maxRows
+        var fitsWhole = normalized.Length <= maxChars
             && !lines.Any(static line => line.Length > 65536);
         if (fitsWhole)
-            return new ImportState2(normalized, nonEmptyRows, nonEmptyRows);
+            return new RawMessageDisplay(normalized, nonEmptyRows, nonEmptyRows);
 
         // The encoding characters are read from the original raw text, because TruncateLongFields
         // needs its field separator.
         var encodingCharacters = Hl7EncodingCharacters.FromMessage(raw);
-        var display = new StringBuilder(Math.Min(normalized.Length, maxRows) + 1024);
+        var display = new StringBuilder(Math.Min(normalized.Length, maxChars) + 1024);
         var rowsShown = 0;
         for (var i = 0; i < lines.Length; i++)
         {
@@ -222,9 +222,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 ? lines[i]
                 : TruncateLongFields(lines[i], encodingCharacters);
             // The first non-empty row is always kept even if it overruns the budget. Example with
-            // a two-character newline and maxRows 8: lines "abcd", "" and "efghi" give 4, then 6,
+            // a two-character newline and maxChars 8: lines "abcd", "" and "efghi" give 4, then 6,
             // then 6+2+5=13 > 8, so the loop stops with 1 of 2 rows shown.
-            if (rowsShown > 0 && display.Length + Environment.NewLine.Length + line.Length > maxRows)
+            if (rowsShown > 0 && display.Length + Environment.NewLine.Length + line.Length > maxChars)
                 break;
             // The newline goes before each line after the first, so the result never ends with a
             // separator.
@@ -234,7 +234,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             if (line.Length > 0)
                 rowsShown++;
         }
-        return new ImportState2(display.ToString(), rowsShown, nonEmptyRows);
+        return new RawMessageDisplay(display.ToString(), rowsShown, nonEmptyRows);
     }
 
     /// <summary>

@@ -138,8 +138,8 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private double detailRateEstimate = 400d;
     private bool detailRateSeeded;
     private IdGenerationKey? lastMatchSnapshot;
-    private ImportState2? importState;
-    private bool isStructureLoading;
+    private RawMessageDisplay? rawDisplayCache;
+    private bool showFullRawMessage;
     private bool excludeAcksFlag;
     private bool isCancelled;
     private Action<string, string, string, string>? activityHandler;
