@@ -306,7 +306,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             ApplyMessageTypes(messageTypes);
             // Counts on the thread pool. The token passed to Task.Run only stops the task from
             // starting when it is already cancelled.
-            indexStartOffset = await Task.Run(new Func<Task<long>>(importContext.CountMatches), importContext.Token);
+            totalMessageCount = await Task.Run(new Func<Task<long>>(importContext.CountMatches), importContext.Token);
             ClearSearch();
             await NewSearchAsync(default);
             IsModified = true;
@@ -316,7 +316,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // down uses the same check against 1.
             var fileWord = files.Length == 1 ? Resources2.UiStrings.aNI() : Resources2.UiStrings.aNh();
             StatusText =
-                $"{Resources2.UiStrings.BHm()}{files.Length}{Resources2.UiStrings.FK()}{fileWord}{Resources2.UiStrings.aFs()}{indexStartOffset.ToString(Resources2.UiStrings.fT())}{Resources2.UiStrings.FK()}{(indexStartOffset == 1 ? Resources2.UiStrings.aEl() : Resources2.UiStrings.aIn())}{Resources2.UiStrings.BHN()}";
+                $"{Resources2.UiStrings.BHm()}{files.Length}{Resources2.UiStrings.FK()}{fileWord}{Resources2.UiStrings.aFs()}{totalMessageCount.ToString(Resources2.UiStrings.fT())}{Resources2.UiStrings.FK()}{(totalMessageCount == 1 ? Resources2.UiStrings.aEl() : Resources2.UiStrings.aIn())}{Resources2.UiStrings.BHN()}";
             // Stores the files and the recursive flag as JSON alongside the activity entry.
             RecordActivity(
                 Resources2.UiStrings.asH(),

@@ -149,10 +149,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // After a successful import the message types, the total and the first page of the
             // new data are loaded.
             ApplyMessageTypes(messageTypes);
-            indexStartOffset = await Task.Run(CountAllMatchesAsync, cancellationToken);
+            totalMessageCount = await Task.Run(CountAllMatchesAsync, cancellationToken);
             await NewSearchAsync(cancellationToken);
 
-            StatusText = $"{Resources2.UiStrings.Ig()} {indexStartOffset:n0} {Resources2.UiStrings.@as()} {files.Length} {Resources2.UiStrings.aNa()}{(excludeAcks ? Resources2.UiStrings.aNi() : Resources2.UiStrings.aMZ())}";
+            StatusText = $"{Resources2.UiStrings.Ig()} {totalMessageCount:n0} {Resources2.UiStrings.@as()} {files.Length} {Resources2.UiStrings.aNa()}{(excludeAcks ? Resources2.UiStrings.aNi() : Resources2.UiStrings.aMZ())}";
             return true;
         }
         catch (OperationCanceledException)
@@ -175,7 +175,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             // Computed before anything is cleared. If files were listed or rows existed, the list
             // and title are dropped. Otherwise the message gets the aNj prefix.
-            var hadContent = indexStartOffset > 0 || loadedFiles.Count > 0;
+            var hadContent = totalMessageCount > 0 || loadedFiles.Count > 0;
             if (hadContent)
             {
                 loadedFiles.Clear();
@@ -291,7 +291,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             Title = Resources2.UiStrings.aMv();
             ClearSearch();
             Rows = [];
-            indexStartOffset = 0;
+            totalMessageCount = 0;
             matchCount = 0;
             SelectedRawMessage = Resources2.UiStrings.al();
             ParsedRoot = BuildRootNode(Enumerable.Empty<ParsedNode>());
@@ -577,7 +577,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// Does nothing when the index is ready, the data is detached, or a pause is held. Otherwise it
-    /// cancels the previous build's token and starts IndexAllRowsAsync from indexStartOffset. The
+    /// cancels the previous build's token and starts IndexAllRowsAsync from totalMessageCount. The
     /// task is stored in backgroundTask, which ResumeIndexing compares to see whether a build
     /// started.
     /// </summary>
@@ -610,7 +610,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // Created on the caller's thread, so progress reports are raised on that thread's context.
         var progress = new Progress<ImportProgress>(ReportSearchIndexProgress);
 
-        backgroundTask = IndexAllRowsAsync(progress, indexStartOffset, cancellationToken);
+        backgroundTask = IndexAllRowsAsync(progress, totalMessageCount, cancellationToken);
     }
 
     private void ResetResults(string status)

@@ -93,7 +93,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             ApplyMessageTypes(loaded);
             SetProgressDetail(StringTable.anh());
 
-            indexStartOffset = await Task.Run(() => CountAllMatchesAsync());
+            totalMessageCount = await Task.Run(() => CountAllMatchesAsync());
             SetProgressDetail(StringTable.BhC());
 
             await NewSearchAsync(default);
@@ -102,7 +102,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             ResetProgress();
             // The suffix depends on whether the count is exactly 1: a count of 1 picks one text,
             // while 0 or 5 pick the other.
-            StatusText = indexStartOffset.ToString(StringTable.fT()) + StringTable.FK() + (indexStartOffset == 1 ? StringTable.aEl() : StringTable.aIn());
+            StatusText = totalMessageCount.ToString(StringTable.fT()) + StringTable.FK() + (totalMessageCount == 1 ? StringTable.aEl() : StringTable.aIn());
 
             // The index is built only when the repository reports it is not ready.
             if (!repository.IsSearchIndexReady)
@@ -179,7 +179,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         ClearFieldFilters();
         ClearAdvancedSearch();
         // The counters return to a single empty page with no matches.
-        indexStartOffset = 0L;
+        totalMessageCount = 0L;
         matchCount = 0L;
         pageIndexBase = 1;
         pageCount = 1;

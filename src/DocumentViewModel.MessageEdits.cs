@@ -77,10 +77,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             }
             // The offset drops by one for each deleted message and is checked again once the new
             // search has finished.
-            indexStartOffset--;
+            totalMessageCount--;
             ClearAdvancedSearch();
             await NewSearchAsync(default);
-            if (indexStartOffset <= 0) ShowEmptyState = false;
+            if (totalMessageCount <= 0) ShowEmptyState = false;
             StatusText = AppendQueryContext("Message deleted.");
             IsModified = true;
             var parameters = JsonSerializer.Serialize(new MessageKey<string, string>("DeleteMessage", controlId ?? ""));

@@ -76,7 +76,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 BeginProgress(
                     string.Concat(
                         StringTable.BIO(),
-                        Pluralizer.FormatWithCount(indexStartOffset, StringTable.aEl(), null),
+                        Pluralizer.FormatWithCount(totalMessageCount, StringTable.aEl(), null),
                         StringTable.Wq()),
                     true,
                     true);

@@ -74,9 +74,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             ApplyMessageTypes(importedPaths);
 
-            // The total record count is stored in indexStartOffset and is used by both the status
+            // The total record count is stored in totalMessageCount and is used by both the status
             // label and the activity text.
-            indexStartOffset = await Task.Run(() => CountAllMatchesAsync(), ct);
+            totalMessageCount = await Task.Run(() => CountAllMatchesAsync(), ct);
 
             if (isNewDocument)
                 ClearSearch();
@@ -96,11 +96,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 if (messageRows.Count > 0)
                     SelectedRow = messageRows[^1];
 
-                countLabel = UiStrings.BIi() + Pluralizer.FormatWithCount(indexStartOffset, UiStrings.aEl(), null) + UiStrings.BHN();
+                countLabel = UiStrings.BIi() + Pluralizer.FormatWithCount(totalMessageCount, UiStrings.aEl(), null) + UiStrings.BHN();
             }
             else
             {
-                countLabel = UiStrings.BIe() + Pluralizer.FormatWithCount(indexStartOffset, UiStrings.aEl(), null) + UiStrings.BIJ();
+                countLabel = UiStrings.BIe() + Pluralizer.FormatWithCount(totalMessageCount, UiStrings.aEl(), null) + UiStrings.BIJ();
                 Title = "Ready";
             }
 
@@ -113,7 +113,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             RecordActivity("Reopened File",
                 isNewDocument
                     ? UiStrings.BIl()
-                    : $"{UiStrings.BIk()}{indexStartOffset:N0}{UiStrings.BIL()}{(indexStartOffset == 1 ? UiStrings.al() : UiStrings.Fk())}",
+                    : $"{UiStrings.BIk()}{totalMessageCount:N0}{UiStrings.BIL()}{(totalMessageCount == 1 ? UiStrings.al() : UiStrings.Fk())}",
                 null, DocumentId, Title, JsonSerializer.Serialize(new ActionHolder<string>(UiStrings.aNK())));
         }
         catch (OperationCanceledException)

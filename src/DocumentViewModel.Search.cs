@@ -3,7 +3,7 @@
  * Counting uses the cheapest source it has: cached id lists, a fresh advanced search, a
  * field-filter count or a plain count. Both delete methods follow one order: read the target's
  * control id and identity, collect matching ids when filters apply, delete with indexing paused,
- * then set committed, clear parsed caches, shift indexStartOffset, prune cached id lists and rerun
+ * then set committed, clear parsed caches, shift totalMessageCount, prune cached id lists and rerun
  * the search. The committed flag decides how a cancellation or an error is reported.
  */
 using System.ComponentModel;
@@ -104,7 +104,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             parsedCache.Clear();
             parsedTreeCacheOrder.Clear();
             // Shifted by the count deleted: an offset of 500 after deleting 120 becomes 380.
-            indexStartOffset -= deleted;
+            totalMessageCount -= deleted;
             ResetStructureState(false);
             if (toDelete != null)
             {
@@ -185,7 +185,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 EnsureSearchIndex();
             parsedCache.Clear();
             parsedTreeCacheOrder.Clear();
-            indexStartOffset -= deleted;
+            totalMessageCount -= deleted;
             ResetStructureState(false);
             if (toDelete != null)
             {

@@ -605,7 +605,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public MessageSort Sort => messageSort;
 
     /// <summary>
-    /// Updates the row count, page entry and navigation flags from matchCount, indexStartOffset,
+    /// Updates the row count, page entry and navigation flags from matchCount, totalMessageCount,
     /// pageIndexBase and pageCount, then tries to start structure analysis.
     /// </summary>
     private void RefreshPagingStatus()
@@ -614,7 +614,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
         // With no filter active, or no total, only the plain count is shown; otherwise the count
         // is followed by its share of the total.
-        if (indexStartOffset <= 0 || !AnyFilterActive)
+        if (totalMessageCount <= 0 || !AnyFilterActive)
         {
             rowCountText = matchCount.ToString(UiStrings.fT()) + UiStrings.aNu();
         }
@@ -622,7 +622,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             rowCountText = Pluralizer.FormatWithCount(matchCount, UiStrings.HI(), UiStrings.amr())
                 + UiStrings.aK()
-                + FormatPercent(matchCount, indexStartOffset)
+                + FormatPercent(matchCount, totalMessageCount)
                 + UiStrings.aNV;
         }
 
@@ -633,7 +633,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         CanGoNext = pageIndexBase < pageCount;
         // HasData is set before StartBackgroundStructureAnalysis, which returns early while it is
         // false.
-        HasData = indexStartOffset > 0;
+        HasData = totalMessageCount > 0;
         StartBackgroundStructureAnalysis();
         RaisePropertyChanged(UiStrings.aNW());
         RaisePropertyChanged(UiStrings.amm());

@@ -33,10 +33,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private readonly SqliteRepository repository;
 
     /// <summary>
-    /// indexStartOffset is a long that other threads may write, so it is read through
+    /// totalMessageCount is a long that other threads may write, so it is read through
     /// Interlocked.Read; this keeps the 64-bit read atomic even where plain long reads are not.
     /// </summary>
-    internal long TotalMessagesInDocument => Interlocked.Read(ref indexStartOffset);
+    internal long TotalMessagesInDocument => Interlocked.Read(ref totalMessageCount);
 
     private const int MaxDistinctValues = 300;
     private const string BlankValueLabel = "(blank)";
@@ -983,7 +983,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     private long matchCount;
     private DateTime? lastActivity;
-    private long indexStartOffset;
+    private long totalMessageCount;
 
     private string rowCountTextBacking = string.Empty;
     public string RowCountText
