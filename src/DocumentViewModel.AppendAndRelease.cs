@@ -278,7 +278,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             StatusText = Resources2.UiStrings.BHk();
             return false;
         }
-        if (!pendingReload)
+        if (!databaseInitialized)
         {
             AppLogger.Warn(Resources2.UiStrings.BHL());
             StatusText = Resources2.UiStrings.BHl();

@@ -546,12 +546,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             DocumentViewModel owner = Reporter.Owner;
 
-            // pendingReload is set only after InitializeAsync succeeds. A failed initialisation
+            // databaseInitialized is set only after InitializeAsync succeeds. A failed initialisation
             // therefore leaves it false, and the next job retries the initialisation.
-            if (!owner.pendingReload)
+            if (!owner.databaseInitialized)
             {
                 await owner.repository.InitializeAsync(Reporter.Token);
-                owner.pendingReload = true;
+                owner.databaseInitialized = true;
             }
 
             await owner.repository.ImportFilesAsync(new[] { FilePath }, Progress, Reporter.Token, false, false);

@@ -98,7 +98,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             await NewSearchAsync(default);
             Title = storedFileName;
-            pendingReload = true;
+            databaseInitialized = true;
             ResetProgress();
             // The suffix depends on whether the count is exactly 1: a count of 1 picks one text,
             // while 0 or 5 pick the other.

@@ -170,11 +170,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         return advancedMatchIds;
     }
 
-    /// <summary>Waits for the structure analysis unless a reload is pending.</summary>
+    /// <summary>Waits for the structure analysis unless the database is already initialised.</summary>
     public async Task EnsureDatabaseAsync()
     {
-        // While a reload is pending, neither the wait nor the status change happens.
-        if (pendingReload) return;
+        // Once the database is initialised, neither the wait nor the status change happens.
+        if (databaseInitialized) return;
         try
         {
             await EnsureStructureTask();

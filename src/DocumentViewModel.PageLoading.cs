@@ -265,10 +265,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private async Task RebuildStructureAsync()
     {
         // The order matters: reanalysis finishes first, the repository is then initialised on the
-        // thread pool, and only after both is a reload flagged.
+        // thread pool, and only after both is the database flagged as initialised.
         await ReanalyseAsync(false);
         await Task.Run(InitializeRepositoryAsync);
-        pendingReload = true;
+        databaseInitialized = true;
     }
 
     private async Task<IDisposable> AcquireIndexLockAsync(string name, CancellationToken cancellationToken)

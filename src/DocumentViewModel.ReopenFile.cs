@@ -65,9 +65,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             // -- Import --
             List<string> importedPaths;
-            // The multi-path import runs only for a new document with a pending reload; otherwise
+            // The multi-path import runs only for a new document whose database is initialised; otherwise
             // the single-file import runs on a background thread.
-            if (isNewDocument && pendingReload)
+            if (isNewDocument && databaseInitialized)
                 importedPaths = await ImportPathsAsync(new[] { importPath }, progress, false, ct);
             else
                 importedPaths = await Task.Run(() => ImportSingleFileAsync(importPath, progress, ct), ct).ConfigureAwait(true);

@@ -420,7 +420,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>
     /// Returns the running build task so callers share one build; a finished or faulted task is
-    /// replaced by a new build, and pendingReload is cleared only when a new build starts.
+    /// replaced by a new build, and databaseInitialized is cleared only when a new build starts.
     /// </summary>
     private Task EnsureStructureTask()
     {
@@ -431,7 +431,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             return task;
         }
 
-        pendingReload = false;
+        databaseInitialized = false;
 
         return structureTask = RebuildStructureAsync();
     }

@@ -72,7 +72,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private string selectedMessageType = "All";
     private MessageRow? selectedRow;
     private string selectedRawMessage = string.Empty;
-    private bool pendingReload;
+    private bool databaseInitialized;
     private string progressHeading = string.Empty;
     private string progressDetail = string.Empty;
     private DispatcherTimer? progressTimer;
