@@ -46,7 +46,7 @@ namespace WelviRo
             bool wasProgressVisible = IsProgressVisible;
             string savedProgressTitle = ProgressTitle;
             if (wasProgressVisible)
-                StampIdentity(Resources2.UiStrings.aNP(), SearchIndexPercent);
+                UpdateProgress(Resources2.UiStrings.aNP(), SearchIndexPercent);
             else
                 BeginProgress(Resources2.UiStrings.aNP(), false, true);
             using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(token);

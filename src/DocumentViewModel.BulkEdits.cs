@@ -136,7 +136,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             else
             {
                 // The flag is set during the reload and cleared in finally even if loading fails.
-                this.hasPendingSearch = true;
+                this.suppressSelectionParse = true;
                 try
                 {
                     await this.LoadPageAsync(this.pageIndexBase, default);
@@ -150,7 +150,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 }
                 finally
                 {
-                    this.hasPendingSearch = false;
+                    this.suppressSelectionParse = false;
                 }
                 if (this.selectedRow != null)
                     await this.ParseMessageAsync(this.selectedRow);

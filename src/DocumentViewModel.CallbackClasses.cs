@@ -412,7 +412,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         public ExcludeAcksScope Context;
 
         /// <summary>
-        /// Each StampIdentity call is made before its step runs: first with a null fraction around
+        /// Each UpdateProgress call is made before its step runs: first with a null fraction around
         /// initialisation, then 0 before the import, then 1 once the import finishes. The owner's
         /// loadedFiles array is passed as the first import argument, along with ForceReimport and
         /// true.
@@ -421,13 +421,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             DocumentViewModel owner = Context.Owner;
 
-            owner.StampIdentity(Resources2.UiStrings.BPV(), null);
+            owner.UpdateProgress(Resources2.UiStrings.BPV(), null);
             await owner.repository.InitializeAsync(Context.Token);
 
-            owner.StampIdentity(Resources2.UiStrings.BPv(), 0d);
+            owner.UpdateProgress(Resources2.UiStrings.BPv(), 0d);
             await owner.repository.ImportFilesAsync(owner.loadedFiles.ToArray(), Progress, Context.Token, Context.ForceReimport, true);
 
-            owner.StampIdentity(Resources2.UiStrings.BPW(), 1d);
+            owner.UpdateProgress(Resources2.UiStrings.BPW(), 1d);
             // CompactOnce applies to the next blocking full collection and then resets to the
             // default. The first Collect therefore compacts the large object heap.
             GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
@@ -522,7 +522,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             double? fraction = progress.TotalMessagesEstimated <= 0L
                 ? null
                 : (double)progress.MessagesImported / progress.TotalMessagesEstimated;
-            Owner.StampIdentity(statusText, fraction);
+            Owner.UpdateProgress(statusText, fraction);
 
             if (progress.Stage == Resources2.UiStrings.ani())
             {

@@ -72,7 +72,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
 
             StatusText = statusPrefix + StringTable.ay();
             IsModified = true;
-            RecordActivity(StringTable.aTE(), statusPrefix + StringTable.BHZ(), null, DocumentId, Title, StampIdentity(title, identity));
+            RecordActivity(StringTable.aTE(), statusPrefix + StringTable.BHZ(), null, DocumentId, Title, UpdateProgress(title, identity));
         }
         catch (Exception ex)
         {

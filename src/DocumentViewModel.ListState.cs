@@ -32,9 +32,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         searchCancellation?.Cancel();
         searchCancellation = new CancellationTokenSource();
         var token = searchCancellation.Token;
-        // Each scan bumps detachVersion, so a later scan changes the value this one compares
+        // Each scan bumps scanGeneration, so a later scan changes the value this one compares
         // against in its catch blocks.
-        var scanVersion = ++detachVersion;
+        var scanVersion = ++scanGeneration;
         uniqueValuesCancellation?.Cancel();
         uniqueValueCache = null;
 
@@ -82,7 +82,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 pageIndexBase = 1;
                 // The flag is true only while the new rows are set and the first row is parsed,
                 // and the finally block clears it even if parsing throws.
-                hasPendingSearch = true;
+                suppressSelectionParse = true;
                 try
                 {
                     Rows = new ObservableCollection<MessageRow>(result.Rows);
@@ -97,7 +97,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 }
                 finally
                 {
-                    hasPendingSearch = false;
+                    suppressSelectionParse = false;
                 }
 
                 await YieldAtPriority(DispatcherPriority.Loaded);
@@ -115,9 +115,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             }
             catch (OperationCanceledException)
             {
-                // If detachVersion has moved on, a newer scan owns the state, so nothing is
+                // If scanGeneration has moved on, a newer scan owns the state, so nothing is
                 // restored and the progress display is left to the newer scan.
-                if (scanVersion != detachVersion)
+                if (scanVersion != scanGeneration)
                     return FilterScanOutcome.Superseded;
 
                 fieldFilters.Clear();
@@ -136,7 +136,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             }
             catch (Exception ex)
             {
-                if (scanVersion != detachVersion)
+                if (scanVersion != scanGeneration)
                     return FilterScanOutcome.Superseded;
 
                 fieldFilters.Clear();
@@ -168,7 +168,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             // unless a newer scan has taken over the display.
             if (persistentStatus != null)
                 SetPersistentStatus(persistentStatus);
-            else if (scanVersion == detachVersion)
+            else if (scanVersion == scanGeneration)
                 ResetProgress();
         }
     }

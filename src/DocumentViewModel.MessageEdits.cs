@@ -86,7 +86,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             var parameters = JsonSerializer.Serialize(new MessageKey<string, string>("DeleteMessage", controlId ?? ""));
             // The activity is recorded only after every step above has succeeded, with the
             // parameters stamped with the identity resolved before deletion.
-            RecordActivity("Delete", "Delete message", null, DocumentId, Title, StampIdentity(parameters, identity));
+            RecordActivity("Delete", "Delete message", null, DocumentId, Title, UpdateProgress(parameters, identity));
         }
         catch (Exception ex)
         {

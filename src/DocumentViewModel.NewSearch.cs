@@ -221,7 +221,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 new MessageKey<string, string>(StringTable.BIP(), GetControlIdForMessage(messageIds[0])));
             (string mrn, int segmentIndex)? action =
                 await ResolveIdentityAsync(messageIds[0], cancellationToken);
-            return StampIdentity(raw, action);
+            return UpdateProgress(raw, action);
         }
 
         JsonArray messages = new();

@@ -295,7 +295,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         /// </summary>
         internal void ApplyProgressDetail()
         {
-            Owner.Owner.StampIdentity(string.Concat(Resources2.UiStrings.BHg(), Owner.Suffix), Ratio);
+            Owner.Owner.UpdateProgress(string.Concat(Resources2.UiStrings.BHg(), Owner.Suffix), Ratio);
             Owner.Owner.SetProgressDetail(Detail);
         }
     }
@@ -326,7 +326,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             Estimate.Owner.Owner.ProgressTotalMessages = Total;
             Estimate.Owner.Owner.ShowProgressCount = true;
-            Estimate.Owner.Owner.StampIdentity(string.Concat(Resources2.UiStrings.BHg(), Estimate.Owner.Suffix), 0d);
+            Estimate.Owner.Owner.UpdateProgress(string.Concat(Resources2.UiStrings.BHg(), Estimate.Owner.Suffix), 0d);
         }
     }
 
@@ -438,7 +438,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             if (progress.Item2 > 0L)
             {
-                Owner.StampIdentity(Key, (double)progress.Item1 / progress.Item2);
+                Owner.UpdateProgress(Key, (double)progress.Item1 / progress.Item2);
                 Owner.ReportStageProgress(Resources2.UiStrings.aio(), progress.Item1, progress.Item2);
                 Owner.ReportDetailProgress(progress.Item1, progress.Item2, 500L);
             }

@@ -111,7 +111,7 @@ namespace WelviRo
                         pageIndexBase = 1;
                         // Set while rows are swapped and the first row is parsed; the finally
                         // clears it even if parsing throws.
-                        hasPendingSearch = true;
+                        suppressSelectionParse = true;
                         try
                         {
                             Rows = new ObservableCollection<MessageRow>(result.Rows);
@@ -126,7 +126,7 @@ namespace WelviRo
                         }
                         finally
                         {
-                            hasPendingSearch = false;
+                            suppressSelectionParse = false;
                         }
 
                         // Lets dispatcher work at higher priority than Loaded run before the

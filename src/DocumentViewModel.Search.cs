@@ -128,7 +128,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 null,
                 DocumentId,
                 Title,
-                StampIdentity(payload, identity));
+                UpdateProgress(payload, identity));
         }
         catch (OperationCanceledException) when (!committed)
         {
@@ -220,7 +220,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 Pluralizer.FormatWithCount(deleted, StringTable.aEl(), null) + StringTable.aTz(),
                 DocumentId,
                 Title,
-                StampIdentity(payload, identity));
+                UpdateProgress(payload, identity));
         }
         catch (OperationCanceledException) when (!committed)
         {

@@ -161,7 +161,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Adds the control id and ordinal to a JSON object and overwrites those keys if they already
     /// exist; input without an identity, or that is not a JSON object, comes back unchanged.
     /// </summary>
-    private static string StampIdentity(string json, (string, int)? identity)
+    private static string UpdateProgress(string json, (string, int)? identity)
     {
         if (!identity.HasValue)
         {
@@ -193,7 +193,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     }
 
     /// <summary>
-    /// Sets IsDetached and increments detachVersion, then signals every cancellation source. Each
+    /// Sets IsDetached and increments scanGeneration, then signals every cancellation source. Each
     /// Cancel is null-conditional, so sources that were never created are skipped. The cached rows,
     /// types, criteria and paths are cleared last.
     /// </summary>
@@ -201,11 +201,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         IsDetached = true;
         ResetStructureState(false);
-        hasPendingSearch = true;
+        suppressSelectionParse = true;
         StopProgressTimer();
         // The timer is stopped before the reference is dropped.
         progressTimer = null;
-        detachVersion++;
+        scanGeneration++;
         pageCancellation?.Cancel();
         cancelPendingImport?.Cancel();
         exportCancellation?.Cancel();
@@ -349,12 +349,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 ProgressEstimator.FormatByteRate(progressEstimator.RatePerSecond),
                 ProgressEstimator.FormatRemaining(progressEstimator.Remaining(progress.ProcessedBytes, progress.TotalBytes))
             }));
-            // With a known byte total the bar is determinate, and the title goes to StampIdentity
+            // With a known byte total the bar is determinate, and the title goes to UpdateProgress
             // together with the processed fraction, for example 250 of 1000 bytes gives 0.25.
             if (progress.TotalBytes > 0)
             {
                 IsProgressIndeterminate = false;
-                StampIdentity(title, (double)progress.ProcessedBytes / progress.TotalBytes);
+                UpdateProgress(title, (double)progress.ProcessedBytes / progress.TotalBytes);
                 return;
             }
 
@@ -395,7 +395,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                 ? null
                 : (double)progress.MessagesImported / progress.TotalMessagesEstimated;
             IsProgressIndeterminate = false;
-            StampIdentity(UiStrings.ParsingTitle(), parsedFraction);
+            UpdateProgress(UiStrings.ParsingTitle(), parsedFraction);
             ReportRowProgress(progress.MessagesImported, progress.TotalMessagesEstimated);
             return;
         }
@@ -417,7 +417,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             SetProgressDetail(string.Empty);
             IsProgressIndeterminate = false;
             // The done stage always reports a complete fraction of 1 with the final message count.
-            StampIdentity(
+            UpdateProgress(
                 UiStrings.ImportedPrefix() + Pluralizer.FormatWithCount(progress.MessagesImported, UiStrings.MessageNoun(), null) + UiStrings.ImportedSuffix(),
                 1d);
             return;
@@ -446,7 +446,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             ? null
             : (double)progress.MessagesImported / progress.TotalMessagesEstimated;
         IsProgressIndeterminate = false;
-        StampIdentity(UiStrings.ImportingFilePrefix() + progress.CurrentFileName + fileCounter, fraction);
+        UpdateProgress(UiStrings.ImportingFilePrefix() + progress.CurrentFileName + fileCounter, fraction);
     }
 
     internal static string SerializeJson<T>(T value)
@@ -487,7 +487,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         // Only changes to the percent property are passed on; other property changes are ignored.
         if (e.PropertyName == UiStrings.SearchIndexPercentProperty())
         {
-            StampIdentity(UiStrings.SearchIndexTitle(), SearchIndexPercent);
+            UpdateProgress(UiStrings.SearchIndexTitle(), SearchIndexPercent);
         }
     }
 

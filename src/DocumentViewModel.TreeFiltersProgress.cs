@@ -805,7 +805,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     /// Clamps a given value into 0 to 1, so 1.2 becomes 1; a null value keeps the current
     /// determinate or indeterminate state.
     /// </summary>
-    private void StampIdentity(string title, double? value)
+    private void UpdateProgress(string title, double? value)
     {
         ProgressTitle = title;
 

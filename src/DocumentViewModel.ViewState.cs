@@ -66,7 +66,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             RaisePropertyChanged(nameof(SelectedRow));
             // While a search is pending the selection is still stored and announced, but the
             // selected message is not parsed.
-            if (hasPendingSearch) return;
+            if (suppressSelectionParse) return;
             ParseMessageAsync(value);
         }
     }

@@ -79,7 +79,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private readonly List<FieldFilter> fieldFilters = [];
     private readonly Dictionary<string, List<string>> excludedFieldValues = [];
     private CancellationTokenSource? searchCancellation;
-    private int detachVersion;
+    private int scanGeneration;
     private CancellationTokenSource? uniqueValuesCancellation;
     private CancellationTokenSource? filterCancellation;
     private CancellationTokenSource? indexWaitCancellation;
@@ -100,7 +100,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private readonly ConcurrentDictionary<long, (string, List<ParsedNode>)> parsedCache = new();
     private readonly ConcurrentQueue<long> parsedTreeCacheOrder = new();
     private bool isLoadingMessage;
-    private bool hasPendingSearch;
+    private bool suppressSelectionParse;
     private CancellationTokenSource? cancelPendingImport;
     private int pageIndexBase = 1;
     /// <summary>
