@@ -108,7 +108,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             Owner.repository.CountMatchesAsync(Criteria.Query, Criteria.Type, Token);
     }
 
-    private sealed class ControlIdLookup2
+    private sealed class ControlIdLookup
     {
         public DocumentViewModel Owner;
         public string ControlId;

@@ -171,22 +171,22 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private sealed class FilterContext3
+    private sealed class CustomFieldExtractor
     {
-        public List<MessageRow> Rows3;
+        public List<MessageRow> Rows;
         public DocumentViewModel Owner;
         public List<CustomFieldColumn> Columns;
 
         /// <summary>
         /// Each row's raw message is loaded through the owner's repository. A failed or empty load
-        /// skips the row, so the result can be shorter than Rows3. For a loaded row, each column's
+        /// skips the row, so the result can be shorter than Rows. For a loaded row, each column's
         /// value is extracted and stored under the column's FieldPath, on top of a copy of the
         /// row's existing custom fields.
         /// </summary>
         internal List<(MessageRow, Dictionary<string, string>)> ExtractCustomFields()
         {
-            var result = new List<(MessageRow, Dictionary<string, string>)>(Rows3.Count);
-            foreach (MessageRow row in Rows3)
+            var result = new List<(MessageRow, Dictionary<string, string>)>(Rows.Count);
+            foreach (MessageRow row in Rows)
             {
                 string raw = null;
                 // Any exception from GetRawMessage is swallowed. raw stays null and the row is
@@ -478,7 +478,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private sealed class ImportContext2
+    private sealed class ImportStatusReporter
     {
         public DocumentViewModel Owner;
         public CancellationToken Token;
@@ -540,7 +540,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         public string FilePath;
         public Progress<ImportProgress> Progress;
-        public ImportContext2 Reporter;
+        public ImportStatusReporter Reporter;
 
         internal async Task<List<string>> RunSingleFileImport()
         {

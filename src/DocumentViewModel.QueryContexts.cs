@@ -369,11 +369,11 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private sealed class FilterContext2
+    private sealed class FilterStateRestorer
     {
         public DocumentViewModel Owner = null!;
         public string MessageType = null!;
-        public List<FilterOrderEntry> Filters2 = null!;
+        public List<FilterOrderEntry> FilterOrder = null!;
         public int Index;
 
         /// <summary>
@@ -384,12 +384,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         {
             Owner.SelectedMessageType = MessageType;
             Owner.filterOrder.Clear();
-            Owner.filterOrder.AddRange(Filters2);
+            Owner.filterOrder.AddRange(FilterOrder);
             Owner.currentPage = Index;
         }
     }
 
-    private sealed class FieldFilterMatcher3
+    private sealed class FieldFilterIdentityMatcher
     {
         public FieldFilter Filter = null!;
         public DocumentViewModel Owner = null!;
@@ -411,17 +411,17 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         }
     }
 
-    private sealed class SearchCriteria2
+    private sealed class FirstPageSearch
     {
         public CancellationTokenSource Cts = null!;
-        public string Query4 = null!;
+        public string Query = null!;
         public string MessageType = null!;
-        public FieldFilterMatcher3 Host = null!;
+        public FieldFilterIdentityMatcher Host = null!;
 
         internal async Task<SearchPageResult> RunSearchPage()
         {
             // Always fetches the first page of 250 results and is cancelled through Cts.
-            return await Host.Owner.repository.SearchPageAsync(Query4, MessageType, 0L, 250, Cts.Token);
+            return await Host.Owner.repository.SearchPageAsync(Query, MessageType, 0L, PageSize, Cts.Token);
         }
     }
 

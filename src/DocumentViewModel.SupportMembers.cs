@@ -69,7 +69,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         new MatchingIdsQuery { Owner = this, Query5 = query, Type2 = messageType, Sort3 = sort, Token = ct }.ListMatchingIdsAsync();
 
     private Task<List<string>> ImportSingleFileAsync(string path, Progress<ImportProgress> progress, CancellationToken ct) =>
-        new ImportJob { FilePath = path, Progress = progress, Reporter = new ImportContext2 { Owner = this, Token = ct } }.RunSingleFileImport();
+        new ImportJob { FilePath = path, Progress = progress, Reporter = new ImportStatusReporter { Owner = this, Token = ct } }.RunSingleFileImport();
 
     private Task<List<MessageRow>> FetchPageAsync(List<long> ids, int skip) =>
         new FetchMessagesContext { Ids3 = ids, Skip = skip, Counter = new CountContext { Owner = this } }.FetchPageByIds();
