@@ -58,13 +58,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private sealed class MatchingIdsQuery
     {
         public DocumentViewModel Owner;
-        public string Query5;
-        public string Type2;
-        public MessageSort Sort3;
+        public string Query;
+        public string MessageType;
+        public MessageSort Sort;
         public CancellationToken Token;
 
         internal Task<List<long>> ListMatchingIdsAsync() =>
-            Owner.repository.ListMatchingIdsAsync(Query5, Type2, Sort3, Token);
+            Owner.repository.ListMatchingIdsAsync(Query, MessageType, Sort, Token);
     }
 
     private sealed class AdvancedMatchClosure
@@ -170,7 +170,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         public Task PendingTask;
         public DocumentViewModel Owner;
         public bool DeleteBackups;
-        public string DatabasePath2;
+        public string DatabasePath;
 
         /// <summary>
         /// Any failure is logged as a warning and never rethrown, so callers always see completion.
@@ -200,9 +200,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
                     // pool-clearing method is handed to each retry.
                     var backupPaths = new[]
                     {
-                        DatabasePath2,
-                        DatabasePath2 + Resources2.UiStrings.aKk(),
-                        DatabasePath2 + Resources2.UiStrings.aKL()
+                        DatabasePath,
+                        DatabasePath + Resources2.UiStrings.aKk(),
+                        DatabasePath + Resources2.UiStrings.aKL()
                     };
                     for (var index = 0; index < backupPaths.Length; index++)
                         await DeleteWithRetryAsync(backupPaths[index], SqliteRepository.ClearConnectionPool).ConfigureAwait(false);
@@ -210,13 +210,13 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             }
             catch (Exception ex)
             {
-                AppLogger.Warn(Resources2.UiStrings.BPw() + Path.GetFileName(DatabasePath2) + Resources2.UiStrings.BPX() + AppLogger.Describe(ex));
+                AppLogger.Warn(Resources2.UiStrings.BPw() + Path.GetFileName(DatabasePath) + Resources2.UiStrings.BPX() + AppLogger.Describe(ex));
             }
             // The timing line is written only when the whole release took longer than one second.
             if (stopwatch.ElapsedMilliseconds > 1000)
             {
                 AppLogger.Info(
-                    $"{Resources2.UiStrings.BPx()}{Path.GetFileName(DatabasePath2)}{Resources2.UiStrings.aEH()}{stopwatch.ElapsedMilliseconds}{Resources2.UiStrings.BPY()}{disposeElapsedMs}{Resources2.UiStrings.BPy()}{clearElapsedMs}{Resources2.UiStrings.BPZ()}");
+                    $"{Resources2.UiStrings.BPx()}{Path.GetFileName(DatabasePath)}{Resources2.UiStrings.aEH()}{stopwatch.ElapsedMilliseconds}{Resources2.UiStrings.BPY()}{disposeElapsedMs}{Resources2.UiStrings.BPy()}{clearElapsedMs}{Resources2.UiStrings.BPZ()}");
             }
         }
     }

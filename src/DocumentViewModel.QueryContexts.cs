@@ -46,12 +46,12 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     {
         public DocumentViewModel Owner = null!;
         public CancellationToken Token;
-        public string Query3 = null!;
+        public string Query = null!;
         public string MessageType = null!;
 
         internal Task<long> CountMatches()
         {
-            return Owner.repository.CountMatchesAsync(Query3, MessageType, Token);
+            return Owner.repository.CountMatchesAsync(Query, MessageType, Token);
         }
     }
 
@@ -72,14 +72,14 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     private sealed class SearchPageContext
     {
         public int Offset;
-        public MessageSort Sort2;
+        public MessageSort Sort;
         public CountContext Context = null!;
 
         internal Task<SearchPageResult> SearchPage()
         {
             // The int offset is widened to long for the repository call; the page size is fixed at
             // 250.
-            return Context.Owner.repository.SearchPageAsync(Context.Query3, Context.MessageType, (long)Offset, 250, Sort2, Context.Token);
+            return Context.Owner.repository.SearchPageAsync(Context.Query, Context.MessageType, (long)Offset, PageSize, Sort, Context.Token);
         }
     }
 

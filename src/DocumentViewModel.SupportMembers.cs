@@ -27,7 +27,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         Owner = this,
         PendingTask = backgroundTask,
         DeleteBackups = deleteBackingFiles,
-        DatabasePath2 = databasePath,
+        DatabasePath = databasePath,
     }.ReleaseDatabaseAsync();
 
     // A file still held by a pooled connection is retried a few times after the pool is cleared.
@@ -66,7 +66,7 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         repository.AdvancedSearchAsync(groups, useAndLogic, offset, pageSize, progress, ct);
 
     private Task<List<long>> ListMatchingIdsAsync(string query, string? messageType, MessageSort sort, CancellationToken ct) =>
-        new MatchingIdsQuery { Owner = this, Query5 = query, Type2 = messageType, Sort3 = sort, Token = ct }.ListMatchingIdsAsync();
+        new MatchingIdsQuery { Owner = this, Query = query, MessageType = messageType, Sort = sort, Token = ct }.ListMatchingIdsAsync();
 
     private Task<List<string>> ImportSingleFileAsync(string path, Progress<ImportProgress> progress, CancellationToken ct) =>
         new ImportJob { FilePath = path, Progress = progress, Reporter = new ImportStatusReporter { Owner = this, Token = ct } }.RunSingleFileImport();
@@ -75,10 +75,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
         new FetchMessagesContext { Ids3 = ids, Skip = skip, Counter = new CountContext { Owner = this } }.FetchPageByIds();
 
     private Task<long> CountMatchesAsync(string query, string? messageType, CancellationToken ct) =>
-        new CountContext { Owner = this, Query3 = query, MessageType = messageType, Token = ct }.CountMatches();
+        new CountContext { Owner = this, Query = query, MessageType = messageType, Token = ct }.CountMatches();
 
     private Task<SearchPageResult> SearchPageAsync(string query, string? messageType, int offset, MessageSort sort, CancellationToken ct) =>
-        new SearchPageContext { Offset = offset, Sort2 = sort, Context = new CountContext { Owner = this, Query3 = query, MessageType = messageType, Token = ct } }.SearchPage();
+        new SearchPageContext { Offset = offset, Sort = sort, Context = new CountContext { Owner = this, Query = query, MessageType = messageType, Token = ct } }.SearchPage();
 
     private Task<SearchPageResult> SearchFirstPageAsync(string query, string? messageType, CancellationToken ct) =>
         repository.SearchPageAsync(query, messageType, 0L, 250, ct);
