@@ -10,11 +10,11 @@ public sealed partial class InterfacePlannerViewModel
     {
         public InterfacePlannerViewModel Owner;
         public List<SpecField> SpecFields;
-        public List<PlanEventType> PlanList;
-        public List<AnalysisResult> Results2;
+        public List<PlanEventType> EventTypes;
+        public List<AnalysisResult> AnalysisResults;
         public List<SourceUniqueValue> UniqueValues;
 
         public byte[] BuildReportBytes() =>
-            PdfReportGenerator.GenerateReport(Owner.activePlan!, PlanList, SpecFields, Results2, UniqueValues);
+            PdfReportGenerator.GenerateReport(Owner.activePlan!, EventTypes, SpecFields, AnalysisResults, UniqueValues);
     }
 }

@@ -37,8 +37,8 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
             // Copying the collections to lists means the background build reads fixed snapshots
             // rather than the live bound collections.
             closure.SpecFields = ExtractedFields.ToList();
-            closure.PlanList = EventTypes.ToList();
-            closure.Results2 = Enumerable.ToList(Results);
+            closure.EventTypes = EventTypes.ToList();
+            closure.AnalysisResults = Enumerable.ToList(Results);
 
             try
             {
