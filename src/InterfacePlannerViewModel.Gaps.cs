@@ -134,13 +134,13 @@ public sealed partial class InterfacePlannerViewModel
         public InterfacePlannerViewModel Owner;
         public CancellationToken CancelSignal;
         public string ExtractionText;
-        public IProgress<SpecExtractionProgress> ExtractionProgress2;
+        public IProgress<SpecExtractionProgress> ProgressReporter;
 
         public Task<SpecExtractionResult> RunAdvancedExtraction() =>
-            Owner.aiService.ExtractSpecFieldsAdvancedAsync(ExtractionText, Owner.apiKey, ExtractionProgress2, CancelSignal);
+            Owner.aiService.ExtractSpecFieldsAdvancedAsync(ExtractionText, Owner.apiKey, ProgressReporter, CancelSignal);
     }
 
-    private sealed partial class DelegateCache2
+    private sealed partial class CachedDelegates
     {
         internal bool IsIncludedMatch(AnalysisResult r) => !r.IsExcluded && r.MatchStatus == MatchStatus.Match;
 

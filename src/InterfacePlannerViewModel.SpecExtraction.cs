@@ -95,7 +95,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
             closure.ExtractionText = string.Join(UiStrings.Bjk(), SpecDocuments.Where(d => !string.IsNullOrEmpty(d.ExtractedText)).Select(d => d.ExtractedText));
             // Progress is created on the calling thread, so OnExtractionProgress callbacks are
             // posted back to that context.
-            closure.ExtractionProgress2 = new Progress<SpecExtractionProgress>(OnExtractionProgress);
+            closure.ProgressReporter = new Progress<SpecExtractionProgress>(OnExtractionProgress);
             // The token given to Task.Run only stops the work from starting. Once it has started,
             // stopping relies on the closure watching CancelSignal.
             SpecExtractionResult result = await Task.Run(() => closure.RunAdvancedExtraction(), closure.CancelSignal);

@@ -4,7 +4,7 @@
  * Results on every read, so each method that changes Results has to raise the count notifications
  * itself. Navigation methods move CurrentStep and clear data; some also reset highestStepValue.
  * NewPlan resets every collection, the connectivity flags and the status strings in one pass.
- * Static predicates are created once on first use in the nested DelegateCache2 and bound to its
+ * Static predicates are created once on first use in the nested CachedDelegates and bound to its
  * single Instance. Dispose cancels pending work and releases the owned services.
  */
 using System.Collections.ObjectModel;
@@ -23,27 +23,27 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
 {
     // ── Result Summary Counts ──
     public int MatchCount =>
-        Results.Count(DelegateCache2.matchCountPredicate ??= DelegateCache2.Instance.IsIncludedMatch);
+        Results.Count(CachedDelegates.matchCountPredicate ??= CachedDelegates.Instance.IsIncludedMatch);
 
     /// <summary>
     /// Each count is recounted over all of Results on every get. On first use the ??= stores a
-    /// delegate bound to DelegateCache2.Instance in a static field, and every later read reuses
+    /// delegate bound to CachedDelegates.Instance in a static field, and every later read reuses
     /// that delegate. The cache is shared by all view model instances.
     /// </summary>
     public int TranslationCount =>
-        Results.Count(DelegateCache2.translationCountPredicate ??= DelegateCache2.Instance.IsIncludedTranslation);
+        Results.Count(CachedDelegates.translationCountPredicate ??= CachedDelegates.Instance.IsIncludedTranslation);
 
     public int StaticMappingCount =>
-        Results.Count(DelegateCache2.staticMappingCountPredicate ??= DelegateCache2.Instance.IsIncludedStaticMapping);
+        Results.Count(CachedDelegates.staticMappingCountPredicate ??= CachedDelegates.Instance.IsIncludedStaticMapping);
 
     public int MissingCount =>
-        Results.Count(DelegateCache2.missingCountPredicate ??= DelegateCache2.Instance.IsIncludedMissing);
+        Results.Count(CachedDelegates.missingCountPredicate ??= CachedDelegates.Instance.IsIncludedMissing);
 
     public int NoSpecValuesCount =>
-        Results.Count(DelegateCache2.noSpecValuesCountPredicate ??= DelegateCache2.Instance.IsIncludedNoSpecValues);
+        Results.Count(CachedDelegates.noSpecValuesCountPredicate ??= CachedDelegates.Instance.IsIncludedNoSpecValues);
 
     public int ExcludedCount =>
-        Results.Count(DelegateCache2.excludedCountPredicate ??= DelegateCache2.Instance.IsExcluded);
+        Results.Count(CachedDelegates.excludedCountPredicate ??= CachedDelegates.Instance.IsExcluded);
 
     /// <summary>
     /// Counts are not stored, so bindings only refresh when this method runs. Call it after any
@@ -377,7 +377,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
     //  CACHED SELECTORS AND PREDICATES
     // ════════════════════════════════════════════
     [Serializable]
-    private sealed partial class DelegateCache2
+    private sealed partial class CachedDelegates
     {
         /// <summary>
         /// Each static field starts as null and is filled once on first use, usually with a method
@@ -499,7 +499,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
         /// The single instance that every cached delegate is bound to; the methods below read no
         /// instance state.
         /// </summary>
-        public static readonly DelegateCache2 Instance = new DelegateCache2();
+        public static readonly CachedDelegates Instance = new CachedDelegates();
 
         internal bool IsSelectedWithInterfaceName(PlanEventType be)
         {
