@@ -73,12 +73,12 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                 if (routeFields.Any(f => f.Segment == "MSH" && f.FieldIndex == 9))
                 {
                     // A RepetitionIndex of 0 or 1 counts as the first repetition.
-                    var mshOverrideField = routeFields.FirstOrDefault(f => f.Segment == "MSH" && f.FieldIndex == 9 && f.ComponentIndex == 1 && f.RepetitionIndex <= 1);
-                    if (mshOverrideField != null)
+                    var messageCodeField = routeFields.FirstOrDefault(f => f.Segment == "MSH" && f.FieldIndex == 9 && f.ComponentIndex == 1 && f.RepetitionIndex <= 1);
+                    if (messageCodeField != null)
                     {
-                        var clone = mshOverrideField.Clone();
+                        var clone = messageCodeField.Clone();
                         clone.AcceptableValues = new List<string> { eventCode };
-                        routeFields[routeFields.IndexOf(mshOverrideField)] = clone;
+                        routeFields[routeFields.IndexOf(messageCodeField)] = clone;
                     }
                     else
                     {
@@ -98,16 +98,16 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                         });
                     }
 
-                    var mshOverride2 = routeFields.FirstOrDefault(f => f.Segment == "MSH" && f.FieldIndex == 9 && f.ComponentIndex == 2 && f.RepetitionIndex <= 1);
-                    if (mshOverride2 != null)
+                    var triggerEventField = routeFields.FirstOrDefault(f => f.Segment == "MSH" && f.FieldIndex == 9 && f.ComponentIndex == 2 && f.RepetitionIndex <= 1);
+                    if (triggerEventField != null)
                     {
-                        var clone = mshOverride2.Clone();
+                        var clone = triggerEventField.Clone();
                         // With no trigger events the acceptable values become null instead of an
                         // empty list.
                         clone.AcceptableValues = eventType.TriggerEvents?.Count > 0
                             ? new List<string>(eventType.TriggerEvents!)
                             : null;
-                        routeFields[routeFields.IndexOf(mshOverride2)] = clone;
+                        routeFields[routeFields.IndexOf(triggerEventField)] = clone;
                     }
                     else
                     {
