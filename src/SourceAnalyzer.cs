@@ -71,31 +71,31 @@ public static class SourceAnalyzer
 
             // Accumulate observed values, repetition type codes, component separators,
             // and per-path occurrence counts across the whole scan.
-            var repetitionCountsByPath = new Dictionary<string, Dictionary<string, int>>(StringComparer.Ordinal);
+            var valueCountsByPath = new Dictionary<string, Dictionary<string, int>>(StringComparer.Ordinal);
             // Keyed by spec path, each inner dictionary counts the type code taken from every
-            // repetition of the field; CollectSpecFieldValues fills it and it becomes the
+            // repetition of the field; CollectRepetitionTypeCodes fills it and it becomes the
             // ".repcount" rows.
-            var repetitionCountsByRep = new Dictionary<string, Dictionary<string, int>>(StringComparer.Ordinal);
+            var typeCodeCountsByPath = new Dictionary<string, Dictionary<string, int>>(StringComparer.Ordinal);
             // Counts, per spec path, the messages in which the fallback extraction found at least
             // one non-blank value.
-            var occurrenceCountsByPath = new Dictionary<string, int>(StringComparer.Ordinal);
+            var fallbackMessageCountsByPath = new Dictionary<string, int>(StringComparer.Ordinal);
             // Paths where at least one observed instance carried a repetition separator,
             // independent of the spec's IsRepeating flag.
             var observedRepeatingPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Keyed by component path such as "segment-field.component", it counts every non-blank
-            // component value that CollectSegmentValues finds in identifier and practitioner
+            // component value that CollectComponentValues finds in identifier and practitioner
             // fields.
-            var idTypeSeparatorsByPath = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
+            var componentValueCountsByPath = new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
             // One tracker for the spec-path values and one for the component paths, so that each
             // set of ".sep" rows comes from its own tally.
-            var componentSeparatorTally = new SeparatorTracker();
-            var idTypeSeparatorTally = new SeparatorTracker();
+            var specPathSeparatorTally = new SeparatorTracker();
+            var componentPathSeparatorTally = new SeparatorTracker();
             // Creating a dictionary for every spec path up front lets the indexers in the message
             // loop read it without a missing-key check; spec fields that share a path share one
             // dictionary.
             foreach (var f in specFields)
-                if (!repetitionCountsByPath.ContainsKey(f.FieldPath))
-                    repetitionCountsByPath[f.FieldPath] = new(StringComparer.OrdinalIgnoreCase);
+                if (!valueCountsByPath.ContainsKey(f.FieldPath))
+                    valueCountsByPath[f.FieldPath] = new(StringComparer.OrdinalIgnoreCase);
 
             // Messages are processed one at a time as they stream, so memory use grows with the
             // tallies and not with the number of messages.
@@ -127,7 +127,7 @@ public static class SourceAnalyzer
                 var msgEnc = Hl7EncodingCharacters.FromLines(lines);
 
                 // Track which segment-presence fields were already counted for this message.
-                var observedMshZeroFields = new HashSet<string>();
+                var countedPresencePaths = new HashSet<string>();
                 // Segment/field pairs whose components were already collected for this message.
                 var collectedSegmentFields = new HashSet<(string, int)>();
 
@@ -147,11 +147,11 @@ public static class SourceAnalyzer
             // The path is added to the set before the segment test, so a spec path that is listed
             // twice is tested, and counted, at most once per message even when the segment is
             // absent.
-            if (observedMshZeroFields.Add(spec.FieldPath) && lines.Any(l => l.StartsWith(prefix, StringComparison.Ordinal)))
+            if (countedPresencePaths.Add(spec.FieldPath) && lines.Any(l => l.StartsWith(prefix, StringComparison.Ordinal)))
             {
                 // Only the presence marker is counted for these entries; no values, separators or
                 // repetitions are collected.
-                var presenceCounts = repetitionCountsByPath[spec.FieldPath];
+                var presenceCounts = valueCountsByPath[spec.FieldPath];
                 presenceCounts[PresentValue] = presenceCounts.GetValueOrDefault(PresentValue) + 1;
             }
                         continue;
@@ -163,10 +163,10 @@ public static class SourceAnalyzer
 
                     // True only for MSH-9 taken as a whole (component index 0), the case whose
                     // component separator is rewritten below.
-                    var isMshFieldOne = spec.Segment == "MSH" && spec.FieldIndex == 9 && spec.ComponentIndex == 0;
+                    var isWholeMessageTypeField = spec.Segment == "MSH" && spec.FieldIndex == 9 && spec.ComponentIndex == 0;
                     // The cap below is checked against the number of distinct values already in
                     // this dictionary, across all messages.
-                    var repCountsForPath = repetitionCountsByPath[spec.FieldPath];
+                    var valueCountsForPath = valueCountsByPath[spec.FieldPath];
                     // Set once any non-blank value is seen in this message; the fallback
                     // extraction further down runs only when it stays false.
                     var messageHasFieldValue = false;
@@ -175,11 +175,11 @@ public static class SourceAnalyzer
                     {
                         // At the cap the loop stops, so even values already in the dictionary are
                         // no longer counted for this field in this or later messages.
-                        if (repCountsForPath.Count >= MaxUniqueValuesPerField)
+                        if (valueCountsForPath.Count >= MaxUniqueValuesPerField)
                             break;
 
                         // The whole message type field is normalised to '^' as component separator.
-                        var normalizedVal = isMshFieldOne && rawVal != null && msgEnc.ComponentSeparator != '^'
+                        var normalizedVal = isWholeMessageTypeField && rawVal != null && msgEnc.ComponentSeparator != '^'
                             ? rawVal.Replace(msgEnc.ComponentSeparator, '^')
                             : rawVal;
                         // Non-blank values are trimmed, so values that differ only in outer spaces
@@ -190,8 +190,8 @@ public static class SourceAnalyzer
                             : normalizedVal.Trim();
                         // TryGetValue leaves the count at 0 when the value is new, so the line
                         // below stores 1 for a first sighting and adds one after that.
-                        var isNewRepEntry = !repCountsForPath.TryGetValue(trimmed, out var existingRepContext);
-                        repCountsForPath[trimmed] = existingRepContext + 1;
+                        var isNewValue = !valueCountsForPath.TryGetValue(trimmed, out var previousCount);
+                        valueCountsForPath[trimmed] = previousCount + 1;
                         // Blank occurrences are counted but do not mark the field as present and
                         // record no separator.
                         if (!string.Equals(trimmed, SourceAnalyzer.EmptyValue, StringComparison.Ordinal))
@@ -199,20 +199,20 @@ public static class SourceAnalyzer
                             messageHasFieldValue = true;
                             // MSH-9 as a whole is recorded with '^' because its value was
                             // rewritten to '^' above; other fields record the message's own
-                            // component separator. The isNewRepEntry flag lets the tracker keep a
+                            // component separator. The isNewValue flag lets the tracker keep a
                             // value's own separator only the first time the value is seen.
-                            componentSeparatorTally.Record(spec.FieldPath, trimmed,
-                                isMshFieldOne ? '^' : msgEnc.ComponentSeparator, isNewRepEntry);
+                            specPathSeparatorTally.Record(spec.FieldPath, trimmed,
+                                isWholeMessageTypeField ? '^' : msgEnc.ComponentSeparator, isNewValue);
                         }
                     }
 
                     // Observed repeating marker: remember paths where some instance of the
                     // field contained the repetition separator.
-                    var skipComponentNormalization = spec.Segment == "MSH" && (spec.FieldIndex == 1 || spec.FieldIndex == 2);
+                    var isEncodingCharactersField = spec.Segment == "MSH" && (spec.FieldIndex == 1 || spec.FieldIndex == 2);
                     // MSH-1 and MSH-2 are left out because those fields hold the encoding
                     // characters themselves. Once a path is known to repeat, later messages no
                     // longer scan it.
-                    if (spec.FieldIndex > 0 && !skipComponentNormalization && !observedRepeatingPaths.Contains(spec.FieldPath))
+                    if (spec.FieldIndex > 0 && !isEncodingCharactersField && !observedRepeatingPaths.Contains(spec.FieldPath))
                     {
                         var prefix = spec.Segment + msgEnc.FieldSeparator;
                         foreach (var raw in lines)
@@ -238,13 +238,13 @@ public static class SourceAnalyzer
                         // collectedSegmentFields, several spec components of the same field
                         // trigger the component collection only once per message, so those values
                         // are not counted twice.
-                        if (SourceAnalyzer.IsDataTypeField(spec))
+                        if (SourceAnalyzer.IsIdentifierOrPractitionerField(spec))
                         {
                             // Type codes are counted on every spec entry of the field, so a field
                             // listed under several components adds its codes once for each entry.
-                            SourceAnalyzer.CollectSpecFieldValues(lines, spec, repetitionCountsByRep, msgEnc);
+                            SourceAnalyzer.CollectRepetitionTypeCodes(lines, spec, typeCodeCountsByPath, msgEnc);
                             if (collectedSegmentFields.Add((spec.Segment, spec.FieldIndex)))
-                                SourceAnalyzer.CollectSegmentValues(lines, spec.Segment, spec.FieldIndex, idTypeSeparatorsByPath, msgEnc, idTypeSeparatorTally);
+                                SourceAnalyzer.CollectComponentValues(lines, spec.Segment, spec.FieldIndex, componentValueCountsByPath, msgEnc, componentPathSeparatorTally);
                         }
                         else if (IsXccField(spec))
                         {
@@ -254,7 +254,7 @@ public static class SourceAnalyzer
                                 // The repetition check also sees a repetition found earlier in
                                 // this same message, because observedRepeatingPaths was updated
                                 // just above.
-                                SourceAnalyzer.CollectSpecFieldValues(lines, spec, repetitionCountsByRep, msgEnc);
+                                SourceAnalyzer.CollectRepetitionTypeCodes(lines, spec, typeCodeCountsByPath, msgEnc);
                             }
                         }
                     }
@@ -271,21 +271,21 @@ public static class SourceAnalyzer
             {
                 // Counted once per message in which the fallback found a non-blank value, however
                 // many values it found.
-                occurrenceCountsByPath[spec.FieldPath] = occurrenceCountsByPath.GetValueOrDefault(spec.FieldPath, 0) + 1;
+                fallbackMessageCountsByPath[spec.FieldPath] = fallbackMessageCountsByPath.GetValueOrDefault(spec.FieldPath, 0) + 1;
                 foreach (var raw in fb)
                 {
                     if (string.IsNullOrWhiteSpace(raw)) continue;
-                    var discPath = spec.FieldPath + ".9";
-                    if (!repetitionCountsByPath.ContainsKey(discPath))
-                        repetitionCountsByPath[discPath] = new(StringComparer.OrdinalIgnoreCase);
-                    var repCounts = repetitionCountsByPath[discPath];
+                    var fallbackPath = spec.FieldPath + ".9";
+                    if (!valueCountsByPath.ContainsKey(fallbackPath))
+                        valueCountsByPath[fallbackPath] = new(StringComparer.OrdinalIgnoreCase);
+                    var valueCounts = valueCountsByPath[fallbackPath];
                     // Here the cap skips only the current value and the loop goes on, whereas the
                     // main value loop stops at the cap.
-                    if (repCounts.Count >= MaxUniqueValuesPerField) continue;
+                    if (valueCounts.Count >= MaxUniqueValuesPerField) continue;
                     var val = raw.Trim();
-                    var isNew = !repCounts.TryGetValue(val, out var prev);
-                    repCounts[val] = prev + 1;
-                    componentSeparatorTally.Record(discPath, val, msgEnc.ComponentSeparator, isNew);
+                    var isNew = !valueCounts.TryGetValue(val, out var prev);
+                    valueCounts[val] = prev + 1;
+                    specPathSeparatorTally.Record(fallbackPath, val, msgEnc.ComponentSeparator, isNew);
                 }
             }
                     }
@@ -304,9 +304,9 @@ public static class SourceAnalyzer
             // Every spec path appears here, including paths that never got a value. Blank and
             // presence markers are written with a null separator because no separator was recorded
             // for them.
-            foreach (var (fieldPath, repCounts) in repetitionCountsByPath)
+            foreach (var (fieldPath, valueCounts) in valueCountsByPath)
             {
-                foreach (var (val, count) in repCounts)
+                foreach (var (val, count) in valueCounts)
                 {
                     var isEmpty = val == SourceAnalyzer.EmptyValue || val == SourceAnalyzer.PresentValue;
                     result.Add(new SourceUniqueValue
@@ -316,17 +316,17 @@ public static class SourceAnalyzer
                         FieldPath = fieldPath,
                         Value = val,
                         OccurrenceCount = count,
-                        ComponentSeparator = isEmpty ? null : componentSeparatorTally.GetSeparator(fieldPath, val)
+                        ComponentSeparator = isEmpty ? null : specPathSeparatorTally.GetSeparator(fieldPath, val)
                     });
                 }
             }
 
             // Store repetition type code counts as NN:N strings
-            foreach (var (fieldPath, repCounts) in repetitionCountsByRep)
+            foreach (var (fieldPath, typeCodeCounts) in typeCodeCountsByPath)
             {
                 // Codes are joined most frequent first as code:count pairs, for example MR seen 12
                 // times and SS seen 3 times give "MR:12,SS:3".
-                var repString = string.Join(",", repCounts
+                var repString = string.Join(",", typeCodeCounts
                     .OrderByDescending(kvp => kvp.Value)
                     .Select(kvp => $"{kvp.Key}:{kvp.Value}"));
                 // A single row per field carries the whole tally in its value, so its occurrence
@@ -342,7 +342,7 @@ public static class SourceAnalyzer
             }
 
             // Store the number of messages in which the fallback component supplied values.
-            foreach (var (fieldPath, count) in occurrenceCountsByPath)
+            foreach (var (fieldPath, count) in fallbackMessageCountsByPath)
             {
                 // CompareSpecVsSource checks for this row's path to learn that a field's values
                 // came only from the fallback ".9" rows.
@@ -357,7 +357,7 @@ public static class SourceAnalyzer
             }
 
             // Store per-path separator observations as a synthetic ".sep" row.
-            foreach (var (fieldPath, separatorChar) in componentSeparatorTally.ByPath)
+            foreach (var (fieldPath, separatorChar) in specPathSeparatorTally.ByPath)
             {
                 // The value holds every separator seen for the path, in first-seen order, so its
                 // first character is the tracker's default for that path.
@@ -388,13 +388,13 @@ public static class SourceAnalyzer
 
             // Store component values collected per segment field that are not spec paths themselves,
             // together with their separator tally.
-            var repPathsSet = new HashSet<string>(specFields.Select(f => f.FieldPath), StringComparer.OrdinalIgnoreCase);
+            var specPaths = new HashSet<string>(specFields.Select(f => f.FieldPath), StringComparer.OrdinalIgnoreCase);
             // Component paths that are also spec paths are skipped, because the spec's own
             // extraction has already written rows for them.
-            foreach (var (componentPath, valueCounts) in idTypeSeparatorsByPath)
+            foreach (var (componentPath, valueCounts) in componentValueCountsByPath)
             {
                 // Check if this is already a field we've stored
-                if (repPathsSet.Contains(componentPath)) continue; // Already stored
+                if (specPaths.Contains(componentPath)) continue; // Already stored
                 
                 foreach (var (componentValue, count) in valueCounts)
                 {
@@ -405,20 +405,20 @@ public static class SourceAnalyzer
                         FieldPath = componentPath,
                         Value = componentValue,
                         OccurrenceCount = count,
-                        ComponentSeparator = idTypeSeparatorTally.GetSeparator(componentPath, componentValue)
+                        ComponentSeparator = componentPathSeparatorTally.GetSeparator(componentPath, componentValue)
                     });
                 }
                 
                 // Each written component path also gets its own ".sep" row from the component
                 // tracker, when a separator was recorded for it.
-                if (idTypeSeparatorTally.ByPath.TryGetValue(componentPath, out var idTypeSeps))
+                if (componentPathSeparatorTally.ByPath.TryGetValue(componentPath, out var componentPathSeparators))
                 {
                     result.Add(new SourceUniqueValue
                     {
                         PlanId = planId,
                         EventTypeId = eventTypeId,
                         FieldPath = componentPath + ".sep",
-                        Value = idTypeSeps,
+                        Value = componentPathSeparators,
                         OccurrenceCount = 1
                     });
                 }
@@ -501,7 +501,7 @@ public static class SourceAnalyzer
 
         // Identifier and practitioner fields, keyed by segment and field, with the path of their type code component.
         var discriminatorPaths = specFields
-            .Where(IsDataTypeField)
+            .Where(IsIdentifierOrPractitionerField)
             .GroupBy(f => (f.Segment, f.FieldIndex))
             .ToDictionary(
                 g => g.Key,
@@ -539,7 +539,7 @@ public static class SourceAnalyzer
             if (discriminatorPaths.ContainsKey((spec.Segment, spec.FieldIndex)))
                 result.IsRepeating = true;
 
-            var hasOccurrences = sourceByPath.ContainsKey(spec.FieldPath + StringTable.aKR());
+            var hasFallbackValues = sourceByPath.ContainsKey(spec.FieldPath + StringTable.aKR());
 
             // A path with no rows, or an empty group, counts as absent unless the fallback
             // component supplied values.
@@ -548,7 +548,7 @@ public static class SourceAnalyzer
                 // The scan writes the ".9" rows in the same step that counts these occurrences, so
                 // the ".9" lookup below assumes that group exists whenever the occurrence row
                 // does.
-                if (hasOccurrences)
+                if (hasFallbackValues)
                 {
                     // Values were only found in the fallback component.
                     var alternativeValues = sourceByPath[spec.FieldPath + ".9"]
@@ -993,7 +993,7 @@ public static class SourceAnalyzer
     /// Counts every non-blank component value of a segment field under "segment-field.component" paths
     /// and records the component separator for each value.
     /// </summary>
-    internal static void CollectSegmentValues(
+    internal static void CollectComponentValues(
         string[] lines,
         string segmentName,
         int fieldIndex,
@@ -1051,7 +1051,7 @@ public static class SourceAnalyzer
     /// <summary>
     /// Counts the type code carried by each repetition of a field that repeats or has components.
     /// </summary>
-    internal static void CollectSpecFieldValues(string[] lines, SpecField spec, Dictionary<string, Dictionary<string, int>> countsByPath, Hl7EncodingCharacters enc)
+    internal static void CollectRepetitionTypeCodes(string[] lines, SpecField spec, Dictionary<string, Dictionary<string, int>> countsByPath, Hl7EncodingCharacters enc)
     {
         // When a field matches both tests, the use and equipment rule wins, because the
         // practitioner test runs only when the first one fails.
@@ -1136,7 +1136,7 @@ public static class SourceAnalyzer
     /// <summary>
     /// Check if a spec field is an identifier or a practitioner field.
     /// </summary>
-    private static bool IsDataTypeField(SpecField spec)
+    private static bool IsIdentifierOrPractitionerField(SpecField spec)
     {
         // These are the fields that get type code and component collection in the scan and
         // discriminator handling in the comparison.
