@@ -2,7 +2,7 @@
  * Sends healthcare interface specification text to an AI proxy over one shared HttpClient and
  * turns the replies into field, event type and example message objects. Extraction takes one of
  * three routes: one request per detected section with that section's event type forced into the
- * prompt, one request for text of up to MaxTokens characters, or overlapping chunks from
+ * prompt, one request for text of up to MaxSingleRequestChars characters, or overlapping chunks from
  * SplitIntoChunks. Every request goes through ExtractSectionAsync and ParseExtractionResponse, and
  * the pieces are then merged, deduplicated and renumbered. Parsing tolerates code fences,
  * surrounding chatter and cut-off replies by salvaging the longest parseable JSON prefix, and
@@ -54,10 +54,10 @@ namespace WelviRo
         /// </summary>
         private const int ExtractionMaxTokens = 64_000;
         // Character count above which a document is split into overlapping chunks.
-        private const int MaxTokens = 150_000;
+        private const int MaxSingleRequestChars = 150_000;
         /// <summary>
         /// Characters repeated between neighbouring chunks, so a definition cut at one chunk's end
-        /// appears whole at the next chunk's start. It must stay below half of MaxTokens, or
+        /// appears whole at the next chunk's start. It must stay below half of MaxSingleRequestChars, or
         /// SplitIntoChunks could fail to move forward between chunks.
         /// </summary>
         private const int ChunkOverlap = 5_000;
@@ -335,7 +335,7 @@ namespace WelviRo
                 return merged;
             }
 
-            if (documentText.Length <= MaxTokens)
+            if (documentText.Length <= MaxSingleRequestChars)
             {
                 progress?.Report(new SpecExtractionProgress(Resources2.UiStrings.BEH(), 0.1, null));
                 // A single request still goes through DeduplicateResult, because one reply can
@@ -347,7 +347,7 @@ namespace WelviRo
 
             // Longer text without detected sections is split into overlapping chunks;
             // SplitIntoChunks shows the sizes with worked numbers.
-            var chunks = SplitIntoChunks(documentText, MaxTokens, ChunkOverlap);
+            var chunks = SplitIntoChunks(documentText, MaxSingleRequestChars, ChunkOverlap);
             var chunkFields = new List<SpecField>();
             var chunkExamples = new List<SpecExampleMessage>();
             var chunkEvents = new List<PlanEventType>();
@@ -519,7 +519,7 @@ namespace WelviRo
                 return new SpecExtractionResult(new List<SpecField>(), new List<SpecExampleMessage>(), new List<PlanEventType>(), null);
 
             progress?.Report(new SpecExtractionProgress(Resources2.UiStrings.BEB(), 0.05, null));
-            if (documentText.Length <= MaxTokens)
+            if (documentText.Length <= MaxSingleRequestChars)
             {
                 progress?.Report(new SpecExtractionProgress(Resources2.UiStrings.BEH(), 0.1, null));
                 // Short text goes through DeduplicateResult, just as on the default route.
@@ -528,7 +528,7 @@ namespace WelviRo
                 return single;
             }
 
-            var chunks = SplitIntoChunks(documentText, MaxTokens, ChunkOverlap);
+            var chunks = SplitIntoChunks(documentText, MaxSingleRequestChars, ChunkOverlap);
             var chunkFields = new List<SpecField>();
             var chunkExamples = new List<SpecExampleMessage>();
             var chunkEvents = new List<PlanEventType>();
@@ -589,7 +589,7 @@ namespace WelviRo
         /// </summary>
         private Task<string> SendAiRequestAsync(string instructions, string userContent, string licenseKey, CancellationToken ct, int maxTokens = 0, string model = null)
         {
-            return SendAiRequestAsync(instructions, userContent, licenseKey, ct, maxTokens > 0 ? maxTokens : ExtractionMaxTokens, (IProgress<SpecExtractionProgress>)null, model);
+            return SendAiRequestAsync(instructions, userContent, licenseKey, ct, maxTokens > 0 ? maxTokens : ExtractionMaxTokens, null, model);
         }
 
         /// <summary>
@@ -703,9 +703,9 @@ namespace WelviRo
             int anchorStart = json.LastIndexOf(anchor, StringComparison.OrdinalIgnoreCase);
             // Returns null when the property never appears.
             if (anchorStart < 0) return null;
-            int valueKey = json.IndexOf(':', anchorStart + anchor.Length);
-            if (valueKey < 0) return null;
-            int valueQuoteStart = json.IndexOf('"', valueKey + 1);
+            int colonIndex = json.IndexOf(':', anchorStart + anchor.Length);
+            if (colonIndex < 0) return null;
+            int valueQuoteStart = json.IndexOf('"', colonIndex + 1);
             if (valueQuoteStart < 0) return null;
             int valueQuoteEnd = json.IndexOf('"', valueQuoteStart + 1);
             // If the last occurrence is cut off before its closing quote, the result is null, even
