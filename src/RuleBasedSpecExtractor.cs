@@ -36,7 +36,7 @@ public static class RuleBasedSpecExtractor
     /// Bare segment row: a segment token with no <c>-</c>/<c>.</c> path,
     /// followed by the segment name.
     /// </summary>
-    private static readonly Regex EssentialsBareRowRegex = new(
+    private static readonly Regex BareSegmentRowRegex = new(
         @"^\s*(?<seg>[A-Z][A-Z0-9]{2})\s*[—–-]?\s*(?<name>[A-Za-z][A-Za-z0-9/'’\-\.,&() \t]*)",
         RegexOptions.Compiled | RegexOptions.Multiline);
 
@@ -128,7 +128,7 @@ public static class RuleBasedSpecExtractor
             // A line such as "MSH Message Header" matches with seg MSH and name "Message Header".
             // A line "PID-3 …" does not match, because the name must start with a letter right
             // after the optional dash.
-            foreach (Match match in EssentialsBareRowRegex.Matches(text))
+            foreach (Match match in BareSegmentRowRegex.Matches(text))
             {
                 var seg = match.Groups["seg"].Value;
                 // A bare row is skipped if its segment already produced field rows in this section
