@@ -41,7 +41,7 @@ public sealed partial class InterfacePlannerRepository
     private static readonly JsonSerializerOptions jsonOptions = new();
 
     /// <summary>A parameter value: null becomes DBNull.</summary>
-    private static object GetValue(object? value) => value ?? DBNull.Value;
+    private static object ToDbValue(object? value) => value ?? DBNull.Value;
 
     /// <summary>Reads a stored optionality label back; anything unknown is Optional.</summary>
     private static FieldOptionality ParseFieldOptionality(string? label) =>

@@ -189,7 +189,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             ON CONFLICT(Id) DO UPDATE SET Name=excluded.Name, Description=excluded.Description, UpdatedAt=excluded.UpdatedAt, Status=excluded.Status";
         cmd.Parameters.AddWithValue("@Id", plan.Id);
         cmd.Parameters.AddWithValue("@Name", plan.Name);
-        cmd.Parameters.AddWithValue("@Description", InterfacePlannerRepository.GetValue(plan.Description));
+        cmd.Parameters.AddWithValue("@Description", InterfacePlannerRepository.ToDbValue(plan.Description));
         // The "O" round-trip format is fixed-width text. That is what lets LoadAllPlansAsync sort
         // UpdatedAt as a string, as long as the stored values share the same Kind or offset
         // suffix.
@@ -287,9 +287,9 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         cmd.Parameters.AddWithValue("@Id", eventType.Id);
         cmd.Parameters.AddWithValue("@PlanId", eventType.PlanId);
         cmd.Parameters.AddWithValue("@EventCode", eventType.EventCode);
-        cmd.Parameters.AddWithValue("@TriggerEvent", InterfacePlannerRepository.GetValue(eventType.TriggerEvent));
+        cmd.Parameters.AddWithValue("@TriggerEvent", InterfacePlannerRepository.ToDbValue(eventType.TriggerEvent));
         cmd.Parameters.AddWithValue("@Direction", eventType.Direction.ToString());
-        cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.GetValue(eventType.Notes));
+        cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.ToDbValue(eventType.Notes));
         cmd.Parameters.AddWithValue("@Inbound", eventType.InboundConnectionName ?? "");
         cmd.Parameters.AddWithValue("@Outbound", eventType.OutboundConnectionName ?? "");
         cmd.Parameters.AddWithValue("@InterfaceName", eventType.InterfaceName ?? "");
@@ -360,16 +360,16 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             ON CONFLICT(Id) DO UPDATE SET VendorName=excluded.VendorName, VendorVersion=excluded.VendorVersion, VendorConformanceProfile=excluded.VendorConformanceProfile, VendorSection=excluded.VendorSection, VendorTableSection=excluded.VendorTableSection, RawMarkdown=excluded.RawMarkdown, ParseWarnings=excluded.ParseWarnings, DocumentName=excluded.DocumentName, IsPrimarySpec=excluded.IsPrimarySpec";
         cmd.Parameters.AddWithValue("@Id", doc.Id);
         cmd.Parameters.AddWithValue("@PlanId", doc.PlanId);
-        cmd.Parameters.AddWithValue("@VendorName", InterfacePlannerRepository.GetValue(doc.VendorName));
-        cmd.Parameters.AddWithValue("@VendorVersion", InterfacePlannerRepository.GetValue(doc.VendorVersion));
-        cmd.Parameters.AddWithValue("@VendorConformanceProfile", InterfacePlannerRepository.GetValue(doc.VendorConformanceProfile));
-        cmd.Parameters.AddWithValue("@VendorSection", InterfacePlannerRepository.GetValue(doc.VendorSection));
-        cmd.Parameters.AddWithValue("@VendorTableSection", InterfacePlannerRepository.GetValue(doc.VendorTableSection));
+        cmd.Parameters.AddWithValue("@VendorName", InterfacePlannerRepository.ToDbValue(doc.VendorName));
+        cmd.Parameters.AddWithValue("@VendorVersion", InterfacePlannerRepository.ToDbValue(doc.VendorVersion));
+        cmd.Parameters.AddWithValue("@VendorConformanceProfile", InterfacePlannerRepository.ToDbValue(doc.VendorConformanceProfile));
+        cmd.Parameters.AddWithValue("@VendorSection", InterfacePlannerRepository.ToDbValue(doc.VendorSection));
+        cmd.Parameters.AddWithValue("@VendorTableSection", InterfacePlannerRepository.ToDbValue(doc.VendorTableSection));
         cmd.Parameters.AddWithValue("@RawMarkdown", doc.RawMarkdown);
         // Warnings are stored as one newline-joined string. Any warning that itself contains a
         // newline will come back as several entries, since the loaders split on '\n'.
-        cmd.Parameters.AddWithValue("@ParseWarnings", InterfacePlannerRepository.GetValue(string.Join("\n", doc.ParseWarnings)));
-        cmd.Parameters.AddWithValue("@DocumentName", InterfacePlannerRepository.GetValue(doc.DocumentName));
+        cmd.Parameters.AddWithValue("@ParseWarnings", InterfacePlannerRepository.ToDbValue(string.Join("\n", doc.ParseWarnings)));
+        cmd.Parameters.AddWithValue("@DocumentName", InterfacePlannerRepository.ToDbValue(doc.DocumentName));
         cmd.Parameters.AddWithValue("@IsPrimarySpec", doc.IsPrimarySpec ? 1 : 0);
         cmd.Parameters.AddWithValue("@UploadedAt", doc.UploadedAt.ToString("O"));
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
@@ -531,7 +531,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             cmd.Parameters.Clear();
             cmd.Parameters.AddWithValue("@Id", message.Id);
             cmd.Parameters.AddWithValue("@PlanId", message.PlanId);
-            cmd.Parameters.AddWithValue("@SpecDocumentId", InterfacePlannerRepository.GetValue(message.SpecDocumentId));
+            cmd.Parameters.AddWithValue("@SpecDocumentId", InterfacePlannerRepository.ToDbValue(message.SpecDocumentId));
             cmd.Parameters.AddWithValue("@EventType", message.EventType);
             cmd.Parameters.AddWithValue("@Category", message.Category.ToString());
             cmd.Parameters.AddWithValue("@MessageText", message.MessageText);
@@ -659,34 +659,34 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             var specDocForWhere = field.SpecDocumentId ?? "";
             // The prefix "INTERFACE:<SEG>." becomes a LIKE pattern with a trailing %, so it
             // matches any stored tagged path for that segment. SQLite LIKE ignores ASCII case.
-            var fpTagToDelete = "INTERFACE:" + segmentForWhere + ".";
+            var taggedPathPrefix = "INTERFACE:" + segmentForWhere + ".";
             // A new delete command per field, enlisted in the same transaction, so the deletes and
             // inserts commit or roll back together.
-            var delBatch = connection.CreateCommand();
-            delBatch.Transaction = tx;
+            var deleteTaggedCmd = connection.CreateCommand();
+            deleteTaggedCmd.Transaction = tx;
             // The two branches differ only in how SpecDocumentId is matched. A non-blank id is
             // compared for equality; a blank one matches only rows whose SpecDocumentId IS NULL.
             if (!string.IsNullOrWhiteSpace(field.SpecDocumentId))
             {
-                delBatch.CommandText = "DELETE FROM plan_spec_fields WHERE PlanId=@PlanId AND EventTypeId=@ETid AND SpecDocumentId=@SpecDoc AND IFNULL(UserEdited,0)=0 AND SortOrder=@SortOrder AND IFNULL(Segment,'')=@Segment AND IFNULL(FieldIndex,0)=@FieldIdx AND IFNULL(ComponentIndex,0)=@CompIdx AND IFNULL(SubComponentIndex,0)=@SubIdx AND FieldPath LIKE @FPTag";
+                deleteTaggedCmd.CommandText = "DELETE FROM plan_spec_fields WHERE PlanId=@PlanId AND EventTypeId=@ETid AND SpecDocumentId=@SpecDoc AND IFNULL(UserEdited,0)=0 AND SortOrder=@SortOrder AND IFNULL(Segment,'')=@Segment AND IFNULL(FieldIndex,0)=@FieldIdx AND IFNULL(ComponentIndex,0)=@CompIdx AND IFNULL(SubComponentIndex,0)=@SubIdx AND FieldPath LIKE @FPTag";
             }
             else
             {
-                delBatch.CommandText = "DELETE FROM plan_spec_fields WHERE PlanId=@PlanId AND EventTypeId=@ETid AND SpecDocumentId IS NULL AND IFNULL(UserEdited,0)=0 AND SortOrder=@SortOrder AND IFNULL(Segment,'')=@Segment AND IFNULL(FieldIndex,0)=@FieldIdx AND IFNULL(ComponentIndex,0)=@CompIdx AND IFNULL(SubComponentIndex,0)=@SubIdx AND FieldPath LIKE @FPTag";
+                deleteTaggedCmd.CommandText = "DELETE FROM plan_spec_fields WHERE PlanId=@PlanId AND EventTypeId=@ETid AND SpecDocumentId IS NULL AND IFNULL(UserEdited,0)=0 AND SortOrder=@SortOrder AND IFNULL(Segment,'')=@Segment AND IFNULL(FieldIndex,0)=@FieldIdx AND IFNULL(ComponentIndex,0)=@CompIdx AND IFNULL(SubComponentIndex,0)=@SubIdx AND FieldPath LIKE @FPTag";
             }
 
-            delBatch.Parameters.AddWithValue("@PlanId", field.PlanId);
-            delBatch.Parameters.AddWithValue("@ETid", eventTypeForWhere);
-            delBatch.Parameters.AddWithValue("@SpecDoc", specDocForWhere);
-            delBatch.Parameters.AddWithValue("@SortOrder", field.SortOrder);
-            delBatch.Parameters.AddWithValue("@Segment", segmentForWhere);
-            delBatch.Parameters.AddWithValue("@FieldIdx", fieldIndexValue);
-            delBatch.Parameters.AddWithValue("@CompIdx", componentIndexValue);
-            delBatch.Parameters.AddWithValue("@SubIdx", subComponentIndexValue);
-            delBatch.Parameters.AddWithValue("@FPTag", fpTagToDelete + "%");
+            deleteTaggedCmd.Parameters.AddWithValue("@PlanId", field.PlanId);
+            deleteTaggedCmd.Parameters.AddWithValue("@ETid", eventTypeForWhere);
+            deleteTaggedCmd.Parameters.AddWithValue("@SpecDoc", specDocForWhere);
+            deleteTaggedCmd.Parameters.AddWithValue("@SortOrder", field.SortOrder);
+            deleteTaggedCmd.Parameters.AddWithValue("@Segment", segmentForWhere);
+            deleteTaggedCmd.Parameters.AddWithValue("@FieldIdx", fieldIndexValue);
+            deleteTaggedCmd.Parameters.AddWithValue("@CompIdx", componentIndexValue);
+            deleteTaggedCmd.Parameters.AddWithValue("@SubIdx", subComponentIndexValue);
+            deleteTaggedCmd.Parameters.AddWithValue("@FPTag", taggedPathPrefix + "%");
             // The delete runs before the upsert. Rows marked UserEdited are excluded by the
             // IFNULL(UserEdited,0)=0 condition, so user changes are never removed here.
-            await delBatch.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            await deleteTaggedCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
 
             cmd.Parameters.AddWithValue("@Id", field.Id);
             cmd.Parameters.AddWithValue("@PlanId", field.PlanId);
@@ -699,15 +699,15 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             cmd.Parameters.AddWithValue("@ComponentIndex", componentIndexValue);
             cmd.Parameters.AddWithValue("@SubComponentIndex", subComponentIndexValue);
             cmd.Parameters.AddWithValue("@FieldPath", fieldPathValue);
-            cmd.Parameters.AddWithValue("@FieldName", InterfacePlannerRepository.GetValue(field.FieldName));
-            cmd.Parameters.AddWithValue("@DataType", InterfacePlannerRepository.GetValue(field.DataType));
-            cmd.Parameters.AddWithValue("@MaxLength", InterfacePlannerRepository.GetValue(field.MaxLength));
+            cmd.Parameters.AddWithValue("@FieldName", InterfacePlannerRepository.ToDbValue(field.FieldName));
+            cmd.Parameters.AddWithValue("@DataType", InterfacePlannerRepository.ToDbValue(field.DataType));
+            cmd.Parameters.AddWithValue("@MaxLength", InterfacePlannerRepository.ToDbValue(field.MaxLength));
             cmd.Parameters.AddWithValue("@Optionality", InterfacePlannerRepository.GetOptionalityLabel(field.Optionality));
             cmd.Parameters.AddWithValue("@IsRepeating", field.IsRepeating ? 1 : 0);
             // List columns are stored as JSON arrays, or as an empty string when the list is null.
             cmd.Parameters.AddWithValue("@AcceptableValues", field.AcceptableValues != null ? JsonSerializer.Serialize(field.AcceptableValues) : "");
-            cmd.Parameters.AddWithValue("@ValueTable", InterfacePlannerRepository.GetValue(field.ValueTable));
-            cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.GetValue(field.Notes));
+            cmd.Parameters.AddWithValue("@ValueTable", InterfacePlannerRepository.ToDbValue(field.ValueTable));
+            cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.ToDbValue(field.Notes));
             cmd.Parameters.AddWithValue("@UserEdited", field.UserEdited ? 1 : 0);
             cmd.Parameters.AddWithValue("@SortOrder", field.SortOrder);
             cmd.Parameters.AddWithValue("@MessageTypes", field.MessageTypes != null ? JsonSerializer.Serialize(field.MessageTypes) : "");
@@ -845,11 +845,11 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             ON CONFLICT(Id) DO UPDATE SET EventTypeId=excluded.EventTypeId, Filename=excluded.Filename, OriginalPath=excluded.OriginalPath, FileType=excluded.FileType, Content=excluded.Content, SortOrder=excluded.SortOrder, MessageCount=excluded.MessageCount";
         cmd.Parameters.AddWithValue("@Id", file.Id);
         cmd.Parameters.AddWithValue("@PlanId", file.PlanId);
-        cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.GetValue(file.EventTypeId));
+        cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.ToDbValue(file.EventTypeId));
         cmd.Parameters.AddWithValue("@Filename", file.Filename);
         cmd.Parameters.AddWithValue("@OriginalPath", file.OriginalPath);
         cmd.Parameters.AddWithValue("@FileType", file.FileType.ToString());
-        cmd.Parameters.AddWithValue("@Content", InterfacePlannerRepository.GetValue(file.Content));
+        cmd.Parameters.AddWithValue("@Content", InterfacePlannerRepository.ToDbValue(file.Content));
         cmd.Parameters.AddWithValue("@SortOrder", file.SortOrder);
         cmd.Parameters.AddWithValue("@MessageCount", file.MessageCount);
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
@@ -933,9 +933,9 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             cmd.Parameters.Clear();
             cmd.Parameters.AddWithValue("@Id", value.Id);
             cmd.Parameters.AddWithValue("@PlanId", value.PlanId);
-            cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.GetValue(value.EventTypeId));
+            cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.ToDbValue(value.EventTypeId));
             cmd.Parameters.AddWithValue("@Direction", value.Direction.ToString());
-            cmd.Parameters.AddWithValue("@SourceFileId", InterfacePlannerRepository.GetValue(value.SourceFileId));
+            cmd.Parameters.AddWithValue("@SourceFileId", InterfacePlannerRepository.ToDbValue(value.SourceFileId));
             cmd.Parameters.AddWithValue("@SourceFileName", value.SourceFileName);
             cmd.Parameters.AddWithValue("@SegmentId", value.SegmentId);
             // Null position numbers are written as 0. LoadUniqueValuesAsync turns 0 back into
@@ -1079,17 +1079,17 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             cmd.Parameters.Clear();
             cmd.Parameters.AddWithValue("@Id", result.Id);
             cmd.Parameters.AddWithValue("@PlanId", result.PlanId);
-            cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.GetValue(result.EventTypeId));
+            cmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.ToDbValue(result.EventTypeId));
             cmd.Parameters.AddWithValue("@AnalyzerName", result.AnalyzerName);
             cmd.Parameters.AddWithValue("@FieldPath", result.FieldPath);
             cmd.Parameters.AddWithValue("@Segment", result.Segment);
-            cmd.Parameters.AddWithValue("@DataType", InterfacePlannerRepository.GetValue(result.DataType));
+            cmd.Parameters.AddWithValue("@DataType", InterfacePlannerRepository.ToDbValue(result.DataType));
             cmd.Parameters.AddWithValue("@Optionality", InterfacePlannerRepository.GetOptionalityLabel(result.Optionality));
             cmd.Parameters.AddWithValue("@IsRepeating", result.IsRepeating ? 1 : 0);
             cmd.Parameters.AddWithValue("@ValueCount", result.ValueCount);
             cmd.Parameters.AddWithValue("@SortOrder", result.SortOrder);
-            cmd.Parameters.AddWithValue("@AnalyzerVersion", InterfacePlannerRepository.GetValue(result.AnalyzerVersion));
-            cmd.Parameters.AddWithValue("@DetailsJson", InterfacePlannerRepository.GetValue(result.DetailsJson));
+            cmd.Parameters.AddWithValue("@AnalyzerVersion", InterfacePlannerRepository.ToDbValue(result.AnalyzerVersion));
+            cmd.Parameters.AddWithValue("@DetailsJson", InterfacePlannerRepository.ToDbValue(result.DetailsJson));
             await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
 
@@ -1190,17 +1190,17 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 insertCmd.Parameters.Clear();
                 insertCmd.Parameters.AddWithValue("@Id", r.Id);
                 insertCmd.Parameters.AddWithValue("@PlanId", r.PlanId);
-                insertCmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.GetValue(r.EventTypeId));
+                insertCmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.ToDbValue(r.EventTypeId));
                 insertCmd.Parameters.AddWithValue("@AnalyzerName", r.AnalyzerName);
                 insertCmd.Parameters.AddWithValue("@FieldPath", r.FieldPath);
                 insertCmd.Parameters.AddWithValue("@Segment", r.Segment);
-                insertCmd.Parameters.AddWithValue("@DataType", InterfacePlannerRepository.GetValue(r.DataType));
+                insertCmd.Parameters.AddWithValue("@DataType", InterfacePlannerRepository.ToDbValue(r.DataType));
                 insertCmd.Parameters.AddWithValue("@Optionality", InterfacePlannerRepository.GetOptionalityLabel(r.Optionality));
                 insertCmd.Parameters.AddWithValue("@IsRepeating", r.IsRepeating ? 1 : 0);
                 insertCmd.Parameters.AddWithValue("@ValueCount", r.ValueCount);
                 insertCmd.Parameters.AddWithValue("@SortOrder", r.SortOrder);
-                insertCmd.Parameters.AddWithValue("@AnalyzerVersion", InterfacePlannerRepository.GetValue(r.AnalyzerVersion));
-                insertCmd.Parameters.AddWithValue("@DetailsJson", InterfacePlannerRepository.GetValue(r.DetailsJson));
+                insertCmd.Parameters.AddWithValue("@AnalyzerVersion", InterfacePlannerRepository.ToDbValue(r.AnalyzerVersion));
+                insertCmd.Parameters.AddWithValue("@DetailsJson", InterfacePlannerRepository.ToDbValue(r.DetailsJson));
                 await insertCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
         }
@@ -1245,9 +1245,9 @@ public sealed partial class InterfacePlannerRepository : IDisposable
                 insertCmd.Parameters.Clear();
                 insertCmd.Parameters.AddWithValue("@Id", v.Id);
                 insertCmd.Parameters.AddWithValue("@PlanId", v.PlanId);
-                insertCmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.GetValue(v.EventTypeId));
+                insertCmd.Parameters.AddWithValue("@EventTypeId", InterfacePlannerRepository.ToDbValue(v.EventTypeId));
                 insertCmd.Parameters.AddWithValue("@Direction", v.Direction.ToString());
-                insertCmd.Parameters.AddWithValue("@SourceFileId", InterfacePlannerRepository.GetValue(v.SourceFileId));
+                insertCmd.Parameters.AddWithValue("@SourceFileId", InterfacePlannerRepository.ToDbValue(v.SourceFileId));
                 insertCmd.Parameters.AddWithValue("@SourceFileName", v.SourceFileName);
                 insertCmd.Parameters.AddWithValue("@SegmentId", v.SegmentId);
                 insertCmd.Parameters.AddWithValue("@FieldNumber", v.FieldNumber ?? 0);
@@ -1300,7 +1300,7 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         var cmd = connection.CreateCommand();
         cmd.CommandText = "UPDATE plan_analysis_results SET IdTypeCodes = @IdTypeCodes WHERE Id = @Id";
         cmd.Parameters.AddWithValue("@Id", result.Id);
-        cmd.Parameters.AddWithValue("@IdTypeCodes", InterfacePlannerRepository.GetValue(result.IdTypeCodes));
+        cmd.Parameters.AddWithValue("@IdTypeCodes", InterfacePlannerRepository.ToDbValue(result.IdTypeCodes));
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
@@ -1314,15 +1314,15 @@ public sealed partial class InterfacePlannerRepository : IDisposable
         var connection = OpenConnection();
         var cmd = connection.CreateCommand();
         cmd.CommandText = @"UPDATE plan_analysis_results SET CustomLabel=@CustomLabel, Notes=@Notes, Classification=@Classification, CheckOutValue=@CheckOutValue, Disposition=@Disposition, AiSuggestedMeaning=@AiSuggestedMeaning, AiTransformRule=@AiTransformRule, AiConfidence=@AiConfidence, AiPlanningNotes=@AiPlanningNotes, UserOverrode=@UserOverrode WHERE Id=@Id";
-        cmd.Parameters.AddWithValue("@CustomLabel", InterfacePlannerRepository.GetValue(result.CustomLabel));
-        cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.GetValue(result.Notes));
-        cmd.Parameters.AddWithValue("@Classification", InterfacePlannerRepository.GetValue(result.Classification));
-        cmd.Parameters.AddWithValue("@CheckOutValue", InterfacePlannerRepository.GetValue(result.CheckOutValue));
-        cmd.Parameters.AddWithValue("@Disposition", InterfacePlannerRepository.GetValue(result.Disposition));
-        cmd.Parameters.AddWithValue("@AiSuggestedMeaning", InterfacePlannerRepository.GetValue(result.AiSuggestedMeaning));
-        cmd.Parameters.AddWithValue("@AiTransformRule", InterfacePlannerRepository.GetValue(result.AiTransformRule));
-        cmd.Parameters.AddWithValue("@AiConfidence", InterfacePlannerRepository.GetValue(result.AiConfidence));
-        cmd.Parameters.AddWithValue("@AiPlanningNotes", InterfacePlannerRepository.GetValue(result.AiPlanningNotes));
+        cmd.Parameters.AddWithValue("@CustomLabel", InterfacePlannerRepository.ToDbValue(result.CustomLabel));
+        cmd.Parameters.AddWithValue("@Notes", InterfacePlannerRepository.ToDbValue(result.Notes));
+        cmd.Parameters.AddWithValue("@Classification", InterfacePlannerRepository.ToDbValue(result.Classification));
+        cmd.Parameters.AddWithValue("@CheckOutValue", InterfacePlannerRepository.ToDbValue(result.CheckOutValue));
+        cmd.Parameters.AddWithValue("@Disposition", InterfacePlannerRepository.ToDbValue(result.Disposition));
+        cmd.Parameters.AddWithValue("@AiSuggestedMeaning", InterfacePlannerRepository.ToDbValue(result.AiSuggestedMeaning));
+        cmd.Parameters.AddWithValue("@AiTransformRule", InterfacePlannerRepository.ToDbValue(result.AiTransformRule));
+        cmd.Parameters.AddWithValue("@AiConfidence", InterfacePlannerRepository.ToDbValue(result.AiConfidence));
+        cmd.Parameters.AddWithValue("@AiPlanningNotes", InterfacePlannerRepository.ToDbValue(result.AiPlanningNotes));
         cmd.Parameters.AddWithValue("@UserOverrode", result.UserOverrode ? 1 : 0);
         cmd.Parameters.AddWithValue("@Id", result.Id);
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
