@@ -959,7 +959,7 @@ namespace WelviRo
                 // type hints carried by the fields.
                 if (events.Count == 0 && fields.Count > 0)
                 {
-                    var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var messageTypeHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     // fieldsJson is assigned at this point, because fields.Count > 0 means the
                     // fields property existed.
                     foreach (var rawField in fieldsJson.EnumerateArray())
@@ -970,7 +970,7 @@ namespace WelviRo
                                 foreach (var v in mt.EnumerateArray())
                                 {
                                     string s = v.GetString();
-                                    if (!string.IsNullOrEmpty(s)) seen.Add(s);
+                                    if (!string.IsNullOrEmpty(s)) messageTypeHints.Add(s);
                                 }
                         }
                     }
@@ -978,7 +978,7 @@ namespace WelviRo
                     // Hints ADT^A01, adt^a04 and ORU are upper-cased into class ADT with triggers
                     // A01 and A04, and class ORU with no triggers. Classes come out sorted by
                     // name.
-                    foreach (var group in seen.Select(s => s.ToUpperInvariant())
+                    foreach (var group in messageTypeHints.Select(s => s.ToUpperInvariant())
                                               .GroupBy(s => s.Contains('^') ? s.Split('^')[0] : s)
                                               .OrderBy(g => g.Key))
                     {
@@ -1247,11 +1247,11 @@ namespace WelviRo
         /// Exception that carries a message and a flag saying whether the failed call may be
         /// retried.
         /// </summary>
-        private sealed class RetryableServiceException : Exception
+        private sealed class ProxyRequestException : Exception
         {
             private readonly bool _retryable;
             public bool Retryable => _retryable;
-            public RetryableServiceException(string message, bool retryable) : base(message) { _retryable = retryable; }
+            public ProxyRequestException(string message, bool retryable) : base(message) { _retryable = retryable; }
         }
     }
 }
