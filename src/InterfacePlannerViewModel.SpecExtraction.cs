@@ -104,7 +104,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
             AppendAiLog(UiStrings.BjL());
             AppendAiLog(UiStrings.al());
             // When no plan is open, items are tagged with UiStrings.al() instead of a plan id.
-            string current = activePlan?.Id ?? UiStrings.al();
+            string planId = activePlan?.Id ?? UiStrings.al();
             if (result.DiscoveredEventTypes.Count > 0)
             {
                 AppendAiLog($"{UiStrings.Bjl()}{result.DiscoveredEventTypes.Count}{UiStrings.BjM()}{(result.DiscoveredEventTypes.Count == 1 ? UiStrings.iB() : UiStrings.Bjm())}{UiStrings.BjN()}");
@@ -114,7 +114,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                     // partway through stops the listing and jumps to the cancellation handler,
                     // leaving a partial list in EventTypes.
                     closure.CancelSignal.ThrowIfCancellationRequested();
-                    et.PlanId = current;
+                    et.PlanId = planId;
                     // OnSourceChanged is subscribed so later edits to each event type reach this
                     // view model.
                     et.PropertyChanged += OnSourceChanged;
@@ -140,7 +140,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
                 foreach (var f in ordered)
                 {
                     closure.CancelSignal.ThrowIfCancellationRequested();
-                    f.PlanId = current;
+                    f.PlanId = planId;
                     // Defaults are applied before the field is added, so the collection never
                     // shows a field without them.
                     ApplyFieldDefaults(f);
@@ -174,7 +174,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
 
             foreach (var ex in result.ExampleMessages)
             {
-                ex.PlanId = current;
+                ex.PlanId = planId;
                 ExtractedExamples.Add(ex);
             }
 
