@@ -249,7 +249,7 @@ public sealed partial class InterfacePlannerViewModel : INotifyPropertyChanged, 
         cancellationSource?.Dispose();
         // SiblingProvider is static and shared. It is cleared only when its Target is this
         // instance, so a registration made by another instance is left in place.
-        if (AnalysisResult.SiblingProvider?.Target == (object)this)
+        if (AnalysisResult.SiblingProvider?.Target == this)
             AnalysisResult.SiblingProvider = null;
         aiService.Dispose();
         planRepository.Dispose();
