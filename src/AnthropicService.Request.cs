@@ -31,12 +31,12 @@ namespace WelviRo
                 {
                     return await SendOnceAsync(bodyJson, licenseKey, ct);
                 }
-                catch (ProxyRequestException ex) when (ex.Retryable && attempt < MaxRetries)
+                catch (RetryableServiceException ex) when (ex.Retryable && attempt < MaxRetries)
                 {
                     progress?.Report(new SpecExtractionProgress(ex.Message, 0, null));
                     await Task.Delay(TimeSpan.FromSeconds(attempt), ct);
                 }
-                catch (ProxyRequestException ex)
+                catch (RetryableServiceException ex)
                 {
                     throw new InvalidOperationException(ex.Message);
                 }
@@ -54,13 +54,13 @@ namespace WelviRo
             if (!response.IsSuccessStatusCode)
             {
                 int status = (int)response.StatusCode;
-                throw new ProxyRequestException(ProxyErrorToMessage(json, response.StatusCode),
+                throw new RetryableServiceException(ProxyErrorToMessage(json, response.StatusCode),
                     status == 429 || status >= 500 || IsRetryableErrorType(ErrorType(json)));
             }
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
             if (root.TryGetProperty("error", out _))
-                throw new ProxyRequestException(ProxyErrorToMessage(json, response.StatusCode), IsRetryableErrorType(ErrorType(json)));
+                throw new RetryableServiceException(ProxyErrorToMessage(json, response.StatusCode), IsRetryableErrorType(ErrorType(json)));
             var text = new StringBuilder();
             if (root.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.Array)
             {

@@ -1247,11 +1247,11 @@ namespace WelviRo
         /// Exception that carries a message and a flag saying whether the failed call may be
         /// retried.
         /// </summary>
-        private sealed class ProxyRequestException : Exception
+        private sealed class RetryableServiceException : Exception
         {
             private readonly bool _retryable;
             public bool Retryable => _retryable;
-            public ProxyRequestException(string message, bool retryable) : base(message) { _retryable = retryable; }
+            public RetryableServiceException(string message, bool retryable) : base(message) { _retryable = retryable; }
         }
     }
 }
