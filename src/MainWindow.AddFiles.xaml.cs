@@ -54,14 +54,14 @@ namespace WelviRo
             if (files.Length == 0) return;
 
             // Scan for ACK content upfront and ask the user once before adding any files
-            bool containsAcks = false;
+            bool excludeAcks = false;
             if (FilesContainAcks(files))
             {
                 bool? ackChoice = PromptAboutAcks();
                 // Null means the prompt was dismissed; no document has been created yet, so
                 // returning leaves nothing behind.
                 if (ackChoice == null) return; // user cancelled
-                containsAcks = ackChoice.Value;
+                excludeAcks = ackChoice.Value;
             }
 
             // Ensure an active document exists
@@ -101,7 +101,7 @@ namespace WelviRo
             {
                 // A false result ends the method with the existing document left open and the
                 // recent lists unchanged.
-                if (!await target.AppendFilesAsync(files, containsAcks)) return;
+                if (!await target.AppendFilesAsync(files, excludeAcks)) return;
             }
             else
             {
@@ -109,7 +109,7 @@ namespace WelviRo
 
                 target.AddFiles(files);
 
-                if (!await target.ImportAsync(containsAcks))
+                if (!await target.ImportAsync(excludeAcks))
                 {
                     if (createdNew) _vm.CloseDocument(target);
                     return;

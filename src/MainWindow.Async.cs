@@ -263,18 +263,18 @@ public partial class MainWindow
       return;
     }
 
-    bool importAcks = false;
+    bool excludeAcks = false;
     if (FilesContainAcks(validPaths))
     {
       // A null answer cancels the whole reload. Otherwise, true or false decides whether
-      // acknowledgements are imported.
+      // acknowledgements are left out of the import.
       bool? ackAnswer = PromptAboutAcks();
       if (ackAnswer is null)
       {
         return;
       }
 
-      importAcks = ackAnswer.Value;
+      excludeAcks = ackAnswer.Value;
     }
 
     // Modified tracking stays suspended while the tab is rebuilt, and the finally block always
@@ -285,7 +285,7 @@ public partial class MainWindow
       await Document.ClearAllDataAsync();
       Document.SourceInfo = sourceInfo;
       Document.AddFiles(validPaths);
-      await Document.ImportAsync(importAcks);
+      await Document.ImportAsync(excludeAcks);
       // SourceInfo is assigned again after import so the tab keeps this remote source even if
       // clearing or importing replaced it.
       Document.SourceInfo = sourceInfo;

@@ -62,16 +62,16 @@ public partial class MainWindow
         if (files.Length == 0)
             return;
 
-        bool keepAcks = false;
+        bool excludeAcks = false;
         // The prompt appears only when the files contain acknowledgements. A null answer cancels
-        // the whole drop, and true or false decides whether acknowledgements are kept during
+        // the whole drop, and true or false decides whether acknowledgements are left out of the
         // import.
         if (FilesContainAcks(files))
         {
             bool? answer = PromptAboutAcks();
             if (!answer.HasValue)
                 return;
-            keepAcks = answer.Value;
+            excludeAcks = answer.Value;
         }
 
         DocumentViewModel document;
@@ -102,7 +102,7 @@ public partial class MainWindow
         // only after the import has finished.
         await document.EnsureDatabaseAsync();
         document.AddFiles(files);
-        await document.ImportAsync(keepAcks);
+        await document.ImportAsync(excludeAcks);
         await _recentFilesService.AddFileSetAsync(files);
         UpdateRecentFilesMenuVisibility();
 
