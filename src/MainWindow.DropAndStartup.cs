@@ -124,11 +124,11 @@ public partial class MainWindow
     {
         SetResourceReference(BackgroundProperty, Resources2.UiStrings.BOj());
         // When App.SuppressSyntaxHighlights is set, a six-second timer is started whose Tick runs
-        // OnWindowClosed.
+        // OnSplashSuppressionFallbackTick.
         if (App.SuppressSyntaxHighlights)
         {
             _splashSuppressionFallback = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
-            _splashSuppressionFallback.Tick += OnWindowClosed;
+            _splashSuppressionFallback.Tick += OnSplashSuppressionFallbackTick;
             _splashSuppressionFallback.Start();
         }
         UpdateRegisterButton();

@@ -1,7 +1,7 @@
 /*
- * Declares the window's routed commands, releases highlighting suppression on close, and restores
- * saved session documents, raising a flag while restoring and signalling completion whatever the
- * outcome.
+ * Declares the window's routed commands, releases highlighting suppression when the splash
+ * fallback timer fires, and restores saved session documents, raising a flag while restoring and
+ * signalling completion whatever the outcome.
  */
 using System.Windows.Input;
 
@@ -14,7 +14,7 @@ public partial class MainWindow
     public static readonly RoutedCommand RefreshRemoteCommand   = new();
     public static readonly RoutedCommand SaveCommand            = new();
     
-    private void OnWindowClosed(object sender, EventArgs e)
+    private void OnSplashSuppressionFallbackTick(object sender, EventArgs e)
     {
         ReleaseSyntaxHighlightSuppression();
     }
