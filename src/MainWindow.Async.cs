@@ -116,16 +116,16 @@ public partial class MainWindow
   /// <remarks>
   /// Reloads the remote source files of a tab by downloading them to a temp directory first, then validating, and then importing them into the tab.
   /// </remarks>
-  private async Task LoadRemoteFilesAsync(DocumentViewModel Document)
+  private async Task LoadRemoteFilesAsync(DocumentViewModel document)
   {
     // A null document, a local tab, or a tab already showing progress is left alone, so two
     // reloads never run on the same tab at once.
-    if (Document == null || Document.SourceInfo?.IsRemote != true || Document.IsProgressVisible)
+    if (document == null || document.SourceInfo?.IsRemote != true || document.IsProgressVisible)
     {
       return;
     }
 
-    RemoteSourceInfo sourceInfo = Document.SourceInfo;
+    RemoteSourceInfo sourceInfo = document.SourceInfo;
 
     // Try to resolve the password silently from the saved profile first
     string? password = null;
@@ -255,9 +255,9 @@ public partial class MainWindow
       return;
     }
 
-    (string[] validPaths, string[] duds) = ValidateHl7Files(downloadedPaths);
+    (string[] validPaths, string[] skippedPaths) = ValidateHl7Files(downloadedPaths);
     // Files that fail validation are reported, and only the valid ones continue.
-    NotifySkippedFiles(duds);
+    NotifySkippedFiles(skippedPaths);
     if (validPaths.Length == 0)
     {
       return;
@@ -279,16 +279,16 @@ public partial class MainWindow
 
     // Modified tracking stays suspended while the tab is rebuilt, and the finally block always
     // resumes it, even if clearing or importing throws.
-    Document.SuppressModified();
+    document.SuppressModified();
     try
     {
-      await Document.ClearAllDataAsync();
-      Document.SourceInfo = sourceInfo;
-      Document.AddFiles(validPaths);
-      await Document.ImportAsync(excludeAcks);
+      await document.ClearAllDataAsync();
+      document.SourceInfo = sourceInfo;
+      document.AddFiles(validPaths);
+      await document.ImportAsync(excludeAcks);
       // SourceInfo is assigned again after import so the tab keeps this remote source even if
       // clearing or importing replaced it.
-      Document.SourceInfo = sourceInfo;
+      document.SourceInfo = sourceInfo;
 
       // Set a meaningful tab title
       if (remotePaths.Length == 1)
@@ -300,13 +300,13 @@ public partial class MainWindow
           displayName = Path.GetFileNameWithoutExtension(displayName);
         }
 
-        Document.Title = displayName;
+        document.Title = displayName;
       }
       else
       {
         // Groups are titled by host and directory plus the file count, for example "host:/in (3
         // files)".
-        Document.Title = $"{sourceInfo.RemoteHost}:{sourceInfo.Directory} ({remotePaths.Length} files)";
+        document.Title = $"{sourceInfo.RemoteHost}:{sourceInfo.Directory} ({remotePaths.Length} files)";
       }
 
       // Column widths are recalculated so they fit the newly imported data.
@@ -314,7 +314,7 @@ public partial class MainWindow
     }
     finally
     {
-      Document.ResumeModified();
+      document.ResumeModified();
     }
   }
 }
