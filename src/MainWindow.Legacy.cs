@@ -60,7 +60,7 @@ public partial class MainWindow
         if (totalCount > 10000)
         {
             if (MessageBox.Show(this,
-                    $"{Diag_ExportCountWarningPrefix}{totalCount:N0}{Diag_ExportCountWarning}" + Diag_ExportCountWarningQuestion,
+                    $"{Diag_ExportCountWarningPrefix}{totalCount:N0}{Diag_ExportCountWarningSuffix}" + Diag_ExportCountWarningQuestion,
                     Export_ConfirmLargeExport,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -176,7 +176,7 @@ public partial class MainWindow
         // Track export activity using the saved file name or the new files summary.
         var fileSummary = savedPaths.Length == 1
             ? Path.GetFileName(savedPaths[0])
-            : $"{savedPaths.Length}{Act_FilePrefix}";
+            : $"{savedPaths.Length}{Act_FilesSuffix}";
         App.ActivityTimeline.Record(
             ActivityEventKind.Export,
             Act_EventTitle_ExportCommaDelimitedPrefix + fileSummary,
@@ -283,7 +283,7 @@ public partial class MainWindow
 
         var fileSummary = savedPaths.Length == 1
             ? Path.GetFileName(savedPaths[0])
-            : $"{savedPaths.Length}{Act_FilePrefix}";
+            : $"{savedPaths.Length}{Act_FilesSuffix}";
         App.ActivityTimeline.Record(
             ActivityEventKind.Export,
             Act_EventTitle_ExportCommaDelimitedPrefix + fileSummary,

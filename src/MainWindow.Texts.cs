@@ -16,7 +16,7 @@ public partial class MainWindow
     private const string Export_Exported = "Exported";
 
     private const string Diag_ExportCountWarningPrefix = "You are about to export ";
-    private const string Diag_ExportCountWarning = " messages.";
+    private const string Diag_ExportCountWarningSuffix = " messages.";
     private const string Diag_ExportCountWarningQuestion = " Do you want to continue?";
     private const string Diag_ExportErrorMessagePrefix = "Export failed: ";
     private const string Diag_ExportedBodyPrefix = "Exported ";
@@ -35,7 +35,7 @@ public partial class MainWindow
     private const string Cmn_Message = "message";
     private const string Cmn_CommaSep = ", ";
 
-    private const string Act_FilePrefix = " files";
+    private const string Act_FilesSuffix = " files";
     private const string Act_EventTitle_ExportCommaDelimitedPrefix = "Exported ";
 
     private const string Brand_StatusConnecting = "Connecting...";
