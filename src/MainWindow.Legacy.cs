@@ -356,7 +356,7 @@ public partial class MainWindow
             return;
         }
 
-        saveForm.UpdateStatus(Brand_StatusConnecting);
+        saveForm.UpdateStatus(RemoteSave_StatusConnecting);
 
         // Resolve password: use explicitly provided, profile password, or prompt
         string? password = resolvedPassword;
@@ -421,7 +421,7 @@ public partial class MainWindow
             // aborts them with OperationCanceledException.
             await remote.ConnectAsync(profile, password ?? string.Empty, cts.Token);
 
-            saveForm.UpdateStatus(Brand_StatusUploading);
+            saveForm.UpdateStatus(RemoteSave_StatusUploading);
 
             // Files are uploaded one after another over the same connection.
             for (var i = 0; i < savedPaths.Length; i++)

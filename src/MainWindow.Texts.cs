@@ -38,8 +38,8 @@ public partial class MainWindow
     private const string Act_FilesSuffix = " files";
     private const string Act_EventTitle_ExportCommaDelimitedPrefix = "Exported ";
 
-    private const string Brand_StatusConnecting = "Connecting...";
-    private const string Brand_StatusUploading = "Uploading...";
+    private const string RemoteSave_StatusConnecting = "Connecting...";
+    private const string RemoteSave_StatusUploading = "Uploading...";
 
     private const string Sep_Slash = "/";
     private const string Sep_HostDirectory = ":";
