@@ -438,8 +438,8 @@ public partial class MainWindow
                     // Each file's byte progress is scaled to the message total: with 2,000
                     // messages and 500 of 1,000 bytes sent, 1,000 is shown, and with several files
                     // the value starts over for each one.
-                    var bytesSent = p.TotalBytes > 0 ? (long)(totalWritten * ((double)p.BytesTransferred / p.TotalBytes)) : 0;
-                    saveForm.UpdateProgress((int)bytesSent, (int)totalWritten, savedPaths.Length, localPath);
+                    var scaledMessageCount = p.TotalBytes > 0 ? (long)(totalWritten * ((double)p.BytesTransferred / p.TotalBytes)) : 0;
+                    saveForm.UpdateProgress((int)scaledMessageCount, (int)totalWritten, savedPaths.Length, localPath);
                 });
                 await remote.UploadFileAsync(localPath, remotePath, progress, cts.Token);
             }
