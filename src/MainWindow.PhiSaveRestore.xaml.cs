@@ -103,7 +103,7 @@ namespace WelviRo
         {
             // Only a stored schema version of exactly 1 enables reattaching saved databases; any
             // other value sends every entry straight to file re-import.
-            bool migrateSchema = global::WelviRo.App.SettingsService.Load().LastSessionSchemaVersion == 1;
+            bool canReattachDatabases = global::WelviRo.App.SettingsService.Load().LastSessionSchemaVersion == 1;
             DocumentViewModel activeDocument = null;
 
             foreach (RestoredDocument saved in documents)
@@ -125,7 +125,7 @@ namespace WelviRo
                 string databasePath = SessionMigrationService.ResolveSessionDatabasePath(saved.DatabasePath, null);
 
                 // A null resolved path skips reattach for this entry.
-                if (migrateSchema && databasePath != null)
+                if (canReattachDatabases && databasePath != null)
                 {
                     DocumentViewModel restored = null;
                     try
