@@ -304,7 +304,7 @@ public partial class MainWindow : Window
             var isMultiFileSet = entry.GroupFiles != null && entry.GroupFiles.Count > 1;
             if (isMultiFileSet)
             {
-                var sizeGroup = new MenuItem
+                var fileSetMenu = new MenuItem
                 {
                     Header = entry.DisplayName,
                     ToolTip = string.Join(Environment.NewLine, entry.GroupFiles!),
@@ -317,8 +317,8 @@ public partial class MainWindow : Window
                     Tag = entry,
                 };
                 openAllItem.Click += RecentFileSet_Click;
-                sizeGroup.Items.Add(openAllItem);
-                sizeGroup.Items.Add(new Separator());
+                fileSetMenu.Items.Add(openAllItem);
+                fileSetMenu.Items.Add(new Separator());
 
                 foreach (var part in entry.GroupFiles!)
                 {
@@ -329,10 +329,10 @@ public partial class MainWindow : Window
                         Tag = part,
                     };
                     partItem.Click += RecentFileSetMember_Click;
-                    sizeGroup.Items.Add(partItem);
+                    fileSetMenu.Items.Add(partItem);
                 }
 
-                RecentFilesMenuItem.Items.Add(sizeGroup);
+                RecentFilesMenuItem.Items.Add(fileSetMenu);
             }
             else
             {
