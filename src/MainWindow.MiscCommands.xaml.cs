@@ -49,24 +49,24 @@ namespace WelviRo
             // failure never blocks the message shown below.
             try
             {
-                var update_check_settings = App.SettingsService.Load();
-                update_check_settings.LastUpdateCheckDate = DateTime.UtcNow;
+                var settings = App.SettingsService.Load();
+                settings.LastUpdateCheckDate = DateTime.UtcNow;
                 if (error != null)
                 {
-                    update_check_settings.LastUpdateCheckResult = AllText.Message("XNNAiSIUpxBulyAk");
-                    update_check_settings.LastUpdateCheckDetail = error;
+                    settings.LastUpdateCheckResult = AllText.Message("XNNAiSIUpxBulyAk");
+                    settings.LastUpdateCheckDetail = error;
                 }
                 else if (update != null)
                 {
-                    update_check_settings.LastUpdateCheckResult = AllText.Message("j2lAkwFBVD7E4yJw");
-                    update_check_settings.LastUpdateCheckDetail = AllText.Message("lDf7MtDTrOtCZg7W") + update.Version + AllText.Message("eAQCCmf5MVpGRqCB");
+                    settings.LastUpdateCheckResult = AllText.Message("j2lAkwFBVD7E4yJw");
+                    settings.LastUpdateCheckDetail = AllText.Message("lDf7MtDTrOtCZg7W") + update.Version + AllText.Message("eAQCCmf5MVpGRqCB");
                 }
                 else
                 {
-                    update_check_settings.LastUpdateCheckResult = AllText.Message("r95iu58xaY01LSSI");
-                    update_check_settings.LastUpdateCheckDetail = null;
+                    settings.LastUpdateCheckResult = AllText.Message("r95iu58xaY01LSSI");
+                    settings.LastUpdateCheckDetail = null;
                 }
-                App.SettingsService.Save(update_check_settings);
+                App.SettingsService.Save(settings);
             }
             catch { }
 

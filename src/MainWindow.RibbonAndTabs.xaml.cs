@@ -188,13 +188,13 @@ namespace WelviRo
             ApplyRibbonLayout();
             try
             {
-                var s = App.SettingsService.Load();
+                var settings = App.SettingsService.Load();
                 // Writes settings only when the stored value differs, so repeated calls with the
                 // same state do not save again.
-                if (s.RibbonCollapsed != collapsed)
+                if (settings.RibbonCollapsed != collapsed)
                 {
-                    s.RibbonCollapsed = collapsed;
-                    App.SettingsService.Save(s);
+                    settings.RibbonCollapsed = collapsed;
+                    App.SettingsService.Save(settings);
                 }
             }
             catch (Exception ex)
