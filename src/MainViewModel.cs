@@ -33,8 +33,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     /// Rolling buffers of at most 20 samples each; the public history properties get copies of
     /// them.
     /// </summary>
-    private readonly List<double> _diskHistory = new(20);
-    private readonly List<double> _networkUsageHistory = new(20);
+    private readonly List<double> _diskSpeedSamples = new(20);
+    private readonly List<double> _networkSpeedSamples = new(20);
     /// <summary>
     /// Stays zero until InitializeCounters succeeds, and RamPercent is not updated while it is
     /// zero.
@@ -637,8 +637,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
 
         CpuPercent = 0;
         RamPercent = 0;
-        _diskHistory.Clear();
-        _networkUsageHistory.Clear();
+        _diskSpeedSamples.Clear();
+        _networkSpeedSamples.Clear();
         DiskSpeedHistory = Array.Empty<double>();
         NetworkHistory = Array.Empty<double>();
     }
@@ -709,21 +709,21 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             // Keeps a window of 20 samples by dropping the oldest one before adding a new one. A
             // fresh list is assigned each tick so that bindings see a new reference and never hold
             // the live buffer.
-            if (_diskHistory.Count >= 20)
+            if (_diskSpeedSamples.Count >= 20)
             {
-                _diskHistory.RemoveAt(0);
+                _diskSpeedSamples.RemoveAt(0);
             }
-            _diskHistory.Add(diskSpeed);
-            DiskSpeedHistory = new List<double>(_diskHistory);
+            _diskSpeedSamples.Add(diskSpeed);
+            DiskSpeedHistory = new List<double>(_diskSpeedSamples);
 
             var netSpeed = NetworkUsageTracker.GetBytesPerSecond();
             NetworkUsage = ByteRateMeter.Format(netSpeed);
-            if (_networkUsageHistory.Count >= 20)
+            if (_networkSpeedSamples.Count >= 20)
             {
-                _networkUsageHistory.RemoveAt(0);
+                _networkSpeedSamples.RemoveAt(0);
             }
-            _networkUsageHistory.Add(netSpeed);
-            NetworkHistory = new List<double>(_networkUsageHistory);
+            _networkSpeedSamples.Add(netSpeed);
+            NetworkHistory = new List<double>(_networkSpeedSamples);
         }
         catch (Exception ex)
         {
