@@ -121,10 +121,9 @@ namespace WelviRo
             if (active == null || !active.HasData)
                 return;
 
-            var doc = _vm.ActiveDocument;
             // The dialog gets the analysis method as a delegate, so it can trigger structure
             // analysis itself instead of requiring it to be finished first.
-            var dialog = new Hl7StructureWindow(doc.Structure, doc.EnsureStructureAnalysedAsync, doc) { Owner = this };
+            var dialog = new Hl7StructureWindow(active.Structure, active.EnsureStructureAnalysedAsync, active) { Owner = this };
             // The filter is applied only when the dialog is confirmed and a field was actually
             // selected.
             if (dialog.ShowDialog() == true && !string.IsNullOrEmpty(dialog.SelectedFieldFilter))
