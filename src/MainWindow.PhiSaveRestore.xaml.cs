@@ -27,14 +27,14 @@ namespace WelviRo
             DocumentViewModel document = _vm.ActiveDocument;
             // Returns early while a count is already in flight, so a second click cannot open a
             // second dialog.
-            if (document == null || !document.HasData || document.IsBusy || _countingForWindow)
+            if (document == null || !document.HasData || document.IsBusy || _countingForRemovePhi)
             {
                 return;
             }
 
             // The flag is set before the await and cleared in finally, so a count that throws
             // still lets later clicks through.
-            _countingForWindow = true;
+            _countingForRemovePhi = true;
             long totalCount;
             try
             {
@@ -43,7 +43,7 @@ namespace WelviRo
             }
             finally
             {
-                _countingForWindow = false;
+                _countingForRemovePhi = false;
             }
 
             // The user may switch documents during the count, and the total belongs to the

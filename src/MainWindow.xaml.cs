@@ -100,7 +100,7 @@ namespace WelviRo
 
         private bool _structureCompareOpen;
         private bool _advancedSearchOpening;
-        private bool _countingForWindow;
+        private bool _countingForRemovePhi;
 
         /// <summary>
         /// RunContinuationsAsynchronously keeps awaiting code from running inline on the thread
@@ -389,8 +389,8 @@ namespace WelviRo
         {
             // Takes the first DocumentView found under DocumentTabs as the active one; if none is
             // in the tree, nothing happens.
-            var cv = FindVisualChild<DocumentView>(DocumentTabs);
-            cv?.CloseRecentSearchesPopup();
+            var documentView = FindVisualChild<DocumentView>(DocumentTabs);
+            documentView?.CloseRecentSearchesPopup();
         }
 
         // Finds the first descendant of type T in the visual tree, depth-first.
@@ -428,8 +428,8 @@ namespace WelviRo
             // looked up only once that work has finished.
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new System.Action(() =>
             {
-                var cv = FindVisualChild<DocumentView>(DocumentTabs);
-                cv?.RefreshSyntaxHighlights();
+                var documentView = FindVisualChild<DocumentView>(DocumentTabs);
+                documentView?.RefreshSyntaxHighlights();
             }));
         }
 
