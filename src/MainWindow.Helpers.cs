@@ -86,11 +86,11 @@ public partial class MainWindow
             return;
         }
 
-        const int Shown = 10;
-        var names = string.Join(Environment.NewLine, skipped.Take(Shown).Select(Path.GetFileName));
-        if (skipped.Length > Shown)
+        const int MaxNamesShown = 10;
+        var names = string.Join(Environment.NewLine, skipped.Take(MaxNamesShown).Select(Path.GetFileName));
+        if (skipped.Length > MaxNamesShown)
         {
-            names += Environment.NewLine + $"… and {skipped.Length - Shown} more";
+            names += Environment.NewLine + $"… and {skipped.Length - MaxNamesShown} more";
         }
 
         MessageBox.Show(this,

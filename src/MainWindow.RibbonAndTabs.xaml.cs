@@ -410,14 +410,14 @@ namespace WelviRo
             error = string.Empty;
             // Sizes are summed in a double. A file whose length cannot be read adds nothing to the
             // total.
-            double size = 0;
+            double totalFileBytes = 0;
             foreach (var file in files)
             {
-                try { size += new FileInfo(file).Length; }
+                try { totalFileBytes += new FileInfo(file).Length; }
                 catch { }
             }
             // The import needs twice the files' combined size: 1.5 GB of files need 3 GB free.
-            var required = (long)Math.Ceiling(size * 2);
+            var required = (long)Math.Ceiling(totalFileBytes * 2);
             var root = Path.GetPathRoot(databasePath);
             // A relative path has an empty root, so the root of the current directory is used
             // instead.
