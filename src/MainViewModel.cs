@@ -45,7 +45,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Cleared by CloseDocumentCore when a document it involves is closed.
     /// </summary>
-    private StructureComparer2? _keptStructureCompare;
+    private StructureCompareSession? _keptStructureCompare;
 
     public string SessionStorage
     {
@@ -380,7 +380,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         CloseDocumentCore(doc, deleteBackingFiles: true);
     }
 
-    internal StructureComparer2? KeptStructureCompare
+    internal StructureCompareSession? KeptStructureCompare
     {
         get => _keptStructureCompare;
         set

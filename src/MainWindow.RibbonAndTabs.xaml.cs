@@ -653,11 +653,11 @@ namespace WelviRo
 
         /// <summary>
         /// Combines the messages generation, the list cache key and the selected message refs,
-        /// joined by StructureComparer2.JoinMessageIds, into a single state value.
+        /// joined by StructureCompareSession.JoinMessageIds, into a single state value.
         /// </summary>
         private StructureState StructureStateOf(DocumentViewModel doc) =>
             new() { Generation = doc.MessagesGeneration, ListKey = doc.BuildListCacheKey(),
-                SelectionKey = StructureComparer2.JoinMessageIds((IEnumerable<MessageRef>)SelectedMessageRefsOf(doc)) };
+                SelectionKey = StructureCompareSession.JoinMessageIds((IEnumerable<MessageRef>)SelectedMessageRefsOf(doc)) };
         #endregion
     }
 }

@@ -38,7 +38,7 @@ public sealed class StructureCompareViewModel : INotifyPropertyChanged
     /// <param name="source">The tab the comparison starts from.</param>
     /// <param name="others">The other open tabs, any of which can be compared to it.</param>
     /// <param name="kept">A kept session of the same source, whose choices are taken over.</param>
-    internal StructureCompareViewModel(StructureCompareTab source, IReadOnlyList<StructureCompareTab> others, StructureComparer2? kept = null)
+    internal StructureCompareViewModel(StructureCompareTab source, IReadOnlyList<StructureCompareTab> others, StructureCompareSession? kept = null)
     {
         SourceTab = source ?? throw new ArgumentNullException(nameof(source));
         CompareToTabs = others ?? Array.Empty<StructureCompareTab>();
@@ -181,7 +181,7 @@ public sealed class StructureCompareViewModel : INotifyPropertyChanged
     /// The session kept by the main window, so that reopening the comparison starts from the same
     /// sides and choices; null before the first run.
     /// </summary>
-    internal StructureComparer2? Session { get; private set; }
+    internal StructureCompareSession? Session { get; private set; }
 
     /// <summary>Reads both sides and compares them. A refusal or failure ends in the status text.</summary>
     public async Task CompareAsync()
@@ -204,7 +204,7 @@ public sealed class StructureCompareViewModel : INotifyPropertyChanged
             var report = await Task.Run(() => StructureComparer.Compare(read.Source.Profile, read.CompareTo.Profile, wholeLists), _cts.Token);
             _comparedAt = DateTime.Now;
             _report = report;
-            Session = new StructureComparer2
+            Session = new StructureCompareSession
             {
                 SourceTab = SourceTab,
                 SourceChoice = SourceChoice,

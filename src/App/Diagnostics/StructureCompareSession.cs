@@ -9,7 +9,7 @@ using WelviRo;
 namespace App.Diagnostics;
 
 /// <summary>Independent source/compare-to trees and state signatures for one compare session.</summary>
-internal sealed class StructureComparer2
+internal sealed class StructureCompareSession
 {
     internal required StructureCompareTab SourceTab { get; init; }
     internal required StructureSideChoice SourceChoice { get; init; }
