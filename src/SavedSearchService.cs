@@ -1,7 +1,8 @@
 /*
  * Holds the saved searches in memory, and every change rewrites the whole list to the file as
  * indented camelCase JSON. LoadAsync fills the list and should run first. Until it does, or when
- * the file is missing or unreadable, the list is empty. New entries take the next sort position,
+ * the file is missing or unreadable, the list is empty; after an unreadable load, changes are not
+ * written, so the file keeps its searches. New entries take the next sort position,
  * deletes renumber positions from zero, and moves swap two neighbours' positions.
  */
 using System.IO;
@@ -17,6 +18,8 @@ public sealed class SavedSearchService
     /// </summary>
     private List<SavedSearch> searches = [];
     public IReadOnlyList<SavedSearch> SavedSearches => searches;
+    // Set when the file could not be read; the empty list then stands for no file content.
+    private Exception? loadError;
 
     public SavedSearchService()
     {
@@ -25,6 +28,7 @@ public sealed class SavedSearchService
 
     public async Task LoadAsync()
     {
+        loadError = null;
         if (!File.Exists(filePath))
         {
             searches = [];
@@ -38,9 +42,10 @@ public sealed class SavedSearchService
             // Ensure sort order
             searches = searches.OrderBy(f => f.SortOrder).ToList();
         }
-        catch
+        catch (Exception ex)
         {
             searches = [];
+            loadError = ex;
         }
     }
 
@@ -104,6 +109,9 @@ public sealed class SavedSearchService
 
     private async Task SaveToDiskAsync()
     {
+        // A file that failed to load is not overwritten with the empty list: the load's error
+        // reaches the caller instead, as a failed write does.
+        if (loadError != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(loadError);
         string json = JsonSerializer.Serialize(searches, JsonOptions);
         // A failed write reaches the caller as an exception; the in-memory changes stay unsaved.
         await File.WriteAllTextAsync(filePath, json).ConfigureAwait(false);

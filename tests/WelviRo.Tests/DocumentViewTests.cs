@@ -50,6 +50,14 @@ public class DocumentViewTests : IDisposable
         var restored = new SearchCriteriaGroup(["MSH", "PID", "PV1"], 1);
         restored.RestoreFromCriteria(reloaded.SavedSearches[0].Groups[0]);
         Assert.Equal(("PID", 5, "DOE"), (restored.SelectedSegment, restored.SelectedField.Index, restored.Phrase));
+
+        // A file that could not be read is not overwritten by the next save.
+        var file = Path.Combine(AppPaths.RoamingAppDataRoot, UiStrings.aKj());
+        File.WriteAllText(file, "[{ \"name\": ");
+        var afterBadRead = new SavedSearchService();
+        await afterBadRead.LoadAsync();
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => afterBadRead.SaveAsync(new SavedSearch { Name = "new" }));
+        Assert.Equal("[{ \"name\": ", File.ReadAllText(file));
     }
 
     [Fact]
