@@ -125,7 +125,10 @@ public sealed partial class InterfacePlannerRepository : IDisposable
             AnalyzerName TEXT NOT NULL, FieldPath TEXT NOT NULL, Segment TEXT NOT NULL,
             DataType TEXT, Optionality TEXT NOT NULL, IsRepeating INTEGER NOT NULL,
             ValueCount INTEGER NOT NULL, SortOrder INTEGER NOT NULL,
-            AnalyzerVersion TEXT, DetailsJson TEXT,
+            AnalyzerVersion TEXT, DetailsJson TEXT, IdTypeCodes TEXT,
+            CustomLabel TEXT, Notes TEXT, Classification TEXT, CheckOutValue TEXT, Disposition TEXT,
+            AiSuggestedMeaning TEXT, AiTransformRule TEXT, AiConfidence TEXT, AiPlanningNotes TEXT,
+            UserOverrode INTEGER NOT NULL DEFAULT 0,
             FOREIGN KEY (PlanId) REFERENCES plans(Id) ON DELETE CASCADE
         )", ct).ConfigureAwait(false);
         await ExecAsync(connection, @"CREATE TABLE IF NOT EXISTS plan_spec_documents (

@@ -111,6 +111,12 @@ public class PlannerTests
         Assert.Equal((MatchStatus.TranslationNeeded, "W -> F"), (loadedResult.MatchStatus, loadedResult.TranslationNotes));
         Assert.Equal(new[] { "W" }, loadedResult.SourceUniqueValues);
 
+        // The reviewer's annotations and ID type codes are written to the saved row.
+        (result.Notes, result.IdTypeCodes) = ("checked", "MR");
+        await repo.UpdateAnalysisResultAsync(result);
+        await repo.UpdateAnalysisResultIdTypeCodesAsync(result);
+        Assert.Equal("W -> F", Assert.Single(await repo.LoadAnalysisResultsAsync(plan.Id)).TranslationNotes);
+
         // A re-analysis replaces the event type's results; deleting the plan takes its rows along.
         await repo.ReplaceAnalysisResultsAsync(plan.Id, et.Id, new());
         Assert.False(await repo.HasAnalysisResultsAsync(plan.Id));
