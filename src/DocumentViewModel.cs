@@ -1042,9 +1042,9 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
     public bool HasData
     {
         get => hasData;
-        // CanPaste, NoSearchResults and ShowEmptyState all read HasData, so each is raised
+        // CanSave, CanPaste, NoSearchResults and ShowEmptyState all read HasData, so each is raised
         // together with it.
-        private set { hasData = value; RaisePropertyChanged(nameof(HasData)); RaisePropertyChanged(nameof(CanPaste)); RaisePropertyChanged(nameof(NoSearchResults)); RaisePropertyChanged(nameof(ShowEmptyState)); }
+        private set { hasData = value; RaisePropertyChanged(nameof(HasData)); RaisePropertyChanged(nameof(CanSave)); RaisePropertyChanged(nameof(CanPaste)); RaisePropertyChanged(nameof(NoSearchResults)); RaisePropertyChanged(nameof(ShowEmptyState)); }
     }
 
     /// <summary>
