@@ -353,7 +353,9 @@ public partial class ReceiveWindow : Window
     {
         try
         {
-            return (await reader.A(Timeout.Infinite, MllpReadMode.Acknowledgement, ct)).Text;
+            // The stream's 300-second ReadTimeout does not reach async reads, so the same limit is
+            // given here; a silent client then times out and frees the single client slot.
+            return (await reader.A(300, MllpReadMode.Acknowledgement, ct)).Text;
         }
         catch (IOException)
         {
