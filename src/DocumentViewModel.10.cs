@@ -288,10 +288,10 @@ public sealed partial class DocumentViewModel : INotifyPropertyChanged, IDisposa
             var prog = CreateImportProgress(IsOnCurrentSqlProject);
 
             // One kept row uses the repository's delete-all-except call. With several kept rows,
-            // the IDs deleted are those in _filteredIdsCache that are not kept.
+            // the IDs deleted are every ID in the index that is not kept.
             long deletedCount = (keepIds.Count == 1) 
                 ? await Task.Run(() => repository.DeleteAllMessagesExceptAsync(keepIds.First(), ct, prog), ct)
-                : await Task.Run(() => repository.DeleteMessagesAsync(_filteredIdsCache.Where(id => !keepIds.Contains(id)).ToList(), ct, prog));
+                : await Task.Run(async () => await repository.DeleteMessagesAsync((await repository.ListMatchingIdsAsync(string.Empty, null, null, ct)).Where(id => !keepIds.Contains(id)).ToList(), ct, prog));
             if (IsOnCurrentSqlProject()) return;
 
 
