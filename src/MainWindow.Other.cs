@@ -1490,7 +1490,9 @@ namespace WelviRo
                 {
                     SetStatus("Building HL7 view filter...");
                     // The filter option builds and opens a filtered document and switches to it. doc
-                    // is reassigned so that the rest of the save reads from the filtered document.
+                    // is reassigned so that the rest of the save reads from the filtered document,
+                    // which holds only the chosen messages, so all of it is saved: the refs of the
+                    // original document name no messages there.
                     var results = await doc.CreateHl7FieldFilterViewAsync(
                         doc.GetSelectionRows().Select(row => row.Ref).ToList(),
                         saveOptions.FilterFieldPath);
@@ -1501,6 +1503,7 @@ namespace WelviRo
                         startSaveTracking: false);
                     await _vm.SwitchToDocumentAsync(results.Document);
                     doc = results.Document;
+                    selectedRows = Array.Empty<MessageRef>();
 
                     SetStatus("Saving view filter...");
                 }
@@ -1621,10 +1624,9 @@ namespace WelviRo
                             // A message made only of blank lines adds no rows at all.
                             if (lineList.Count == 0) continue;
 
-                            // The rows merged in column 1 are counted with the unrounded width 8.8,
-                            // plus one row per line, and lines shorter than 8.8 count as 9 characters.
-                            // Example: lines of 20 and 5 characters give ceil(20/8.8)+1 = 4 and
-                            // ceil(9/8.8)+1 = 3, so 7 rows.
+                            // The rows merged in column 1 are the rows the line pieces take: one per
+                            // started 8 characters of each non-blank line. Example: lines of 20 and 5
+                            // characters give 3 + 1 = 4 rows.
                             int mergeRows = 0;
                             var charCounts = new List<int>();
                             using var msgReader = new StringReader(cleaned);
@@ -1634,8 +1636,7 @@ namespace WelviRo
                                 if (string.IsNullOrWhiteSpace(msgLine)) continue;
                                 charCounts.Add(msgLine.Length);
                                 int len = msgLine.Length;
-                                if (len < metaWidth) len = (int)metaWidth + 1;
-                                mergeRows += (int)Math.Ceiling(len / metaWidth) + 1;
+                                mergeRows += (int)Math.Ceiling(len / (double)(int)metaWidth);
                             }
                             if (charCounts.Count == 0) charCounts.Add(cleaned.Length);
 
@@ -1760,9 +1761,9 @@ namespace WelviRo
 
                     while (pdfMessages.Count > 0)
                     {
-                        // The chosen path is used while no non-empty file exists there. Once one does,
-                        // the part is named with " Part N" from the current counter.
-                        fileExists = System.IO.File.Exists(localPath) && !new FileInfo(localPath).Length.Equals(0);
+                        // The first part goes to the chosen path, whose overwrite the dialog
+                        // confirmed; later parts are named with " Part N" from the current counter.
+                        fileExists = outFilePart > 1;
                         finalPath = fileExists ? System.IO.Path.Combine(System.IO.Path.GetDirectoryName(localPath), System.IO.Path.GetFileNameWithoutExtension(localPath) + $" Part {outFilePart}" + System.IO.Path.GetExtension(localPath)) : localPath;
 
                         int currentPdfSize = 0;
